@@ -1,0 +1,9 @@
+using DrateLix.Game.Buildings;
+using DrateLix.Utilities;
+using UI.States;
+
+/// <summary>
+/// Behaves exactly like FeatureUnlockReward. The separate type name lets the settings Type select
+/// it.
+/// </summary>
+public class BuildingUnlockReward : FeatureUnlockReward {}

@@ -1,0 +1,15 @@
+using UnityEngine;
+
+public class CheckinInfoView : MonoBehaviour
+{
+
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

@@ -1,0 +1,20 @@
+using DrateLix.ExtensionMethods;
+using DrateLix.MonoBehaviours;
+using DrateLix.Roads;
+using DrateLix.Utility;
+using UnityEngine;
+
+namespace DrateLix.Builders
+{
+    public class MeshTransform<TContent> : VisualTransform<TContent> where TContent : MeshContent
+    {
+        /// <summary>
+        /// Fills this object's own mesh from the content mesh when the object is constructed.
+        /// </summary>
+        public MeshTransform(TContent content, TransformObject parent, Vector3 localPosition, Quaternion localRotation)
+            : base(content, parent, localPosition, localRotation)
+        {
+            MeshUtils.Copy(content.mesh, mesh);
+        }
+    }
+}

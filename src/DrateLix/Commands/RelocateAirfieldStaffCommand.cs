@@ -1,0 +1,104 @@
+using DrateLix.Game.Buildings;
+using DrateLix.Game.Staff;
+using DrateLix.Utilities;
+using System;
+using UnityEngine;
+using static DrateLix.Game.ObjectPanel;
+
+namespace DrateLix.Commands
+{
+	[System.Serializable]
+	public class RelocateAirfieldStaffCommand : ICommand
+	{
+		private ulong m_vehicleId;
+		private ulong m_parkingId;
+
+		public RelocateAirfieldStaffCommand(ulong vehicleId, ulong parkingId = 0)
+		{
+			m_vehicleId = vehicleId;
+			m_parkingId = parkingId;
+		}
+
+		public bool CanBeDone(IBlackBoard commandBoard, out CommandBlocker reason)
+		{
+			ulong parkingId = commandBoard.GetUpdatedEntityId(m_parkingId);
+			ulong vehicleId = commandBoard.GetUpdatedEntityId(m_vehicleId);
+
+			// The vehicle is looked up by its remapped id and must currently be at a parking.
+			var settings = DependencyResolver.Get<AirfieldStaffManager>().Get(vehicleId);
+
+			if (!settings.isAtParking)
+			{
+				reason = new CommandBlocker(2, "Vehicle is not at parking ");
+				return false;
+			}
+			// Parking id 0 throws here, so the checks below only ever see a non-zero id.
+			IVehicleParking parking = GetParking(parkingId);
+
+			if (parkingId != 0)
+			{
+				// The same space rule as hiring applies, using the vehicle's own spaceOccupied.
+				if (settings.spaceOccupied > (parking.capacity - parking.spaceOccupied))
+				{
+					reason = new CommandBlocker(3, "There is no space for " + settings.settingsId);
+					return false;
+				}
+				if (settings.spaceOccupied > 1 && !parking.CheckIfCanAdd(settings.spaceOccupied))
+				{
+					reason = new CommandBlocker(3, "There is no space for " + settings.settingsId);
+					return false;
+				}
+			}
+
+			reason = CommandBlocker.NoBlockers;
+			return true;
+		}
+
+		private static IVehicleParking GetParking(ulong parkingId)
+		{
+			IVehicleParking vehicleParking;
+			ParkingsManager parkingManager = DependencyResolver.Get<ParkingsManager>();
+			if (parkingId == 0)
+			{
+				throw new System.ArgumentException("Parking id is not set", nameof(parkingId));
+			}
+			else
+			{
+				vehicleParking = parkingManager.GetParkingWithId(parkingId);
+			}
+
+			return vehicleParking;
+		}
+
+		/// <summary>
+		/// Execute repeats none of the space checks and relies on CanBeDone having passed.
+		/// </summary>
+		public void Execute(IBlackBoard commandBoard)
+		{
+			ulong parkingId = commandBoard.GetUpdatedEntityId(m_parkingId);
+			ulong vehicleId = commandBoard.GetUpdatedEntityId(m_vehicleId);
+
+			var manager = DependencyResolver.Get<AirfieldStaffManager>();
+			AirfieldStaff settings = manager.Get(vehicleId);
+
+			Debug.Log("Executing relocation vehicle command : " + settings.settingsId);
+
+			IVehicleParking parking = GetParking(parkingId);
+
+			// A relocation involves no funds, rewards or statistics.
+			manager.RelocateVehicle(settings, parking);
+		}
+
+		public void UpdateData(IBlackBoard commandBoard)
+		{
+			// Both ids are entity ids, so both are remapped for replay.
+			m_parkingId = commandBoard.GetUpdatedEntityId(m_parkingId);
+			m_vehicleId = commandBoard.GetUpdatedEntityId(m_vehicleId);
+		}
+
+		public override string ToString()
+		{
+			return string.Format("RELOCATE {0} to {1}", m_vehicleId, m_parkingId);
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using UnityEngine;
+using DrateLix.Actors;
+using DrateLix.Structures;
+using DrateLix.Utilities;
+
+namespace DrateLix.Game.Staff
+{
+    /// <summary>
+    /// Adds nothing to RampWorker. It serves as a separate component type.
+    /// </summary>
+    public class RampAgentTeam : RampWorker
+    {
+        
+    }
+
+}

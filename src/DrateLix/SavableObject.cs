@@ -1,0 +1,65 @@
+using DrateLix.GenericDataClasses;
+
+namespace DrateLix
+{
+	/**
+	 * An object that isn't immediately initialized 
+	 * needs to define a start step.
+	 *
+	 */
+	public abstract class SavableObject : Object
+	{
+		///<summary>
+		/// Entité associée au SavableObject
+		///</summary>
+		protected SavableObjectEntity alz;
+
+		/// <summary>
+		/// Getter de l'entité
+		/// </summary>
+		public SavableObjectEntity entity { get { return alz; } protected set { alz = value; } }
+
+		/// <summary>
+		/// Getter de l'ID de l'entité
+		/// </summary>
+		public ulong id { get { return alz.id; } }
+
+		/// <summary>
+		/// Fonction appelée après le chargement
+		/// </summary>
+		public virtual void StartAfterLoading() { }
+
+		public SavableObject(SavableObjectEntity entity)
+		{
+			// The id property reads through alz, so it needs a non-null entity.
+			alz = entity;
+		}
+
+		/// <summary>
+		/// Getter de l'alz
+		/// </summary>
+		public T GetEntity<T>() where T : SavableObjectEntity
+		{
+			// Returns null when the entity is not a T.
+			return alz as T;
+		}
+
+		/// <summary>
+		/// Fonction appelée à la destruction du SavableObject
+		/// </summary>
+		protected override void OnDestroy()
+		{
+			base.OnDestroy();
+			// Destroying the object also destroys its entity. A null entity is skipped.
+			alz?.Destroy();
+		}
+
+		///<summary>
+		/// Classe représentant l'entité associée au SavableObject
+		///</summary>
+		[System.Serializable]
+		public class SavableObjectEntity : GlobalEntity
+		{
+		}
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives the name of an animation that has completed.
+/// </summary>
+public interface IAnimation
+{
+    void AnimationCompleteEvent(string animationName);
+}

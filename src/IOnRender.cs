@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives a render callback.
+/// </summary>
+public interface IOnRender
+{
+    void OnRender();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Exposes the settings id of the implementing object.
+/// </summary>
+public interface ISettingsIdProvider
+{
+    string GetSettingsId();
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[CreateAssetMenu()]
+public class InboundPaxFlowGraph : StateFlowGraphT<
+    InboundTerminalService.State,
+    InboundTerminalService.PS>
+{ }

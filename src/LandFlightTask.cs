@@ -1,0 +1,9 @@
+using StatisticsManager;
+
+/// <summary>
+/// Uses the FlightLanded metric, with the name combined with settings.info.
+/// </summary>
+public class LandFlightTask : MetricTask
+{
+    protected override MetricType metricType { get { return MetricType.FlightLanded; } }
+}

@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public static class RectTransformExt
+{
+    public static Rect GetWorldRect(this RectTransform rt)
+    {
+        Vector3[] corners = new Vector3[4];
+        rt.GetWorldCorners(corners);
+     
+        // GetWorldCorners fills bottom-left first, so the rect starts at the bottom-left corner.
+        // Its size uses only local scale.
+        Vector3 topLeft = corners[0];
+        Vector2 size = new Vector2(rt.localScale.x * rt.rect.size.x, rt.localScale.y * rt.rect.size.y );
+        return new Rect(topLeft, size);
+    }
+}

@@ -1,0 +1,14 @@
+namespace SuppliesManagement
+{
+    public enum ResourceType
+    {
+        /// <summary>
+        /// Unknown is zero; values are positional, so inserting a member shifts any stored
+        /// integers.
+        /// </summary>
+        Unknown,
+        Fuel,
+        Cargo,
+        Mail
+    }
+}

@@ -1,0 +1,12 @@
+namespace TypeReferences
+{
+    public enum ClassDisplayOptions
+    {
+        Full,
+        Short,
+        /// <summary>
+        /// ClassOnly cannot pair with the namespace groupings, and ByAddComponentMenu forces it.
+        /// </summary>
+        ClassOnly
+    }
+}

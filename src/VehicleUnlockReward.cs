@@ -1,0 +1,9 @@
+using DrateLix.Game.Vehicle;
+using DrateLix.Utilities;
+using UI.States;
+
+/// <summary>
+/// Behaves exactly like FeatureUnlockReward. The separate type name lets the settings Type select
+/// it.
+/// </summary>
+public class VehicleUnlockReward : FeatureUnlockReward {}

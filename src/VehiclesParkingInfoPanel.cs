@@ -1,0 +1,13 @@
+using DrateLix.UI;
+using UnityEngine;
+using TMPro;
+using UnityEngine.UI;
+
+/// <summary>
+/// Holds only the owning window reference and shows nothing.
+/// </summary>
+public class VehiclesParkingInfoPanel : MonoBehaviour
+{
+
+    public ObjectWindow objectWindow { get ; set; }
+}
