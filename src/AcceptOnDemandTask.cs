@@ -1,8 +1,5 @@
 using System;
-using Framework.Currency;
-using DrateLix.Gameplay;
 using DrateLix.Game.Staff;
-using DrateLix.Game.Vehicles;
 using DrateLix.Utilities;
 using UnityEngine;
 using static ContractsManager;

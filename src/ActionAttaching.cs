@@ -3,11 +3,9 @@ using Newtonsoft.Json;
 using DrateLix.Airliners;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.MeshMasterEntities;
-using DrateLix.Post;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
+using ExtensionMethods;
 using TrafficSystem;
 using UnityEngine;
 
@@ -448,14 +446,14 @@ public sealed class ActionAttaching : ActionWithAction, ActionProgress.IControll
         m_actionState = ActionState.LadderUp;
         // Duration scales with the ratio. With a multiplier of 10 and ratio 0.5, the ladder takes
         // 5.
-        RunAction(ActionProgress.Create(this, from: 0f, to: m_ladderRatio, duration: attachable.ladderAnimationDurationMultiplier * m_ladderRatio));
+        RunAction(ActionProgress.Create(this, startValue: 0f, endValue: m_ladderRatio, durationInSecs: attachable.ladderAnimationDurationMultiplier * m_ladderRatio));
     }
 
     private void LadderDown()
     {
         var attachable = m_airfieldStaff.attachableUnit;
         m_actionState = ActionState.LadderDown;
-        RunAction(ActionProgress.Create(this, from: m_ladderRatio, to: 0f, duration: attachable.ladderAnimationDurationMultiplier * m_ladderRatio));
+        RunAction(ActionProgress.Create(this, startValue: m_ladderRatio, endValue: 0f, durationInSecs: attachable.ladderAnimationDurationMultiplier * m_ladderRatio));
     }
 
     private void BridgeOn()

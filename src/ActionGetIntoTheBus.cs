@@ -1,7 +1,5 @@
 using DrateLix.Game.Actions;
-using DrateLix.Game.Inventory;
 using DrateLix.Game.Staff;
-using DrateLix.Players.Essentials;
 using DrateLix.Requests;
 using System;
 using Action = DrateLix.Game.Actions.Action;

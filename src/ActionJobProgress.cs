@@ -1,6 +1,5 @@
 using System;
 using DG.Tweening;
-using Pathfinding.Path;
 using DrateLix;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;

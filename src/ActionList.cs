@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DrateLix.Game.Actions;
-using DrateLix.Game.Inventory;
-using DrateLix.Players.Essentials;
-using DrateLix.Structures.Maps;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Action = DrateLix.Game.Actions.Action;

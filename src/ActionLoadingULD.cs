@@ -5,7 +5,7 @@ using DrateLix.Airliners;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.DrateLix.Airliners;
+using DrateLix.Game;
 using DrateLix.Structures;
 using DrateLix.Time;
 using DrateLix.Utilities;

@@ -1,7 +1,6 @@
 using System;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI.EntityModel.Entities;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 

@@ -1,20 +1,16 @@
 using DG.Tweening;
 using Geometry;
 using Pathfinding;
-using ProtoTurtle.BitmapDrawing;
+using DrateLix;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Events;
 using DrateLix.Game.Zones;
 using DrateLix.Structures;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;
-using UI.Passenger;
 using UnityEngine;
-using static LuggageRetrievedEvent;
 using Action = DrateLix.Game.Actions.Action;
 
 /// <summary>

@@ -1,14 +1,14 @@
+using DrateLix.Airliners;
 using DrateLix.Game.Staff;
 using DrateLix.Game.Actions;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using System.Collections.Generic;
 using System;
 using DrateLix.Game;
 using Pathfinding;
-using DrateLix.SaveSystem;
 
+using Action = DrateLix.Game.Actions.Action;
 using Debug = UnityEngine.Debug;
 using DrateLix.Structures;
 using DrateLix.Game.Buildings;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using DrateLix;
-using DrateLix.GameEvents;
 using DrateLix.Time;
 using DrateLix.Utilities;
 

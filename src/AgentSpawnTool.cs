@@ -1,29 +1,18 @@
 using Newtonsoft.Json.Linq;
 using DrateLix;
-using DrateLix.UI.Map.TrafficInspector;
-using DrateLix.UI.ControlStates;
-using DrateLix.AssetBundles;
 using DrateLix.Commands;
-using DrateLix.CompositeRoot;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.Mesh;
 using DrateLix.Structures;
-using DrateLix.UI;
-using DrateLix.UI.City;
 using DrateLix.Utilities;
-using DrateLix.Weather;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using TrafficSystem;
-using TrafficSystem.Formations;
 using UnityEngine;
 using UnityEngine.UI;
-using Config = DrateLix.Config;
 using Pathfinding;
-using Actor = DrateLix.Game.Actor;
 using Settings;
 
 public class AgentSpawnTool : Tool
@@ -308,7 +297,7 @@ public class AgentSpawnTool : Tool
         m_tripEndMarker = CreatePathMarker(false);
         m_tripEndMarker.GetComponentInChildren<Renderer>().material.SetColor("_Color", Color.blue);
 
-        var uiController = DependencyResolver.Get<DrateLix.UI.UIController>(true);
+        var uiController = DependencyResolver.Get<UIController>(true);
 
         // The info label is created only when a UI controller resolves.
         if (uiController != null)

@@ -1,10 +1,7 @@
 using Geometry;
 using UnityEngine;
 using DrateLix.Utilities;
-using DrateLix.Communication.Messages.SerializableMessages;
-using DrateLix.Game.TrafficManagement;
 using DrateLix.Game.Buildings;
-using DrateLix.Presentation.Signs;
 using DrateLix.Builders;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LoadActor;
+using static LoadActor;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;

@@ -202,8 +202,8 @@ public class Airline : ISavable
     public string name;
     public List<Contract> availableContracts = new List<Contract>();
     public List<Contract> nextAvailableContracts = new List<Contract>();
-    public List<ValueTuple<string, int>> fleet = new List<ValueTuple<string, int>>();
-    public List<ValueTuple<string, int>> nextFleet = new List<ValueTuple<string, int>>();
+    public List<(string airplane, int count)> fleet = new List<(string airplane, int count)>();
+    public List<(string airplane, int count)> nextFleet = new List<(string airplane, int count)>();
     public int newFlights;
     public int signedContracts;
     public int maxPotentialIncome;

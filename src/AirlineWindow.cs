@@ -1,5 +1,4 @@
 using UI;
-using DrateLix.UI;
 using UnityEngine;
 using System.Collections.Generic;
 using DrateLix.Utilities;

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ObjectWindow;
+using static ObjectWindow;
 using DrateLix;
 using DrateLix.Commands;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using TMPro;
 using UnityEngine;
@@ -240,19 +239,7 @@ public class AirlinerParkingContentLayout : MonoBehaviour, IActorInfoPanel
         get
         {
             if( m_allJobs != null ) return m_allJobs;
-            m_allJobs = new List<int>()
-            {
-                (int)CombinedServiceType.Passenger_boarding,
-                (int)CombinedServiceType.PaxHosting,
-                (int)CombinedServiceType.LuggageHosting,
-                (int)CombinedServiceType.Towbarless_pushback,
-                (int)CombinedServiceType.Towbarless_taxi_in,
-                (int)CombinedServiceType.Refuel_with_tank,
-                (int)CombinedServiceType.Ramp_power,
-                (int)CombinedServiceType.Air_conditioning,
-                (int)CombinedServiceType.Tow_BetweenParkings,
-                (int)CombinedServiceType.Tow_ExitWithTow
-            };
+            m_allJobs = ServicesManager.GetVisibleServicesList().ConvertAll(x => (int)x);
             return m_allJobs;
         }
     }

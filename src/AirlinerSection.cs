@@ -1,23 +1,16 @@
-using Editor.Custom_Attributes;
 using ExtensionMethods;
-using Generics;
 using Newtonsoft.Json;
 using Pathfinding;
-using Pathfinding.Ipm;
-using Pathfinding.Simple;
-using Simulation;
-using SimulationSteppers;
 using DrateLix.Game.Staff;
 using DrateLix.Game.Actions;
 using DrateLix.Structures;
 using DrateLix.Utilities;
-using DrateLix.Utilities.Accessors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Geometry;
 using TrafficSystem;
-using TrafficSystem.TrafficRoute;
+using static TrafficSystem.TrafficRoute;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 using VehicleAgent = TrafficSystem.VehicleAgent;
@@ -531,7 +524,7 @@ public class AirlinerSection : GameComponent
             Debug.DrawLine(posCenter, posNext, Color.blue, 5);
 
             Circle circle1 = new Circle(center.ToV2(), Circle.Direction.CW, dist);
-            Utils.DrawPoly(circle1.GenerateArc(src.ToV2(), dest.ToV2()), color: Color.magenta, pointSize: 5, toConvert: v3 => v3.ToV2());
+            Utils.DrawPoly(circle1.GenerateArc(src.ToV2(), dest.ToV2()), color: Color.magenta);
 
             pos = dest;
         }
@@ -787,7 +780,7 @@ public class AirlinerSection : GameComponent
         Vector3 startRot = vap.transform.rotation.eulerAngles;
         var path = GetPathToOrientedPoint(vap, startPos, startRot, finalPosition, finalRotation.eulerAngles, m_shape.GetPoints());
         path.Add(finalLane);
-        var pi = new Trip(path.ToArray(), destinationRatio: destinationOnFinalLane);
+        var pi = new Trip(path.ToArray(), lastLaneDestination: destinationOnFinalLane);
         DependencyResolver.Get<TrafficSystemManagerSystem>(true).trafficSystem.RegisterIndependentTrip(pi);
         return ActionMoveTS.Create(vap.trafficAgent, new TripInfo(null, pi), VehicleAgent.MovingDirection.forward);
     }
@@ -830,7 +823,7 @@ public class AirlinerSection : GameComponent
         var path2 = GetTripFromMoveOut(finalPosition, finalRotation.eulerAngles, path, moveOutPath.IsInversed);
         path2.Add(finalLane);
         var t1 = new Trip(path.ToArray());
-        var t2 = new Trip(path2.ToArray(), destinationRatio: destinationOnFinalLaneRatio);
+        var t2 = new Trip(path2.ToArray(), lastLaneDestination: destinationOnFinalLaneRatio);
         ts.RegisterIndependentTrip(t1);
         ts.RegisterIndependentTrip(t2);
 
@@ -1030,14 +1023,6 @@ public class AirlinerSection : GameComponent
                 posPath.Add(new PathPoint(moveInPos));
                 posPath.Add(new PathPoint(moveOutPos));
                 movePath = new MovePath(false, posPath);
-                break;
-            case AttachableUnit.AttachDirection.X:
-                break;
-            case AttachableUnit.AttachDirection.CenterLeRi:
-                break;
-            case AttachableUnit.AttachDirection.Y:
-                break;
-            case AttachableUnit.AttachDirection.Z:
                 break;
             default:
                 break;

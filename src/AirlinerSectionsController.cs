@@ -69,7 +69,7 @@ public class AirlinerSectionsController : GameComponent, ISavable
 	/// number is zero-based among the sections that support jobType, in list order. Returns null
 	/// with a warning when there are too few.
 	/// </summary>
-	public AirlinerSection GetSectionByNumber(JobType jobType, int number)
+	public AirlinerSection GetSectionByNumber(JobType jobType, int number = 0)
 	{
 		int count = 0;
 		AirlinerSection resultSection = null;

@@ -1126,20 +1126,20 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 			Airline airline;
 			if (!manager.airlines.TryGetValue(m_airlineName, out airline))
 			{
-				reason = new CommandBlocker(CommandBlocker.Level.Block, "No airline with this name");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "No airline with this name");
 				return false;
 			}
 
 			var settings = manager.GetSettingsFor(airline, eraManager.currentEra, m_tierLevel);
 			if (settings == null)
 			{
-				reason = new CommandBlocker(CommandBlocker.Level.Block, "No airline with this name");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "No airline with this name");
 				return false;
 			}
 
 			if (financeManager.freeWorkflow < settings.workflow)
 			{
-				reason = new CommandBlocker(CommandBlocker.Level.Details, LocalizationManager.GetLocalized("NOT_ENOUGH_WORKFLOW_POINTS_TEXT"));
+				reason = new CommandBlocker(CommandBlocker.Reason.NotEnoughResources, LocalizationManager.GetLocalized("NOT_ENOUGH_WORKFLOW_POINTS_TEXT"));
 				return false;
 			}
 

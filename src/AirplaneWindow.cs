@@ -10,6 +10,7 @@ using DrateLix.Time;
 using DrateLix.Game.Actions;
 using TrafficSystem;
 using Settings;
+using static Settings.AirplaneSettings;
 
 /// <summary>
 /// Shows one Airliner at a time. Trip handlers are attached only while its taxi route is unpinned,
@@ -152,7 +153,7 @@ public class AirplaneWindow : Window, IObjectInfoWindow
         // Without a flight dispatcher the service list is empty, so the release button is hidden.
         m_services = airliner.flightDispatcher != null ? airliner.flightDispatcher.visibleServices : new List<IAirlinerService>();
         AirplaneSize size = airliner.airplaneSettings.size;
-        AirplaneType airplaneType = airliner.airplaneSettings.airplaneType.GetAirplaneType();
+        AirplaneT airplaneType = airliner.airplaneSettings.airplaneType.GetAirplaneType();
         m_airplaneTypeWidget.ShowSupported(airliner.airplaneSettings.airplaneType);
 
         if (m_cancelMovingButton != null)

@@ -76,7 +76,7 @@ public class AirplanesManager : BaseActorManager<Airliner, Airliner.AirlinerEnti
         }
         var prefab = GetPrefab(settings.prefab);
         var transform = ObjectsContainer.GetAirlinersContainer();
-        var airliner = Instantiate(prefab, transform);
+        var airliner = UnityEngine.Object.Instantiate(prefab, transform);
         if (m_airlinesSettings.TryGetValue(entity.airline, out var airlineSettings))
         {
             airliner.SetLiveryTexture(airlineSettings.livery);

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using DrateLix.Commands;
 using DrateLix.Game;
-using DrateLix.Game.Commands;
 using DrateLix.Utilities;
 using System;
 using UnityEngine;

@@ -35,7 +35,7 @@ public class ArcCurve3D : Bezier3D
 
     private void InitCircle(Vector3 circleCenter, float radius, bool clockwiseDirection)
     {
-        var dir = clockwiseDirection ? Circle.Direction.CLOCKWISE : Circle.Direction.COUNTER_CLOCKWISE;
+        var dir = clockwiseDirection ? Circle.Direction.CW : Circle.Direction.CCW;
         m_circle = new Circle(circleCenter.ToV2(), dir, radius);
     }
 

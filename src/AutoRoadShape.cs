@@ -38,7 +38,7 @@ public class AutoRoadShape : MonoBehaviour, IShapedObject {
         m_shape = new Shape(m_polygon);
     }
 
-    public Geometry.Shape GetShape(ShapeLayer mask, bool async = false) {
+    public Shape GetShape(ShapeLayer mask, bool async = false) {
         var debugPoints = m_shape.debugPoints;
         // Debug points are refreshed in world space on every call. The same Shape instance is
         // always returned.

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DrateLix;
+using DrateLix.Game;
 using DrateLix.Utilities;
 using UnityEngine;
 using Random = UnityEngine.Random;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DrateLix;
 using UnityEngine;
 
 public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using TrafficSystem;
-using UnityEditor;
 using UnityEngine;
 
 /// <summary>

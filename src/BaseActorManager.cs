@@ -1,10 +1,8 @@
-using torletra.wwise;
 using Newtonsoft.Json;
 using DrateLix;
 using DrateLix.Commands;
 using DrateLix.Console;
 using DrateLix.Core;
-using DrateLix.UI.Data;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;

@@ -3,10 +3,7 @@ using System.CodeDom;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using DrateLix;
-using DrateLix.Spawners;
 using DrateLix.Structures;
-using DrateLix.SaveManagment;
-using DrateLix.Reports;
 
 public abstract class BaseAirlinerService : StatesWithBlockers<BaseAirlinerService.State>, IAirlinerService, ICancellableService
 {

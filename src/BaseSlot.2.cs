@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pathfinding;
-using Pathfinding.Movement;
-using Pathfinding.Path;
 using DrateLix;
-using DrateLix.Airfield;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.UI.EntityModel.Entities;
 using UnityEngine;
 using UnityEngine.AI;
 

@@ -1,13 +1,9 @@
 using System;
-using Pathfinding.Movement;
 using DrateLix;
 using DrateLix.Attributes;
-using DrateLix.Characters.Staff.Aircrafts;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.UI.EntityModel;
-using DrateLix.UI.EntityModel.Entities;
 using UnityEngine;
 using UnityEngine.AI;
 using Action = DrateLix.Game.Actions.Action;

@@ -40,7 +40,7 @@ public class BoardingPassView: MonoBehaviour {
 
         // For arrivals the route is reversed, from the flight's destination to this airport, and
         // the arrival time is shown instead of std.
-        if (pax.flightData.type == Enums.FlightType.Arrival) {
+        if (pax.flightData.type == FlightData.Type.Inbound) {
             m_to.text = settings.airportOriginShort;
             m_from.text = flightSettings.destinationShort;
             m_departure.text = pax.flightData.arrivalTime.ToShortTimeString();

@@ -1,6 +1,5 @@
 using DrateLix.Game.Buildings;
 using DrateLix.Utilities;
-using UI.States;
 
 /// <summary>
 /// Behaves exactly like FeatureUnlockReward. The separate type name lets the settings Type select

@@ -1,21 +1,12 @@
 using Classes.Core;
-using Classes.Movement;
-using Interpolation;
-using ModestTree;
-using Roads;
 using DrateLix.Builders.Terminals;
 using DrateLix.Commands;
-using DrateLix.Input;
-using DrateLix.Input.BuildingTools;
 using DrateLix.Lenses;
-using DrateLix.Navigation;
 using DrateLix.Roads;
 using DrateLix.Structures;
 using DrateLix.Terminal.Commands;
 using DrateLix.Utilities;
-using Terminal.Commands;
 using UnityEngine;
-using PathCreation;
 using Object = UnityEngine.Object;
 using Vector3 = UnityEngine.Vector3;
 
@@ -301,7 +292,7 @@ public class BulldozerTool : Tool
 	        m_timeLeftToRemoving = m_minRemovingInterval;
 
 	        // The command receives the hit position plus the input ray's origin and direction.
-	        ICommand command = new RemoveCommand(worldInput.position,
+	        ICommand command = new DrateLix.Terminal.Commands.RemoveCommand(worldInput.position,
 		        worldInput.inputRay.origin, worldInput.inputRay.direction);
  
 	        CommandBlocker blocker;

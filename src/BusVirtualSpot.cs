@@ -1,6 +1,4 @@
 using System;
-using Pathfinding.Movement;
-using DrateLix.Characters.Staff.Aircrafts;
 using DrateLix.Game.Staff;
 using DrateLix.Structures;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Buildings.NewRunWay;
+using Direction = DrateLix.Game.Buildings.NewRunWay.Direction;
 using DrateLix.Utilities;
-using UI.States;
 using UnityEngine;
 
 public class ChangeRunwayModeTask : Task

@@ -1,8 +1,6 @@
 using Geometry;
 using UnityEngine;
 using DrateLix.Utilities;
-using DrateLix.Communication.Messages.SerializableMessages;
-using DrateLix.Game.TrafficManagement;
 using DrateLix.Builders;
 
 /// <summary>

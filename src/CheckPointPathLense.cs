@@ -37,7 +37,7 @@ public class CheckPointPathLense : BaseLense
 
 		foreach (var path in m_manager.GetCheckPointPaths())
 		{
-			var mesh = TrafficSystemManagerSystem.GenerateMeshForPath(path, m_config.width, 10, m_config.width);
+			var mesh = TrafficSystemManagerSystem.GenerateMeshForPath(path, m_config.width, 10, m_config.width, null);
 			m_meshes.Add(mesh);
 
 			var instance = CreateMeshObject(mesh);
@@ -54,7 +54,7 @@ public class CheckPointPathLense : BaseLense
 		var filter = gameObject.AddComponent<MeshFilter>();
 		var ren = gameObject.AddComponent<MeshRenderer>();
 		ren.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-		ren.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.material, RenderQueueMaterialResolver.RenderQueueType.Transparent);
+		ren.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.material, 3000);
 		filter.mesh = mesh;
 		// 3000 is Unity's Transparent queue. It is set on the shared material, so every user of
 		// that material changes too.

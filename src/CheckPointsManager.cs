@@ -135,7 +135,7 @@ public class CheckPointsManager
                 PathInfo info = PathInfo.Create(
                     gatePosition,
                     entrancePosition,
-                    includeTransferGatewayRules: false,
+                    needFullPathToPoint: false,
                     PathNode.Mask.Passenger
                 );
 
@@ -780,7 +780,7 @@ public class CheckPointsManager
         return nearestStaffRoom;
     }
 
-    public List<CheckPoint> GetCheckPointsForType(PassengerNeed.Type needType, bool openOnly)
+    public List<CheckPoint> GetCheckPointsForType(PassengerNeed.Type needType, bool openOnly = true)
     {
         List<CheckPoint> points = new();
         foreach (var checkPoint in m_objects)

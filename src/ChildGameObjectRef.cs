@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PrefabRecipe;
 using UnityEngine;
 
 public class ChildGameObjectRef : MonoBehaviour {

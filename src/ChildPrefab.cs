@@ -1,4 +1,3 @@
-using PrefabRecipe;
 using UnityEngine;
 
 public class ChildPrefab : ChildGameObjectRef {

@@ -1,6 +1,5 @@
 using ExtensionMethods;
 using Geometry;
-using DrateLix.Game.Tool;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -153,16 +152,16 @@ public class CollisionChecker
                 {
                   // Draws the colliding pair for debugging, green for the placed shape and red for
                   // the obstacle.
-                  Utils.DrawPoly(collider.points, color: Color.green);
-                  Utils.DrawPoly(modWithIndex.Item1.points, color: Color.red);
+                  Utils.DrawPoly(collider.points, 0f, Color.green, 0f, true);
+                  Utils.DrawPoly(modWithIndex.Item1.points, 0f, Color.red, 0f, true);
                   return true;
                 }
 
                 continue;
               }
 
-              Utils.DrawPoly(collider.points, color: Color.green);
-              Utils.DrawPoly(modWithIndex.Item1.points, color: Color.red);
+              Utils.DrawPoly(collider.points, 0f, Color.green, 0f, true);
+              Utils.DrawPoly(modWithIndex.Item1.points, 0f, Color.red, 0f, true);
               return true;
             }
           }

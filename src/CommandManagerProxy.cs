@@ -5,7 +5,6 @@ using DrateLix;
 using DrateLix.Commands;
 using DrateLix.Console;
 using DrateLix.Time;
-using DrateLix.UI.Data;
 using DrateLix.Utilities;
 
 public class CommandManagerProxy : IConsoleCommandProvider
@@ -107,7 +106,7 @@ public class CommandManagerProxy : IConsoleCommandProvider
             // when the completion callback sets status.
             status = !m_commandManager.PlayScenario(scenario, () => status = true, SpeedType.Normal);
             return new Waiter(() => status);
-        }), "play scenario", completions: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
+        }), "play scenario", completionHandler: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
 
         interpreter.AddCommand<string, string>("splay", new WaitingExecutor2<string, string>((scenario, speedString) =>
         {
@@ -120,7 +119,7 @@ public class CommandManagerProxy : IConsoleCommandProvider
                 return new Waiter(() => status);
             }
             return new Waiter(() => true);
-        }), "splay <scenario name> <play speed multiplier> play scenario with specified speed", completions: new CompletionHandler[] { interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()), null });
+        }), "splay <scenario name> <play speed multiplier> play scenario with specified speed", completionHandlers: new CompletionHandler[] { interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()), null });
 
         interpreter.AddCommand<string>("splaynew", scenarioName =>
          {
@@ -130,7 +129,7 @@ public class CommandManagerProxy : IConsoleCommandProvider
              if (gameSetup != null)
                  DependencyResolver.Get<GameController>(true).NewGame(gameSetup as GameSetup, false);
              m_commandManager.PlayScenario(scenario, SpeedType.Normal);
-         }, "splay <scenario name> <play speed multiplier> play scenario with specified speed", completions: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
+         }, "splay <scenario name> <play speed multiplier> play scenario with specified speed", completionHandler: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
 
         interpreter.AddCommand<string>("sfinish", scenario => m_commandManager.EndRecordAndSave(scenario, null), "end scenario recording", interpreter.ListCompletion(() => m_commandManager.GetRecorderScenariosNames()));
         interpreter.AddCommand("slist", () => { m_commandManager.GetScenariosNames().ForEach(new System.Action<string>(name => UnityEngine.Debug.Log(name))); }, "list all scenarios");
@@ -152,6 +151,6 @@ public class CommandManagerProxy : IConsoleCommandProvider
             DrateLix.Core.Random.predefinedRandom = predefinedRandom;
             UnityEngine.Debug.Log("Setup predefined random from scenario.");
 
-        }, "slpr <scenario name>", completions: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
+        }, "slpr <scenario name>", completionHandler: interpreter.ListCompletion(() => m_commandManager.GetScenariosNames()));
     }
 }

@@ -1,4 +1,3 @@
-using Framework.Gameplay;
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;
 

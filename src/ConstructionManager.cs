@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Actor;
-using GameObjectGeneration;
-using NavMeshBuilder;
+using static Actor;
 using Settings;
 using DrateLix;
 using DrateLix.Builders;
-using DrateLix.Resources;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using TrafficSystem;
-using TrafficSystem.Obstacles;
-using TrafficSystem.SpawnManagerLogic;
 using UnityEngine;
 using UnityEngine.Pool;
 
@@ -95,7 +90,7 @@ public class ConstructionManager : ISaveData, IDataProvider<IGameObjectInfo>
         m_freshlyCreatedObjectEditors.Clear();
     }
 
-	public T ActorPrefabBySettingsId<T>(string settingsId, ActorEntity actorEntity)
+	public T ActorPrefabBySettingsId<T>(string settingsId, ActorEntity actorEntity = null)
 	{
 		GetCommonSettings(settingsId, out var commonSetting);
 		// The prefab is looked up through its CreationManager component, so the prefab must carry
@@ -538,7 +533,7 @@ public class ConstructionManager : ISaveData, IDataProvider<IGameObjectInfo>
 		
 		PrepareToMoveObjectEvent?.Invoke(objectEditor, objectEditor.objectEntityId, isUpgrade);
 
-		objectEditor.gameObject.GetComponent<Actor.Actor>().PrepareToSave();
+		objectEditor.gameObject.GetComponent<Actor>().PrepareToSave();
 		var gameObjectInfo = objectEditor.gameObject.GetComponent<IGameObjectInfo>();
 
 		UnregisterObject(gameObjectInfo);

@@ -3,7 +3,6 @@ using UnityEngine;
 using DrateLix.Game.Buildings;
 using DrateLix.Builders;
 using Geometry;
-using DrateLix.Definitions.Categories;
 
 /// <summary>
 /// Stencil (preview) object that makes real copies of itself. The attribute lets

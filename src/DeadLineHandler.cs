@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DrateLix.Save;
 using DrateLix.Time;
 
 /// <summary>

@@ -9,7 +9,6 @@ using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
 using DrateLix.Requests;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using DrateLix.Utilities;
-using DrateLix.Communication.Messages.SerializableMessages;
 
 /// <summary>
 /// Decorations are terrain elements and are owned by TerrainManager.

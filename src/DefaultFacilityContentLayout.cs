@@ -1,9 +1,5 @@
-using LoadActor;
-using RoadUI;
+using static LoadActor;
 using DrateLix.Commands;
-using DrateLix.Game.Fuel;
-using DrateLix.Game.Operations;
-using DrateLix.Game.Services;
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;
 using UnityEngine;

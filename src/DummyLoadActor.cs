@@ -1,7 +1,5 @@
-using SerializationLibrary.Variant;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.Logging;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;

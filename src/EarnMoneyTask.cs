@@ -1,4 +1,3 @@
-using Framework.Currency;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using DG.Tweening;
-using Era;
+using static Era;
 using DrateLix.Time;
-using DrateLix.Input;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -8,15 +8,12 @@ using DrateLix.Builders;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.Mining;
 using DrateLix.Requests;
 using DrateLix.Roads;
 using static DrateLix.Roads.TrafficRoadObject;
 using DrateLix.Structures;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
-using Structures.Inventory;
 using TrafficSystem;
 using UnityEngine;
 using Random = UnityEngine.Random;
@@ -199,7 +196,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			// flag. Pairs for which pathfinding yields no trip are left out.
 			if (!(spawnPoint == spawnPoint2) && (spawnPoint2.pointType & ExternalRoadsData.AgentSpawnPointType.endPoint) != 0 && (spawnPoint.spawnVehiclesType & spawnPoint2.spawnVehiclesType) != 0)
 			{
-				TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(returnNullIfNotPresent: true);
+				TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(instantiate: false);
 				Lane laneWithId = trafficSystemManagerSystem.trafficSystem.GetLaneWithId(spawnPoint.laneId);
 				Lane laneWithId2 = trafficSystemManagerSystem.trafficSystem.GetLaneWithId(spawnPoint2.laneId);
 				TrafficRoute.TrafficPathInfo pathInfo = TrafficRoute.TrafficPathInfo.Create(spawnPoint.position, spawnPoint2.position, false, PathNode.Mask.RoadStaff, laneWithId, laneWithId2);
@@ -225,7 +222,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			ExternalRoadsData.AgentSpawnPoint agentSpawnPoint = m_externalRoadsData.spawnPoints[i];
 			if ((agentSpawnPoint.pointType & ExternalRoadsData.AgentSpawnPointType.startPoint) != 0)
 			{
-				m_spawnPointTimers.Add(new SpawnPointTimer(i, agentSpawnPoint.GetRandomSpawnDelay(initial: true)));
+				m_spawnPointTimers.Add(new SpawnPointTimer(i, agentSpawnPoint.GetRandomSpawnDelay(useOnlyIntervalRange: true)));
 			}
 		}
 	}
@@ -359,7 +356,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 				// zero is dropped. The delay is scaled by 60, as in the SpawnPointTimer
 				// constructor, so the first and later spawns use the same units: a delay of 2
 				// waits 120 units of TimeManager.deltaTime.
-				spawnPointTimer.Reset(agentSpawnPoint.GetRandomSpawnDelay(initial: false) * 60f);
+				spawnPointTimer.Reset(agentSpawnPoint.GetRandomSpawnDelay(useOnlyIntervalRange: false) * 60f);
 			}
 		}
 	}
@@ -373,9 +370,9 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		{
 			return null;
 		}
-		Era.Manager manager = DependencyResolver.Get<Era.Manager>(returnNullIfNotPresent: true);
+		Era.Manager manager = DependencyResolver.Get<Era.Manager>(instantiate: false);
 		string vehicleSettingsId = value.GetVehicleSettingsId(manager.currentEra);
-		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(returnNullIfNotPresent: true);
+		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(instantiate: false);
 		return airfieldStaffManager.staffSettings[vehicleSettingsId];
 	}
 
@@ -390,9 +387,9 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		{
 			return null;
 		}
-		Era.Manager manager = DependencyResolver.Get<Era.Manager>(returnNullIfNotPresent: true);
+		Era.Manager manager = DependencyResolver.Get<Era.Manager>(instantiate: false);
 		string vehicleSettingsId = value.GetVehicleSettingsId(manager.currentEra);
-		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(returnNullIfNotPresent: true);
+		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(instantiate: false);
 		Settings.StaffSettings staffSettings = airfieldStaffManager.staffSettings[vehicleSettingsId];
 		GameObject original = ResourceLoader.Load<GameObject>("Prefabs/Airfield/Staff/" + staffSettings.prefabs[0]);
 		GameObject gameObject = UnityEngine.Object.Instantiate(original);
@@ -416,7 +413,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 
 	public bool IsSupplyAvailableForJobType(JobType jobType)
 	{
-		FacilitiesManager facilitiesManager = DependencyResolver.Get<FacilitiesManager>(returnNullIfNotPresent: true);
+		FacilitiesManager facilitiesManager = DependencyResolver.Get<FacilitiesManager>(instantiate: false);
 		List<JobType> list = new List<JobType>();
 		list.Add(jobType);
 		List<JobType> jobTypes = list;
@@ -457,7 +454,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 	public (ExternalRoadsData.AgentSpawnPoint, Lane) GetSupplyAgentSpawnData()
 	{
 		ExternalRoadsData.AgentSpawnPoint spawnPoint = GetSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles);
-		TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(returnNullIfNotPresent: true);
+		TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(instantiate: false);
 		return (spawnPoint, trafficSystemManagerSystem.trafficSystem.GetLaneWithId(spawnPoint.laneId, true));
 	}
 
@@ -533,7 +530,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		}
 		if ((UnityEngine.Object)m_externalRoadsData.routeData != (UnityEngine.Object)null)
 		{
-			Route route = DependencyResolver.Get<RoutesManager>(returnNullIfNotPresent: true).Get(Route.Type.Roads);
+			Route route = DependencyResolver.Get<RoutesManager>(instantiate: false).Get(Route.Type.Roads);
 			List<PathNode> item = NewRoadBuilderManager.LoadNodesFromAsset(m_externalRoadsData.routeData);
 			route.nodes.AddRange(item);
 		}
@@ -604,7 +601,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 
 	private void ConfigureFakeAgent()
 	{
-		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(returnNullIfNotPresent: true);
+		AirfieldStaffManager airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>(instantiate: false);
 		if (airfieldStaffManager.moveSettings.TryGetValue("DefaultTruck", out Settings.MovableUnitsSettings value))
 		{
 			Settings.VehicleAgentExtensions.Setup(m_fakeVehicleAgent.trafficAgent, value);
@@ -645,7 +642,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 
 	private void BuildEntryRoad(NewRoadBuilderManager builder, TrafficRoadObjectEntity roadEntity)
 	{
-		Route route = DependencyResolver.Get<RoutesManager>(returnNullIfNotPresent: true).Get(Route.Type.Roads);
+		Route route = DependencyResolver.Get<RoutesManager>(instantiate: false).Get(Route.Type.Roads);
 		// The far intersection's mesh is rebuilt from all its neighbouring nodes except the one
 		// nearest p0. After the road is built, that intersection is set inactive.
 		LineIntersection intersection = builder.CreateFakeLineIntersection(roadEntity.p0);
@@ -683,7 +680,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		{
 			LoadBaked(m_externalRoadsData.bakedData);
 		}
-		NewRoadBuilderManager newRoadBuilderManager = DependencyResolver.Get<NewRoadBuilderManager>(returnNullIfNotPresent: true);
+		NewRoadBuilderManager newRoadBuilderManager = DependencyResolver.Get<NewRoadBuilderManager>(instantiate: false);
 		// The entry road is built only after the external roads and baked trips are in place.
 		m_entryRoadEntity = GetEntryRoadEntity(newRoadBuilderManager);
 		BuildEntryRoad(newRoadBuilderManager, m_entryRoadEntity);
@@ -720,7 +717,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		ConfigureFakeAgent();
 		LoadExternalRouteData();
 		LoadExternalTrafficSystemData();
-		NewRoadBuilderManager newRoadBuilderManager = DependencyResolver.Get<NewRoadBuilderManager>(returnNullIfNotPresent: true);
+		NewRoadBuilderManager newRoadBuilderManager = DependencyResolver.Get<NewRoadBuilderManager>(instantiate: false);
 		// A save without external road data falls back to the default entry road.
 		m_entryRoadEntity = (saveData.externalRoadsData?.entryRoadEntity ?? GetEntryRoadEntity(newRoadBuilderManager));
 		BuildEntryRoad(newRoadBuilderManager, m_entryRoadEntity);
@@ -807,6 +804,10 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			stateChanged(this, broken);
 		}
 
+		public void Fix() { broken = false; stateChanged(this, broken); }
+
+		public void Break() { broken = true; stateChanged(this, broken); }
+
 		/// <summary>
 		/// Unregisters from the loader and drops the listeners.
 		/// </summary>
@@ -880,7 +881,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 
 		public VehicleAgent trafficAgent { get; }
 
-		public Blocker CreateCountBlocker(int x)
+		public DrateLix.Requests.Blocker CreateCountBlocker(int x)
 		{
 			throw new NotImplementedException();
 		}

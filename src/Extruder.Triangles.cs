@@ -175,7 +175,7 @@ public partial class ExtrudeOnClick
     /// <param name="discardedSegments">This will mask which segments will not be included into the final mesh</param>
     /// <param name="useIndividualVertices">If false all wall segments will share the vertices. Useful when discardedSegments are used</param>
     /// <returns>The generated mesh data with all vertices, triangles, uvs and directiorns generated</returns>
-    public MeshData ExtrudeMeshAlongPath(Mesh sourceMesh, MeshExtrusion.Edge[] meshEdges, System.Collections.Generic.List<PathPoint> path, bool closed, JointStyle jointStyle, System.Collections.Generic.List<int> discardedSegments, bool useIndividualVertices)
+    public MeshData ExtrudeMeshAlongPath(Mesh sourceMesh, MeshExtrusion.Edge[] meshEdges, System.Collections.Generic.List<PathPoint> path, bool closed, JointStyle jointStyle, System.Collections.Generic.List<int> discardedSegments, bool useIndividualVertices = false)
     {
         if (path.Count < 2)
         {
@@ -327,7 +327,7 @@ public partial class ExtrudeOnClick
         return meshData;
     }
 
-    public MeshData ExtrudeMeshAlongPath(Mesh sourceMesh, System.Collections.Generic.List<PathPoint> path, bool closed, JointStyle jointStyle, System.Collections.Generic.List<int> discardedSegments, bool useIndividualVertices)
+    public MeshData ExtrudeMeshAlongPath(Mesh sourceMesh, System.Collections.Generic.List<PathPoint> path, bool closed, JointStyle jointStyle, System.Collections.Generic.List<int> discardedSegments, bool useIndividualVertices = false)
     {
         if (path.Count < 2)
         {

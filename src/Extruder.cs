@@ -1236,7 +1236,7 @@ public class Extruder
 	}
 
 	public MeshData ExtrudeShapeAlongPath(ExtrusionShape shape, List<PathPoint> path, 
-		bool closed, JointStyle jointStyle, List<int> discardedSegments)
+		bool closed, JointStyle jointStyle, List<int> discardedSegments = null)
 	{
 		if( shape == null || path == null)
 		{

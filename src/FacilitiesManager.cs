@@ -171,8 +171,8 @@ public class FacilitiesManager : ISaveData, IConsoleCommandProvider
             ulong entityId = facility.entityId;
             if (m_facilitiesLoad.TryGetValue(entityId, out var load))
             {
-                // An entry with role Undefined matches a request for any role.
-                if (load.Exists(x => x.flightId == flightId && (x.role == FacilityRole.Undefined || x.role == role)))
+                // An entry with role All matches a request for any role.
+                if (load.Exists(x => x.flightId == flightId && (x.role == FacilityRole.All || x.role == role)))
                 {
                     goal = facility;
                     break;

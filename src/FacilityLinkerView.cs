@@ -1,5 +1,4 @@
 using System;
-using DrateLix.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

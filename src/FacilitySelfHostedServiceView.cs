@@ -2,7 +2,6 @@ using DrateLix;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using TMPro;
 using UnityEngine;
 

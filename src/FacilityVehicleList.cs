@@ -3,7 +3,6 @@ using System.Linq;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using TMPro;
 using UnityEngine;

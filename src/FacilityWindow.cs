@@ -36,7 +36,7 @@ public class FacilityWindow : Window, IObjectInfoWindow
     [SerializeField] private RectTransform         m_itemsContainer = default;
     [SerializeField] private NewObjectWindowLayout    m_prefab          = default;
     protected            ObjectEditor              m_objectEditor  = null;
-    private              ObjectStatus              m_objectStatus  = ObjectStatus.None;
+    private              ObjectStatus              m_objectStatus  = ObjectStatus.Open;
 
     private              IContentLayoutProvider    m_actor         = null;
     private List<NewObjectWindowLayout> m_items = new List<NewObjectWindowLayout>();

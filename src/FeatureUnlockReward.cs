@@ -1,7 +1,5 @@
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Vehicle;
 using DrateLix.Utilities;
-using UI.States;
 
 public class FeatureUnlockReward : Reward {
     public override bool Apply() {

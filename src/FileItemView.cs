@@ -3,7 +3,6 @@ using DrateLix.Saving;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Version = DrateLix.Version;
 
 public class FileItemView : MonoBehaviour, SmartSelectableScrollList<FileItemView>.ISelectableItem, IScrollItem
 {

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using DrateLix.Commands;
 using DrateLix.Game;
-using DrateLix.Game.Commands;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using System;
 using UnityEngine;
@@ -40,7 +38,7 @@ public class AcceptFlightOnRampCommand : ICommand
         // lookup.
         if (!contractsManager.IsPending(m_flightId))
         {
-            reason = new CommandBlocker(CommandBlocker.Type.Other, string.Format("Flight {0} is not pending ", m_flightId));
+            reason = new CommandBlocker(CommandBlocker.Reason.WrongState, string.Format("Flight {0} is not pending ", m_flightId));
             return false;
         }
 
@@ -50,7 +48,7 @@ public class AcceptFlightOnRampCommand : ICommand
         {
             // When both the contract and the ramp are missing, the message names the contract. The
             // ramp message appears only when the contract was found.
-            reason = new CommandBlocker(CommandBlocker.Type.TargetNotFound, contract == null?"Contract " + m_flightId + " not found" : $"Ramp with id {m_rampId} not found");
+            reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, contract == null?"Contract " + m_flightId + " not found" : $"Ramp with id {m_rampId} not found");
             return false;
         }
         return true;
@@ -106,7 +104,7 @@ public class DismissFlightCommand : ICommand
         var contract = !string.IsNullOrEmpty(m_flightId) ? contractsManager.FindContractByFlightId(m_flightId) : null;
         if (contract == null)
         {
-            reason = new CommandBlocker(CommandBlocker.Type.TargetNotFound, "no flight with name:" + m_flightId);
+            reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "no flight with name:" + m_flightId);
             return false;
         }
         return true;

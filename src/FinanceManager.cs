@@ -491,7 +491,7 @@ public class FinanceManager : ISaveData, IGameUpdate, IConsoleCommandProvider
     /// The daily total is updated and observers get the amount before the balance setter fires
     /// PlayerBalanceChanged. Negative amounts go through unchanged.
     /// </summary>
-    public void AddFunds(float moneyAmount, IncomeCategory incomeCategory, string description, bool silent = false)
+    public void AddFunds(float moneyAmount, IncomeCategory incomeCategory, string description = null, bool silent = false)
     {
         float moneyForThisEvent;
         entity.dailyIncome.TryGetValue(incomeCategory, out moneyForThisEvent);

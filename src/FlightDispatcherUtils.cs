@@ -88,7 +88,7 @@ public static class FlightDispatcherUtils
                             laneAfterRW, parking.inBoundTaxiWay.road.lanes[0]);
                         Seeker seeker = Seeker.Create();
                         var cnlist = TrafficSystemManagerSystem
-                            .FindPath(seeker, route, pathInfo2, forceEvenDistribution: true);
+                            .FindPath(seeker, route, pathInfo2);
                         seeker.Release();
                         if (cnlist != null)
                         {
@@ -155,7 +155,7 @@ public static class FlightDispatcherUtils
     {
         
         // getting lading point
-        Vector3 landingStartPoint = runway.GetLandingStartPoint();
+        Vector3 landingStartPoint = runway.GetLandingStartPoint(1000);
         Vector3 flatLandingDirection = (runway.touchDownPoint - landingStartPoint).normalized;
         // y is zeroed after normalizing, so the vector is unit length only for a level approach.
         flatLandingDirection.y = 0;
@@ -254,8 +254,7 @@ public static class FlightDispatcherUtils
         var seeker = Seeker.Create();
         if (tripRoute == null)
         {
-            tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathInfo, forceEvenDistribution: true,
-                takeOffParking: true);
+            tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathInfo);
         }
 
         
@@ -341,7 +340,7 @@ public static class FlightDispatcherUtils
                 if (bucOut == null) break; // Same shit
                 var pathBuk = TrafficRoute.TrafficPathInfo.Create(bucOut.startPoint,runwayExitLane.startPoint, false, PathNode.Mask.Airliners,
                     bucOut , runwayExitLane);
-                tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathBuk, forceEvenDistribution: true);
+                tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathBuk);
 
                 if (tripRoute == null) break;
                 tripsDebugger.AddTripWithDescription(tsmd.BuildTrip(pathBuk, tripRoute),$@"Route path {routeNumber++}") ;
@@ -414,8 +413,7 @@ public static class FlightDispatcherUtils
 
         var pathInfo = GetTrafficPathInfoForRunway(runway, parking, airliner);
         Seeker seeker = Seeker.Create();
-        var tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathInfo, forceEvenDistribution: true,
-            takeOffParking: true);
+        var tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathInfo);
         seeker.Release();
         if (tripRoute == null)
         {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using DrateLix.Game.FlightDispatcher;
+using static DrateLix.Game.FlightDispatcher;
 
 public class FlightResquestInfo
 {

@@ -11,46 +11,40 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using Utilities;
 
 using DrateLix;
 using DrateLix.Commands;
 using DrateLix.Time;
 using DrateLix.Console;
 using DrateLix.Utilities;
-using DrateLix.ComponentModel;
 using DrateLix.Builders.Terminals;
 using DrateLix.Lenses;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.ColorExtensions;
 using ExtensionMethods;
-using DrateLix.Commands.Reconcilers;
 using DrateLix.Requests;
 using DrateLix.Roads;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Buildings.NewRunWay;
+using static DrateLix.Game.Buildings.NewRunWay;
 using DrateLix.Game.Gateways;
-using DrateLix.Game.Zones;
-using DrateLix.Routing;
-using DrateLix.Steering;
 
+using Assets.QuadalioConsole.Scripts;
 using Classes.Core;
 using SuppliesManagement;
+using Settings;
 
 using Geometry;
 
 using TrafficSystem;
-using LoadActor;
+using static LoadActor;
 using Pathfinding;
-using UnityTempUtils;
 
 public class GameController : IConsoleCommandProvider
 {
     public class DelegatesUpdater : IGameUpdate
     {
-        public List<System.Action> m_delegates = new List<Action>();
+        public List<System.Action> m_delegates = new List<System.Action>();
 
         public void GameUpdate()
         {
@@ -100,7 +94,7 @@ public class GameController : IConsoleCommandProvider
         // No dependencies
         var loggerTransformer = DependencyResolver.Add(new SelectableLogger<Global.LogTag>(Global.enabledLogs));
 
-        var go = DependencyResolver.Get<GameObjects>(true);
+        var go = DependencyResolver.Get<DrateLix.ComponentModel.GameObjects>(true);
         Global.UpdateEnabledServices();
 
         var cameraManager = DependencyResolver.Add(new CameraManager());
@@ -491,7 +485,7 @@ public class GameController : IConsoleCommandProvider
         ObserversManager<IRunwayListener>.RemoveAll();
         ObserversManager<IWorkerListener>.RemoveAll();
         ObserversManager<IBaggageClaimListener>.RemoveAll();
-        ObserversManager<IMarker>.RemoveAll();
+        ObserversManager<DrateLix.Game.Zones.IMarker>.RemoveAll();
         ObserversManager<IGatewayChanges>.RemoveAll();
         ObserversManager<AirlinesManager.IObserver>.RemoveAll();
         ObserversManager<AirplanesManager.IObserver>.RemoveAll();
@@ -578,7 +572,7 @@ public class GameController : IConsoleCommandProvider
 
     private SaveData m_currentSaveData;
 
-    public void NewGame(GameSetup setup, bool showLoadingScreen)
+    public void NewGame(GameSetup setup, bool showLoadingScreen = true)
     {
         if (showLoadingScreen)
         {
@@ -677,7 +671,7 @@ public class GameController : IConsoleCommandProvider
         }
         var res = SaveDataSystem.SaveAtPath(saveData, path);
 
-        ScreenNotifications.Add(res == SaveDataSystem.SaveResult.OK ? string.Format(LocalizationManager.GetLocalized("GAME_HAS_BEEN_SAVED"), saveData.name) : string.Format(LocalizationManager.GetLocalized("GAME_HAS_NOT_BEEN_SAVED"), saveData.name));
+        ScreenNotifications.Add(res == SaveDataSystem.SaveResult.Success ? string.Format(LocalizationManager.GetLocalized("GAME_HAS_BEEN_SAVED"), saveData.name) : string.Format(LocalizationManager.GetLocalized("GAME_HAS_NOT_BEEN_SAVED"), saveData.name));
 
         if (res == SaveDataSystem.SaveResult.FolderDoesntExist)
         {
@@ -688,7 +682,7 @@ public class GameController : IConsoleCommandProvider
             m_currentSaveData = saveData;
         }
 
-        if (res == SaveDataSystem.SaveResult.OK)
+        if (res == SaveDataSystem.SaveResult.Success)
         {
             m_commandProxy.StartSessionWithData(m_currentSaveData);
         }
@@ -1306,7 +1300,6 @@ public class GameController : IConsoleCommandProvider
             }
         }, "tsm <objectId> <objectId2> <laneProperty> <newValue>", null, null, interpreter.ListCompletion(() => new string[] { "laneOccupation", "laneLoad", "laneUsage", "laneUsage", "isActive" }));
 
-        interpreter.AddCommand<string>("tps", DependencyResolver.Get<TrafficSystemManagerSystem>(true).LoadPriorities, "tps <jsonString>");
 
         interpreter.AddCommand<bool>("tsd", toggle => { DependencyResolver.Get<TrafficSystemManagerSystem>(true).drawDebugGizmos = toggle; }, "tsd <toggle>", interpreter.ListCompletion(() => new string[] { "true", "false" }));
         interpreter.AddCommand<bool, string, bool>("tsd", (toggle, options, drawIndependentLanes) =>

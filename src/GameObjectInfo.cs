@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Geometry.Shapes;
-using DrateLix.Definitions.Categories;
-using DrateLix.Informations;
-using DrateLix.Presentation.Contracting.Inputs;
 using DrateLix.Game.Buildings;
 using DrateLix.Builders;
 using UnityEngine.Serialization;

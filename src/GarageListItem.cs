@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using DrateLix.Game.Buildings;
-using DrateLix.UI;
 
 public class GarageListItem : MonoBehaviour
 {

@@ -1,6 +1,5 @@
 using DrateLix.Airliners;
 using DrateLix.Game.Staff;
-using DrateLix.Game.Vehicles;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -7,9 +7,8 @@ using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UITools;
 using UnityEngine;
-using static Settings;
+using Settings;
 
 
 /// <summary>
@@ -264,7 +263,7 @@ public class HistoryManager : ISaveData, IConsoleCommandProvider
 
             if (TimeManager.StartingDate.AddDays(daysToSkip) <= TimeManager.Now)
             {
-                reason = new CommandBlocker(CommandBlocker.Type.WRONG_OPERATION,
+                reason = new CommandBlocker(CommandBlocker.Reason.WrongState,
                     "specify the day in the future");
                 return false;
             }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using static Settings;
+using Settings;
 
 /// <summary>
 /// Built from a list of dictionaries with the keys Mode, Year, Type and Data.
@@ -14,7 +14,7 @@ public class HistorySettings
             // Each entry is expected to be a Dictionary<string, object>.
             var itemDict = item as Dictionary<string, object>;
             string[] modes = SettingsHelper.GetStringArray(itemDict, "Mode");
-            int year = SettingsHelper.GetInt(itemDict, "Year");
+            int year = SettingsHelper.GetInt(itemDict, "Year", 0);
             // Type and Data fall back to these defaults when the key is absent.
             string type = SettingsHelper.GetString(itemDict, "Type","Locker");
             string data = SettingsHelper.GetString(itemDict, "Data", "Airline.BOAC");

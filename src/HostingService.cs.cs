@@ -114,7 +114,7 @@ public class HostingService : BaseAirlinerService, IWorkerListener
 				break;
 			case State.ExecutorsAssigned:
 				foreach (var trap in m_executors)
-					if(trap.state == AttachingStrategy.State.Empty)
+					if(trap.state == AttachingStrategy.State.Assigned)
 						trap.PrepareToServeAirliner(m_timeSlot, m_jobType);
 				break;
 			case State.Starting:

@@ -5,7 +5,7 @@ using UnityEngine;
 /// </summary>
 public interface IBoundsObject
 {
-    Bounds GetBounds(ShapeLayer layer, bool worldBounds = false);
+    Bounds GetBounds(ShapeLayer layer = ShapeLayer.Default, bool worldBounds = false);
 
     float GetWidth(ShapeLayer layer);
     float GetHeight(ShapeLayer layer);

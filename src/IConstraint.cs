@@ -1,9 +1,3 @@
-using DataStructures.MultiDictionary;
-
-/// <summary>
-/// Signals listeners of the constraint state change 
-/// </summary>
-public delegate void ConstraintListener(IConstraint sender, bool broken);
 
 /// <summary>
 /// Interface for objects, that can be fixed/broken. 

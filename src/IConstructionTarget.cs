@@ -7,7 +7,7 @@ using UnityEngine;
 /// </summary>
 public interface IConstructionTarget
 {
-    List<TargetInputResult> CanAcceptInput(IConstructionObject constructionObject, InputData inputData, bool strict);
+    List<TargetInputResult> CanAcceptInput(IConstructionObject constructionObject, InputData inputData, bool strict = false);
     void AcceptInput(IConstructionObject constructionObject);
     bool ShouldIgnoreCollision(IConstructionObject constructionObject, IConstructionTarget constructionTarget);
     void DiscardLastChanges();

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Classes.Core.Input;
+using Binding = Classes.Core.Input.Binding;
 
 /// <summary>
 /// Input abstraction. Keys can be read by raw KeyCode or by Binding action id, and mouse buttons by

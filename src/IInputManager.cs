@@ -5,7 +5,7 @@ using UnityEngine;
 /// </summary>
 public interface IInputManager : IInput
 {
-    InputManager.WorldInput GetWorldInput(bool useGrid);
+    InputManager.WorldInput GetWorldInput(bool useGrid = false);
     Vector3 GetWorldPosition(bool useGrid);
     bool IsOutsideTheWorld(Vector3 position);
     bool IsOutsideTheWorld(Shape shape);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using DrateLix.Persistance;
 using Pathfinding;
 
 /// <summary>

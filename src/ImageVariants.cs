@@ -1,7 +1,5 @@
-using Classes.Linker.LocalizableKeyValues;
 using UnityEngine;
 using UnityEngine.UI;
-using _ = DrateLix.Localization.SHStrings;
 
 public class ImageVariants : MonoBehaviour
 {

@@ -193,7 +193,7 @@ public class InGameInspector : MonoBehaviour
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             // Only public or [SerializeField] instance fields are shown. GetFields on the runtime
             // type does not return private fields declared in base classes.
-            foreach (System.Reflection.FieldInfo field in fieldsInfo.Where(field => field.IsPublic || field.IsDefined(typeof(SerializeField))))
+            foreach (System.Reflection.FieldInfo field in fieldsInfo.Where(field => field.IsPublic || field.IsDefined(typeof(SerializeField), false)))
             {
                 DrawFieldDrawer(sourceObject, field);
             }

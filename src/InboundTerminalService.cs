@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using XNode;
 using System;
-using Global = DrateLix.Game.Global;
-using DrateLix.Localisation;
+using DrateLix.Game;
 using DrateLix.Game.Staff;
 using DrateLix.Requests;
 using DrateLix.Utilities;
-using Settings = DrateLix.Game.Settings;
 using DrateLix.Game.Buildings;
 using DrateLix;
 using ExtensionMethods;
@@ -193,7 +191,7 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 			this.flightId = flightId;
 			// With Checkin off no middle checkpoint is requested, so baggageClaim resolves to
 			// null.
-			var cps = needLuggage ? CheckPoint.Type.All : 0;
+			var cps = needLuggage ? CheckPoint.Type.BaggageClaim : 0;
 			gateEntranceData = new CheckPointsManager.GateEntranceRequest.Data(flightId, cps, FacilityRole.Unload);
 		}
 		/// <summary>

@@ -1,11 +1,9 @@
 using System;
 using Assets.QuadalioConsole.Scripts;
-using DigitalRuby.LightningBolt;
 using UnityEngine;
 using Classes.Core.Input.Binding;
 using DrateLix;
 using DrateLix.Commands;
-using DrateLix.SaveHaven;
 using DrateLix.Utilities;
 using UnityEngine.SceneManagement;
 using DrateLix.Time;
@@ -161,8 +159,8 @@ public class InputController : MonoBehaviour
         else if (m_inputManager.GetKeyDown(KeyActions.DecreaseSpeed) && TimeManager.speedType != SpeedType.Pause)
         {
             var increasedSpeed = (SpeedType)((int)TimeManager.speedType - 1);
-            // Stepping down into Pause only happens when the current speed is above SlightlySlow.
-            if (increasedSpeed != SpeedType.Pause || TimeManager.speedType > SpeedType.SlightlySlow)
+            // Stepping down into Pause only happens when the current speed is above Slow.
+            if (increasedSpeed != SpeedType.Pause || TimeManager.speedType > SpeedType.Slow)
             {
                 SetSpeed(increasedSpeed);
             }

@@ -1,10 +1,8 @@
 using Classes.Core.Input.Binding;
 using NORRETO;
-using Shapes2D;
 using DrateLix;
 using DrateLix.Attributes;
 using DrateLix.Core;
-using DrateLix.Destructible;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;
@@ -32,7 +30,7 @@ public class InputManager : MonoBehaviour, IInputManager, IInput
         public Vector3 position;
         public Ray inputRay;
 
-        public WorldInput(Vector3 position, Ray inputRay, bool isOutsideTheWorld)
+        public WorldInput(Vector3 position, Ray inputRay, bool isOutsideTheWorld = false)
         {
             this.position = position;
             this.inputRay = inputRay;

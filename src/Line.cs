@@ -63,11 +63,11 @@ using UnityEngine;
 		/// Function which takes a point and returns the closest Line (with restriction) or Vector (without restriction) to the given point.
 		/// </summary>
 		/// <param name="point"> An input point</param>
-		/// <param name="withRestrictions"> Whether the result will be the closest point of a line, considering the line's begining and it's end or just an infinite vector/</param>
+		/// <param name="checkInBounds"> Whether the result will be the closest point of a line, considering the line's begining and it's end or just an infinite vector/</param>
 		/// <returns></returns>
-		public Vector3 GetClosestPointToPoint(Vector3 point, bool withRestrictions = true)
+		public Vector3 GetClosestPointToPoint(Vector3 point, bool checkInBounds = true)
 		{
-			return MathHelper.GetClosestPointOnLineSegment(p0, p1, point, withRestrictions);
+			return MathHelper.GetClosestPointOnLineSegment(p0, p1, point, checkInBounds);
 		}
 
 		/// <summary>
@@ -140,13 +140,13 @@ using UnityEngine;
 		/// </summary>
 		/// <param name="point">A given point</param>
 		/// <returns></returns>
-		public float GetT(Vector3 point, bool withRestrictions = true)
+		public float GetT(Vector3 point, bool checkInBounds = true)
 		{
 			// t is measured back from p1. With p0 = (0,0,0), p1 = (10,0,0) and point (3,5,0), the
 			// closest point is 7 from p1, so the result is 1 - 0.7 = 0.3. A zero-length line
 			// divides by zero.
 			var t =
-				Vector3.Distance(MathHelper.GetClosestPointOnLineSegment(p0, p1, point, withRestrictions), p1) /
+				Vector3.Distance(MathHelper.GetClosestPointOnLineSegment(p0, p1, point, checkInBounds), p1) /
 				Vector3.Distance(p0, p1);
 			return 1 - t;
 		}

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Framework.Gameplay;
-using DrateLix.Gameplay;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using Pathfinding;
 using static UnityEngine.Mathf;
@@ -35,7 +32,7 @@ public class LinkAllServicesTask : Task
                 if (ids1 != null && ids1.Count > 0 && ids1[0] != 0)
                 {
                     var net = ObjectLinker.GetRelationStatus(id0, ids1[0]);
-                    if (net == LinkStatus.LinkExists)
+                    if (net == (ushort)RelationStatus.Connected)
                     {
                         checkcount -= 1;
                     }

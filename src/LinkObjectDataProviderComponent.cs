@@ -1,6 +1,5 @@
 using DrateLix.Builders;
 using DrateLix.Game;
-using DrateLix.Game.Construction;
 using DrateLix.Utilities;
 using UnityEngine;
 

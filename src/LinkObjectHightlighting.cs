@@ -78,10 +78,10 @@ public class LinkObjectHightlighting : MonoBehaviour
 		{
 			new Vector2(1f, 0f),
 			new Vector2(0f, 0f)
-		}, closedPath: true);
+		}, closed: true);
 		// The outline is lifted 0.01 above the fill so the two surfaces do not fight for depth.
 		List<Extruder.PathPoint> pathPoints = Extruder.PathForPolygon(linkedObject.shape.mutablePoints.ConvertAll((Vector2 v2) => new Vector3(v2.x, 0.01f, v2.y)), -1f);
 		Extruder extruder = new Extruder();
-		return extruder.ExtrudeShapeAlongPath(shape, pathPoints, keepTangents: true, Extruder.JointStyle.Corner).generatedMesh;
+		return extruder.ExtrudeShapeAlongPath(shape, pathPoints, closed: true, Extruder.JointStyle.Corner).generatedMesh;
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FinanceManager;
+using static FinanceManager;
 using DrateLix;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
@@ -581,7 +581,7 @@ public class LoadActor
         /// Copies the plain settings and overwrites only the four boost fields when a boost exists
         /// and is on, keeping the base timings. Otherwise the copy is returned unchanged.
         /// </summary>
-        public Settings BoostSettings(Settings plainSettings, BoostConfig currentBoost, bool boostIsOn)
+        public Settings BoostSettings(Settings plainSettings, BoostConfig currentBoost = null, bool boostIsOn = false)
         {
             var settings = plainSettings;
             if (currentBoost != null && boostIsOn)

@@ -5,7 +5,6 @@ using System.Linq;
 using Config;
 using Countly;
 using DrateLix;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.SceneManagement;

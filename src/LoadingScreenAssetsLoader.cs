@@ -1,11 +1,10 @@
 using System;
 using DrateLix;
-using DrateLix.Settings;
+using Settings;
 using UnityEngine;
 using DG.Tweening;
 using Pathfinding;
 using UnityEngine.Events;
-using Avatar = DrateLix.Settings.Avatar;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 

@@ -1,13 +1,11 @@
 using System;
 using DrateLix;
-using DrateLix.Economy;
-using DrateLix.Settings;
+using Settings;
 using DrateLix.Structures;
 using UnityEngine;
 using DG.Tweening;
 using Pathfinding;
 using UnityEngine.Events;
-using Avatar = DrateLix.Settings.Avatar;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DrateLix;
-using DrateLix.Settings;
+using Settings;
 using UnityEngine;
 
 /// <summary>

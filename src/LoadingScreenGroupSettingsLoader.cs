@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using DrateLix;
 using DrateLix.Game;
-using DrateLix.Settings;
+using Settings;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 

@@ -1,6 +1,6 @@
 using System;
 using DrateLix;
-using DrateLix.Settings;
+using Settings;
 using DrateLix.Structures;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using static Settings;
+using Settings;
 
 /// <summary>
 /// Tracks locked item names per category. Any name not stored is available. Listeners subscribe per

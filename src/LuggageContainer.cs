@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DrateLix;
 using DrateLix.Utilities;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using DrateLix;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;

@@ -1,5 +1,4 @@
 using DrateLix;
-using DrateLix.Utils;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using UnityEngine;
+using Settings;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using static GameSceneLoadingData;

@@ -10,7 +10,7 @@ public static class MeshUtils
     /// <summary>
     /// Vertices are set before triangles so the indices refer to vertices that exist.
     /// </summary>
-    public static void Copy(Mesh from, Mesh to)
+    public static void Copy(this Mesh from, Mesh to)
     {
         to.vertices = from.vertices;
         to.normals = from.normals;
@@ -20,7 +20,7 @@ public static class MeshUtils
     /// <summary>
     /// Triangulates the outline projected onto XZ and uses those XZ coordinates as UVs.
     /// </summary>
-    public static void Generate(Mesh mesh, IList<Vector3> points, Vector3 offsetPosition)
+    public static void Generate(Mesh mesh, IList<Vector3> points, Vector3 offsetPosition = default)
     {
         Vector2[] polyCoordinates = new Vector2[points.Count];
         Vector3[] vertCoordinates = new Vector3[points.Count];

@@ -1,6 +1,5 @@
-using StatisticsManager;
+using static StatisticsManager;
 using System.Collections.Generic;
-using UI.Routes;
 using DrateLix.Utilities;
 
 public abstract class MetricTask : Task, BaseStatiscticManager<MetricType>.IMetricsObserver
@@ -41,7 +40,7 @@ public abstract class MetricTask : Task, BaseStatiscticManager<MetricType>.IMetr
 
     protected override float GetUpdatedProgress() 
     {
-        return DependencyResolver.Get<StatisticsManager.StatisticsManager>(true).GetMetric(metricName);
+        return DependencyResolver.Get<StatisticsManager>(true).GetMetric(metricName);
     }
 
     protected override void Subscribe()

@@ -1,5 +1,5 @@
 using DrateLix.Utilities;
-using StatisticsManager;
+using static StatisticsManager;
 using UnityEngine;
 
 /// <summary>
@@ -59,6 +59,6 @@ public class MoveBuildingTask : Task, IStatisticObserver
     {
         // The refreshed value comes from the stored BuildingMoved metric for this type, not from
         // the events counted here.
-        return DependencyResolver.Get<StatisticsManager.StatisticsManager>(true).GetMetric(MetricType.BuildingMoved, settings.info);
+        return DependencyResolver.Get<StatisticsManager>(true).GetMetric(MetricType.BuildingMoved, settings.info);
     }
 }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Geometry;
 using Pathfinding;
 using DrateLix;
-using DrateLix.Settings;
+using Settings;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;

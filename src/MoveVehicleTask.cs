@@ -1,6 +1,6 @@
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;
-using StatisticsManager;
+using static StatisticsManager;
 
 public class MoveVehicleTask : Task
 {

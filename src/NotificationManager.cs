@@ -147,7 +147,7 @@ public class NotificationManager : GameComponent, ISaveData
 
 	
 
-	public static void ShowInstantNotification(string text, float duration)
+	public static void ShowInstantNotification(string text, float duration = 3f)
 	{
 		DrateLix.Utilities.DependencyResolver.Get<UIController>(true).ShowInstantToolTip(text, duration);
 	}

@@ -152,7 +152,7 @@ public class ObjectBoundsShape : MonoBehaviour, IShapedObject, IBoundsObject
     /// <summary>
     /// A layer passed to LockShape always yields Shape.Empty from here on.
     /// </summary>
-    public virtual Shape GetShape(ShapeLayer layer, bool async)
+    public virtual Shape GetShape(ShapeLayer layer, bool async = false)
     {
         if (m_lockedShaped.Contains(layer))
             return Shape.Empty;

@@ -1,19 +1,12 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using DrateLix.DataPersistence;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.Messaging;
-using DrateLix.UI;
 using Newtonsoft.Json;
-using DrateLix.Map.AssetEditor;
-using DrateLix.Map;
-using DrateLix.Objective;
 using UnityEngine;
 using DrateLix.Utilities;
-using DrateLix.Track;
 using DG.Tweening.Core;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using LoadActor;
+using static LoadActor;
 using DrateLix.Airliners;
 using DrateLix.Builders.Terminals;
 using DrateLix.Game.Buildings;
@@ -8,7 +8,6 @@ using DrateLix.Game.Staff;
 using DrateLix.Roads;
 using DrateLix.Utilities;
 using Settings;
-using UiToolInfrastructure;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

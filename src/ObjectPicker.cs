@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Game.UI_components;
-using Input;
 using UnityEngine;
 using Settings;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
+using DrateLix.Utilities;
 
 /// <summary>
 /// Hover picking: highlight, tooltip, info panel and service-link relations for the object under
@@ -302,19 +300,7 @@ public class ObjectPicker: DrateLix.Object
                 return m_allJobs;
             }
 
-            m_allJobs = new List<int>()
-            {
-                (int) CombinedServiceType.Admittance,
-                (int) CombinedServiceType.SecurityControl,
-                (int) CombinedServiceType.LoadingBaggage,
-                (int) CombinedServiceType.Safety,
-                (int) CombinedServiceType.AtgTransfer,
-                (int) CombinedServiceType.ProductSupplyDelivery,
-                (int) CombinedServiceType.WasteCollection,
-                (int) CombinedServiceType.AwcPayloadTransfer,
-                (int) CombinedServiceType.AircraftTransfer,
-                (int) CombinedServiceType.AircraftMaintenance
-            };
+            m_allJobs = ServicesManager.GetVisibleServicesList().ConvertAll(x => (int)x);
             return m_allJobs;
         }
     }

@@ -1,10 +1,6 @@
-using Input;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Characters;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
-using DrateLix.UnityMock;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using WindowManager;
+using static WindowManager;
 using XNode;
 
 /// <summary>

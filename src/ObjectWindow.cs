@@ -4,7 +4,7 @@ using UI;
 using UnityEngine.UI;
 using DrateLix.Utilities;
 using DrateLix.Commands;
-using WindowManager;
+using static WindowManager;
 using DrateLix.Game.Buildings;
 using Settings;
 using TMPro;
@@ -446,7 +446,7 @@ public class ObjectWindow : Window, IObjectInfoWindow
     /// </summary>
     private void ChangeStateOfObject(ObjectEditor editor, bool stop)
     {
-        ICommand command = new ChangeBuildingStateCommand(editor.entity.entityId, stop ? ChangeBuildingStateCommand.State.Stopped : ChangeBuildingStateCommand.State.Active);
+        ICommand command = new ChangeBuildingStateCommand(editor.entity.entityId, stop ? ChangeBuildingStateCommand.State.Stop : ChangeBuildingStateCommand.State.Start);
 
         CommandManager commandManager = DependencyResolver.Get<CommandManager>();
         CommandBlocker blocker;

@@ -1,4 +1,3 @@
-using Classes.Achievement;
 using DG.Tweening;
 using DrateLix.Utilities;
 using System;

@@ -1,6 +1,5 @@
 using Pathfinding;
 using DrateLix.Utilities;
-using DrateLix.Utilities.Images;
 using System.Collections.Generic;
 using UI;
 using UnityEngine;

@@ -6,7 +6,7 @@ using DrateLix.Utilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using WindowManager;
+using static WindowManager;
 
 /// <summary>
 /// Office side panel showing clerk count, free workflow and current research. It refreshes from
@@ -166,7 +166,7 @@ public class OfficeContentLayout : MonoBehaviour, ObjectWindow.IActorInfoPanel,
 
             // Research that has not started uses the cost adjusted for its year. Otherwise the
             // fixed cost is floored.
-            int fullCost = (research.state == Research.State.ReadyToResearch) ?
+            int fullCost = (research.state == Research.State.Available) ?
                 m_researchManager.UpdatedCost(research.settings.realCost, research.settings.year) : Mathf.FloorToInt(research.fixedCost);
 
             // Negative workflow is clamped to 0, so the division only runs with a positive rate.

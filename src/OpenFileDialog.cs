@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine.UI;
 using DrateLix.Saving;
 using DrateLix.Utilities;
-using Version = DrateLix.Version;
 
 public class OpenFileDialog : Window
 {
@@ -107,7 +106,7 @@ public class OpenFileDialog : Window
         }
     }
 
-    public void Setup(Action<string> callback, Func<string, bool> validator, string initialSelected, bool canCreate)
+    public void Setup(Action<string> callback, Func<string, bool> validator, string initialSelected, bool canCreate = false)
     {
         m_callback = callback;
         m_validator = validator;

@@ -567,7 +567,7 @@ public class OutboundTerminalService : StatesWithBlockers<TerminalServiceData.St
             }
             else
             {
-                id = new UnityGuid((int)paxState).guid;
+                id = new UnityGuid((int)paxState, 0, 0, 0).guid;
                 m_guids[paxState] = id;
                 m_paxStates[id] = paxState;
                 return id;

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using GameLogic;
-using DrateLix.UI;
-using DrateLix.UI.EditAreaUI;
 using Geometry;
 
 using Object = System.Object;

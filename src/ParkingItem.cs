@@ -1,6 +1,5 @@
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using DrateLix.Commands;
 using UnityEngine;

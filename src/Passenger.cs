@@ -5,11 +5,11 @@ using System.Linq;
 using System;
 using Node = XNode.Node;
 using Actions = DrateLix.Game.Actions;
+using DrateLix;
 using DrateLix.Time;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using ExtensionMethods;
-using Game = DrateLix.Game;
 using Gateways = DrateLix.Game.Gateways;
 using Staff = DrateLix.Game.Staff;
 using Buildings = DrateLix.Game.Buildings;
@@ -515,10 +515,10 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
     {
         if (m_actionsType.Count == 0)
         {
-            m_actionsType.Add(typeof(Game.Actions.ActionQueue), (int)GameLogItem.Type.Queue);
-            m_actionsType.Add(typeof(Game.Actions.ActionMove), (int)GameLogItem.Type.Move);
-            m_actionsType.Add(typeof(Game.Actions.ActionSimpleVerification), (int)GameLogItem.Type.Verification);
-            m_actionsType.Add(typeof(Game.Actions.SecurityInternalAction), (int)GameLogItem.Type.SecurityInternal);
+            m_actionsType.Add(typeof(Actions.ActionQueue), (int)GameLogItem.Type.Queue);
+            m_actionsType.Add(typeof(Actions.ActionMove), (int)GameLogItem.Type.Move);
+            m_actionsType.Add(typeof(Actions.ActionSimpleVerification), (int)GameLogItem.Type.Verification);
+            m_actionsType.Add(typeof(Actions.SecurityInternalAction), (int)GameLogItem.Type.SecurityInternal);
         }
     }
 
@@ -1073,9 +1073,9 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         }
     }
 
-    protected ActionList<Passenger> Do(Game.Actions.Action action)
+    protected ActionList<Passenger> Do(Actions.Action action)
     {
-        return new ActionList<Passenger>(this, new List<Game.Actions.Action> { action });
+        return new ActionList<Passenger>(this, new List<Actions.Action> { action });
     }
 
     public override string ToString()
@@ -2094,12 +2094,12 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         {
         }
 
-        public Game.Actions.Action LoadAction(Game.Actions.Action.ActionEntity actionEntity)
+        public Actions.Action LoadAction(Actions.Action.ActionEntity actionEntity)
         {
             return Passenger.LoadActionUniversal(m_passenger.view, actionEntity);
         }
 
-        public void ActionHasBeenDone(Game.Actions.Action action)
+        public void ActionHasBeenDone(Actions.Action action)
         {
             m_passenger.UpdateNeeds ();
 
@@ -2139,7 +2139,7 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         /// the exit. The moving and waiting states go to the exit once m_shouldExit is set, and
         /// otherwise back toward the deadline zone.
         /// </summary>
-        public void ActionHasBeenStopped(Game.Actions.Action action)
+        public void ActionHasBeenStopped(Actions.Action action)
         {
             m_passenger.UpdateNeeds();
 
@@ -2417,7 +2417,7 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
                 {
                     var moveAction = MoveHelper.GoToPointAction(m_passenger.view, route, point.Value, PathNode.Mask.Passenger, false);
 
-                    m_list = new ActionList<IMover>(m_passenger.view, new List<Game.Actions.Action>() { moveAction, waitAction });
+                    m_list = new ActionList<IMover>(m_passenger.view, new List<Actions.Action>() { moveAction, waitAction });
                     m_passenger.view.RunAction(m_list);
                     return;
                 }
@@ -2430,12 +2430,12 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
             m_passenger.view.RunAction(waitAction);
         }
 
-        public Game.Actions.Action LoadAction(Game.Actions.Action.ActionEntity actionEntity)
+        public Actions.Action LoadAction(Actions.Action.ActionEntity actionEntity)
         {
             return Passenger.LoadActionUniversal(m_passenger.view, actionEntity);
         }
 
-        public void ActionHasBeenStopped(Game.Actions.Action action)
+        public void ActionHasBeenStopped(Actions.Action action)
         {
             m_passenger.UpdateNeeds ();
             StartLooking();
@@ -2445,9 +2445,9 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         /// Completing a checkpoint serve leads to wandering, and completing a wander leads to
         /// looking for a need again, so the two alternate until the strategy is replaced.
         /// </summary>
-        public void ActionHasBeenDone(Game.Actions.Action action)
+        public void ActionHasBeenDone(Actions.Action action)
         {
-            var serve = action as Game.Actions.ActionCheckPoint;
+            var serve = action as Actions.ActionCheckPoint;
             m_passenger.UpdateNeeds ();
             if (serve != null)
             {

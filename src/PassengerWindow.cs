@@ -3,7 +3,6 @@ using DrateLix.Utilities;
 using DrateLix.Game;
 using UnityEngine;
 using UnityEngine.UI;
-using DrateLix.UI;
 using UnityEngine.Events;
 
 #pragma warning disable 0649

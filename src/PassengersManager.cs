@@ -1,16 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using ExtensionMethods;
-using Human;
+using static Human;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
-using NewtonsoftExtensions;
+using DrateLix;
 using DrateLix.Commands;
 using DrateLix.Console;
 using DrateLix.Core;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Legacy;
 using DrateLix.Game.Staff;
 using DrateLix.Time;
 using DrateLix.Utilities;
@@ -167,7 +166,7 @@ public class PassengersManager :
             Debug.LogError("trying to instantiate not a passenger prefab skinId: " + entity.skinId);
         }
 
-        Passenger p = Object.Instantiate(
+        Passenger p = UnityEngine.Object.Instantiate(
             original: passengerComponent,
             parent: ObjectsContainer.GetPassengersContainer());
 
@@ -892,7 +891,7 @@ public class PassengersManager :
                 JobDescription jobDescription = new JobDescription(
                     JobType.CreateJobType(RegularJobs.TransferPassengers),
                     amount,
-                    secondsNeededForEach: 2)
+                    maxExecutorsCount: 2)
                 {
                     flightId = m_debugFlightId
                 };
@@ -909,9 +908,9 @@ public class PassengersManager :
                     "Debug flight",
                     jobDescription,
                     blockerManager,
-                    forIncomingFlights: false,
-                    hasFilteringOptions: new WorkerFilteringOption(
-                        WorkerFilteringOption.Checks.WorkerMechanicsAndWorkerEmployeeFlag
+                    unloadMap: false,
+                    filteringOption: new WorkerFilteringOption(
+                        WorkerFilteringOption.Checks.parkingsCheck | WorkerFilteringOption.Checks.isFired
                     )
                     {
                         parkingId1 = checkInGateFacility.parking.id,
@@ -944,7 +943,7 @@ public class PassengersManager :
                 // Advanced so that the next debug command gets its own flight id.
                 m_debugFlightId++;
             },
-            completions: new[]
+            completionHandlers: new[]
             {
                 null,
                 null,
@@ -952,7 +951,7 @@ public class PassengersManager :
                     () => passengerSettings.Values.Select(x => x.typeName).ToList()
                 )
             },
-            pattern: "ps_out <amount> <stage interval(minutes)> <paxType> : creates outbound service for passengers");
+            help: "ps_out <amount> <stage interval(minutes)> <paxType> : creates outbound service for passengers");
 
         // Sets up a debug inbound flight on the first gate and a random ramp, with the two
         // services linked by blockers.
@@ -998,7 +997,7 @@ public class PassengersManager :
                 var jobDescription = new JobDescription(
                     JobType.CreateJobType(RegularJobs.TransferPassengers),
                     amount,
-                    secondsNeededForEach: 2)
+                    maxExecutorsCount: 2)
                 {
                     flightId = m_debugFlightId
                 };
@@ -1015,7 +1014,7 @@ public class PassengersManager :
                     "Debug flight",
                     jobDescription,
                     blockerManager,
-                    forIncomingFlights: true);
+                    unloadMap: true);
 
                 transfer.AddBlockerForState(
                     BaseAirlinerService.State.FindExecutors,
@@ -1041,7 +1040,7 @@ public class PassengersManager :
 
                 m_debugFlightId++;
             },
-            completions: new[]
+            completionHandlers: new[]
             {
                 null,
                 null,
@@ -1049,21 +1048,21 @@ public class PassengersManager :
                     () => passengerSettings.Values.Select(x => x.typeName).ToList()
                 )
             },
-            pattern: "pserout <amount> <stage interval(minutes)> <paxType> : creates outbound service for passengers");
+            help: "pserout <amount> <stage interval(minutes)> <paxType> : creates outbound service for passengers");
 
         interpreter.AddCommand<ulong>(
             "pt_cancel",
             (flightId) => { CancelDebug(flightId, onlyTransfer: true); },
-            pattern: "ptcancel <flightId>",
-            completion: interpreter.ListCompletion(
+            help: "ptcancel <flightId>",
+            completionHandler: interpreter.ListCompletion(
                 () => m_debugServices.Select(x => x.Key.ToString()).ToList()
             ));
 
         interpreter.AddCommand<ulong>(
             "ps_cancel",
             (flightId) => { CancelDebug(flightId, onlyTransfer: false); },
-            pattern: "pscancel <flightId>",
-            completion: interpreter.ListCompletion(
+            help: "pscancel <flightId>",
+            completionHandler: interpreter.ListCompletion(
                 () => m_debugServices.Select(x => x.Key.ToString()).ToList()
             ));
 
@@ -1080,8 +1079,8 @@ public class PassengersManager :
                         x.GetEntityId()));
                 });
             },
-            pattern: "pscancel <flightId>",
-            completion: interpreter.ListCompletion(
+            help: "pscancel <flightId>",
+            completionHandler: interpreter.ListCompletion(
                 () => m_debugServices.Select(x => x.Key.ToString()).ToList()));
 
         interpreter.AddCommand("ps_list",
@@ -1148,7 +1147,7 @@ public class PassengersManager :
                     return;
                 }
             },
-            pattern: "pax_graph <serviceId> <paxId>"
+            help: "pax_graph <serviceId> <paxId>"
         );
 
         interpreter.AddCommand<ulong>("pax_graph",

@@ -1,5 +1,4 @@
 using System;
-using DrateLix.Runtime;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using DrateLix.UI;
 using UnityEngine.UI;
 using DrateLix.Utilities;
 using DrateLix.Time;
@@ -149,7 +148,7 @@ public class PauseMenu : MonoBehaviour, WindowManager.IWindow
     {
         SoundManager.mainAudio.PlaySound("Play_WindowClose");
         m_stateChanged?.Invoke(windowName, gameObject);
-        TimeManager.Resume(runOnceOnNextFrame : false);
+        TimeManager.Resume();
         DependencyResolver.Get<InputsManager>().gameInput.isEnabled = true;
     }
 

@@ -12,7 +12,6 @@ using UI;
 using TimeManager = DrateLix.Time.TimeManager;
 using System;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Persistency;
 using DrateLix.Commands;
 
 public class PendingFlightList : MonoBehaviour, GameReadyEvent, ContractsManager.IOnDemandContracts, OperationalManager.IListener, AirplanesManager.IObserver, IGameUpdate

@@ -669,7 +669,7 @@ public static class PolygonScan
 			{
 				for (int i = 0; i < resolvedEdges.Count; i++)
 				{
-					Geometry.Utils.DrawPoly(resolvedEdges[i], 50 + 2 * i, Color.red, 5f);
+					Geometry.Utils.DrawPoly(resolvedEdges[i], 50 + 2 * i, Color.red, 5f, false);
 				}
 			}
 			int addOffset = 0;

@@ -441,7 +441,7 @@ public class PolygonTiler
         return FillGrid<(Vector2, bool)>(bounds, stepX, stepY, polyTree, (long x, long y, bool exists, long lineStartX, long lineStartY) =>
         {
             // Y comes from the scan line the point lies on, not from the row index.
-            return new Vector2(bounds.xMin + x * stepX, lineStartY + 0).Tuple(exists);
+            return (new Vector2(bounds.xMin + x * stepX, lineStartY + 0), exists);
 
         }
         );
@@ -507,7 +507,7 @@ public class PolygonTiler
 		// Rows cut into several pieces by the hole still map to one grid row each.
 		return FillGrid<(Vector2, bool)>(bounds, stepX, stepY, polyTree, (long x, long y, bool exists, long lineStartX, long lineStartY) =>
         {
-            return new Vector2(bounds.xMin + x * stepX, lineStartY + 0).Tuple(exists);
+            return (new Vector2(bounds.xMin + x * stepX, lineStartY + 0), exists);
 
         }
         );

@@ -5,7 +5,6 @@ using ExtensionMethods;
 using Settings;
 using DrateLix.Commands;
 using DrateLix.Console;
-using DrateLix.Reset;
 using DrateLix.Utilities;
 using UnityEngine;
 

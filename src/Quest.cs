@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using DrateLix;
-using DrateLix.UI;
 using Settings;
 
 /// <summary>

@@ -4,13 +4,10 @@ using System.Reflection;
 using DrateLix;
 using DrateLix.Utilities;
 using DrateLix.Console;
-using DrateLix.UI;
 using System;
 using System.Linq;
 using DrateLix.Commands;
-using DrateLix.Scenes;
 using Settings;
-using DrateLix.AssetManagement;
 
 /// <summary>
 /// Owns every quest and task, tracks the single main quest by name, and moves the quest line

@@ -1,23 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Db;
-using DrateLix.Runtime;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;
-
-/// <summary>
-/// Supplies slot positions to Queue. A maxLength of -1 means the line has no length limit.
-/// GetPosition receives the slot before it, so a creator can build each slot from the previous one.
-/// </summary>
-public interface IQueueSlotCreator
-{
-    int maxLength { get; }
-
-    Queue.QueueSlot GetPosition(int index, Queue.QueueSlot previousSlot);
-    void QueueReset();
-}
 
 public class Queue : MonoBehaviour, IQueue, ISavable
 {
@@ -460,7 +446,7 @@ public class Queue : MonoBehaviour, IQueue, ISavable
     /// <summary>
     /// Releases at most one person whatever amount is.
     /// </summary>
-    public int ReleaseNext(int amount)
+    public int ReleaseNext(int amount = 1)
     {
         int count = 0;
 

@@ -56,7 +56,7 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 			if (!float.IsNaN(approximateTime) && approximateTime != 0f)
 			{
 				TimeSpan ts = TimeSpan.FromMinutes((double)approximateTime);
-				this.m_approximateTime.text = StringFormatHelper.ToReadableString(ts, 2, true, FormatPeriod.MaxUnit);
+				this.m_approximateTime.text = StringFormatHelper.ToReadableString(ts, 2, true, FormatPeriod.All);
 			}
 			else
 			{
@@ -101,15 +101,15 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 		}
 		this.m_selected = select;
 		this.m_serviceList.Setup(this.m_allServices);
-		this.UpdateInfo((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) > PendingFlightList.FlightLandStatus.NoProblems);
+		this.UpdateInfo((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) > PendingFlightList.FlightLandStatus.allowed);
 	}
 
 	public bool UpdateInfo(bool planeLimit)
 	{
 		// Returns false and leaves the display as it is when the ramp can't be resolved by id or
-		// its mode isn't Off. TryGet writes straight into m_ramp, so a lost reference is looked up
+		// its mode isn't OnDemand. TryGet writes straight into m_ramp, so a lost reference is looked up
 		// again.
-		if ((this.m_ramp == null && !ActorsManager.TryGet<AirlinerParking>(this.m_rampId, out this.m_ramp)) || this.m_ramp.mode != AirlinerParking.ScheduleMode.Off)
+		if ((this.m_ramp == null && !ActorsManager.TryGet<AirlinerParking>(this.m_rampId, out this.m_ramp)) || this.m_ramp.mode != AirlinerParking.ScheduleMode.OnDemand)
 		{
 			return false;
 		}
@@ -133,16 +133,16 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 		bool flag2 = this.m_ramp.mode == AirlinerParking.ScheduleMode.OnDemand;
 		// The assign button works only when all six acceptance flags are set, the land status has
 		// no problem bits and the ramp mode is OnDemand. Otherwise the problem groups are shown.
-		bool flag3 = !acceptanceInfo.flags.AreAllTrue(AcceptanceInfo.Flags.fits | AcceptanceInfo.Flags.workingOfPower | AcceptanceInfo.Flags.canAccept | AcceptanceInfo.Flags.rampIsWorking | AcceptanceInfo.Flags.rampIsConnnected | AcceptanceInfo.Flags.canAccommodateAirliner) || this.m_planeLandStatus != PendingFlightList.FlightLandStatus.NoProblems || !flag2;
+		bool flag3 = !acceptanceInfo.canAcceptRightNow || this.m_planeLandStatus != PendingFlightList.FlightLandStatus.allowed || !flag2;
 		this.m_assignButton.interactable = !flag3;
 		foreach (GameObject gameObject in this.m_problemGroups)
 		{
 			gameObject.SetActive(flag3);
 		}
 		// Only one caption is shown, by priority: no runway, plane limit, ramp off, not connected,
-		// occupied, not on demand. Failing the fits, power or accommodation flags disables the
+		// occupied, not on demand. Failing the fits, services or surfacing flags disables the
 		// button but leaves the text empty.
-		string text = (this.m_planeLandStatus & PendingFlightList.FlightLandStatus.noRunway) != PendingFlightList.FlightLandStatus.NoProblems ? LocalizationManager.GetLocalized("NO_SUITABLE_RUNWAY_HAS_BEEN_FOUND_STRING") : ((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) != PendingFlightList.FlightLandStatus.NoProblems ? LocalizationManager.GetLocalized("MAX_PLANE_LIMIT_HAS_BEEN_REACHED_STRING") : (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsWorking) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsConnnected) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.canAccept) ? (flag2 ? string.Empty : LocalizationManager.GetLocalized("SCHEDULED_MODE_ONLY_STRING")) : LocalizationManager.GetLocalized("RAMP_OCCUPIED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_NOT_CONNECTED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_TURNED_OFF_STRING")));
+		string text = (this.m_planeLandStatus & PendingFlightList.FlightLandStatus.noRunway) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("NO_SUITABLE_RUNWAY_HAS_BEEN_FOUND_STRING") : ((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("MAX_PLANE_LIMIT_HAS_BEEN_REACHED_STRING") : (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsWorking) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsConnnected) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.canAccept) ? (flag2 ? string.Empty : LocalizationManager.GetLocalized("SCHEDULED_MODE_ONLY_STRING")) : LocalizationManager.GetLocalized("RAMP_OCCUPIED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_NOT_CONNECTED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_TURNED_OFF_STRING")));
 		this.m_problemCaption.text = text;
 		this.m_problemCaptionBackgound.enabled = !string.IsNullOrEmpty(text);
 		return true;

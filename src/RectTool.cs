@@ -1,7 +1,5 @@
 using ExtensionMethods;
 using DrateLix.Builders;
-using DrateLix.Core.Events.Structs;
-using DrateLix.UI;
 using UnityEngine;
 using DrateLix.Utilities;
 

@@ -1,4 +1,4 @@
-using CreationManager;
+using static CreationManager;
 using UnityEngine;
 
 [System.Obsolete]

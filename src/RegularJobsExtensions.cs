@@ -1,5 +1,3 @@
-using DrateLix.Game.Characters;
-using DrateLix.Game.Entities;
 using UnityEngine;
 
 public static class RegularJobsExtensions

@@ -1,8 +1,6 @@
 using DG.Tweening;
 using DG.Tweening.Core;
 using DrateLix;
-using DrateLix.Charades;
-using DrateLix.Reports;
 using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Utilities;

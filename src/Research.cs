@@ -350,7 +350,7 @@ public class Research
         /// <summary>
         /// Runs the blocker check without executing: (can start, blocker id, blocker text).
         /// </summary>
-        public (bool, int, string) CanStartResearch(string researchName) {
+        public (bool allowed, int readonCode, string description) CanStartResearch(string researchName) {
             m_unlockCurrentCommand.SetResearch (researchName);
             DrateLix.Commands.CommandBlocker blocker;
 

@@ -1,7 +1,6 @@
 using DrateLix.Commands;
 using DrateLix.Game.Staff;
 using DrateLix.Time;
-using DrateLix.UI.Windows;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using TMPro;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using BuildingsManager = DrateLix.Game.Buildings.BuildingsManager;
 
 /// <summary>
 /// Shows shared and total amounts for one job type and a countdown to the nearest active delivery.

@@ -3,7 +3,6 @@ using System.Linq;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.UI;

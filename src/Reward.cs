@@ -6,14 +6,6 @@ using DrateLix.Console;
 using DrateLix.Utilities;
 using UnityEngine;
 
-/// <summary>
-/// The implementations here return false when the reward could not take effect.
-/// </summary>
-public interface IReward 
-{
-    bool Apply();
-}
-
 public abstract class Reward : IReward
 {
     public class Settings : global::Settings.ISettings

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common;
 using DrateLix.Utilities;
 using UnityEngine;
 using PathNode = Pathfinding.PathNode;

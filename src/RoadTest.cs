@@ -1,5 +1,4 @@
 using DrateLix.Builders;
-using DrateLix.Builders.Systems;
 using UnityEngine;
 
 /// <summary>

@@ -1,19 +1,15 @@
 using DrateLix;
 using DrateLix.Commands;
-using DrateLix.UI;
 using DrateLix.Game.Buildings;
-using DrateLix.Airliners.UI;
 using DrateLix.Utilities;
 using Settings;
 using System.Collections.Generic;
 using TMPro;
-using UI.Icons;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Utilities;
 using Object = DrateLix.Object;
-using ObjectWindow;
+using static ObjectWindow;
 using DrateLix.Airliners;
 
 public class RunwayContentLayout : MonoBehaviour, IActorInfoPanel, OperationalManager.IListener
@@ -157,7 +153,7 @@ public class RunwayContentLayout : MonoBehaviour, IActorInfoPanel, OperationalMa
         OperationsChanged(info);
     }
     #region IActorInfoPanel
-    public ObjectWindow.ObjectWindow objectWindow { get; set; }
+    public ObjectWindow objectWindow { get; set; }
 
     public bool ShouldShowLeftPanel(out float overridenWidth)
     {

@@ -3,7 +3,9 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using DrateLix;
 using DrateLix.Game;
+using DrateLix.Saving;
 using DrateLix.Game.Staff;
 using DrateLix.Roads;
 using DrateLix.Requests;

@@ -7,9 +7,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using Newtonsoft.Json.Linq;
 using Sentry;
 using DrateLix.Saving;
-using DrateLix.Serializable;
 using DrateLix.Utilities;
-using Version = DrateLix.Version;
 
 public static class SaveDataSystem
 {

@@ -80,11 +80,9 @@ public class ScheduleRequestDistributor : IRequest
                     RedistributeSchedule(new List<Type> { request.type });
                 }
                 break;
-            case RequestChangesType.Completed:
+            case RequestChangesType.Finished:
                 break;
-            case RequestChangesType.Canceled:
-                break;
-            case RequestChangesType.PropertyChanged:
+            case RequestChangesType.Removed:
                 break;
             default:
                 break;

@@ -1,4 +1,4 @@
-using DrateLix.Settings;
+using Settings;
 using UnityEngine;
 
 public class ScreenEdgeMovementSettings

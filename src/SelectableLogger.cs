@@ -28,7 +28,9 @@ public class SelectableLogger<T> where T : struct, System.Enum
             m_cachedResults[val] = logger;
             // The filter is read once per category, so later filter changes don't reach loggers
             // already cached.
+#if LOG_INFO
             logger.SetActive(m_filter.HasFlag(val)); //cheaper this way probably
+#endif
         }
 
         return logger;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Serialization;
-using Common.Utils;
 
 /// <summary>
 /// Base class for serialized references/unity object selection.

@@ -1,4 +1,4 @@
-using StatisticsManager;
+using static StatisticsManager;
 
 /// <summary>
 /// Uses the InboundPaxServed metric, with the name combined with settings.info.

@@ -440,7 +440,7 @@ public class ServiceDebugWindow : Window
             m_icon.sprite = null;
             m_serviceName.text = "Unknown service";
         }
-        else if (m_serviceVisuals.GetVisualsFor(service.name) is ServiceVisuals.Item visuals)
+        else if (ServiceVisuals.GetVisualsFor(m_serviceVisuals, service.name) is ServiceVisuals.Item visuals)
         {
             m_icon.sprite = visuals.logo2;
             m_serviceName.text = visuals.name;

@@ -187,7 +187,7 @@ public class ServiceListGrid : MonoBehaviour
             badgeColors[i] = 0;
         }
 
-        if (acceptance.flags.AreAllTrue(AcceptanceInfo.Flags.All))
+        if (acceptance.canAcceptRightNow)
         {
             for (int i = 0; i < acceptance.serviceStates.Count; i++)
             {

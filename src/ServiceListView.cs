@@ -109,7 +109,7 @@ public class ServiceListView : MonoBehaviour
     {
         // With all flags set, only available services are shown. Requested ones are drawn at full
         // color and the rest are faded.
-        if (acceptance.flags.AreAllTrue(AcceptanceInfo.Flags.All))
+        if (acceptance.canAcceptRightNow)
         {
             for (int i = 0; i < m_serviceImages.Length; i++)
             {

@@ -1,19 +1,15 @@
 using DG.Tweening;
-using Game.Buildings;
-using DrateLix.UI;
 using DrateLix.Game.Buildings;
 using DrateLix.Requests;
 using DrateLix.Time;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;
-using Game.Events;
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using CachedFloats;
 
 /// <summary>
 /// One scroll row for an IAirlinerService, with icons, a state caption, progress, and cancel and
@@ -87,7 +83,6 @@ public class ServiceViewItem : MonoBehaviour, IScrollItem
 				m_arrow.gameObject.SetActive(false);
 				m_icon1.sprite = visuals.Value.logo1;
 			}
-			var airlinerService = visuals.Value.serviceRef;
 			m_toolTipDescription.title = description;
 			m_progressIcon.gameObject.SetActive(!visuals.Value.hideProgress);
 		}

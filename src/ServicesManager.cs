@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DrateLix.Controls;
-using DrateLix.Game.Traffic;
 using DrateLix.Utilities;
 using UnityEngine;
 
@@ -549,8 +547,8 @@ public class ServicesManager : IConsoleCommandProvider {
     /// </summary>
     internal static float GetResourceCost(PriceList priceList, CombinedServiceType type, float demand) {
         string GetResourceName(CombinedServiceType serviceType) {
-            if (serviceType == CombinedServiceType.Cargo) return nameof(CargoType.Cargo);
-            if (serviceType == CombinedServiceType.Fuel) return nameof(FuelType.Fuel);
+            if (serviceType == CombinedServiceType.Cargo) return nameof(SuppliesManagement.ResourceType.Cargo);
+            if (serviceType == CombinedServiceType.Fuel) return nameof(SuppliesManagement.ResourceType.Fuel);
             return string.Empty;
         }
 

@@ -6,7 +6,7 @@ using static Geometry.Utils;
 [Serializable]
 public class Shape<T> : IGenericShape
 {
-    [SerializeField] private List<T> m_points;
+    [SerializeField] protected List<T> m_points = new List<T>();
     [SerializeField] private bool m_closed = false;
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using Geometry;
-using Geometry.PolygonMath2D;
 using UnityEngine.Serialization;
 using DrateLix.Attributes;
 

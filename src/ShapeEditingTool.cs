@@ -1,4 +1,3 @@
-using States.Core;
 using UnityEngine;
 using Classes.Core.Input.Binding;
 

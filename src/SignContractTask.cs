@@ -1,6 +1,5 @@
 using System.Linq;
 using DrateLix.Utilities;
-using DrateLix.ZenGardens.Tasks;
 
 /// <summary>
 /// Progress is the number of signed, signable contracts whose company matches settings.info.

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using DrateLix.BasicTutorial;
 using DrateLix.Utilities;
 using SuppliesManagement;
 using UI;
-using UI.Routes;
 
 /// <summary>
 /// Counts resource contracts for the job types listed in settings.info. Progress starts at the

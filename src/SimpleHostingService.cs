@@ -1,6 +1,5 @@
 using DrateLix.Game;
 using DrateLix.Utilities;
-using DrateLix.Vehicles;
 using System;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Human;
+using static Human;
 
 [CreateAssetMenu(menuName = "Resources/HumanSkins")]
 public class SkinData : ScriptableObject, IKeyObserver

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
-using LoadActor;
+using static LoadActor;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
 
 using DrateLix.Game.Staff;
-using DrateLix.Game.Operations;
 using TMPro;
 
 /// <summary>

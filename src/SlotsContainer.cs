@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.UI.EntityModel.Entities;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 

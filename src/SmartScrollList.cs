@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-public interface IScrollItem
-{
-    void WillBeHidden();
-}
-
 /// <summary>
 /// Recycling list. It builds only enough rows for the viewport plus one, rotates rows between the
 /// ends while scrolling and refills them through the DataProvider. Every row takes the prefab's

@@ -16,7 +16,7 @@ public class SmartSelectableScrollList<T> : SmartScrollList<T> where T : MonoBeh
         Ignored
     }
 
-    public interface ISelectableItem : SmartScrollList<T>.IScrollItem
+    public interface ISelectableItem : IScrollItem
     {
         Action<T, int> itemClicked { get; set; }
         int index { get; }

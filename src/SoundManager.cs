@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using UnityEngine;
 using DrateLix.Utilities;
-using Era;
+using static Era;
 
 /// <summary>
 /// Keeps per-group volume and mute in PlayerPrefs, pushes them to Wwise, and plays background music

@@ -9,7 +9,6 @@ using System.Linq;
 using EarCutLib;
 using Geometry;
 using Simplifynet;
-using Gameplay.RenderQueue;
 using ExtensionMethods;
 using DrateLix;
 
@@ -300,7 +299,7 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
         MeshFilter mf = go.AddComponent<MeshFilter>();
         MeshRenderer mr = go.AddComponent<MeshRenderer>();
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        mr.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial);
+        mr.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial, m_config.objectSpacingMaterial.renderQueue);
 
         if (vectorPolygon.Count > 10)
             Geometry.Utils.DrawPoly(vectorPolygon, 10, Color.red, 2, true);
@@ -365,7 +364,7 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
         MeshFilter mf = go.AddComponent<MeshFilter>();
         MeshRenderer mr = go.AddComponent<MeshRenderer>();
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        mr.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial);
+        mr.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial, m_config.objectSpacingMaterial.renderQueue);
 
         (Mesh mesh, List<Vector2> v2points, List<List<Vector2>> holesPoints) = GenerateMeshForPolygon(polygon, holes, yOffset + 0.01f, polygonsScale);
         mf.mesh = mesh;

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using DrateLix.Game;
 using System.Collections.Generic;
 using DrateLix.Utilities;
-using DrateLix.UI;
 
 /// <summary>
 /// Shows the checkpoint's profit and its amenity metric. Refreshes come from metric events, not

@@ -35,7 +35,7 @@ public abstract class StaffManager<T, TEntity> : BaseActorManager<T, TEntity>, F
 
     public abstract bool withdrawAtNightTime { get; }
 
-    public StaffManager(int x = 0) : base()
+    public StaffManager(int endCheckHour0 = 0) : base()
     {
         // Both setting tables are read here because the base constructor calls the abstract path
         // getters. Overrides run before the derived constructor body, so they must not depend on

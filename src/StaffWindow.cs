@@ -1,5 +1,4 @@
 using DrateLix.Game.Staff;
-using DrateLix.Map;
 using DrateLix.Time;
 using DrateLix.Utilities;
 using TMPro;

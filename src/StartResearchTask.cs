@@ -12,9 +12,9 @@ public class StartResearchTask : Task
         base.Activate();
 
         Research.Manager manager = DependencyResolver.Get<Research.Manager>(true);
-        // Any state other than Inactive counts as started, so research already running or done at
+        // Any state other than Available counts as started, so research already running or done at
         // activation completes the task at once.
-        progress = manager.GetResearch(settings.info).state != Research.State.Inactive ? settings.count : 0;
+        progress = manager.GetResearch(settings.info).state != Research.State.Available ? settings.count : 0;
     }
 
     protected override void Subscribe()

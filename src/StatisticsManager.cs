@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DrateLix;
-using DrateLix.SaveManagment;
 using DrateLix.Utilities;
 using UnityEngine.Assertions;
 

@@ -15,7 +15,7 @@ public static class StringFormatHelper
     public static Color negativeMoneyColor = new Color(1f, 0.29f, 0.28f);
     public const int MaxDaysFormat = 10000;
 
-    public static string FirstLetterToUpper(string str)
+    public static string FirstLetterToUpper(this string str)
     {
         if (str == null)
             return null;
@@ -234,7 +234,7 @@ public static class StringFormatHelper
         return num.ToString(CultureInfo.InvariantCulture);
     }
 
-    public static string ConvertToMoneyFormat(float money, int fractionalNumbers = 2)
+    public static string ConvertToMoneyFormat(this float money, int fractionalNumbers = 2)
     {
         Color tmpCol;
         return ConvertToMoneyFormat(money, out tmpCol, fractionalNumbers);

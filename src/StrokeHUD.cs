@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using DrateLix.Utilities;
 using DrateLix.Time;
 using DrateLix;
-using DrateLix.Localization;
 
 public class StrokeHUD : MonoBehaviour, ITime
 {

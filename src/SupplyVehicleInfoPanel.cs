@@ -1,7 +1,6 @@
 using System;
 using DrateLix.Game;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using SuppliesManagement;
 using TMPro;

@@ -1,6 +1,6 @@
 using DrateLix.Game.Buildings;
 using DrateLix.Utilities;
-using StatisticsManager;
+using static StatisticsManager;
 using System.Collections.Generic;
 using UnityEngine;
 using XNode;
@@ -17,7 +17,7 @@ public class SwitchRampModeTask : Task
     protected override void Subscribe() {
         // Matching ignores case, and the parse result is not checked.
         EnumUtils.TryParse(settings.info, true, out m_targetMode);
-        DependencyResolver.Get<StatisticsManager.StatisticsManager>(true).AddRampListener(OnRampUpdated);
+        DependencyResolver.Get<StatisticsManager>(true).AddRampListener(OnRampUpdated);
     }
 
     /// <summary>
@@ -29,7 +29,7 @@ public class SwitchRampModeTask : Task
 
     private int CountRampsWithMode(AirlinerParking.ScheduleMode mode) {
         int count = 0;
-        List<ulong> ids = DependencyResolver.Get<StatisticsManager.StatisticsManager>(true).allRampsIds;
+        List<ulong> ids = DependencyResolver.Get<StatisticsManager>(true).allRampsIds;
 
         // Only the last failing id and exception are kept. One bad ramp neither stops the count
         // nor logs once per ramp.
@@ -61,6 +61,6 @@ public class SwitchRampModeTask : Task
     }
 
     protected override void Unsubscribe() {
-        DependencyResolver.Get<StatisticsManager.StatisticsManager>(true).RemoveRampListener(OnRampUpdated);
+        DependencyResolver.Get<StatisticsManager>(true).RemoveRampListener(OnRampUpdated);
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using DrateLix.SaveLoad;
 using DG.Tweening;
 using DrateLix;
 

@@ -1,7 +1,6 @@
 using System;
 using DrateLix.Utilities;
 using DG.Tweening;
-using DrateLix.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

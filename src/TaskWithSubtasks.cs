@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DrateLix.UI.Tasks;
 using DrateLix.Utilities;
 using UnityEngine;
 
@@ -51,7 +50,7 @@ public class TaskWithSubtasks : Task, ITaskListener
     {
         // Only a task that has not started resets its progress and goal. A loaded, started task
         // keeps its saved values.
-        if (m_entity.state == State.NotStarted)
+        if (m_entity.state == State.Unknown)
         {
             m_entity.progress = 0;
             m_entity.state = State.Started;

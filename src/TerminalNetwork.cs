@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Pathfinding;
-using DrateLix.Actors;
 using DrateLix.Builders;
 using UnityEngine;
 using PathNode = Pathfinding.PathNode;

@@ -6,11 +6,7 @@ using DrateLix;
 using DrateLix.Builders;
 using DrateLix.Commands;
 using DrateLix.Core;
-using DrateLix.Recognizer;
 using DrateLix.Structures;
-using DrateLix.UI;
-using DrateLix.UI.Inventory;
-using DrateLix.UI.Popups;
 using DrateLix.Utilities;
 using System.Collections;
 using System.Collections.Generic;
@@ -445,7 +441,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
         }
 
         var triangleIndices = new List<int>();
-        MeshExtrusion.Edge[] edges = ExtrudeOnClick.BuildManifoldEdgesForMesh(m_fenceShapeMesh.sharedMesh);
+        MeshExtrusion.Edge[] edges = ExtrudeOnClick.BuildManifoldEdgesForMesh(m_fenceShapeMesh.sharedMesh, true);
         ExtrudeOnClick.JointStyle jointStyle = ExtrudeOnClick.JointStyle.None;
 
         ExtrudeOnClick.MeshData meshData;
@@ -596,7 +592,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
         List<IntPoint> worldPolygon = Geometry.Utils.ConvertPoints(m_currentWorldPolygon, (v3) => {
             return new IntPoint(v3.x * 10, v3.z * 10);
         });
-        var rnds = PolygonTiler.GenerateGridPoints(cutoutShapePoints, worldPolygon, densityValue, densityValue);
+        var rnds = PolygonTiler.GenerateGridPoints(cutoutShapePoints, worldPolygon, densityValue, densityValue, false);
 
         // Trees are not stored in the save. They are rebuilt from the saved seed every time they
         // are generated.
@@ -827,7 +823,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
             MeshFilter meshFilter = areaGameobject.AddComponent<MeshFilter>();
             MeshRenderer meshRenderer = areaGameobject.AddComponent<MeshRenderer>();
             meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
-            meshRenderer.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial);
+            meshRenderer.sharedMaterial = RenderQueueMaterialResolver.Get(m_config.objectSpacingMaterial, m_config.objectSpacingMaterial.renderQueue);
 
             // Lifted 0.01 above the ground so the area does not z-fight with it.
             var mesh = SpacingAreaLense.GenerateMeshForPolygon(polygon, yOffset + 0.01f);
@@ -1132,7 +1128,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
 
         // Saves without land data fall back to the "OldZone" markup.
         if(m_entity.landPieces == null) {
-            ShapeMarkup shapeMock = m_terrainSettings.GetData("OldZone").zonePrefab.GetComponent<ShapeMarkup>();
+            ShapeMarkup shapeMock = TerrainSettings.GetData(m_terrainSettings, "OldZone").zonePrefab.GetComponent<ShapeMarkup>();
             m_entity.landPieces = new List<ShapeMarkup.ShapePiece>(shapeMock.pieces);
             m_entity.landMarkupData = shapeMock.markupData;
         }
@@ -1398,7 +1394,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
     }
 
     ShapeMarkup SetupTerrain(string mode) {
-        TerrainSettings.Data data = m_terrainSettings.GetData(mode);
+        TerrainSettings.Data data = TerrainSettings.GetData(m_terrainSettings, mode);
 
         m_shapeCreator = data.zonePrefab.GetComponent<ShapeCreator>();
         // The zone prefab must have a child named "CutOutZone".
@@ -1438,7 +1434,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
             bool result = DependencyResolver.Get<TerrainManager>().CanPurchaseLand(m_landId, out float _);
 
             // Any failure is reported as a temporary lack of money.
-            reason = result ? CommandBlocker.NoBlockers : new CommandBlocker(CommandBlocker.BlockerType.Temporary, "Not enough money");
+            reason = result ? CommandBlocker.NoBlockers : new CommandBlocker(CommandBlocker.Reason.NotEnoughResources, "Not enough money");
 
             return result;
         }

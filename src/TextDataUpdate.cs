@@ -2,11 +2,6 @@ using UnityEngine;
 using System;
 using TMPro;
 
-public interface ITextUpdate
-{
-    void TryUpdate();
-}
-
 /// <summary>
 /// Holds the last committed value and a pending one. oldValue starts at default(X), so a first
 /// value equal to the default, for example 0, schedules no refresh.

@@ -1,4 +1,3 @@
-using DrateLix.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using DrateLix.Audio;
 using DrateLix.Utilities;
 using DrateLix.Time;
-using DrateLix.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 
 public class TimeSlotsZoneSettings : ISettings {
 
+    public const int kMinutesInDay = 24 * 60;
     public string name { get; private set; }
     public int startTime { get; private set; }
     public int duration { get; private set; }

@@ -2,8 +2,6 @@ using DG.Tweening;
 using System;
 using TMPro;
 using UI;
-using UI.Overlay.DL.Objects.Service.ObjectInfo;
-using UI.Overlay.DL.Objects.Service.ObjectInfo.TransportCargo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;

@@ -200,7 +200,7 @@ public class TrafficController : MonoBehaviour, IEditableObject, ISavable
         for (int i = 0; i < m_tsRoads.Count; i++)
         {
             Road road = m_tsRoads[i].road;
-            if (road != null && (road.typeMask & roadMask) != 0 && road.NearestPointOnRoad(worldPoint, out pointOnRoad))
+            if (road != null && (road.typeMask & (ulong)roadMask) != 0 && road.NearestPointOnRoad(worldPoint, out pointOnRoad))
             {
                 float magnitude = (worldPoint - pointOnRoad).sqrMagnitude;
                 if (magnitude <= maxMagnitude * maxMagnitude && distanceMagnitude >= magnitude)
@@ -230,7 +230,7 @@ public class TrafficController : MonoBehaviour, IEditableObject, ISavable
         for (var i = 0; i < m_tsJunctions.Count; i++)
         {
             var jnct = m_tsJunctions[i]?.junction;
-            if (TrafficSystemManager.IsPointInJunction(worldPoint, jnct))
+            if (TrafficSystemManager.IsPointInJunction(worldPoint, jnct, true))
             {
                 junctionIndex = i;
                 junction = jnct;
@@ -503,7 +503,7 @@ public class TrafficController : MonoBehaviour, IEditableObject, ISavable
                     var lengthOffsetCalculated = Mathf.Min(road.length / 2, 2);
                     var halfWidth = tsRoadsInJunction[0].roadWidth == 0 ? lengthOffsetCalculated : (tsRoadsInJunction[0].roadWidth / 2);
                     var direction = road.direction.ToV2();
-                    var normal = Geometry.Utils.NormalForVector(road.direction.ToV2(), isRight: true);
+                    var normal = -Geometry.Utils.NormalForVector(road.direction.ToV2());
                     
                     // A single road gets a rectangle centred on the junction, in coordinates
                     // relative to it. It is 2 × offset long along the road and 2 × halfWidth wide.
@@ -533,7 +533,7 @@ public class TrafficController : MonoBehaviour, IEditableObject, ISavable
                         var lengthOffsetCalculated = Mathf.Min(r.length / 2, 2);
                         var halfWidth = road.roadWidth == 0 ? lengthOffsetCalculated : (road.roadWidth / 2);
                         var direction = r.direction.ToV2() * (inverted ? 1 : -1);
-                        var normal = Geometry.Utils.NormalForVector(r.direction.ToV2(), isRight: true) *
+                        var normal = -Geometry.Utils.NormalForVector(r.direction.ToV2()) *
                                      (inverted ? 1 : -1);
 
                         roadIntersections[intersectionCount++] =

@@ -6,7 +6,7 @@ using DrateLix.Game.Staff;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using TrafficSystem;
-using TrafficSystem.TrafficRoute;
+using static TrafficSystem.TrafficRoute;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 
@@ -90,9 +90,9 @@ public class TrafficSlotsContainer : SlotsContainer
 			lane = m_slotsData.slots[0].inOutRoad.road.LaneWithRoadDirection();
 		}
 		Vector3 entryPoint = GetEntryPoint();
-		TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(staff.GetPosition(), entryPoint, multiPath: false, Pathfinding.PathNode.Mask.RoadStaff, staff.trafficAgent.currentMovementLane, lane);
+		TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(staff.GetPosition(), entryPoint, needFullPathToPoint: false, Pathfinding.PathNode.Mask.RoadStaff, staff.trafficAgent.currentMovementLane, lane);
 		staff.trafficAgent.movingDirection = item;
-		ActionMoveTS obj = ActionMoveTS.Create(staff.trafficAgent, trafficPathInfo, moveDirectlyIfBusy: true);
+		ActionMoveTS obj = ActionMoveTS.Create(staff.trafficAgent, trafficPathInfo);
 		return obj;
 	}
 
@@ -222,7 +222,7 @@ public class TrafficSlotsContainer : SlotsContainer
 				waitingLane = trafficAgent.currentMovementLane;
 			}
 			TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(fromPoint, toPoint, multiPath, mask, waitingLane, inOutRoad.road.LaneWithRoadDirection());
-			ActionMoveTS obj = ActionMoveTS.Create(trafficAgent, trafficPathInfo, moveDirectlyIfBusy: true);
+			ActionMoveTS obj = ActionMoveTS.Create(trafficAgent, trafficPathInfo);
 			obj.movementDirection = trafficAgent.movingDirection;
 			return obj;
 		}
@@ -255,10 +255,10 @@ public class TrafficSlotsContainer : SlotsContainer
 				lane2 = currentLane;
 			}
 			Lane lane = lane2;
-			TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(vehicle.GetPosition(), lane.endPoint, multiPath: false, Pathfinding.PathNode.Mask.RoadStaff, currentLane, lane);
+			TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(vehicle.GetPosition(), lane.endPoint, needFullPathToPoint: false, Pathfinding.PathNode.Mask.RoadStaff, currentLane, lane);
 			// The exit move starts with the agent at zero velocity.
 			trafficAgent.velocity = 0f;
-			return ActionMoveTS.Create(trafficAgent, trafficPathInfo, moveDirectlyIfBusy: true);
+			return ActionMoveTS.Create(trafficAgent, trafficPathInfo);
 		}
 
 		public override Action LoadExitAction(ILoadingVehicle staff, GlobalEntity entity)

@@ -5,7 +5,6 @@ using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
 using DrateLix.Requests;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using System;
 using System.Collections.Generic;

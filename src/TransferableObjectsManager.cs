@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
+using DrateLix;
 using DrateLix.Utilities;
 using System;
 using System.Linq;

@@ -1,6 +1,4 @@
-using Torletra.Romantics.Gameplay;
 using DrateLix;
-using DrateLix.Serialization;
 using DrateLix.Structures;
 using System;
 using UnityEngine;

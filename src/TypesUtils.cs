@@ -44,12 +44,12 @@ public static class TypesUtils {
 		}
 	}
 	
-	public static MethodInfo[] GetMethodsThatHasAttribute<T>(Type t, Func<T, bool> filter) {
+	public static MethodInfo[] GetMethodsThatHasAttribute<T>(this Type t, Func<T, bool> filter) {
 		// GetMethods returns public methods only, and inherited attributes are ignored.
 		return t.GetMethods().Where(y => (y.GetCustomAttributes(typeof(T), false).Any(o => filter((T)o)))).ToArray();
 	}
 
-	public static (MethodInfo, T)[] GetMethodsWithCustomAttribute<T>(Type t, Func<T, bool> filter) where T : Attribute {
+	public static (MethodInfo method, T attribute)[] GetMethodsWithCustomAttribute<T>(this Type t, Func<T, bool> filter) where T : Attribute {
 		// Pairs each matching method with the first of its attributes that passes the filter.
 		return t.GetMethods().Where(y => (y.GetCustomAttributes(typeof(T), false).Any(o => filter((T)o)))).Select(m => (m, (T)m.GetCustomAttributes(typeof(T), false).First(o => filter((T) o)))).ToArray();
 	}

@@ -9,19 +9,10 @@ using DrateLix.Commands;
 using DrateLix.Console;
 using DrateLix.Core;
 using DrateLix.Game;
-using DrateLix.Game.AI;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.JobList;
 using DrateLix.Game.Staff;
-using DrateLix.Manager;
-using DrateLix.DratelixTutorial;
-using DrateLix.DratelixTutorial.TutorialManagerVariant2;
-using DrateLix.DratelixTutorial.TutorialMessage;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
-using DrateLix.Visual.UI;
-using DrateLix.WorldSimulation;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,14 +20,11 @@ using System.Linq;
 using TMPro;
 using TrafficSystem;
 using UI;
-using UI.ArrivalsDepartures;
-using UI.ToolTipWindow;
-using UI.Tutorial;
+using static UI.ToolTipWindow;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityUtils.AsyncCommand;
 using Object = UnityEngine.Object;
 
 public class UIController : MonoBehaviour, IConsoleCommandProvider, GameReadyEvent, ISaveData, FinanceManager.IFinancesObserver, PassengersManager.IObserver, AirplanesManager.IObserver, OperationalManager.IListener, ITimeObserver, ITime
@@ -504,7 +492,7 @@ public class UIController : MonoBehaviour, IConsoleCommandProvider, GameReadyEve
             m_categoriesItemsScroll,
             m_topPanelBottomPrefab,
             UpdateTopPanelButton, false, true,
-            SmartScrollList<TopPanelButton>.Setup.MakeUniformSize);
+            SmartScrollList<TopPanelButton>.Setup.Horizontal);
         m_catScrollHelper.itemSelected += TopPanelButtonPressed;
         
         m_passengersCounter = new TextDataUpdate<int>(m_textUpdates, m_passengersLabel, (x) => x.ToString());
@@ -619,7 +607,7 @@ if(fm.isSandbox)return "Sandbox";
         m_objectInfoPanel.Show(data);
     }
 
-    public void HideObjectInfoPanel(bool ignoreIfMouseOverPanel)
+    public void HideObjectInfoPanel(bool ignoreIfMouseOverPanel = false)
     {
         if(ignoreIfMouseOverPanel && m_objectInfoPanel.IsOverUI(Input.mousePosition))
         {
@@ -1784,7 +1772,7 @@ if(fm.isSandbox)return "Sandbox";
     }
 
 
-    public void SelectBuldoser(Button a)
+    public void SelectBuldoser(Button a = null)
     {
         var activeBuildingTool = m_inputsManager.gameInput.activeBuildingTool;
         // Pressing the bulldozer button toggles it: off swaps in the eraser and clears the item

@@ -1,6 +1,5 @@
 using DG.Tweening;
-using Research;
-using DrateLix.UI;
+using static Research;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using DrateLix.Gameplay;
 using DrateLix.Utilities;
 
 

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Serialization;
 using TrafficSystem;
+using static TrafficSystem.VehicleAgent;
 using System.Collections.Generic;
 using DrateLix.Attributes;
 using Geometry;
@@ -460,7 +461,7 @@ public class VehicleAgentProxy : MonoBehaviour, ISavable {
         transform.position = trafficAgent.worldPosition;
         // When reversing, the model faces against the movement direction so its front stays at the
         // vehicle's front.
-        transform.rotation = Quaternion.LookRotation((trafficAgent.movingDirection == MovingDirection.Forward) ? trafficAgent.direction : -trafficAgent.direction);
+        transform.rotation = Quaternion.LookRotation((trafficAgent.movingDirection == MovingDirection.forward) ? trafficAgent.direction : -trafficAgent.direction);
         foreach (var part in m_agentParts)
         {
             part.SyncTransform();
@@ -500,7 +501,7 @@ public class VehicleAgentProxy : MonoBehaviour, ISavable {
         if (trafficAgent == null) return;
 
         trafficAgent.worldPosition = transform.position;
-        trafficAgent.direction = (trafficAgent.movingDirection == MovingDirection.Forward) ? transform.forward : -transform.forward;
+        trafficAgent.direction = (trafficAgent.movingDirection == MovingDirection.forward) ? transform.forward : -transform.forward;
         foreach (var part in m_agentParts)
             part.Simulate();
         foreach(var part in m_agentParts)

@@ -7,11 +7,9 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
 using DrateLix.Utilities;
-using CustomTool.Camera;
 using DrateLix.Game.Staff;
 using DrateLix.Game.Buildings;
 using DrateLix.Commands;
-using DrateLix.Game.Cargos;
 
 /// <summary>
 /// One row of the vehicle list, bound to a single AirfieldStrategyStaff. The stored callback is

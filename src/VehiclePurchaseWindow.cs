@@ -146,10 +146,10 @@ public class VehiclePurchaseWindow : Window, IObjectInfoWindow
 
     private void DetermineObjectStatus()
     {
-        // Stopped takes precedence over Stopping. Anything else counts as Active.
+        // Stopped takes precedence over Stopping. Anything else counts as Open.
         m_objectStatus = m_facilityEditor.IsStopped()
             ? ObjectStatus.Stopped
-            : (m_facilityEditor.IsStopping() ? ObjectStatus.Stopping : ObjectStatus.Active);
+            : (m_facilityEditor.IsStopping() ? ObjectStatus.Stopping : ObjectStatus.Open);
     }
 
     private void ObjectStatusHasBeenChanged(IStoppableObject terminalObject)

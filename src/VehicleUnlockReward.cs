@@ -1,6 +1,4 @@
-using DrateLix.Game.Vehicle;
 using DrateLix.Utilities;
-using UI.States;
 
 /// <summary>
 /// Behaves exactly like FeatureUnlockReward. The separate type name lets the settings Type select

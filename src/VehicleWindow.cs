@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using DrateLix.Commands;
 using DrateLix.Game;
 using DrateLix.Game.Actions;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.Extensions;
@@ -67,7 +66,7 @@ public class VehicleWindow :  Window, IObjectInfoWindow {
     [SerializeField] private Transform m_rightPanelInfosContent;
     GameObject m_strategyMainInfo;
 
-    Action m_closeDelegate2;
+    System.Action m_closeDelegate2;
     ulong m_objectEntityId;
 
     readonly List<RectTransform> m_tabs = new List<RectTransform>();

@@ -1,6 +1,5 @@
 using Settings;
 using DrateLix.Commands;
-using DrateLix.Game.Cargos;
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;
 using TMPro;

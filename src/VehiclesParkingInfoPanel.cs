@@ -1,4 +1,3 @@
-using DrateLix.UI;
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;

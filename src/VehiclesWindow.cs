@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using AK.Wwise;
-using DrateLix.Audio;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
@@ -157,17 +156,17 @@ public class VehiclesWindow : Window, GarageListItem.IGarageListItemDelegate
         m_airfieldStaffManager = DependencyResolver.Get<AirfieldStaffManager>();
 
         m_vehiclesSmartScrollList = new SmartScrollList<VehiclesTableItem>(
-            scrollRect: m_vehiclesScrollRect,
-            itemPrefab: m_vehicleTableItemPrefab,
+            targetScrollRect: m_vehiclesScrollRect,
+            prefab: m_vehicleTableItemPrefab,
             dataProvider: VehiclesTableDataProvider
         );
 
         m_vehiclesShopSmartScrollList = new SmartSelectableScrollList<VehiclesShopItem>(
-            scrollRect: m_vehicleShopScrollRect,
-            itemPrefab: m_vehicleShopItemPrefab,
+            targetScrollRect: m_vehicleShopScrollRect,
+            prefab: m_vehicleShopItemPrefab,
             dataProvider: VehicleShopDataProvider,
-            multiSelect: false,
-            detectSelectByArrowsAutomatically: false
+            allowMultipleSelection: false,
+            allowEmptySelection: false
         );
         // This is removed in OnDestroy. The building delegates instead pair OnEnable with
         // WindowWillBeClosed.
@@ -494,10 +493,10 @@ public class VehiclesWindow : Window, GarageListItem.IGarageListItemDelegate
 
         CommandBlocker blocker = null;
         // blocker stays null when there is no command, giving the "invalid unit type" message.
-        // Only NoSpaceInParking reaches the player; every reason is logged.
+        // Only PlaceIsOccupied reaches the player; every reason is logged.
         if (hireCommand == null || !m_commandManager.CheckCommand(hireCommand, out blocker))
         {
-            if (blocker != null && blocker.reasonId == (int) AirfieldStaffManager.HireBlockReason.NoSpaceInParking)
+            if (blocker != null && blocker.reasonId == (int) CommandBlocker.Reason.PlaceIsOccupied)
             {
                 NotificationManager.ShowInstantNotification(
                     "You don't have enough space for this vehicle. Choose another parking or build new one");

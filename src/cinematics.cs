@@ -3,12 +3,6 @@ using DG.Tweening;
 using System;
 using UnityEngine.AI;
 
-public interface ICinematic
-{
-    void Action();
-    void Cut();
-}
-
 /// <summary>
 /// Runs an optional delay phase and then a work phase of `duration` seconds, reporting normalized
 /// progress 0..1. State.Unknown means idle.

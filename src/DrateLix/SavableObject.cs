@@ -1,4 +1,3 @@
-using DrateLix.GenericDataClasses;
 
 namespace DrateLix
 {

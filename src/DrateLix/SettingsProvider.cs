@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 using System.Linq;
-using Config = DrateLix.Settings;
-using FinanceLib;
-using DrateLix.SuppliesManagement;
 using UnityEngine.Serialization;
 
 namespace DrateLix
 {
+    using Config = Settings;
     /// <summary>
     /// Registry of gameplay config tables, keyed by name. Each name maps to a loader that runs on
     /// first request, and the result is cached until Clear or a folder change.
@@ -143,9 +141,9 @@ namespace DrateLix
             RegisterDictionarySettings<Config.PassengerTypeSettings>(PaxTypesConfig);
             RegisterDictionarySettings<Roads.NewRoadBuilderManager.LineBuilderTypeSettings>(LineBuilderTypesConfig);
             RegisterDictionarySettings<TimeSlotsZoneSettings>(TimeSlotsConfig);
-            RegisterListSettings<DrateLix.LoadActor.SettingsConfig>(LoadActorSettings);
-            RegisterDictionarySettings<DrateLix.LoadActor.BaseSpeedConfig>(BaseJobSpeed);
-            RegisterDictionarySettings<DrateLix.LoadActor.BoostConfig>(LoadBoosts);
+            RegisterListSettings<LoadActor.SettingsConfig>(LoadActorSettings);
+            RegisterDictionarySettings<LoadActor.BaseSpeedConfig>(BaseJobSpeed);
+            RegisterDictionarySettings<LoadActor.BoostConfig>(LoadBoosts);
             RegisterListSettings<Era.Settings>(EraSettings);
             RegisterListSettings<PriceList.Settings>(PriceListSettings);
 

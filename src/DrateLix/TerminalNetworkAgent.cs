@@ -1,5 +1,4 @@
 namespace DrateLix {
-    using SavableEntitys.Policys;
 using UnityEngine;
     using Utilities;
 

@@ -46,7 +46,7 @@ namespace Geometry
 
             if (m_drawDebugInfos)
             {
-                Utils.DrawPoly(m_resultPath, 5, UnityEngine.Color.magenta);
+                Utils.DrawPoly(m_resultPath, 5, UnityEngine.Color.magenta, 0f, true);
             }
 
             var clipSolutions = new List<List<IntPoint>>();

@@ -15,7 +15,7 @@ namespace Geometry
 	/// maps to y, as in v2Fromv3. Generic overloads take a PointAdapter, so the same code runs on
 	/// Vector2, Vector3 or Clipper IntPoint.
 	/// </summary>
-	public class Utils
+	public static class Utils
 	{
 		/// <summary>
 		/// "top" and "bottom" here are the min and max y. Rects that only touch give a zero-width
@@ -793,7 +793,7 @@ namespace Geometry
         /// Rotates 90° counter-clockwise with y up: (3,4) becomes (-4,3), or (-0.8,0.6) when
         /// normalized. A zero vector with normalized set divides by zero.
         /// </summary>
-        public static Vector2 NormalForVector(Vector2 vector, bool normalized = true)
+        public static Vector2 NormalForVector(this Vector2 vector, bool normalized = true)
         {
             var result = new Vector2(-vector.y, vector.x);
             if (normalized)
@@ -1829,11 +1829,11 @@ namespace Geometry
         /// Drops world y, so (x, y, z) becomes (x, z). v3Fromv2 is the inverse, with the height
         /// supplied.
         /// </summary>
-        public static Vector2 v2Fromv3(Vector3 v3)
+        public static Vector2 v2Fromv3(this Vector3 v3)
         {
             return new Vector2(v3.x, v3.z);
         }
-        public static Vector3 v3Fromv2(Vector2 v2, float Y = 0)
+        public static Vector3 v3Fromv2(this Vector2 v2, float Y = 0)
         {
             return new Vector3(v2.x, Y, v2.y);
         }
@@ -2054,7 +2054,7 @@ namespace Geometry
 
 			return result;
         }
-        public static float LengthOfPolyline(IList<NodeInfo> polyline)
+        public static float LengthOfPolyline(this IList<NodeInfo> polyline)
         {
             var prevPoint = (Vector3)polyline[0].position;
             var delta = default(Vector2);
@@ -2177,7 +2177,7 @@ namespace Geometry
 		/// Draws a closed loop: the last vertex connects back to the first, and an empty list draws
 		/// nothing.
 		/// </summary>
-		public static void DrawPoly(IList<Vector3> polygon, Color color, float duration)
+		public static void DrawPoly(this IList<Vector3> polygon, Color color, float duration = 0f)
 		{
 			
             for (var i = 0; i < polygon.Count; i++)
@@ -2259,7 +2259,7 @@ namespace Geometry
 			DrawPoly<IntPoint>(polygon, Y, c, duration, closed, IntPointAdapterV2D,flat);
 		}
 
-		public static void DrawPoly(IList<Vector2> polygon, float Y, Color c, float duration, bool closed, bool flat = false)
+		public static void DrawPoly(this IList<Vector2> polygon, float Y, Color c, float duration, bool closed, bool flat = false)
 		{
 			DrawPoly<Vector2>(polygon, Y, c, duration, closed, Vector2Adapter, flat);
 		}
@@ -2284,7 +2284,7 @@ namespace Geometry
         /// <summary>
         /// A null source or adapter returns null, not an empty list.
         /// </summary>
-        public static List<V> ConvertPoints<T, V>(IList<T> sourceArray, PointAdapter<T, V> pointAdapter)
+        public static List<V> ConvertPoints<T, V>(this IList<T> sourceArray, PointAdapter<T, V> pointAdapter)
         {
             if (sourceArray == null || pointAdapter == null)
             {
@@ -2426,7 +2426,7 @@ namespace Geometry
         /// floored to a multiple of 5, e.g. 12 → 10 and -3 → -5. The snapping edits result[0] in
         /// place, so the returned list carries it. The debug draw shows the input polygon.
         /// </summary>
-        public static List<IntPoint> OffsetPolygon(IList<IntPoint> polygon,float offset,bool snapPoints,bool drawDebugInfo = false)
+        public static List<IntPoint> OffsetPolygon(IList<IntPoint> polygon,float offset,bool snapPoints = false,bool drawDebugInfo = false)
         {
             var result = new List<List<IntPoint>>();
             var clperOffset = new ClipperOffset(2, 0.25);
@@ -2459,7 +2459,7 @@ namespace Geometry
         /// gives Unknown. A convex square listed counter-clockwise scores +4. Fewer than three
         /// points give Unknown.
         /// </summary>
-        public static PolygonDirection PointsDirection(IList<Vector2> points)
+        public static PolygonDirection PointsDirection(this IList<Vector2> points)
 		{
 			var direction = 0;
 
@@ -2627,7 +2627,7 @@ namespace Geometry
 		/// turns (0,0),(1,0) into (0,-0.5),(1,-0.5). edgeIndex must be below Count, and at least
 		/// three vertices are needed for distinct neighbours.
 		/// </summary>
-		public static void MovePolygonEdge<T>(List<T> polygon, int edgeIndex, float distance, PointAdapter<T, Vector2> pointAdapter, CreatePoint<T> pointCreator)
+		public static void MovePolygonEdge<T>(this List<T> polygon, int edgeIndex, float distance, PointAdapter<T, Vector2> pointAdapter, CreatePoint<T> pointCreator)
 		{
 			if (polygon == null || edgeIndex < 0)
 			{
@@ -2880,13 +2880,13 @@ namespace Geometry
         {
             int c = GetLineCircleIntersections(circle.center, circle.radius, p1, p2, out Vector2 intersection1, out Vector2 intersection2);
             bool pointIsOnTheRightSideOfArc = CrossProduct2D(arcEnd - arcStart, intersection1 - arcStart) > 0;
-            pointIsOnTheRightSideOfArc = circle.direction == CircleDirection.Clockwise ? pointIsOnTheRightSideOfArc : !pointIsOnTheRightSideOfArc;
+            pointIsOnTheRightSideOfArc = circle.direction == Circle.Direction.CW ? pointIsOnTheRightSideOfArc : !pointIsOnTheRightSideOfArc;
             if (c > 0 && pointIsOnTheRightSideOfArc)
             {
                 return true;
             }
             pointIsOnTheRightSideOfArc = CrossProduct2D(arcEnd - arcStart, intersection2 - arcStart) > 0;
-            pointIsOnTheRightSideOfArc = circle.direction == CircleDirection.Clockwise ? pointIsOnTheRightSideOfArc : !pointIsOnTheRightSideOfArc;
+            pointIsOnTheRightSideOfArc = circle.direction == Circle.Direction.CW ? pointIsOnTheRightSideOfArc : !pointIsOnTheRightSideOfArc;
             if (c > 1 && pointIsOnTheRightSideOfArc)
             {
                 return true;

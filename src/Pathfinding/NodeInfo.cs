@@ -25,7 +25,7 @@ namespace Pathfinding
             return inst;
         }
 
-        public static NodeInfo Create(SerializableVector3 position, PathNode.Type type)
+        public static NodeInfo Create(SerializableVector3 position, PathNode.Type type = PathNode.Type.Regular)
         {
             // Reuses a pooled instance when one is free, overwriting only position and type.
             if (!m_reusableObjects.TryGetObject(out NodeInfo info))

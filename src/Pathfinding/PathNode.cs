@@ -27,6 +27,8 @@ namespace Pathfinding {
         [Flags]
         public enum Mask {
 
+            None = 0,
+
             Passenger = 1,
 
             Airliners = 2,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Geometry;
 using DrateLix.Structures;
 using UnityEngine;
-using Utils;
 
 namespace Pathfinding
 {

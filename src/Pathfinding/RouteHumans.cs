@@ -268,8 +268,8 @@ namespace Pathfinding
                                 PathNode.Mask mask)
         {
             var result = new List<NodeInfo>();
-            var fromZone = GetZoneOfPosition(fromPosition.v2fromv3());
-            var toZone = GetZoneOfPosition(toPosition.v2fromv3());
+            var fromZone = GetZoneOfPosition(fromPosition.v2Fromv3());
+            var toZone = GetZoneOfPosition(toPosition.v2Fromv3());
 
             if (fromZone == null || toZone == null)
             {
@@ -323,7 +323,7 @@ namespace Pathfinding
                     continue;
                 }
 
-                var zone = GetZoneOfPosition(nodeInfoA.position.v2fromv3());
+                var zone = GetZoneOfPosition(((Vector3)nodeInfoA.position).v2Fromv3());
                 var zonePath = GetPathForZone(seeker, zone, nodeInfoA.position, nodeInfoB.position, mask);
                 if (zonePath != null)
                 {
@@ -380,8 +380,8 @@ namespace Pathfinding
         List<NodeInfo> GetZonesPath(Seeker seeker, Vector3 fromPosition, Vector3 toPosition, PathNode.Mask mask, out float score)
         {
             var result = new List<NodeInfo>();
-            var fromZone = GetZoneOfPosition(fromPosition.v2fromv3());
-            var toZone = GetZoneOfPosition(toPosition.v2fromv3());
+            var fromZone = GetZoneOfPosition(fromPosition.v2Fromv3());
+            var toZone = GetZoneOfPosition(toPosition.v2Fromv3());
             score = float.MaxValue;
 
             if (fromZone == null || toZone == null)
@@ -426,8 +426,8 @@ namespace Pathfinding
                                            PathNode.Mask mask)
         {
             var triangles = m_trianglesByZone[zone];
-            var fromTriangle = GetTriangle(triangles, ((Vector3)fromPosition).v2fromv3());
-            var toTriangle = GetTriangle(triangles, ((Vector3)toPosition).v2fromv3());
+            var fromTriangle = GetTriangle(triangles, ((Vector3)fromPosition).v2Fromv3());
+            var toTriangle = GetTriangle(triangles, ((Vector3)toPosition).v2Fromv3());
             if (fromTriangle != null && toTriangle != null)
             {
                 // Triangles are convex, so two points in the same triangle are joined by a
@@ -552,7 +552,7 @@ namespace Pathfinding
         public Vector3 FindNearestPositionWithinZones(Vector3 initial)
         {
             var variants = new List<Vector2>();
-            return NearestFromList(variants, initial).v3fromv2(initial.y);
+            return NearestFromList(variants, initial).v3Fromv2(initial.y);
         }
 
 
@@ -703,14 +703,14 @@ namespace Pathfinding
         /// </summary>
         public bool CheckInPointAvailable(Vector3 position)
         {
-            var zone = GetZoneOfPosition(position.v2fromv3());
+            var zone = GetZoneOfPosition(position.v2Fromv3());
             if (zone == null)
             {
                 return false;
             }
             foreach (var hole in zone.holes.Values)
             {
-                if (hole.ContainsPoint(position.v2fromv3()))
+                if (hole.ContainsPoint(position.v2Fromv3()))
                 {
                     return false;
                 }
@@ -732,7 +732,7 @@ namespace Pathfinding
                 {
                     var d = float.MaxValue;
                     var variant = triangles[0];
-                    var t = target.v2fromv3();
+                    var t = target.v2Fromv3();
                     for (var i = 1; i < triangles.Count; i++)
                     {
                         var triangle = triangles[i];
@@ -747,7 +747,7 @@ namespace Pathfinding
                             break;
                         }
                     }
-                    return variant.GetRandomPoint().v3fromv2(0f);
+                    return variant.GetRandomPoint().v3Fromv2(0f);
                 }
             }
             return null;
@@ -757,13 +757,13 @@ namespace Pathfinding
         {
             // A point outside every room, such as one on a sub route, falls back to the room of
             // its connector.
-            var zone = GetZoneOfPosition(fromPoint.v2fromv3());
+            var zone = GetZoneOfPosition(fromPoint.v2Fromv3());
             if (zone == null)
             {
                 var connector = GetSubRouteConnector(fromPoint, mask);
                 if (connector != null)
                 {
-                    zone = GetZoneOfPosition(connector.connectionPosition.v2fromv3());
+                    zone = GetZoneOfPosition(connector.connectionPosition.v2Fromv3());
                 }
             }
 
@@ -774,7 +774,7 @@ namespace Pathfinding
                 {
                     // Triangles are chosen uniformly by index, regardless of their size.
                     // Random.Range with ints excludes the upper bound.
-                    return triangles[Random.Range(0, triangles.Count)].GetRandomPoint().v3fromv2(0f);
+                    return triangles[Random.Range(0, triangles.Count)].GetRandomPoint().v3Fromv2(0f);
                 }
             }
             return null;
@@ -818,7 +818,7 @@ namespace Pathfinding
             foreach (var gateway in m_gateways)
             {
                 gateway.SetupConnections();
-                gateway.AddToZones(position => GetZoneOfPosition(position.v2fromv3()),
+                gateway.AddToZones(position => GetZoneOfPosition(position.v2Fromv3()),
                                    AddConnectorNodeToZone);
             }
         }

@@ -1,5 +1,4 @@
 using Geometry;
-using Structs;
 using System.Collections.Generic;
 using UnityEngine;
 

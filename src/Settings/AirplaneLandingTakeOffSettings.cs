@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DrateLix;
 using DrateLix.Utilities;
 using UnityEngine;
-using Utilities;
 
 namespace Settings
 {

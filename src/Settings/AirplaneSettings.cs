@@ -4,7 +4,6 @@ using DrateLix;
 using UnityEngine;
 using Settings.Validation.Attributes;
 using UnityEngine.Assertions;
-using Utilities;
 using Random = System.Random;
 
 namespace Settings

@@ -4,7 +4,6 @@ using DrateLix;
 using DrateLix.Utilities;
 using UnityEngine;
 using Settings.Validation.Attributes;
-using Utilities;
 using Random = System.Random;
 
 using System.Linq;

@@ -30,7 +30,7 @@ namespace Settings
 
 		[LocalizationManager.LocalizedString]
 		public string longDescription { get; private set; }
-		[Validation.Attributes.Resource(null)]
+		[Validation.Attributes.Resource]
 		public string prefab { get; private set; }
 
 		public string keyName { get { return "BuildingName"; } }

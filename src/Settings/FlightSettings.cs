@@ -102,7 +102,7 @@ namespace Settings
 
 		public float assesmentWeight { get; protected set; }
 
-		public Range flightLoad { get; protected set; }
+		public DrateLix.Structures.Range flightLoad { get; protected set; }
 
 		public int turnAroundTime { get; protected set; }
 		public float delayPenalty { get; protected set; }

@@ -1,4 +1,4 @@
-using DrateLix.Settings;
+using Settings;
 using DrateLix.Structures;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,34 +12,34 @@ namespace Settings
     public class FlightTemplate : ISettings
     {
         #region Serializable fields        
-        [DrateLix.Settings.Parse]
+        [Parse]
         public string id;
-        [DrateLix.Settings.Parse, Settings.Validation.Attributes.Reference(typeof(AirplaneSettings)) ]
+        [Parse, Settings.Validation.Attributes.Reference(typeof(AirplaneSettings)) ]
         public string airplaneModel;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public string flightType;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int ROF;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int tierLevelMin;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int tierLevelMax;
         /// <summary>
         /// No Parse attribute here. LoadFromJson builds this range from the LoadMin and LoadMax
         /// keys.
         /// </summary>
         public Range flightLoad; 
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<CombinedServiceType> requiredServices; 
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<CombinedServiceType> optionalServices;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int[] turnAroundTimes;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public string paxTimingSettings;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int[] basePenalties;
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int baseReward;
         /// <summary>
         /// These two bounds carry no Parse attribute. approximateIncome below averages them.
@@ -49,19 +49,19 @@ namespace Settings
         #endregion
 
         #region Serializable properties
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int  airplaneDoorsRequiredCount { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int  airplaneHatchesRequiredCount { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public int  airplaneCateringDoorsRequiredCount { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<string> cargoPrefabs { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<string> mailPrefabs { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<string> tags { get; private set; }
-        [DrateLix.Settings.Parse]
+        [Parse]
         public List<int> eras { get; private set; }
         #endregion
 

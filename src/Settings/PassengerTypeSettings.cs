@@ -50,8 +50,8 @@ namespace Settings
 			demands = new Dictionary<PassengerNeed.Type, PassengerNeedSettings>();
 			foreach (PassengerNeed.Type type in System.Enum.GetValues(typeof(PassengerNeed.Type)))
 			{
-				// none gets no entry in demands.
-				if (type == PassengerNeed.Type.none)
+				// unknown gets no entry in demands.
+				if (type == PassengerNeed.Type.unknown)
 					continue;
 
 				// A failed conversion is logged and that need is left out of demands, so lookups

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using DrateLix.Settings;
+using Settings;
 using System.Linq;
 
 namespace Settings

@@ -12,7 +12,7 @@ namespace Settings
 	public class ServiceDemand
     {
         public CombinedServiceType type { get; private set; }
-        public Range demand;
+        public DrateLix.Structures.Range demand;
 		public float loadRate { get; private set; }
 
 		public int level { get; private set; }
@@ -50,7 +50,7 @@ namespace Settings
 
 			float min = SettingsHelper.GetInt(dict, GetKey(type, "DemandMin"), 0);
 			float max = SettingsHelper.GetInt(dict, GetKey(type, "DemandMax"), 0);
-			result.demand = new Range(min, max);
+			result.demand = new DrateLix.Structures.Range(min, max);
 
 			return result;
 		}

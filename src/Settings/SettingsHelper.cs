@@ -103,7 +103,7 @@ namespace Settings
         /// A present key whose value is not a string gives null, not defaultValue, because of the
         /// as cast.
         /// </summary>
-        public static string GetString(Dictionary<string, object> dict, string key, string defaultValue)
+        public static string GetString(this Dictionary<string, object> dict, string key, string defaultValue)
         {
             var value = defaultValue;
             if (dict.TryGetValue(key, out object v))
@@ -133,7 +133,7 @@ namespace Settings
         /// Convert.ToInt32 rounds a double to the nearest even number: 2.5 gives 2 and 3.5 gives 4.
         /// Values outside the int range throw OverflowException.
         /// </summary>
-        public static int GetInt(Dictionary<string, object> dict, string key, int defaultValue)
+        public static int GetInt(this Dictionary<string, object> dict, string key, int defaultValue)
         {
             var value = defaultValue;
             if (dict.TryGetValue(key, out object v))

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Hints;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
-using DrateLix.UI;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -221,7 +219,7 @@ namespace SuppliesManagement
 			resourceContract.amount = Mathf.Lerp(resourceContract.settings.amountMin, resourceContract.settings.amountMax, m_currentSliderValue);
 			float price =  resourceContractData.GetPrice(resourceContract);
 			m_amount.text = ((int)resourceContract.amount).ToString() + m_globalSettingsManager.GetMeasurementUnitForJobType(m_jobType);
-			m_cost.text = StringFormatHelper.ConvertToMoneyFormat(price, out var color, keepColor: false);
+			m_cost.text = StringFormatHelper.ConvertToMoneyFormat(price, out var color);
 			m_cost.color = color;
 			m_workflowCost.text = resourceContract.settings.workflowCost.ToString();
 			m_cancellationFee.text = "$" + resourceContract.settings.cancellationFee.ToString();

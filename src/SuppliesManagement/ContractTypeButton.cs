@@ -1,5 +1,3 @@
-using Hints;
-using Problems.Audio;
 using TMPro;
 using UI;
 using UnityEngine;

@@ -1,11 +1,8 @@
 using AK.Wwise;
 using DrateLix;
 using DrateLix.Commands;
-using DrateLix.Localization;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
-using Briretec;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -100,7 +97,7 @@ namespace SuppliesManagement
             // shows; at 23 h it clears and the tooltip is hidden.
             bool showWarning = differenceToDelivery.TotalHours > 24;
             m_warningIcon.gameObject.SetActive(showWarning);
-            m_tooltip.title = showWarning ? "DELIVERY_WILL_BE_EXECUTED_ON_THE_NEXT_DAY_TOOLTIP".GetLocalized() : string.Empty;
+            m_tooltip.title = showWarning ? LocalizationManager.GetLocalized("DELIVERY_WILL_BE_EXECUTED_ON_THE_NEXT_DAY_TOOLTIP") : string.Empty;
             if (!showWarning)
             {
                 DependencyResolver.Get<UIController>().HideToolTip();

@@ -1,4 +1,3 @@
-using Hints;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
@@ -137,7 +136,7 @@ namespace SuppliesManagement
 		/// </summary>
 		private void ChangeStateOfObject(ObjectEditor editor, bool stop)
 		{
-			ICommand command = new ChangeBuildingStateCommand(editor.entity.entityId, stop ? ChangeBuildingStateCommand.State.stopped : ChangeBuildingStateCommand.State.running);
+			ICommand command = new ChangeBuildingStateCommand(editor.entity.entityId, stop ? ChangeBuildingStateCommand.State.Stop : ChangeBuildingStateCommand.State.Start);
 			CommandManager commandManager = DependencyResolver.Get<CommandManager>(true);
 			CommandBlocker dependencyResolverCommandBlockerCommandBlockerKey;
 			if (!commandManager.CheckCommand(command, out dependencyResolverCommandBlockerCommandBlockerKey))

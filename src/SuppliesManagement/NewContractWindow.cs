@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DrateLix.Attributes;
 using DrateLix.Utilities;
-using UI.Voice;
 using UnityEngine;
 using UnityEngine.UI;
 

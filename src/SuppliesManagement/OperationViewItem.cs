@@ -1,6 +1,5 @@
 using System;
 using DrateLix;
-using DrateLix.Advertisements;
 using DrateLix.Utilities;
 using TMPro;
 using UnityEngine;
@@ -241,7 +240,7 @@ namespace SuppliesManagement
         /// </summary>
         private void ChangeStateOfObject(ObjectEditor editor, bool stop)
         {
-            DrateLix.Commands.ICommand command = new DrateLix.Commands.ChangeBuildingStateCommand(editor.entity.entityId, stop ? DrateLix.Commands.ChangeBuildingStateCommand.State.Stopping : DrateLix.Commands.ChangeBuildingStateCommand.State.Opened);
+            DrateLix.Commands.ICommand command = new DrateLix.Commands.ChangeBuildingStateCommand(editor.entity.entityId, stop ? DrateLix.Commands.ChangeBuildingStateCommand.State.Stop : DrateLix.Commands.ChangeBuildingStateCommand.State.Start);
             DrateLix.Commands.CommandManager commandManager = DependencyResolver.Get<DrateLix.Commands.CommandManager>();
             if(commandManager.CheckCommand(command, out var blocker))
             {

@@ -63,7 +63,7 @@ namespace SuppliesManagement
 			// negative span are rejected.
 			if (this.m_newDeliveryTime < TimeSpan.Zero || this.m_newDeliveryTime >= TimeSpan.FromDays(1.0))
 			{
-				reason = new CommandBlocker(CommandBlocker.Type.WrongArgument, string.Format("wrong argument {0} should be in range [0, 24) ", this.m_newDeliveryTime));
+				reason = new CommandBlocker(CommandBlocker.Reason.WrongState, string.Format("wrong argument {0} should be in range [0, 24) ", this.m_newDeliveryTime));
 				return false;
 			}
 			reason = CommandBlocker.NoBlockers;
@@ -107,12 +107,12 @@ namespace SuppliesManagement
 			// even when no facility exists.
 			if (this.m_deliveryTime < TimeSpan.Zero || this.m_deliveryTime >= TimeSpan.FromDays(1.0))
 			{
-				reason = new CommandBlocker(CommandBlocker.Type.WrongArgument, string.Format("wrong argument {0} should be in range [0, 24) ", this.m_deliveryTime));
+				reason = new CommandBlocker(CommandBlocker.Reason.WrongState, string.Format("wrong argument {0} should be in range [0, 24) ", this.m_deliveryTime));
 				return false;
 			}
 			if (!DependencyResolver.Get<ExternalRoadsLoader>(true).IsSupplyAvailableForJobType(this.m_jobType))
 			{
-				reason = new CommandBlocker(CommandBlocker.Type.WrongArgument, "couldn't find a facility");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "couldn't find a facility");
 				return false;
 			}
 			reason = CommandBlocker.NoBlockers;

@@ -13,7 +13,7 @@ using DrateLix.Roads;
 using DrateLix.Time;
 using DrateLix.Utilities;
 using TrafficSystem;
-using TrafficSystem.Trip;
+using static TrafficSystem.Trip;
 using UnityEngine;
 
 namespace SuppliesManagement
@@ -102,7 +102,7 @@ namespace SuppliesManagement
             /// <summary>
             /// Resolved lazily on first use, because jobType is only set by Setup.
             /// </summary>
-            private ResourceStorageManager.Data storageData => m_storageData ?? (m_storageData = DependencyResolver.Get<ResourceStorageManager>(forceInit: true).GetStorageData(jobType));
+            private ResourceStorageManager.Data storageData => m_storageData ?? (m_storageData = DependencyResolver.Get<ResourceStorageManager>(instantiate: true).GetStorageData(jobType));
 
             public ExternalSupplyStaffManager supplyStaffManager => m_supplyStaffManager;
 
@@ -148,8 +148,8 @@ namespace SuppliesManagement
                 this.jobType = jobType;
                 m_supplyStaffManager = supplyStaffManager;
                 m_groupedContracts = new Dictionary<string, Dictionary<ContractType, List<ResourceContract>>>();
-                m_priceList = DependencyResolver.Get<PriceList>(forceInit: true);
-                m_financeManager = DependencyResolver.Get<FinanceManager>(forceInit: true);
+                m_priceList = DependencyResolver.Get<PriceList>(instantiate: true);
+                m_financeManager = DependencyResolver.Get<FinanceManager>(instantiate: true);
                 m_contractSettings = SettingsProvider.Get<Dictionary<string, ResourceContractSettings>>(SettingsProvider.ResourceContractsSettings);
                 m_nextDeliveryForContract = new Dictionary<ResourceContract, ActiveDeliveryInfo>();
                 ResourceType resourceType = GetResourceType(jobType);
@@ -495,7 +495,7 @@ namespace SuppliesManagement
             private void SpawnSupplyVehicle(ResourceStorageManager.DeliveryPart deliveryPart)
             {
                 string supplierName = m_contractSettings[deliveryPart.settingsId].supplierName;
-                Settings.StaffSettings supplyVehicleSettings = DependencyResolver.Get<ExternalRoadsLoader>(forceInit: true).GetSupplyVehicleSettings(supplierName);
+                Settings.StaffSettings supplyVehicleSettings = DependencyResolver.Get<ExternalRoadsLoader>(instantiate: true).GetSupplyVehicleSettings(supplierName);
                 AirfieldStrategyStaff airfieldStrategyStaff = supplyStaffManager.SpawnVehicle(supplyVehicleSettings, supplierName) as AirfieldStrategyStaff;
                 // The amount is truncated to int for the job, so 12.7 becomes 12.
                 JobDescription jobDescription = new JobDescription(deliveryPart.jobType, (int)deliveryPart.amount, 1);
@@ -775,7 +775,7 @@ namespace SuppliesManagement
             }
 
             ResourceContract result = null;
-            LockManager lockManager = DependencyResolver.Get<LockManager>(forceInit: true);
+            LockManager lockManager = DependencyResolver.Get<LockManager>(instantiate: true);
             foreach (ResourceContract contract in contracts)
             {
                 if (!lockManager.IsItemAvailable("SupplyContract", contract.settingsId))
@@ -818,7 +818,7 @@ namespace SuppliesManagement
         public void NewGameLoaded(GameSetup gameSetup)
         {
             supplyStaffManager.NewGameLoaded(gameSetup);
-            DependencyResolver.Get<FacilitiesManager>(forceInit: true).facilityStateChangedEvent += FacilityStateChangedEvent;
+            DependencyResolver.Get<FacilitiesManager>(instantiate: true).facilityStateChangedEvent += FacilityStateChangedEvent;
         }
 
         /// <summary>
@@ -843,7 +843,7 @@ namespace SuppliesManagement
 
             datas.Clear();
             supplyStaffManager.PrepareToLoadGame();
-            DependencyResolver.Get<FacilitiesManager>(forceInit: true).facilityStateChangedEvent -= FacilityStateChangedEvent;
+            DependencyResolver.Get<FacilitiesManager>(instantiate: true).facilityStateChangedEvent -= FacilityStateChangedEvent;
         }
 
         /// <summary>
@@ -885,7 +885,7 @@ namespace SuppliesManagement
                 supplyStaffManager.Loaded(saveData);
             }
 
-            DependencyResolver.Get<FacilitiesManager>(forceInit: true).facilityStateChangedEvent += FacilityStateChangedEvent;
+            DependencyResolver.Get<FacilitiesManager>(instantiate: true).facilityStateChangedEvent += FacilityStateChangedEvent;
         }
 
         /// <summary>
@@ -901,7 +901,7 @@ namespace SuppliesManagement
                 return;
             }
 
-            if (m_facilityStateChange.facility.entityId == obj.entityId && m_facilityStateChange.newState == FacilitiesManager.FacilityState.Removed && newState == FacilitiesManager.FacilityState.Built)
+            if (m_facilityStateChange.facility.entityId == obj.entityId && m_facilityStateChange.newState == FacilitiesManager.FacilityState.Removed && newState == FacilitiesManager.FacilityState.Added)
             {
                 m_facilityStateChange = new FacilitiesManager.FacilityStateChange(obj, FacilitiesManager.FacilityState.Moved);
                 return;
@@ -924,7 +924,7 @@ namespace SuppliesManagement
             if (!Global.isClearing && !Global.isLoading)
             {
                 Debug.Log($"HandleFacilityStateChange facilityId: {facilityStateChange.facility.entityId} state: {facilityStateChange.newState}");
-                DependencyResolver.Get<TrafficSystemManagerSystem>(forceInit: true).RegenerateRoute();
+                DependencyResolver.Get<TrafficSystemManagerSystem>(instantiate: true).RegenerateRoute();
                 ILoadFacility_New facility = facilityStateChange.facility;
                 foreach (KeyValuePair<JobType, Data> data in datas)
                 {
@@ -985,7 +985,7 @@ namespace SuppliesManagement
                     }
                     else
                     {
-                        TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(forceInit: true);
+                        TrafficSystemManagerSystem trafficSystemManagerSystem = DependencyResolver.Get<TrafficSystemManagerSystem>(instantiate: true);
                         trafficSystemManagerSystem.ClearHighlightedObjects();
                         ResourceStorageManager.DeliveryPart deliveryPart = activeDeliveries[deliveryIndex];
                         Color[] colors = new Color[4]
@@ -1060,13 +1060,13 @@ namespace SuppliesManagement
 
         public void OnSceneEnter()
         {
-            DependencyResolver.Get<NewRoadBuilderManager>(forceInit: true).RoadsUpdated += RoadsUpdated;
+            DependencyResolver.Get<NewRoadBuilderManager>(instantiate: true).RoadsUpdated += RoadsUpdated;
             ObserversManager<IUnityUpdate>.Add(this);
         }
 
         public void OnSceneExit()
         {
-            DependencyResolver.Get<NewRoadBuilderManager>(forceInit: true).RoadsUpdated -= RoadsUpdated;
+            DependencyResolver.Get<NewRoadBuilderManager>(instantiate: true).RoadsUpdated -= RoadsUpdated;
             ObserversManager<IUnityUpdate>.Remove(this);
             ObserversManager<ISceneChangedObserver>.Remove(this);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DrateLix;
 using DrateLix.Commands;
-using DrateLix.FastTravel;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Time;

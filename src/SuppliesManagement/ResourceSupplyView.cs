@@ -1,7 +1,6 @@
 using AwesomeCharts;
 using DrateLix;
 using DrateLix.Utilities;
-using Briretec;
 using TMPro;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using Problems.Audio;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using UnityEngine.UI;

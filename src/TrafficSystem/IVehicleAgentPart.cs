@@ -1,4 +1,3 @@
-using TrafficSystem.LineLinkup;
 using UnityEngine;
 
 namespace TrafficSystem

@@ -716,7 +716,7 @@ namespace TrafficSystem
         /// last, so it always appears as the second road. Validity is still worked out for every
         /// pair.
         /// </summary>
-        public void BuildLaneConnections(Road newRoad)
+        public void BuildLaneConnections(Road newRoad = null)
         {
             // A dead end has nothing to pair with, so it only gets U-turns.
             if (isDeadEnd)
@@ -1246,7 +1246,7 @@ namespace TrafficSystem
                     m_junctionPolygon = solution[0].ConvertPoints(ip => new Vector2(ip.X, ip.Y));
                     
                 }
-                m_junctionPolygon.DrawPoly(4,Color.cyan,5f);
+                m_junctionPolygon.DrawPoly(4,Color.cyan,5f,true);
             }
             // Re-clips every road to the new outline and refreshes links before listeners are told
             // of the change.

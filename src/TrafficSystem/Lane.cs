@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using DrawArrowNamespace;
 using Geometry;
 using DrateLix.Time;
 using DrateLix.Structures;
@@ -39,7 +38,7 @@ namespace TrafficSystem {
         this.id2_extra = id2_extra;
       }
       public LaneId(ulong id, ulong id2) : this(id, 0, id2, 0) { }
-      public LaneId(ulong[] ids)
+      public LaneId(params ulong[] ids)
       {
         // One value fills id, two fill id and id2, and three are rejected. Four or more fill all
         // fields in ToJson order, and values past the fourth are ignored. An empty array fails on
@@ -144,7 +143,7 @@ namespace TrafficSystem {
       public int laneLoad;
       public int laneUsage;
       public float laneOccupation;
-      public LaneData(LaneId laneId, bool green, bool isActive, int laneLoad, int laneUsage, float laneOccupation)
+      public LaneData(LaneId laneId, bool green, bool isActive, int laneLoad = 0, int laneUsage = 0, float laneOccupation = 0f)
       {
         this.laneId = laneId;
         this.green = green;
@@ -560,7 +559,7 @@ namespace TrafficSystem {
       DrawArrow.Solid(p0, p1 - p0, barColor, barColor, Mathf.Max(Mathf.Min(this.arrowHeadLength, this.destination), 1), 20);
     }
 
-    public void Reset(bool start, bool end)
+    public void Reset(bool start, bool end = false)
     {
       if (!start && !end)
       {
@@ -744,7 +743,7 @@ namespace TrafficSystem {
 
       // rotationOffset shifts the drawn position along the lane direction, and the shift is
       // reversed when the agent moves backwards.
-      float movingDirectionSign = vehicleAgent.movingDirection == TrafficAgent.MovingDirection.Forwards ? 1f : -1f;
+      float movingDirectionSign = vehicleAgent.movingDirection == VehicleAgent.MovingDirection.forward ? 1f : -1f;
       vehicleAgent.direction = atLane.GetLaneDirection(positionOnLane);
       vehicleAgent.worldPosition = atLane.GetWorldPosition(positionOnLane) + vehicleAgent.direction.normalized * (vehicleAgent.rotationOffset * movingDirectionSign);
     }

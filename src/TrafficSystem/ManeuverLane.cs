@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ExtensionMethods;
 using Geometry;
 using DrateLix.Structures;
-using DrateLix.SystemDesign;
 using DrateLix.Utilities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -498,7 +497,7 @@ namespace TrafficSystem
             this.UpdatePoints(p0,p1);
         }
 
-        public override void DrawDebugInfo(TrafficSystemManager.DebugDrawSettings drawSettings, float duration = 5f, float yOffset = 0f)
+        public override void DrawDebugInfo(TrafficSystemManager.DebugDrawSettings drawSettings = null, float duration = 5f, float yOffset = 0f)
         {
             if(drawSettings != null && !drawSettings.ShouldDrawLane(this))
                 return;
@@ -688,7 +687,7 @@ namespace TrafficSystem
                         v3 =>
                         {
                             return v3.ToV2();
-                        })).ToV3();
+                        }), false).ToV3();
             // The nearest point keeps the query's height, not the path's.
             pointOnLane.y = worldPoint.y;
 

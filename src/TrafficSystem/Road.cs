@@ -172,7 +172,7 @@ namespace TrafficSystem
             }
         }
 
-        public override void DrawDebugInfo(TrafficSystemManager.DebugDrawSettings drawSettings, float duration = 5, float yOffset = 0)
+        public override void DrawDebugInfo(TrafficSystemManager.DebugDrawSettings drawSettings = null, float duration = 5, float yOffset = 0)
         {
             var direction = this.direction;
             // A null drawSettings draws everything. The road arrow is raised 2 units above the

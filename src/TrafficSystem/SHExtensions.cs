@@ -30,7 +30,7 @@ namespace TrafficSystem
         /// objType must first be registered in DelegateStore&lt;T&gt;.Store under its FullName. An
         /// unregistered type leaves createObject null.
         /// </summary>
-        public static T CreateInstance<T>(Type objType) where T : class
+        public static T CreateInstance<T>(this Type objType) where T : class
         {
             Func<T> createObject;
             DelegateStore<T>.Store.TryGetValue(objType.FullName, out createObject);

@@ -23,6 +23,8 @@ namespace TrafficSystem
             return Color.cyan;
         }
 
+        public override PathNode.Mask mask => PathNode.Mask.Airliners | PathNode.Mask.RoadStaff | PathNode.Mask.AirfieldStaff;
+
         public override void Scan()
         {
             //Nothing to do here
@@ -41,7 +43,7 @@ namespace TrafficSystem
                 PathPoint currentPathPoint = pathPointConnections[i];
                 if (!pathPointNodeMap.TryGetValue(currentPathPoint, out TSRPathNode currentNode))
                 {
-                    currentNode = new TSRPathNode(currentPathPoint.parent.typeMask, currentPathPoint);
+                    currentNode = new TSRPathNode((PathNode.Mask)currentPathPoint.parent.typeMask, currentPathPoint);
                     pathPointNodeMap.Add(currentPathPoint, currentNode);
                     nodesToAdd.Add(currentNode);
                     // pathNode is written back so GetNearestNode can jump from a PathPoint to its
@@ -54,7 +56,7 @@ namespace TrafficSystem
                     PathPoint.Connection connection = currentPathPoint.connections[j];
                     if (!pathPointNodeMap.TryGetValue(connection.connectedPoint, out TSRPathNode connectedNode))
                     {
-                        connectedNode = new TSRPathNode(connection.connectedPoint.parent.typeMask, connection.connectedPoint);
+                        connectedNode = new TSRPathNode((PathNode.Mask)connection.connectedPoint.parent.typeMask, connection.connectedPoint);
                         pathPointNodeMap.Add(connection.connectedPoint, connectedNode);
                         nodesToAdd.Add(connectedNode);
                         connection.connectedPoint.pathNode = connectedNode;
@@ -386,7 +388,7 @@ namespace TrafficSystem
             public float YOffset = 0;
             public Color highlightColor;
 
-            public TrafficRoutePoint(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNode) : base(pointIndex, position, radius, pointObject, useDrawMeshNode)
+            public TrafficRoutePoint(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNode = false) : base(pointIndex, position, radius, pointObject, useDrawMeshNode)
             {
             }
 

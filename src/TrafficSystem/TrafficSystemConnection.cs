@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using DrateLix;
 using UnityEngine.Serialization;
 
 namespace TrafficSystem

@@ -1358,7 +1358,7 @@ public class TrafficSystemManager
         return roadsData;
     }
 
-    public string GetJson(bool includeIndependentLanes)
+    public string GetJson(bool includeIndependentLanes = false)
     {
         List<object> roadsData = CollectSaveData(includeIndependentLanes);
         var json = JsonConvert.SerializeObject(roadsData, GetSerializerSettings());
@@ -1366,7 +1366,7 @@ public class TrafficSystemManager
         return json;
     }
 
-    public byte[] GetBinary(bool includeIndependentLanes)
+    public byte[] GetBinary(bool includeIndependentLanes = false)
     {
         List<object> roadsData = CollectSaveData(includeIndependentLanes);
         BinaryFormatter formatter = new BinaryFormatter();

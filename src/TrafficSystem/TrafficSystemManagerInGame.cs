@@ -223,7 +223,7 @@ namespace TrafficSystem
                 return;
             }
 
-            Utils.DrawPoly(path.ConvertPoints<Pathfinding.NodeInfo, Vector2>((nodeInfo) => new Vector2(nodeInfo.position.x, nodeInfo.position.z)), 4f, Color.magenta);
+            Utils.DrawPoly(path.ConvertPoints<Pathfinding.NodeInfo, Vector2>((nodeInfo) => new Vector2(nodeInfo.position.x, nodeInfo.position.z)), 4f, Color.magenta, 0f, false);
 
             var targetsList = BuildTripRoute(path);
             var trafficAgent = fuelTruck.GetComponent<VehicleAgentProxy>().trafficAgent;

@@ -12,16 +12,12 @@ using Pathfinding;
 using Settings;
 using DrateLix;
 using DrateLix.Attributes;
-using DrateLix.DebugUtils;
 using DrateLix.Game.Staff;
-using DrateLix.General.Airfield;
 using DrateLix.Roads;
-using DrateLix.Settings;
 using DrateLix.Utilities;
 using TrafficSystem;
 using UnityEngine;
 using UnityEngine.Serialization;
-using Utilities;
 
 namespace TrafficSystem
 {
@@ -406,7 +402,7 @@ namespace TrafficSystem
                     {
                         // Closes the finished lane's range in vertex indices before moving on.
                         // UpdateTripMesh later colours the mesh by these ranges.
-                        laneMeshData.vertices = new IntRange(assignedCounter, vertexCounter);
+                        laneMeshData.vertices = new Geometry.Utils.Range<int>(assignedCounter, vertexCounter);
                         laneMeshDatas[laneMeshDataCounter] = laneMeshData;
                         
                         laneMeshData = laneMeshDatas[++laneMeshDataCounter];
@@ -467,7 +463,7 @@ namespace TrafficSystem
             if (isWithDebugInfo)
             {
                 Trip.Utils.LaneMeshData laneMeshData = laneMeshDatas[laneMeshDataCounter];
-                laneMeshData.vertices = new IntRange(assignedCounter, myVertices.Length - 1);
+                laneMeshData.vertices = new Geometry.Utils.Range<int>(assignedCounter, myVertices.Length - 1);
                 laneMeshDatas[laneMeshDataCounter] = laneMeshData;
             }
 
@@ -708,7 +704,7 @@ namespace TrafficSystem
         {
             var navigation = this.trafficRoute;
 
-            var pathInfo = PathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPoint, silent: true, mask: mask);
+            var pathInfo = PathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPoint, needFullPathToPoint: true, mask: mask);
 
             var seeker = Seeker.Create();
             var pathPoints = navigation.GetPath(pathInfo, seeker);
@@ -755,7 +751,7 @@ namespace TrafficSystem
 
         public static List<PathPoint.Connection> FindPath(Seeker seeker, Pathfinding.Route route, Vector3 startPoint, Vector3 endPoint, TSPathNode.Mask mask)
         {
-            var pathInfo = PathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPoint, silent: true, mask: mask);
+            var pathInfo = PathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPoint, needFullPathToPoint: true, mask: mask);
 
             return FindPath(seeker, route, pathInfo);
         }
@@ -988,7 +984,7 @@ namespace TrafficSystem
                 startLaneProgress = tripPath[0].connectionLane.GetDestinationForPoint(startPoint);
             }
 
-            return new Trip(tripPath, startLaneProgress: startLaneProgress);
+            return new Trip(tripPath, laneProgress: startLaneProgress);
         }
 
         public Vector3 GetWorldPointFromRoadPointDesc(RoadPointDesc roadPointDesc)
@@ -1084,7 +1080,7 @@ namespace TrafficSystem
         public void CreateTripToStartForAgent(VehicleAgent trafficAgent)
         {
 
-            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)trafficAgent.worldPosition, (DrateLix.Structures.SerializableVector3)trafficAgent.trip.startPoint, silent: false, mask: PathNode.Mask.RoadStaff, startLane: trafficAgent.trip.lastLane, endLane: trafficAgent.trip.firstLane);
+            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)trafficAgent.worldPosition, (DrateLix.Structures.SerializableVector3)trafficAgent.trip.startPoint, needFullPathToPoint: false, mask: PathNode.Mask.RoadStaff, startLane: trafficAgent.trip.lastLane, endLane: trafficAgent.trip.firstLane);
 
             MeshClipper.DrawCross(Geometry.Utils.v2Fromv3(trafficAgent.trip.startPoint), 2, 10, Color.cyan, 2);
 
@@ -1743,7 +1739,7 @@ namespace TrafficSystem
 
             var endLane = this.GetNearestLane(endPoint, out endPointToWrite, mask);
 
-            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPointToWrite, silent: false, mask: mask, startLane: startLane, endLane: endLane);
+            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPointToWrite, needFullPathToPoint: false, mask: mask, startLane: startLane, endLane: endLane);
             
             // A missing lane is only logged, and the trip is still attempted.
             if (startLane == null || endLane == null)
@@ -1765,7 +1761,7 @@ namespace TrafficSystem
             var startLane = this.GetNearestLane(startPoint, out startPoint, typeMask);
             var endLane = this.GetNearestLane(endPoint, out endPointTemp, typeMask);
 
-            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPointTemp, silent: false, mask: typeMask, startLane: startLane, endLane: endLane);
+            var pathInfo = TrafficRoute.TrafficPathInfo.Create((DrateLix.Structures.SerializableVector3)startPoint, (DrateLix.Structures.SerializableVector3)endPointTemp, needFullPathToPoint: false, mask: typeMask, startLane: startLane, endLane: endLane);
 
             if(startLane == null || endLane == null)
             {
@@ -1924,7 +1920,7 @@ namespace TrafficSystem
                 // target behind the start on the same lane goes through pathfinding.
                 if (endPoint >= startPoint)
                 {
-                    var trip = new Trip(new[] { trafficPathInfo.startLane }, startLaneProgress: startPoint, lastLaneDestination: endPoint)
+                    var trip = new Trip(new[] { trafficPathInfo.startLane }, laneProgress: startPoint, lastLaneDestination: endPoint)
                     {
                         startPoint = trafficPathInfo.fromPosition,
                         endPoint = trafficPathInfo.toPosition
@@ -2025,7 +2021,7 @@ namespace TrafficSystem
 
             instantObject.transform.position = vehicleAgent.worldPosition;
             // Agents moving backward face opposite to their travel direction.
-            instantObject.transform.rotation = Quaternion.LookRotation(vehicleAgent.movingDirection == TrafficAgent.Direction.Forward ? vehicleAgent.direction : -vehicleAgent.direction);
+            instantObject.transform.rotation = Quaternion.LookRotation(vehicleAgent.movingDirection == VehicleAgent.MovingDirection.forward ? vehicleAgent.direction : -vehicleAgent.direction);
 
             return instantObject;
         }
@@ -2172,7 +2168,7 @@ namespace TrafficSystem
 
             trafficSystem.GetTrafficAgentsParentByType<Road>((Road road) =>
                         {
-                            if ((road.typeMask & typeMask) != 0)
+                            if ((road.typeMask & (ulong)typeMask) != 0)
                             {
                                 if (road.NearestPointOnRoad(worldPoint, out pointOnRoad))
                                 {

@@ -578,7 +578,7 @@ namespace TrafficSystem
 		/// <param name="lambda">Function to find lane in route. Returns true if the given lane matches requirements or false otherwise.</param>
 		/// <param name="startFromCurrentLane">True to start search from current lane, false to start from first one</param>
 		/// <returns>First hit of given methods or null.</returns>
-		public Lane FindLaneInRoute(FindLaneDelegate lambda, bool startFromCurrentLane)
+		public Lane FindLaneInRoute(FindLaneDelegate lambda, bool startFromCurrentLane = false)
 		{
 			if (lambda == null)
 				return null;

@@ -245,7 +245,7 @@ namespace TrafficSystem
         public bool willEnterNextLaneTriggered => m_willEnterNextLaneTriggered;
         public bool requireTripPartCapture { get; set; }
 
-        public VehicleAgent(ulong supportedTypeMask, bool useComplexTripCapture) {
+        public VehicleAgent(ulong supportedTypeMask, bool useComplexTripCapture = false) {
             m_maxAllowedVelocity = m_maxVehicleVelocity;
             acceleration = 0;
             maxAcceleration = 2f / ValuesScaleSqr;
@@ -377,7 +377,7 @@ namespace TrafficSystem
         /// <summary>
         /// The event fires before the trip is assigned.
         /// </summary>
-        public void StartNewTrip(Trip trip, string[] infos) {
+        public void StartNewTrip(Trip trip, string[] infos = null) {
             newTripStarted?.Invoke(trip, infos);
             this.trip = trip;
             

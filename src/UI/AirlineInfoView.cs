@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using UnityEngine.Extensions;
 using DrateLix.Utilities;
 using DrateLix.Commands;
+using Settings;
 
 namespace UI
 {
@@ -312,9 +313,9 @@ namespace UI
 
             if (m_nextTierObject != null)
             {
-                // Both Exists and Unlocked must be set, the next tier must have flights, and Shown
+                // Both Exists and TasksCompleted must be set, the next tier must have flights, and Shown
                 // must be clear.
-                var showNextStats = airline.nextTierState.HasFlag(Airline.NextTierState.Exists | Airline.NextTierState.Unlocked)
+                var showNextStats = airline.nextTierState.HasFlag(Airline.NextTierState.Exists | Airline.NextTierState.TasksCompleted)
                     && airline.nextStats.tierFlights > 0
                     && !airline.nextTierState.HasFlag(Airline.NextTierState.Shown);
                 m_nextTierObject.SetActive(showNextStats);

@@ -4,7 +4,6 @@ using System.Linq;
 using Settings;
 using DrateLix.Commands;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using TMPro;
 using UnityEngine;
@@ -324,9 +323,9 @@ namespace UI
                             {
                                 int tierLvl = ContractsManager.GetEraAndTierLevel(contract.settings.tierNumber).Item2;
                                 // Upcoming contracts must match the airline's next tier exactly,
-                                // not any tier up to it. They are still in the unknown state, so
+                                // not any tier up to it. They are still in the tierBlocked state, so
                                 // they are not yet on offer.
-                                if (contract.settings.scheduleType == ScheduleType.Signable && contract.state == Contract.State.unknown &&
+                                if (contract.settings.scheduleType == ScheduleType.Signable && contract.state == Contract.State.tierBlocked &&
                                     airline.nextTierNumber == tierLvl && airline.name == contract.settings.companyName 
                                     && m_contractsManager.IsUnlockedIn(contract.settings, TimeManager.CurrentYear))
                                 {
@@ -565,7 +564,7 @@ namespace UI
             m_newAirlines.Clear();
             
             // An airline with a tier above 0 counts as signed. One still at tier 0 is offered as
-            // new only when its next tier has the Available flag, and any other airline is left
+            // new only when its next tier has the Exists flag, and any other airline is left
             // out of both lists.
             foreach(var city in m_airlinesManager.airlines.Values)
             {
@@ -573,7 +572,7 @@ namespace UI
                 {
                     m_airlines.Add(city);
                 }
-                else if (city.nextTierState.HasFlag(Airline.NextTierState.Available))
+                else if (city.nextTierState.HasFlag(Airline.NextTierState.Exists))
                 {
                     m_newAirlines.Add(city);
                 }

@@ -238,15 +238,15 @@ namespace UI
                         break;
                     case ContractServiceView.State.Required:
                         tooltip.AppendLine(LocalizationManager.GetLocalized("SERVICE_REQUIRED"));
-                        displayState = available ? ServiceListGrid.ServiceState.Accepted : ServiceListGrid.ServiceState.Rejected;
+                        displayState = available ? ServiceListGrid.ServiceState.Required : ServiceListGrid.ServiceState.RequiredAbsent;
                         break;
                     case ContractServiceView.State.Requested:
                         tooltip.AppendLine(LocalizationManager.GetLocalized("SERVICE_IS_OPTIONAL_AND_REQUESTED"));
-                        displayState = available ? ServiceListGrid.ServiceState.AcceptedRequested : ServiceListGrid.ServiceState.RejectedRequested;
+                        displayState = available ? ServiceListGrid.ServiceState.OptionalRequested : ServiceListGrid.ServiceState.OptionalAbsent;
                         break;
                     case ContractServiceView.State.Optional:
                         tooltip.AppendLine(LocalizationManager.GetLocalized("SERVICE_IS_OPTIONAL"));
-                        displayState = available ? ServiceListGrid.ServiceState.AcceptedNotRequested : ServiceListGrid.ServiceState.RejectedRequested;
+                        displayState = available ? ServiceListGrid.ServiceState.Optional : ServiceListGrid.ServiceState.OptionalAbsent;
                         break;
                 }
 

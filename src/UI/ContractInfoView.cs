@@ -167,10 +167,10 @@ namespace UI
                 switch (state)
                 {
                     case ContractServiceView.State.Required:
-                        displayState = available ? ServiceListGrid.ServiceState.Accepted : ServiceListGrid.ServiceState.Rejected;
+                        displayState = available ? ServiceListGrid.ServiceState.Required : ServiceListGrid.ServiceState.RequiredAbsent;
                         break;
                     case ContractServiceView.State.Optional:
-                        displayState = available ? ServiceListGrid.ServiceState.AcceptedNotRequested : ServiceListGrid.ServiceState.RejectedRequested;
+                        displayState = available ? ServiceListGrid.ServiceState.Optional : ServiceListGrid.ServiceState.OptionalAbsent;
                         break;
                 }
                 

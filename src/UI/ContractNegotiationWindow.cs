@@ -6,7 +6,6 @@ using UnityEngine.Extensions;
 using UnityEngine.UI;
 using DrateLix.Utilities;
 using DrateLix.Game;
-using DrateLix.UI;
 
 namespace UI
 {
@@ -303,8 +302,8 @@ namespace UI
             ShowFlightSequence(true, 0);
 
             
-            m_signButton  .gameObject.SetActive(contract.state != Contract.State.None);
-            m_cancelButton.gameObject.SetActive(contract.state != Contract.State.None);
+            m_signButton  .gameObject.SetActive(contract.state != Contract.State.tierBlocked);
+            m_cancelButton.gameObject.SetActive(contract.state != Contract.State.tierBlocked);
             m_renegotiate        = contract.isSignedOrScheduled;
             m_fee = contract.renegotiationFee;
            

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using DrateLix.UI;
 
 namespace UI
 {

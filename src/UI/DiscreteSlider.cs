@@ -43,7 +43,7 @@ namespace UI
         /// <summary>
         /// Steps run from 0 to count - 1.
         /// </summary>
-        public void Show(int count, int current, Func<int,string> dlg, Action<int> resDlg)
+        public void Show(int count, int current, Func<int,string> dlg, Action<int> resDlg = null)
         {
             Show(0, count - 1, count, current, dlg, resDlg);
         }

@@ -1,5 +1,5 @@
 using TrafficSystem;
-using TrafficSystem.TrafficRoute;
+using static TrafficSystem.TrafficRoute;
 using UnityEngine;
 
 namespace UI {

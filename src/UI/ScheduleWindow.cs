@@ -1,10 +1,8 @@
 namespace UI
 {
-	using Economy;
 	using DrateLix.Game;
 	using DrateLix.Game.Buildings;
 	using DrateLix.Commands;
-	using DrateLix.UI;
 	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Linq;
@@ -1155,7 +1153,7 @@ namespace UI
 			}
 
 			var ramp = m_ramps[m_visibleRampList[targetRampNumber]];
-			if (ramp.mode == AirlinerParking.Mode.DoesNotHandle)
+			if (ramp.mode == AirlinerParking.ScheduleMode.OnDemand)
 			{
 				return new ValueTuple<bool, string>(false,  LocalizationManager.GetLocalized("SCHEDULE_WINDOW_RAMP_IS_IN_ON_DEMAND_MODE_STRING"));
 			}
@@ -1584,7 +1582,7 @@ namespace UI
 			{
 				if (m_flightsInfos.TryGetValue(s.flightId, out var info) && info.rampListId < 0)
 				{
-					var element = (info.slot as Component).GetComponent<DraggableItem>();
+					var element = (info.slot as UnityEngine.Component).GetComponent<DraggableItem>();
 					info.draggable = element;
 					m_timeSlotsRack.RemoveElement(element);
 				}

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 
 using DG.Tweening;
 
-using RGB = UI.ColorUtilities.RGB;
 
 
 namespace UI

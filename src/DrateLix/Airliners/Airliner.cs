@@ -3,12 +3,10 @@ namespace DrateLix.Airliners
     using System.Collections.Generic;
     using Classes.Game.Actors;
     using Classes.Game.Actors.Airliners;
-    using Common.Level;
     using ExtensionMethods;
     using Game.Actions;
     using Game.Buildings;
     using Game.Staff;
-    using LoadActor;
     using Settings;
 
     using Structures;
@@ -18,7 +16,7 @@ namespace DrateLix.Airliners
     using TMPro;
 
     using TrafficSystem;
-    using TrafficSystem.TrafficRoute;
+    using static TrafficSystem.TrafficRoute;
 
     using UnityEngine;
     using UnityEngine.UI;
@@ -677,7 +675,7 @@ namespace DrateLix.Airliners
             return result;
         }
         #endregion
-        public void SetRegistrationNumber(string registrationNumber, bool inverseColor)
+        public void SetRegistrationNumber(string registrationNumber, bool inverseColor = false)
         {
             foreach (var textField in this.m_registrationNumbers)
             {

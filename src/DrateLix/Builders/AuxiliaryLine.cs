@@ -33,7 +33,7 @@ namespace DrateLix.Builders
         private OrientedPoint[] m_lineOrientedPoints = new OrientedPoint[2];
 
         public AuxiliaryLine(AuxiliaryLineContent content, TransformObject parent, ILineBuilder manager, TypeId typeId, Line line)
-            : base(content, parent)
+            : base(content, parent, Vector3.zero, Quaternion.identity)
         {
             this.manager = manager;
             this.typeId = typeId;
@@ -162,9 +162,9 @@ namespace DrateLix.Builders
 
             if (active)
             {
-                // In Closest mode the guide always starts at line.p0. In any other mode it starts
+                // In ToClosestSide mode the guide always starts at line.p0. In any other mode it starts
                 // at whichever end is nearer the snapped position.
-                var p0 = content.mode == AuxiliarySnappingMode.Closest
+                var p0 = content.mode == AuxiliarySnappingMode.ToClosestSide
                             ? line.p0
                                 : Vector3.Distance(line.p0, snappingInfo.position) < Vector3.Distance(line.p1, snappingInfo.position)
                                     ? line.p0
@@ -192,9 +192,9 @@ namespace DrateLix.Builders
                 {
                     var closestPoint = line.GetClosestPointToPoint(position, true);
                     var distance = Vector3.Distance(position, closestPoint);
-                    // Pivot guides snap within half the width; other types snap within the full
+                    // CursorIntersection guides snap within half the width; other types snap within the full
                     // width.
-                    var size = content.type == AuxiliarySnappingType.Pivot ? (content.width / 2F) : content.width;
+                    var size = content.type == AuxiliarySnappingType.CursorIntersection ? (content.width / 2F) : content.width;
                     if (distance < size)
                     {
                         // The drag direction runs from the target line's start toward the cursor.

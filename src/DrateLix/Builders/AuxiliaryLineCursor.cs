@@ -8,6 +8,6 @@ namespace DrateLix.Builders
     public class AuxiliaryLineCursor : VisualTransform<AuxiliaryLineCursorContent>
     {
         public AuxiliaryLineCursor(AuxiliaryLineCursorContent content, TransformObject parent)
-            : base(content, parent) { }
+            : base(content, parent, Vector3.zero, Quaternion.identity) { }
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Geometry;
 using Newtonsoft.Json;
-using DrateLix.SaveLoad;
 using UnityEngine;
 
 namespace DrateLix.Builders

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Classes.Game.rwy;
 using DrateLix.Structures;
 using UnityEngine;
 

@@ -1,13 +1,9 @@
 using Geometry;
-using Helpers;
 using Pathfinding;
-using DrateLix.Builders.LineScripts.RendererContent;
 using DrateLix.Structures;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UniRx;
-using UniRx.Triggers;
 using UnityEngine;
 
 namespace DrateLix.Builders {
@@ -460,9 +456,9 @@ namespace DrateLix.Builders {
                     if (Utils.CheckIntersections(line1.line, line2.line, out intersectionPoint)) {
                         var distance = Vector3.Distance(intersectionPoint, position);
                         var width = Math.Max(line1.content.width, line2.content.width);
-                        // The reach is the larger width, halved when both lines are OneEnd. With
-                        // widths 4 and 2 the reach is 2 if both are OneEnd, and 4 otherwise.
-                        var halfWidthOfOneEnd = (int)line1.content.type == (int)line2.content.type && (int)line1.content.type == (int)LineType.OneEnd ? width / 2f : width;
+                        // The reach is the larger width, halved when both lines are CursorIntersection. With
+                        // widths 4 and 2 the reach is 2 if both are CursorIntersection, and 4 otherwise.
+                        var halfWidthOfOneEnd = (int)line1.content.type == (int)line2.content.type && (int)line1.content.type == (int)AuxiliarySnappingType.CursorIntersection ? width / 2f : width;
                         if (distance <= halfWidthOfOneEnd) {
 
                             // A crossing within 0.1 of the current best distance competes on the

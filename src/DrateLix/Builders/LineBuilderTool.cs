@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using DrateLix.Attributes;
 using DrateLix.Commands;
-using DrateLix.Managers;
 using DrateLix.Utilities;
 
 namespace DrateLix.Builders

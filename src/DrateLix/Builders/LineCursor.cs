@@ -11,7 +11,7 @@ namespace DrateLix.Builders
     public LineCursorPart finishPart;
     public float size;
 
-    public LineCursor(LineCursorContent content, TransformObject parent, float size) : base(content, parent)
+    public LineCursor(LineCursorContent content, TransformObject parent, float size) : base(content, parent, Vector3.zero, Quaternion.identity)
     {
       this.size = size;
       startPart = content.cursorContent.Create(this, size);

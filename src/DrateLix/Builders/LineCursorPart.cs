@@ -10,7 +10,7 @@ namespace DrateLix.Builders
     /// <summary>
     /// The mesh is built once here, which is why size is read-only.
     /// </summary>
-    public LineCursorPart(LineCursorPartContent content, TransformObject parent, float size) : base(content, parent)
+    public LineCursorPart(LineCursorPartContent content, TransformObject parent, float size) : base(content, parent, Vector3.zero, Quaternion.identity)
     {
       this.size = size;
       GridMesh.CreateMesh(mesh, 1, 1, size / 2f, size);

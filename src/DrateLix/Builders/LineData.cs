@@ -1,7 +1,6 @@
 using Geometry;
-using DrateLix.ExtensionMethods;
+using ExtensionMethods;
 using DrateLix.Roads;
-using DrateLix.Serialization;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -182,7 +181,7 @@ namespace DrateLix.Builders
         /// The returned side line always has its p0 at the intersection end. The inverse flag swaps
         /// which side is picked.
         /// </summary>
-        public Line GetCompareLineRelatedToIntersection(int layerIndex, Vector3 position, bool inverse)
+        public Line GetCompareLineRelatedToIntersection(int layerIndex, Vector3 position, bool inverse = false)
         {
             var isNormalDirectionToIntersection = IsNormalDirectionToIntersection(position);
 
@@ -196,7 +195,7 @@ namespace DrateLix.Builders
                 return new Line(compareLine.p1, compareLine.p0);
         }
 
-        public Shape GetShape(int layerIndex, bool extendP0 = true, bool extendP1 = true, Matrix4x4? mtx = null)
+        public Shape GetShape(int layerIndex = 0, bool extendP0 = true, bool extendP1 = true, Matrix4x4? mtx = null)
         {
             Line GetCorrectLine(Line line)
             {

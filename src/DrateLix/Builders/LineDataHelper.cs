@@ -21,7 +21,7 @@ namespace DrateLix.Builders
     /// <summary>
     /// Adds distance in world units as t, e.g. length 20 and distance 2 add 0.1.
     /// </summary>
-    public static float GetCorrectT(Line line, float distance, float t)
+    public static float GetCorrectT(Line line, float distance, float t = 0f)
     {
       return 1f / line.length * distance + t;
     }

@@ -38,7 +38,7 @@ namespace DrateLix.Builders
       }
     }
 
-    public LineElement(LineElementContent content, TransformObject parent) : base(content, parent)
+    public LineElement(LineElementContent content, TransformObject parent) : base(content, parent, Vector3.zero, Quaternion.identity)
     {
     }
   }

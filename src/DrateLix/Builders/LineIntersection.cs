@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using DrateLix.Roads.Intersections;
 using UnityEngine.Serialization;
 using DrateLix.Roads.Snapping;
 

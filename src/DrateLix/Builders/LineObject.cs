@@ -363,15 +363,15 @@ namespace DrateLix.Builders
                     {
                         // A ray from the new line's start through the cursor, twice that line's
                         // length, long enough to cross this line if the directions meet.
-                        float angle = Geometry.MathHelper.GetAngle(roadData.targetLine.p0, position); ;
-                        Line checkingLine = new Line(roadData.targetLine.p0, Geometry.MathHelper.PointOnCircle(roadData.targetLine.length * 2, angle, roadData.targetLine.p0)); ;
+                        float angle = MathHelper.GetAngle(roadData.targetLine.p0, position); ;
+                        Line checkingLine = new Line(roadData.targetLine.p0, MathHelper.PointOnCircle(roadData.targetLine.length * 2, angle, roadData.targetLine.p0)); ;
 
                         // Angles are compared modulo 180 after rounding to two decimals, so
                         // opposite directions count as parallel (30.004 and 210 both give 30).
                         // Parallel lines never take the intersection branch.
                         if (Math.Abs(Math.Round(checkingLine.angle, 2) % 180 - Math.Round(this.data.targetLine.angle, 2) % 180) > 0.01f)
                         {
-                            Vector3 intersection;
+                            Vector3 intersection = default;
                             // Only an angle-snapped cursor moves to the true crossing point, which
                             // keeps the chosen direction. Otherwise the closest point is used.
                             bool hasIntersection = snappedToAngle && Utils.CheckIntersections(this.data.targetLine, checkingLine, out intersection);

@@ -51,7 +51,7 @@ namespace DrateLix.Builders
             m_builder = builder;
             // The preview starts as a zero-length line at the start position until an end is
             // moved.
-            m_lineObject = builder.Create(lineObjectTypeId, startPosition, startPosition, createEntity: false);
+            m_lineObject = builder.Create(lineObjectTypeId, startPosition, startPosition);
             m_lineObject.ApplyGlowTextures();
             m_lineObject.SetBlueMaterialColor();
             m_lineObject.UpdateDataAndMesh();
@@ -109,14 +109,14 @@ namespace DrateLix.Builders
         {
             // The end snaps relative to the start snapping. If it snapped neither to an object nor
             // to an angle, the caller's position replaces whatever SnapToNearest returned.
-            m_endSnapping = m_builder.SnapToNearest(m_lineObject.data, snappedPosition, null, m_startSnapping, snapSettingsIgnoreAngleSnapping: false);
+            m_endSnapping = m_builder.SnapToNearest(m_lineObject.data, snappedPosition, null, m_startSnapping);
             if (!(m_endSnapping.snappedToAngle || m_endSnapping.isSnapped)) m_endSnapping.position = snappedPosition;
             UpdateLine();
         }
 
         public void MoveStart(Vector3 snappedPosition, Vector3 unsnappedPosition)
         {
-            m_startSnapping = m_builder.SnapToNearest(m_lineObject.data, snappedPosition, null, null, snapSettingsIgnoreAngleSnapping: false);
+            m_startSnapping = m_builder.SnapToNearest(m_lineObject.data, snappedPosition, null, null);
             // The start has no reference snapping, and only object snapping decides whether its
             // result is kept.
             if (!m_startSnapping.isSnapped) m_startSnapping.position = snappedPosition;
@@ -159,7 +159,7 @@ namespace DrateLix.Builders
             m_builder.ResetIntersection(m_lineObject, m_lineObject.data, snappedObject);
         }
 
-        public void ResetIntersections(bool force)
+        public void ResetIntersections(bool force = false)
         {
             // A non-forced reset does nothing on a zero-length line, such as right after
             // MoveStart.
@@ -246,7 +246,7 @@ namespace DrateLix.Builders
                         // This applies only when the start sits on an intersection that has
                         // sub-intersections. The end must lie strictly outside the biggest
                         // advanced polygon, and a point on the edge counts as inside.
-                        if ((Utils.PolygonContainsPoint(intersection.GetBiggestAdvancedPolygon(), m_endSnapping.position.ToV2()) & PositionInPolygon.inPolygonOrOnEdge) == PositionInPolygon.outsidePolygon)
+                        if ((Utils.PolygonContainsPoint(intersection.GetBiggestAdvancedPolygon(), m_endSnapping.position.ToV2()) & PositionInPolygon.inPolygonOrOnEdge) == 0)
                         {
                             return ErrorResult.NoError;
                         }

@@ -1,7 +1,5 @@
-using DrateLix.ExtensionMethods;
-using DrateLix.MonoBehaviours;
+using ExtensionMethods;
 using DrateLix.Roads;
-using DrateLix.Utility;
 using UnityEngine;
 
 namespace DrateLix.Builders

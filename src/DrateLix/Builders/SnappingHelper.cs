@@ -67,9 +67,9 @@ namespace DrateLix.Builders
 
         public SnappingInfo SnapToNearest
         (
-            Data data,
-            Vector3 position,
-            Func<TypeId, List<SnappingInfo>, Vector3, SnappingInfo> resultHandler,
+            Data data = null,
+            Vector3 position = default,
+            Func<TypeId, List<SnappingInfo>, Vector3, SnappingInfo> resultHandler = null,
             List<ISnappedObject> ignoreObjects = null,
             SnappingInfo startSnappingInfo = null,
             bool secondIteration = false)
@@ -148,7 +148,7 @@ namespace DrateLix.Builders
         /// <summary>
         /// Returns null when the type has no group or no object snaps.
         /// </summary>
-        public SnappingInfo SnapToNearest(TypeId typeId, Data data, Vector3 position, Func<TypeId, List<SnappingInfo>, Vector3, SnappingInfo> resultHandler, List<ISnappedObject> ignoreObjects = null, bool snappedToAngle = false)
+        public SnappingInfo SnapToNearest(TypeId typeId, Data data, Vector3 position, Func<TypeId, List<SnappingInfo>, Vector3, SnappingInfo> resultHandler = null, List<ISnappedObject> ignoreObjects = null, bool snappedToAngle = false)
         {
             if (m_snappedObjects.TryGetValue(typeId, out var snappedObjects) == false)
                 return null;

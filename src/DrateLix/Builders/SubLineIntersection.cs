@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Entities;
+using static Entities;
 using ExtensionMethods;
 using Geometry;
 using UnityEngine;

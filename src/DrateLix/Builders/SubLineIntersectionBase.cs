@@ -1,6 +1,5 @@
-using DrateLix.ExtensionMethods;
+using ExtensionMethods;
 using DrateLix.Roads;
-using DrateLix.Utility;
 using System.Collections.Generic;
 using UnityEngine;
 

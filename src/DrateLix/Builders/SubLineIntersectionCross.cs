@@ -1,5 +1,4 @@
 using DrateLix.Roads;
-using DrateLix.Utility;
 using System.Collections.Generic;
 using UnityEngine;
 

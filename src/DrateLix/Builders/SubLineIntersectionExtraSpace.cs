@@ -3,10 +3,8 @@ using System.Linq;
 using UnityEngine;
 using Geometry;
 using DrateLix.Core;
-using DrateLix.ExtensionMethods;
+using ExtensionMethods;
 using DrateLix.Roads;
-using DrateLix.Utility;
-using DrateLix.MonoBehaviours;
 
 namespace DrateLix.Builders
 {

@@ -1,4 +1,3 @@
-using DrateLix.MonoBehaviours;
 using DrateLix.Roads;
 using UnityEngine;
 

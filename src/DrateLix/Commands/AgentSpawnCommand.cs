@@ -3,7 +3,6 @@ using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Pathfinding;
 using DrateLix.Airliners;
-using DrateLix.Common;
 using DrateLix.Game;
 using DrateLix.Structures;
 using DrateLix.Time;

@@ -8,7 +8,6 @@ using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Structures;
 using DrateLix.Utilities;
-using TMPro.Examples;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -75,7 +74,7 @@ namespace DrateLix.Commands
 			if (m_rampActorQuery.actor == null || m_airliner == null || m_contract == null)
 			{
 				// Message names the airliner first, then the contract, otherwise the ramp number.
-				reason = new CommandBlocker(CommandBlocker.ByCode.CodeError, $"{(m_airliner == null || m_contract == null ? (m_airliner == null ? "Airliner" : "Contract") + " not found": $"Ramp with number {m_rampActorQuery.rampNumber}")}");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, $"{(m_airliner == null || m_contract == null ? (m_airliner == null ? "Airliner" : "Contract") + " not found": $"Ramp with number {m_rampActorQuery.rampNumber}")}");
 				return false;
 			}
 			

@@ -3,8 +3,8 @@ using DrateLix.Time;
 using DrateLix.Airliners;
 using UnityEngine;
 using TrafficSystem;
+using static TrafficSystem.VehicleAgent;
 using DrateLix.Game.Buildings;
-using DrateLix.Tycoon;
 using DrateLix.Utilities;
 using Pathfinding;
 using Newtonsoft.Json;
@@ -52,7 +52,7 @@ namespace DrateLix.Commands
 
             if (!DependencyResolver.Get<AirplanesManager>().airplanesSettings.TryGetValue(m_airlinerTypeName, out var airplaneSettings))
             {
-                reason = new CommandBlocker(CommandBlocker.BlockingReason.CannotPerformCommand,
+                reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound,
                     $"No airplane settings found for '{m_airlinerTypeName}'");
                 return false;
             }
@@ -63,7 +63,7 @@ namespace DrateLix.Commands
 
             if (prefabname == null || settingsId == null)
             {
-                reason = new CommandBlocker(CommandBlocker.BlockingReason.CannotPerformCommand,
+                reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound,
                     $"No prefab or settingsId found for  - '{m_airlinerTypeName}'");
                 return false;
             }
@@ -71,7 +71,7 @@ namespace DrateLix.Commands
             // Road staff agents share this lookup but cannot be spawned as airliners.
             if (agentType == PathNode.Mask.RoadStaff)
             {
-                reason = new CommandBlocker(CommandBlocker.BlockingReason.CannotPerformCommand,
+                reason = new CommandBlocker(CommandBlocker.Reason.WrongState,
                     $"Specified airlinerTypeName - '{m_airlinerTypeName}' is not airliner agent");
                 return false;
             }
@@ -90,7 +90,7 @@ namespace DrateLix.Commands
             // matched it.
             if (m_rampActorQuery.actor == null || (!string.IsNullOrEmpty(m_flightName) && m_contract == null))
             {
-                reason = new CommandBlocker(CommandBlocker.BlockingReason.CannotPerformCommand,
+                reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound,
                 (m_contract == null ? "Contract not found" : $"Ramp with number {m_rampActorQuery.rampNumber}"));
                 return false;
             }
@@ -123,7 +123,7 @@ namespace DrateLix.Commands
             // travel, flipped when the agent moves backward.
             airliner.transform.position = trafficAgent.worldPosition;
             airliner.transform.rotation = Quaternion.LookRotation(
-                trafficAgent.movingDirection == MovingDirection.Forward ? trafficAgent.direction : -trafficAgent.direction);
+                trafficAgent.movingDirection == MovingDirection.forward ? trafficAgent.direction : -trafficAgent.direction);
 
             parking.SetAirliner(airliner);
         }

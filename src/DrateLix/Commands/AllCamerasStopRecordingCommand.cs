@@ -1,4 +1,3 @@
-using DrateLix.Utilities.Video;
 using DrateLix.Utilities;
 using UnityEngine;
 

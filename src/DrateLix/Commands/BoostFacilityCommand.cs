@@ -33,21 +33,21 @@ namespace DrateLix.Commands
 			var facility = GetFacility(commandBoard);
 			if (facility == null)
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.CodeError, "no facility has been found");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "no facility has been found");
 				return false;
 			}
 
 			// Without a current boost, both enabling and disabling are refused.
 			if (facility.currentBoost == null)
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.DoneErrorNotAvailable, "no boost is available at the moment");
+				reason = new CommandBlocker(CommandBlocker.Reason.Inactive, "no boost is available at the moment");
 				return false;
 			}
 
 			// Funds are checked only when enabling; disabling neither charges nor refunds.
 			if (m_enable && !finnManager.CanBuyItemWithCost(facility.currentBoost.priceActivate))
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.DoneErrorNotEnoughResources, "can't afford boost right now");
+				reason = new CommandBlocker(CommandBlocker.Reason.NotEnoughResources, "can't afford boost right now");
 				return false;
 			}
 			

@@ -1,6 +1,6 @@
 using DrateLix.Utilities;
 
-using CPManager = DrateLix.CheckPointsManager;
+using CPManager = CheckPointsManager;
 
 namespace DrateLix.Commands
 {

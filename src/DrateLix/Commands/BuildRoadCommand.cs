@@ -120,7 +120,7 @@ namespace DrateLix.Commands
             Vector3 start = GetFixedPosition(commandBoard, m_roadSnapInfoStart, m_start);
             Vector3 end = GetFixedPosition(commandBoard, m_roadSnapInfoEnd, m_end);
             // Funds are withdrawn before building, with no notification spawned.
-            m_financeManager.WithdrawFunds(CostOfRoad(m_typeId, Vector3.Distance(start, end)), FinanceManager.ExpenceCategory.Construction, SpawnNotificationHere: false);
+            m_financeManager.WithdrawFunds(CostOfRoad(m_typeId, Vector3.Distance(start, end)), FinanceManager.ExpenceCategory.Construction, silent: true);
             m_roadBuilderManager.Build(m_typeId, start, end);
             SoundManager.mainAudio.PlaySound("Play_Place_Road");
         }

@@ -1,4 +1,3 @@
-using DrateLix.Utilities.Video;
 using UnityEngine;
 
 namespace DrateLix.Commands

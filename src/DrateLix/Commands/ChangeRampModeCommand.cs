@@ -49,9 +49,9 @@ namespace DrateLix.Commands
             if (ramp == null)
                 return;
             ramp.mode = m_newMode;
-            // Flights are cancelled only when the ramp is closed, and only after the new mode is
+            // Flights are cancelled only when the ramp goes OnDemand, and only after the new mode is
             // set.
-            if (m_newMode == AirlinerParking.ScheduleMode.Closed)
+            if (m_newMode == AirlinerParking.ScheduleMode.OnDemand)
             {
                 DependencyResolver.Get<ContractsManager>().CancelFlightsForRamp(ramp);
             }

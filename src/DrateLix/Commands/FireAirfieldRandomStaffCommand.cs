@@ -1,12 +1,11 @@
 using DrateLix.Game.Staff;
-using DrateLix.Statistics;
 using DrateLix.Utilities;
 using UnityEngine;
 
 namespace DrateLix.Commands
 {
 	[System.Serializable]
-	public class FireAirfieldRandomStaffCommand : ICommand
+	public class FireAirfieldRandomStaffCommand : AgentStaffRemoveCommand
 	{
 		private string m_settingsId;
 

@@ -1,8 +1,6 @@
 using DrateLix.Game.Staff;
-using DrateLix.Statistics;
 using DrateLix.Utilities;
 using UnityEngine;
-using static DrateLix.Game.ObjectPanel;
 
 namespace DrateLix.Commands
 {

@@ -1,4 +1,3 @@
-using DrateLix.Statistics;
 using DrateLix.Utilities;
 using System;
 using UnityEngine.UI;
@@ -6,7 +5,7 @@ using UnityEngine.UI;
 namespace DrateLix.Commands
 {
 	[System.Serializable]
-	public class FireTerminalStaffCommand : ICommand
+	public class FireTerminalStaffCommand : AgentStaffRemoveCommand
 	{
 		private string m_settingsId;
 		private int m_fireAmount = 1;

@@ -1,14 +1,13 @@
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
 using DrateLix.Utilities;
-using DrateLix.Statistics;
-using DrateLix.Settings;
+using Settings;
 using UnityEngine;
 
 namespace DrateLix.Commands
 {
 	[System.Serializable]
-	public class HireAirfieldStaffCommand : ICommand
+	public class HireAirfieldStaffCommand : AgentStaffInstantiateCommand
 	{
 		private string m_settingId;
 		private ulong m_parkingId;

@@ -1,6 +1,5 @@
 using DrateLix.Game;
 using DrateLix.Game.Staff;
-using DrateLix.Statistics;
 using DrateLix.Utilities;
 using System;
 using System.Linq;
@@ -10,7 +9,7 @@ using UnityEngine;
 namespace DrateLix.Commands
 {
 	[System.Serializable]
-	public class HireTerminalStaffCommand : ICommand
+	public class HireTerminalStaffCommand : AgentStaffInstantiateCommand
 	{
 		private string m_settingsId;
 		private int m_hireAmount = 1;
@@ -106,7 +105,7 @@ namespace DrateLix.Commands
 					// The first hire of this type unlocks its lockers.
 					if (DependencyResolver.Get<StatisticsManager>().StaffCount(settings.name) == 1)
 					{
-						Game.LockManager lockManager = DependencyResolver.Get<Game.LockManager>();
+						LockManager lockManager = DependencyResolver.Get<LockManager>();
 						lockManager.ChangeLockersState(settings.lockers, true);
 					}
 				}

@@ -1,5 +1,4 @@
 using System;
-using DrateLix.GlobalResources;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;

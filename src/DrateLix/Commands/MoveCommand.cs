@@ -1,10 +1,9 @@
 using DrateLix.Game;
-using DrateLix.Statistics;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using System;
 using UnityEngine;
-using static DrateLix.Settings.BuildingsSettingsCommon;
+using static Settings.BuildingsSettingsCommon;
 
 namespace DrateLix.Commands
 {

@@ -3,7 +3,6 @@ using DrateLix.Game.Staff;
 using DrateLix.Utilities;
 using System;
 using UnityEngine;
-using static DrateLix.Game.ObjectPanel;
 
 namespace DrateLix.Commands
 {

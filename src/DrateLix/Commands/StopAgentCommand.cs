@@ -61,7 +61,7 @@ namespace DrateLix.Commands
 		{
 			// Resolving here caches the proxy that Execute uses, so Execute must follow a
 			// successful CanBeDone.
-			reason = ResolveAgent() ? CommandBlocker.NoBlockers : new CommandBlocker(CommandBlocker.ByCode.CodeError, "Agent can't be found");
+			reason = ResolveAgent() ? CommandBlocker.NoBlockers : new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "Agent can't be found");
 			return reason == CommandBlocker.NoBlockers;
 		}
 

@@ -28,7 +28,7 @@ namespace DrateLix.Commands
 
 		public bool CanBeDone(IBlackBoard commandBoard, out CommandBlocker reason)
 		{
-			reason = new CommandBlocker(CommandBlocker.ByCode.None, "Not implemented");
+			reason = new CommandBlocker(CommandBlocker.Reason.None, "Not implemented");
 			return false;
 		}
 

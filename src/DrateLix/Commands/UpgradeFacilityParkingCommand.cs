@@ -6,7 +6,7 @@ using DrateLix.Utilities;
 namespace DrateLix.Commands
 {
 	/// <summary>
-	/// Raises a virtual parking one level, paying the renewCost of the next level.
+	/// Raises a virtual parking one level, paying the price of the next level.
 	/// </summary>
 	[Serializable]
 	public class UpgradeFacilityParkingCommand : ICommand
@@ -28,7 +28,7 @@ namespace DrateLix.Commands
 			var parking = GetParking(commandBoard);
 			if (parking == null)
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.CodeError, "no parking has been found");
+				reason = new CommandBlocker(CommandBlocker.Reason.ObjectNotFound, "no parking has been found");
 				return false;
 			}
 
@@ -36,16 +36,16 @@ namespace DrateLix.Commands
 			// level above max.
 			if (parking.level >= parking.settings.maxLevel)
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.CodeError, "can't upgrade max level");
+				reason = new CommandBlocker(CommandBlocker.Reason.WrongState, "can't upgrade max level");
 				return false;
 			}
 
 			// Price is for the target level, level + 1.
-			var cost = parking.settings.GetData(parking.level + 1).renewCost;
+			var cost = parking.settings.GetData(parking.level + 1).price;
 			var finances = DependencyResolver.Get<FinanceManager>();
 			if (!finances.CanBuyItemWithCost(cost))
 			{
-				reason = new CommandBlocker(CommandBlocker.ByCode.CodeError, "Not enough money");
+				reason = new CommandBlocker(CommandBlocker.Reason.NotEnoughResources, "Not enough money");
 				return false;
 			}
 
@@ -57,7 +57,7 @@ namespace DrateLix.Commands
 		{
 			// Relies on CanBeDone having passed; no null or funds check is repeated here.
 			var parking = GetParking(commandBoard);
-			var cost = parking.settings.GetData(parking.level + 1).renewCost;
+			var cost = parking.settings.GetData(parking.level + 1).price;
 			var finnManager = DependencyResolver.Get<FinanceManager>();
 			finnManager.WithdrawFunds(cost, FinanceManager.ExpenceCategory.Buildings);
 			parking.Upgrade();

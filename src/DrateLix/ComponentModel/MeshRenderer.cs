@@ -76,7 +76,7 @@ namespace DrateLix.ComponentModel
         {
             if (m_meshFilter.mesh == null)
             {
-                Debug.LogWarning($"mesh for {gameObject.name} has not been assigned");
+                UnityEngine.Debug.LogWarning($"mesh for {gameObject.name} has not been assigned");
                 return;
             }
 
@@ -87,7 +87,7 @@ namespace DrateLix.ComponentModel
                 RendererItem rendererItem = items != null && items.Length > i ? items[i] : RendererItem.Empty;
                 if (rendererItem == null)
                 {
-                    Debug.LogWarning("you are trying to render sub mesh with no data");
+                    UnityEngine.Debug.LogWarning("you are trying to render sub mesh with no data");
                     continue;
                 }
 

@@ -1,4 +1,3 @@
-using DrateLix.Utilities.Extensions;
 
 
 namespace DrateLix.ComponentModel

@@ -139,7 +139,7 @@ namespace DrateLix.Console
             AddCommand(name, lambda, help, null);
         }
 
-        public void AddCommand<T, U>(string name, Executor2<T, U> lambda, string help, CompletionHandler[] completionHandlers)
+        public void AddCommand<T, U>(string name, Executor2<T, U> lambda, string help, params CompletionHandler[] completionHandlers)
         {
            IExecutorWrapper wrapper = new CommandExecutor2<T,U>(name, lambda, completionHandlers);
            AddCommandHelper(name, help);
@@ -152,7 +152,7 @@ namespace DrateLix.Console
             AddCommand(name, lambda, help, null);
         }
 
-        public void AddCommand<T, U, V>(string name, Executor3<T, U, V> lambda, string help, CompletionHandler[] completionHandlers)
+        public void AddCommand<T, U, V>(string name, Executor3<T, U, V> lambda, string help, params CompletionHandler[] completionHandlers)
         {
             IExecutorWrapper wrapper = new CommandExecutor3<T,U,V>(name, lambda, completionHandlers);
             AddCommandHelper(name, help);
@@ -164,7 +164,7 @@ namespace DrateLix.Console
             AddCommand(name, lambda, help, null);
         }
 
-        public void AddCommand<T, U, V,W>(string name, Executor4<T, U, V,W> lambda, string help, CompletionHandler[] completionHandlers)
+        public void AddCommand<T, U, V,W>(string name, Executor4<T, U, V,W> lambda, string help, params CompletionHandler[] completionHandlers)
         {
             IExecutorWrapper wrapper = new CommandExecutor4<T, U, V,W>(name, lambda, completionHandlers);
             AddCommandHelper(name, help);
@@ -195,7 +195,7 @@ namespace DrateLix.Console
             AddCommand(name, lambda, help, null);
         }
 
-        public void AddCommand<T, U>(string name, WaitingExecutor2<T, U> lambda, string help, CompletionHandler[] completionHandlers)
+        public void AddCommand<T, U>(string name, WaitingExecutor2<T, U> lambda, string help, params CompletionHandler[] completionHandlers)
         {
             IExecutorWrapper wrapper = new WaitingCommandExecutor2<T, U>(name, lambda, completionHandlers);
             AddCommandHelper(name, help);

@@ -136,7 +136,7 @@ namespace DrateLix.Core
             return min + (Next / RandomInternal.MAXF) * (max - min);
         }
 
-        public float FromRange(Range range)
+        public float FromRange(Structures.Range range)
         {
             return range.min + (Next / RandomInternal.MAXF) * (range.max - range.min);
         }

@@ -1,4 +1,3 @@
-using DrateLix.Serialization;
 using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Utilities;

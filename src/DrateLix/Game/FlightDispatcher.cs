@@ -6,16 +6,17 @@ using Newtonsoft.Json;
 using DrateLix.Airliners;
 using DrateLix.Commands;
 using DrateLix.Core;
+using ExtensionMethods;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Passengers;
-using DrateLix.Game.Settings;
+using Settings;
 using DrateLix.Game.Staff;
 using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Time;
 using DrateLix.Utilities;
+using DrateLix.Utilities.DataStructures;
 using UnityEngine;
-using PaxSettings = DrateLix.Game.Settings.PaxFlightSettings;
+using PaxSettings = Settings.PaxFlightSettings;
 using Random = DrateLix.Core.Random;
 
 namespace DrateLix.Game
@@ -2365,8 +2366,8 @@ namespace DrateLix.Game
 			JobDescription job = GetJobDescription(jobType, amount, flight.id);
 			string airplaneModel = timeSlot.inboundFlightData.flightSettings.airplaneModel;
 			AirplaneSettings.AirplaneType airplaneType = m_airplanesManager.airplanesSettings[airplaneModel].airplaneType;
-			WorkerFilteringOption filter = new WorkerFilteringOption(WorkerFilteringOption.Checks.Type
-			                                                         | WorkerFilteringOption.Checks.Movement)
+			WorkerFilteringOption filter = new WorkerFilteringOption(WorkerFilteringOption.Checks.airplaneTypeCheck
+			                                                         | WorkerFilteringOption.Checks.isFired)
 				                               { m_airplaneType = airplaneType };
 			ulong flightId = flight.id;
 			string flightName = flight.flightSettings.flightId;

@@ -5,7 +5,6 @@ using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Time;
 using DrateLix.Utilities;
-using DrateLix.Serialization;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -180,7 +179,7 @@ namespace DrateLix.Game
             // remove all dispatchers which are initiated but wasn't started yet
             for (int i = m_objects.Count - 1; i >= 0; i--)
             {
-                if (m_objects[i].entity.state == FlightDispatcher.FlightDispatcherEntity.State.NotInitiated)
+                if (m_objects[i].entity.state == FlightDispatcher.State.None)
                 {
                     RemoveAt(i);
                 }
@@ -200,7 +199,7 @@ namespace DrateLix.Game
         public override void NewGame(GameSetup gameSetup)
         {
             base.NewGame(gameSetup);
-            m_entity = new FlightDispatcherManagerEntity();
+            base.entity = new FlightDispatcherManagerEntity();
             ObserversManager<OperationalManager.IListener>.Add(this);
         }
 
@@ -347,13 +346,13 @@ namespace DrateLix.Game
         {
             foreach (var flightDispatcher in m_objects)
             {
-                // States are compared by enum order. Initiated and later are cancelled outright;
-                // earlier states go through CancelPreLanding when they are also before Landed.
-                if (flightDispatcher.entity.state >= FlightDispatcher.FlightDispatcherEntity.State.Initiated)
+                // States are compared by enum order. PassengersCall and later are cancelled outright;
+                // earlier states go through CancelPreLanding when they are also before AirlinerTaxing.
+                if (flightDispatcher.entity.state >= FlightDispatcher.State.PassengersCall)
                 {
                     flightDispatcher.CancelInternal();
                 }
-                else if (flightDispatcher.entity.state < FlightDispatcher.FlightDispatcherEntity.State.Landed)
+                else if (flightDispatcher.entity.state < FlightDispatcher.State.AirlinerTaxing)
                 {
                     bool wasRemoved;
                     flightDispatcher.CancelPreLanding(out wasRemoved);

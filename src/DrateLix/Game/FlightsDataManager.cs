@@ -1,4 +1,3 @@
-using DrateLix.Serialization;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -70,7 +69,7 @@ namespace DrateLix.Game
 
             // Only inbound data is indexed, so each flight id maps to one entry; a second inbound
             // for the same id throws.
-            if (flightData.entity.type == FlightData.FlightDataEntity.Type.Inbound)
+            if (flightData.entity.type == FlightData.Type.Inbound)
             {
                 flightsData.Add(flightData.flightSettings.flightId, flightData);
             }
@@ -85,7 +84,7 @@ namespace DrateLix.Game
         public override void NewGame(GameSetup gameSetup)
         {
             base.NewGame(gameSetup);
-            m_entity = new FlightsDataManagerEntity();
+            base.entity = new FlightsDataManagerEntity();
         }
 
         public override void LoadGame(SaveData saveData)
@@ -97,7 +96,7 @@ namespace DrateLix.Game
 
             foreach (var flightData in m_objects)
             {
-                if (flightData.entity.type == FlightData.FlightDataEntity.Type.Inbound)
+                if (flightData.entity.type == FlightData.Type.Inbound)
                 {
                     flightsData.Add(flightData.flightSettings.flightId, flightData);
                 }
@@ -108,7 +107,7 @@ namespace DrateLix.Game
         {
             FlightData item = m_objects[index];
             // Keeps flightsData in step with the list before the item is dropped.
-            if (item.entity.type == FlightData.FlightDataEntity.Type.Inbound)
+            if (item.entity.type == FlightData.Type.Inbound)
             {
                 flightsData.Remove(item.flightSettings.flightId);
             }

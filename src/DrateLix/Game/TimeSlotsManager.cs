@@ -68,7 +68,7 @@ namespace DrateLix.Game
 
         public override void NewGame(GameSetup gameSetup)
         {
-            m_entity = new TimeSlotsManagerEntity();
+            base.entity = new TimeSlotsManagerEntity();
         }
         
         public override void Loaded(SaveData saveData)

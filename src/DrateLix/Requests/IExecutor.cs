@@ -1,4 +1,4 @@
-using Actor;
+using static Actor;
 
 namespace DrateLix.Requests
 {

@@ -1,4 +1,5 @@
 using System;
+using DrateLix.Game.Staff;
 using DrateLix.Structures;
 
 namespace DrateLix.Requests

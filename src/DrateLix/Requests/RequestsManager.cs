@@ -81,7 +81,7 @@ namespace DrateLix.Requests
             base.NewGame(gameSetup);
             
             // A new game starts from a fresh manager entity.
-            m_entity = new RequestsManagerEntity();
+            base.entity = new RequestsManagerEntity();
         }
 
         protected override void SaveEntity(SaveData saveData)

@@ -1,11 +1,8 @@
-using Assets.Scripts.Utilities;
 using DrateLix.Builders;
-using DrateLix.ObjectMarking;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using TrafficSystem;
 using UnityEngine;
-using VehicleFramework.Templates;
 using XNode;
 
 namespace DrateLix.Roads

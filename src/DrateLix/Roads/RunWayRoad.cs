@@ -1,4 +1,3 @@
-using Assets.Scripts.Utils.Attributes;
 using DrateLix.Builders.Terminals;
 using TrafficSystem;
 using UnityEngine;

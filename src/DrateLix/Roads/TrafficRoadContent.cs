@@ -1,12 +1,8 @@
 using DrateLix.Builders;
-using DrateLix.Components;
 using UnityEngine;
 using DrateLix;
-using DrateLix.ConstructionSite;
 using UnityEngine.UIElements;
-using DrateLix.Localization;
 using Pathfinding;
-using DrateLix.MeshGeneration;
 
 namespace DrateLix.Roads
 {

@@ -1,11 +1,9 @@
 using System;
-using Assets.Scripts.Utils.Attributes;
 using Newtonsoft.Json;
 using DrateLix.Builders;
 using DrateLix.Builders.Terminals;
 using DrateLix.Roads.Snapping;
 using DrateLix.Structures;
-using Steamworks;
 using TrafficSystem;
 using UnityEngine;
 using XNode;

@@ -4,6 +4,7 @@ using System.Linq;
 using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Time;
+using DrateLix.Utilities;
 using UnityEngine;
 
 namespace DrateLix.Schedules
@@ -243,7 +244,7 @@ namespace DrateLix.Schedules
             {
                 Request request = data.objects[0];
 
-                if( request.status == Request.Status.Scheduled )
+                if( request.status == Request.Status.Initialized )
                 {
                     m_startItemEvent = new TimeEvent(request.scheduledInterval.start, request, (timeEvent) =>
                     {
@@ -261,12 +262,12 @@ namespace DrateLix.Schedules
         void TryExecute(Request request)
         {
             // The status may have changed since the timer was set.
-            if( request.status != Request.Status.Scheduled ) return;
+            if( request.status != Request.Status.Initialized ) return;
 
             request.AddExecutor(executor);
             // Still Scheduled after AddExecutor means the executor did not take the request, so it
             // moves to 3 game minutes past now with its length kept.
-            if( request.status == Request.Status.Scheduled )
+            if( request.status == Request.Status.Initialized )
             {
                 request.RemoveExecutor(executor);
                 // Removed before its interval changes so busyCapacity subtracts the old hours and
@@ -302,8 +303,8 @@ namespace DrateLix.Schedules
             Request.Status status = request.status;
             switch(status)
             {
-                case Request.Status.Completed:
-                case Request.Status.Canceled:
+                case Request.Status.Done:
+                case Request.Status.Cancelled:
                     request.RemoveExecutor(executor);
                     Remove(request);
                     break;

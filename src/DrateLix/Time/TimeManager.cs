@@ -13,21 +13,6 @@ using DrateLix.Time;
 namespace DrateLix.Time
 {
     /// <summary>
-    /// Order matters: GetDefaultSpeed walks these values in declaration order and gives each one
-    /// eight times the scale of the one before.
-    /// </summary>
-    public enum SpeedType
-    {
-        Pause,
-        Slow,
-        Medium,
-        Fast,
-        SpeedOfLight
-    }
-
-    public delegate void TimeEventCallback(TimeEvent timeEvent);
-
-    /// <summary>
     /// Every static member forwards to m_instance, the most recently constructed manager, so a
     /// TimeManager must be constructed before any static call.
     /// </summary>

@@ -35,17 +35,17 @@ namespace DrateLix.Utilities
             float xMove = end.x - start.x;
 
             // The dominant axis decides. Equal movement, including none, falls to the z branch,
-            // and zero z movement gives South.
+            // and zero z movement gives Down.
             if (Mathf.Abs(xMove) > Mathf.Abs(zMove))
             {
-                int intDirection = xMove > 0 ? (int) Direction.East : (int) Direction.West;
+                int intDirection = xMove > 0 ? (int) Direction.Right : (int) Direction.Left;
                 // length is the distance along the dominant axis only. For example, (0,0,0) to
-                // (3,0,-5) gives South with length 5.
+                // (3,0,-5) gives Down with length 5.
                 length = Mathf.Abs(xMove);
                 return (Direction) intDirection;
             }
 
-            int intResultDirection = zMove > 0 ? (int) Direction.North : (int) Direction.South;
+            int intResultDirection = zMove > 0 ? (int) Direction.Up : (int) Direction.Down;
             length = Mathf.Abs(zMove);
             return (Direction) intResultDirection;
         }

@@ -36,7 +36,7 @@ namespace DrateLix.Utilities
             return EnumFromString<T>(Convert.ToString(o));
         }
 
-        public static List<T> ParseEnumListFromString<T>(string rawString) where T : struct
+        public static List<T> ParseEnumListFromString<T>(this string rawString) where T : struct
         {
             List<T> parameters = new List<T>();
 
@@ -99,7 +99,7 @@ namespace DrateLix.Utilities
             return (f & val) != 0;
         }
         
-        public static bool IsSet<T>(T flags, T flag) where T : struct, Enum
+        public static bool IsSet<T>(this T flags, T flag) where T : struct, Enum
         {
             var f = ToUInt(flags);
             var val = ToUInt(flag);
@@ -173,7 +173,7 @@ namespace DrateLix.Utilities
             return (*valPointer);
         }
 
-        public static int ToInt<T>(T t) where T : struct, Enum
+        public static int ToInt<T>(this T t) where T : struct, Enum
         {
             return UnsafeUtility.EnumToInt(t);
         }

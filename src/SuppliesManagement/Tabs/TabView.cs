@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DrateLix.UI;
-using DrateLix.Unlock;
 using DrateLix.Utilities;
 using UnityEngine;
 

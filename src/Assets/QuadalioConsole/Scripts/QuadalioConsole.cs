@@ -1,8 +1,6 @@
 using Assets.QuadalioConsole.Scripts;
-using Classes.Gameplay.Commands.Definitions;
 using DrateLix;
 using DrateLix.Console;
-using DrateLix.InterpreterPipes;
 using DrateLix.Utilities;
 using System;
 using System.Collections;
@@ -12,7 +10,6 @@ using System.Text;
 using TypeReferences;
 using UnityEngine;
 using UnityEngine.UI;
-using static DrateLix.LogInterpreter;
 
 namespace Assets.QuadalioConsole.Scripts
 {

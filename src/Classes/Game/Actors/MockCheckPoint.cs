@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Classes.Game.Actors.Environment;
 
 namespace Classes.Game.Actors
 {

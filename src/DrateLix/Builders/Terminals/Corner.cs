@@ -3,7 +3,6 @@ namespace DrateLix.Builders.Terminals
   using System;
   using System.Collections.Generic;
   using ComponentModel;
-  using global::Building;
   using Pathfinding;
   using UnityEngine;
   using Utilities;
@@ -148,7 +147,7 @@ namespace DrateLix.Builders.Terminals
     }
 
     /// <param name="updateNeighbours">To void infinity loop</param>
-    public void UpdateMesh(bool updateNeighbours)
+    public void UpdateMesh(bool updateNeighbours = true)
     {
       try
       {

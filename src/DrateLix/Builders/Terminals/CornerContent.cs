@@ -15,7 +15,7 @@ namespace DrateLix.Builders.Terminals
     /// <summary>
     /// Each corner gets its own new Mesh, which Corner.OnDestroy destroys again.
     /// </summary>
-    public Corner Create(string name, Transform parent, Vector3 localPosition, Terminal terminal)
+    public Corner Create(string name, Transform parent, Vector3 localPosition, Terminal terminal = null)
     {
       var gameObject = base.Create(name, parent);
       gameObject.transform.localPosition = localPosition;

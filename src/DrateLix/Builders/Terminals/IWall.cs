@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Classes.Game.Builders.ConstructionBuilder.Additional;
-using Classes.Game.Buildings;
 using UnityEngine;
 
 namespace DrateLix.Builders.Terminals

@@ -6,10 +6,7 @@ namespace DrateLix.Builders.Terminals
   using ClipperLib;
   using ComponentModel;
   using ExtensionMethods;
-  using Global;
-  using Global.Save;
-  using Global.Settings;
-  using Input;
+  using static Global;
   using Newtonsoft.Json;
   using Structures;
   using UI;

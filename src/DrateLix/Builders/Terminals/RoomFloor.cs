@@ -5,7 +5,6 @@ namespace DrateLix.Builders.Terminals
   using ComponentModel;
   using ExtensionMethods;
   using Game.Zones;
-  using global::Building;
   using DrateLix.Structures;
   using UnityEngine;
   using Utilities;

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using DrateLix.ComponentModel;
-using DrateLix.ExtensionMethods;
-using DrateLix.GameModes;
-using DrateLix.Managed;
-using DrateLix.Serialization;
+using ExtensionMethods;
 using DrateLix.Structures;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
@@ -74,7 +71,7 @@ namespace DrateLix.Builders.Terminals
         public override void OnDestroy()
         {
             base.OnDestroy();
-            Object.Destroy(m_meshFilter.mesh);
+            UnityEngine.Object.Destroy(m_meshFilter.mesh);
         }
 
         public void UpdateMesh(Shape shape)
@@ -167,7 +164,7 @@ namespace DrateLix.Builders.Terminals
         }
     }
 
-    public class RoomFloorStrokeContent : VisualContent
+    public class RoomFloorStrokeContent : ComponentModel.VisualContent
     {
         public override void Refresh()
         {

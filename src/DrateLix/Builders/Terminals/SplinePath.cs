@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DrateLix.ComponentModel;
-using DrateLix.ExtensionMethods;
+using ExtensionMethods;
 using UnityEngine;
 using Component = DrateLix.ComponentModel.Component;
 using MeshFilter = DrateLix.ComponentModel.MeshFilter;
@@ -71,7 +71,7 @@ namespace DrateLix.Builders.Terminals
         {
             base.OnDestroy();
             
-            Object.Destroy(m_meshFilter.mesh);
+            UnityEngine.Object.Destroy(m_meshFilter.mesh);
         }
 
         public void UpdateMesh(Shape shape)
@@ -221,7 +221,7 @@ namespace DrateLix.Builders.Terminals
             // combined mesh is written.
             foreach (Mesh mesh in segments)
             {
-                Object.Destroy(mesh);
+                UnityEngine.Object.Destroy(mesh);
             }
         }
 

@@ -5,16 +5,14 @@ using Classes.Game.Builders.ConstructionBuilder.Additional;
 using Pathfinding;
 using DrateLix.ComponentModel;
 using DrateLix.Game;
-using DrateLix.Game.Construction.Actors;
 using DrateLix.Game.Zones;
-using DrateLix.Geometry;
-using DrateLix.StateMachine;
+using ExtensionMethods;
+using Geometry;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;
 using PathNode = Pathfinding.PathNode;
 using Vector3 = UnityEngine.Vector3;
-using ZOrder = DrateLix.Game.Builders.ConstructionBuilder.Common.ZOrder;
 
 namespace DrateLix.Builders.Terminals {
     /// <summary>
@@ -90,7 +88,7 @@ namespace DrateLix.Builders.Terminals {
 
         private static readonly ExtrudeShape m_foundationExtrudeShape = new ExtrudeShape {
             vertices = new ExtrudeShape.Vertex[] {
-                new ExtrudeShape.Vertex(new Vector2(-0.5f * m_foundationWidth, 0f), Vector3.up), new ExtrudeShape.Vertex(new Vector2(0.5f * m_foundationWidth, 0f), Vector3.up)
+                new ExtrudeShape.Vertex(new Vector2(-0.5f * m_foundationWidth, 0f), Vector3.up, 0f, 1f), new ExtrudeShape.Vertex(new Vector2(0.5f * m_foundationWidth, 0f), Vector3.up, 1f, 1f)
             }
         };
 
@@ -104,7 +102,7 @@ namespace DrateLix.Builders.Terminals {
             // Roof and ground variants are picked at random once per terminal, and only when the
             // content offers at least one.
             if (content.roofs.Count > 0) {
-                m_terminalRoof = content.roofs.Random().Create(gameObject.transform, 0, this);
+                m_terminalRoof = content.roofs.Random().Create(gameObject.transform, 0, this, true);
             }
             if (content.grounds.Count > 0) {
                 m_terminalGround = content.grounds.Random().Create(gameObject.transform, 0, this);
@@ -330,7 +328,7 @@ namespace DrateLix.Builders.Terminals {
         public IWall AddConnection(Room room, Corner corner1, Corner corner2) {
             if (!corner1.wallByNeighbour.TryGetValue(corner2, out IWall wall)) {
                 wall = content.wall.Create(this, content.externalSideMaterials.Random(), corner1, corner2);
-                Register(wall);
+                Register((ISnappedObject)wall);
                 
                 corner1.Add(corner2, wall);
                 corner2.Add(corner1, wall);
@@ -514,10 +512,10 @@ namespace DrateLix.Builders.Terminals {
 
             //remove walls
             for (int i = 0; i < path.Count - 1; i++) {
-                Corner corner1 = path[i];
+                Corner pathCorner = path[i];
                 Corner corner2 = path[i + 1];
-                RemoveConnection(roomWithMinimalArea, corner1, corner2);
-                RemoveConnection(roomWithMaximalArea, corner1, corner2);
+                RemoveConnection(roomWithMinimalArea, pathCorner, corner2);
+                RemoveConnection(roomWithMaximalArea, pathCorner, corner2);
             }
 
             //remove corners

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using DrateLix.Creatures;
-using DrateLix.Systems;
 using UnityEngine;
 
 namespace DrateLix.Builders.Terminals {
@@ -198,7 +196,7 @@ namespace DrateLix.Builders.Terminals {
             ToFlatMesh(mesh,Vector3.zero);
         }
 
-        public void ToMesh(Mesh mesh,Vector3 offset) {
+        public void ToMesh(Mesh mesh,Vector3 offset = default) {
             mesh.Clear();
 
             var vertices = new Vector3[totalVertices];
@@ -275,9 +273,9 @@ namespace DrateLix.Builders.Terminals {
         public bool hasToBuild => algorithm == TerminalBuilder.BuildingAlgorithm.SplitRoom || algorithm == TerminalBuilder.BuildingAlgorithm.CompleteRoom;
 
         /// <summary>
-        /// Can be true while hasToBuild is false, for any algorithm other than None, SplitRoom or
+        /// Can be true while hasToBuild is false, for any algorithm other than Error, SplitRoom or
         /// CompleteRoom.
         /// </summary>
-        public bool available => !errorResult.error && algorithm != TerminalBuilder.BuildingAlgorithm.None;
+        public bool available => !errorResult.error && algorithm != TerminalBuilder.BuildingAlgorithm.Error;
     }
 }

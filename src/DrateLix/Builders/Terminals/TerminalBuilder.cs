@@ -816,14 +816,14 @@ namespace DrateLix.Builders.Terminals
                     // tested.
                     if (blockingDestination.HasFlag(blocker.placementDestination))
                     {
-                        // Equal or inside blockers are skipped. A containing blocker blocks only a
+                        // Overlapping or disjoint blockers are skipped. A containing blocker blocks only a
                         // closed outline. On an intersection, edges are tested pairwise and the
                         // first crossing draws the blocker red and blocks.
                         var result = blocker.shape.RelationWithPolygon(shape.mutablePoints);
                         switch (result)
                         {
-                            case PolygonsRelation.Equal:
-                            case PolygonsRelation.IsInside:
+                            case PolygonsRelation.Overlaps:
+                            case PolygonsRelation.DoNotIntersects:
                                 continue;
                             case PolygonsRelation.Contains:
                                 return closed;

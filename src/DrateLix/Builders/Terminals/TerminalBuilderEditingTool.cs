@@ -716,9 +716,8 @@ namespace DrateLix.Builders.Terminals
                 //Check intersection with GameObjects and Roads
                 foreach (var r in m_activeCorner.rooms)
                 {
-                    // Every placement destination except barrier blocks a room.
+                    // Every placement destination blocks a room.
                     var blockingDestination = GameObjectInfo.PlacementDestination.all;
-                    blockingDestination &= ~GameObjectInfo.PlacementDestination.barrier;
                     if (CheckIntersectionWithBlockers(r.shape, blockingDestination))
                     {
                         r.shape.mutablePoints.DrawPoly(0f, Color.yellow, 1f, true, true);
@@ -809,7 +808,7 @@ namespace DrateLix.Builders.Terminals
                             // A wall lying wholly inside the blocker fails, as does one crossing
                             // its edge.
                             if (blocker.shape.IntersectsWithLine(wall.corner1.position.ToV2(), wall.corner2.position.ToV2(),
-                                PolygonAndLineRelation.IntersectsOrLineInPolygon))
+                                PolygonAndLineRelation.Intersects | PolygonAndLineRelation.Contains))
                             {
                                 return true;
                             }

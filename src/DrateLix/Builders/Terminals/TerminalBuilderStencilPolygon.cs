@@ -53,7 +53,7 @@ namespace DrateLix.Builders.Terminals
 			// The first corner is tried before general snapping, so the end can sit exactly on it
 			// and HasNextPhase sees the outline as closed.
 			var snapResult = room.corners.First().TryToSnap(null, position, false, false);
-			var snapResultInfo = snapResult.isSnapped ? new SnappingInfo(snapResult, position) : m_builder.SnapToNearest(null, position);
+			var snapResultInfo = snapResult.isSnapped ? new SnappingInfo(snapResult, position, 0f) : m_builder.SnapToNearest(null, position);
 			room.corners.Last().position = snapResultInfo.position;
 		}
 

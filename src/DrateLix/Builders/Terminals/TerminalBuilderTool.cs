@@ -333,13 +333,12 @@ namespace DrateLix.Builders.Terminals
 							break;
 					}
 					// Only distinct outer corners of existing terminals qualify. The combined
-					// outline is then tested with terminal and lot destinations masked out.
+					// outline is then tested with terminal destinations masked out.
 					if (c1 != null && c2 != null && c1 != c2 && c1.terminal.outerCorners.Contains(c1) && c2.terminal.outerCorners.Contains(c2))
 					{
 						roomPoly = GetOuterShape(c1, c2);
 						placementDestinationMask = GameObjectInfo.PlacementDestination.all;
 						placementDestinationMask &= ~GameObjectInfo.PlacementDestination.terminal;
-						placementDestinationMask &= ~GameObjectInfo.PlacementDestination.lot;
 						if (c1.terminal.builder.CheckIntersectionWithBlockers(roomPoly, true, placementDestinationMask))
 						{
 							Geometry.Utils.DrawPoly(roomPoly.mutablePoints, 0, Color.yellow, 1, true);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace DrateLix.Builders.Terminals
 {
-    public class TerminalContent : Content
+    public class TerminalContent : ComponentModel.Content
     {
         public TypeId typeId;
 

@@ -3,7 +3,6 @@ namespace DrateLix.Builders.Terminals
   using System.Collections.Generic;
   using ExtensionMethods;
   using UnityEngine;
-  using Building;
 
   public class TerminalContentProvider : MonoBehaviour
   {

@@ -54,7 +54,7 @@ namespace DrateLix.Builders.Terminals
             base.OnDestroy();
 
             // The generated mesh is destroyed together with the ground.
-            Object.Destroy(m_meshFilter.mesh);
+            UnityEngine.Object.Destroy(m_meshFilter.mesh);
         }
 
         public void UpdateMesh(Shape shape)

@@ -2,7 +2,7 @@ using DrateLix.ComponentModel;
 
 namespace DrateLix.Builders.Terminals
 {
-    public class TerminalGroundContent : VisualContent
+    public class TerminalGroundContent : ComponentModel.VisualContent
     {
         public override void Refresh()
         {

@@ -72,7 +72,7 @@ namespace DrateLix.Builders.Terminals
             m_meshRenderer   = gameObject.GetComponent<MeshRenderer>();
             m_renderQueueSetter = gameObject.GetComponent<RenderQueueSetter>();
 
-            var stencilFiller = gameObject.GetComponent<StencilFiller>();
+            var stencilFiller = gameObject.GetComponent<ComponentModel.StencilFiller>();
             stencilFiller.enabled = false;
         }
 

@@ -2,7 +2,7 @@ using DrateLix.ComponentModel;
 
 namespace DrateLix.Builders.Terminals
 {
-    public class TerminalRoofContent : VisualContent
+    public class TerminalRoofContent : ComponentModel.VisualContent
     {
         public TerminalRoofContourContent contour;
 

@@ -2,7 +2,7 @@ using DrateLix.ComponentModel;
 
 namespace DrateLix.Builders.Terminals
 {
-    public class TerminalRoofContourContent : VisualContent
+    public class TerminalRoofContourContent : ComponentModel.VisualContent
     {
         public override void Refresh()
         {

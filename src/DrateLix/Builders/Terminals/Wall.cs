@@ -617,9 +617,9 @@ namespace DrateLix.Builders.Terminals
 
         private void SetupSide(Side side, Material material, int layer)
         {
-            // Before Awake there is no renderer yet, so the call does nothing. Undefined sides are
+            // Before Awake there is no renderer yet, so the call does nothing. Unknown sides are
             // ignored too.
-            if (m_meshRenderer == null || side == Side.Undefined)
+            if (m_meshRenderer == null || side == Side.Unknown)
             {
                 return;
             }
@@ -849,7 +849,7 @@ namespace DrateLix.Builders.Terminals
             }
             catch (Exception e)
             {
-                Console.WriteLine(e);
+                System.Console.WriteLine(e);
                 throw;
             }
 
@@ -947,7 +947,7 @@ namespace DrateLix.Builders.Terminals
             return new Shape[] { GetShape(mask, async) };
         }
 
-        public bool IsShapeObjectFor(GameObject gameObject)
+        public bool IsShapeObjectFor(UnityEngine.GameObject gameObject)
         {
             return false;
         }

@@ -3,7 +3,7 @@ using DrateLix.ComponentModel;
 
 namespace DrateLix.Builders.Terminals
 {
-    public class WallContent : VisualContent
+    public class WallContent : ComponentModel.VisualContent
     {
         public float width = 0.5f;
 

@@ -2,7 +2,6 @@ namespace DrateLix.Game.Actions
 {
     using System;
 
-    using DrateLix.ReflectionClean;
 
     [Serializable]
     public class Action : SavableObject, IAnimation
@@ -19,7 +18,7 @@ namespace DrateLix.Game.Actions
             }
             set 
             {
-                savableObjectEntity = value;
+                base.entity = value;
                 m_selfEntity = value;
             }
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 
 using DrateLix.Structures;
-using DrateLix.ReflectionClean;
 using DrateLix.Time;
 using DrateLix.Core;
 

@@ -103,7 +103,7 @@ namespace DrateLix.Game.Actions
             FindTrapQueue();
             var airliner = ActorsManager.Get<Airliners.Airliner>(entity.airplaneId);
             var door = airliner.sectionsController.GetRandomOpenedDoor();
-            RunAction(ActionMove.Create(m_passenger, CreateDirectPath(airliner, door), runDelay: 0));
+            RunAction(ActionMove.Create(m_passenger, CreateDirectPath(airliner, door), timeRemainder: 0));
         }
 
         private void WaitForTrap()
@@ -184,7 +184,7 @@ namespace DrateLix.Game.Actions
         {
             m_actionState = ActionState.GetOnThePlane;
             var path = airplane.sectionsController.GetDoor(entity.doorEntity).GetInPathFromDoor();
-            var actionMove = ActionMove.Create(m_passenger, ActionMove.ActionMoveEntity.Create(path, runDelay: 0));
+            var actionMove = ActionMove.Create(m_passenger, ActionMove.ActionMoveEntity.Create(path, timeRemainder: 0));
             RunAction(actionMove);
         }
         
@@ -288,7 +288,7 @@ namespace DrateLix.Game.Actions
         {
             var door = m_bus.GetDoor();
             var path = Seeker.GetPath(door.GetClosestPathNode(m_passenger.GetTransform().position), door.center.pathNode, PathNode.Mask.Passenger);
-            var actionMove = ActionMove.Create(m_passenger, ActionMove.ActionMoveEntity.Create(path, runDelay: 0));
+            var actionMove = ActionMove.Create(m_passenger, ActionMove.ActionMoveEntity.Create(path, timeRemainder: 0));
             RunActionWithCallback(actionMove, ActionState.Wait);
         }
 
@@ -306,7 +306,7 @@ namespace DrateLix.Game.Actions
         private void Unboard()
         {
             var path = m_bus.CreateBusPath(m_passenger.GetTransform().position);
-            var actionMove = ActionMove.Create(m_passenger, path, runDelay: 0);
+            var actionMove = ActionMove.Create(m_passenger, path, timeRemainder: 0);
             RunActionWithCallback(actionMove, ActionState.Done);
         }
 
@@ -380,7 +380,7 @@ namespace DrateLix.Game.Actions
 
     public class ActionCheckIn : ActionCheckPoint
     {
-        public static ActionCheckIn Create(IMover mover, ActionCheckInEntity entity, BestOptionFinder bestOptionFinder)
+        public static ActionCheckIn Create(IMover mover, ActionCheckInEntity entity, BestOptionFinder bestOptionFinder = null)
         {
             return new ActionCheckIn(mover, entity, bestOptionFinder);
         }
@@ -557,7 +557,7 @@ namespace DrateLix.Game.Actions
         private void GotoEntry()
         {
             // The target is the queue's current slot position at the moment of the call.
-            var info = PathInfo.Create(m_mover.GetTransform().position, m_checkPoint.queue.currentSlotPosition, isQueue: true, mask: m_mask);
+            var info = PathInfo.Create(m_mover.GetTransform().position, m_checkPoint.queue.currentSlotPosition, needFullPathToPoint: true, mask: m_mask);
             var moveAction = CreateMoveAction(m_mover, info, true);
             
             SetCheckinPassengerState(CheckPointActorState.GoToEntryPoint);

@@ -59,7 +59,7 @@ namespace DrateLix.Game.Actions
 
         public override void Run()
         {
-            m_tsmd = DependencyResolver.Get<TrafficSystemManagerSystem>(required: true);
+            m_tsmd = DependencyResolver.Get<TrafficSystemManagerSystem>(instantiate: true);
 
             bool calculatePath = (entity.state == State.Unknown || entity.state == State.InProgress);
 

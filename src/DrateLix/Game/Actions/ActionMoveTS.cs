@@ -274,7 +274,7 @@ namespace DrateLix.Game.Actions
                 }
                 else
                 {
-                    Lane firstLane = trip.GetNextMovementLane();
+                    Lane firstLane = trip.GetNextMovementLane(-1);
                     if (firstLane != null)
                         traveledDistance = firstLane.destination - entity.laneProgress + trip.laneProgress;
                 }

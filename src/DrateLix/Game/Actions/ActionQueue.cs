@@ -86,7 +86,7 @@ namespace DrateLix.Game.Actions
             m_checkPointsManager = DependencyResolver.Get<CheckPointsManager>();
         }
 
-        public static ActionQueue Create(IMover mover, Queue queue, Func<bool> queueReached, Route route, bool inline)
+        public static ActionQueue Create(IMover mover, Queue queue, Func<bool> queueReached, Route route, bool inline = false)
         {
             return Create(mover, queue, ActionQueueEntity.Create(queue.entity.id, inline), queueReached, route);
         }
@@ -181,7 +181,7 @@ namespace DrateLix.Game.Actions
             return Passenger.LoadActionMover(this.m_mover, actionEntity);
         }
 
-        public override void Stop(bool quiet)
+        public override void Stop(bool quiet = false)
         {
             // The slot is freed and the listener removed before the base stop, so the queue no
             // longer calls into a finished action. Done does the same.

@@ -1,5 +1,6 @@
 using System;
 using DrateLix.Game.Gateways;
+using DrateLix.Game.Staff;
 
 namespace DrateLix.Game.Actions
 {
@@ -9,7 +10,7 @@ namespace DrateLix.Game.Actions
     /// </summary>
     public class ActionSecurityCheck : ActionCheckPoint
     {
-        public static ActionSecurityCheck Create(IMover mover, ActionSecurityCheckEntity entity, System.Action<IGateway> bestOptionFinder)
+        public static ActionSecurityCheck Create(IMover mover, ActionSecurityCheckEntity entity, System.Action<IGateway> bestOptionFinder = null)
         {
             return new ActionSecurityCheck(mover, entity, bestOptionFinder);
         }

@@ -138,7 +138,7 @@ namespace DrateLix.Game.Actions
 
 		void GoToPoint(Route route, UnityEngine.Vector3 point)
 		{
-			var move = MoveHelper.GoToPointAction(m_passenger, route, point);
+			var move = MoveHelper.GoToPointAction(m_passenger, route, point, m_passenger.mask);
 			RunAction(move);
 		}
 

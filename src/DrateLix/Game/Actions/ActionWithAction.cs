@@ -118,7 +118,7 @@ namespace DrateLix.Game.Actions
 
         #endregion
 
-        public override void Stop(bool quiet)
+        public override void Stop(bool quiet = false)
         {
             StopNestedAction();
             base.Stop(quiet);

@@ -1,9 +1,8 @@
 using System;
-using Classes.Attributes;
 using Pathfinding;
-using DrateLix.Persistance;
 using DrateLix.Structures;
 using DrateLix.Time;
+using DrateLix.Game.Staff;
 using DrateLix.Utilities;
 
 namespace DrateLix.Game.Actions

@@ -3,7 +3,6 @@ using UnityEngine;
 using DrateLix;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using Action = DrateLix.Game.Actions.Action;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 using DG.Tweening;
-using DrateLix.Game.GlobalStats.Handlers;
 
 namespace DrateLix.Game.Buildings
 {

@@ -33,7 +33,7 @@ namespace DrateLix.Game.Buildings
 
         public class MaintenanceFacilityJob : IFacilityJob, ActionJobProgress.IDelegate
         {
-            public DrateLix.Settings.AirplaneAccommodationSettings airfieldBuildingsSettings;
+            public Settings.AirplaneAccommodationSettings airfieldBuildingsSettings;
 
             public FacilityWithSlots facility { get; set; }
 

@@ -1,12 +1,9 @@
 using UnityEngine;
 using System;
 using DrateLix;
-using DrateLix.Animations;
 using DrateLix.Builders;
 using DrateLix.Game.Staff;
 using DrateLix.Game.Actions;
-using DrateLix.Localization;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using Action = DrateLix.Game.Actions.Action;
 

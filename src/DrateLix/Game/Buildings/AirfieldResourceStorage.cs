@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using DrateLix.Settings;
+using Settings;
 using System;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;

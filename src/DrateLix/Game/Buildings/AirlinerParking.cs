@@ -1,16 +1,10 @@
-using NewRoadBuilding;
-using NewRunWays;
 using Pathfinding;
-using RVO;
 using DrateLix.Airliners;
 using DrateLix.Builders;
-using DrateLix.Flights;
 using DrateLix.Game.Actions;
-using DrateLix.Game.Contracts;
-using DrateLix.Game.Dependencies;
 using DrateLix.Game.Staff;
 using DrateLix.Roads;
-using DrateLix.Settings;
+using Settings;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using System;
@@ -382,7 +376,7 @@ namespace DrateLix.Game.Buildings {
             List<ulong> relations = ObjectLinker.GetRelations(m_linkedObject.id, LinkTool.GetHashCode(new List<int>() { (int)serviceType }));
             if (relations != null) {
                 foreach (ulong id in relations) {
-                    if ((LinkingPoint.Status)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == LinkingPoint.Status.Connected) {
+                    if ((RelationStatus)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == RelationStatus.Connected) {
                         ILinkedObject relationObject = ObjectLinker.Get(id);
                         if (relationObject != null) {
                             return RoadNetwork.CheckIfObjectsInTheSameGroup(m_linkedObject.roadNetworkAgent, relationObject.roadNetworkAgent);
@@ -564,7 +558,7 @@ namespace DrateLix.Game.Buildings {
                 fci.hasBeenStoppedEvent += HasBeenStopped;
                 fci.plainSettings = LoadActor.Settings.DefaultValue;
                 fci.currentSettings = LoadActor.Settings.DefaultValue;
-                fManager.RegisterFacility(fci, fromStart: true);
+                fManager.RegisterFacility(fci, hidden: true);
             }
 
 
@@ -576,7 +570,7 @@ namespace DrateLix.Game.Buildings {
                 }
             }
 
-            virtualParking.SetSettings(null, groupIcon: trackingIconGroup, fManager.GetParkingSettings(entity.settingsId, 0), (x) => (m_virtualParkingJobTypes.Contains(x)));
+            virtualParking.SetSettings(null, trackingIconGroup: trackingIconGroup, fManager.GetParkingSettings(entity.settingsId, 0), (x) => (m_virtualParkingJobTypes.Contains(x)));
 
             // Workers are possible only if some staff type for this ramp's job types is listed in
             // the parking settings' worker ids.
@@ -658,13 +652,13 @@ namespace DrateLix.Game.Buildings {
             List<ulong> connections = ObjectLinker.GetRelations(m_linkedObject.id);
             if (connections != null) {
                 foreach (ulong id in connections) {
-                    if ((LinkingPoint.Status)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == LinkingPoint.Status.Connected) {
+                    if ((RelationStatus)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == RelationStatus.Connected) {
                         atLeastOneNotLink = false;
                         break;
                     }
                 }
                 foreach (ulong id in connections) {
-                    if ((LinkingPoint.Status)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == LinkingPoint.Status.Connected) {
+                    if ((RelationStatus)ObjectLinker.GetRelationStatus(m_linkedObject.id, id) == RelationStatus.Connected) {
                         ILinkedObject relationObject = ObjectLinker.Get(id);
                         if (relationObject != null) {
                             Dictionary<int, List<ulong>> groups = ObjectLinker.GetGroups(id);

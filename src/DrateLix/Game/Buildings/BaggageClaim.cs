@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Pathfinding;
-using DrateLix.Assets;
 using DrateLix.Core;
-using DrateLix.Game.Buildings.UI;
-using DrateLix.Game.Lifetime;
 using DrateLix.Time;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 using Random = DrateLix.Core.Random;

@@ -1,7 +1,5 @@
 using Pathfinding;
 using DrateLix.Game.Actions;
-using DrateLix.Game.Staff.Service;
-using DrateLix.UI.Task;
 using DrateLix.Utilities;
 using System.Collections.Generic;
 using Time = DrateLix.Time.TimeManager;
@@ -131,7 +129,7 @@ namespace DrateLix.Game.Buildings
         {
             // Fast is used when the service time is shorter than the two animations combined, e.g.
             // shorter than 1 + 3 with the field defaults, converted to internal duration.
-            bool fast = serviceTime < Time.ConvertToInternalDuration(m_firstAnimationDuration + m_secondAnimationDuration) ;
+            bool fast = serviceTime < Time.TimeManager.ConvertToInternalDuration(m_firstAnimationDuration + m_secondAnimationDuration) ;
             m_animator.SetBool("Fast", fast);
         }
 

@@ -1,5 +1,4 @@
 using System;
-using DrateLix.Game.Lifetime;
 using DrateLix.Structures;
 using DrateLix.Time;
 using DrateLix.Utilities;

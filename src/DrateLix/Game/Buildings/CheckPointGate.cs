@@ -3,16 +3,12 @@ using UnityEngine;
 using System;
 using Pathfinding;
 using Newtonsoft.Json;
-using DrateLix.Game.Staff.Service;
 using DrateLix.Requests;
-using DrateLix.UI.Task;
 using DrateLix.Utilities;
-using DrateLix.UI;
 using DrateLix.Structures;
 using Action = DrateLix.Game.Actions.Action;
 using DrateLix.Core;
-using LoadActor;
-using DrateLix.Game.Actors;
+using static LoadActor;
 using DrateLix.Game.Staff;
 using Time = DrateLix.Time.TimeManager;
 
@@ -189,7 +185,7 @@ namespace DrateLix.Game.Buildings {
         #region SessionWoker
 
         public void StartSession(SessionData session) {
-			entity.start = Time.Now;
+			entity.start = Time.TimeManager.Now;
 			entity.counter = 0;
 			entity.session = session;
 			entity.serviced = 0;

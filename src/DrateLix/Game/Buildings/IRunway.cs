@@ -1,5 +1,4 @@
 using System;
-using Classes.Game.rwy;
 using Settings;
 using DrateLix.Airliners;
 using DrateLix.Roads;

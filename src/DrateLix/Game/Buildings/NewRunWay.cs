@@ -1,23 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanviVel.CommonDataStructures;
-using Exits;
-using HUD.Tutorials;
 using DrateLix.Airliners;
 using DrateLix.Builders;
-using DrateLix.Language;
-using DrateLix.Reward;
+using static Reward;
 using DrateLix.Roads;
-using DrateLix.Serialization;
 using DrateLix.Structures;
 using DrateLix.Time;
-using Spreadsheets;
-using UI.Construction;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility;
-using HUD.Tracking;
 using DrateLix.Utilities;
 
 namespace DrateLix.Game.Buildings

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using DrateLix.Settings;
+using Settings;
 
 namespace DrateLix.Game.Buildings
 {

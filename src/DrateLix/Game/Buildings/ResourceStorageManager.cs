@@ -310,7 +310,7 @@ namespace DrateLix.Game.Buildings {
 	        public void HandleFacilityStateChange(ILoadFacility_New loadFacilityNew, FacilitiesManager.FacilityState newState) {
 		        if (m_deliveryStarted) return;
 		        
-		        bool facilityOn = newState == FacilitiesManager.FacilityState.Placed || newState == FacilitiesManager.FacilityState.TurnedOn;
+		        bool facilityOn = newState == FacilitiesManager.FacilityState.Added || newState == FacilitiesManager.FacilityState.TurnedOn;
 		        if (requireTripResolve && facilityOn) {
 			        TryToStartTimer();
 			        return;

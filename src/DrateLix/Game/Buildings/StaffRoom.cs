@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using DrateLix.Save;
 using DrateLix.Utilities;
 using Newtonsoft.Json;
 using Action = DrateLix.Game.Actions.Action;

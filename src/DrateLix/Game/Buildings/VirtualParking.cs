@@ -5,12 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Collections.ObjectModel;
 using DrateLix;
-using DrateLix.NavMesh;
 using DrateLix.Game;
-using DrateLix.Game.Lanes;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Staff;
-using DrateLix.Animations;
 using DrateLix.Game.Buildings;
 using DrateLix.Utilities;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Collision.Authorization;
 using JetBrains.Annotations;
 using Pathfinding;
 using DrateLix.Utilities;

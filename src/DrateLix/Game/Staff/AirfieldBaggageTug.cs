@@ -5,9 +5,7 @@ using System.Linq;
 using UnityEngine;
 using DrateLix.Structures;
 using XNode;
-using DrateLix.Game.GraphSystem.Nodes;
 using NaughtyAttributes;
-using DrateLix.Selection;
 using DrateLix;
 
 namespace DrateLix.Game.Staff
@@ -371,5 +369,7 @@ namespace DrateLix.Game.Staff
             float startDistance = -dollyConnectionPoint.localPosition.z + (entity.dolliesEntities.Count - 1) * 3;
             m_trailersAgentPart.AddTrailer(newDolly.gameObject, startDistance, startDistance + 2);
         }
+
+        public Requests.Blocker CreateCountBlocker(int x) => throw new System.NotSupportedException();
     }
 }

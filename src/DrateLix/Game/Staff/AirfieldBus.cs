@@ -4,12 +4,10 @@ using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
 using DrateLix.Requests;
 using DrateLix.Game.Staff;
-using DrateLix.Airport.Passengers;
 using DrateLix.Utilities;
 using Pathfinding;
 using TrafficSystem;
 using UnityEngine;
-using static ITCSAgent;
 
 namespace DrateLix.Game.Staff
 {
@@ -569,8 +567,8 @@ namespace DrateLix.Game.Staff
                 var door = GetDoor();
                 // Walks from the random door's node closest to the actor to that door's center,
                 // then boards.
-                var path = Seeker.GetPath(@from: door.GetClosestPathNode(actorGameObject.transform.position),
-                    to: door.center.pathNode, mask: movableActor.mask);
+                var path = Seeker.GetPath(fromNode: door.GetClosestPathNode(actorGameObject.transform.position),
+                    targetNode: door.center.pathNode, mask: movableActor.mask);
                 
                 var moveAction = ActionMove.Create(movableActor,
                     ActionMove.ActionMoveEntity.Create(path, 0f));
@@ -593,8 +591,8 @@ namespace DrateLix.Game.Staff
                 var door = GetDoor();
                 // Exit walks from the door center to its right entry, the side opened for
                 // unloading.
-                var path = Seeker.GetPath(@from: door.center.pathNode,
-                    to: door.rightEntry.pathNode, PathNode.Mask.Passenger);
+                var path = Seeker.GetPath(fromNode: door.center.pathNode,
+                    targetNode: door.rightEntry.pathNode, PathNode.Mask.Passenger);
                 var moveAction = ActionMove.Create(movableActor,
                     ActionMove.ActionMoveEntity.Create(path, 0f));
                 var actions = new List<Action>()

@@ -1,10 +1,8 @@
 using DrateLix.Game.Actions;
 using DrateLix.Airliners;
-using DrateLix.InteractionSystem;
 using DrateLix.Requests;
 using UnityEngine;
 using static ActionAttaching;
-using static ITCSAgent;
 
 namespace DrateLix.Game.Staff
 {

@@ -1,4 +1,3 @@
-using DrateLix.Animations;
 using DrateLix.Structures;
 using System;
 using UnityEngine;

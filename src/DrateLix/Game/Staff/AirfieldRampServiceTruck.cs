@@ -1,6 +1,4 @@
 using DrateLix.Game.Actions;
-using DrateLix.Game.Time;
-using DrateLix.Game.Work;
 using DrateLix.Requests;
 using DrateLix.Utilities;
 using System;
@@ -65,5 +63,7 @@ namespace DrateLix.Game.Staff
         public void PrepareToWork(JobType type) { }
 
         public void EndWork() { }
+
+        public Blocker CreateCountBlocker(int x) => throw new System.NotSupportedException();
     }
 }

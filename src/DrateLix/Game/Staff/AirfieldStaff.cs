@@ -1,23 +1,15 @@
 using System;
 using System.Collections.Generic;
-using BehaviourTree;
-using PropertyVariables.Data;
-using DrateLix.Environment;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
-using DrateLix.Game.Buildings.AirfieldVehiclesParking;
-using DrateLix.Globals;
-using DrateLix.Services;
+using static DrateLix.Game.Buildings.AirfieldVehiclesParking;
 using DrateLix.Structures;
 using DrateLix.Time;
-using DrateLix.UI.Windows;
 using DrateLix.Utilities;
 using TMPro;
 using TrafficSystem;
-using TrafficSystem.SupportingClasses;
-using TrafficSystem.TrafficRoute;
+using static TrafficSystem.TrafficRoute;
 using TypeReferences;
-using UI.Main;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 
@@ -508,9 +500,9 @@ namespace DrateLix.Game.Staff
 
         private Settings.AirplaneSettings.AirplaneSize GetMaxSize(List<Settings.AirplaneSettings.AirplaneType> airplaneTypes)
         {
-            // Starts at Small, so an empty list also yields Small. For a list holding a Small and
+            // Starts at Light, so an empty list also yields Light. For a list holding a Light and
             // a larger type, the larger size is returned.
-            int maxSize = (int)Settings.AirplaneSettings.AirplaneSize.Small;
+            int maxSize = (int)Settings.AirplaneSettings.AirplaneSize.Light;
 
             foreach(var airplaneType in airplaneTypes)
             {

@@ -1,7 +1,4 @@
 using DrateLix.Game.Actions;
-using DrateLix.Game.Actions.Handling;
-using DrateLix.Game.Time;
-using DrateLix.Game.Work;
 using DrateLix.Requests;
 using DrateLix.Time;
 using DrateLix.Utilities;
@@ -142,5 +139,7 @@ namespace DrateLix.Game.Staff
         {
             return ActionAttaching.Create(this, airliner, section, attachableUnit.detachSetup);
         }
+
+        public Blocker CreateCountBlocker(int x) => throw new System.NotSupportedException();
     }
 }

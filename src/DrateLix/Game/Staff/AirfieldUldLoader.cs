@@ -96,5 +96,7 @@ namespace DrateLix.Game.Staff
         {
             unitLoaderWorker.m_settings = m_staffSettings.loadSettings;
         }
+
+        public Requests.Blocker CreateCountBlocker(int x) => throw new System.NotSupportedException();
     }
 }

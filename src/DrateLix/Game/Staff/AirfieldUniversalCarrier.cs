@@ -1,11 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 using System;
-using DrateLix.COW;
-using DrateLix.Management;
 using DrateLix.Utilities;
 using DrateLix.Requests;
-using DrateLix.PersistentPopups;
 using Pathfinding;
 
 namespace DrateLix.Game.Staff
@@ -124,5 +121,7 @@ namespace DrateLix.Game.Staff
         {
 
         }
+
+        public Blocker CreateCountBlocker(int x) => throw new System.NotSupportedException();
     }
 }

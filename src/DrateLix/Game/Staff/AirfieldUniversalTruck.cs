@@ -1,4 +1,3 @@
-using DrateLix.Animations;
 using System;
 using UnityEngine;
 

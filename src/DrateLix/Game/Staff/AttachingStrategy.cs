@@ -2,6 +2,7 @@ using System;
 using DrateLix.Game.Actions;
 using DrateLix.Structures;
 using DrateLix.Time;
+using DrateLix.Utilities;
 using UnityEngine;
 using Action = DrateLix.Game.Actions.Action;
 

@@ -2,11 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 using DrateLix.Utilities;
-using DrateLix.Actors;
-using DrateLix.Utilities.Attributes;
-using DrateLix.Createables;
 using DrateLix.Time;
-using DrateLix.Collections;
 using DrateLix.Requests;
 using DrateLix.Game.Actions;
 using DrateLix.Game.Buildings;
@@ -265,7 +261,7 @@ namespace DrateLix.Game.Staff
 			var humanRoute = routesManager.Get(Pathfinding.Route.Type.Human);
 
 	        var workNode = GetWorkNode();
-			var action = MoveHelper.GoToPointAction(this, humanRoute, workNode.position, Pathfinding.PathNode.Mask.TerminalStaff, onlyPoint:true);
+			var action = MoveHelper.GoToPointAction(this, humanRoute, workNode.position, Pathfinding.PathNode.Mask.TerminalStaff, needFullPath:true);
 	       RunAction(action);
 		}
 
@@ -286,7 +282,7 @@ namespace DrateLix.Game.Staff
 
 				// The slot is taken at departure, so two officers never walk to the same position.
 				var targetPosition = m_currentStaffRoom.OccupyPosition(entity.id);
-	        	var action = MoveHelper.GoToPointAction(this, humanRoute, targetPosition, Pathfinding.PathNode.Mask.TerminalStaff, onlyPoint:true);
+	        	var action = MoveHelper.GoToPointAction(this, humanRoute, targetPosition, Pathfinding.PathNode.Mask.TerminalStaff, needFullPath:true);
 
 	        	RunAction(action);                
 			}

@@ -81,6 +81,8 @@ namespace DrateLix.Game.Staff
             return entryPoint;
         }
 
+        public bool CanExecuteAction(IMover mover) => true;
+
         public override bool Removable()
         {
             return true;

@@ -178,7 +178,7 @@ namespace DrateLix.Game.Staff
 
                 SetNewPosition(staff.trafficAgent, trip.tripData, maxApproachTime);
 
-                if (moveTrafficSystemAction.status == ActionMoveTS.Status.notMoved)
+                if (moveTrafficSystemAction.status == ActionMoveTS.Status.Unknown)
                 {
                     moveTrafficSystemAction.ShittyDebugMethod();
                 }

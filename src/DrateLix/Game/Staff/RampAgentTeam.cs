@@ -1,5 +1,4 @@
 using UnityEngine;
-using DrateLix.Actors;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using DrateLix.Actors;
 using DrateLix.Structures;
 using DrateLix.Utilities;
 using Newtonsoft.Json;

@@ -2,11 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 using DrateLix.Utilities;
-using DrateLix.Actors;
-using DrateLix.Utilities.Attributes;
-using DrateLix.Createables;
 using DrateLix.Time;
-using DrateLix.Collections;
 using DrateLix.Game.Actions;
 using DrateLix.Requests;
 

@@ -149,7 +149,7 @@ namespace DrateLix.Game.Staff
                     }
                     TrafficRoute.TrafficPathInfo pathInfo = TrafficRoute.TrafficPathInfo.Create(
                         tripfromdata.startPoint, tripfromdata.endPoint, 
-                        stopAtTheEnd: false,
+                        needFullPathToPoint: false,
                         Pathfinding.PathNode.Mask.RoadStaff,
                         tripfromdata.firstLane.lane,
                         tripfromdata.lastLane.lane);

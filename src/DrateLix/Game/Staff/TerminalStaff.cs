@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using DrateLix.Utilities;
 using DrateLix.Game.Actions;
-using DrateLix.Pathfinding;
+using Pathfinding;
 using DrateLix.Time;
-using DrateLix.Physics;
 using DrateLix.Structures;
 using DrateLix.Game.Buildings;
-using DrateLix.Flight;
 using UnityEngine;
 
 namespace DrateLix.Game.Staff

@@ -1,15 +1,10 @@
 using System.Collections.Generic;
 using DrateLix.Structures;
 using System.Collections;
-using DrateLix.Collections;
-using DrateLix.ServiceProvider;
-using DrateLix.Game.Debugging;
 using System;
 using DrateLix.Utilities;
 using DrateLix.Game.Buildings;
 using DrateLix.Time;
-using DrateLix.ServiceProvider;
-using DrateLix.Logging;
 using UnityEngine;
 
 

@@ -1,4 +1,3 @@
-using NavMeshComponents.MarkersConsumer;
 
 namespace DrateLix.Game.Zones
 { 

@@ -32,7 +32,7 @@ namespace DrateLix.Terminal.Commands
             m_buildResult = m_builder.CanBuild(m_typeId, m_roomEntity, false);
             if (m_buildResult.errorResult.error)
             {
-                reason = new CommandBlocker((int)CommandBlocker.BlockerType.IncorrectData, m_buildResult.errorResult.errorDescription);
+                reason = new CommandBlocker((int)CommandBlocker.Reason.WrongState, m_buildResult.errorResult.errorDescription);
                 return false;
             }
             reason = CommandBlocker.NoBlockers;

@@ -1,6 +1,5 @@
 using System;
 using DrateLix.Commands;
-using DrateLix.UI;
 using DrateLix.Utilities;
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ExtensionMethods;
-using DrateLix.Utilities.EnumUtils;
+using static DrateLix.Utilities.EnumUtils;
 
 #endregion
 

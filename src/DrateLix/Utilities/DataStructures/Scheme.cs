@@ -3,8 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DrateLix.Utilities.EnumUtils;
-using static DrateLix.Utilities.EnumUtils.EnumUtils;
+using static DrateLix.Utilities.EnumUtils;
 
 #endregion
 
@@ -251,11 +250,12 @@ namespace DrateLix.Utilities.DataStructures
 
             int releaseTry = 0;
             int l = 0;
+            bool repeat;
             do
             {
                 releaseTry++;
 
-                bool repeat = false;
+                repeat = false;
                 resolvedByThisIteration.Clear();
                 l = 0;
                 foreach (var process in m_lengths.Keys)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Classes.Game.Builders.ConstructionBuilder.Additional;
-using DataClasses.ViewModels;
 using UnityEngine;
 using DrateLix.Attributes;
 

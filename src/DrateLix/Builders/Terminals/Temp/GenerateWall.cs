@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DataClasses.ViewModels;
 using ExtensionMethods;
 using DrateLix.ComponentModel;
 using DrateLix.Utilities;

@@ -1,0 +1,12 @@
+// Stands in for Unity FrameCapturer's native fcAPI (here under EVRILIA.FrameCapturer, beside
+// EncoderBase in src): no encoder is native here and nothing is written, so there is no pending
+// asynchronous delete to wait for.
+namespace EVRILIA.FrameCapturer
+{
+    public static class fcAPI
+    {
+        public static void fcWaitAsyncDelete()
+        {
+        }
+    }
+}

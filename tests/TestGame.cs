@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>The player's setup for one test: fresh folders, a clean engine, and the log kept for asserts.</summary>
+public sealed class TestGame : IDisposable
+{
+    public readonly string folder = Path.Combine(Path.GetTempPath(), "airport-tests", Guid.NewGuid().ToString("N"));
+    public readonly List<string> errors = new List<string>();
+    public readonly List<string> log = new List<string>();
+
+    public TestGame()
+    {
+        Directory.CreateDirectory(folder);
+        StandInPlayer.Setup(new[] { "-persistentDataPath", folder });
+        SaveDataSystem.CustomAppPath = folder;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        Application.logMessageReceived += Collect;
+    }
+
+    private void Collect(string message, string stackTrace, LogType type)
+    {
+        log.Add(message);
+        if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+        {
+            errors.Add(message + "\n" + stackTrace);
+        }
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= Collect;
+        StandInLoop.Reset();
+        DrateLix.Utilities.DependencyResolver.Clear();
+    }
+}
