@@ -7,12 +7,69 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using DrateLix;
 using UnityEngine;
 
 public static class SceneBuilders
 {
+    private static T With<T>(this T value, Action<T> set)
+    {
+        set(value);
+        return value;
+    }
+
     private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
     private static GameObject s_prefabs;
+    private static List<GameObject> s_scene;
+
+    /// <summary>
+    /// What the scenes hold where a blank placeholder is not what the code needs: a field left empty where the code
+    /// has a path for it, or a particular value (keyed by declaring type and field).
+    /// </summary>
+    private static readonly Dictionary<string, Func<GameObject, object>> s_sceneData = new Dictionary<string, Func<GameObject, object>>
+    {
+        // No zone shapes: the world is the rectangle of the world size.
+        ["TerrainManager.m_shapeCreator"] = owner => null,
+        ["TerrainManager.m_cutoutShapeCreator"] = owner => null,
+        ["TerrainManager.m_terrain"] = owner => null,
+        ["UIController.m_windowPrefabs"] = owner => Windows(),
+        // One visual item (no art) per era of the era table.
+        ["EraWindow.m_settings"] = owner => ScriptableObject.CreateInstance<EraVisualSettings>().With(v => v.m_items = SettingsProvider.Get<List<Era.Settings>>(SettingsProvider.EraSettings).Select(e => new EraVisualSettings.Item()).ToList()),
+        ["UIController.m_dailyReportWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(UI.ToolTipDescription)),
+        ["TerrainManager.m_treePrefabs"] = owner => new List<string> { "Tree" },
+        ["TerrainManager.m_terrainSettings"] = owner => TerrainScene.Create(),
+        // The fence's profile: one upright quad, whose outline is extruded along the world's edge.
+        ["TerrainManager.m_fenceShapeMesh"] = owner => PrefabWith(typeof(MeshFilter)).GetComponent<MeshFilter>().With(f => f.sharedMesh = new Mesh
+        {
+            vertices = new[] { new Vector3(0, 0, 0), new Vector3(0, 2, 0), new Vector3(0.1f, 2, 0), new Vector3(0.1f, 0, 0) },
+            triangles = new[] { 0, 1, 2, 0, 2, 3 },
+        }),
+        // The traffic tool's cursor and path marker: a prefab with a renderer.
+        ["TrafficSystemManagerSystem.m_spawnToolCursor"] = owner => PrefabWith(typeof(MeshRenderer)),
+        // One cursor texture per CursorType, in the enum's order.
+        ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
+        ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
+        ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
+    };
+
+    /// <summary>Prefabs that the code loads from Resources and needs a particular component on (path, components).</summary>
+    private static readonly (string, Type[])[] s_prefabComponents =
+    {
+        (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
+        (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
+    };
+
+    /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
+    public static void RegisterPrefabs()
+    {
+        foreach (var (path, components) in s_prefabComponents)
+        {
+            foreach (var type in components)
+            {
+                Resources.Load(path, type);
+            }
+        }
+    }
 
     public static void BuildBootScene()
     {
@@ -32,56 +89,67 @@ public static class SceneBuilders
         mainCamera.transform.SetParent(cameras.transform, false);
         mainCamera.tag = "MainCamera";
         mainCamera.AddComponent<Camera>();
-        AddWired(mainCamera, typeof(CameraItem));
-        AddWired(mainCamera, typeof(SHCamera));
+        mainCamera.AddComponent<CameraItem>();
+        mainCamera.AddComponent<SHCamera>();
         new GameObject("Cinematics");
         new GameObject("Trajectories");
 
         var objects = new List<GameObject>
         {
             mainCamera,
-            Root("UIController", typeof(UIController)),
-            Root("InputManager", typeof(InputManager)),
-            Root("CursorManager", typeof(CursorManager)),
-            Root("ObjectsContainer", typeof(ObjectsContainer)),
-            Root("UnityScenarioPlayer", typeof(DrateLix.Commands.UnityScenarioPlayer)),
-            Root("NotificationManager", typeof(NotificationManager)),
-            Root("TrafficSystemManagerInGame", typeof(TrafficSystem.TrafficSystemManagerInGame)),
-            Root("ExternalRoadsLoader", typeof(ExternalRoadsLoader)),
-            Root("TerrainManager", typeof(TerrainManager)),
-            Root("NewRoadBuilderManager", typeof(DrateLix.Roads.NewRoadBuilderManager)),
-            Root("TerminalBuilder", typeof(DrateLix.Builders.Terminals.TerminalBuilder)),
-            Root("ConsoleCanvas", typeof(Assets.QuadalioConsole.Scripts.QuadalioConsole)),
-            Root("DayNight", typeof(DayNight)),
-            Root("InGameInspector", typeof(InGameInspector)),
-            Root("TrackingIconManager", typeof(TrackingIconManager)),
-            Root("InputController", typeof(InputController)),
-            Root("SoundManager", typeof(SoundManager)),
-            Root("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)),
-            Root("PendingFlightList", typeof(PendingFlightList)),
-            Root("TimePanel", typeof(TimePanel)),
+            Bare("UIController", typeof(UIController)),
+            Bare("InputManager", typeof(InputManager)),
+            Bare("CursorManager", typeof(CursorManager)),
+            Bare("ObjectsContainer", typeof(ObjectsContainer)),
+            Bare("UnityScenarioPlayer", typeof(DrateLix.Commands.UnityScenarioPlayer)),
+            Bare("NotificationManager", typeof(NotificationManager)),
+            Bare("TrafficSystemManagerInGame", typeof(TrafficSystem.TrafficSystemManagerInGame)),
+            Bare("ExternalRoadsLoader", typeof(ExternalRoadsLoader)),
+            Bare("TerrainManager", typeof(TerrainManager)),
+            Bare("NewRoadBuilderManager", typeof(DrateLix.Roads.NewRoadBuilderManager)),
+            Bare("TerminalBuilder", typeof(DrateLix.Builders.Terminals.TerminalBuilder)),
+            Bare("ConsoleCanvas", typeof(Assets.QuadalioConsole.Scripts.QuadalioConsole)),
+            Bare("DayNight", typeof(DayNight)),
+            Bare("InGameInspector", typeof(InGameInspector)),
+            Bare("TrackingIconManager", typeof(TrackingIconManager)),
+            Bare("InputController", typeof(InputController)),
+            Bare("SoundManager", typeof(SoundManager)),
+            Bare("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)),
+            Bare("PendingFlightList", typeof(PendingFlightList)),
+            Bare("TimePanel", typeof(TimePanel)),
         };
-        var loader = Root("Loader", typeof(Loader));
+        var loader = Bare("Loader", typeof(Loader));
         SetField(loader.GetComponent<Loader>(), "m_defaultConfig", Resources.Load<TextAsset>("DefaultConfig"));
         objects.Add(loader);
 
-        // Scene references between the scene's own objects.
+        // Scene references between the scene's own objects first, then placeholders for the rest.
+        s_scene = objects;
         foreach (var go in objects)
         {
             foreach (var component in go.GetComponents<MonoBehaviour>())
             {
-                LinkSceneObjects(component, objects);
+                Wire(component, 0);
             }
         }
+        s_scene = null;
         objects.ForEach(Activate);
     }
 
-    /// <summary>A root object, inactive until the whole scene is built, with its component wired.</summary>
+    /// <summary>A root object with its component wired, inactive until activated.</summary>
     public static GameObject Root(string name, Type component)
+    {
+        var go = Bare(name, component);
+        Wire(go.GetComponent(component), 0);
+        return go;
+    }
+
+    /// <summary>A root object, inactive until the whole scene is built; the scene wires it with the others.</summary>
+    private static GameObject Bare(string name, Type component)
     {
         var go = new GameObject(name);
         go.SetActive(false);
-        AddWired(go, component);
+        go.AddComponent<RectTransform>();
+        go.AddComponent(component);
         return go;
     }
 
@@ -124,28 +192,22 @@ public static class SceneBuilders
         }
     }
 
-    /// <summary>A field that a scene object of the list can fill points at it, as the scene would.</summary>
-    private static void LinkSceneObjects(MonoBehaviour component, List<GameObject> objects)
-    {
-        foreach (var f in SerializedFields(component.GetType()))
-        {
-            if (typeof(Component).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract)
-            {
-                var scene = objects.Select(o => o.GetComponent(f.FieldType)).FirstOrDefault(c => c != null);
-                if (scene != null && scene.gameObject != component.gameObject)
-                {
-                    f.SetValue(component, scene);
-                }
-            }
-        }
-    }
-
     /// <summary>Fills what Unity's deserializer would: blank placeholders, empty lists, plain serializable objects.</summary>
     public static void Wire(object target, int depth)
     {
         var owner = (target as Component)?.gameObject;
         foreach (var f in SerializedFields(target.GetType()))
         {
+            if (s_sceneData.TryGetValue(f.DeclaringType.Name + "." + f.Name, out var data))
+            {
+                f.SetValue(target, data(owner));
+                continue;
+            }
+            if (f.FieldType == typeof(TypeReferences.ClassTypeReference) && ((f.GetValue(target) as TypeReferences.ClassTypeReference)?.Type == null))
+            {
+                f.SetValue(target, (TypeReferences.ClassTypeReference)RelatedType(target.GetType(), f));
+                continue;
+            }
             if (f.GetValue(target) != null && !(f.GetValue(target) is UnityEngine.Object o && o == null))
             {
                 continue;
@@ -156,6 +218,14 @@ public static class SceneBuilders
                 f.SetValue(target, value);
             }
         }
+    }
+
+    /// <summary>A content's related type: the class its name stands for (LineIntersectionContent: LineIntersection).</summary>
+    private static Type RelatedType(Type owner, FieldInfo field)
+    {
+        var constraint = field.GetCustomAttribute<TypeReferences.ClassExtendsAttribute>();
+        var name = owner.Name.EndsWith("Content") ? owner.Name.Substring(0, owner.Name.Length - "Content".Length) : null;
+        return owner.Assembly.GetTypes().FirstOrDefault(t => t.Name == name && !t.IsAbstract && (constraint == null || constraint.BaseType.IsAssignableFrom(t)));
     }
 
     private static object Placeholder(Type type, string name, GameObject owner, int depth)
@@ -180,9 +250,10 @@ public static class SceneBuilders
         {
             return ObjectPlaceholder(type, name, owner, depth);
         }
-        if (type.IsClass && type.IsDefined(typeof(SerializableAttribute)) && type.GetConstructor(Type.EmptyTypes) != null)
+        var paramsCtor = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1 && c.GetParameters()[0].IsDefined(typeof(ParamArrayAttribute)));
+        if (type.IsClass && type.IsDefined(typeof(SerializableAttribute)) && (type.GetConstructor(Type.EmptyTypes) != null || paramsCtor != null))
         {
-            var value = Activator.CreateInstance(type);
+            var value = type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : paramsCtor.Invoke(new object[] { Array.CreateInstance(paramsCtor.GetParameters()[0].ParameterType.GetElementType(), 0) });
             Wire(value, depth + 1);
             return value;
         }
@@ -192,6 +263,14 @@ public static class SceneBuilders
     private static UnityEngine.Object ObjectPlaceholder(Type type, string name, GameObject owner, int depth)
     {
         bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0;
+        if (typeof(Component).IsAssignableFrom(type) && type.Assembly == typeof(SceneBuilders).Assembly.GetReferencedAssemblies().Select(Assembly.Load).First(a => a.GetName().Name == "Game") && !(type.Namespace ?? "").StartsWith("UnityEngine") && !(type.Namespace ?? "").StartsWith("TMPro") && s_scene != null && !prefab)
+        {
+            var scene = s_scene.Select(o => o.GetComponent(type)).FirstOrDefault(c => c != null);
+            if (scene != null)
+            {
+                return scene;
+            }
+        }
         if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
         {
             var concrete = Concrete(type);
@@ -201,9 +280,12 @@ public static class SceneBuilders
             }
             var go = new GameObject(name.TrimStart('m', '_'));
             go.SetActive(false);
+            var rect = go.AddComponent<RectTransform>();
             if (concrete == typeof(RectTransform))
             {
-                return go.AddComponent<RectTransform>();
+                go.transform.SetParent(owner.transform, false);
+                go.SetActive(true);
+                return rect;
             }
             Component component = concrete == typeof(GameObject) || concrete == typeof(Transform) ? null : AddWiredPlaceholder(go, concrete, depth);
             go.transform.SetParent(prefab ? Prefabs().transform : owner.transform, false);
@@ -217,21 +299,124 @@ public static class SceneBuilders
         if (typeof(ScriptableObject).IsAssignableFrom(type))
         {
             var concrete = Concrete(type);
-            return concrete == null ? null : ScriptableObject.CreateInstance(concrete);
+            if (concrete == null)
+            {
+                return null;
+            }
+            var asset = ScriptableObject.CreateInstance(concrete);
+            Wire(asset, depth + 1);
+            return asset;
         }
         if (type == typeof(TextAsset))
         {
             return null;
         }
-        var ctor = type.IsAbstract ? null : type.GetConstructor(Type.EmptyTypes);
+        var ctor = type.IsAbstract ? null : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
         return ctor == null ? null : (UnityEngine.Object)ctor.Invoke(null);
     }
 
     private static Component AddWiredPlaceholder(GameObject go, Type type, int depth)
     {
         var component = go.AddComponent(type);
+        if (component is UnityEngine.UI.ScrollRect scroll)
+        {
+            scroll.viewport = new GameObject("Viewport").AddComponent<RectTransform>();
+            scroll.viewport.SetParent(go.transform, false);
+            scroll.content = new GameObject("Content").AddComponent<RectTransform>();
+            scroll.content.SetParent(scroll.viewport, false);
+        }
+        if (component is UnityEngine.UI.InputField input)
+        {
+            var text = new GameObject("Text").AddComponent<UnityEngine.UI.Text>();
+            text.transform.SetParent(go.transform, false);
+            input.textComponent = text;
+        }
+        if (component is MeshFilter filter)
+        {
+            filter.sharedMesh = new Mesh();
+        }
+        if (component is Renderer renderer)
+        {
+            renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+        }
         Wire(component, depth + 1);
         return component;
+    }
+
+    /// <summary>
+    /// The window prefabs, by the names the code opens them with: a SimpleWindow frame with its content, the
+    /// Window class of that name or the content class that a name stands for.
+    /// </summary>
+    private static readonly Dictionary<string, Type> s_windowNames = new Dictionary<string, Type>
+    {
+        ["SaveFileDialog"] = typeof(OpenFileDialog),
+        ["HRWindow"] = typeof(UnitsWindow),
+        ["NegotiationWindow"] = typeof(UI.ContractNegotiationWindow),
+        ["ContractsWindow"] = typeof(UI.AirlinesList),
+        ["WinWindow"] = typeof(WinWindow),
+        ["AirlinerWindow"] = typeof(AirplaneWindow),
+        ["ErrorWindow"] = typeof(ConfirmationWindow),
+    };
+
+    private static NamedPrefabsList Windows()
+    {
+        var list = ScriptableObject.CreateInstance<NamedPrefabsList>();
+        var windows = typeof(Window).Assembly.GetTypes().Where(t => (typeof(Window).IsAssignableFrom(t) || typeof(WindowManager.IWindow).IsAssignableFrom(t)) && !t.IsAbstract && typeof(Component).IsAssignableFrom(t))
+            .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First());
+        foreach (var alias in s_windowNames)
+        {
+            windows[alias.Key] = alias.Value;
+        }
+        list.items = windows.Select(w => new NamedPrefabsList.PrefabInfo { name = w.Key, prefab = WindowPrefab(w.Key, w.Value) }).ToArray();
+        return list;
+    }
+
+    private static GameObject WindowPrefab(string name, Type content)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        go.transform.SetParent(Prefabs().transform, false);
+        var component = go.AddComponent(content);
+        if (!(component is WindowManager.IWindow))
+        {
+            SetField(go.AddComponent<SimpleWindow>(), "m_windowDelegate", component as Window);
+        }
+        foreach (var c in go.GetComponents<MonoBehaviour>())
+        {
+            Wire(c, 1);
+        }
+        return go;
+    }
+
+    /// <summary>A scene object under the owner carrying the component asked for and the others given.</summary>
+    private static T SceneObject<T>(GameObject owner, params Type[] others) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.AddComponent<RectTransform>();
+        var component = go.AddComponent<T>();
+        foreach (var type in others)
+        {
+            go.AddComponent(type);
+        }
+        go.transform.SetParent(owner.transform, false);
+        go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A prefab placeholder carrying the given components.</summary>
+    private static GameObject PrefabWith(params Type[] components)
+    {
+        var go = new GameObject("prefab");
+        go.transform.SetParent(Prefabs().transform, false);
+        foreach (var type in components)
+        {
+            if (go.AddComponent(type) is Renderer renderer)
+            {
+                renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+            }
+        }
+        return go;
     }
 
     /// <summary>The prefab placeholders live under an inactive root that no scene change destroys, as assets do.</summary>

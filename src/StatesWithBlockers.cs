@@ -259,13 +259,14 @@ public abstract class StatesWithBlockers<T> : ISavable where T : struct, ICompar
         m_entity.cancelled = true;
         StopTimers();
         Cancelled();
+        // Services cancelled with this one go first, so the state blockers cancelled next move none of them on.
+        if (m_entity.cancelledConstraint != null)
+            m_blockersManager.Complete(m_entity.cancelledConstraint);
         foreach (var blocker in m_entity.stateBlockers.Values.ToList())
         {
             if (blocker.state == Blocker.State.Waiting)
                 m_blockersManager.Cancel(blocker);
         }
-        if (m_entity.cancelledConstraint != null)
-            m_blockersManager.Complete(m_entity.cancelledConstraint);
         DataUpdated();
     }
 

@@ -170,7 +170,9 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            Collect(list, includeInactive);
+            // The object asked is always searched, active or not (a marker deactivated at once still finds its renderer).
+            foreach (var c in m_components) if (c is T t && !c.m_destroyed) list.Add(t);
+            foreach (var child in m_transform.m_children) child.m_gameObject.Collect(list, includeInactive);
             return list.ToArray();
         }
 

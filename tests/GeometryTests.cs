@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using DrateLix.Builders.Terminals;
+using DrateLix.Game.Zones;
+using DrateLix.Requests;
+using Blocker = DrateLix.Builders.Blocker;
+using DrateLix.Schedules;
+using DrateLix.Structures;
+using UnityEngine;
+using Xunit;
+using Destination = GameObjectInfo.PlacementDestination;
+
+public class GeometryTests
+{
+    private static Shape Square(float x, float y, float size)
+    {
+        return new Shape(new[] { new Vector2(x, y), new Vector2(x + size, y), new Vector2(x + size, y + size), new Vector2(x, y + size) });
+    }
+
+    // Sum of the triangles' areas, counted positive when a triangle faces up (clockwise seen from above).
+    private static float UpwardArea(Mesh mesh)
+    {
+        var v = mesh.vertices;
+        var t = mesh.triangles;
+        float area = 0f;
+        for (int i = 0; i < t.Length; i += 3)
+        {
+            Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
+            float doubled = (b.z - a.z) * (c.x - a.x) - (b.x - a.x) * (c.z - a.z);
+            Assert.True(doubled > 0f, "a triangle faces down or is degenerate");
+            area += doubled / 2f;
+        }
+        return area;
+    }
+
+    [Fact]
+    public void TerminalBlockersRefuseCrossingAndEnclosingRoomsButNotNeighbours()
+    {
+        using var game = new TestGame();
+        var host = new GameObject("builder");
+        host.SetActive(false);
+        var builder = host.AddComponent<TerminalBuilder>();
+        builder.blockerObjects = new List<Blocker> { new Blocker(Square(0, 0, 10), Destination.apron) };
+
+        // crossing; sharing an edge; apart
+        Assert.True(builder.CheckIntersectionWithBlockers(Square(5, 5, 10), false, Destination.all));
+        Assert.False(builder.CheckIntersectionWithBlockers(Square(10, 0, 10), true, Destination.all));
+        Assert.False(builder.CheckIntersectionWithBlockers(Square(20, 0, 5), true, Destination.all));
+        // a closed room inside the blocker, also in its corner, or around it; an open outline inside
+        Assert.True(builder.CheckIntersectionWithBlockers(Square(2, 2, 2), true, Destination.all));
+        Assert.True(builder.CheckIntersectionWithBlockers(Square(0, 0, 5), true, Destination.all));
+        Assert.True(builder.CheckIntersectionWithBlockers(Square(-5, -5, 20), true, Destination.all));
+        Assert.False(builder.CheckIntersectionWithBlockers(Square(2, 2, 2), false, Destination.all));
+        // a blocker of a destination that is not checked
+        Assert.False(builder.CheckIntersectionWithBlockers(Square(5, 5, 10), false, Destination.terminal));
+    }
+
+    private sealed class Obstacles : IConstructor
+    {
+        public readonly List<IShapedObject> shapes = new List<IShapedObject>();
+        public bool SupportsDestination(Destination destinations) => true;
+        public List<IConstructionTarget> TargetsForDestinations(Destination destinations) => new List<IConstructionTarget>();
+        public List<IConstructionTarget> SnappingTargetsForDestinations(Destination destinations) => null;
+        public List<IShapedObject> ObstaclesForDestination(Destination destinations, System.Type managerType, ref List<IShapedObject> obstacles)
+        {
+            obstacles.AddRange(shapes);
+            return obstacles;
+        }
+        public void DisplaySpacingAreasPlacementDestination(Destination destinations) { }
+        public void ClearSpacingAreas() { }
+    }
+
+    private static GameObject Building(float x, float z, float size, float yaw = 0f)
+    {
+        var go = new GameObject("building");
+        go.transform.position = new Vector3(x, 0, z);
+        go.transform.rotation = Quaternion.Euler(0, yaw, 0);
+        go.AddComponent<GameObjectInfo>().placementDestination = Destination.ground;
+        go.AddComponent<ObjectBoundsShape>().m_shapes = new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(size, 1, size)) } };
+        return go;
+    }
+
+    [Fact]
+    public void PlacedBuildingCollidesOnlyWithObstaclesItOverlapsOrHolds()
+    {
+        using var game = new TestGame();
+        var constructions = new ConstructionManager();
+        var obstacles = new Obstacles();
+        constructions.RegisterConstructor(obstacles);
+        var stencil = Building(0, 0, 4).AddComponent<CreationManager>();
+        var items = new List<TargetResultItem>();
+        bool Collides(GameObject obstacle)
+        {
+            obstacles.shapes.Clear();
+            obstacles.shapes.Add(obstacle.GetComponent<ObjectBoundsShape>());
+            return new CollisionChecker(constructions, stencil, new List<IConstructor> { obstacles }).CollidesWithObstacles(items);
+        }
+
+        // overlapping, inside, around, in the same place
+        Assert.True(Collides(Building(3, 1, 4)));
+        Assert.True(Collides(Building(0, 0, 2)));
+        Assert.True(Collides(Building(0, 0, 8)));
+        Assert.True(Collides(Building(0, 0, 4)));
+        // side by side; a turned building whose bounds overlap but outline does not, then does
+        Assert.False(Collides(Building(4, 0, 4)));
+        Assert.False(Collides(Building(3.9f, 3.9f, 4, 45)));
+        Assert.True(Collides(Building(3f, 3f, 4, 45)));
+    }
+
+    [Fact]
+    public void ZoneIsInsetAndTriangulatedAroundItsHoles()
+    {
+        using var game = new TestGame();
+        var zone = new Zone(Square(0, 0, 20), 1);
+        zone.Update();
+        Assert.Equal(18.5f * 18.5f, UpwardArea(zone.mesh), 2);
+        zone.AddHole(new Zone(Square(5, 5, 4), 2), true);
+        zone.AddHole(new Zone(Square(15, 15, 6), 3));
+        Assert.Equal(18.5f * 18.5f - 16f - 4.25f * 4.25f, UpwardArea(zone.mesh), 2);
+        Assert.True(zone.ContainsPoint(new Vector2(3, 3)));
+    }
+
+    [Fact]
+    public void TerminalGroundIsTheOutlineGrownByThreeQuartersAndFacesUp()
+    {
+        using var game = new TestGame();
+        var content = new GameObject("content").AddComponent<TerminalGroundContent>();
+        content.rendererItems = new DrateLix.ComponentModel.RendererItem[0];
+        var visual = content.Create("TerminalGround", null, true);
+        var ground = visual.AddComponent(new TerminalGround(content, null));
+        // an L outline listed clockwise, grown with mitred corners
+        ground.UpdateMesh(new Shape(new[] { new Vector2(0, 0), new Vector2(0, 10), new Vector2(5, 10), new Vector2(5, 5), new Vector2(10, 5), new Vector2(10, 0) }));
+        Assert.Equal(11.5f * 11.5f - 25f, UpwardArea(visual.GetComponent<DrateLix.ComponentModel.MeshFilter>().mesh), 2);
+        DrateLix.ComponentModel.GameObjects.Remove(visual);
+    }
+
+    [Fact]
+    public void StaffScheduleMovesARequestPastTheRequestsItOverlaps()
+    {
+        using var game = new TestGame();
+        var day = new DateTime(2020, 1, 1, 10, 0, 0);
+        var data = Schedule.Data.Create(new Schedule.Data.ScheduleDataEntity());
+        data.Add(new RequestCheckInOfficer(null, new Interval(day, 60)));
+        data.Add(new RequestCheckInOfficer(null, new Interval(day.AddHours(2), 60)));
+        Assert.Equal(2.0, data.busyCapacity, 3);
+
+        // overlaps a later request: kept where asked, reported as a clash
+        Assert.True(data.GetNextFreeInterval(new Interval(day.AddMinutes(-30), 60), out var free));
+        Assert.Equal(day.AddMinutes(-30), free.start);
+        // starts inside a busy hour: moved past it; ending as the next one starts is no overlap
+        Assert.False(data.GetNextFreeInterval(new Interval(day.AddMinutes(30), 60), out free));
+        Assert.Equal(day.AddHours(3), free.start);
+        Assert.Equal(day.AddHours(4), free.end);
+        // moved past the first, it still overlaps the second
+        Assert.True(data.GetNextFreeInterval(new Interval(day.AddMinutes(30), 120), out free));
+        Assert.Equal(day.AddHours(1), free.start);
+    }
+}
