@@ -33,6 +33,13 @@ public static class SceneBuilders
         ["TerrainManager.m_cutoutShapeCreator"] = owner => null,
         ["TerrainManager.m_terrain"] = owner => null,
         ["UIController.m_windowPrefabs"] = owner => Windows(),
+        ["ExternalRoadsLoader.m_externalRoadsData"] = owner => ExternalRoads(),
+        // The camera's zoom: zoom steps map linearly onto the distance range, and panning keeps its speed.
+        ["NormalCameraMode.m_zoomCurve"] = owner => new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)),
+        ["NormalCameraMode.m_moveZoomCoefficient"] = owner => new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1)),
+        ["UIController.m_fuelIndicator"] = owner => Indicator(owner, RegularJobs.TransferFuel),
+        ["UIController.m_cargoIndicator"] = owner => Indicator(owner, RegularJobs.TransferCargo),
+        ["LineContentProvider`1.m_lineObjectContents"] = owner => RoadContents(owner),
         // One visual item (no art) per era of the era table.
         ["EraWindow.m_settings"] = owner => ScriptableObject.CreateInstance<EraVisualSettings>().With(v => v.m_items = SettingsProvider.Get<List<Era.Settings>>(SettingsProvider.EraSettings).Select(e => new EraVisualSettings.Item()).ToList()),
         ["UIController.m_dailyReportWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(UI.ToolTipDescription)),
@@ -117,7 +124,19 @@ public static class SceneBuilders
             Bare("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)),
             Bare("PendingFlightList", typeof(PendingFlightList)),
             Bare("TimePanel", typeof(TimePanel)),
+            Bare("RoadSkins", typeof(RoadSkins)),
         };
+        // The time panel's buttons: one child per speed.
+        var timePanel = objects.First(o => o.GetComponent<TimePanel>() != null);
+        foreach (DrateLix.Time.SpeedType speed in Enum.GetValues(typeof(DrateLix.Time.SpeedType)))
+        {
+            if (speed != DrateLix.Time.SpeedType.Unknown)
+            {
+                var item = Child(timePanel, speed.ToString());
+                item.AddComponent<UnityEngine.UI.Button>();
+                ((TimePanelItem)AddWiredPlaceholder(item, typeof(TimePanelItem), 1)).speedType = speed;
+            }
+        }
         var loader = Bare("Loader", typeof(Loader));
         SetField(loader.GetComponent<Loader>(), "m_defaultConfig", Resources.Load<TextAsset>("DefaultConfig"));
         objects.Add(loader);
@@ -133,6 +152,80 @@ public static class SceneBuilders
         }
         s_scene = null;
         objects.ForEach(Activate);
+    }
+
+    /// <summary>
+    /// The external roads' data asset: its route is a staff road from the airport's entry point out of the world,
+    /// which the game's entry road is joined to, in the route format that the game writes (NewRoadBuilderManager's
+    /// route nodes, BinaryFormatter, Base64); no traffic data, spawn points or baked trips.
+    /// </summary>
+    private static ExternalRoadsData ExternalRoads()
+    {
+        var entry = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-990f, 0f, 277f));
+        var outside = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-1400f, 0f, -100f));
+        entry.AddConnections(outside, Pathfinding.PathNode.Mask.RoadStaff);
+        var nodeType = typeof(DrateLix.Roads.NewRoadBuilderManager).GetNestedType("PN", BindingFlags.NonPublic);
+        var nodes = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(nodeType));
+        nodes.Add(Activator.CreateInstance(nodeType, entry, nodes));
+        nodeType.GetMethod("SetupConnections").Invoke(nodes[0], new object[] { outside, nodes });
+        var stream = new System.IO.MemoryStream();
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, nodes);
+#pragma warning restore SYSLIB0011
+        var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
+        SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
+        data.bakedData = new List<BakedTrip>();
+        return data;
+    }
+
+    /// <summary>Line widths of the road types (metres), and which objects may move on them.</summary>
+    private static readonly Dictionary<string, (float, Pathfinding.PathNode.Mask)> s_roads = new Dictionary<string, (float, Pathfinding.PathNode.Mask)>
+    {
+        ["TaxiWayBig"] = (40, Pathfinding.PathNode.Mask.Airliners | Pathfinding.PathNode.Mask.AirfieldStaff),
+        ["TaxiWaySmall"] = (25, Pathfinding.PathNode.Mask.Airliners | Pathfinding.PathNode.Mask.AirfieldStaff),
+        ["RunWay"] = (60, Pathfinding.PathNode.Mask.Airliners),
+    };
+
+    /// <summary>
+    /// The road builder's contents, one per road type of the LineBuilderTypes table: one layer of the type's width
+    /// (staff roads 8 m), no art. Road types of one kind (taxiways, staff roads) combine; all may cross.
+    /// </summary>
+    private static List<DrateLix.Roads.TrafficRoadContent> RoadContents(GameObject owner)
+    {
+        var types = SettingsProvider.Get<Dictionary<string, DrateLix.Roads.NewRoadBuilderManager.LineBuilderTypeSettings>>(SettingsProvider.LineBuilderTypesConfig).Keys.ToList();
+        string Kind(string id) => id.StartsWith("StaffRoad") ? "StaffRoad" : id.StartsWith("TaxiWay") ? "TaxiWay" : id;
+        return types.Select(id =>
+        {
+            var (width, mask) = s_roads.TryGetValue(id, out var road) ? road : (8f, Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            var content = (DrateLix.Roads.TrafficRoadContent)AddWiredPlaceholder(Child(owner, id), typeof(DrateLix.Roads.TrafficRoadContent), 1);
+            content.typeId = id;
+            content.allowedObjectsToMoveHere = mask;
+            content.layers = new List<DrateLix.Builders.LineObjectLayerContent> { (DrateLix.Builders.LineObjectLayerContent)AddWiredPlaceholder(Child(content.gameObject, "Layer"), typeof(DrateLix.Builders.LineObjectLayerContent), 2) };
+            content.layers[0].size = width;
+            content.layers[0].visualSize = width;
+            content.combiningWith = types.Where(other => Kind(other) == Kind(id)).Select(other => (TypeId)other).ToList();
+            content.crossinggWith = types.Select(other => (TypeId)other).ToList();
+            return content;
+        }).ToList();
+    }
+
+    /// <summary>A resource indicator of the top panel, for the storage of one transfer job.</summary>
+    private static ResourceIndicator Indicator(GameObject owner, RegularJobs job)
+    {
+        var indicator = (ResourceIndicator)AddWiredPlaceholder(Child(owner, job.ToString()), typeof(ResourceIndicator), 1);
+        var property = new JobTypeProperty();
+        SetField(property, "m_jobType", (TypeReferences.ClassTypeReference)typeof(RegularJobs));
+        SetField(property, "m_value", (int)job);
+        SetField(indicator, "m_jobType", property);
+        return indicator;
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        go.transform.SetParent(parent.transform, false);
+        return go;
     }
 
     /// <summary>A root object with its component wired, inactive until activated.</summary>
@@ -220,12 +313,12 @@ public static class SceneBuilders
         }
     }
 
-    /// <summary>A content's related type: the class its name stands for (LineIntersectionContent: LineIntersection).</summary>
+    /// <summary>A content's related type: the class its name stands for (LineIntersectionContent: LineIntersection; TrafficRoadContent: TrafficRoadObject).</summary>
     private static Type RelatedType(Type owner, FieldInfo field)
     {
         var constraint = field.GetCustomAttribute<TypeReferences.ClassExtendsAttribute>();
         var name = owner.Name.EndsWith("Content") ? owner.Name.Substring(0, owner.Name.Length - "Content".Length) : null;
-        return owner.Assembly.GetTypes().FirstOrDefault(t => t.Name == name && !t.IsAbstract && (constraint == null || constraint.BaseType.IsAssignableFrom(t)));
+        return owner.Assembly.GetTypes().FirstOrDefault(t => (t.Name == name || t.Name == name + "Object") && !t.IsAbstract && (constraint == null || constraint.BaseType.IsAssignableFrom(t)));
     }
 
     private static object Placeholder(Type type, string name, GameObject owner, int depth)
@@ -242,7 +335,7 @@ public static class SceneBuilders
         {
             return Activator.CreateInstance(type);
         }
-        if (depth > 3 || type.IsInterface || type.IsPointer || type.IsGenericTypeDefinition || typeof(Delegate).IsAssignableFrom(type))
+        if (depth > 4 || type.IsInterface || type.IsPointer || type.IsGenericTypeDefinition || typeof(Delegate).IsAssignableFrom(type))
         {
             return null;
         }
@@ -310,6 +403,13 @@ public static class SceneBuilders
         if (type == typeof(TextAsset))
         {
             return null;
+        }
+        if (type == typeof(GUISkin))
+        {
+            // The debug windows' skin, with the custom styles that CustomStyles looks up by name.
+            var skin = ScriptableObject.CreateInstance<GUISkin>();
+            skin.customStyles = new[] { "selected_label", "small_button", "medium_button", "long_label", "close_window_button" }.Select(n => new GUIStyle { name = n }).ToArray();
+            return skin;
         }
         var ctor = type.IsAbstract ? null : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
         return ctor == null ? null : (UnityEngine.Object)ctor.Invoke(null);

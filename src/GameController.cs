@@ -356,11 +356,11 @@ public class GameController : IConsoleCommandProvider
         finananceManager.RegisterServiceProvider(terminalStaffManager);
         finananceManager.RegisterServiceProvider(loadActorManager);
 
-        m_testScriptsPlayer = CreateTestScriptPlayer(m_consoleInterpreter, statisticsManager);
-
-        var consoleCommandProviders = new List<IConsoleCommandProvider> { finananceManager, ui };
+        var consoleCommandProviders = new List<IConsoleCommandProvider> { this, cameraManager, tm, m_commandProxy, eraManager, priceList, DependencyResolver.Get<Reward.Manager>(true), lockManager, questManager, operationalManager, flightDispatcherManager, finananceManager, airlinesManager, DependencyResolver.Get<PassengersManager>(true), historyManager, airplanesManager, facilitiesManager, resourceContractManager, researchManager, checkPointsManager, airfieldStaffManager, newRoadBuilderManager, DependencyResolver.Get<ServicesManager>(true), ui };
 
         InitConsole(commandManager, consoleCommandProviders);
+        m_testScriptsPlayer = CreateTestScriptPlayer(m_consoleInterpreter, statisticsManager);
+        m_testScriptsPlayer.AddConsoleCommands(m_consoleInterpreter, commandManager);
         InitNotifications(nc);
         Subscribe(true);
         RegisterTools();

@@ -174,7 +174,7 @@ public static class SaveDataSystem
 
         try
         {
-            var bf = new BinaryFormatter();
+            var bf = TypeSerializationSurrogate.CreateFormatter();
             bf.Serialize(fs, saveHeader);
             bf.Serialize(fs, saveData);
 

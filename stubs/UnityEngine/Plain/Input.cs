@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Input and Cursor: there is no keyboard, mouse or pointer. No key or button is
-// down, except a key that the player presses for the current frame (PressKey, as a keyboard would);
+// down, except a key that the player presses (PressKey, as a keyboard would: down until the next frame has run);
 // axes are 0, the mouse stays at (0,0); Cursor keeps what is set.
 namespace UnityEngine
 {
@@ -10,7 +10,7 @@ namespace UnityEngine
         private static readonly System.Collections.Generic.HashSet<KeyCode> s_pressed = new System.Collections.Generic.HashSet<KeyCode>();
         private static int s_pressedFrame = -1;
 
-        /// <summary>The player's keyboard: the key is down during the current frame only.</summary>
+        /// <summary>The player's keyboard: a key pressed between frames is down until the next frame has run.</summary>
         public static void PressKey(KeyCode key)
         {
             if (s_pressedFrame != Time.frameCount)
@@ -22,7 +22,7 @@ namespace UnityEngine
         }
 
         public static bool GetKey(KeyCode key) => GetKeyDown(key);
-        public static bool GetKeyDown(KeyCode key) => s_pressedFrame == Time.frameCount && s_pressed.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => (Time.frameCount == s_pressedFrame || Time.frameCount == s_pressedFrame + 1) && s_pressed.Contains(key);
         public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
