@@ -7,7 +7,15 @@ public static class Program
     {
         StandInPlayer.Setup(args);
         StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInPlayer.RunWithStandardInput(System.Console.In);
+        if (System.Array.IndexOf(args, "-testScript") >= 0)
+        {
+            // The game's test-script mode types its own lines and quits when the script ends.
+            UnityEngine.StandInLoop.Run(int.MaxValue);
+        }
+        else
+        {
+            StandInPlayer.RunWithStandardInput(System.Console.In);
+        }
         return 0;
     }
 }

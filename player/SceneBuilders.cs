@@ -125,6 +125,7 @@ public static class SceneBuilders
             Bare("PendingFlightList", typeof(PendingFlightList)),
             Bare("TimePanel", typeof(TimePanel)),
             Bare("RoadSkins", typeof(RoadSkins)),
+            Bare("UpdateNotifier", typeof(DrateLix.Utilities.UpdateNotifier)),
         };
         // The time panel's buttons: one child per speed.
         var timePanel = objects.First(o => o.GetComponent<TimePanel>() != null);
@@ -389,6 +390,13 @@ public static class SceneBuilders
             }
             return concrete == typeof(Transform) ? go.transform : component;
         }
+        if (type == typeof(GUISkin))
+        {
+            // The debug windows' skin, with the custom styles that CustomStyles looks up by name.
+            var skin = ScriptableObject.CreateInstance<GUISkin>();
+            skin.customStyles = new[] { "selected_label", "small_button", "medium_button", "long_label", "close_window_button" }.Select(n => new GUIStyle { name = n }).ToArray();
+            return skin;
+        }
         if (typeof(ScriptableObject).IsAssignableFrom(type))
         {
             var concrete = Concrete(type);
@@ -403,13 +411,6 @@ public static class SceneBuilders
         if (type == typeof(TextAsset))
         {
             return null;
-        }
-        if (type == typeof(GUISkin))
-        {
-            // The debug windows' skin, with the custom styles that CustomStyles looks up by name.
-            var skin = ScriptableObject.CreateInstance<GUISkin>();
-            skin.customStyles = new[] { "selected_label", "small_button", "medium_button", "long_label", "close_window_button" }.Select(n => new GUIStyle { name = n }).ToArray();
-            return skin;
         }
         var ctor = type.IsAbstract ? null : type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
         return ctor == null ? null : (UnityEngine.Object)ctor.Invoke(null);

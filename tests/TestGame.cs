@@ -34,6 +34,12 @@ public sealed class TestGame : IDisposable
     public void Dispose()
     {
         Application.logMessageReceived -= Collect;
+        // The game's own clean-up when it leaves the game scene (static tools, lenses, managers).
+        if (DrateLix.Utilities.DependencyResolver.Has<GameController>())
+        {
+            typeof(GameController).GetMethod("PrepareToLeaveScene", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(DrateLix.Utilities.DependencyResolver.Get<GameController>(false), null);
+        }
         StandInLoop.Reset();
         DrateLix.Utilities.DependencyResolver.Clear();
     }
