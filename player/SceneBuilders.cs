@@ -34,6 +34,10 @@ public static class SceneBuilders
         ["TerrainManager.m_terrain"] = owner => null,
         ["UIController.m_windowPrefabs"] = owner => Windows(),
         ["ExternalRoadsLoader.m_externalRoadsData"] = owner => ExternalRoads(),
+        // The boot scene preloads with every loading group, then opens the main menu.
+        ["LoadingScreen.m_groups"] = owner => typeof(LoadingScreenGroup).Assembly.GetTypes().Where(t => typeof(LoadingScreenGroup).IsAssignableFrom(t) && !t.IsAbstract)
+            .Select(t => (LoadingScreenGroup)AddWiredPlaceholder(Child(owner, t.Name), t, 1)).Select(PreloadTable).ToList(),
+        ["LoadingScreen.nextSceneIndex"] = owner => 1,
         // The camera's zoom: zoom steps map linearly onto the distance range, and panning keeps its speed.
         ["NormalCameraMode.m_zoomCurve"] = owner => new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)),
         ["NormalCameraMode.m_moveZoomCoefficient"] = owner => new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1)),
@@ -85,6 +89,7 @@ public static class SceneBuilders
 
     public static void BuildMenuScene()
     {
+        Activate(Root("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)));
         Activate(Root("MainMenu", typeof(MainMenu)));
     }
 
@@ -208,6 +213,16 @@ public static class SceneBuilders
             content.crossinggWith = types.Select(other => (TypeId)other).ToList();
             return content;
         }).ToList();
+    }
+
+    /// <summary>The table whose entries a preloading group of the boot scene loads the prefabs of.</summary>
+    private static LoadingScreenGroup PreloadTable(LoadingScreenGroup group)
+    {
+        var table = group is LoadingScreenGroupAirlinersSettings ? SettingsProvider.AirplaneConfig
+            : group is LoadingScreenGroupAirfieldStaffSettings ? SettingsProvider.StaffSettings
+            : group is LoadingScreenGroupAirfieldBuildingsSettings ? SettingsProvider.BuildingsCommon : null;
+        group.GetType().GetField("settingsAsset")?.SetValue(group, table);
+        return group;
     }
 
     /// <summary>A resource indicator of the top panel, for the storage of one transfer job.</summary>

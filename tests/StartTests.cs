@@ -29,6 +29,22 @@ public class StartTests
     }
 
     [Fact]
+    public void BootScenePreloadsIntoTheMenuWhoseTutorialButtonStartsAGame()
+    {
+        using var game = new TestGame();
+        StandInPlayer.StartScene(StandInPlayer.BootScene);
+        Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<MainMenu>() != null, 600));
+        StandInLoop.Run(3);
+
+        var tutorial = (UnityEngine.UI.Button)typeof(MainMenu).GetField("m_tutorialButton", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Object.FindObjectOfType<MainMenu>());
+        tutorial.onClick.Invoke();
+        Assert.True(StandInPlayer.RunUntil(() => StandInPlayer.ConsoleReady() && DependencyResolver.Get<FinanceManager>(false)?.playerBalance > 0, 600));
+        Assert.Equal(StandInPlayer.GameScene, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(DependencyResolver.Get<GlobalSettingsManager>(false).startBalance, DependencyResolver.Get<FinanceManager>(false).playerBalance);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void SavedGameLoadsBackThroughTheConsole()
     {
         using var game = new TestGame();

@@ -17,7 +17,6 @@ public sealed class TestGame : IDisposable
     {
         Directory.CreateDirectory(folder);
         StandInPlayer.Setup(new[] { "-persistentDataPath", folder });
-        SaveDataSystem.CustomAppPath = folder;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         Application.logMessageReceived += Collect;
     }
