@@ -61,6 +61,10 @@ public static class SceneBuilders
         ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
         ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
+        // A row of the daily report: a cell with its texts.
+        ["DailyReportWindow.m_tableCellObject"] = owner => AddWiredPlaceholder(PrefabWith(), typeof(DailyReportTableCell), 1).gameObject,
+        // An on-demand offer's airplane size icon: one sprite per size.
+        ["PendingFlightView.m_airplaneSizeIcons"] = owner => SpriteList(typeof(Settings.AirplaneSettings.AirplaneSize)),
     };
 
     /// <summary>Prefabs that the code loads from Resources and needs a particular component on (path, components).</summary>
@@ -234,6 +238,17 @@ public static class SceneBuilders
         SetField(property, "m_value", (int)job);
         SetField(indicator, "m_jobType", property);
         return indicator;
+    }
+
+    /// <summary>An enum's sprite list: one (blank) sprite per value, in the enum's order.</summary>
+    private static EnumFlagsSpriteListObject SpriteList(Type enumType)
+    {
+        var list = ScriptableObject.CreateInstance<EnumFlagsSpriteListObject>();
+        var field = typeof(EnumFlagsSpriteListObject).GetField("m_sprites", Fields);
+        var sprites = Activator.CreateInstance(field.FieldType, enumType);
+        SetField(sprites, "m_objects", Enum.GetNames(enumType).Select(n => Resources.Load<Sprite>(enumType.Name + "/" + n)).ToList());
+        field.SetValue(list, sprites);
+        return list;
     }
 
     private static GameObject Child(GameObject parent, string name)
