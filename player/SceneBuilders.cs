@@ -60,6 +60,10 @@ public static class SceneBuilders
         // One cursor texture per CursorType, in the enum's order.
         ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
+        // An airfield building stands on the ground or the apron, on a 20 m square footprint.
+        ["GameObjectInfo.m_placementDestination"] = owner => GameObjectInfo.PlacementDestination.groundAndApron,
+        ["ObjectBoundsShape.m_shapes"] = owner => new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(20, 0, 20)) } },
+        ["TerminalContentProvider.m_contents"] = owner => new List<DrateLix.Builders.Terminals.TerminalContent> { TerminalContent(owner) },
         ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
         // A row of the daily report: a cell with its texts.
         ["DailyReportWindow.m_tableCellObject"] = owner => AddWiredPlaceholder(PrefabWith(), typeof(DailyReportTableCell), 1).gameObject,
@@ -72,6 +76,7 @@ public static class SceneBuilders
     {
         (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
         (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
+        ("Prefabs/Airfield/Buildings/ATCTower", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.AirfieldATCTower) }),
     };
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -81,7 +86,7 @@ public static class SceneBuilders
         {
             foreach (var type in components)
             {
-                Resources.Load(path, type);
+                Wire(Resources.Load(path, type), 0);
             }
         }
     }
@@ -227,6 +232,19 @@ public static class SceneBuilders
             : group is LoadingScreenGroupAirfieldBuildingsSettings ? SettingsProvider.BuildingsCommon : null;
         group.GetType().GetField("settingsAsset")?.SetValue(group, table);
         return group;
+    }
+
+    /// <summary>One terminal type, "Terminal": placeholder walls, corners and one floor, one plain material a side (no art).</summary>
+    private static DrateLix.Builders.Terminals.TerminalContent TerminalContent(GameObject owner)
+    {
+        var content = (DrateLix.Builders.Terminals.TerminalContent)AddWiredPlaceholder(Child(owner, "Terminal"), typeof(DrateLix.Builders.Terminals.TerminalContent), 1);
+        content.typeId = "Terminal";
+        content.floors.Add((DrateLix.Builders.Terminals.RoomFloorContent)AddWiredPlaceholder(Child(content.gameObject, "Floor"), typeof(DrateLix.Builders.Terminals.RoomFloorContent), 2));
+        // A wall draws its left, right and top faces with one renderer item each.
+        content.wall.rendererItems = new[] { new DrateLix.ComponentModel.RendererItem(), new DrateLix.ComponentModel.RendererItem(), new DrateLix.ComponentModel.RendererItem() };
+        content.externalSideMaterials.Add(new Material(Shader.Find("Standard")));
+        content.internalSideMaterials.Add(new Material(Shader.Find("Standard")));
+        return content;
     }
 
     /// <summary>A resource indicator of the top panel, for the storage of one transfer job.</summary>
