@@ -41,6 +41,8 @@ public static class SceneBuilders
         // The camera's zoom: zoom steps map linearly onto the distance range, and panning keeps its speed.
         ["NormalCameraMode.m_zoomCurve"] = owner => new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)),
         ["NormalCameraMode.m_moveZoomCoefficient"] = owner => new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1)),
+        // GoTo closes a tenth of the way to its target each frame.
+        ["NormalCameraMode.m_goToSpeed"] = owner => 0.1f,
         ["UIController.m_fuelIndicator"] = owner => Indicator(owner, RegularJobs.TransferFuel),
         ["UIController.m_cargoIndicator"] = owner => Indicator(owner, RegularJobs.TransferCargo),
         ["LineContentProvider`1.m_lineObjectContents"] = owner => RoadContents(owner),
@@ -77,6 +79,8 @@ public static class SceneBuilders
         (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
         (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
         ("Prefabs/Airfield/Buildings/ATCTower", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.AirfieldATCTower) }),
+        // The secondary camera: CameraItem.Awake takes the Camera beside it.
+        (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem) }),
     };
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
