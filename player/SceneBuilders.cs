@@ -49,6 +49,10 @@ public static class SceneBuilders
         // One visual item (no art) per era of the era table.
         ["EraWindow.m_settings"] = owner => ScriptableObject.CreateInstance<EraVisualSettings>().With(v => v.m_items = SettingsProvider.Get<List<Era.Settings>>(SettingsProvider.EraSettings).Select(e => new EraVisualSettings.Item()).ToList()),
         ["UIController.m_dailyReportWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(UI.ToolTipDescription)),
+        // Rows that windows instantiate: prefabs with their item component.
+        ["UnitsWindow.m_unitWindowItem"] = owner => WiredPrefab(typeof(RectTransform), typeof(UnitWindowItem)),
+        ["UIController.m_loansManagementWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(NotificationBubble)),
+        ["UIController.m_staffWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(NotificationBubble)),
         ["TerrainManager.m_treePrefabs"] = owner => new List<string> { "Tree" },
         ["TerrainManager.m_terrainSettings"] = owner => TerrainScene.Create(),
         // The fence's profile: one upright quad, whose outline is extruded along the world's edge.
@@ -81,6 +85,9 @@ public static class SceneBuilders
         ("Prefabs/Airfield/Buildings/ATCTower", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.AirfieldATCTower) }),
         // The secondary camera: CameraItem.Awake takes the Camera beside it.
         (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem) }),
+        ("Prefabs/Humans/Staff/Officer", new[] { typeof(DrateLix.Game.Staff.CheckInControlOfficer) }),
+        ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
+        ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
     };
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -550,7 +557,7 @@ public static class SceneBuilders
         var component = go.AddComponent<T>();
         foreach (var type in others)
         {
-            go.AddComponent(type);
+            Wire(go.AddComponent(type), 1);
         }
         go.transform.SetParent(owner.transform, false);
         go.SetActive(true);
@@ -568,6 +575,16 @@ public static class SceneBuilders
             {
                 renderer.sharedMaterial = new Material(Shader.Find("Standard"));
             }
+        }
+        return go;
+    }
+
+    private static GameObject WiredPrefab(params Type[] components)
+    {
+        var go = PrefabWith(components);
+        foreach (var c in go.GetComponents<MonoBehaviour>())
+        {
+            Wire(c, 1);
         }
         return go;
     }

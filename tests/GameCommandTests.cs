@@ -1,0 +1,132 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using DrateLix.Commands;
+using DrateLix.Game.Staff;
+using DrateLix.Time;
+using DrateLix.Utilities;
+using UnityEngine;
+using Xunit;
+
+public class GameCommandTests
+{
+    private static CommandManager Start(TestGame game)
+    {
+        StandInPlayer.StartScene(StandInPlayer.GameScene);
+        StandInLoop.Run(3);
+        Assert.Empty(game.errors);
+        return DependencyResolver.Get<CommandManager>(false);
+    }
+
+    private static FinanceManager finance => DependencyResolver.Get<FinanceManager>(false);
+
+    [Fact]
+    public void TerminalStaffIsHiredIntoAnOfficeAsFarAsMoneyGoesAndFired()
+    {
+        using var game = new TestGame();
+        var commands = Start(game);
+        var staff = DependencyResolver.Get<TerminalStaffManager>(false);
+        var stats = DependencyResolver.Get<StatisticsManager>(false);
+        StandInPlayer.Type("thire CheckInOfficer");
+        Assert.Equal(0, stats.StaffCount("CheckInOfficer"));
+        Assert.Equal(new GameSetup().startMoney, finance.playerBalance);
+
+        // The office's staff room, as the Office building sets up its habitats when placed.
+        var office = new GameObject("Office").AddComponent<VirtualHabitat>();
+        office.Create();
+        office.settings = DependencyResolver.Get<FacilitiesManager>(false).GetParkingSettings("Office", 0);
+        DependencyResolver.Get<ParkingsManager>(false).Register(office);
+
+        float cost = staff.GetCost("CheckInOfficer");
+        StandInPlayer.Type("set_money " + (int)(cost * 2.5f));
+        commands.CheckAndExecute(new HireTerminalStaffCommand("CheckInOfficer", 5));
+        Assert.Equal(2, stats.StaffCount("CheckInOfficer"));
+        Assert.Equal(2, office.spaceOccupied);
+        Assert.Equal(cost * 0.5f, finance.playerBalance, 1);
+
+        StandInPlayer.Type("tfire CheckInOfficer");
+        Assert.Equal(1, stats.StaffCount("CheckInOfficer"));
+        Assert.Equal(1, staff.GetStaffCountBySettingsId("CheckInOfficer"));
+        DependencyResolver.Get<UIController>(false).ToggleHRWindow();
+        StandInLoop.Run(2);
+        var row = UnityEngine.Object.FindObjectsOfType<UnitWindowItem>().First(i => i.itemInfo.settings.name == "CheckInOfficer");
+        StandInPlayer.Type("set_money " + (int)cost);
+        row.AddUnit();
+        Assert.Equal(2, stats.StaffCount("CheckInOfficer"));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void LoanFromTheLoansWindowIsSignedAndRepaidWithItsInterest()
+    {
+        using var game = new TestGame();
+        var commands = Start(game);
+        var ui = DependencyResolver.Get<UIController>(false);
+        var button = (UnityEngine.UI.Button)typeof(UIController).GetField("m_loansManagementWindowButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ui);
+        button.onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.NotNull(ui.windowManager.GetSpecialWindowWithName("LoansWindow"));
+
+        var loans = DependencyResolver.Get<LoansManager>(false);
+        // The loan as NewLoanWindow prices it: the smallest sum over the longest period.
+        var loan = new Loan { initialLoanSize = loans.GetLoanMinValue(), interest = loans.GetInterestForNewLoan(), initialDaysAmount = loans.GetMaxLoanPeriodInDays() };
+        loan.daysLeft = loan.initialDaysAmount;
+        Assert.InRange(loan.interest, 0f, 1f);
+        float start = finance.playerBalance;
+        commands.CheckAndExecute(new SignLoanCommand(loan));
+        Assert.Equal(1, loans.GetLoansCount());
+        Assert.Equal(start + loan.initialLoanSize, finance.playerBalance, 1);
+
+        commands.CheckAndExecute(new RepayLoanCommand(loan));
+        Assert.Equal(0, loans.GetLoansCount());
+        // Repaid at once, the loan still costs its interest over the whole period.
+        Assert.Equal(start - loan.initialLoanSize * loan.interest, finance.playerBalance, 1);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void EraChangeShowsTheEraWindowAndFinishedResearchUnlocksItsFeature()
+    {
+        using var game = new TestGame();
+        Start(game);
+        var windows = DependencyResolver.Get<UIController>(false).windowManager;
+        // The new game shows its first era; the player closes it.
+        windows.GetSpecialWindowWithName("EraWindow").GetComponent<EraWindow>().CloseWindow();
+        StandInLoop.Run(2);
+        Assert.Null(windows.GetSpecialWindowWithName("EraWindow"));
+        StandInPlayer.Type("set_era 1");
+        Assert.Equal(1, DependencyResolver.Get<Era.Manager>(false).currentEra);
+        Assert.NotNull(windows.GetSpecialWindowWithName("EraWindow"));
+
+        var locks = DependencyResolver.Get<LockManager>(false);
+        Assert.False(locks.IsItemAvailable("Buildings", "LargeStand"));
+        StandInPlayer.Type("rfinish LargeStands");
+        Assert.Equal(Research.State.Done, DependencyResolver.Get<Research.Manager>(false).GetResearch("LargeStands").state);
+        Assert.True(locks.IsItemAvailable("Research", "LargeStands"));
+        Assert.True(locks.IsItemAvailable("Buildings", "LargeStand"));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void GameSpeedCommandsSetHowFastTimeRuns()
+    {
+        using var game = new TestGame();
+        var commands = Start(game);
+        TimeSpan Run()
+        {
+            var before = TimeManager.Now;
+            StandInLoop.Run(300);
+            return TimeManager.Now - before;
+        }
+
+        Assert.Equal(TimeSpan.Zero, Run());
+        commands.CheckAndExecute(new TimeManager.SetSpeedCommand(SpeedType.Normal));
+        var normal = Run();
+        Assert.True(normal > TimeSpan.Zero);
+        commands.CheckAndExecute(new TimeManager.SetSpeedCommand(SpeedType.Fast));
+        Assert.Equal(normal.TotalSeconds * 2, Run().TotalSeconds, 0);
+        commands.CheckAndExecute(new TimeManager.SetSpeedCommand(SpeedType.Pause));
+        Assert.Equal(TimeSpan.Zero, Run());
+        Assert.Empty(game.errors);
+    }
+}
