@@ -14,8 +14,7 @@ public class ConstructionTests
 
     private static FinanceManager Start(TestGame game, int money)
     {
-        StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInLoop.Run(3);
+        game.StartGame();
         StandInPlayer.Type("set_money " + money);
         Assert.Empty(game.errors);
         return DependencyResolver.Get<FinanceManager>(false);

@@ -9,9 +9,7 @@ public class ContractTests
 {
     private static ContractsManager Start(TestGame game)
     {
-        StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInLoop.Run(3);
-        Assert.Empty(game.errors);
+        game.StartGame();
         return DependencyResolver.Get<ContractsManager>(false);
     }
 

@@ -12,9 +12,7 @@ public class GameCommandTests
 {
     private static CommandManager Start(TestGame game)
     {
-        StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInLoop.Run(3);
-        Assert.Empty(game.errors);
+        game.StartGame();
         return DependencyResolver.Get<CommandManager>(false);
     }
 

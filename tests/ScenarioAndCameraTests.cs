@@ -8,20 +8,13 @@ using Xunit;
 
 public class ScenarioAndCameraTests
 {
-    private static void Start(TestGame game)
-    {
-        StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInLoop.Run(3);
-        Assert.Empty(game.errors);
-    }
-
     private static float Money => DependencyResolver.Get<FinanceManager>(false).playerBalance;
 
     [Fact]
     public void RecordedScenarioPlaysBackOnGameTimeInANewGame()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         var start = TimeManager.Now;
         StandInPlayer.Type("srec demo");
         DependencyResolver.Get<CommandManager>(false).CheckAndExecute(new TimeManager.SetSpeedCommand(SpeedType.Fast));
@@ -49,7 +42,7 @@ public class ScenarioAndCameraTests
     public void SaveIsRenamedAndRemovedThroughTheConsoleAndCannotThenBeLoaded()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         StandInPlayer.Type("save first");
         StandInPlayer.Type("rn first second");
         StandInPlayer.Type("ls");
@@ -70,7 +63,7 @@ public class ScenarioAndCameraTests
     public void CamerasAreCreatedActivatedAndRemovedAndTheMainCameraGoesToAPoint()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         var cameras = DependencyResolver.Get<CameraManager>(false);
         var main = SHCamera.activeItem;
         StandInPlayer.Type("cam_create second");
@@ -97,7 +90,7 @@ public class ScenarioAndCameraTests
     public void GameTimeAdvancesAtTheSetSpeedAndALockedFastForwardFallsBackToSlow()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         TimeSpan Advance()
         {
             var before = TimeManager.Now;

@@ -6,19 +6,11 @@ using Xunit;
 
 public class StartTests
 {
-    private static GameController Start(TestGame game)
-    {
-        StandInPlayer.StartScene(StandInPlayer.GameScene);
-        StandInLoop.Run(3);
-        Assert.Empty(game.errors);
-        return DependencyResolver.Get<GameController>(false);
-    }
-
     [Fact]
     public void GameSceneStartsANewGameThatTypedCommandsChange()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         var finance = DependencyResolver.Get<FinanceManager>(false);
         Assert.Equal(new GameSetup().startMoney, finance.playerBalance);
         Assert.Equal(0, DependencyResolver.Get<Era.Manager>(false).currentEra);
@@ -48,7 +40,7 @@ public class StartTests
     public void SavedGameLoadsBackThroughTheConsole()
     {
         using var game = new TestGame();
-        Start(game);
+        game.StartGame();
         StandInPlayer.Type("set_money 1234");
         StandInPlayer.Type("save first");
         StandInPlayer.Type("set_money 1");

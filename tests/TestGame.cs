@@ -21,6 +21,14 @@ public sealed class TestGame : IDisposable
         Application.logMessageReceived += Collect;
     }
 
+    /// <summary>Starts the game scene as the player does and checks that it started cleanly.</summary>
+    public void StartGame()
+    {
+        StandInPlayer.StartScene(StandInPlayer.GameScene);
+        StandInLoop.Run(3);
+        Assert.Empty(errors);
+    }
+
     private void Collect(string message, string stackTrace, LogType type)
     {
         log.Add(message);
