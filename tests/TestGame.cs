@@ -19,6 +19,9 @@ public sealed class TestGame : IDisposable
         StandInPlayer.Setup(new[] { "-persistentDataPath", folder });
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         Application.logMessageReceived += Collect;
+        // What a previous scene handed to the game scene (a fresh process starts with nothing).
+        GameSceneLoadingData.mode = GameSceneLoadingData.LoadingMode.Unknown;
+        GameSceneLoadingData.setup = null;
     }
 
     /// <summary>Starts the game scene as the player does and checks that it started cleanly.</summary>
