@@ -66,8 +66,8 @@ public static class SceneBuilders
         // One cursor texture per CursorType, in the enum's order.
         ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
-        // An airfield building stands on the ground or the apron, on a 20 m square footprint.
-        ["GameObjectInfo.m_placementDestination"] = owner => GameObjectInfo.PlacementDestination.groundAndApron,
+        // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint.
+        ["GameObjectInfo.m_placementDestination"] = owner => owner.GetComponent<CheckPoint>() != null ? GameObjectInfo.PlacementDestination.terminal : GameObjectInfo.PlacementDestination.groundAndApron,
         ["ObjectBoundsShape.m_shapes"] = owner => new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(20, 0, 20)) } },
         ["TerminalContentProvider.m_contents"] = owner => new List<DrateLix.Builders.Terminals.TerminalContent> { TerminalContent(owner) },
         ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
@@ -75,6 +75,33 @@ public static class SceneBuilders
         ["DailyReportWindow.m_tableCellObject"] = owner => AddWiredPlaceholder(PrefabWith(), typeof(DailyReportTableCell), 1).gameObject,
         // An on-demand offer's airplane size icon: one sprite per size.
         ["PendingFlightView.m_airplaneSizeIcons"] = owner => SpriteList(typeof(Settings.AirplaneSettings.AirplaneSize)),
+        // A stand: its service facilities (the job done there and by whom), and taxiway connection points in and out at its front.
+        ["AirlinerParking.m_cargoFacility"] = owner => Facility(owner, typeof(LuggageFacilityJob), RegularJobs.TransferLuggage, RegularJobs.TransferCargo),
+        ["AirlinerParking.m_paxFacility"] = owner => Facility(owner, typeof(PAXFacilityJob), RegularJobs.TransferPassengers),
+        ["AirlinerParking.m_fuelingFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferFuel),
+        ["AirlinerParking.m_cateringFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferCatering),
+        ["AirlinerParking.m_flightCheckFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
+        // A runway: its 600 m runway road along its length, the touchdown point near its start, and its arrows.
+        ["NewRunWay.m_runwayRoad"] = owner => RunwayRoad(owner),
+        ["NewRunWay.m_touchDownPositon"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, -250)),
+        ["NewRunWay.arrivalArrow"] = owner => AddWired(owner, typeof(AnimatedDirectionArrow)),
+        ["NewRunWay.departureArrow"] = owner => AddWired(owner, typeof(AnimatedDirectionArrow)),
+        // A building's connection points are its own (BuildingConnectionPoints.Awake tells each point).
+        ["LineConnectionPoint.controller"] = owner => null,
+        ["BuildingConnectionPoints.actor"] = owner => owner.GetComponent<Actor>(),
+        ["BuildingConnectionPoints.connectionPoints"] = owner => owner.GetComponentsInChildren<DrateLix.Builders.LineConnectionPoint>().ToList(),
+        ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, new Vector3(-5, 0, -10)),
+        ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, new Vector3(5, 0, -10)),
+        // A gate's facility: buses carry its passengers to stands, tugs the luggage from its conveyor.
+        ["CheckPointGate.m_facility"] = owner => Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
+            .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())),
+        // A check point's queue lines people up one behind another.
+        ["Queue.m_slotsCreator"] = owner => AddWired(owner, typeof(DefaultQueueSlotCreator)),
+        // A vehicle parking's vehicles stand on a lane of the building's own traffic road.
+        ["VirtualParking.m_slotPosition"] = owner => ParkingPoint(owner),
+        // A vehicle does the jobs that the staff table gives its prefab.
+        ["AirfieldStrategyStaff.m_jobsPropertiesList"] = owner => SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.First(s => s.prefabs.Contains(owner.name)).jobTypes
+            .Select(j => new JobTypeTransformLink().With(l => SetField(l, "m_value", j.value))).ToList(),
     };
 
     /// <summary>Prefabs that the code loads from Resources and needs a particular component on (path, components).</summary>
@@ -88,6 +115,15 @@ public static class SceneBuilders
         ("Prefabs/Humans/Staff/Officer", new[] { typeof(DrateLix.Game.Staff.CheckInControlOfficer) }),
         ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
         ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
+        ("Prefabs/CheckPoints/Gate", new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.CheckPointGate), typeof(GameObjectInfo) }),
+        ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
+        ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug) }),
+        ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Builders.EmbeddedLinesController), typeof(DrateLix.Game.Buildings.NewRunWay) }),
+        ("Prefabs/UI/TrackingIcons/RampExitsAreNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) }),
+        ("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+        ("Prefabs/UI/TrackingIcons/FreeRamp", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+        ("Prefabs/UI/TrackingIcons/NoVehicles", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+        ("Prefabs/Airfield/Buildings/SmallStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.AirlinerParking), typeof(BuildingConnectionPoints) }),
     };
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -251,11 +287,67 @@ public static class SceneBuilders
         var content = (DrateLix.Builders.Terminals.TerminalContent)AddWiredPlaceholder(Child(owner, "Terminal"), typeof(DrateLix.Builders.Terminals.TerminalContent), 1);
         content.typeId = "Terminal";
         content.floors.Add((DrateLix.Builders.Terminals.RoomFloorContent)AddWiredPlaceholder(Child(content.gameObject, "Floor"), typeof(DrateLix.Builders.Terminals.RoomFloorContent), 2));
+        // The floor and its stroke draw with one renderer item each.
+        content.floors[0].rendererItems = new[] { new DrateLix.ComponentModel.RendererItem() };
+        content.floors[0].floorStrokeContent.rendererItems = new[] { new DrateLix.ComponentModel.RendererItem() };
         // A wall draws its left, right and top faces with one renderer item each.
         content.wall.rendererItems = new[] { new DrateLix.ComponentModel.RendererItem(), new DrateLix.ComponentModel.RendererItem(), new DrateLix.ComponentModel.RendererItem() };
         content.externalSideMaterials.Add(new Material(Shader.Find("Standard")));
         content.internalSideMaterials.Add(new Material(Shader.Find("Standard")));
         return content;
+    }
+
+    /// <summary>A building's facility whose staff do the given jobs.</summary>
+    private static FacilityWithSlots Facility(GameObject owner, Type job, params RegularJobs[] jobs)
+    {
+        var facility = new FacilityWithSlots();
+        SetField(facility, "m_facilityJobType", (TypeReferences.ClassTypeReference)job);
+        SetField(facility, "m_jobDescriptionProviderType", (TypeReferences.ClassTypeReference)typeof(JobTypeDescriptionProvider));
+        facility.m_jobDescriptionConfig = ScriptableObject.CreateInstance<JobTypeConfig>().With(c => SetField(c, "m_regularJobs", jobs.ToList()));
+        facility.boundsShape = owner.GetComponent<ObjectBoundsShape>();
+        SetField(facility, "m_slotsContainer", SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1)));
+        Wire(facility, 1);
+        return facility;
+    }
+
+    /// <summary>A stand's small-taxiway connection point, facing out of the stand.</summary>
+    private static AirlinerParkignConnectionPoint TaxiwayPoint(GameObject owner, Vector3 position)
+    {
+        var point = SceneObject<AirlinerParkignConnectionPoint>(owner);
+        point.transform.localPosition = position;
+        point.transform.localRotation = Quaternion.Euler(0, 180, 0);
+        point.combinedWith = new List<TypeId> { "TaxiWaySmall" };
+        AirlinersAgent(point.gameObject, owner);
+        Wire(point, 1);
+        return point;
+    }
+
+    /// <summary>A point on a one-way 20 m road of the building's traffic controller.</summary>
+    private static FacilityWithSlots.PointOnLane ParkingPoint(GameObject owner)
+    {
+        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
+        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -10)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 10)) });
+        Wire(road, 1);
+        (owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>()).AddObject(road);
+        return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
+    }
+
+    /// <summary>A runway's runway road, end to end.</summary>
+    private static NewEmbeddedRoad RunwayRoad(GameObject owner)
+    {
+        var road = SceneObject<NewEmbeddedRoad>(owner);
+        road.typeId = "RunWay";
+        SetField(road, "p0", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -300)));
+        SetField(road, "p1", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 300)));
+        AirlinersAgent(road.gameObject, owner);
+        Wire(road, 1);
+        return road;
+    }
+
+    /// <summary>The road-network agent by which airliners reach a building's point or road (its group shows what is connected).</summary>
+    private static void AirlinersAgent(GameObject go, GameObject building)
+    {
+        go.AddComponent<RoadNetworkAgent>().InitFromScript(building.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.Airliners);
     }
 
     /// <summary>A resource indicator of the top panel, for the storage of one transfer job.</summary>
