@@ -10,7 +10,7 @@ using System.Reflection;
 using DrateLix;
 using UnityEngine;
 
-public static class SceneBuilders
+public static partial class SceneBuilders
 {
     private static T With<T>(this T value, Action<T> set)
     {
@@ -105,7 +105,7 @@ public static class SceneBuilders
     };
 
     /// <summary>Prefabs that the code loads from Resources and needs a particular component on (path, components).</summary>
-    private static readonly (string, Type[])[] s_prefabComponents =
+    private static (string, Type[])[] s_prefabComponents =
     {
         (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
         (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
@@ -126,6 +126,22 @@ public static class SceneBuilders
         ("Prefabs/Airfield/Buildings/SmallStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.AirlinerParking), typeof(BuildingConnectionPoints) }),
     };
 
+    /// <summary>
+    /// The scene data of each part of the game (player/*Scene.cs): each part's entries join the ones above, and its
+    /// prefabs the list above, where a part sets them up after their components are wired.
+    /// </summary>
+    static SceneBuilders()
+    {
+        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData })
+        {
+            foreach (var entry in part)
+            {
+                s_sceneData.Add(entry.Key, entry.Value);
+            }
+        }
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).ToArray();
+    }
+
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
     public static void RegisterPrefabs()
     {
@@ -136,6 +152,11 @@ public static class SceneBuilders
                 Wire(Resources.Load(path, type), 0);
             }
         }
+        SetupFlightPrefabs();
+        SetupServicesPrefabs();
+        SetupPassengersPrefabs();
+        SetupSuppliesPrefabs();
+        SetupConsolePrefabs();
     }
 
     public static void BuildBootScene()
@@ -429,7 +450,7 @@ public static class SceneBuilders
         {
             foreach (var f in t.GetFields(Fields))
             {
-                if (!f.IsInitOnly && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)))
+                if (!f.IsInitOnly && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField)) || f.IsDefined(typeof(SerializeReference))) && !f.IsDefined(typeof(NonSerializedAttribute)))
                 {
                     yield return f;
                 }
