@@ -1079,7 +1079,9 @@ public class GameController : IConsoleCommandProvider
 
         interpreter.AddCommand<string>("ahire", (settingsId) =>
         {
-            AgentStaffInstantiateCommand staffInstantiateCommand = new HireAirfieldStaffCommand(settingsId, 0, false);
+            // Into the first vehicle parking that takes this vehicle, as the windows hand one.
+            var parking = UnityEngine.Object.FindObjectsOfType<VirtualParking>().FirstOrDefault(p => p.settings?.workersId.Contains(settingsId) == true);
+            AgentStaffInstantiateCommand staffInstantiateCommand = new HireAirfieldStaffCommand(settingsId, parking?.id ?? 0, false);
             commandManager.CheckAndExecute(staffInstantiateCommand);
         }, "Hire specified vehicle");
 

@@ -40,8 +40,13 @@ namespace DrateLix.Commands
             int prefabIndex = UnityEngine.Random.Range(0, newSettings.prefabs.Length);
             string prefab = newSettings.prefabs[prefabIndex];
             savedData.prefabName = prefab;
+            // The new model takes the old one's place in its parking and starts there as a new
+            // vehicle with the same entity.
+            savedData.isNew = true;
+            var parking = vehicleToDestroy.parking;
+            parking.RemoveVehicle(vehicleToDestroy);
             m_staffManager.DestroyAndRemove(vehicleToDestroy);
-            m_staffManager.CreateAndRegister(savedData);
+            parking.AddVehicle(m_staffManager.CreateAndRegister(savedData));
         }
 
         public void UpdateData(IBlackBoard commandBoard)
