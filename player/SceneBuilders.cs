@@ -99,8 +99,8 @@ public static partial class SceneBuilders
         ["Queue.m_slotsCreator"] = owner => AddWired(owner, typeof(DefaultQueueSlotCreator)),
         // A vehicle parking's vehicles stand on a lane of the building's own traffic road.
         ["VirtualParking.m_slotPosition"] = owner => ParkingPoint(owner),
-        // A vehicle does the jobs that the staff table gives its prefab.
-        ["AirfieldStrategyStaff.m_jobsPropertiesList"] = owner => SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.First(s => s.prefabs.Contains(owner.name)).jobTypes
+        // A vehicle does the jobs that the staff table gives its prefab (none for a vehicle of no prefab).
+        ["AirfieldStrategyStaff.m_jobsPropertiesList"] = owner => SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.Where(s => s.prefabs.Contains(owner.name)).Take(1).SelectMany(s => s.jobTypes)
             .Select(j => new JobTypeTransformLink().With(l => SetField(l, "m_value", j.value))).ToList(),
     };
 

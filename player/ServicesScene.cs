@@ -8,6 +8,13 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_servicesSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // A tug pulls dollies, each with the plane its luggage lies on.
+        ["AirfieldBaggageTug.dollyPrefab"] = owner => WiredPrefab(typeof(DollyPlaneInfo), typeof(BaggageDolly)).GetComponent<BaggageDolly>().With(d => d.planeInfo.size = new Vector2(1.5f, 3)),
+        // A bag's look: one plain material.
+        ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
+        // The vehicles at an airliner's section are the ones that attach to it while they serve it: none in the prefab.
+        ["AirlinerSection.attachingUnit"] = owner => null,
+        ["AirlinerSection.deliveryUnit"] = owner => null,
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
@@ -29,6 +36,10 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Staff/CargoTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
         ("Prefabs/Airfield/Staff/MailVan", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
         ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
+        // Luggage, and the container that carries it on a dolly.
+        (Global.LuggagePrefabPath + "LuggageSmall", new[] { typeof(DrateLix.TransferableObject) }),
+        (Global.LuggagePrefabPath + "LuggageBig", new[] { typeof(DrateLix.TransferableObject) }),
+        ("Prefabs/Airfield/Staff/TugDollies/container2", new[] { typeof(LuggageContainer) }),
     };
 
     /// <summary>The job each facility building does there: a depot maintains its vehicles, catering loads its trucks, the ramp service sends its trucks.</summary>

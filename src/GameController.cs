@@ -1079,8 +1079,8 @@ public class GameController : IConsoleCommandProvider
 
         interpreter.AddCommand<string>("ahire", (settingsId) =>
         {
-            // Into the first vehicle parking that takes this vehicle, as the windows hand one.
-            var parking = UnityEngine.Object.FindObjectsOfType<VirtualParking>().FirstOrDefault(p => p.settings?.workersId.Contains(settingsId) == true);
+            // Into the first vehicle parking that takes this vehicle and has room, as the windows hand one.
+            var parking = UnityEngine.Object.FindObjectsOfType<VirtualParking>().FirstOrDefault(p => p.settings?.workersId.Contains(settingsId) == true && p.spaceOccupied < p.capacity);
             AgentStaffInstantiateCommand staffInstantiateCommand = new HireAirfieldStaffCommand(settingsId, parking?.id ?? 0, false);
             commandManager.CheckAndExecute(staffInstantiateCommand);
         }, "Hire specified vehicle");
