@@ -318,7 +318,7 @@ public static partial class SceneBuilders
         return content;
     }
 
-    /// <summary>A building's facility whose staff do the given jobs.</summary>
+    /// <summary>A building's facility whose staff do the given jobs, reached by the staff roads at the building's back.</summary>
     private static FacilityWithSlots Facility(GameObject owner, Type job, params RegularJobs[] jobs)
     {
         var facility = new FacilityWithSlots();
@@ -327,6 +327,7 @@ public static partial class SceneBuilders
         facility.m_jobDescriptionConfig = ScriptableObject.CreateInstance<JobTypeConfig>().With(c => SetField(c, "m_regularJobs", jobs.ToList()));
         facility.boundsShape = owner.GetComponent<ObjectBoundsShape>();
         SetField(facility, "m_slotsContainer", SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1)));
+        SetField(facility, "m_roadNetworkAgent", StaffRoadAgent(owner));
         Wire(facility, 1);
         return facility;
     }

@@ -1,6 +1,8 @@
 // The player's scene data for ground services: airfield buildings, vehicles, luggage and containers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using DrateLix;
 using DrateLix.Game.Buildings;
 using UnityEngine;
 
@@ -15,6 +17,13 @@ public static partial class SceneBuilders
         // The vehicles at an airliner's section are the ones that attach to it while they serve it: none in the prefab.
         ["AirlinerSection.attachingUnit"] = owner => null,
         ["AirlinerSection.deliveryUnit"] = owner => null,
+        // A stand is linked to the buildings that serve it by the staff roads at its back.
+        ["LinkObjectComponent.m_roadNetworkAgent"] = owner => StaffRoadAgent(owner),
+        // The roads the player builds join the scene's road route, which vehicles find their way on.
+        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
+        // Roads meet at traffic road intersections, whose route nodes let on what the roads let on.
+        ["LineContentProvider.lineIntersection"] = owner => ((LineIntersectionContent)AddWiredPlaceholder(Child(owner, "LineIntersection"), typeof(LineIntersectionContent), 1))
+            .With(c => c.relatedType = typeof(DrateLix.Roads.TrafficRoadIntersection)),
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
@@ -50,9 +59,34 @@ public static partial class SceneBuilders
         ("RampService", typeof(AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
     };
 
+    /// <summary>
+    /// The road-network agent by which vehicles reach a building (its group shows which buildings a staff road joins):
+    /// one a building, 12 m behind its centre; it tells its building once the building's components are all there.
+    /// </summary>
+    private static RoadNetworkAgent StaffRoadAgent(GameObject owner)
+    {
+        var agent = owner.transform.Find("StaffRoadAgent")?.GetComponent<RoadNetworkAgent>();
+        if (agent == null)
+        {
+            agent = SceneObject<RoadNetworkAgent>(owner);
+            agent.name = "StaffRoadAgent";
+            agent.transform.localPosition = new Vector3(0, 0, 12);
+            s_staffRoadAgents.Add(agent);
+        }
+        return agent;
+    }
+
+    private static readonly List<RoadNetworkAgent> s_staffRoadAgents = new List<RoadNetworkAgent>();
+
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupServicesPrefabs()
     {
+        foreach (var agent in s_staffRoadAgents)
+        {
+            // The staff roads' own mask, so that a building and the roads at it are of one group.
+            agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+        }
+        s_staffRoadAgents.Clear();
         foreach (var (building, job, regularJob) in s_servicesFacilities)
         {
             var prefab = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + building);

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
+using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
@@ -64,5 +66,46 @@ public class GroundServiceTests
         Assert.False(staff.TryGet(uld.entityId, out _));
         Assert.Empty(depots[1].attachedVehicles);
         Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void StandLinkedToAGateIsServedFromItOnceAStaffRoadJoinsThem()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-600, -100), new Vector2(-560, -100), new Vector2(-560, -60), new Vector2(-600, -60) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -71)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        var standLink = stand.GetComponent<ILinkedObject>();
+        var gate = Object.FindObjectOfType<CheckPointGate>().facility;
+
+        // Linked, the gate's passengers and luggage have no way to the stand yet.
+        Link(standLink, gate, CombinedServiceType.Paxes);
+        Link(standLink, gate, CombinedServiceType.Luggage);
+        Assert.False(stand.statusInfo.serviceAvailability[CombinedServiceType.Paxes]);
+
+        // A staff road from the gate's airside round to the back of the stand.
+        var from = gate.roadNetworkAgent.position;
+        var to = standLink.roadNetworkAgent.position;
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 40), new Vector3(to.x, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 40), to));
+        StandInLoop.Run(2);
+        Assert.True(RoadNetwork.CheckIfObjectsInTheSameGroup(standLink.roadNetworkAgent, gate.roadNetworkAgent));
+        Link(standLink, gate, CombinedServiceType.Paxes);
+        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Paxes]);
+        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
+    private static void Link(ILinkedObject stand, ILinkedObject facility, CombinedServiceType service)
+    {
+        Commands.CheckAndExecute(new LinkObjectCommand(stand.id, facility.id, LinkTool.GetHashCode(new List<int> { (int)service }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple));
+        StandInLoop.Run(2);
     }
 }
