@@ -1,20 +1,108 @@
 // The player's scene data for aircraft: airliner prefabs, the stand's taxiways, runways and runway exits.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using DrateLix;
+using DrateLix.Airliners;
 using UnityEngine;
 
 public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_flightSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // An airliner: its sections, rotors and liveries beside it, its body (the mesh) under "Body", one
+        // registration number; Init adds its tracking icons.
+        ["Airliner.<sectionsController>k__BackingField"] = owner => owner.GetComponent<AirlinerSectionsController>(),
+        ["Airliner.m_rotorsController"] = owner => owner.GetComponent<RotorsController>(),
+        ["Airliner.m_liveries"] = owner => owner.GetComponent<AirlinerLiveries>(),
+        ["Airliner.m_bodyRenderer"] = owner => owner.transform.Find("Body"),
+        ["Airliner.m_registrationNumbers"] = owner => new TMPro.TMP_Text[] { SceneObject<TMPro.TextMeshProUGUI>(owner) },
+        ["Airliner.m_trackingIconGroup"] = owner => null,
+        ["AirlinerSectionsController.m_sections"] = owner => owner.GetComponentsInChildren<AirlinerSection>(true).ToList(),
+        ["AirlinerSection.m_guidComponent"] = owner => owner.GetComponent<GuidComponent>(),
+        // A section without art adds its own transfer animation (AirlinerSection.Awake).
+        ["AirlinerSection.m_transferAnimator"] = owner => null,
+        // The staff at a section are set while it is served.
+        ["AirlinerSection.attachingUnit"] = owner => null,
+        ["AirlinerSection.deliveryUnit"] = owner => null,
+        // One livery (a blank texture) per airline of the airlines table.
+        ["AirlinerLiveries.liveries"] = owner => SettingsProvider.Get<Dictionary<string, Settings.AirlineSettings>>(SettingsProvider.AirlineConfig).Values.Select(a => a.livery).Distinct()
+            .Select(l => new AirlinerLiveries.EditorDictionaryItem { key = l, texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = l } }).ToList(),
     };
 
     private static readonly (string, Type[])[] s_flightPrefabs =
     {
+        // An airliner's icons: delayed, and no runway to leave from.
+        ("Prefabs/UI/TrackingIcons/AirplaneDelayedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+        ("Prefabs/UI/TrackingIcons/AirplaneNoDepartureRunwayIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+    };
+
+    /// <summary>An airliner's length (metres, its mesh's x size) by its size class.</summary>
+    private static readonly Dictionary<Settings.AirplaneSettings.AirplaneSize, float> s_airlinerLengths = new Dictionary<Settings.AirplaneSettings.AirplaneSize, float>
+    {
+        [Settings.AirplaneSettings.AirplaneSize.Light] = 10,
+        [Settings.AirplaneSettings.AirplaneSize.Medium] = 30,
+        [Settings.AirplaneSettings.AirplaneSize.Heavy] = 60,
+        [Settings.AirplaneSettings.AirplaneSize.Super] = 75,
     };
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupFlightPrefabs()
     {
+        var templates = SettingsProvider.Get<Dictionary<string, Settings.FlightTemplate>>(SettingsProvider.FlightTemplateConfig).Values;
+        foreach (var settings in SettingsProvider.Get<Dictionary<string, Settings.AirplaneSettings>>(SettingsProvider.AirplaneConfig).Values)
+        {
+            AirlinerPrefab(settings, templates.First(t => t.airplaneModel == settings.model));
+        }
+    }
+
+    /// <summary>
+    /// An airliner model's prefab (Prefabs/Airliners/&lt;prefab&gt;): its body, a box mesh of its length; its
+    /// sections, as many doors, hatches and catering doors as its flight template asks for and a fuel hatch, each
+    /// with the jobs done through it (a model with built-in stairs has them at its doors); then the airliner and
+    /// its agent proxy, which takes the airliner's agent.
+    /// </summary>
+    private static void AirlinerPrefab(Settings.AirplaneSettings settings, Settings.FlightTemplate template)
+    {
+        var go = (GameObject)Resources.Load("Prefabs/Airliners/" + settings.prefab, typeof(GameObject));
+        float length = s_airlinerLengths[settings.size];
+        var body = new GameObject("Body");
+        body.transform.SetParent(go.transform, false);
+        var corner = new Vector3(length, length / 4, length) / 2;
+        body.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { -corner, corner } };
+        body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+
+        void Sections<T>(int count, float x, params RegularJobs[] jobs) where T : AirlinerSection
+        {
+            for (int i = 0; i < count; i++)
+            {
+                var section = new GameObject(typeof(T).Name + (i + 1));
+                section.transform.SetParent(go.transform, false);
+                section.transform.localPosition = new Vector3(x, 0, length * (0.3f - 0.2f * i));
+                section.transform.localRotation = Quaternion.Euler(0, x < 0 ? -90 : 90, 0);
+                section.AddComponent<GuidComponent>();
+                if (typeof(T) == typeof(AirlinerDoor) && settings.builtinStairs && jobs.Contains(RegularJobs.TransferPassengers))
+                {
+                    var stairs = SceneObject<StairPathway>(section);
+                    SetField(stairs, "fromTopToBottom", new List<Transform> { SceneObject<Transform>(stairs.gameObject), SceneObject<Transform>(stairs.gameObject).With(t => t.localPosition = new Vector3(0, -1, 1.5f)) });
+                }
+                var component = AddWired(section, typeof(T));
+                SetField(component, "m_supportedJobTypes", jobs.Select(j => new JobTypeProperty().With(p =>
+                {
+                    SetField(p, "m_jobType", (TypeReferences.ClassTypeReference)typeof(RegularJobs));
+                    SetField(p, "m_value", (int)j);
+                })).ToList());
+            }
+        }
+        Sections<AirlinerDoor>(template.airplaneDoorsRequiredCount, -length / 10, RegularJobs.TransferPassengers, RegularJobs.HostingPassengers, RegularJobs.CleaningService);
+        Sections<AirlinerHatch>(template.airplaneHatchesRequiredCount, length / 10, RegularJobs.TransferLuggage, RegularJobs.TransferULD, RegularJobs.HostingLuggage, RegularJobs.HostingULD, RegularJobs.TransferCargo, RegularJobs.TransferMail);
+        Sections<AirlinerDoor>(template.airplaneCateringDoorsRequiredCount, length / 10, RegularJobs.TransferCatering);
+        Sections<AirlinerFuelHatch>(1, length / 10, RegularJobs.TransferFuel);
+
+        foreach (var type in new[] { typeof(AirlinerSectionsController), typeof(RotorsController), typeof(AirlinerLiveries), typeof(Airliner), typeof(AirplaneAgentProxy) })
+        {
+            AddWired(go, type);
+        }
+        SetField(go.GetComponent<AirplaneAgentProxy>(), "m_vehicleLength", length);
     }
 }
