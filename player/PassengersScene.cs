@@ -1,12 +1,25 @@
 // The player's scene data for passengers and terminal staff: check points, office, passengers.
 using System;
 using System.Collections.Generic;
+using Pathfinding;
 using UnityEngine;
 
 public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_passengersSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // An entrance: city buses bring and take its passengers, who appear and leave just inside it.
+        ["Entrance.m_outboundFacility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers), owner),
+        ["Entrance.m_spawnPoints"] = owner => new[] { new Vector3(-1, 0, 1.5f), new Vector3(1, 0, 1.5f) },
+        // A staffed check point's queue is its own (Actor.GetSavables looks on the check point's object only).
+        ["CheckPointStaff.m_queue"] = owner => AddWired(owner, typeof(Queue)),
+        // A staffed check point's posts: people come from behind its queue (-z), stand at it and are served from across it.
+        ["CheckPointStaff.entryNode"] = owner => Node(owner, new Vector3(0, 0, -1.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.verificationNode"] = owner => Node(owner, new Vector3(0, 0, -0.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.staffWorkNode"] = owner => Node(owner, new Vector3(0, 0, 0.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.exitNode"] = owner => owner.GetComponent<DrateLix.Game.Gateways.IGateway>() != null ? Node(owner, new Vector3(0, 0, 1.5f), PathNode.Type.Regular) : Node(owner, new Vector3(1.5f, 0, -1.5f), PathNode.Type.Regular),
+        // A security check is the one-way passage for passengers from its entry to its exit, through it.
+        ["CheckPointSecurityCheck.gateway"] = owner => Gateway(owner),
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
@@ -26,6 +39,40 @@ public static partial class SceneBuilders
     private static (string, Type[]) CheckPointPrefab(string name, Type checkPoint)
     {
         return ("Prefabs/CheckPoints/" + name, new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), checkPoint, typeof(GameObjectInfo) });
+    }
+
+    /// <summary>A check point's facility job works for that check point.</summary>
+    private static FacilityWithSlots CheckPointJob(FacilityWithSlots facility, GameObject owner)
+    {
+        var property = new FacilityWithSlots.FJSerializedProperty { name = "m_checkPoint", objectValue = owner.GetComponent<CheckPoint>() };
+        SetField(facility, "m_facilityJobSerializedProperties", new List<FacilityWithSlots.FJSerializedProperty> { property });
+        return facility;
+    }
+
+    /// <summary>A path node of a check point at a local position.</summary>
+    private static PathNodeActor Node(GameObject owner, Vector3 position, PathNode.Type type)
+    {
+        var node = SceneObject<PathNodeActor>(owner).With(n => n.transform.localPosition = position);
+        node.type = type;
+        node.mask = PathNode.Mask.Passenger | PathNode.Mask.TerminalStaff;
+        Wire(node, 1);
+        return node;
+    }
+
+    /// <summary>A gateway of one passage, for passengers, from 1.5 m in front of its check point to 1.5 m behind it.</summary>
+    private static DrateLix.Game.Gateways.Gateway Gateway(GameObject owner)
+    {
+        var gateway = SceneObject<DrateLix.Game.Gateways.Gateway>(owner);
+        gateway.iGateway = owner.GetComponent<CheckPoint>();
+        var passage = new DrateLix.Game.Gateways.Gateway.GateWayInstance
+        {
+            entry = Node(gateway.gameObject, new Vector3(0, 0, -1.5f), PathNode.Type.GatewayEntry),
+            exit = Node(gateway.gameObject, new Vector3(0, 0, 1.5f), PathNode.Type.GatewayExit),
+            mask = PathNode.Mask.Passenger,
+            weight = DrateLix.Game.Gateways.Gateway.nominalWeight,
+        };
+        SetField(gateway, "m_subGateways", new[] { passage });
+        return gateway;
     }
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>

@@ -93,10 +93,18 @@ public static partial class SceneBuilders
         ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, new Vector3(-5, 0, -10)),
         ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, new Vector3(5, 0, -10)),
         // A gate's facility: buses carry its passengers to stands, tugs the luggage from its conveyor.
-        ["CheckPointGate.m_facility"] = owner => Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
-            .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())),
-        // A check point's queue lines people up one behind another.
-        ["Queue.m_slotsCreator"] = owner => AddWired(owner, typeof(DefaultQueueSlotCreator)),
+        ["CheckPointGate.m_facility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
+            .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())), owner),
+        // A check point's queue lines people up one behind another, from 2 m in front of it, 0.8 m apart.
+        ["Queue.m_slotsCreator"] = owner => ((DefaultQueueSlotCreator)AddWired(owner, typeof(DefaultQueueSlotCreator))).With(c =>
+        {
+            c.m_start = new Vector3(0, 0, -2);
+            c.m_direction = new Vector3(0, 180, 0);
+            c.m_slotsDistance = 0.8f;
+            c.m_maxAngle = 90;
+            c.m_segmentsCount = 2;
+            c.m_testMultiplier = 0.8f;
+        }),
         // A vehicle parking's vehicles stand on a lane of the building's own traffic road.
         ["VirtualParking.m_slotPosition"] = owner => ParkingPoint(owner),
         // A vehicle does the jobs that the staff table gives its prefab.
