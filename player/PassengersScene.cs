@@ -33,6 +33,7 @@ public static partial class SceneBuilders
         CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom)),
         CheckPointPrefab("CoffeeShop", typeof(DrateLix.CheckPointRest)),
         CheckPointPrefab("Newsstand", typeof(DrateLix.CheckPointRest)),
+        ("Prefabs/Humans/Passengers/Passenger", new[] { typeof(Passenger) }),
         ("Prefabs/Airfield/Buildings/Office", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualHabitat), typeof(AirfieldBuilding) }),
     };
 

@@ -3,6 +3,7 @@ using DrateLix.Commands;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
 using DrateLix.Structures;
+using DrateLix.Time;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
@@ -51,6 +52,42 @@ public class PassengerTests
         StandInPlayer.Type("thire CheckInOfficer");
         StandInLoop.Run(10);
         Assert.Equal(1, stats.StaffCount("CheckInOfficer"));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void OutboundPassengersOfAFlightAtALinkedGateComeInAtTheEntrance()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        var contracts = DependencyResolver.Get<ContractsManager>(false);
+        ulong stand = Place("SmallStand", new Vector3(-500, 0, 0));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-500, 0, 400)));
+        Terminal(-640, -160, -520, -60);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -80)));
+        Assert.NotEqual(0ul, Place("Entrance", new Vector3(-620, 0, -148)));
+        Assert.NotEqual(0ul, Place("CheckInDesk", new Vector3(-590, 0, -140)));
+        StandInLoop.Run(2);
+        Commands.CheckAndExecute(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
+        // The stand's passengers go through the gate: the flight gets terminal services.
+        Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        var lands = TimeManager.Now.AddMinutes(70);
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)lands.TimeOfDay.TotalMinutes)));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        StandInPlayer.Type("wait 0.01:00 200");
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+
+        ulong outbound = dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
+        var passengers = DependencyResolver.Get<PassengersManager>(false);
+        Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
+        var entrance = Object.FindObjectOfType<Entrance>().transform.position;
+        Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
         Assert.Empty(game.errors);
     }
 }
