@@ -7,6 +7,8 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_consoleSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // The win window's sound: its fade waits for the clip's length.
+        ["WinWindow.m_audio"] = owner => SceneObject<AudioSource>(owner).With(a => a.clip = new AudioClip()),
     };
 
     private static readonly (string, Type[])[] s_consolePrefabs =
