@@ -110,8 +110,8 @@ public static partial class SceneBuilders
         (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
         (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
         ("Prefabs/Airfield/Buildings/ATCTower", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.AirfieldATCTower) }),
-        // The secondary camera: CameraItem.Awake takes the Camera beside it.
-        (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem) }),
+        // The secondary camera: CameraItem.Awake takes the Camera beside it; it follows targets and records video.
+        (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem), typeof(CameraFollow), typeof(ScreenRecorder) }),
         ("Prefabs/Humans/Staff/Officer", new[] { typeof(DrateLix.Game.Staff.CheckInControlOfficer) }),
         ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
         ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
