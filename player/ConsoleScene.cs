@@ -19,6 +19,11 @@ public static partial class SceneBuilders
         },
         // The pause menu in the scene is hidden until the player pauses.
         ["UIController.m_pauseMenu"] = owner => AddWiredPlaceholder(Child(owner, "PauseMenu").With(go => go.SetActive(false)), typeof(PauseMenu), 1),
+        // The terminal builders' editing cursor draws with one renderer item.
+        ["TerminalContentProvider.editingToolCursor"] = owner => ((DrateLix.Builders.Terminals.CornerContent)AddWiredPlaceholder(Child(owner, "EditingToolCursor"), typeof(DrateLix.Builders.Terminals.CornerContent), 1))
+            .With(c => c.rendererItems = new[] { new DrateLix.ComponentModel.RendererItem() }),
+        // The tooltip's text sizes itself by its layout element.
+        ["ToolTipWindow.m_text"] = owner => SceneObject<TMPro.TextMeshProUGUI>(owner, typeof(UnityEngine.UI.LayoutElement)),
     };
 
     private static readonly (string, Type[])[] s_consolePrefabs =
