@@ -3,14 +3,14 @@ using UnityEngine;
 
 
 /// <summary>
-/// Progress is the current balance, not cumulative earnings, so spending lowers it.
+/// Progress is the balance gained since activation, not cumulative earnings, so spending lowers it.
 /// </summary>
 public class EarnMoneyTask : Task, FinanceManager.IFinancesObserver
 {
     public void PlayerBalanceChanged(float newBalance)
     {
-        // Example: a balance of 1234.6 gives progress 1235.
-        progress = Mathf.RoundToInt(newBalance);
+        // Example: a balance of 1234.6 after 1000 at activation gives progress 235.
+        progress = Mathf.RoundToInt(newBalance) - m_entity.initialProgress;
     }
 
     public void PlayerRatingChanged(float newRating)
