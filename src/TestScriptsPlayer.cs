@@ -47,7 +47,7 @@ public class TestScriptsPlayer : MonoBehaviour, IConsoleCommandProvider
 		interpreter.AddCommand("waituntil", (string time, string speedString) => {
 			SpeedType speedType;
 			if (Enum.TryParse(speedString, out speedType)) {
-				WaitUntil(time, m_timeManager.GetScaleForSpeed(speedType));
+				return WaitUntil(time, m_timeManager.GetScaleForSpeed(speedType));
 			} else {
 				Debug.LogWarning($"no such speed {speedString} available options are:");
 				foreach (object enumVal in Enum.GetValues(typeof(SpeedType))) {
@@ -55,6 +55,7 @@ public class TestScriptsPlayer : MonoBehaviour, IConsoleCommandProvider
 						Debug.LogWarning(string.Format("{0,-12} {1}", enumVal, m_timeManager.GetScaleForSpeed((SpeedType)enumVal)));
 					}
 				}
+				return null;
 			}
 		}, "wait [dd.]hh:mm <speed multiplier id>");
 		interpreter.AddCommand("waituntilf", (string time, float speed) => WaitUntil(time, speed), "wait [dd.]hh:mm <speed multiplier>");
