@@ -85,7 +85,7 @@ public class Loader : MonoBehaviour
             Console.WriteLine( "Test script mode" );
             m_gameController = DependencyResolver.Get<GameController>();
             m_gameController.Awake(relativeConfigPathTag);
-            m_gameController.NewGame("Debug");
+            m_gameController.NewGame(new GameSetup() { mode = "Debug" }, false);
 
             m_gameController.StartTest( testScriptTag, testLogFileTag, failsTag ); 
             
