@@ -1624,7 +1624,7 @@ public class GameController : IConsoleCommandProvider
             try
             {
                 crashGuid = crashGuid.ToLowerInvariant();
-                var folderUrl = "http://api.crashdesk.example:1337";
+                var folderUrl = crashServerAddress;
                 Stream stream = client.OpenRead(folderUrl + "/crashes/" + crashGuid);
                 var reader = new StreamReader(stream);
                 var result = reader.ReadToEnd();
@@ -2016,6 +2016,14 @@ public class GameController : IConsoleCommandProvider
         return (UInt64)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc))).TotalSeconds;
     }
 
+    /// <summary>
+    /// The crash-report server's address, set by Loader from the -crashServerUrl flag; when empty, the game's own
+    /// server is used.
+    /// </summary>
+    public static string CrashServerUrl = string.Empty;
+
+    private static string crashServerAddress => string.IsNullOrEmpty(CrashServerUrl) ? "http://api.crashdesk.example:1337" : CrashServerUrl;
+
     private class CrashReport
     {
         private Guid m_guid;
@@ -2073,7 +2081,7 @@ public class GameController : IConsoleCommandProvider
         }
         var report = new CrashReport(guid, crashHeader, crashDescription, saveFile, m_commandProxy.DumpSession(), m_commandProxy.DumpCurrentCommand());
         Debug.Log($"Crash report: {report}");
-        var www = UnityEngine.Networking.UnityWebRequest.Post("http://api.crashdesk.example:1337/crashes", report.ToFormData());
+        var www = UnityEngine.Networking.UnityWebRequest.Post(crashServerAddress + "/crashes", report.ToFormData());
 
         yield return www.SendWebRequest();
 

@@ -64,6 +64,7 @@ public class Loader : MonoBehaviour
 		}
 
 		SaveDataSystem.CustomAppPath = GetArg("-customAppPath");
+		GameController.CrashServerUrl = GetArg("-crashServerUrl");
 
         Debug.Log("Configs will come from " + relativeConfigPathTag);
 
