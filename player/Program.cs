@@ -6,6 +6,13 @@ public static class Program
     public static int Main(string[] args)
     {
         StandInPlayer.Setup(args);
+        // A -crashServerUrl on this machine (127.0.0.1 or localhost) gets the local crash-report server, which keeps
+        // its reports under the persistent data folder, so a later run's load_crash finds them.
+        int crashServerArg = System.Array.IndexOf(args, "-crashServerUrl");
+        var crashServerUrl = crashServerArg >= 0 && crashServerArg + 1 < args.Length ? new System.Uri(args[crashServerArg + 1]) : null;
+        using var crashServer = crashServerUrl != null && crashServerUrl.IsLoopback
+            ? new CrashReportServer(System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, "CrashReports"), crashServerUrl.Port)
+            : null;
         StandInPlayer.StartScene(StandInPlayer.GameScene);
         if (System.Array.IndexOf(args, "-testScript") >= 0)
         {

@@ -42,6 +42,7 @@ public sealed class CrashReportServer : IDisposable
         }
         url = "http://127.0.0.1:" + port;
         m_listener.Prefixes.Add(url + "/");
+        m_listener.Prefixes.Add("http://localhost:" + port + "/");
         m_listener.Start();
         System.Threading.Tasks.Task.Run(Serve);
     }
