@@ -1,6 +1,7 @@
 // The player's scene data for passengers and terminal staff: check points, office, passengers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Pathfinding;
 using UnityEngine;
 
@@ -20,6 +21,16 @@ public static partial class SceneBuilders
         ["CheckPointStaff.exitNode"] = owner => owner.GetComponent<DrateLix.Game.Gateways.IGateway>() != null ? Node(owner, new Vector3(0, 0, 1.5f), PathNode.Type.Regular) : Node(owner, new Vector3(1.5f, 0, -1.5f), PathNode.Type.Regular),
         // A security check is the one-way passage for passengers from its entry to its exit, through it.
         ["CheckPointSecurityCheck.gateway"] = owner => Gateway(owner),
+        // Its other two officers stand either side of the passage: one at the metal detector, one at the baggage belt.
+        ["CheckPointSecurityCheck.metalCheckNode"] = owner => Node(owner, new Vector3(1, 0, 0), PathNode.Type.Regular),
+        ["CheckPointSecurityCheck.baggageCheckNode"] = owner => Node(owner, new Vector3(-1, 0, 0), PathNode.Type.Regular),
+        // A staff room: a 4 m square room with a 1 m table in its middle; officers stand on the walk nodes around it.
+        ["StaffRoom.m_route"] = owner => SceneObject<RouteSimpleSurround>(owner).With(r =>
+        {
+            SetField(r, "m_externalBorder", new Bounds(Vector3.zero, new Vector3(4, 0, 4)));
+            SetField(r, "m_internalBorder", new Bounds(Vector3.zero, new Vector3(1, 0, 1)));
+            SetField(r, "m_nodeInterval", 1f);
+        }),
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
@@ -30,16 +41,16 @@ public static partial class SceneBuilders
         CheckPointPrefab("BorderControl", typeof(CheckPointBorderControl)),
         CheckPointPrefab("BaggageClaim", typeof(DrateLix.Game.Buildings.BaggageClaim)),
         CheckPointPrefab("Entrance", typeof(DrateLix.Game.Buildings.Entrance)),
-        CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom)),
+        CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom), typeof(BaggageClaimCrowd)),
         CheckPointPrefab("CoffeeShop", typeof(DrateLix.CheckPointRest)),
         CheckPointPrefab("Newsstand", typeof(DrateLix.CheckPointRest)),
         ("Prefabs/Humans/Passengers/Passenger", new[] { typeof(Passenger) }),
         ("Prefabs/Airfield/Buildings/Office", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualHabitat), typeof(AirfieldBuilding) }),
     };
 
-    private static (string, Type[]) CheckPointPrefab(string name, Type checkPoint)
+    private static (string, Type[]) CheckPointPrefab(string name, params Type[] checkPoint)
     {
-        return ("Prefabs/CheckPoints/" + name, new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), checkPoint, typeof(GameObjectInfo) });
+        return ("Prefabs/CheckPoints/" + name, new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape) }.Concat(checkPoint).Append(typeof(GameObjectInfo)).ToArray());
     }
 
     /// <summary>A check point's facility job works for that check point.</summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DrateLix.Commands;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
@@ -88,6 +89,32 @@ public class PassengerTests
         Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
         var entrance = Object.FindObjectOfType<Entrance>().transform.position;
         Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void SecurityOfficersTakeTheirPostsAndTheSpareOneRestsInTheStaffRoom()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-640, -160, -520, -60);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        Assert.NotEqual(0ul, Place("SecurityCheck", new Vector3(-580, 0, -120)));
+        Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
+        StandInLoop.Run(2);
+        for (int i = 0; i < 4; i++)
+        {
+            StandInPlayer.Type("thire SecurityOfficer");
+        }
+        StandInPlayer.Type("wait 0.00:30 20");
+        var check = Object.FindObjectOfType<DrateLix.Game.Staff.CheckPointSecurityCheck>();
+        var room = Object.FindObjectOfType<StaffRoom>().transform.position;
+        var officers = Object.FindObjectsOfType<DrateLix.Game.Staff.SecurityCheckOfficer>();
+        Assert.Equal(4, officers.Length);
+        // The check's three posts (monitor, metal detector, baggage belt) are taken; the fourth officer has no post and rests.
+        Assert.True(StandInPlayer.RunUntil(() => check.entity.staffEntities.Count == 3 && officers.Any(o => Vector3.Distance(o.transform.position, room) < 3), 3000));
+        Assert.Equal(3, officers.Count(o => o.entity.actionType == DrateLix.Game.Staff.CheckPointControlOfficer.ActionType.BusyOnWorkPoint));
         Assert.Empty(game.errors);
     }
 }
