@@ -244,13 +244,20 @@ public static partial class SceneBuilders
     /// </summary>
     private static ExternalRoadsData ExternalRoads()
     {
-        var entry = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-990f, 0f, 277f));
+        // The route runs from outside the world along the entry road (ExternalRoadsLoader.GetEntryRoadEntity) to its
+        // end inside the airport, so that the entry road's two ends each meet a node of it.
         var outside = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-1400f, 0f, -100f));
-        entry.AddConnections(outside, Pathfinding.PathNode.Mask.RoadStaff);
+        var entry = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-982.90735f, 0f, 284.96982f));
+        var end = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-951.28253f, 0f, 313.9387f));
+        outside.AddConnections(entry, Pathfinding.PathNode.Mask.RoadStaff);
+        entry.AddConnections(end, Pathfinding.PathNode.Mask.RoadStaff);
         var nodeType = typeof(DrateLix.Roads.NewRoadBuilderManager).GetNestedType("PN", BindingFlags.NonPublic);
         var nodes = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(nodeType));
-        nodes.Add(Activator.CreateInstance(nodeType, entry, nodes));
-        nodeType.GetMethod("SetupConnections").Invoke(nodes[0], new object[] { outside, nodes });
+        nodes.Add(Activator.CreateInstance(nodeType, outside, nodes));
+        foreach (var node in new[] { entry, end })
+        {
+            nodeType.GetMethod("SetupConnections").Invoke(nodes.Cast<object>().First(n => (Vector3)(DrateLix.Structures.SerializableVector3)nodeType.GetField("position").GetValue(n) == (Vector3)node.position), new object[] { node, nodes });
+        }
         var stream = new System.IO.MemoryStream();
 #pragma warning disable SYSLIB0011
         new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, nodes);
@@ -258,6 +265,8 @@ public static partial class SceneBuilders
         var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
         SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
         data.bakedData = new List<BakedTrip>();
+        // Supplies reach the airport where the external road meets the entry road.
+        data.AddConnectionPoint((Vector3)entry.position);
         return data;
     }
 

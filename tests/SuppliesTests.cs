@@ -7,6 +7,10 @@ using Xunit;
 /// <summary>Supplies (L8): storages, supplies contracts and their supplier trucks on the external road.</summary>
 public class SuppliesTests
 {
+    /// <summary>The entry road's end, and a storage 40 m off it square to the entry road.</summary>
+    private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
+    private static readonly Vector3 s_storage = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40 + new Vector3(0, 0, 10);
+
     private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
 
     private static ulong Place(string building, Vector3 position)
@@ -21,13 +25,21 @@ public class SuppliesTests
     }
 
     [Fact]
-    public void StorageIsPlaced()
+    public void ContractIsRefusedWithoutAStorageJoinedToTheExternalRoad()
     {
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("FuelStorage", new Vector3(-900, 0, 300)));
-        StandInLoop.Run(3);
+        var sign = new SuppliesManagement.SignContractCommand("FuelInstant", 500, System.TimeSpan.FromHours(12), RegularJobs.TransferFuel);
+        Assert.False(Commands.CheckCommand(sign, out var blocker));
+        Assert.Equal("couldn't find a facility", blocker.description);
+
+        // A storage stocks its resource from the start, but no road joins it to the external road.
+        Assert.NotEqual(0ul, Place("FuelStorage", s_storage));
+        StandInLoop.Run(2);
+        Assert.Equal(5000, DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel).sharedAmount);
+        Assert.False(Commands.CheckCommand(sign, out blocker));
+        Assert.Equal("couldn't find a facility", blocker.description);
         Assert.Empty(game.errors);
     }
 }
