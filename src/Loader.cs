@@ -64,6 +64,7 @@ public class Loader : MonoBehaviour
 		}
 
 		SaveDataSystem.CustomAppPath = GetArg("-customAppPath");
+		GameController.CrashServerUrl = GetArg("-crashServerUrl");
 
         Debug.Log("Configs will come from " + relativeConfigPathTag);
 
@@ -85,7 +86,7 @@ public class Loader : MonoBehaviour
             Console.WriteLine( "Test script mode" );
             m_gameController = DependencyResolver.Get<GameController>();
             m_gameController.Awake(relativeConfigPathTag);
-            m_gameController.NewGame("Debug");
+            m_gameController.NewGame(new GameSetup() { mode = "Debug" }, false);
 
             m_gameController.StartTest( testScriptTag, testLogFileTag, failsTag ); 
             

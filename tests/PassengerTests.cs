@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using DrateLix.Commands;
+using DrateLix.Game;
+using DrateLix.Game.Buildings;
+using DrateLix.Structures;
+using DrateLix.Time;
+using DrateLix.Utilities;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Passengers and terminal staff (L1, L2, L3, L9): check points placed and staffed, passengers through them.</summary>
+public class PassengerTests
+{
+    private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
+
+    private static bool Run(ICommand command)
+    {
+        bool can = Commands.CheckCommand(command, out _);
+        Commands.CheckAndExecute(command);
+        return can;
+    }
+
+    private static ulong Place(string building, Vector3 position)
+    {
+        ulong id = 0;
+        var construction = DependencyResolver.Get<ConstructionManager>(false);
+        System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
+        construction.PlaceNewObjectEvent += placed;
+        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, 0));
+        construction.PlaceNewObjectEvent -= placed;
+        return id;
+    }
+
+    private static void Terminal(float x0, float z0, float x1, float z1)
+    {
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+    }
+
+    [Fact]
+    public void TerminalStaffAreHiredOnlyWithRoomInAnOffice()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        var stats = DependencyResolver.Get<StatisticsManager>(false);
+        Assert.False(Commands.CheckCommand(new HireTerminalStaffCommand("CheckInOfficer"), out var reason));
+        Assert.Equal("You have to build a staff room before hiring staff.", reason.description);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        StandInLoop.Run(2);
+        StandInPlayer.Type("tlist");
+        StandInPlayer.Type("thire CheckInOfficer");
+        StandInLoop.Run(10);
+        Assert.Equal(1, stats.StaffCount("CheckInOfficer"));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void OutboundPassengersOfAFlightAtALinkedGateComeInAtTheEntrance()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        var contracts = DependencyResolver.Get<ContractsManager>(false);
+        ulong stand = Place("SmallStand", new Vector3(-500, 0, 0));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-500, 0, 400)));
+        Terminal(-640, -160, -520, -60);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -80)));
+        Assert.NotEqual(0ul, Place("Entrance", new Vector3(-620, 0, -148)));
+        Assert.NotEqual(0ul, Place("CheckInDesk", new Vector3(-590, 0, -140)));
+        StandInLoop.Run(2);
+        Commands.CheckAndExecute(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
+        // The stand's passengers go through the gate: the flight gets terminal services.
+        Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        var lands = TimeManager.Now.AddMinutes(70);
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)lands.TimeOfDay.TotalMinutes)));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        StandInPlayer.Type("wait 0.01:00 200");
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+
+        ulong outbound = dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
+        var passengers = DependencyResolver.Get<PassengersManager>(false);
+        Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
+        var entrance = Object.FindObjectOfType<Entrance>().transform.position;
+        Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
+        Assert.Empty(game.errors);
+    }
+}
