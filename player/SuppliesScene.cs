@@ -13,6 +13,8 @@ public static partial class SceneBuilders
         // A road's intersection is a traffic road intersection: its route node lets through what its roads let through.
         ["LineContentProvider.lineIntersection"] = owner => ((LineIntersectionContent)AddWiredPlaceholder(Child(owner, "Intersection"), typeof(LineIntersectionContent), 1))
             .With(c => c.relatedType = typeof(DrateLix.Roads.TrafficRoadIntersection)),
+        // The road builder adds its intersections' route nodes to the game's roads route.
+        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
     };
 
     /// <summary>The storages: a building whose one facility stocks its resource, with the storage beside it.</summary>

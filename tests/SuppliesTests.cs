@@ -7,9 +7,9 @@ using Xunit;
 /// <summary>Supplies (L8): storages, supplies contracts and their supplier trucks on the external road.</summary>
 public class SuppliesTests
 {
-    /// <summary>The entry road's end, and a storage 40 m off it square to the entry road.</summary>
+    /// <summary>The entry road's end, and a staff road's end 40 m off it square to the entry road.</summary>
     private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
-    private static readonly Vector3 s_storage = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40 + new Vector3(0, 0, 10);
+    private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
 
     private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
 
@@ -25,7 +25,7 @@ public class SuppliesTests
     }
 
     [Fact]
-    public void ContractIsRefusedWithoutAStorageJoinedToTheExternalRoad()
+    public void ContractIsRefusedUntilAStorageIsJoinedToTheExternalRoad()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -35,11 +35,17 @@ public class SuppliesTests
         Assert.Equal("couldn't find a facility", blocker.description);
 
         // A storage stocks its resource from the start, but no road joins it to the external road.
-        Assert.NotEqual(0ul, Place("FuelStorage", s_storage));
+        Assert.NotEqual(0ul, Place("FuelStorage", new Vector3(-900, 0, 300)));
         StandInLoop.Run(2);
         Assert.Equal(5000, DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel).sharedAmount);
         Assert.False(Commands.CheckCommand(sign, out blocker));
         Assert.Equal("couldn't find a facility", blocker.description);
+
+        // A staff road on from the entry road, and a storage whose front (5 m before its centre's 15) meets its end.
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+        Assert.True(Commands.CheckCommand(sign, out blocker), blocker.description);
         Assert.Empty(game.errors);
     }
 }
