@@ -161,7 +161,7 @@ public class LoansManager : ISaveData
 		TimeManager.RemoveTimeEvent(m_paymentTimeEventByLoan[loan.id]);
 		m_paymentTimeEventByLoan.Remove(loan.id);
 		// Removed before the Repayed event, so handlers already see the reduced count.
-		m_entity.loans.Remove(loan);
+		m_entity.loans.RemoveAll(l => l.id == loan.id);
 		m_financeManager.WithdrawFunds(GetRepayAmount(loan), FinanceManager.ExpenceCategory.Loans);
 		loanHasBeenChanged?.Invoke(loan, ContractChangeType.Repayed);
 	}
