@@ -52,9 +52,9 @@ public class Loader : MonoBehaviour
 		string testLogFileTag = GetArg("-testLogFile");
 		string failsTag = GetArg("-failsFile");
 		string relativeConfigPathTag = GetArg("-relativeConfigPath");
-		// Config folder precedence: SettingsProvider.ConfigFolder, then -relativeConfigPath, then
-		// the default folder.
-		if (!string.IsNullOrEmpty(SettingsProvider.ConfigFolder))
+		// Config folder precedence: SettingsProvider.ConfigFolder when set away from the default
+		// (the config command), then -relativeConfigPath, then the default folder.
+		if (SettingsProvider.ConfigFolder != SettingsProvider.DefaultConfigFolder)
 		{
 			relativeConfigPathTag = SettingsProvider.ConfigFolder;
 		}
