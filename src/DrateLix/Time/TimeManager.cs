@@ -745,9 +745,9 @@ namespace DrateLix.Time
 
             interpreter.AddCommand<string>("set_time", (time) =>
             {
-                TimeSpan newTime = TimeSpan.Parse(time);
-                // Exactly 24:00 passes this check and lands on the next midnight.
-                if( newTime.TotalHours > 24.0 )
+                // An hour past 23 does not parse; exactly a day (1.00:00) passes this check and lands
+                // on the next midnight.
+                if( !TimeSpan.TryParse(time, out TimeSpan newTime) || newTime.TotalHours > 24.0 )
                 {
                     Debug.Log("Wrong format, use hh:mm");
                     return;
