@@ -570,11 +570,11 @@ public class OperationalManager : ISaveData, IConsoleCommandProvider
         {
             // can't use m_currentTimeZone as it might change due to effects
             var now = (float) TimeManager.Now.TimeOfDay.TotalMinutes;
-            // When the zone did not start earlier today, it started yesterday and crosses
+            // When the zone has not started by now today, it started yesterday and crosses
             // midnight. Example: start 1320, duration 480, now 100 gives 1800 - 1540 = 260
             // minutes.
             var endTime = zone.startTime + zone.duration;
-            var duration = zone.startTime < now ? endTime - now : endTime - (now + TimeSlotsZoneSettings.kMinutesInDay);
+            var duration = zone.startTime <= now ? endTime - now : endTime - (now + TimeSlotsZoneSettings.kMinutesInDay);
             // The minimum keeps the event strictly in the future. When it fires, the zone is
             // looked up again from the clock.
             duration = Mathf.Max(duration, 0.1f);
