@@ -215,7 +215,7 @@ public class Loader : MonoBehaviour
 
     void OnApplicationQuit () 
     {
-        m_gameController.OnApplicationQuit();
+        m_gameController?.OnApplicationQuit();
     }
 
     private void SendCrash()
