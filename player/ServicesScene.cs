@@ -12,9 +12,6 @@ public static partial class SceneBuilders
         ["AirfieldBaggageTug.dollyPrefab"] = owner => WiredPrefab(typeof(DollyPlaneInfo), typeof(BaggageDolly)).GetComponent<BaggageDolly>().With(d => d.planeInfo.size = new Vector2(1.5f, 3)),
         // A bag's look: one plain material.
         ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
-        // The vehicles at an airliner's section are the ones that attach to it while they serve it: none in the prefab.
-        ["AirlinerSection.attachingUnit"] = owner => null,
-        ["AirlinerSection.deliveryUnit"] = owner => null,
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
