@@ -1,20 +1,104 @@
 // The player's scene data for passengers and terminal staff: check points, office, passengers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Pathfinding;
 using UnityEngine;
 
 public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_passengersSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // An entrance: city buses bring and take its passengers, who appear and leave just inside it.
+        ["Entrance.m_outboundFacility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers), owner),
+        ["Entrance.m_spawnPoints"] = owner => new[] { new Vector3(-1, 0, 1.5f), new Vector3(1, 0, 1.5f) },
+        // A staffed check point's queue is its own (Actor.GetSavables looks on the check point's object only).
+        ["CheckPointStaff.m_queue"] = owner => AddWired(owner, typeof(Queue)),
+        // A staffed check point's posts: people come from behind its queue (-z), stand at it and are served from across it.
+        ["CheckPointStaff.entryNode"] = owner => Node(owner, new Vector3(0, 0, -1.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.verificationNode"] = owner => Node(owner, new Vector3(0, 0, -0.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.staffWorkNode"] = owner => Node(owner, new Vector3(0, 0, 0.5f), PathNode.Type.Regular),
+        ["CheckPointStaff.exitNode"] = owner => owner.GetComponent<DrateLix.Game.Gateways.IGateway>() != null ? Node(owner, new Vector3(0, 0, 1.5f), PathNode.Type.Regular) : Node(owner, new Vector3(1.5f, 0, -1.5f), PathNode.Type.Regular),
+        // A security check is the one-way passage for passengers from its entry to its exit, through it.
+        ["CheckPointSecurityCheck.gateway"] = owner => Gateway(owner),
+        // Its other two officers stand either side of the passage: one at the metal detector, one at the baggage belt.
+        ["CheckPointSecurityCheck.metalCheckNode"] = owner => Node(owner, new Vector3(1, 0, 0), PathNode.Type.Regular),
+        ["CheckPointSecurityCheck.baggageCheckNode"] = owner => Node(owner, new Vector3(-1, 0, 0), PathNode.Type.Regular),
+        // A staff room: a 4 m square room with a 1 m table in its middle; officers stand on the walk nodes around it.
+        ["StaffRoom.m_route"] = owner => SceneObject<RouteSimpleSurround>(owner).With(r =>
+        {
+            SetField(r, "m_externalBorder", new Bounds(Vector3.zero, new Vector3(4, 0, 4)));
+            SetField(r, "m_internalBorder", new Bounds(Vector3.zero, new Vector3(1, 0, 1)));
+            SetField(r, "m_nodeInterval", 1f);
+        }),
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
     {
+        CheckPointPrefab("CheckInDesk", typeof(DrateLix.Game.Buildings.CheckPointCheckIn)),
+        CheckPointPrefab("AutoKiosk", typeof(DrateLix.Game.Buildings.CheckPointAutoKiosk)),
+        CheckPointPrefab("SecurityCheck", typeof(DrateLix.Game.Staff.CheckPointSecurityCheck)),
+        CheckPointPrefab("BorderControl", typeof(CheckPointBorderControl)),
+        CheckPointPrefab("BaggageClaim", typeof(DrateLix.Game.Buildings.BaggageClaim)),
+        CheckPointPrefab("Entrance", typeof(DrateLix.Game.Buildings.Entrance)),
+        CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom), typeof(BaggageClaimCrowd)),
+        CheckPointPrefab("CoffeeShop", typeof(DrateLix.CheckPointRest)),
+        CheckPointPrefab("Newsstand", typeof(DrateLix.CheckPointRest)),
+        ("Prefabs/Humans/Passengers/Passenger", new[] { typeof(Passenger) }),
+        ("Prefabs/Airfield/Buildings/Office", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualHabitat), typeof(AirfieldBuilding) }),
     };
+
+    private static (string, Type[]) CheckPointPrefab(string name, params Type[] checkPoint)
+    {
+        return ("Prefabs/CheckPoints/" + name, new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape) }.Concat(checkPoint).Append(typeof(GameObjectInfo)).ToArray());
+    }
+
+    /// <summary>A check point's facility job works for that check point.</summary>
+    private static FacilityWithSlots CheckPointJob(FacilityWithSlots facility, GameObject owner)
+    {
+        var property = new FacilityWithSlots.FJSerializedProperty { name = "m_checkPoint", objectValue = owner.GetComponent<CheckPoint>() };
+        SetField(facility, "m_facilityJobSerializedProperties", new List<FacilityWithSlots.FJSerializedProperty> { property });
+        return facility;
+    }
+
+    /// <summary>A path node of a check point at a local position.</summary>
+    private static PathNodeActor Node(GameObject owner, Vector3 position, PathNode.Type type)
+    {
+        var node = SceneObject<PathNodeActor>(owner).With(n => n.transform.localPosition = position);
+        node.type = type;
+        node.mask = PathNode.Mask.Passenger | PathNode.Mask.TerminalStaff;
+        Wire(node, 1);
+        return node;
+    }
+
+    /// <summary>A gateway of one passage, for passengers, from 1.5 m in front of its check point to 1.5 m behind it.</summary>
+    private static DrateLix.Game.Gateways.Gateway Gateway(GameObject owner)
+    {
+        var gateway = SceneObject<DrateLix.Game.Gateways.Gateway>(owner);
+        gateway.iGateway = owner.GetComponent<CheckPoint>();
+        var passage = new DrateLix.Game.Gateways.Gateway.GateWayInstance
+        {
+            entry = Node(gateway.gameObject, new Vector3(0, 0, -1.5f), PathNode.Type.GatewayEntry),
+            exit = Node(gateway.gameObject, new Vector3(0, 0, 1.5f), PathNode.Type.GatewayExit),
+            mask = PathNode.Mask.Passenger,
+            weight = DrateLix.Game.Gateways.Gateway.nominalWeight,
+        };
+        SetField(gateway, "m_subGateways", new[] { passage });
+        return gateway;
+    }
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupPassengersPrefabs()
     {
+        // The office houses the terminal staff: habitat 0 the officers, habitat 1 the clerks (FacilityParkingSettings).
+        var office = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office");
+        var habitats = new List<MonoBehaviour> { office.GetComponent<VirtualHabitat>(), office.AddComponent<VirtualHabitat>() };
+        for (int i = 0; i < habitats.Count; i++)
+        {
+            SetField(habitats[i], "m_number", i);
+            SetField(habitats[i], "m_terminal", true);
+            SetField(habitats[i], "m_jobList", new List<RegularJobs> { RegularJobs.Office });
+        }
+        SetField(office.GetComponent<AirfieldBuilding>(), "m_habitatsBehaviouts", habitats);
     }
 }

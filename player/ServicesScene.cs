@@ -1,7 +1,6 @@
 // The player's scene data for ground services: airfield buildings, vehicles, luggage and containers.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using DrateLix;
 using DrateLix.Game.Buildings;
 using UnityEngine;
@@ -14,16 +13,8 @@ public static partial class SceneBuilders
         ["AirfieldBaggageTug.dollyPrefab"] = owner => WiredPrefab(typeof(DollyPlaneInfo), typeof(BaggageDolly)).GetComponent<BaggageDolly>().With(d => d.planeInfo.size = new Vector2(1.5f, 3)),
         // A bag's look: one plain material.
         ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
-        // The vehicles at an airliner's section are the ones that attach to it while they serve it: none in the prefab.
-        ["AirlinerSection.attachingUnit"] = owner => null,
-        ["AirlinerSection.deliveryUnit"] = owner => null,
         // A stand is linked to the buildings that serve it by the staff roads at its back.
         ["LinkObjectComponent.m_roadNetworkAgent"] = owner => StaffRoadAgent(owner),
-        // The roads the player builds join the scene's road route, which vehicles find their way on.
-        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
-        // Roads meet at traffic road intersections, whose route nodes let on what the roads let on.
-        ["LineContentProvider.lineIntersection"] = owner => ((LineIntersectionContent)AddWiredPlaceholder(Child(owner, "LineIntersection"), typeof(LineIntersectionContent), 1))
-            .With(c => c.relatedType = typeof(DrateLix.Roads.TrafficRoadIntersection)),
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
@@ -61,7 +52,8 @@ public static partial class SceneBuilders
 
     /// <summary>
     /// The road-network agent by which vehicles reach a building (its group shows which buildings a staff road joins):
-    /// one a building, 12 m behind its centre; it tells its building once the building's components are all there.
+    /// one a building, 12 m behind its centre, of the staff roads' own mask so that a staff road built to it joins
+    /// its group. It tells its building at once, or once the building's components are all there.
     /// </summary>
     private static RoadNetworkAgent StaffRoadAgent(GameObject owner)
     {
@@ -71,7 +63,11 @@ public static partial class SceneBuilders
             agent = SceneObject<RoadNetworkAgent>(owner);
             agent.name = "StaffRoadAgent";
             agent.transform.localPosition = new Vector3(0, 0, 12);
-            s_staffRoadAgents.Add(agent);
+            agent.InitFromScript(owner.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            if (agent.gameObjectInfo == null)
+            {
+                s_staffRoadAgents.Add(agent);
+            }
         }
         return agent;
     }
@@ -83,8 +79,7 @@ public static partial class SceneBuilders
     {
         foreach (var agent in s_staffRoadAgents)
         {
-            // The staff roads' own mask, so that a building and the roads at it are of one group.
-            agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), agent.roadNetworkMask);
         }
         s_staffRoadAgents.Clear();
         foreach (var (building, job, regularJob) in s_servicesFacilities)
