@@ -49,7 +49,10 @@ public class AirlinerParkingServices : MonoBehaviour
     private void SetupServices(Airliner airliner)
     {
         // With no visible services yet, waits for servicesHaveBeenInitialized. Only the services
-        // present then are added.
+        // present then are added. An airliner spawned with no flight has none until one is
+        // assigned, which sets it on its ramp again.
+        if (airliner.flightDispatcher == null)
+            return;
         if (airliner.flightDispatcher.visibleServices.Count == 0)
             airliner.flightDispatcher.servicesHaveBeenInitialized += SetupInitializedServices;
         else

@@ -45,12 +45,9 @@ namespace DrateLix.Commands
 
 		private GameObject FindPlaneGameObject(string name)
 		{
-			var gameObjects = new List<GameObject>();
-			SceneManager.GetActiveScene().GetRootGameObjects(gameObjects);
-
-			// Only root objects of the active scene are searched; First throws
-			// InvalidOperationException when none match.
-			return gameObjects.First(o => o.GetComponent<VehicleAgentProxy>() != null && o.name == name);
+			// Airliners live under the airliners' container, so every agent of the scene is searched;
+			// null when none has that name.
+			return UnityEngine.Object.FindObjectsOfType<VehicleAgentProxy>().FirstOrDefault(o => o.name == name)?.gameObject;
 		}
 
 		public bool CanBeDone(IBlackBoard commandBoard, out CommandBlocker reason)
@@ -64,7 +61,7 @@ namespace DrateLix.Commands
 
 			var contractManager = DependencyResolver.Get<ContractsManager>();
 
-			m_contract = m_flightName != null ? contractManager.FindContractById(m_flightName, false) : null;
+			m_contract = m_flightName != null ? contractManager.FindContractByFlightId(m_flightName) : null;
 			// An unsigned contract is signed here, even if a later check refuses the command.
 			if (m_contract != null && m_contract.state != Contract.State.signed)
 			{

@@ -579,6 +579,9 @@ namespace DrateLix.Game
  
 		public void StartWithAirliner(Airliners.Airliner airliner)
 		{
+			// As StartAsNew, with the airliner already there instead of spawning it.
+			AssignFacilities();
+			ObjectLinker.Subscribe(ramp.id, RampLinksChanged);
 			CreateEarlyPassengerServices();
 
 			airliner.entity = new Airliners.Airliner.AirlinerEntity(
@@ -588,6 +591,7 @@ namespace DrateLix.Game
 				m_flightSettings.flightName);
 			
 			airliner.flightDispatcher = this;
+			timeSlot.airliner = airliner;
 
 			if (!entity.useGenerateProxy)
 				airliner.PaxGenerateDelegate = GeneratePax;
