@@ -25,6 +25,8 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Buildings/VehicleDepot", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/CateringFacility", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/RampService", s_facilityBuilding),
+        // The large stand is built as the small one (its settings tell them apart).
+        ("Prefabs/Airfield/Buildings/LargeStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(VirtualParking), typeof(AirlinerParking), typeof(BuildingConnectionPoints) }),
         ("Prefabs/Airfield/Buildings/WeatherDepartment", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(WeatherDepartment) }),
         // The vehicles of the AirfieldStaff table, by their prefab names.
         ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader) }),
