@@ -273,8 +273,12 @@ public static partial class SceneBuilders
         var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
         SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
         data.bakedData = new List<BakedTrip>();
-        // Supplies reach the airport where the external road meets the entry road.
+        // Supplies reach the airport where the external road meets the entry road; supplier vehicles come in on the
+        // entry road's inbound lane and leave on its outbound one (its lane ids, ExternalRoadsLoader.GetEntryRoadEntity).
         data.AddConnectionPoint((Vector3)entry.position);
+        var inward = ((Vector3)end.position - (Vector3)entry.position).normalized;
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "SupplyIn", new TrafficSystem.Lane.LaneId(2306uL), (Vector3)entry.position, inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "SupplyOut", new TrafficSystem.Lane.LaneId(2307uL), (Vector3)entry.position, -inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
         return data;
     }
 

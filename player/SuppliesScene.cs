@@ -13,6 +13,10 @@ public static partial class SceneBuilders
         // A road's intersection is a traffic road intersection: its route node lets through what its roads let through.
         ["LineContentProvider.lineIntersection"] = owner => ((LineIntersectionContent)AddWiredPlaceholder(Child(owner, "Intersection"), typeof(LineIntersectionContent), 1))
             .With(c => c.relatedType = typeof(DrateLix.Roads.TrafficRoadIntersection)),
+        // A staff road is a staff road of the traffic system, with a lane each way; other contents build the class
+        // their name stands for.
+        ["Content.relatedType"] = owner => owner.GetComponent<DrateLix.Roads.TrafficRoadContent>() != null && owner.name.StartsWith("StaffRoad")
+            ? (TypeReferences.ClassTypeReference)typeof(DrateLix.Roads.NewStaffRoad) : (TypeReferences.ClassTypeReference)RelatedType(owner.GetComponent<DrateLix.Builders.Content>().GetType(), typeof(DrateLix.Builders.Content).GetField("relatedType")),
         // The road builder adds its intersections' route nodes to the game's roads route.
         ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
     };
@@ -26,6 +30,13 @@ public static partial class SceneBuilders
     };
 
     private static readonly (string, Type[])[] s_suppliesPrefabs = s_storages.Keys.Select(name => ("Prefabs/Airfield/Buildings/" + name, new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualParking), typeof(AirfieldFacilitiesBuilding), typeof(VirtualResourceStorage) }))
+        // The supplier vehicles (the same prefabs serve as ground-service vehicles): vehicles of the AirfieldStaff table.
+        .Concat(new[]
+        {
+            ("Prefabs/Airfield/Staff/FuelTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldFuelTruck), typeof(VehicleAgentProxy) }),
+            ("Prefabs/Airfield/Staff/CargoTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck), typeof(VehicleAgentProxy) }),
+            ("Prefabs/Airfield/Staff/MailVan", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck), typeof(VehicleAgentProxy) }),
+        })
         // The icons of a supply network not joined, and of an empty storage.
         .Concat(new[] { "NotConnectedToSupplyNetwork", "NoFuelIcon", "NoCargoIcon", "NoMailIcon" }.Select(icon => ("Prefabs/UI/TrackingIcons/" + icon, new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }))).ToArray();
 
@@ -40,6 +51,7 @@ public static partial class SceneBuilders
             SetField(facility, "m_parking", prefab.GetComponent<VirtualParking>());
             SetField(facility, "m_needExternalConnection", true);
             SetField(facility, "m_useSlotsContainer", true);
+            SetField(facility, "m_slotsContainer", SupplySlots(prefab));
             SetField(prefab.GetComponent<AirfieldFacilitiesBuilding>(), "m_facilities", new List<FacilityWithSlots> { facility });
             var resourceStorage = prefab.GetComponent<VirtualResourceStorage>();
             resourceStorage.fuelStorageSettingsId = storage.Key;
@@ -48,13 +60,46 @@ public static partial class SceneBuilders
     }
 
     /// <summary>
-    /// A building's staff road connection at its front edge: the point a staff road snaps to, and the road-network
+    /// A storage's unloading slot: a two-way traffic road of the building from 1 m behind its front (5 m before its
+    /// footprint) 19 m in, joined to the staff road that meets its front, with the slot 12 m along it.
+    /// </summary>
+    private static TrafficSlotsContainer SupplySlots(GameObject building)
+    {
+        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(building).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
+        road.name = "SupplyRoad";
+        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = s_storageFront + new Vector3(0, 0, 1)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 5)) });
+        SetField(road, "m_twoWayTraffic", true);
+        SetField(road, "m_roadWidth", 4);
+        Wire(road, 1);
+        var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(building);
+        connection.transform.localPosition = s_storageFront;
+        // Not wired: its road to snap to stays none.
+        connection.InitFromScript(road, 5, null);
+        var controller = building.GetComponent<TrafficController>() ?? building.AddComponent<TrafficController>();
+        controller.AddObject(road);
+        controller.AddObject(connection);
+        var container = SceneObject<TrafficSlotsContainer>(building);
+        Wire(container, 1);
+        var slot = new TrafficSlotsContainer.TrafficSlot();
+        SetField(slot, "m_slotPosition", new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 12f)));
+        var slots = new TrafficSlotsContainer.TrafficSlot.Data();
+        SetField(slots, "m_slots", new List<TrafficSlotsContainer.TrafficSlot> { slot });
+        SetField(container, "m_slotsData", slots);
+        SetField(container, "m_entryPoint", road.roadPoints[0]);
+        return container;
+    }
+
+    /// <summary>A storage's front, where a staff road meets it: 5 m before its 20 m footprint, so that the road's end keeps clear of it.</summary>
+    private static readonly Vector3 s_storageFront = new Vector3(0, 0, -15);
+
+    /// <summary>
+    /// A building's staff road connection at its front: the point a staff road snaps to, and the road-network
     /// agent by which the building is reached from it.
     /// </summary>
     private static DrateLix.RoadNetworkAgent StaffConnection(GameObject building)
     {
         var point = SceneObject<BuildingConnectionPoint>(building);
-        point.transform.localPosition = new Vector3(0, 0, -10);
+        point.transform.localPosition = s_storageFront;
         point.transform.localRotation = Quaternion.Euler(0, 180, 0);
         point.combinedWith = SettingsProvider.Get<Dictionary<string, DrateLix.Roads.NewRoadBuilderManager.LineBuilderTypeSettings>>(SettingsProvider.LineBuilderTypesConfig).Keys
             .Where(id => id.StartsWith("StaffRoad")).Select(id => (TypeId)id).ToList();

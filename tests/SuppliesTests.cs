@@ -48,4 +48,30 @@ public class SuppliesTests
         Assert.True(Commands.CheckCommand(sign, out blocker), blocker.description);
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void InstantDeliveryIsPaidAndItsTruckFillsTheStorage()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        Commands.CheckAndExecute(new DrateLix.Time.TimeManager.SetSpeedCommand(DrateLix.Time.SpeedType.Fast));
+        float balance = finance.playerBalance;
+
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelInstant", 500, System.TimeSpan.FromHours(12), RegularJobs.TransferFuel));
+        var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
+        Assert.Equal(balance - delivery.price, finance.playerBalance, 1);
+        Assert.Single(contracts.supplyStaffManager.objects);
+        // The supplier's truck comes in by the entry road and the staff road, unloads its 500 into the storage, and leaves.
+        Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 500, 3000));
+        Assert.Empty(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
+        Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 0, 3000));
+        Assert.Empty(game.errors);
+    }
 }
