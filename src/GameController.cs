@@ -1300,6 +1300,7 @@ public class GameController : IConsoleCommandProvider
             }
         }, "tsm <objectId> <objectId2> <laneProperty> <newValue>", null, null, interpreter.ListCompletion(() => new string[] { "laneOccupation", "laneLoad", "laneUsage", "laneUsage", "isActive" }));
 
+        interpreter.AddCommand<string>("tps", DependencyResolver.Get<TrafficSystemManagerSystem>(true).LoadPriorities, "tps <jsonString>");
 
         interpreter.AddCommand<bool>("tsd", toggle => { DependencyResolver.Get<TrafficSystemManagerSystem>(true).drawDebugGizmos = toggle; }, "tsd <toggle>", interpreter.ListCompletion(() => new string[] { "true", "false" }));
         interpreter.AddCommand<bool, string, bool>("tsd", (toggle, options, drawIndependentLanes) =>

@@ -2761,6 +2761,22 @@ namespace TrafficSystem
             trafficSystem.CleanUp();
             trafficSystem.SetupFromJson(GUIUtility.systemCopyBuffer);
         }
+
+        /// <summary>
+        /// Sets the junction priority rank of the agents named in a JSON object of agent name to
+        /// rank, such as {'Airliner_1':0}; agents not named keep theirs.
+        /// </summary>
+        public void LoadPriorities(string jsonString)
+        {
+            var priorities = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, int>>(jsonString);
+            foreach (var agent in trafficSystem.trafficAgents)
+            {
+                if (agent.agentName != null && priorities.TryGetValue(agent.agentName, out int rank))
+                {
+                    agent.priorityRank = rank;
+                }
+            }
+        }
         #endregion
 
         /// <summary>
