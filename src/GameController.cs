@@ -1016,7 +1016,7 @@ public class GameController : IConsoleCommandProvider
         interpreter.AddGroup("Save/Load");
         interpreter.AddCommand<string>("config", (config) =>
         {
-            SettingsProvider.ConfigFolder = config + "/";
+            SettingsProvider.SetConfigFolder(config + "/");
             MoveToScene("GameScene");
         }, "setup different config set and restart scene");
 
