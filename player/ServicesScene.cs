@@ -1,6 +1,7 @@
 // The player's scene data for ground services: airfield buildings, vehicles, luggage and containers.
 using System;
 using System.Collections.Generic;
+using DrateLix;
 using DrateLix.Game.Buildings;
 using UnityEngine;
 
@@ -12,6 +13,8 @@ public static partial class SceneBuilders
         ["AirfieldBaggageTug.dollyPrefab"] = owner => WiredPrefab(typeof(DollyPlaneInfo), typeof(BaggageDolly)).GetComponent<BaggageDolly>().With(d => d.planeInfo.size = new Vector2(1.5f, 3)),
         // A bag's look: one plain material.
         ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
+        // A stand is linked to the buildings that serve it by the staff roads at its back.
+        ["LinkObjectComponent.m_roadNetworkAgent"] = owner => StaffRoadAgent(owner),
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
@@ -47,9 +50,38 @@ public static partial class SceneBuilders
         ("RampService", typeof(AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
     };
 
+    /// <summary>
+    /// The road-network agent by which vehicles reach a building (its group shows which buildings a staff road joins):
+    /// one a building, 12 m behind its centre, of the staff roads' own mask so that a staff road built to it joins
+    /// its group. It tells its building at once, or once the building's components are all there.
+    /// </summary>
+    private static RoadNetworkAgent StaffRoadAgent(GameObject owner)
+    {
+        var agent = owner.transform.Find("StaffRoadAgent")?.GetComponent<RoadNetworkAgent>();
+        if (agent == null)
+        {
+            agent = SceneObject<RoadNetworkAgent>(owner);
+            agent.name = "StaffRoadAgent";
+            agent.transform.localPosition = new Vector3(0, 0, 12);
+            agent.InitFromScript(owner.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            if (agent.gameObjectInfo == null)
+            {
+                s_staffRoadAgents.Add(agent);
+            }
+        }
+        return agent;
+    }
+
+    private static readonly List<RoadNetworkAgent> s_staffRoadAgents = new List<RoadNetworkAgent>();
+
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupServicesPrefabs()
     {
+        foreach (var agent in s_staffRoadAgents)
+        {
+            agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), agent.roadNetworkMask);
+        }
+        s_staffRoadAgents.Clear();
         foreach (var (building, job, regularJob) in s_servicesFacilities)
         {
             var prefab = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + building);
