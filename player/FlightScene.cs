@@ -25,6 +25,22 @@ public static partial class SceneBuilders
         // The staff at a section are set while it is served.
         ["AirlinerSection.attachingUnit"] = owner => null,
         ["AirlinerSection.deliveryUnit"] = owner => null,
+        // A stand's own taxiways: in from its entry point to the spot, out from the spot to its exit point.
+        ["AirlinerParking.airlinerParkingSpot"] = owner => SceneObject<Transform>(owner).With(t => t.name = "Spot"),
+        ["AirlinerParking.m_inBoundTaxiWay"] = owner => StandTaxiway(owner, s_standEntry, true),
+        ["AirlinerParking.m_outBoundTaxiWay"] = owner => StandTaxiway(owner, s_standExit, false),
+        // A runway's embedded lines: its runway road; a runway exit is placed on a runway through its wide taxiway.
+        ["EmbeddedLinesController.m_embeddedLines"] = owner => owner.GetComponentsInChildren<DrateLix.Builders.EmbeddedLine>(true).ToList(),
+        ["NewRunWay.m_acceptRoadTypes"] = owner => new List<TypeId> { "TaxiWayBig" },
+        // A runway exit: its wide taxiway from the runway's centre line 60 m out to the side it faces away from,
+        // and the junction's shape on the runway (80 m along it, 60 m across); its road is built when it is placed.
+        ["RunwayExit.m_runwayConnection"] = owner => SceneObject<Transform>(owner),
+        ["RunwayExit.m_taxiwayConnection"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, -60)),
+        ["RunwayExit.m_visualExitEndPoint"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, -60)),
+        ["RunwayExit.m_roadObject"] = owner => null,
+        ["RunwayExit.m_junction"] = owner => SceneObject<TrafficSystem.TrafficSystemJunction>(owner).With(j => SetField(j, "m_junctionSize", new Vector2(80, 60))),
+        // The road builder's intersections join the scene's road route, through which road networks connect.
+        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
         // One livery (a blank texture) per airline of the airlines table.
         ["AirlinerLiveries.liveries"] = owner => SettingsProvider.Get<Dictionary<string, Settings.AirlineSettings>>(SettingsProvider.AirlineConfig).Values.Select(a => a.livery).Distinct()
             .Select(l => new AirlinerLiveries.EditorDictionaryItem { key = l, texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = l } }).ToList(),
@@ -35,6 +51,7 @@ public static partial class SceneBuilders
         // An airliner's icons: delayed, and no runway to leave from.
         ("Prefabs/UI/TrackingIcons/AirplaneDelayedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
         ("Prefabs/UI/TrackingIcons/AirplaneNoDepartureRunwayIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
+        ("Prefabs/Airfield/Buildings/RunwayExit", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(BoxCollider), typeof(DrateLix.Roads.RunwayExit) }),
     };
 
     /// <summary>An airliner's length (metres, its mesh's x size) by its size class.</summary>
@@ -46,9 +63,58 @@ public static partial class SceneBuilders
         [Settings.AirplaneSettings.AirplaneSize.Super] = 75,
     };
 
+    /// <summary>A stand's taxiway connection points, in and out, at its front, a taxiway's width apart.</summary>
+    private static readonly Vector3 s_standEntry = new Vector3(-20, 0, -10);
+    private static readonly Vector3 s_standExit = new Vector3(20, 0, -10);
+
+    /// <summary>
+    /// A stand's one-way taxiway in its traffic controller, between its spot and a connection point, where the
+    /// taxiways built to that point join it (within 5 m); the way out meets the way in at a junction on the spot.
+    /// </summary>
+    private static TrafficSystem.TrafficSystemRoad StandTaxiway(GameObject owner, Vector3 point, bool inbound)
+    {
+        var controller = owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>();
+        var spot = owner.transform.Find("Spot");
+        // The taxiway ends the connection's radius inside the point, so that it is not itself joined there.
+        var end = SceneObject<Transform>(owner).With(t => t.localPosition = point + Vector3.forward * 5);
+        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.name = inbound ? "InBoundTaxiWay" : "OutBoundTaxiWay");
+        road.InitFromScript(typeof(TrafficSystem.TaxiWay), typeof(TrafficSystem.Lane), inbound ? end : spot, inbound ? spot : end, false, 0, 1);
+        controller.AddObject(road);
+        var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(owner).With(c => c.transform.localPosition = point);
+        connection.InitFromScript(road, 5, null);
+        SetField(connection, "m_roadIsOutbound", inbound);
+        controller.AddObject(connection);
+        if (!inbound)
+        {
+            controller.AddObject(spot.gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
+        }
+        return road;
+    }
+
+    /// <summary>
+    /// A runway's length (metres, in whole hundreds): every model of the Landing and TakeOff table lands 50 m from
+    /// its start and rolls to its ready-for-taxi point with room to leave, and takes off from its departure point
+    /// (95% of its length) towards its start, lifting off before the start.
+    /// </summary>
+    private static float RunwayLength()
+    {
+        var table = new Settings.AirplaneLandingTakeOffSettings();
+        var types = SettingsProvider.Get<Dictionary<string, Settings.AirplaneSettings>>(SettingsProvider.AirplaneConfig).Values.Select(a => a.airplaneType).Distinct().ToList();
+        float landing = types.Max(t => 50 + table.ReadyForTaxiDistance(t)) + 100;
+        float takeOff = types.Max(t => table.TakeOffForAirplaneType(t).First(m => m.stageType == Settings.AirplaneLandingTakeOffSettings.ManeuverTypes.LiftOff).Dest) / 0.95f;
+        return Mathf.Ceil(Mathf.Max(landing, takeOff) / 100) * 100;
+    }
+
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupFlightPrefabs()
     {
+        // A runway exit is placed on a runway, within its collider's width (60 m) of the runway's centre line; it
+        // stands over the runway's road: it has no outline among roads.
+        var exit = (GameObject)Resources.Load("Prefabs/Airfield/Buildings/RunwayExit", typeof(GameObject));
+        var shapes = exit.GetComponent<ObjectBoundsShape>();
+        shapes.m_shapes = shapes.m_shapes.Append(new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Road, boundsSource = ObjectBoundsShape.BoundsSource.UsePolygon, polygon = new List<Vector3>() }).ToArray();
+        SetField(exit.GetComponent<GameObjectInfo>(), "m_placementDestination", GameObjectInfo.PlacementDestination.runwayExit);
+        exit.GetComponent<BoxCollider>().size = new Vector3(60, 1, 60);
         var templates = SettingsProvider.Get<Dictionary<string, Settings.FlightTemplate>>(SettingsProvider.FlightTemplateConfig).Values;
         foreach (var settings in SettingsProvider.Get<Dictionary<string, Settings.AirplaneSettings>>(SettingsProvider.AirplaneConfig).Values)
         {

@@ -81,17 +81,17 @@ public static partial class SceneBuilders
         ["AirlinerParking.m_fuelingFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferFuel),
         ["AirlinerParking.m_cateringFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferCatering),
         ["AirlinerParking.m_flightCheckFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
-        // A runway: its 600 m runway road along its length, the touchdown point near its start, and its arrows.
+        // A runway: its runway road along its length, the touchdown point 50 m from its start, and its arrows.
         ["NewRunWay.m_runwayRoad"] = owner => RunwayRoad(owner),
-        ["NewRunWay.m_touchDownPositon"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, -250)),
+        ["NewRunWay.m_touchDownPositon"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, 50 - RunwayLength() / 2)),
         ["NewRunWay.arrivalArrow"] = owner => AddWired(owner, typeof(AnimatedDirectionArrow)),
         ["NewRunWay.departureArrow"] = owner => AddWired(owner, typeof(AnimatedDirectionArrow)),
         // A building's connection points are its own (BuildingConnectionPoints.Awake tells each point).
         ["LineConnectionPoint.controller"] = owner => null,
         ["BuildingConnectionPoints.actor"] = owner => owner.GetComponent<Actor>(),
         ["BuildingConnectionPoints.connectionPoints"] = owner => owner.GetComponentsInChildren<DrateLix.Builders.LineConnectionPoint>().ToList(),
-        ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, new Vector3(-5, 0, -10)),
-        ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, new Vector3(5, 0, -10)),
+        ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, s_standEntry),
+        ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, s_standExit),
         // A gate's facility: buses carry its passengers to stands, tugs the luggage from its conveyor.
         ["CheckPointGate.m_facility"] = owner => Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
             .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())),
@@ -118,7 +118,7 @@ public static partial class SceneBuilders
         ("Prefabs/CheckPoints/Gate", new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.CheckPointGate), typeof(GameObjectInfo) }),
         ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
         ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug) }),
-        ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Builders.EmbeddedLinesController), typeof(DrateLix.Game.Buildings.NewRunWay) }),
+        ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.NewRunWay), typeof(DrateLix.Builders.EmbeddedLinesController) }),
         ("Prefabs/UI/TrackingIcons/RampExitsAreNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) }),
         ("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
         ("Prefabs/UI/TrackingIcons/FreeRamp", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
@@ -264,14 +264,15 @@ public static partial class SceneBuilders
     /// <summary>Line widths of the road types (metres), and which objects may move on them.</summary>
     private static readonly Dictionary<string, (float, Pathfinding.PathNode.Mask)> s_roads = new Dictionary<string, (float, Pathfinding.PathNode.Mask)>
     {
-        ["TaxiWayBig"] = (40, Pathfinding.PathNode.Mask.Airliners | Pathfinding.PathNode.Mask.AirfieldStaff),
-        ["TaxiWaySmall"] = (25, Pathfinding.PathNode.Mask.Airliners | Pathfinding.PathNode.Mask.AirfieldStaff),
+        ["TaxiWayBig"] = (40, Pathfinding.PathNode.Mask.Airliners),
+        ["TaxiWaySmall"] = (25, Pathfinding.PathNode.Mask.Airliners),
         ["RunWay"] = (60, Pathfinding.PathNode.Mask.Airliners),
     };
 
     /// <summary>
     /// The road builder's contents, one per road type of the LineBuilderTypes table: one layer of the type's width
-    /// (staff roads 8 m), no art. Road types of one kind (taxiways, staff roads) combine; all may cross.
+    /// (staff roads 8 m), no art, and the road object that joins it to the traffic system. Road types of one kind
+    /// (taxiways, staff roads) combine; all may cross.
     /// </summary>
     private static List<DrateLix.Roads.TrafficRoadContent> RoadContents(GameObject owner)
     {
@@ -282,6 +283,7 @@ public static partial class SceneBuilders
             var (width, mask) = s_roads.TryGetValue(id, out var road) ? road : (8f, Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
             var content = (DrateLix.Roads.TrafficRoadContent)AddWiredPlaceholder(Child(owner, id), typeof(DrateLix.Roads.TrafficRoadContent), 1);
             content.typeId = id;
+            content.relatedType = Kind(id) == "StaffRoad" ? typeof(DrateLix.Roads.NewStaffRoad) : Kind(id) == "TaxiWay" ? typeof(DrateLix.Roads.NewTaxiWayRoad) : typeof(DrateLix.Roads.RunWayRoad);
             content.allowedObjectsToMoveHere = mask;
             content.layers = new List<DrateLix.Builders.LineObjectLayerContent> { (DrateLix.Builders.LineObjectLayerContent)AddWiredPlaceholder(Child(content.gameObject, "Layer"), typeof(DrateLix.Builders.LineObjectLayerContent), 2) };
             content.layers[0].size = width;
@@ -353,14 +355,14 @@ public static partial class SceneBuilders
         return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
     }
 
-    /// <summary>A runway's runway road, end to end.</summary>
+    /// <summary>A runway's runway road, end to end, of the runway's length; its road-network agent is at its start, on the road's end.</summary>
     private static NewEmbeddedRoad RunwayRoad(GameObject owner)
     {
         var road = SceneObject<NewEmbeddedRoad>(owner);
         road.typeId = "RunWay";
-        SetField(road, "p0", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -300)));
-        SetField(road, "p1", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 300)));
-        AirlinersAgent(road.gameObject, owner);
+        SetField(road, "p0", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -RunwayLength() / 2)));
+        SetField(road, "p1", SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, RunwayLength() / 2)));
+        AirlinersAgent(road.lineStart.gameObject, owner);
         Wire(road, 1);
         return road;
     }
@@ -486,9 +488,16 @@ public static partial class SceneBuilders
         }
     }
 
-    /// <summary>A content's related type: the class its name stands for (LineIntersectionContent: LineIntersection; TrafficRoadContent: TrafficRoadObject).</summary>
+    /// <summary>
+    /// A content's related type: the class its name stands for (TrafficRoadContent: TrafficRoadObject); the line
+    /// intersections are the road builder's, the only line builder: traffic road intersections.
+    /// </summary>
     private static Type RelatedType(Type owner, FieldInfo field)
     {
+        if (owner == typeof(LineIntersectionContent))
+        {
+            return typeof(DrateLix.Roads.TrafficRoadIntersection);
+        }
         var constraint = field.GetCustomAttribute<TypeReferences.ClassExtendsAttribute>();
         var name = owner.Name.EndsWith("Content") ? owner.Name.Substring(0, owner.Name.Length - "Content".Length) : null;
         return owner.Assembly.GetTypes().FirstOrDefault(t => (t.Name == name || t.Name == name + "Object") && !t.IsAbstract && (constraint == null || constraint.BaseType.IsAssignableFrom(t)));
