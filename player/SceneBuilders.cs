@@ -93,14 +93,22 @@ public static partial class SceneBuilders
         ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, s_standEntry),
         ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, s_standExit),
         // A gate's facility: buses carry its passengers to stands, tugs the luggage from its conveyor.
-        ["CheckPointGate.m_facility"] = owner => Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
-            .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())),
-        // A check point's queue lines people up one behind another.
-        ["Queue.m_slotsCreator"] = owner => AddWired(owner, typeof(DefaultQueueSlotCreator)),
+        ["CheckPointGate.m_facility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
+            .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())), owner),
+        // A check point's queue lines people up one behind another, from 2 m in front of it, 0.8 m apart.
+        ["Queue.m_slotsCreator"] = owner => ((DefaultQueueSlotCreator)AddWired(owner, typeof(DefaultQueueSlotCreator))).With(c =>
+        {
+            c.m_start = new Vector3(0, 0, -2);
+            c.m_direction = new Vector3(0, 180, 0);
+            c.m_slotsDistance = 0.8f;
+            c.m_maxAngle = 90;
+            c.m_segmentsCount = 2;
+            c.m_testMultiplier = 0.8f;
+        }),
         // A vehicle parking's vehicles stand on a lane of the building's own traffic road.
         ["VirtualParking.m_slotPosition"] = owner => ParkingPoint(owner),
-        // A vehicle does the jobs that the staff table gives its prefab.
-        ["AirfieldStrategyStaff.m_jobsPropertiesList"] = owner => SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.First(s => s.prefabs.Contains(owner.name)).jobTypes
+        // A vehicle does the jobs that the staff table gives its prefab (none for a vehicle of no prefab).
+        ["AirfieldStrategyStaff.m_jobsPropertiesList"] = owner => SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.Where(s => s.prefabs.Contains(owner.name)).Take(1).SelectMany(s => s.jobTypes)
             .Select(j => new JobTypeTransformLink().With(l => SetField(l, "m_value", j.value))).ToList(),
     };
 
@@ -110,8 +118,8 @@ public static partial class SceneBuilders
         (Global.BackgroundElementsPrefabPath + "Tree", new[] { typeof(TerrainElement) }),
         (Global.BackgroundElementsPrefabPath + "AirportEntrance", new[] { typeof(TerrainElement) }),
         ("Prefabs/Airfield/Buildings/ATCTower", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.AirfieldATCTower) }),
-        // The secondary camera: CameraItem.Awake takes the Camera beside it.
-        (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem) }),
+        // The secondary camera: CameraItem.Awake takes the Camera beside it; it follows targets and records video.
+        (Global.CameraPrefabPath, new[] { typeof(Camera), typeof(CameraItem), typeof(CameraFollow), typeof(ScreenRecorder) }),
         ("Prefabs/Humans/Staff/Officer", new[] { typeof(DrateLix.Game.Staff.CheckInControlOfficer) }),
         ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
         ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
@@ -244,13 +252,20 @@ public static partial class SceneBuilders
     /// </summary>
     private static ExternalRoadsData ExternalRoads()
     {
-        var entry = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-990f, 0f, 277f));
+        // The route runs from outside the world along the entry road (ExternalRoadsLoader.GetEntryRoadEntity) to its
+        // end inside the airport, so that the entry road's two ends each meet a node of it.
         var outside = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-1400f, 0f, -100f));
-        entry.AddConnections(outside, Pathfinding.PathNode.Mask.RoadStaff);
+        var entry = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-982.90735f, 0f, 284.96982f));
+        var end = Pathfinding.PathNode.Create(Pathfinding.PathNode.Mask.RoadStaff, new Vector3(-951.28253f, 0f, 313.9387f));
+        outside.AddConnections(entry, Pathfinding.PathNode.Mask.RoadStaff);
+        entry.AddConnections(end, Pathfinding.PathNode.Mask.RoadStaff);
         var nodeType = typeof(DrateLix.Roads.NewRoadBuilderManager).GetNestedType("PN", BindingFlags.NonPublic);
         var nodes = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(nodeType));
-        nodes.Add(Activator.CreateInstance(nodeType, entry, nodes));
-        nodeType.GetMethod("SetupConnections").Invoke(nodes[0], new object[] { outside, nodes });
+        nodes.Add(Activator.CreateInstance(nodeType, outside, nodes));
+        foreach (var node in new[] { entry, end })
+        {
+            nodeType.GetMethod("SetupConnections").Invoke(nodes.Cast<object>().First(n => (Vector3)(DrateLix.Structures.SerializableVector3)nodeType.GetField("position").GetValue(n) == (Vector3)node.position), new object[] { node, nodes });
+        }
         var stream = new System.IO.MemoryStream();
 #pragma warning disable SYSLIB0011
         new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, nodes);
@@ -258,6 +273,8 @@ public static partial class SceneBuilders
         var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
         SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
         data.bakedData = new List<BakedTrip>();
+        // Supplies reach the airport where the external road meets the entry road.
+        data.AddConnectionPoint((Vector3)entry.position);
         return data;
     }
 

@@ -52,9 +52,9 @@ public class Loader : MonoBehaviour
 		string testLogFileTag = GetArg("-testLogFile");
 		string failsTag = GetArg("-failsFile");
 		string relativeConfigPathTag = GetArg("-relativeConfigPath");
-		// Config folder precedence: SettingsProvider.ConfigFolder, then -relativeConfigPath, then
-		// the default folder.
-		if (!string.IsNullOrEmpty(SettingsProvider.ConfigFolder))
+		// Config folder precedence: SettingsProvider.ConfigFolder when set away from the default
+		// (the config command), then -relativeConfigPath, then the default folder.
+		if (SettingsProvider.ConfigFolder != SettingsProvider.DefaultConfigFolder)
 		{
 			relativeConfigPathTag = SettingsProvider.ConfigFolder;
 		}
@@ -64,6 +64,7 @@ public class Loader : MonoBehaviour
 		}
 
 		SaveDataSystem.CustomAppPath = GetArg("-customAppPath");
+		GameController.CrashServerUrl = GetArg("-crashServerUrl");
 
         Debug.Log("Configs will come from " + relativeConfigPathTag);
 
@@ -85,7 +86,7 @@ public class Loader : MonoBehaviour
             Console.WriteLine( "Test script mode" );
             m_gameController = DependencyResolver.Get<GameController>();
             m_gameController.Awake(relativeConfigPathTag);
-            m_gameController.NewGame("Debug");
+            m_gameController.NewGame(new GameSetup() { mode = "Debug" }, false);
 
             m_gameController.StartTest( testScriptTag, testLogFileTag, failsTag ); 
             
@@ -214,7 +215,7 @@ public class Loader : MonoBehaviour
 
     void OnApplicationQuit () 
     {
-        m_gameController.OnApplicationQuit();
+        m_gameController?.OnApplicationQuit();
     }
 
     private void SendCrash()
