@@ -24,6 +24,8 @@ public static partial class SceneBuilders
         // Its other two officers stand either side of the passage: one at the metal detector, one at the baggage belt.
         ["CheckPointSecurityCheck.metalCheckNode"] = owner => Node(owner, new Vector3(1, 0, 0), PathNode.Type.Regular),
         ["CheckPointSecurityCheck.baggageCheckNode"] = owner => Node(owner, new Vector3(-1, 0, 0), PathNode.Type.Regular),
+        // A check point in a wall opens the wall across its 3 m width, its ends 1.5 m either side of its passage.
+        ["HoleShape.m_path"] = owner => new List<Vector3> { new Vector3(-1.5f, 0, -0.5f), new Vector3(1.5f, 0, -0.5f), new Vector3(1.5f, 0, 0.5f), new Vector3(-1.5f, 0, 0.5f) },
         // A staff room: a 4 m square room with a 1 m table in its middle; officers stand on the walk nodes around it.
         ["StaffRoom.m_route"] = owner => SceneObject<RouteSimpleSurround>(owner).With(r =>
         {
@@ -37,7 +39,7 @@ public static partial class SceneBuilders
     {
         CheckPointPrefab("CheckInDesk", typeof(DrateLix.Game.Buildings.CheckPointCheckIn)),
         CheckPointPrefab("AutoKiosk", typeof(DrateLix.Game.Buildings.CheckPointAutoKiosk)),
-        CheckPointPrefab("SecurityCheck", typeof(DrateLix.Game.Staff.CheckPointSecurityCheck)),
+        CheckPointPrefab("SecurityCheck", typeof(DrateLix.Game.Staff.CheckPointSecurityCheck), typeof(HoleShape)),
         CheckPointPrefab("BorderControl", typeof(CheckPointBorderControl)),
         CheckPointPrefab("BaggageClaim", typeof(DrateLix.Game.Buildings.BaggageClaim)),
         CheckPointPrefab("Entrance", typeof(DrateLix.Game.Buildings.Entrance)),
@@ -90,6 +92,11 @@ public static partial class SceneBuilders
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupPassengersPrefabs()
     {
+        // The security check splits the wall it stands in at its two ends.
+        var split = SceneObject<Classes.Game.Builders.ConstructionBuilder.Additional.SplitWall>(Resources.Load<GameObject>("Prefabs/CheckPoints/SecurityCheck"));
+        split.left = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(-1.5f, 0, 0));
+        split.right = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(1.5f, 0, 0));
+
         // The office houses the terminal staff: habitat 0 the officers, habitat 1 the clerks (FacilityParkingSettings).
         var office = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office");
         var habitats = new List<MonoBehaviour> { office.GetComponent<VirtualHabitat>(), office.AddComponent<VirtualHabitat>() };

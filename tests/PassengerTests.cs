@@ -21,13 +21,13 @@ public class PassengerTests
         return can;
     }
 
-    private static ulong Place(string building, Vector3 position)
+    private static ulong Place(string building, Vector3 position, float rotation = 0)
     {
         ulong id = 0;
         var construction = DependencyResolver.Get<ConstructionManager>(false);
         System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
         construction.PlaceNewObjectEvent += placed;
-        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, 0));
+        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, rotation));
         construction.PlaceNewObjectEvent -= placed;
         return id;
     }
@@ -98,9 +98,11 @@ public class PassengerTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Terminal(-640, -160, -520, -60);
+        // A landside and an airside room; the security check stands in the wall between them.
+        Terminal(-640, -160, -580, -60);
+        Terminal(-580, -160, -520, -60);
         Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
-        Assert.NotEqual(0ul, Place("SecurityCheck", new Vector3(-580, 0, -120)));
+        Assert.NotEqual(0ul, Place("SecurityCheck", new Vector3(-580, 0, -120), 90));
         Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
         StandInLoop.Run(2);
         for (int i = 0; i < 4; i++)
