@@ -92,6 +92,12 @@ public static partial class SceneBuilders
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupPassengersPrefabs()
     {
+        // A check point of this part is desk-sized: 3 m by 1 m, so people stand at its queue and posts around it.
+        foreach (var (path, _) in s_passengersPrefabs.Where(p => p.Item1.StartsWith("Prefabs/CheckPoints/")))
+        {
+            var shape = Resources.Load<GameObject>(path).GetComponent<ObjectBoundsShape>();
+            SetField(shape, "m_shapes", new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(3, 0, 1)) } });
+        }
         // The security check splits the wall it stands in at its two ends.
         var split = SceneObject<Classes.Game.Builders.ConstructionBuilder.Additional.SplitWall>(Resources.Load<GameObject>("Prefabs/CheckPoints/SecurityCheck"));
         split.left = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(-1.5f, 0, 0));

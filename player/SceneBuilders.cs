@@ -66,11 +66,10 @@ public static partial class SceneBuilders
         // One cursor texture per CursorType, in the enum's order.
         ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
-        // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint.
+        // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint (desk-sized check points set their own).
         // A security check stands in an inner wall, the one passage from the landside room to the airside one.
         ["GameObjectInfo.m_placementDestination"] = owner => owner.GetComponent<DrateLix.Game.Staff.CheckPointSecurityCheck>() != null ? GameObjectInfo.PlacementDestination.innerWall : owner.GetComponent<CheckPoint>() != null ? GameObjectInfo.PlacementDestination.terminal : GameObjectInfo.PlacementDestination.groundAndApron,
-        // A desk-sized check point (not a gate, whose buses park beside it) takes 3 m by 1 m, so people stand at its posts around it.
-        ["ObjectBoundsShape.m_shapes"] = owner => new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, owner.GetComponent<CheckPoint>() != null && owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>() == null ? new Vector3(3, 0, 1) : new Vector3(20, 0, 20)) } },
+        ["ObjectBoundsShape.m_shapes"] = owner => new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(20, 0, 20)) } },
         ["TerminalContentProvider.m_contents"] = owner => new List<DrateLix.Builders.Terminals.TerminalContent> { TerminalContent(owner) },
         ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
         // A row of the daily report: a cell with its texts.
