@@ -56,19 +56,18 @@ public class PassengerTests
         Assert.Empty(game.errors);
     }
 
-    [Fact]
-    public void OutboundPassengersOfAFlightAtALinkedGateComeInAtTheEntrance()
+    /// <summary>AP101 scheduled on a stand whose passengers go through a gate; the terminal has the given check points. Returns the outbound flight's id.</summary>
+    private static ulong ScheduleAtALinkedGate(params (string, Vector3)[] checkPoints)
     {
-        using var game = new TestGame();
-        game.StartGame();
         StandInPlayer.Type("set_money 10000000");
-        var contracts = DependencyResolver.Get<ContractsManager>(false);
         ulong stand = Place("SmallStand", new Vector3(-500, 0, 0));
         Assert.NotEqual(0ul, Place("Runway", new Vector3(-500, 0, 400)));
         Terminal(-640, -160, -520, -60);
         Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -80)));
-        Assert.NotEqual(0ul, Place("Entrance", new Vector3(-620, 0, -148)));
-        Assert.NotEqual(0ul, Place("CheckInDesk", new Vector3(-590, 0, -140)));
+        foreach (var (building, position) in checkPoints)
+        {
+            Assert.NotEqual(0ul, Place(building, position));
+        }
         StandInLoop.Run(2);
         Commands.CheckAndExecute(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
         var gate = Object.FindObjectOfType<CheckPointGate>();
@@ -83,12 +82,30 @@ public class PassengerTests
         var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
         StandInPlayer.Type("wait 0.01:00 200");
         Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+        return dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
+    }
 
-        ulong outbound = dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
+    [Fact]
+    public void OutboundPassengersOfAFlightAtALinkedGateComeInAtTheEntrance()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ulong outbound = ScheduleAtALinkedGate(("Entrance", new Vector3(-620, 0, -148)), ("CheckInDesk", new Vector3(-590, 0, -140)));
         var passengers = DependencyResolver.Get<PassengersManager>(false);
         Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
         var entrance = Object.FindObjectOfType<Entrance>().transform.position;
         Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void WithoutAnEntranceTheFlightsOutboundPassengersAreNotCalled()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ulong outbound = ScheduleAtALinkedGate(("CheckInDesk", new Vector3(-590, 0, -140)));
+        Assert.True(StandInPlayer.RunUntil(() => NotificationManager.GetNotifications().Any(n => n.message == "No gate or entrance can serve the flight"), 100));
+        Assert.Empty(DependencyResolver.Get<PassengersManager>(false).GetPassengersForFlight(outbound));
         Assert.Empty(game.errors);
     }
 
