@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Pathfinding;
 using UnityEngine;
 
@@ -27,12 +28,25 @@ public static partial class SceneBuilders
         // A check point in a wall opens the wall across its 3 m width, its ends 1.5 m either side of its passage.
         ["HoleShape.m_path"] = owner => new List<Vector3> { new Vector3(-1.5f, 0, -0.5f), new Vector3(1.5f, 0, -0.5f), new Vector3(1.5f, 0, 0.5f), new Vector3(-1.5f, 0, 0.5f) },
         // A staff room: a 4 m square room with a 1 m table in its middle; officers stand on the walk nodes around it.
-        ["StaffRoom.m_route"] = owner => SceneObject<RouteSimpleSurround>(owner).With(r =>
+        ["StaffRoom.m_route"] = owner => Surround(owner, new Vector3(4, 0, 4), new Vector3(1, 0, 1)),
+        // A baggage claim: a 4 m by 2 m carousel, four pickup places at its edge, people waiting on the walk nodes around it.
+        ["BaggageClaim.m_route"] = owner => Surround(owner, new Vector3(6, 0, 4), new Vector3(4, 0, 2)),
+        ["BaggageClaim.m_pickupSlotsNumber"] = owner => 4,
+        ["BaggageClaim.m_beltAnimator"] = owner => owner.GetComponent<BaggageClaimAnimator>(),
+        // Its belt: bags come in along a 2 m feed belt and drop onto the carousel, which turns at 1 m/s with room for 10 bags.
+        ["BaggageClaimAnimator.m_luggageAnimationInfo"] = owner => new LuggageAnimation.Settings
         {
-            SetField(r, "m_externalBorder", new Bounds(Vector3.zero, new Vector3(4, 0, 4)));
-            SetField(r, "m_internalBorder", new Bounds(Vector3.zero, new Vector3(1, 0, 1)));
-            SetField(r, "m_nodeInterval", 1f);
-        }),
+            enterBeltPath = Path(owner, new Vector3(0, 0, 3), new Vector3(0, 0, 1)),
+            beltInclanation = SceneObject<Transform>(owner),
+            circleBeltPath = Path(owner, new Vector3(-2, 0, -1), new Vector3(2, 0, -1), new Vector3(2, 0, 1), new Vector3(-2, 0, 1), new Vector3(-2, 0, -1)),
+            fallDuration = 0.5f,
+            fallAnimationCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)),
+            fallAnimationRotationCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1)),
+        },
+        ["BaggageClaimAnimator.m_maxBaggageCount"] = owner => 10,
+        ["BaggageClaimAnimator.m_maxDelayDelta"] = owner => 0.2f,
+        ["BaggageClaimAnimator.m_beltUpdatePeriod"] = owner => 1f,
+        ["BaggageClaimAnimator.m_beltTextureLength"] = owner => 1f,
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
@@ -41,7 +55,7 @@ public static partial class SceneBuilders
         CheckPointPrefab("AutoKiosk", typeof(DrateLix.Game.Buildings.CheckPointAutoKiosk)),
         CheckPointPrefab("SecurityCheck", typeof(DrateLix.Game.Staff.CheckPointSecurityCheck), typeof(HoleShape)),
         CheckPointPrefab("BorderControl", typeof(CheckPointBorderControl)),
-        CheckPointPrefab("BaggageClaim", typeof(DrateLix.Game.Buildings.BaggageClaim)),
+        CheckPointPrefab("BaggageClaim", typeof(BaggageClaimAnimator), typeof(DrateLix.Game.Buildings.BaggageClaim), typeof(BaggageClaimCrowd)),
         CheckPointPrefab("Entrance", typeof(DrateLix.Game.Buildings.Entrance)),
         CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom), typeof(BaggageClaimCrowd)),
         CheckPointPrefab("CoffeeShop", typeof(DrateLix.CheckPointRest)),
@@ -73,6 +87,25 @@ public static partial class SceneBuilders
         return node;
     }
 
+    /// <summary>Walk nodes 1 m apart around an object: inside the outer size, outside the inner one.</summary>
+    private static RouteSimpleSurround Surround(GameObject owner, Vector3 outer, Vector3 inner)
+    {
+        return SceneObject<RouteSimpleSurround>(owner).With(r =>
+        {
+            SetField(r, "m_externalBorder", new Bounds(Vector3.zero, outer));
+            SetField(r, "m_internalBorder", new Bounds(Vector3.zero, inner));
+            SetField(r, "m_nodeInterval", 1f);
+        });
+    }
+
+    /// <summary>A curve through local points of an object.</summary>
+    private static BansheeGz.BGSpline.Components.BGCcMath Path(GameObject owner, params Vector3[] points)
+    {
+        var math = SceneObject<BansheeGz.BGSpline.Components.BGCcMath>(owner, typeof(BansheeGz.BGSpline.Curve.BGCurve));
+        math.GetComponent<BansheeGz.BGSpline.Curve.BGCurve>().Points = points.Select(p => new BansheeGz.BGSpline.Curve.BGCurvePoint { PositionLocal = p }).ToArray();
+        return math;
+    }
+
     /// <summary>A gateway of one passage, for passengers, from 1.5 m in front of its check point to 1.5 m behind it.</summary>
     private static DrateLix.Game.Gateways.Gateway Gateway(GameObject owner)
     {
@@ -98,6 +131,12 @@ public static partial class SceneBuilders
             var shape = Resources.Load<GameObject>(path).GetComponent<ObjectBoundsShape>();
             SetField(shape, "m_shapes", new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(3, 0, 1)) } });
         }
+        // A baggage claim's pickup places face its carousel, 0.7 m from the belt.
+        var claim = Resources.Load<GameObject>("Prefabs/CheckPoints/BaggageClaim");
+        var info = (LuggageAnimation.Settings)typeof(BaggageClaimAnimator).GetField("m_luggageAnimationInfo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(claim.GetComponent<BaggageClaimAnimator>());
+        var route = (RouteSimpleSurround)typeof(DrateLix.Game.Buildings.BaggageClaim).GetField("m_route", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(claim.GetComponent<DrateLix.Game.Buildings.BaggageClaim>());
+        SetField(route, "m_splineForInternals", info.circleBeltPath);
+        SetField(route, "m_distanceFromSpline", 0.7f);
         // The security check splits the wall it stands in at its two ends.
         var split = SceneObject<Classes.Game.Builders.ConstructionBuilder.Additional.SplitWall>(Resources.Load<GameObject>("Prefabs/CheckPoints/SecurityCheck"));
         split.left = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(-1.5f, 0, 0));
