@@ -102,6 +102,33 @@ public class GroundServiceTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void AirlinerSpawnedOnAStandIsAssignedAFlightWhoseServicesStart()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInLoop.Run(2);
+        var airliner = Object.FindObjectOfType<DrateLix.Airliners.Airliner>();
+        Assert.Same(airliner, stand.airliner);
+        Assert.Null(airliner.flightDispatcher);
+
+        // The daily contract's flight AP101 is signed and given to the biplane at the stand.
+        StandInPlayer.Type($"assign_flight {stand.number} {airliner.name} AP101");
+        StandInLoop.Run(2);
+        var flight = DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101");
+        Assert.Same(flight, airliner.flightDispatcher);
+        Assert.Same(airliner, flight.timeSlot.airliner);
+        game.log.Clear();
+        StandInPlayer.Type("fasslist");
+        Assert.Contains("AP101 : Unload", game.log);
+        Assert.Empty(game.errors);
+    }
+
     /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
     private static void Link(ILinkedObject stand, ILinkedObject facility, CombinedServiceType service)
     {
