@@ -26,15 +26,12 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Buildings/CateringFacility", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/RampService", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/WeatherDepartment", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(WeatherDepartment) }),
-        // The vehicles of the AirfieldStaff table, by their prefab names.
+        // The vehicles of the AirfieldStaff table, by their prefab names (the supplier trucks are the supplies part's).
         ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader) }),
         ("Prefabs/Airfield/Staff/ULDLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUldLoader) }),
-        ("Prefabs/Airfield/Staff/FuelTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldFuelTruck) }),
         ("Prefabs/Airfield/Staff/CateringTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldCateringTruck) }),
         ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldRampServiceTruck) }),
         ("Prefabs/Airfield/Staff/RampAgent", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldAgentCar) }),
-        ("Prefabs/Airfield/Staff/CargoTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
-        ("Prefabs/Airfield/Staff/MailVan", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
         ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
         // Luggage, and the container that carries it on a dolly.
         (Global.LuggagePrefabPath + "LuggageSmall", new[] { typeof(DrateLix.TransferableObject) }),

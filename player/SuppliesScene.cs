@@ -10,15 +10,6 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_suppliesSceneData = new Dictionary<string, Func<GameObject, object>>
     {
-        // A road's intersection is a traffic road intersection: its route node lets through what its roads let through.
-        ["LineContentProvider.lineIntersection"] = owner => ((LineIntersectionContent)AddWiredPlaceholder(Child(owner, "Intersection"), typeof(LineIntersectionContent), 1))
-            .With(c => c.relatedType = typeof(DrateLix.Roads.TrafficRoadIntersection)),
-        // A staff road is a staff road of the traffic system, with a lane each way; other contents build the class
-        // their name stands for.
-        ["Content.relatedType"] = owner => owner.GetComponent<DrateLix.Roads.TrafficRoadContent>() != null && owner.name.StartsWith("StaffRoad")
-            ? (TypeReferences.ClassTypeReference)typeof(DrateLix.Roads.NewStaffRoad) : (TypeReferences.ClassTypeReference)RelatedType(owner.GetComponent<DrateLix.Builders.Content>().GetType(), typeof(DrateLix.Builders.Content).GetField("relatedType")),
-        // The road builder adds its intersections' route nodes to the game's roads route.
-        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
     };
 
     /// <summary>The storages: a building whose one facility stocks its resource, with the storage beside it.</summary>
