@@ -125,8 +125,8 @@ public static partial class SceneBuilders
         ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
         ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
         ("Prefabs/CheckPoints/Gate", new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.CheckPointGate), typeof(GameObjectInfo) }),
-        ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
-        ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug) }),
+        ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.NewRunWay), typeof(DrateLix.Builders.EmbeddedLinesController) }),
         ("Prefabs/UI/TrackingIcons/RampExitsAreNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) }),
         ("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
@@ -368,13 +368,27 @@ public static partial class SceneBuilders
         return point;
     }
 
-    /// <summary>A point on a one-way 20 m road of the building's traffic controller.</summary>
+    /// <summary>
+    /// A point 10 m along a two-way road of the building's traffic controller, 4 m to the side of its centre (clear of
+    /// a stand's spot junction), from 1 m before its staff-road agent, where the staff road built to that agent joins
+    /// it, to its front, where a junction turns vehicles round.
+    /// </summary>
     private static FacilityWithSlots.PointOnLane ParkingPoint(GameObject owner)
     {
         var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
-        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -10)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 10)) });
+        road.name = "ParkingRoad";
+        var agent = StaffRoadAgent(owner).transform.localPosition;
+        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = agent + new Vector3(4, 0, -1)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(4, 0, -10)) });
+        SetField(road, "m_twoWayTraffic", true);
+        SetField(road, "m_roadWidth", 4);
         Wire(road, 1);
-        (owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>()).AddObject(road);
+        var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(owner);
+        connection.transform.localPosition = agent;
+        connection.InitFromScript(road, 5, null);
+        var controller = owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>();
+        controller.AddObject(road);
+        controller.AddObject(connection);
+        controller.AddObject(road.roadPoints[1].gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
         return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
     }
 

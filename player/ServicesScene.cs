@@ -15,7 +15,29 @@ public static partial class SceneBuilders
         ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
         // A stand is linked to the buildings that serve it by the staff roads at its back.
         ["LinkObjectComponent.m_roadNetworkAgent"] = owner => StaffRoadAgent(owner),
+        // A stand's vehicles wait at the aircraft on its own staff road (its parking's), the buses too.
+        ["AirlinerParking.spots"] = owner => StandSpots(owner),
+        ["AirlinerParking.m_busSlotsRoad"] = owner => owner.transform.Find("ParkingRoad").GetComponent<TrafficSystem.TrafficSystemRoad>(),
     };
+
+    /// <summary>
+    /// A stand's spots for the vehicles at the aircraft: one of each type a job looks up (AirlinerParking.GetSpotTypeForJob),
+    /// 3 m apart along the stand's parking road (4 m to the side of its centre), on which they stand.
+    /// </summary>
+    private static AirlinerParkingSpots StandSpots(GameObject owner)
+    {
+        var spots = SceneObject<AirlinerParkingSpots>(owner);
+        var road = owner.transform.Find("ParkingRoad").GetComponent<TrafficSystem.TrafficSystemRoad>();
+        var types = new[] { AirlinerParkingSpot.Type.Trap, AirlinerParkingSpot.Type.BeltLoader, AirlinerParkingSpot.Type.Catering, AirlinerParkingSpot.Type.FuelTruck, AirlinerParkingSpot.Type.Tug, AirlinerParkingSpot.Type.RampAgents };
+        for (int i = 0; i < types.Length; i++)
+        {
+            var spot = SceneObject<AirlinerParkingSpot>(spots.gameObject);
+            spot.transform.localPosition = new Vector3(4, 0, -8 + 3 * i);
+            spot.type = types[i];
+            SetField(spot, "m_road", road);
+        }
+        return spots;
+    }
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
     private static readonly Type[] s_facilityBuilding = { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualParking), typeof(AirfieldFacilitiesBuilding) };
@@ -29,12 +51,12 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Buildings/LargeStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(VirtualParking), typeof(AirlinerParking), typeof(BuildingConnectionPoints) }),
         ("Prefabs/Airfield/Buildings/WeatherDepartment", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(WeatherDepartment) }),
         // The vehicles of the AirfieldStaff table, by their prefab names (the supplier trucks are the supplies part's).
-        ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader) }),
-        ("Prefabs/Airfield/Staff/ULDLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUldLoader) }),
-        ("Prefabs/Airfield/Staff/CateringTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldCateringTruck) }),
-        ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldRampServiceTruck) }),
-        ("Prefabs/Airfield/Staff/RampAgent", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldAgentCar) }),
-        ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
+        ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/ULDLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUldLoader), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/CateringTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldCateringTruck), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldRampServiceTruck), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/RampAgent", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldAgentCar), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus), typeof(VehicleAgentProxy) }),
         // Luggage, and the container that carries it on a dolly.
         (Global.LuggagePrefabPath + "LuggageSmall", new[] { typeof(DrateLix.TransferableObject) }),
         (Global.LuggagePrefabPath + "LuggageBig", new[] { typeof(DrateLix.TransferableObject) }),

@@ -129,6 +129,34 @@ public class GroundServiceTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void RampAgentDrivesFromItsBuildingToItsSpotAtAStandOnStaffRoads()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        Assert.NotEqual(0ul, Place("RampService", new Vector3(-400, 0, 0)));
+        // Staff roads from the back of the ramp service round to the back of the stand; the route is built on leaving build mode.
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 12), new Vector3(-500, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 40), new Vector3(-400, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-400, 0, 40), new Vector3(-400, 0, 12)));
+        StandInLoop.Run(2);
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        var rampService = Object.FindObjectOfType<AirfieldFacilitiesBuilding>().facilities[0].parking;
+        // The agent first takes its place in its building's parking.
+        Assert.True(Run(new HireAirfieldStaffCommand("RampAgent", rampService.id, true)));
+        StandInLoop.Run(30);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        var agent = rampService.attachedVehicles.Cast<AirfieldAgentCar>().Single();
+
+        // The ramp job's way to the aircraft: out of its building's parking, along the staff roads, into the stand's lane to its spot.
+        int spot = stand.ReserveSpot(RegularJobs.RampService);
+        agent.RunStrategyAction(stand.GetApproachAction(RegularJobs.RampService, agent, spot));
+        Assert.True(StandInPlayer.RunUntil(() => (agent.transform.position - stand.GetPosition(RegularJobs.RampService, spot)).magnitude < 2.5f));
+        Assert.Empty(game.errors);
+    }
+
     /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
     private static void Link(ILinkedObject stand, ILinkedObject facility, CombinedServiceType service)
     {
