@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DrateLix.Airliners;
 using DrateLix.Commands;
 using DrateLix.Game;
 using DrateLix.Game.Buildings;
@@ -9,7 +10,11 @@ using UnityEngine;
 using Xunit;
 using Sign = ContractsManager.SignableState;
 
-/// <summary>A contract flight's way to its stand (D3, L4): stand, runway and gate placed, staff hired, AP_Daily signed and scheduled, its flight dispatched.</summary>
+/// <summary>
+/// A contract flight's turn (D3, L4, L7): stand, runway and gate placed, staff hired, AP_Daily signed and scheduled,
+/// its flight dispatched; then, on an airfield whose runway exit and taxiways join the runway to the stand, it
+/// lands, taxis to its stand and leaves it for the runway, and without taxiways it is cancelled.
+/// </summary>
 public class FlightTests
 {
     private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
@@ -72,6 +77,92 @@ public class FlightTests
         Assert.Equal(lands.AddMinutes(-60), TimeManager.Now, System.TimeSpan.FromMinutes(1));
         StandInLoop.Run(30);
         Assert.Equal(FlightDispatcher.State.PassengersCall, dispatchers.Get("AP101").entity.state);
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>
+    /// A player's build session (build mode on, then off): a stand set to Scheduled, a runway (west, along z) with a
+    /// runway exit near its far end, and, when asked, taxiways from the exit to the stand's entry and exit points; a
+    /// terminal with a gate; a bus and a tug hired; AP_Daily signed and AP101 scheduled to land in 70 minutes.
+    /// </summary>
+    private static ulong BuildAirfield(bool taxiways)
+    {
+        StandInPlayer.Type("set_money 1000000");
+        Run(new BuildModeChanged(true));
+        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
+        Assert.NotEqual(0ul, Place("RunwayExit", new Vector3(-1480, 0, 1140)));
+        if (taxiways)
+        {
+            Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220))));
+            Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
+            Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
+            Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
+        }
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-1250, 1330), new Vector2(-1210, 1330), new Vector2(-1210, 1370), new Vector2(-1250, 1370) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350)));
+        StandInLoop.Run(2);
+        Run(new BuildModeChanged(false));
+        Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", Object.FindObjectOfType<CheckPointGate>().facility.parking.id, true)));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        StandInPlayer.Type("wait 0.04:00 30");
+        return stand;
+    }
+
+    private static FlightStatistics Stats(string flight) => DependencyResolver.Get<ContractsManager>(false).GetLastFor(flight);
+
+    [Fact]
+    public void ContractFlightLandsTaxisToItsStandAndLeavesForTheRunway()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ActorsManager.TryGet(BuildAirfield(true), out AirlinerParking stand);
+        Assert.True(stand.EntranceConnected && stand.ExitConnected);
+        var planes = DependencyResolver.Get<AirplanesManager>(false);
+        Assert.True(StandInPlayer.RunUntil(() => stand.airliner?.entity.state == Airliner.State.ReadyToAttach, 20000));
+
+        // It landed and taxied in from the runway's exit: the landing fee is paid and the flight counted as arrived.
+        var airliner = stand.airliner;
+        Assert.Equal("AP101", airliner.flightName);
+        Assert.True(Vector3.Distance(stand.airlinerParkingSpot.position, airliner.transform.position) < 5);
+        Assert.True(DependencyResolver.Get<FinanceManager>(false).entity.dailyIncome[FinanceManager.IncomeCategory.AirplanesHandling] > 0);
+        Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
+        Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);
+
+        // No vehicle serves it here: the player cancels its passenger and luggage services, and at its departure
+        // time it leaves the stand and taxis onto the runway, served.
+        foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding, ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
+        {
+            Assert.True(Run(new FlightDispatcher.CancelServiceCommand("AP101", service)));
+        }
+        Assert.True(StandInPlayer.RunUntil(() => stand.airliner == null, 20000));
+        Assert.Equal(Airliner.State.GoToEntryRunwayPoint, airliner.entity.state);
+        Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.GoToDeparturePoint, 3000));
+        Assert.Equal(-1500, airliner.transform.position.x, 0.1);
+        Assert.Equal(FlightStatistics.State.Normal, Stats("AP101").state);
+        Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.AirplanesServed, "AP101"));
+        Assert.Equal(1, planes.activeAirliners);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void FlightWithNoTaxiwayToItsStandIsCancelledAtItsSpawningDeadline()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ActorsManager.TryGet(BuildAirfield(false), out AirlinerParking stand);
+        Assert.False(stand.EntranceConnected);
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101")?.entity.state == FlightDispatcher.State.SpawningAirliner, 20000));
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") == null, 20000));
+        Assert.Equal(FlightStatistics.State.Cancelled, Stats("AP101").state);
+        Assert.Equal(0, DependencyResolver.Get<AirplanesManager>(false).activeAirliners);
+        Assert.False(stand.IsOccupied());
         Assert.Empty(game.errors);
     }
 }
