@@ -66,8 +66,9 @@ public static partial class SceneBuilders
         // One cursor texture per CursorType, in the enum's order.
         ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
-        // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint.
-        ["GameObjectInfo.m_placementDestination"] = owner => owner.GetComponent<CheckPoint>() != null ? GameObjectInfo.PlacementDestination.terminal : GameObjectInfo.PlacementDestination.groundAndApron,
+        // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint (desk-sized check points set their own).
+        // A security check stands in an inner wall, the one passage from the landside room to the airside one.
+        ["GameObjectInfo.m_placementDestination"] = owner => owner.GetComponent<DrateLix.Game.Staff.CheckPointSecurityCheck>() != null ? GameObjectInfo.PlacementDestination.innerWall : owner.GetComponent<CheckPoint>() != null ? GameObjectInfo.PlacementDestination.terminal : GameObjectInfo.PlacementDestination.groundAndApron,
         ["ObjectBoundsShape.m_shapes"] = owner => new[] { new ObjectBoundsShape.ShapeSettings { layer = ShapeLayer.Default, boundsSource = ObjectBoundsShape.BoundsSource.UseBounds, bounds = new Bounds(Vector3.zero, new Vector3(20, 0, 20)) } },
         ["TerminalContentProvider.m_contents"] = owner => new List<DrateLix.Builders.Terminals.TerminalContent> { TerminalContent(owner) },
         ["TrafficSystemManagerSystem.m_connectionLaneBuilder"] = owner => (TypeReferences.ClassTypeReference)typeof(SHConnectionLaneBuilder),
@@ -273,8 +274,12 @@ public static partial class SceneBuilders
         var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
         SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
         data.bakedData = new List<BakedTrip>();
-        // Supplies reach the airport where the external road meets the entry road.
+        // Supplies reach the airport where the external road meets the entry road; supplier vehicles come in on the
+        // entry road's inbound lane and leave on its outbound one (its lane ids, ExternalRoadsLoader.GetEntryRoadEntity).
         data.AddConnectionPoint((Vector3)entry.position);
+        var inward = ((Vector3)end.position - (Vector3)entry.position).normalized;
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "SupplyIn", new TrafficSystem.Lane.LaneId(2306uL), (Vector3)entry.position, inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "SupplyOut", new TrafficSystem.Lane.LaneId(2307uL), (Vector3)entry.position, -inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
         return data;
     }
 
@@ -337,7 +342,7 @@ public static partial class SceneBuilders
         return content;
     }
 
-    /// <summary>A building's facility whose staff do the given jobs.</summary>
+    /// <summary>A building's facility whose staff do the given jobs, reached by the staff roads at the building's back.</summary>
     private static FacilityWithSlots Facility(GameObject owner, Type job, params RegularJobs[] jobs)
     {
         var facility = new FacilityWithSlots();
@@ -346,6 +351,7 @@ public static partial class SceneBuilders
         facility.m_jobDescriptionConfig = ScriptableObject.CreateInstance<JobTypeConfig>().With(c => SetField(c, "m_regularJobs", jobs.ToList()));
         facility.boundsShape = owner.GetComponent<ObjectBoundsShape>();
         SetField(facility, "m_slotsContainer", SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1)));
+        SetField(facility, "m_roadNetworkAgent", StaffRoadAgent(owner));
         Wire(facility, 1);
         return facility;
     }

@@ -1,6 +1,7 @@
 // The player's scene data for ground services: airfield buildings, vehicles, luggage and containers.
 using System;
 using System.Collections.Generic;
+using DrateLix;
 using DrateLix.Game.Buildings;
 using UnityEngine;
 
@@ -12,6 +13,8 @@ public static partial class SceneBuilders
         ["AirfieldBaggageTug.dollyPrefab"] = owner => WiredPrefab(typeof(DollyPlaneInfo), typeof(BaggageDolly)).GetComponent<BaggageDolly>().With(d => d.planeInfo.size = new Vector2(1.5f, 3)),
         // A bag's look: one plain material.
         ["TransferableObject.m_materialsList"] = owner => ScriptableObject.CreateInstance<MaterialList>().With(l => l.materials = new[] { new Material(Shader.Find("Standard")) }),
+        // A stand is linked to the buildings that serve it by the staff roads at its back.
+        ["LinkObjectComponent.m_roadNetworkAgent"] = owner => StaffRoadAgent(owner),
     };
 
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
@@ -22,16 +25,15 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Buildings/VehicleDepot", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/CateringFacility", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/RampService", s_facilityBuilding),
+        // The large stand is built as the small one (its settings tell them apart).
+        ("Prefabs/Airfield/Buildings/LargeStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(VirtualParking), typeof(AirlinerParking), typeof(BuildingConnectionPoints) }),
         ("Prefabs/Airfield/Buildings/WeatherDepartment", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(WeatherDepartment) }),
-        // The vehicles of the AirfieldStaff table, by their prefab names.
+        // The vehicles of the AirfieldStaff table, by their prefab names (the supplier trucks are the supplies part's).
         ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader) }),
         ("Prefabs/Airfield/Staff/ULDLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUldLoader) }),
-        ("Prefabs/Airfield/Staff/FuelTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldFuelTruck) }),
         ("Prefabs/Airfield/Staff/CateringTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldCateringTruck) }),
         ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldRampServiceTruck) }),
         ("Prefabs/Airfield/Staff/RampAgent", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldAgentCar) }),
-        ("Prefabs/Airfield/Staff/CargoTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
-        ("Prefabs/Airfield/Staff/MailVan", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck) }),
         ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
         // Luggage, and the container that carries it on a dolly.
         (Global.LuggagePrefabPath + "LuggageSmall", new[] { typeof(DrateLix.TransferableObject) }),
@@ -47,9 +49,38 @@ public static partial class SceneBuilders
         ("RampService", typeof(AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
     };
 
+    /// <summary>
+    /// The road-network agent by which vehicles reach a building (its group shows which buildings a staff road joins):
+    /// one a building, 12 m behind its centre, of the staff roads' own mask so that a staff road built to it joins
+    /// its group. It tells its building at once, or once the building's components are all there.
+    /// </summary>
+    private static RoadNetworkAgent StaffRoadAgent(GameObject owner)
+    {
+        var agent = owner.transform.Find("StaffRoadAgent")?.GetComponent<RoadNetworkAgent>();
+        if (agent == null)
+        {
+            agent = SceneObject<RoadNetworkAgent>(owner);
+            agent.name = "StaffRoadAgent";
+            agent.transform.localPosition = new Vector3(0, 0, 12);
+            agent.InitFromScript(owner.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            if (agent.gameObjectInfo == null)
+            {
+                s_staffRoadAgents.Add(agent);
+            }
+        }
+        return agent;
+    }
+
+    private static readonly List<RoadNetworkAgent> s_staffRoadAgents = new List<RoadNetworkAgent>();
+
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupServicesPrefabs()
     {
+        foreach (var agent in s_staffRoadAgents)
+        {
+            agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), agent.roadNetworkMask);
+        }
+        s_staffRoadAgents.Clear();
         foreach (var (building, job, regularJob) in s_servicesFacilities)
         {
             var prefab = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + building);

@@ -1016,7 +1016,7 @@ public class GameController : IConsoleCommandProvider
         interpreter.AddGroup("Save/Load");
         interpreter.AddCommand<string>("config", (config) =>
         {
-            SettingsProvider.ConfigFolder = config + "/";
+            SettingsProvider.SetConfigFolder(config + "/");
             MoveToScene("GameScene");
         }, "setup different config set and restart scene");
 
@@ -1302,6 +1302,7 @@ public class GameController : IConsoleCommandProvider
             }
         }, "tsm <objectId> <objectId2> <laneProperty> <newValue>", null, null, interpreter.ListCompletion(() => new string[] { "laneOccupation", "laneLoad", "laneUsage", "laneUsage", "isActive" }));
 
+        interpreter.AddCommand<string>("tps", DependencyResolver.Get<TrafficSystemManagerSystem>(true).LoadPriorities, "tps <jsonString>");
 
         interpreter.AddCommand<bool>("tsd", toggle => { DependencyResolver.Get<TrafficSystemManagerSystem>(true).drawDebugGizmos = toggle; }, "tsd <toggle>", interpreter.ListCompletion(() => new string[] { "true", "false" }));
         interpreter.AddCommand<bool, string, bool>("tsd", (toggle, options, drawIndependentLanes) =>
