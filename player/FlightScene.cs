@@ -39,6 +39,8 @@ public static partial class SceneBuilders
         ["RunwayExit.m_visualExitEndPoint"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, -60)),
         ["RunwayExit.m_roadObject"] = owner => null,
         ["RunwayExit.m_junction"] = owner => SceneObject<TrafficSystem.TrafficSystemJunction>(owner).With(j => SetField(j, "m_junctionSize", new Vector2(80, 60))),
+        // The road builder's intersections join the scene's road route, through which road networks connect.
+        ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
         // One livery (a blank texture) per airline of the airlines table.
         ["AirlinerLiveries.liveries"] = owner => SettingsProvider.Get<Dictionary<string, Settings.AirlineSettings>>(SettingsProvider.AirlineConfig).Values.Select(a => a.livery).Distinct()
             .Select(l => new AirlinerLiveries.EditorDictionaryItem { key = l, texture = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = l } }).ToList(),

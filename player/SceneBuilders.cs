@@ -511,9 +511,16 @@ public static partial class SceneBuilders
         }
     }
 
-    /// <summary>A content's related type: the class its name stands for (LineIntersectionContent: LineIntersection; TrafficRoadContent: TrafficRoadObject).</summary>
+    /// <summary>
+    /// A content's related type: the class its name stands for (TrafficRoadContent: TrafficRoadObject); the line
+    /// intersections are the road builder's, the only line builder: traffic road intersections.
+    /// </summary>
     private static Type RelatedType(Type owner, FieldInfo field)
     {
+        if (owner == typeof(LineIntersectionContent))
+        {
+            return typeof(DrateLix.Roads.TrafficRoadIntersection);
+        }
         var constraint = field.GetCustomAttribute<TypeReferences.ClassExtendsAttribute>();
         var name = owner.Name.EndsWith("Content") ? owner.Name.Substring(0, owner.Name.Length - "Content".Length) : null;
         return owner.Assembly.GetTypes().FirstOrDefault(t => (t.Name == name || t.Name == name + "Object") && !t.IsAbstract && (constraint == null || constraint.BaseType.IsAssignableFrom(t)));
