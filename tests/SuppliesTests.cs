@@ -74,4 +74,34 @@ public class SuppliesTests
         Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 0, 3000));
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void ContractTruckDeliversOnItsScheduleAndThePriceIsPaidOnDelivery()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        var delivered = DrateLix.Time.TimeManager.Now.Date.AddHours(12);
+
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelFlexible", 1000, delivered.TimeOfDay, RegularJobs.TransferFuel));
+        var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
+        Assert.Equal(delivered, delivery.deliveryBaseTime);
+        Assert.Empty(contracts.supplyStaffManager.objects);
+        float Paid() => finance.dailyExpences.TryGetValue(FinanceManager.ExpenceCategory.ResourceSupply, out var paid) ? paid : 0;
+
+        // The truck sets off when its trip lets it arrive at the contract's time, and is paid for when it unloads.
+        StandInPlayer.Type("wait 0.04:30 40");
+        Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 1, 6000));
+        Assert.Equal(delivery.startTime, DrateLix.Time.TimeManager.Now, System.TimeSpan.FromMinutes(1));
+        Assert.Equal(0, Paid());
+        Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 1000, 3000));
+        Assert.Equal(delivery.price, Paid(), 1);
+        Assert.Empty(game.errors);
+    }
 }
