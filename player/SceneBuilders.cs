@@ -279,6 +279,28 @@ public static partial class SceneBuilders
         var inward = ((Vector3)end.position - (Vector3)entry.position).normalized;
         data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "SupplyIn", new TrafficSystem.Lane.LaneId(2306uL), (Vector3)entry.position, inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
         data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "SupplyOut", new TrafficSystem.Lane.LaneId(2307uL), (Vector3)entry.position, -inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
+        // The external road's traffic: a lane each way between the world's edge and the entry road, the traffic system
+        // data format (road data, BinaryFormatter, Base64); city cars and trucks drive it in and out every 10 minutes.
+        var along = ((Vector3)entry.position - (Vector3)outside.position).normalized;
+        var right = new Vector3(along.z, 0, -along.x) * 2;
+        var lanes = new[]
+        {
+            new TrafficSystem.Lane((Vector3)outside.position + right, (Vector3)entry.position + right, new TrafficSystem.Lane.LaneData(new TrafficSystem.Lane.LaneId(2304uL), true, true)),
+            new TrafficSystem.Lane((Vector3)entry.position - right, (Vector3)outside.position - right, new TrafficSystem.Lane.LaneData(new TrafficSystem.Lane.LaneId(2305uL), true, true)),
+        };
+        var road = new TrafficSystem.Road(0, 0b100, new Line((Vector3)outside.position, (Vector3)entry.position), lanes[0], lanes[1]) { name = "ExternalRoad" };
+        var traffic = new System.IO.MemoryStream();
+#pragma warning disable SYSLIB0011
+        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(traffic, new List<object> { road.GetData() });
+#pragma warning restore SYSLIB0011
+        SetField(data, "m_trafficData", new TextAsset(Convert.ToBase64String(traffic.ToArray())));
+        var city = ExternalRoadsData.SpawnVehiclesType.WorldCarVehicles | ExternalRoadsData.SpawnVehiclesType.WorldTruckVehicles;
+        foreach (var lane in lanes)
+        {
+            var id = lane.GetLaneId();
+            data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "CityFrom" + id, id, lane.startPoint, lane.direction, city, 10, 1);
+            data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "CityTo" + id, id, lane.endPoint, lane.direction, city, 10, 1);
+        }
         return data;
     }
 

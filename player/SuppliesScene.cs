@@ -17,6 +17,9 @@ public static partial class SceneBuilders
         // their name stands for.
         ["Content.relatedType"] = owner => owner.GetComponent<DrateLix.Roads.TrafficRoadContent>() != null && owner.name.StartsWith("StaffRoad")
             ? (TypeReferences.ClassTypeReference)typeof(DrateLix.Roads.NewStaffRoad) : (TypeReferences.ClassTypeReference)RelatedType(owner.GetComponent<DrateLix.Builders.Content>().GetType(), typeof(DrateLix.Builders.Content).GetField("relatedType")),
+        // The city's cars and trucks on the external road: a vehicle with its traffic agent (no art).
+        ["ExternalRoadsLoader.m_worldCarVehiclePrefabs"] = owner => new List<GameObject> { PrefabWith(typeof(VehicleAgentProxy)).With(p => p.name = "Car") },
+        ["ExternalRoadsLoader.m_worldTruckVehiclePrefabs"] = owner => new List<GameObject> { PrefabWith(typeof(VehicleAgentProxy)).With(p => p.name = "Truck") },
         // The road builder adds its intersections' route nodes to the game's roads route.
         ["NewRoadBuilderManager.m_route"] = owner => s_scene.Select(o => o.GetComponent<ObjectsContainer>()).First(c => c != null).routeRoads,
     };

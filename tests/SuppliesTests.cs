@@ -104,4 +104,23 @@ public class SuppliesTests
         Assert.Equal(delivery.price, Paid(), 1);
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void CityTrafficDrivesTheExternalRoad()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        Commands.CheckAndExecute(new DrateLix.Time.TimeManager.SetSpeedCommand(DrateLix.Time.SpeedType.Fast));
+        var externalLanes = new[] { new TrafficSystem.Lane.LaneId(2304uL), new TrafficSystem.Lane.LaneId(2305uL) };
+
+        // A city car or truck comes onto the external road, drives along it, and is gone at its trip's end.
+        VehicleAgentProxy vehicle = null;
+        Assert.True(StandInPlayer.RunUntil(() => (vehicle = System.Linq.Enumerable.FirstOrDefault(Object.FindObjectsOfType<VehicleAgentProxy>(), v => v.trafficAgent.agentName.StartsWith("car:") || v.trafficAgent.agentName.StartsWith("truck:"))) != null, 3000));
+        Assert.Contains(vehicle.trafficAgent.currentMovementLane.GetLaneId(), externalLanes);
+        var from = vehicle.trafficAgent.worldPosition;
+        StandInLoop.Run(100);
+        Assert.True(Vector3.Distance(from, vehicle.trafficAgent.worldPosition) > 10);
+        Assert.True(StandInPlayer.RunUntil(() => !vehicle, 6000));
+        Assert.Empty(game.errors);
+    }
 }
