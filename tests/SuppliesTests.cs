@@ -93,6 +93,13 @@ public class SuppliesTests
         var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         Assert.Equal(delivered, delivery.deliveryBaseTime);
         Assert.Empty(contracts.supplyStaffManager.objects);
+        // The console shows the delivery and its trip.
+        StandInPlayer.Type("sdstat TransferFuel");
+        StandInPlayer.Type("sdactive");
+        StandInPlayer.Type("sd_trip TransferFuel 0");
+        Assert.Contains(game.log, l => l.Contains("current deliveries info for") && l.Contains("1 deliveries"));
+        Assert.Contains(game.log, l => l.Contains("FuelFlexible") && l.Contains("1000"));
+        Assert.DoesNotContain(game.log, l => l.Contains("This delivery required trip resolve") || l.Contains("index not found"));
         float Paid() => finance.dailyExpences.TryGetValue(FinanceManager.ExpenceCategory.ResourceSupply, out var paid) ? paid : 0;
 
         // The truck sets off when its trip lets it arrive at the contract's time, and is paid for when it unloads.
