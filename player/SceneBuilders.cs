@@ -249,7 +249,7 @@ public static partial class SceneBuilders
     /// <summary>
     /// The external roads' data asset: its route is a staff road from the airport's entry point out of the world,
     /// which the game's entry road is joined to, in the route format that the game writes (NewRoadBuilderManager's
-    /// route nodes, BinaryFormatter, Base64); no traffic data, spawn points or baked trips.
+    /// route nodes, BinaryFormatter, Base64); its traffic data, supply connection point and spawn points; no baked trips.
     /// </summary>
     private static ExternalRoadsData ExternalRoads()
     {
@@ -274,14 +274,11 @@ public static partial class SceneBuilders
         var data = ScriptableObject.CreateInstance<ExternalRoadsData>();
         SetField(data, "m_routeData", new TextAsset(Convert.ToBase64String(stream.ToArray())));
         data.bakedData = new List<BakedTrip>();
-        // Supplies reach the airport where the external road meets the entry road; supplier vehicles come in on the
-        // entry road's inbound lane and leave on its outbound one (its lane ids, ExternalRoadsLoader.GetEntryRoadEntity).
+        // Supplies reach the airport where the external road meets the entry road.
         data.AddConnectionPoint((Vector3)entry.position);
-        var inward = ((Vector3)end.position - (Vector3)entry.position).normalized;
-        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "SupplyIn", new TrafficSystem.Lane.LaneId(2306uL), (Vector3)entry.position, inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
-        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "SupplyOut", new TrafficSystem.Lane.LaneId(2307uL), (Vector3)entry.position, -inward, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
         // The external road's traffic: a lane each way between the world's edge and the entry road, the traffic system
-        // data format (road data, BinaryFormatter, Base64); city cars and trucks drive it in and out every 10 minutes.
+        // data format (road data, BinaryFormatter, Base64). Supplier vehicles come in from the world's edge and leave
+        // there; city cars and trucks drive it in and out every 10 minutes.
         var along = ((Vector3)entry.position - (Vector3)outside.position).normalized;
         var right = new Vector3(along.z, 0, -along.x) * 2;
         var lanes = new[]
@@ -295,6 +292,8 @@ public static partial class SceneBuilders
         new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(traffic, new List<object> { road.GetData() });
 #pragma warning restore SYSLIB0011
         SetField(data, "m_trafficData", new TextAsset(Convert.ToBase64String(traffic.ToArray())));
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.startPoint, "SupplyIn", lanes[0].GetLaneId(), lanes[0].startPoint, lanes[0].direction, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
+        data.AddSpawnPoint(ExternalRoadsData.AgentSpawnPointType.endPoint, "SupplyOut", lanes[1].GetLaneId(), lanes[1].endPoint, lanes[1].direction, ExternalRoadsData.SpawnVehiclesType.AirportSupplyVehicles, 10, 1);
         var city = ExternalRoadsData.SpawnVehiclesType.WorldCarVehicles | ExternalRoadsData.SpawnVehiclesType.WorldTruckVehicles;
         foreach (var lane in lanes)
         {

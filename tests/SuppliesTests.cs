@@ -68,7 +68,8 @@ public class SuppliesTests
         var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         Assert.Equal(balance - delivery.price, finance.playerBalance, 1);
         Assert.Single(contracts.supplyStaffManager.objects);
-        // The supplier's truck comes in by the entry road and the staff road, unloads its 500 into the storage, and leaves.
+        // The supplier's truck comes in from the world's edge by the external, entry and staff roads, unloads its 500 into
+        // the storage, and leaves.
         Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 500, 3000));
         Assert.Empty(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 0, 3000));
