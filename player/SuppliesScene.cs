@@ -10,6 +10,9 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_suppliesSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // The city's cars and trucks on the external road: a vehicle with its traffic agent (no art).
+        ["ExternalRoadsLoader.m_worldCarVehiclePrefabs"] = owner => new List<GameObject> { PrefabWith(typeof(VehicleAgentProxy)).With(p => p.name = "Car") },
+        ["ExternalRoadsLoader.m_worldTruckVehiclePrefabs"] = owner => new List<GameObject> { PrefabWith(typeof(VehicleAgentProxy)).With(p => p.name = "Truck") },
     };
 
     /// <summary>The storages: a building whose one facility stocks its resource, with the storage beside it.</summary>
