@@ -323,7 +323,7 @@ public static partial class SceneBuilders
         string Kind(string id) => id.StartsWith("StaffRoad") ? "StaffRoad" : id.StartsWith("TaxiWay") ? "TaxiWay" : id;
         return types.Select(id =>
         {
-            var (width, mask) = s_roads.TryGetValue(id, out var road) ? road : (8f, Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            var (width, mask) = s_roads.TryGetValue(id, out var road) ? road : (8f, Pathfinding.PathNode.Mask.RoadStaff);
             var content = (DrateLix.Roads.TrafficRoadContent)AddWiredPlaceholder(Child(owner, id), typeof(DrateLix.Roads.TrafficRoadContent), 1);
             content.typeId = id;
             content.relatedType = Kind(id) == "StaffRoad" ? typeof(DrateLix.Roads.NewStaffRoad) : Kind(id) == "TaxiWay" ? typeof(DrateLix.Roads.NewTaxiWayRoad) : typeof(DrateLix.Roads.RunWayRoad);

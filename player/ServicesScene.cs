@@ -62,7 +62,7 @@ public static partial class SceneBuilders
             agent = SceneObject<RoadNetworkAgent>(owner);
             agent.name = "StaffRoadAgent";
             agent.transform.localPosition = new Vector3(0, 0, 12);
-            agent.InitFromScript(owner.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff | Pathfinding.PathNode.Mask.AirfieldStaff);
+            agent.InitFromScript(owner.GetComponent<GameObjectInfo>(), Pathfinding.PathNode.Mask.RoadStaff);
             if (agent.gameObjectInfo == null)
             {
                 s_staffRoadAgents.Add(agent);
