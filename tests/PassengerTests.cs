@@ -56,45 +56,67 @@ public class PassengerTests
         Assert.Empty(game.errors);
     }
 
-    /// <summary>AP101 scheduled on a stand whose passengers go through a gate; the terminal has the given check points. Returns the outbound flight's id.</summary>
+    /// <summary>
+    /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, and whose passengers go
+    /// through a gate in the airside room of a terminal, a staff road joining the gate to the stand; the landside room
+    /// beside it has the given check points. Returns the outbound flight's id.
+    /// </summary>
     private static ulong ScheduleAtALinkedGate(params (string, Vector3)[] checkPoints)
     {
         StandInPlayer.Type("set_money 10000000");
-        ulong stand = Place("SmallStand", new Vector3(-500, 0, 0));
-        Assert.NotEqual(0ul, Place("Runway", new Vector3(-500, 0, 400)));
-        Terminal(-640, -160, -520, -60);
-        Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -80)));
+        Run(new BuildModeChanged(true));
+        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
+        Assert.NotEqual(0ul, Place("RunwayExit", new Vector3(-1480, 0, 1140)));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
+        Terminal(-1290, 1330, -1250, 1370);
+        Terminal(-1250, 1330, -1210, 1370);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350)));
         foreach (var (building, position) in checkPoints)
         {
             Assert.NotEqual(0ul, Place(building, position));
         }
         StandInLoop.Run(2);
-        Commands.CheckAndExecute(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
         var gate = Object.FindObjectOfType<CheckPointGate>();
+        var from = gate.facility.roadNetworkAgent.position;
+        var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
+        StandInLoop.Run(2);
+        Run(new BuildModeChanged(false));
+        Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
         Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
         Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
         // The stand's passengers go through the gate: the flight gets terminal services.
         Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
         StandInLoop.Run(2);
         Assert.True(Run(new SignContractCommand("AP_Daily", null)));
-        var lands = TimeManager.Now.AddMinutes(70);
-        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)lands.TimeOfDay.TotalMinutes)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
         var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
-        StandInPlayer.Type("wait 0.01:00 200");
+        StandInPlayer.Type("wait 0.04:00 30");
         Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
         return dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
     }
 
     [Fact]
-    public void OutboundPassengersOfAFlightAtALinkedGateComeInAtTheEntrance()
+    public void OutboundPassengersComeInAtTheEntranceAndCheckInAtTheDesk()
     {
         using var game = new TestGame();
         game.StartGame();
-        ulong outbound = ScheduleAtALinkedGate(("Entrance", new Vector3(-620, 0, -148)), ("CheckInDesk", new Vector3(-590, 0, -140)));
+        ulong outbound = ScheduleAtALinkedGate(("Entrance", new Vector3(-1285, 0, 1335)), ("CheckInDesk", new Vector3(-1270, 0, 1345)));
         var passengers = DependencyResolver.Get<PassengersManager>(false);
         Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
         var entrance = Object.FindObjectOfType<Entrance>().transform.position;
         Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
+
+        // Once check-in opens, each of them walks to the desk, queues and is checked in.
+        var desk = Object.FindObjectOfType<CheckPointCheckIn>();
+        Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == passengers.GetPassengersForFlight(outbound).Count, 20000));
+        Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
     }
 
@@ -103,7 +125,7 @@ public class PassengerTests
     {
         using var game = new TestGame();
         game.StartGame();
-        ulong outbound = ScheduleAtALinkedGate(("CheckInDesk", new Vector3(-590, 0, -140)));
+        ulong outbound = ScheduleAtALinkedGate(("CheckInDesk", new Vector3(-1270, 0, 1345)));
         Assert.True(StandInPlayer.RunUntil(() => NotificationManager.GetNotifications().Any(n => n.message == "No gate or entrance can serve the flight"), 100));
         Assert.Empty(DependencyResolver.Get<PassengersManager>(false).GetPassengersForFlight(outbound));
         Assert.Empty(game.errors);
