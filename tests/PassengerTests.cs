@@ -113,10 +113,12 @@ public class PassengerTests
         var entrance = Object.FindObjectOfType<Entrance>().transform.position;
         Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, entrance) < 3));
 
-        // Once check-in opens, each of them walks to the desk, queues and is checked in.
+        // Once check-in opens, each of them walks to the desk, queues and is checked in; one who comes in after check-in
+        // has begun is late, and the flow sends him away.
         var desk = Object.FindObjectOfType<CheckPointCheckIn>();
-        Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == passengers.GetPassengersForFlight(outbound).Count, 20000));
-        Assert.All(passengers.GetPassengersForFlight(outbound), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
+        System.Func<List<Passenger>> onTime = () => passengers.GetPassengersForFlight(outbound).Where(p => !(p.currentStrategy is Passenger.DieStrategy)).ToList();
+        Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == onTime().Count, 20000));
+        Assert.All(onTime(), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
     }
 
