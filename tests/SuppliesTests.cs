@@ -68,10 +68,67 @@ public class SuppliesTests
         var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         Assert.Equal(balance - delivery.price, finance.playerBalance, 1);
         Assert.Single(contracts.supplyStaffManager.objects);
-        // The supplier's truck comes in by the entry road and the staff road, unloads its 500 into the storage, and leaves.
+        // The supplier's truck comes in from the world's edge by the external, entry and staff roads, unloads its 500 into
+        // the storage, and leaves.
         Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 500, 3000));
         Assert.Empty(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 0, 3000));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void ContractTruckDeliversOnItsScheduleAndThePriceIsPaidOnDelivery()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        var delivered = DrateLix.Time.TimeManager.Now.Date.AddHours(12);
+
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelFlexible", 1000, delivered.TimeOfDay, RegularJobs.TransferFuel));
+        var delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
+        Assert.Equal(delivered, delivery.deliveryBaseTime);
+        Assert.Empty(contracts.supplyStaffManager.objects);
+        // The console shows the delivery and its trip.
+        StandInPlayer.Type("sdstat TransferFuel");
+        StandInPlayer.Type("sdactive");
+        StandInPlayer.Type("sd_trip TransferFuel 0");
+        Assert.Contains(game.log, l => l.Contains("current deliveries info for") && l.Contains("1 deliveries"));
+        Assert.Contains(game.log, l => l.Contains("FuelFlexible") && l.Contains("1000"));
+        Assert.DoesNotContain(game.log, l => l.Contains("This delivery required trip resolve") || l.Contains("index not found"));
+        float Paid() => finance.dailyExpences.TryGetValue(FinanceManager.ExpenceCategory.ResourceSupply, out var paid) ? paid : 0;
+
+        // The truck sets off when its trip lets it arrive at the contract's time, and is paid for when it unloads.
+        StandInPlayer.Type("wait 0.04:30 40");
+        Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 1, 6000));
+        Assert.Equal(delivery.startTime, DrateLix.Time.TimeManager.Now, System.TimeSpan.FromMinutes(1));
+        Assert.Equal(0, Paid());
+        Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 1000, 3000));
+        Assert.Equal(delivery.price, Paid(), 1);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void CityTrafficDrivesTheExternalRoad()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        Commands.CheckAndExecute(new DrateLix.Time.TimeManager.SetSpeedCommand(DrateLix.Time.SpeedType.Fast));
+        var externalLanes = new[] { new TrafficSystem.Lane.LaneId(2304uL), new TrafficSystem.Lane.LaneId(2305uL) };
+
+        // A city car or truck comes onto the external road, drives along it, and is gone at its trip's end.
+        VehicleAgentProxy vehicle = null;
+        Assert.True(StandInPlayer.RunUntil(() => (vehicle = System.Linq.Enumerable.FirstOrDefault(Object.FindObjectsOfType<VehicleAgentProxy>(), v => v.trafficAgent.agentName.StartsWith("car:") || v.trafficAgent.agentName.StartsWith("truck:"))) != null, 3000));
+        Assert.Contains(vehicle.trafficAgent.currentMovementLane.GetLaneId(), externalLanes);
+        var from = vehicle.trafficAgent.worldPosition;
+        StandInLoop.Run(100);
+        Assert.True(Vector3.Distance(from, vehicle.trafficAgent.worldPosition) > 10);
+        Assert.True(StandInPlayer.RunUntil(() => !vehicle, 6000));
         Assert.Empty(game.errors);
     }
 }
