@@ -363,7 +363,11 @@ public static partial class SceneBuilders
         return content;
     }
 
-    /// <summary>A building's facility whose staff do the given jobs, reached by the staff roads at the building's back.</summary>
+    /// <summary>
+    /// A building's facility whose staff do the given jobs, reached by the staff roads at the building's back; its
+    /// vehicles come in on its parking road's inward lane to the road's start, one at a time for each of its jobs, and
+    /// leave on the other lane.
+    /// </summary>
     private static FacilityWithSlots Facility(GameObject owner, Type job, params RegularJobs[] jobs)
     {
         var facility = new FacilityWithSlots();
@@ -371,7 +375,29 @@ public static partial class SceneBuilders
         SetField(facility, "m_jobDescriptionProviderType", (TypeReferences.ClassTypeReference)typeof(JobTypeDescriptionProvider));
         facility.m_jobDescriptionConfig = ScriptableObject.CreateInstance<JobTypeConfig>().With(c => SetField(c, "m_regularJobs", jobs.ToList()));
         facility.boundsShape = owner.GetComponent<ObjectBoundsShape>();
-        SetField(facility, "m_slotsContainer", SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1)));
+        var container = SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1));
+        var road = owner.transform.Find("ParkingRoad")?.GetComponent<TrafficSystem.TrafficSystemRoad>();
+        if (road != null)
+        {
+            FacilityWithSlots.LaneWithType Lane(int lane, FacilityWithSlots.LaneWithType.LaneType type) => new FacilityWithSlots.LaneWithType { type = type, lane = new FacilityWithSlots.TrafficSystemLane().With(l =>
+            {
+                SetField(l, "m_laneSource", FacilityWithSlots.TrafficSystemLane.Source.road);
+                SetField(l, "m_source", road);
+                SetField(l, "m_lane", lane);
+            }) };
+            SetField(container, "m_entryPoint", road.roadPoints[0]);
+            SetField(container, "m_slotsData", new AirlinerParkingSlotsContainer.AirlinerParkingSlot.Data().With(d => SetField(d, "m_slots", jobs.Select(j => new AirlinerParkingSlotsContainer.AirlinerParkingSlot().With(slot =>
+            {
+                SetField(slot, "m_position", road.roadPoints[0]);
+                SetField(slot, "m_jobType", new JobTypeProperty().With(p =>
+                {
+                    SetField(p, "m_jobType", (TypeReferences.ClassTypeReference)typeof(RegularJobs));
+                    SetField(p, "m_value", (int)j);
+                }));
+            })).ToList())));
+            SetField(container, "m_lanes", new List<FacilityWithSlots.LaneWithType> { Lane(0, FacilityWithSlots.LaneWithType.LaneType.entryLane), Lane(1, FacilityWithSlots.LaneWithType.LaneType.exitLane) });
+        }
+        SetField(facility, "m_slotsContainer", container);
         SetField(facility, "m_roadNetworkAgent", StaffRoadAgent(owner));
         Wire(facility, 1);
         return facility;
