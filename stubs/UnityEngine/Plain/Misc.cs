@@ -1,6 +1,6 @@
 // Stand-ins for engine services that do nothing here: AssetBundle (there are no bundles: LoadFromFile answers null),
 // ComputeBuffer (keeps its size and data; no GPU), AI.NavMeshAgent (there is no nav mesh: it keeps its settings and
-// destination and does not move by itself), Profiling (no-op), UnsafeUtility (real pointer helpers), and the few
+// walks each frame in a straight line toward its destination at its speed), Profiling (no-op), UnsafeUtility (real pointer helpers), and the few
 // otherwise empty Unity namespaces that src imports.
 using System;
 
@@ -36,6 +36,7 @@ namespace UnityEngine.AI
     public sealed class NavMeshAgent : Behaviour
     {
         Vector3? m_nextPosition, m_destination;
+        bool m_moving;
 
         public float speed { get; set; } = 3.5f;
         public float angularSpeed { get; set; } = 120f;
@@ -48,7 +49,6 @@ namespace UnityEngine.AI
         public bool isStopped { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
 
-        // The agent stays where it is: with no nav mesh it never walks toward the destination.
         public Vector3 nextPosition { get => m_nextPosition ?? transform.position; set => m_nextPosition = value; }
         public Vector3 destination { get => m_destination ?? nextPosition; set => m_destination = value; }
         public float remainingDistance => Vector3.Distance(nextPosition, destination);
@@ -56,7 +56,35 @@ namespace UnityEngine.AI
         public bool SetDestination(Vector3 target)
         {
             m_destination = target;
+            if (!m_moving)
+            {
+                m_moving = true;
+                StandInLoop.afterUpdate += Move;
+            }
             return true;
+        }
+
+        // Each frame an enabled, unstopped agent goes straight toward its destination at its speed (no nav mesh to path
+        // on), moving its transform too when updatePosition is set, until it is there or destroyed.
+        void Move()
+        {
+            if (this && !(isActiveAndEnabled && !isStopped))
+            {
+                return;
+            }
+            if (this)
+            {
+                nextPosition = Vector3.MoveTowards(nextPosition, destination, speed * Time.deltaTime);
+                if (updatePosition)
+                {
+                    transform.position = nextPosition;
+                }
+            }
+            if (!this || nextPosition == destination)
+            {
+                m_moving = false;
+                StandInLoop.afterUpdate -= Move;
+            }
         }
     }
 }
