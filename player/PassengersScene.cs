@@ -142,6 +142,14 @@ public static partial class SceneBuilders
         split.left = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(-1.5f, 0, 0));
         split.right = SceneObject<Transform>(split.gameObject).With(t => t.localPosition = new Vector3(1.5f, 0, 0));
 
+        // A gate's buses and tugs load on a staff road lane of its own, reached from the staff road at its front (as a
+        // storage's trucks unload).
+        var gate = Resources.Load<GameObject>("Prefabs/CheckPoints/Gate");
+        var gateFacility = gate.GetComponent<DrateLix.Game.Buildings.CheckPointGate>().facility;
+        SetField(gateFacility, "m_roadNetworkAgent", StaffConnection(gate));
+        SetField(gateFacility, "m_useSlotsContainer", true);
+        SetField(gateFacility, "m_slotsContainer", SupplySlots(gate));
+
         // The office houses the terminal staff: habitat 0 the officers, habitat 1 the clerks (FacilityParkingSettings).
         var office = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office");
         var habitats = new List<MonoBehaviour> { office.GetComponent<VirtualHabitat>(), office.AddComponent<VirtualHabitat>() };

@@ -61,7 +61,7 @@ public class PassengerTests
     /// through a gate in the airside room of a terminal, a staff road joining the gate to the stand; the landside room
     /// beside it has the given check points. Returns the outbound flight's id.
     /// </summary>
-    private static ulong ScheduleAtALinkedGate(params (string, Vector3)[] checkPoints)
+    private static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
     {
         StandInPlayer.Type("set_money 10000000");
         Run(new BuildModeChanged(true));
@@ -74,10 +74,10 @@ public class PassengerTests
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
         Terminal(-1290, 1330, -1250, 1370);
         Terminal(-1250, 1330, -1210, 1370);
-        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350)));
-        foreach (var (building, position) in checkPoints)
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+        foreach (var (building, position, rotation) in checkPoints)
         {
-            Assert.NotEqual(0ul, Place(building, position));
+            Assert.NotEqual(0ul, Place(building, position, rotation));
         }
         StandInLoop.Run(2);
         var gate = Object.FindObjectOfType<CheckPointGate>();
@@ -107,7 +107,14 @@ public class PassengerTests
     {
         using var game = new TestGame();
         game.StartGame();
-        ulong outbound = ScheduleAtALinkedGate(("Entrance", new Vector3(-1285, 0, 1335)), ("CheckInDesk", new Vector3(-1270, 0, 1345)));
+        StandInPlayer.Type("set_money 10000000");
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        // The security check stands in the wall between the landside room and the airside one, where the gate is.
+        ulong outbound = ScheduleAtALinkedGate(("Entrance", new Vector3(-1285, 0, 1335), 0), ("CheckInDesk", new Vector3(-1270, 0, 1345), 0), ("SecurityCheck", new Vector3(-1250, 0, 1355), 90));
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(Run(new HireTerminalStaffCommand("SecurityOfficer")));
+        }
         var passengers = DependencyResolver.Get<PassengersManager>(false);
         Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(outbound).Count > 0, 6000));
         var entrance = Object.FindObjectOfType<Entrance>().transform.position;
@@ -120,6 +127,11 @@ public class PassengerTests
         Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == onTime().Count, 20000));
         Assert.All(onTime(), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
+
+        // Once the gate is ready they walk through the security check into the airside room and queue at the gate.
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        Assert.True(StandInPlayer.RunUntil(() => onTime().All(p => p.currentStrategy is Passenger.SingleCheckPointStrategy s && s.m_checkPointId == gate.GetEntityId() && s.m_state == Passenger.SingleCheckPointStrategy.State.CheckPoint
+            && p.transform.position.x > -1250 && Vector3.Distance(p.transform.position, gate.transform.position) < 8), 20000));
     }
 
     [Fact]
@@ -127,7 +139,7 @@ public class PassengerTests
     {
         using var game = new TestGame();
         game.StartGame();
-        ulong outbound = ScheduleAtALinkedGate(("CheckInDesk", new Vector3(-1270, 0, 1345)));
+        ulong outbound = ScheduleAtALinkedGate(("CheckInDesk", new Vector3(-1270, 0, 1345), 0));
         Assert.True(StandInPlayer.RunUntil(() => NotificationManager.GetNotifications().Any(n => n.message == "No gate or entrance can serve the flight"), 100));
         Assert.Empty(DependencyResolver.Get<PassengersManager>(false).GetPassengersForFlight(outbound));
         Assert.Empty(game.errors);
