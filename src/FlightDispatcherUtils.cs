@@ -156,7 +156,7 @@ public static class FlightDispatcherUtils
         
         // getting lading point
         Vector3 landingStartPoint = runway.GetLandingStartPoint(1000);
-        Vector3 flatLandingDirection = (runway.touchDownPoint - landingStartPoint).normalized;
+        Vector3 flatLandingDirection = (landingStartPoint - runway.touchDownPoint).normalized;
         // y is zeroed after normalizing, so the vector is unit length only for a level approach.
         flatLandingDirection.y = 0;
         var markerOrientation = Quaternion.LookRotation(flatLandingDirection, Vector3.up);
