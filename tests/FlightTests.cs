@@ -13,7 +13,7 @@ using Sign = ContractsManager.SignableState;
 /// <summary>
 /// A contract flight's turn (D3, L4, L7): stand, runway and gate placed, staff hired, AP_Daily signed and scheduled,
 /// its flight dispatched; then, on an airfield whose runway exit and taxiways join the runway to the stand, it
-/// lands, taxis to its stand and leaves it for the runway, and without taxiways it is cancelled.
+/// lands, taxis to its stand, leaves it and takes off, and without taxiways it is cancelled.
 /// </summary>
 public class FlightTests
 {
@@ -117,7 +117,7 @@ public class FlightTests
     private static FlightStatistics Stats(string flight) => DependencyResolver.Get<ContractsManager>(false).GetLastFor(flight);
 
     [Fact]
-    public void ContractFlightLandsTaxisToItsStandAndLeavesForTheRunway()
+    public void ContractFlightLandsTaxisToItsStandLeavesAndTakesOff()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -129,24 +129,26 @@ public class FlightTests
         // It landed and taxied in from the runway's exit: the landing fee is paid and the flight counted as arrived.
         var airliner = stand.airliner;
         Assert.Equal("AP101", airliner.flightName);
-        Assert.True(Vector3.Distance(stand.airlinerParkingSpot.position, airliner.transform.position) < 5);
+        Assert.Equal(stand.inBoundTaxiWay.road.lanes[0], airliner.trafficAgent.currentMovementLane);
         Assert.True(DependencyResolver.Get<FinanceManager>(false).entity.dailyIncome[FinanceManager.IncomeCategory.AirplanesHandling] > 0);
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
         Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);
 
         // No vehicle serves it here: the player cancels its passenger and luggage services, and at its departure
-        // time it leaves the stand and taxis onto the runway, served.
+        // time it leaves the stand, served, holds for the runway and takes off; gone, its flight is done.
         foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding, ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
         {
             Assert.True(Run(new FlightDispatcher.CancelServiceCommand("AP101", service)));
         }
         Assert.True(StandInPlayer.RunUntil(() => stand.airliner == null, 20000));
         Assert.Equal(Airliner.State.GoToEntryRunwayPoint, airliner.entity.state);
-        Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.GoToDeparturePoint, 3000));
+        Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.TakingOff, 3000));
         Assert.Equal(-1500, airliner.transform.position.x, 0.1);
+        Assert.True(StandInPlayer.RunUntil(() => DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101") == null, 3000));
+        Assert.False(airliner);
         Assert.Equal(FlightStatistics.State.Normal, Stats("AP101").state);
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.AirplanesServed, "AP101"));
-        Assert.Equal(1, planes.activeAirliners);
+        Assert.Equal(0, planes.activeAirliners);
         Assert.Empty(game.errors);
     }
 
