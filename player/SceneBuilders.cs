@@ -125,8 +125,8 @@ public static partial class SceneBuilders
         ("Prefabs/Humans/Staff/SecurityOfficer", new[] { typeof(DrateLix.Game.Staff.SecurityCheckOfficer) }),
         ("Prefabs/Humans/Staff/BorderOfficer", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
         ("Prefabs/CheckPoints/Gate", new[] { typeof(CheckPointCreationManager), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.CheckPointGate), typeof(GameObjectInfo) }),
-        ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus) }),
-        ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug) }),
+        ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus), typeof(VehicleAgentProxy) }),
+        ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.NewRunWay), typeof(DrateLix.Builders.EmbeddedLinesController) }),
         ("Prefabs/UI/TrackingIcons/RampExitsAreNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) }),
         ("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
@@ -363,7 +363,11 @@ public static partial class SceneBuilders
         return content;
     }
 
-    /// <summary>A building's facility whose staff do the given jobs, reached by the staff roads at the building's back.</summary>
+    /// <summary>
+    /// A building's facility whose staff do the given jobs, reached by the staff roads at the building's back; its
+    /// vehicles come in on its parking road's inward lane to the road's start, one at a time for each of its jobs, and
+    /// leave on the other lane.
+    /// </summary>
     private static FacilityWithSlots Facility(GameObject owner, Type job, params RegularJobs[] jobs)
     {
         var facility = new FacilityWithSlots();
@@ -371,7 +375,29 @@ public static partial class SceneBuilders
         SetField(facility, "m_jobDescriptionProviderType", (TypeReferences.ClassTypeReference)typeof(JobTypeDescriptionProvider));
         facility.m_jobDescriptionConfig = ScriptableObject.CreateInstance<JobTypeConfig>().With(c => SetField(c, "m_regularJobs", jobs.ToList()));
         facility.boundsShape = owner.GetComponent<ObjectBoundsShape>();
-        SetField(facility, "m_slotsContainer", SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1)));
+        var container = SceneObject<AirlinerParkingSlotsContainer>(owner).With(c => Wire(c, 1));
+        var road = owner.transform.Find("ParkingRoad")?.GetComponent<TrafficSystem.TrafficSystemRoad>();
+        if (road != null)
+        {
+            FacilityWithSlots.LaneWithType Lane(int lane, FacilityWithSlots.LaneWithType.LaneType type) => new FacilityWithSlots.LaneWithType { type = type, lane = new FacilityWithSlots.TrafficSystemLane().With(l =>
+            {
+                SetField(l, "m_laneSource", FacilityWithSlots.TrafficSystemLane.Source.road);
+                SetField(l, "m_source", road);
+                SetField(l, "m_lane", lane);
+            }) };
+            SetField(container, "m_entryPoint", road.roadPoints[0]);
+            SetField(container, "m_slotsData", new AirlinerParkingSlotsContainer.AirlinerParkingSlot.Data().With(d => SetField(d, "m_slots", jobs.Select(j => new AirlinerParkingSlotsContainer.AirlinerParkingSlot().With(slot =>
+            {
+                SetField(slot, "m_position", road.roadPoints[0]);
+                SetField(slot, "m_jobType", new JobTypeProperty().With(p =>
+                {
+                    SetField(p, "m_jobType", (TypeReferences.ClassTypeReference)typeof(RegularJobs));
+                    SetField(p, "m_value", (int)j);
+                }));
+            })).ToList())));
+            SetField(container, "m_lanes", new List<FacilityWithSlots.LaneWithType> { Lane(0, FacilityWithSlots.LaneWithType.LaneType.entryLane), Lane(1, FacilityWithSlots.LaneWithType.LaneType.exitLane) });
+        }
+        SetField(facility, "m_slotsContainer", container);
         SetField(facility, "m_roadNetworkAgent", StaffRoadAgent(owner));
         Wire(facility, 1);
         return facility;
@@ -389,13 +415,27 @@ public static partial class SceneBuilders
         return point;
     }
 
-    /// <summary>A point on a one-way 20 m road of the building's traffic controller.</summary>
+    /// <summary>
+    /// A point 10 m along a two-way road of the building's traffic controller, 4 m to the side of its centre (clear of
+    /// a stand's spot junction), from 1 m before its staff-road agent, where the staff road built to that agent joins
+    /// it, to its front, where a junction turns vehicles round.
+    /// </summary>
     private static FacilityWithSlots.PointOnLane ParkingPoint(GameObject owner)
     {
         var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
-        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, -10)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 10)) });
+        road.name = "ParkingRoad";
+        var agent = StaffRoadAgent(owner).transform.localPosition;
+        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = agent + new Vector3(4, 0, -1)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(4, 0, -10)) });
+        SetField(road, "m_twoWayTraffic", true);
+        SetField(road, "m_roadWidth", 4);
         Wire(road, 1);
-        (owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>()).AddObject(road);
+        var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(owner);
+        connection.transform.localPosition = agent;
+        connection.InitFromScript(road, 5, null);
+        var controller = owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>();
+        controller.AddObject(road);
+        controller.AddObject(connection);
+        controller.AddObject(road.roadPoints[1].gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
         return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
     }
 
