@@ -18,6 +18,10 @@ public static partial class SceneBuilders
         // A stand's vehicles wait at the aircraft on its own staff road (its parking's), the buses too.
         ["AirlinerParking.spots"] = owner => StandSpots(owner),
         ["AirlinerParking.m_busSlotsRoad"] = owner => owner.transform.Find("ParkingRoad").GetComponent<TrafficSystem.TrafficSystemRoad>(),
+        // A gate's passengers go out past it to the airside and come in from there: from 1 m beyond its exit to 2.5 m on.
+        ["PAXLoadActorCheckPoint.m_actor"] = owner => owner.GetComponent<CheckPointStaff>(),
+        ["PAXLoadActorCheckPoint.m_entryPoint"] = owner => Node(owner, new Vector3(0, 0, 2.5f), Pathfinding.PathNode.Type.Regular),
+        ["PAXLoadActorCheckPoint.m_spawnPoint"] = owner => Node(owner, new Vector3(0, 0, 4), Pathfinding.PathNode.Type.Regular),
     };
 
     /// <summary>
