@@ -127,6 +127,12 @@ public class PassengerTests
         Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == onTime().Count, 20000));
         Assert.All(onTime(), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
+        // The gate's one facility hands luggage to the passengers' job, which a tug cannot serve: the flight's luggage is
+        // cancelled, as a player can.
+        foreach (var service in new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
+        {
+            Assert.True(StandInPlayer.RunUntil(() => Run(new FlightDispatcher.CancelServiceCommand("AP101", service)), 20000));
+        }
 
         // Once the gate is ready they walk through the security check into the airside room and queue at the gate.
         var gate = Object.FindObjectOfType<CheckPointGate>();
