@@ -2,6 +2,7 @@ using DrateLix.Commands;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 using Sign = ContractsManager.SignableState;
 
 /// <summary>Airline contracts and on-demand flights in a new Normal game, through the commands the windows send.</summary>
@@ -11,14 +12,6 @@ public class ContractTests
     {
         game.StartGame();
         return DependencyResolver.Get<ContractsManager>(false);
-    }
-
-    private static bool Run(ICommand command)
-    {
-        var commands = DependencyResolver.Get<CommandManager>(false);
-        bool can = commands.CheckCommand(command, out _);
-        commands.CheckAndExecute(command);
-        return can;
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using DrateLix.Time;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 using Sign = ContractsManager.SignableState;
 
 /// <summary>
@@ -17,26 +18,6 @@ using Sign = ContractsManager.SignableState;
 /// </summary>
 public class FlightTests
 {
-    private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
-
-    private static bool Run(ICommand command)
-    {
-        bool can = Commands.CheckCommand(command, out _);
-        Commands.CheckAndExecute(command);
-        return can;
-    }
-
-    private static ulong Place(string building, Vector3 position)
-    {
-        ulong id = 0;
-        var construction = DependencyResolver.Get<ConstructionManager>(false);
-        System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
-        construction.PlaceNewObjectEvent += placed;
-        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, 0));
-        construction.PlaceNewObjectEvent -= placed;
-        return id;
-    }
-
     [Fact]
     public void ScheduledContractFlightIsDispatchedAnHourBeforeItLands()
     {

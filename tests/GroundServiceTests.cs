@@ -7,30 +7,11 @@ using DrateLix.Structures;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 /// <summary>Ground services (E2-E4, L5, L6): airfield buildings, vehicles bought into them, and the services at a stand.</summary>
 public class GroundServiceTests
 {
-    private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
-
-    private static bool Run(ICommand command)
-    {
-        bool can = Commands.CheckCommand(command, out _);
-        Commands.CheckAndExecute(command);
-        return can;
-    }
-
-    private static ulong Place(string building, Vector3 position)
-    {
-        ulong id = 0;
-        var construction = DependencyResolver.Get<ConstructionManager>(false);
-        System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
-        construction.PlaceNewObjectEvent += placed;
-        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, 0));
-        construction.PlaceNewObjectEvent -= placed;
-        return id;
-    }
-
     [Fact]
     public void VehicleIsBoughtIntoADepotRelocatedUpgradedAndSold()
     {

@@ -3,6 +3,7 @@ using DrateLix.Game.Buildings;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 /// <summary>Supplies (L8): storages, supplies contracts and their supplier trucks on the external road.</summary>
 public class SuppliesTests
@@ -10,19 +11,6 @@ public class SuppliesTests
     /// <summary>The entry road's end, and a staff road's end 40 m off it square to the entry road.</summary>
     private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
     private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
-
-    private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
-
-    private static ulong Place(string building, Vector3 position)
-    {
-        ulong id = 0;
-        var construction = DependencyResolver.Get<ConstructionManager>(false);
-        System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
-        construction.PlaceNewObjectEvent += placed;
-        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, 0));
-        construction.PlaceNewObjectEvent -= placed;
-        return id;
-    }
 
     [Fact]
     public void ContractIsRefusedUntilAStorageIsJoinedToTheExternalRoad()

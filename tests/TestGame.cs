@@ -41,6 +41,28 @@ public sealed class TestGame : IDisposable
         }
     }
 
+    public static DrateLix.Commands.CommandManager Commands => DrateLix.Utilities.DependencyResolver.Get<DrateLix.Commands.CommandManager>(false);
+
+    /// <summary>Runs a command as the game does (checked, then executed) and tells whether its check passed.</summary>
+    public static bool Run(DrateLix.Commands.ICommand command)
+    {
+        bool can = Commands.CheckCommand(command, out _);
+        Commands.CheckAndExecute(command);
+        return can;
+    }
+
+    /// <summary>Places a building as the construction tool does; its entity id, or 0 when it was refused.</summary>
+    public static ulong Place(string building, Vector3 position, float rotation = 0)
+    {
+        ulong id = 0;
+        var construction = DrateLix.Utilities.DependencyResolver.Get<ConstructionManager>(false);
+        Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
+        construction.PlaceNewObjectEvent += placed;
+        Commands.CheckAndExecute(new DrateLix.Commands.BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, rotation));
+        construction.PlaceNewObjectEvent -= placed;
+        return id;
+    }
+
     public void Dispose()
     {
         Application.logMessageReceived -= Collect;
