@@ -148,7 +148,11 @@ public static partial class SceneBuilders
         var gateFacility = gate.GetComponent<DrateLix.Game.Buildings.CheckPointGate>().facility;
         SetField(gateFacility, "m_roadNetworkAgent", StaffConnection(gate));
         SetField(gateFacility, "m_useSlotsContainer", true);
-        SetField(gateFacility, "m_slotsContainer", SupplySlots(gate));
+        var slots = SupplySlots(gate);
+        SetField(gateFacility, "m_slotsContainer", slots);
+        // Its buses park on that lane too, 4 m in, short of the slot.
+        var supplyRoad = ((TrafficSlotsContainer.TrafficSlot.Data)typeof(TrafficSlotsContainer).GetField("m_slotsData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(slots)).slots[0].inOutRoad;
+        SetField(gate.GetComponent<DrateLix.Game.Buildings.VirtualParking>(), "m_slotPosition", new FacilityWithSlots.PointOnLane { source = supplyRoad }.With(p => SetField(p, "m_destination", 4f)));
 
         // The office houses the terminal staff: habitat 0 the officers, habitat 1 the clerks (FacilityParkingSettings).
         var office = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office");

@@ -138,6 +138,10 @@ public class PassengerTests
         var gate = Object.FindObjectOfType<CheckPointGate>();
         Assert.True(StandInPlayer.RunUntil(() => onTime().All(p => p.currentStrategy is Passenger.SingleCheckPointStrategy s && s.m_checkPointId == gate.GetEntityId() && s.m_state == Passenger.SingleCheckPointStrategy.State.CheckPoint
             && p.transform.position.x > -1250 && Vector3.Distance(p.transform.position, gate.transform.position) < 8), 20000));
+        // The gate's bus, parked on the gate's lane, drives to its slot and loads: the gate lets a group of them through.
+        Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<DrateLix.Game.Staff.AirfieldBus>().strategy is DrateLix.Game.Staff.TransferStrategy t && t.state == DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility
+            && onTime().Any(p => p.currentStrategy is Passenger.PaxTransferStrategy), 20000));
+        Assert.Empty(game.errors);
     }
 
     [Fact]
