@@ -8,30 +8,11 @@ using DrateLix.Time;
 using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
+using static TestGame;
 
 /// <summary>Passengers and terminal staff (L1, L2, L3, L9): check points placed and staffed, passengers through them.</summary>
 public class PassengerTests
 {
-    private static CommandManager Commands => DependencyResolver.Get<CommandManager>(false);
-
-    private static bool Run(ICommand command)
-    {
-        bool can = Commands.CheckCommand(command, out _);
-        Commands.CheckAndExecute(command);
-        return can;
-    }
-
-    private static ulong Place(string building, Vector3 position, float rotation = 0)
-    {
-        ulong id = 0;
-        var construction = DependencyResolver.Get<ConstructionManager>(false);
-        System.Action<ObjectEditor, ulong> placed = (editor, entityId) => id = entityId;
-        construction.PlaceNewObjectEvent += placed;
-        Commands.CheckAndExecute(new BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, rotation));
-        construction.PlaceNewObjectEvent -= placed;
-        return id;
-    }
-
     private static void Terminal(float x0, float z0, float x1, float z1)
     {
         var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
