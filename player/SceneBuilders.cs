@@ -422,21 +422,32 @@ public static partial class SceneBuilders
     /// </summary>
     private static FacilityWithSlots.PointOnLane ParkingPoint(GameObject owner)
     {
-        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
-        road.name = "ParkingRoad";
         var agent = StaffRoadAgent(owner).transform.localPosition;
-        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = agent + new Vector3(4, 0, -1)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(4, 0, -10)) });
+        var road = BuildingRoad(owner, "ParkingRoad", agent + new Vector3(4, 0, -1), new Vector3(4, 0, -10), agent);
+        owner.GetComponent<TrafficController>().AddObject(road.roadPoints[1].gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
+        return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
+    }
+
+    /// <summary>
+    /// A two-way 4 m staff road of the building's traffic controller, from one local point to another, with a
+    /// connection at the point where the staff road built to the building joins it.
+    /// </summary>
+    private static TrafficSystem.TrafficSystemRoad BuildingRoad(GameObject owner, string name, Vector3 from, Vector3 to, Vector3 joint)
+    {
+        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(owner).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
+        road.name = name;
+        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = from), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = to) });
         SetField(road, "m_twoWayTraffic", true);
         SetField(road, "m_roadWidth", 4);
         Wire(road, 1);
         var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(owner);
-        connection.transform.localPosition = agent;
+        connection.transform.localPosition = joint;
+        // Not wired: its road to snap to stays none.
         connection.InitFromScript(road, 5, null);
         var controller = owner.GetComponent<TrafficController>() ?? owner.AddComponent<TrafficController>();
         controller.AddObject(road);
         controller.AddObject(connection);
-        controller.AddObject(road.roadPoints[1].gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
-        return new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 10f));
+        return road;
     }
 
     /// <summary>A runway's runway road, end to end, of the runway's length; its road-network agent is at its start, on the road's end.</summary>

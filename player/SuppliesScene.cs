@@ -59,19 +59,7 @@ public static partial class SceneBuilders
     /// </summary>
     private static TrafficSlotsContainer SupplySlots(GameObject building)
     {
-        var road = SceneObject<TrafficSystem.TrafficSystemRoad>(building).With(r => r.roadClassType = typeof(TrafficSystem.StaffRoad));
-        road.name = "SupplyRoad";
-        SetField(road, "m_roadPoints", new List<Transform> { SceneObject<Transform>(road.gameObject).With(t => t.localPosition = s_storageFront + new Vector3(0, 0, 1)), SceneObject<Transform>(road.gameObject).With(t => t.localPosition = new Vector3(0, 0, 5)) });
-        SetField(road, "m_twoWayTraffic", true);
-        SetField(road, "m_roadWidth", 4);
-        Wire(road, 1);
-        var connection = SceneObject<TrafficSystem.TrafficSystemConnection>(building);
-        connection.transform.localPosition = s_storageFront;
-        // Not wired: its road to snap to stays none.
-        connection.InitFromScript(road, 5, null);
-        var controller = building.GetComponent<TrafficController>() ?? building.AddComponent<TrafficController>();
-        controller.AddObject(road);
-        controller.AddObject(connection);
+        var road = BuildingRoad(building, "SupplyRoad", s_storageFront + new Vector3(0, 0, 1), new Vector3(0, 0, 5), s_storageFront);
         var container = SceneObject<TrafficSlotsContainer>(building);
         Wire(container, 1);
         var slot = new TrafficSlotsContainer.TrafficSlot();

@@ -12,6 +12,14 @@ public class SuppliesTests
     private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
     private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
 
+    /// <summary>A staff road on from the entry road, and a storage whose front (5 m before its centre's 15) meets its end.</summary>
+    private static void JoinedStorage()
+    {
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+    }
+
     [Fact]
     public void ContractIsRefusedUntilAStorageIsJoinedToTheExternalRoad()
     {
@@ -29,10 +37,8 @@ public class SuppliesTests
         Assert.False(Commands.CheckCommand(sign, out blocker));
         Assert.Equal("couldn't find a facility", blocker.description);
 
-        // A staff road on from the entry road, and a storage whose front (5 m before its centre's 15) meets its end.
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
-        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
-        StandInLoop.Run(2);
+        // A storage joined to the entry road by a staff road.
+        JoinedStorage();
         Assert.True(Commands.CheckCommand(sign, out blocker), blocker.description);
         Assert.Empty(game.errors);
     }
@@ -43,9 +49,7 @@ public class SuppliesTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
-        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
-        StandInLoop.Run(2);
+        JoinedStorage();
         var finance = DependencyResolver.Get<FinanceManager>(false);
         var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
         var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
@@ -70,9 +74,7 @@ public class SuppliesTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry));
-        Assert.NotEqual(0ul, Place("FuelStorage", s_roadEnd + new Vector3(0, 0, 15)));
-        StandInLoop.Run(2);
+        JoinedStorage();
         var finance = DependencyResolver.Get<FinanceManager>(false);
         var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
         var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
