@@ -47,6 +47,9 @@ public static partial class SceneBuilders
         ["BaggageClaimAnimator.m_maxDelayDelta"] = owner => 0.2f,
         ["BaggageClaimAnimator.m_beltUpdatePeriod"] = owner => 1f,
         ["BaggageClaimAnimator.m_beltTextureLength"] = owner => 1f,
+        // A bus's passengers get in and out by one door in its middle, stepping in from either side to its centre.
+        ["AirfieldBus.route"] = owner => BusRoute(owner),
+        ["AirfieldBus.m_doors"] = owner => BusRoute(owner).GetComponentsInChildren<BusDoor>(true).ToList(),
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
@@ -122,6 +125,31 @@ public static partial class SceneBuilders
         return gateway;
     }
 
+    /// <summary>Joins path nodes both ways.</summary>
+    private static void Join(params PathNodeActor[] nodes)
+    {
+        for (int i = 0; i < nodes.Length; i++)
+        {
+            SetField(nodes[i], "m_nearestPathNodes", nodes.Where((n, j) => j == i - 1 || j == i + 1).ToList());
+        }
+    }
+
+    /// <summary>A bus's route: its one door, from its left and right entries 2 m out to its centre.</summary>
+    private static RouteBus BusRoute(GameObject owner)
+    {
+        var route = owner.GetComponentsInChildren<RouteBus>(true).FirstOrDefault();
+        if (route == null)
+        {
+            route = SceneObject<RouteBus>(owner);
+            var door = SceneObject<BusDoor>(route.gameObject);
+            door.leftEntry = Node(door.gameObject, new Vector3(-2, 0, 0), PathNode.Type.Regular);
+            door.center = Node(door.gameObject, Vector3.zero, PathNode.Type.Regular);
+            door.rightEntry = Node(door.gameObject, new Vector3(2, 0, 0), PathNode.Type.Regular);
+            Join(door.leftEntry, door.center, door.rightEntry);
+        }
+        return route;
+    }
+
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupPassengersPrefabs()
     {
@@ -153,6 +181,22 @@ public static partial class SceneBuilders
         // Its buses park on that lane too, 4 m in, short of the slot.
         var supplyRoad = ((TrafficSlotsContainer.TrafficSlot.Data)typeof(TrafficSlotsContainer).GetField("m_slotsData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(slots)).slots[0].inOutRoad;
         SetField(gate.GetComponent<DrateLix.Game.Buildings.VirtualParking>(), "m_slotPosition", new FacilityWithSlots.PointOnLane { source = supplyRoad }.With(p => SetField(p, "m_destination", 4f)));
+        // Its passengers' airside walk, between its load actor's two points, is a route of its own.
+        var airside = SceneObject<RouteCheckPoint>(gate);
+        var loadActor = gate.GetComponent<PAXLoadActorCheckPoint>();
+        var walk = new[] { "m_spawnPoint", "m_entryPoint" }.Select(f => (PathNodeActor)typeof(PAXLoadActorCheckPoint).GetField(f, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(loadActor)).ToArray();
+        foreach (var node in walk)
+        {
+            node.transform.SetParent(airside.transform, false);
+        }
+        Join(walk);
+
+        // A stand's passenger buses stop at the airliner's passenger door, its slot's hatch once the airliner is there.
+        foreach (var stand in new[] { "SmallStand", "LargeStand" })
+        {
+            var parking = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + stand).GetComponent<DrateLix.Game.Buildings.AirlinerParking>();
+            SetField(typeof(DrateLix.Game.Buildings.AirlinerParking).GetField("m_paxFacility", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(parking), "m_useSlotsContainer", true);
+        }
 
         // The office houses the terminal staff: habitat 0 the officers, habitat 1 the clerks (FacilityParkingSettings).
         var office = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office");
