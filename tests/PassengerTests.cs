@@ -123,6 +123,20 @@ public class PassengerTests
         Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<DrateLix.Game.Staff.AirfieldBus>().strategy is DrateLix.Game.Staff.TransferStrategy t && t.state == DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility
             && onTime().Any(p => p.currentStrategy is Passenger.PaxTransferStrategy), 20000));
         Assert.Empty(game.errors);
+        // Full, it drives to the airliner's passenger door and lets them all out there, and they walk in. Boarding is done
+        // once the bus is empty, and the flight's terminal service with it, which clears the flight's passengers.
+        int riding = onTime().Count;
+        var dispatcher = DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101");
+        var terminal = dispatcher.m_terminalOutboundService;
+        var airliner = Object.FindObjectOfType<DrateLix.Airliners.Airliner>().transform.position;
+        Assert.True(StandInPlayer.RunUntil(() => onTime().Any(p => p.currentAction is DrateLix.Game.Actions.ActionMoveInsideAirplane && Vector3.Distance(p.transform.position, airliner) < 12), 20000));
+        Assert.True(StandInPlayer.RunUntil(() => terminal.GetState() == TerminalServiceData.State.Done, 20000));
+        var boarding = (TransferService)dispatcher.services[ServiceType.PaxBoarding];
+        Assert.Equal(TransferService.TState.Done, boarding.GetState());
+        Assert.Equal(riding, boarding.m_jobDescription.loaded);
+        Assert.Equal(riding, boarding.m_jobDescription.unloading);
+        Assert.Empty(passengers.GetPassengersForFlight(outbound));
+        Assert.Empty(game.errors);
     }
 
     [Fact]
