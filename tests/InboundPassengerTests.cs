@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using System.Linq;
+using DrateLix.Commands;
+using DrateLix.Game;
+using DrateLix.Game.Buildings;
+using DrateLix.Structures;
+using DrateLix.Time;
+using DrateLix.Utilities;
+using UnityEngine;
+using Xunit;
+using static TestGame;
+
+/// <summary>Inbound passengers (L1): AP101's arriving passengers leave the airliner by the gate's bus into the terminal.</summary>
+public class InboundPassengerTests
+{
+    /// <summary>
+    /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, linked to a gate in a
+    /// terminal of one room, a staff road joining the gate to the stand, with the given check points in the room; a bus
+    /// hired at the gate, the flight's luggage cancelled once it can be (the gate's one facility serves no tug).
+    /// </summary>
+    private static FlightDispatcher ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
+    {
+        StandInPlayer.Type("set_money 10000000");
+        Run(new BuildModeChanged(true));
+        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
+        Assert.NotEqual(0ul, Place("RunwayExit", new Vector3(-1480, 0, 1140)));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-1250, 1330), new Vector2(-1210, 1330), new Vector2(-1210, 1370), new Vector2(-1250, 1370) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+        foreach (var (building, position, rotation) in checkPoints)
+        {
+            Assert.NotEqual(0ul, Place(building, position, rotation));
+        }
+        StandInLoop.Run(2);
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        var from = gate.facility.roadNetworkAgent.position;
+        var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
+        StandInLoop.Run(2);
+        Run(new BuildModeChanged(false));
+        Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
+        Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        StandInPlayer.Type("wait 0.04:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+        foreach (var service in new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
+        {
+            Assert.True(StandInPlayer.RunUntil(() => Run(new FlightDispatcher.CancelServiceCommand("AP101", service)), 20000));
+        }
+        return dispatchers.Get("AP101");
+    }
+
+    [Fact]
+    public void ArrivingPassengersLeaveTheAirlinerByTheGatesBusIntoTheTerminal()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var flight = ScheduleAtALinkedGate(("BaggageClaim", new Vector3(-1245, 0, 1350), 90), ("Entrance", new Vector3(-1230, 0, 1335), 0));
+        ulong inbound = flight.timeSlot.inboundFlightData.id;
+        var passengers = DependencyResolver.Get<PassengersManager>(false);
+        var service = (InboundTerminalService)flight.m_terminalInboundService;
+        var discharging = flight.services[ServiceType.PaxDischarging];
+
+        // Once the gate is found, the flight's passengers wait in the airliner; the gate's bus drives to the stand.
+        Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(inbound).Count > 0, 20000));
+        int all = passengers.GetPassengersForFlight(inbound).Count;
+        Assert.Equal(all, service.m_data.all);
+        var stand = Object.FindObjectOfType<AirlinerParking>().transform.position;
+        Assert.True(StandInPlayer.RunUntil(() => passengers.GetPassengersForFlight(inbound).Any(p => p.gameObject.activeSelf && Vector3.Distance(p.transform.position, stand) < 100), 20000));
+
+        // They get out of the airliner and into the bus, which brings them to the gate; they get off it into the gate's
+        // facility, and the flight's discharging is done.
+        Assert.True(StandInPlayer.RunUntil(() => discharging.GetState() == BaseAirlinerService.State.Done, 20000));
+        Assert.True(StandInPlayer.RunUntil(() => service.m_data.leftBus == all, 3000));
+        Assert.All(passengers.GetPassengersForFlight(inbound), p => Assert.True(p.transform.position.x > -1250 && p.transform.position.z > 1330 && p.transform.position.z < 1370));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void WithoutABaggageClaimTheArrivingPassengersAreNotLetOff()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var flight = ScheduleAtALinkedGate(("Entrance", new Vector3(-1230, 0, 1335), 0));
+        ulong inbound = flight.timeSlot.inboundFlightData.id;
+        // Arriving passengers go to a baggage claim in the gate's terminal: without one the inbound service is cancelled,
+        // and the flight's discharging with it.
+        Assert.True(StandInPlayer.RunUntil(() => flight.m_terminalInboundService.cancelled, 20000));
+        Assert.True(flight.services[ServiceType.PaxDischarging].cancelled);
+        Assert.Empty(DependencyResolver.Get<PassengersManager>(false).GetPassengersForFlight(inbound));
+        Assert.Contains(NotificationManager.GetNotifications(), n => n.message == "No gate or entrance can serve the flight");
+        Assert.Empty(game.errors);
+    }
+}
