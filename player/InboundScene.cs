@@ -50,5 +50,14 @@ public static partial class SceneBuilders
         spawn.transform.SetParent(route.transform, false);
         SetField(entry, "m_nearestPathNodes", new List<Pathfinding.PathNodeActor> { spawn });
         SetField(spawn, "m_nearestPathNodes", new List<Pathfinding.PathNodeActor> { entry });
+
+        // An entrance's city buses stop on its own lane (as a storage's supplier trucks do), reached from the staff
+        // road at its front; the entrance itself lets its passengers out to them.
+        var entrance = Resources.Load<GameObject>("Prefabs/CheckPoints/Entrance");
+        var entranceFacility = entrance.GetComponent<DrateLix.Game.Buildings.Entrance>().outboundFacility;
+        SetField(entranceFacility, "m_roadNetworkAgent", StaffConnection(entrance));
+        SetField(entranceFacility, "m_useSlotsContainer", true);
+        SetField(entranceFacility, "m_slotsContainer", SupplySlots(entrance));
+        SetField(entranceFacility, "m_loadActor", entrance.GetComponent<DrateLix.Game.Buildings.Entrance>());
     }
 }

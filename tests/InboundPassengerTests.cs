@@ -13,10 +13,18 @@ using static TestGame;
 /// <summary>Inbound passengers (L1): AP101's arriving passengers leave the airliner by the gate's bus into the terminal.</summary>
 public class InboundPassengerTests
 {
+    /// <summary>The entry road's end, and a staff road's end 40 m off it square to the entry road.</summary>
+    private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
+    private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
+
+    /// <summary>An entrance whose front (15 m before its centre) meets that staff road's end.</summary>
+    private static readonly (string, Vector3, float) s_entrance = ("Entrance", s_roadEnd + new Vector3(0, 0, 15), 0);
+
     /// <summary>
     /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, linked to a gate in a
-    /// terminal of one room, a staff road joining the gate to the stand, with the given check points in the room; a bus
-    /// hired at the gate, the flight's luggage cancelled once it can be (the gate's one facility serves no tug).
+    /// terminal of one room by the entry road, a staff road joining the gate to the stand and one the entry road to the
+    /// room's side, with the given check points in the room; a bus hired at the gate, the flight's luggage cancelled once
+    /// it can be (the gate's one facility serves no tug).
     /// </summary>
     private static FlightDispatcher ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
     {
@@ -29,9 +37,9 @@ public class InboundPassengerTests
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
-        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-1250, 1330), new Vector2(-1210, 1330), new Vector2(-1210, 1370), new Vector2(-1250, 1370) } };
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-1000, 350), new Vector2(-960, 350), new Vector2(-960, 390), new Vector2(-1000, 390) } };
         Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
-        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-980, 0, 375), 180));
         foreach (var (building, position, rotation) in checkPoints)
         {
             Assert.NotEqual(0ul, Place(building, position, rotation));
@@ -43,6 +51,7 @@ public class InboundPassengerTests
         Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
         Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
         Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
+        Assert.True(Run(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry)));
         StandInLoop.Run(2);
         Run(new BuildModeChanged(false));
         Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
@@ -67,7 +76,7 @@ public class InboundPassengerTests
     {
         using var game = new TestGame();
         game.StartGame();
-        var flight = ScheduleAtALinkedGate(("BaggageClaim", new Vector3(-1245, 0, 1350), 90), ("Entrance", new Vector3(-1230, 0, 1335), 0));
+        var flight = ScheduleAtALinkedGate(("BaggageClaim", new Vector3(-995, 0, 375), 90), s_entrance);
         ulong inbound = flight.timeSlot.inboundFlightData.id;
         var passengers = DependencyResolver.Get<PassengersManager>(false);
         var service = (InboundTerminalService)flight.m_terminalInboundService;
@@ -84,7 +93,15 @@ public class InboundPassengerTests
         // facility, and the flight's discharging is done.
         Assert.True(StandInPlayer.RunUntil(() => discharging.GetState() == BaseAirlinerService.State.Done, 20000));
         Assert.True(StandInPlayer.RunUntil(() => service.m_data.leftBus == all, 3000));
-        Assert.All(passengers.GetPassengersForFlight(inbound), p => Assert.True(p.transform.position.x > -1250 && p.transform.position.z > 1330 && p.transform.position.z < 1370));
+        Assert.All(passengers.GetPassengersForFlight(inbound), p => Assert.True(p.transform.position.x > -1000 && p.transform.position.x < -960 && p.transform.position.z > 350 && p.transform.position.z < 390));
+        Assert.Empty(game.errors);
+
+        // When it is time for them to leave, a city bus comes by the external and entry roads to the entrance and waits
+        // there for them.
+        Assert.True(StandInPlayer.RunUntil(() => service.GetState() >= InboundTerminalService.State.Leave, 40000));
+        var cityBus = service.m_data.departuringBus;
+        Assert.True(Vector3.Distance(cityBus.transform.position, Object.FindObjectOfType<Entrance>().transform.position) < 20);
+        Assert.Equal(DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility, ((DrateLix.Game.Staff.TransferStrategy)cityBus.strategy).state);
         Assert.Empty(game.errors);
     }
 
@@ -93,7 +110,7 @@ public class InboundPassengerTests
     {
         using var game = new TestGame();
         game.StartGame();
-        var flight = ScheduleAtALinkedGate(("Entrance", new Vector3(-1230, 0, 1335), 0));
+        var flight = ScheduleAtALinkedGate(s_entrance);
         ulong inbound = flight.timeSlot.inboundFlightData.id;
         // Arriving passengers go to a baggage claim in the gate's terminal: without one the inbound service is cancelled,
         // and the flight's discharging with it.
