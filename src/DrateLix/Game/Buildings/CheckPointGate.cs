@@ -189,6 +189,9 @@ namespace DrateLix.Game.Buildings {
 			entity.counter = 0;
 			entity.session = session;
 			entity.serviced = 0;
+			// The gate's officer is wanted for the session's window.
+			entity.requestOfficer = new RequestGateOfficer.RequestGateOfficerEntity(entity, GetInterval());
+			DependencyResolver.Get<RequestsManager>(true).Register(RequestGateOfficer.Create(entity.requestOfficer));
 			UpdateInfo();
 		}
 
@@ -211,6 +214,12 @@ namespace DrateLix.Game.Buildings {
 			entity.session = null;
 			SetServiceState(ServiceState.CanNotProvideService);
 			m_queue.Clear();
+			RequestsManager requests = DependencyResolver.Get<RequestsManager>(true);
+			// The officer is released from the gate as a request group finishes its sub-requests.
+			Request request = requests.Get(entity.requestOfficer);
+			request.Done();
+			requests.Done(request);
+			entity.requestOfficer = null;
 			UpdateInfo();
 		}
 
