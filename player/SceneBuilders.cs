@@ -141,14 +141,14 @@ public static partial class SceneBuilders
     /// </summary>
     static SceneBuilders()
     {
-        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData })
+        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData, s_staffSceneData })
         {
             foreach (var entry in part)
             {
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).ToArray();
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_staffPrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -166,6 +166,7 @@ public static partial class SceneBuilders
         SetupPassengersPrefabs();
         SetupSuppliesPrefabs();
         SetupConsolePrefabs();
+        SetupStaffPrefabs();
     }
 
     public static void BuildBootScene()

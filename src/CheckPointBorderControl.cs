@@ -1,4 +1,7 @@
 using System;
+using DrateLix.Requests;
+using DrateLix.Time;
+using DrateLix.Utilities;
 
 public class CheckPointBorderControl : CheckPointStaff
 {
@@ -22,5 +25,27 @@ public class CheckPointBorderControl : CheckPointStaff
     protected override void Start()
     {
         base.Start();
+        // As the security check's posts, the booth's one post asks for an officer while it is open (see SetState); a
+        // loaded booth's request comes back with the requests manager.
+        if (!Closed())
+        {
+            SetState(state, false);
+        }
+    }
+
+    public override void SetState(State state, bool notifyChanges = true)
+    {
+        base.SetState(state, notifyChanges);
+        RequestsManager requests = DependencyResolver.Get<RequestsManager>();
+        Request request = requests.Get<RequestBorderControlOfficer>().Find(r => ((RequestOfficer.RequestOfficerEntity)r.entity).checkPointEntity.id == entity.id);
+        if (state == State.Closed && request != null)
+        {
+            request.Done();
+            requests.Done(request);
+        }
+        else if (state == State.Free && request == null)
+        {
+            requests.Register(RequestBorderControlOfficer.Create(entity, new DrateLix.Structures.Interval(TimeManager.Now, TimeManager.MaxValue)));
+        }
     }
 }

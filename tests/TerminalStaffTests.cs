@@ -92,4 +92,31 @@ public class TerminalStaffTests
         Assert.Empty(gate.entity.staffEntities);
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void ABorderOfficerTakesTheBoothsPostUntilTheBoothIsStopped()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-640, -160, -580, -60);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        ulong booth = Place("BorderControl", new Vector3(-610, 0, -120));
+        Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new HireTerminalStaffCommand("BorderOfficer")));
+        Assert.True(Run(new HireTerminalStaffCommand("BorderOfficer")));
+        StandInPlayer.Type("wait 0.00:30 20");
+        var check = Object.FindObjectOfType<CheckPointBorderControl>();
+        var room = Object.FindObjectOfType<StaffRoom>().transform.position;
+        var officers = Object.FindObjectsOfType<BorderControlOfficer>();
+        // The booth's one post is taken; the other officer rests.
+        Assert.True(StandInPlayer.RunUntil(() => check.entity.staffEntities.Count == 1 && officers.Any(o => Vector3.Distance(o.transform.position, room) < 3), 3000));
+        Assert.Single(officers, o => o.entity.actionType == CheckPointControlOfficer.ActionType.BusyOnWorkPoint);
+        // Stopped, the booth lets its officer go, and he rests too.
+        Assert.True(Run(new ChangeBuildingStateCommand(booth, ChangeBuildingStateCommand.State.Stop)));
+        Assert.True(StandInPlayer.RunUntil(() => officers.All(o => Vector3.Distance(o.transform.position, room) < 3), 3000));
+        Assert.Empty(check.entity.staffEntities);
+        Assert.Empty(game.errors);
+    }
 }
