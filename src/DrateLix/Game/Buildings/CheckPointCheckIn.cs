@@ -1,4 +1,5 @@
 using System;
+using DrateLix.Requests;
 using DrateLix.Structures;
 using DrateLix.Time;
 using DrateLix.Utilities;
@@ -79,6 +80,8 @@ namespace DrateLix.Game.Buildings
             _entity.session = session;
             // Each session counts serviced passengers from zero.
             _entity.counter = 0;
+            // The desk's officer is wanted for the session's window, as a check-in request group asks for one per desk.
+            DependencyResolver.Get<RequestsManager>().Register(RequestCheckInOfficer.Create(_entity, GetInterval()));
             TryToProvideService();
             UpdateInfo();
         }
@@ -92,6 +95,10 @@ namespace DrateLix.Game.Buildings
             SetServiceState(ServiceState.CanNotProvideService, true);
             // Passengers waiting in the queue are dropped when the session ends.
             m_queue.Clear();
+            RequestsManager requests = DependencyResolver.Get<RequestsManager>();
+            Request request = requests.Get<RequestCheckInOfficer>().Find(r => ((RequestOfficer.RequestOfficerEntity)r.entity).checkPointEntity.id == _entity.id);
+            request.Done();
+            requests.Done(request);
             UpdateInfo();
         }
         
