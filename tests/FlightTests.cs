@@ -114,6 +114,7 @@ public class FlightTests
         Assert.True(DependencyResolver.Get<FinanceManager>(false).entity.dailyIncome[FinanceManager.IncomeCategory.AirplanesHandling] > 0);
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
         Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);
+        Assert.Equal(FlightDispatcher.State.AirlinerOnTheRamp, DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101").entity.state);
 
         // No vehicle serves it here: the player cancels its passenger and luggage services, and at its departure
         // time it leaves the stand, served, holds for the runway and takes off; gone, its flight is done.
@@ -123,6 +124,7 @@ public class FlightTests
         }
         Assert.True(StandInPlayer.RunUntil(() => stand.airliner == null, 20000));
         Assert.Equal(Airliner.State.GoToEntryRunwayPoint, airliner.entity.state);
+        Assert.Equal(FlightDispatcher.State.AirlinerLeaving, DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101").entity.state);
         Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.TakingOff, 3000));
         Assert.Equal(-1500, airliner.transform.position.x, 0.1);
         Assert.True(StandInPlayer.RunUntil(() => DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101") == null, 3000));

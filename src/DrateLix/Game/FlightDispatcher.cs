@@ -1002,6 +1002,7 @@ namespace DrateLix.Game
 		/// </summary>
 		public void ArrivedToParking()
 		{
+			entity.state = State.AirlinerOnTheRamp;
 			float fee = FlightSettings.GetLandingFee(m_airplanesManager.airplanesSettings[m_flightSettings.airplaneModel].airplaneType);
 			m_financeManager.AddFunds(fee, FinanceManager.IncomeCategory.AirplanesHandling, LocalizationManager.GetLocalized("LANDING_FEE_INCOME_STRING"));
 			m_statisticsManager.AirplaneLanded(m_flightSettings.flightId, m_flightSettings.airlineName);
@@ -1220,7 +1221,7 @@ namespace DrateLix.Game
 
 			if (!landedHere)
 			{
-
+				entity.state = State.AirlinerLeaving;
 				var departureRunways = m_runwaysManager.GetWorkingForPlaneType(DrateLix.Game.Buildings.NewRunWay.Direction.Departure, m_airplane.airplaneSettings.airplaneType);
 				List<RunwayPathInfo> suitableRunways = new List<RunwayPathInfo>();
 
