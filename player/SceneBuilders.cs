@@ -93,8 +93,8 @@ public static partial class SceneBuilders
         ["BuildingConnectionPoints.connectionPoints"] = owner => owner.GetComponentsInChildren<DrateLix.Builders.LineConnectionPoint>().ToList(),
         ["AirlinerParking.m_roadAirlinersConnectionPointEntry"] = owner => TaxiwayPoint(owner, s_standEntry),
         ["AirlinerParking.m_roadAirlinersConnectionPointExit"] = owner => TaxiwayPoint(owner, s_standExit),
-        // A gate's one facility (its conveyor): buses carry its passengers to stands, tugs the luggage; its load actor lets passengers out and in.
-        ["CheckPointGate.m_facility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers, RegularJobs.TransferLuggage)
+        // A gate's one facility: buses carry its passengers to stands (tugs the luggage from a baggage ramp); its load actor lets passengers out and in.
+        ["CheckPointGate.m_facility"] = owner => CheckPointJob(Facility(owner, typeof(PAXFacilityJobCheckPoint), RegularJobs.TransferPassengers)
             .With(f => SetField(f, "m_parking", owner.GetComponent<DrateLix.Game.Buildings.VirtualParking>())).With(f => SetField(f, "m_loadActor", AddWired(owner, typeof(PAXLoadActorCheckPoint)))), owner),
         // A check point's queue lines people up one behind another, from 2 m in front of it, 0.8 m apart.
         ["Queue.m_slotsCreator"] = owner => ((DefaultQueueSlotCreator)AddWired(owner, typeof(DefaultQueueSlotCreator))).With(c =>

@@ -51,6 +51,7 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Buildings/VehicleDepot", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/CateringFacility", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/RampService", s_facilityBuilding),
+        ("Prefabs/Airfield/Buildings/BaggageRamp", s_facilityBuilding),
         // The large stand is built as the small one (its settings tell them apart).
         ("Prefabs/Airfield/Buildings/LargeStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(VirtualParking), typeof(AirlinerParking), typeof(BuildingConnectionPoints) }),
         ("Prefabs/Airfield/Buildings/WeatherDepartment", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(WeatherDepartment) }),
@@ -67,12 +68,16 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Staff/TugDollies/container2", new[] { typeof(LuggageContainer) }),
     };
 
-    /// <summary>The job each facility building does there: a depot maintains its vehicles, catering loads its trucks, the ramp service sends its trucks.</summary>
+    /// <summary>
+    /// The job each facility building does there: a depot maintains its vehicles, catering loads its trucks, the ramp
+    /// service sends its trucks, the baggage ramp loads and unloads its tugs' luggage.
+    /// </summary>
     private static readonly (string, Type, RegularJobs)[] s_servicesFacilities =
     {
         ("VehicleDepot", typeof(AirfieldDepotBuildingFacility.MaintenanceFacilityJob), RegularJobs.Maintenance),
         ("CateringFacility", typeof(AirfieldCateringFactory.CateringFacilityJob), RegularJobs.TransferCatering),
         ("RampService", typeof(AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
+        ("BaggageRamp", typeof(LuggageFacilityJob), RegularJobs.TransferLuggage),
     };
 
     /// <summary>

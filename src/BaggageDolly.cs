@@ -182,7 +182,7 @@ public class BaggageDolly : Actor
     {
         if (entity.type == Type.Bulk)
         {
-            return luggages.Sum(l => l.OccupiedSpace) + luggageOccupiedSpace > entity.capacity;
+            return luggages.Sum(l => l.OccupiedSpace) + luggageOccupiedSpace <= entity.capacity;
         }
         else
         {

@@ -138,6 +138,50 @@ public class GroundServiceTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void LuggageGoesByTugBetweenTheBaggageRampAndTheAirliner()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand, 40);
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
+        StandInLoop.Run(30);
+        var tug = ramp.parking.attachedVehicles.Cast<AirfieldBaggageTug>().Single();
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInLoop.Run(2);
+        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        var flight = DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101");
+        var luggage = DependencyResolver.Get<TransferableObjectsManager>(false);
+        System.Func<DrateLix.TransferableObject, bool> onDolly = bag => tug.dollies.Any(d => d.luggages.Contains(bag));
+        System.Func<Vector3, bool> nearStand = p => Vector3.Distance(p, stand.transform.position) < Vector3.Distance(p, ramp.position);
+        System.Func<ServiceType, TransferService.TState> state = service => ((TransferService)flight.services[service]).GetState();
+
+        // Inbound: the tug drives to the stand, takes a bag of the airliner onto its dolly, drives it to the ramp and unloads it there.
+        var inbound = luggage.GetTransferableObjects(flight.timeSlot.inboundFlightData.id, TransferableObjectType.Luggage)[0];
+        Assert.True(StandInPlayer.RunUntil(() => onDolly(inbound), 3000));
+        Assert.True(nearStand(inbound.transform.position));
+        Assert.True(StandInPlayer.RunUntil(() => !onDolly(inbound), 3000));
+        Assert.False(nearStand(tug.transform.position));
+        Assert.True(inbound.entity.isDelivered);
+        Assert.True(StandInPlayer.RunUntil(() => state(ServiceType.LuggageUNLoad) == TransferService.TState.Done, 3000));
+
+        // Outbound: the tug takes a bag of the departing flight onto its dolly at the ramp, drives it to the stand and unloads it into the airliner.
+        var outbound = luggage.GetTransferableObjects(flight.timeSlot.outboundFlightData.id, TransferableObjectType.Luggage)[0];
+        Assert.True(StandInPlayer.RunUntil(() => onDolly(outbound), 3000));
+        Assert.False(nearStand(outbound.transform.position));
+        Assert.True(StandInPlayer.RunUntil(() => !onDolly(outbound), 3000));
+        Assert.True(nearStand(tug.transform.position));
+        Assert.True(outbound.entity.isDelivered);
+        Assert.True(StandInPlayer.RunUntil(() => state(ServiceType.LuggageLoad) == TransferService.TState.Done, 3000));
+        Assert.Empty(game.errors);
+    }
+
     /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
     private static void Link(ILinkedObject stand, ILinkedObject facility, CombinedServiceType service)
     {

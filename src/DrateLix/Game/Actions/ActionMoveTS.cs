@@ -279,6 +279,8 @@ namespace DrateLix.Game.Actions
                         traveledDistance = firstLane.destination - entity.laneProgress + trip.laneProgress;
                 }
 
+                // The agent has moved: its vehicle is put where the agent is before the mover takes the vehicle's place.
+                m_mover.GetTransform().GetComponent<VehicleAgentProxy>()?.SyncTransform();
                 m_mover.HasBeenMoved(traveledDistance);
 
                 // Remembered so the next update reports only the new distance.
