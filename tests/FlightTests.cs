@@ -27,13 +27,14 @@ public class FlightTests
         var contracts = DependencyResolver.Get<ContractsManager>(false);
         ulong stand = Place("SmallStand", new Vector3(-500, 0, 0));
         Assert.NotEqual(0ul, stand);
-        Assert.NotEqual(0ul, Place("Runway", new Vector3(-500, 0, 400)));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
         var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-600, -100), new Vector2(-560, -100), new Vector2(-560, -60), new Vector2(-600, -60) } };
         Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
         // A gate stands only in a terminal.
         Assert.Equal(0ul, Place("Gate", new Vector3(-580, 0, 80)));
         Assert.NotEqual(0ul, Place("Gate", new Vector3(-580, 0, -80)));
         StandInLoop.Run(2);
+        BaggageRamp(new Vector3(-400, 0, 0), Object.FindObjectOfType<AirlinerParking>());
         // A new stand takes on-demand flights: a daily contract still has no stand.
         Assert.Equal(Sign.proposed | Sign.NoRamp | Sign.NotAllServices, contracts.GetAdditionalInfo("AP_Daily").signableState);
         Commands.CheckAndExecute(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
@@ -41,7 +42,7 @@ public class FlightTests
         Assert.Equal(Sign.proposed | Sign.NotAllServices, contracts.GetAdditionalInfo("AP_Daily").signableState);
         Assert.False(Commands.CheckCommand(new SignContractCommand("AP_Daily", null), out _));
 
-        // The biplane's passengers go by bus from the gate, its luggage by tug from the stand.
+        // The biplane's passengers go by bus from the gate, its luggage by tug between the stand and the baggage ramp.
         Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", Object.FindObjectOfType<CheckPointGate>().facility.parking.id, true)));
         Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
         StandInLoop.Run(2);
@@ -64,7 +65,8 @@ public class FlightTests
     /// <summary>
     /// A player's build session (build mode on, then off): a stand set to Scheduled, a runway (west, along z) with a
     /// runway exit near its far end, and, when asked, taxiways from the exit to the stand's entry and exit points; a
-    /// terminal with a gate; a bus and a tug hired; AP_Daily signed and AP101 scheduled to land in 70 minutes.
+    /// terminal with a gate; a baggage ramp linked to the stand; a bus and a tug hired; AP_Daily signed and AP101
+    /// scheduled to land in 70 minutes.
     /// </summary>
     private static ulong BuildAirfield(bool taxiways)
     {
@@ -84,6 +86,7 @@ public class FlightTests
         Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
         Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350)));
         StandInLoop.Run(2);
+        BaggageRamp(new Vector3(-1400, 0, 1300), Object.FindObjectOfType<AirlinerParking>());
         Run(new BuildModeChanged(false));
         Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
         Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", Object.FindObjectOfType<CheckPointGate>().facility.parking.id, true)));
@@ -115,13 +118,16 @@ public class FlightTests
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
         Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);
 
-        // No vehicle serves it here: the player cancels its passenger and luggage services, and at its departure
-        // time it leaves the stand, served, holds for the runway and takes off; gone, its flight is done.
-        foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding, ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
+        // The tug carries its luggage between the stand and the baggage ramp; no bus serves it here: the player cancels
+        // its passenger services, and at its departure time it leaves the stand, served, holds for the runway and takes
+        // off; gone, its flight is done.
+        foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding })
         {
             Assert.True(Run(new FlightDispatcher.CancelServiceCommand("AP101", service)));
         }
+        var services = DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101").services;
         Assert.True(StandInPlayer.RunUntil(() => stand.airliner == null, 20000));
+        Assert.All(new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad }, service => Assert.Equal(TransferService.TState.Done, ((TransferService)services[service]).GetState()));
         Assert.Equal(Airliner.State.GoToEntryRunwayPoint, airliner.entity.state);
         Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.TakingOff, 3000));
         Assert.Equal(-1500, airliner.transform.position.x, 0.1);

@@ -147,9 +147,8 @@ public class GroundServiceTests
         Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
         StandInLoop.Run(2);
         var stand = Object.FindObjectOfType<AirlinerParking>();
-        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand, 40);
+        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand);
         Commands.CheckAndExecute(new BuildModeChanged(false));
-        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
         Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
         StandInLoop.Run(30);
         var tug = ramp.parking.attachedVehicles.Cast<AirfieldBaggageTug>().Single();

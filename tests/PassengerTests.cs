@@ -39,8 +39,8 @@ public class PassengerTests
 
     /// <summary>
     /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, and whose passengers go
-    /// through a gate in the airside room of a terminal, a staff road joining the gate to the stand; the landside room
-    /// beside it has the given check points. Returns the outbound flight's id.
+    /// through a gate in the airside room of a terminal, its luggage through a baggage ramp, staff roads joining the gate
+    /// and the ramp to the stand; the landside room beside it has the given check points. Returns the outbound flight's id.
     /// </summary>
     private static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
     {
@@ -61,6 +61,7 @@ public class PassengerTests
             Assert.NotEqual(0ul, Place(building, position, rotation));
         }
         StandInLoop.Run(2);
+        BaggageRamp(new Vector3(-1400, 0, 1300), Object.FindObjectOfType<AirlinerParking>());
         var gate = Object.FindObjectOfType<CheckPointGate>();
         var from = gate.facility.roadNetworkAgent.position;
         var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
@@ -68,6 +69,7 @@ public class PassengerTests
         Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
         Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
         StandInLoop.Run(2);
+        Assert.True(RoadNetwork.CheckIfObjectsInTheSameGroup(Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent, gate.facility.roadNetworkAgent));
         Run(new BuildModeChanged(false));
         Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
         Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
@@ -108,12 +110,6 @@ public class PassengerTests
         Assert.True(StandInPlayer.RunUntil(() => desk.entity.counter > 0 && desk.entity.counter == onTime().Count, 20000));
         Assert.All(onTime(), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
-        // The gate's one facility hands luggage to the passengers' job, which a tug cannot serve: the flight's luggage is
-        // cancelled, as a player can.
-        foreach (var service in new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
-        {
-            Assert.True(StandInPlayer.RunUntil(() => Run(new FlightDispatcher.CancelServiceCommand("AP101", service)), 20000));
-        }
 
         // Once the gate is ready they walk through the security check into the airside room and queue at the gate.
         var gate = Object.FindObjectOfType<CheckPointGate>();

@@ -65,20 +65,18 @@ public sealed class TestGame : IDisposable
     }
 
     /// <summary>
-    /// Places a baggage ramp, joins it to the stand by staff road (from the ramp's back out to z, along to the stand's
-    /// x and in to the stand's back) and links it to the stand for luggage, as the ramp's linking panel does; its facility.
+    /// Places a baggage ramp, joins it to the stand by a staff road straight from the ramp's back to the stand's, and
+    /// links it to the stand for luggage, as the ramp's linking panel does; its facility.
     /// </summary>
-    public static FacilityWithSlots BaggageRamp(Vector3 position, DrateLix.Game.Buildings.AirlinerParking stand, float z)
+    public static FacilityWithSlots BaggageRamp(Vector3 position, DrateLix.Game.Buildings.AirlinerParking stand)
     {
         Assert.NotEqual(0ul, Place("BaggageRamp", position));
-        var to = stand.GetComponent<ILinkedObject>().roadNetworkAgent.position;
-        Commands.CheckAndExecute(new DrateLix.Commands.BuildRoadCommand("StaffRoad", position + new Vector3(0, 0, 12), new Vector3(position.x, 0, z)));
-        Commands.CheckAndExecute(new DrateLix.Commands.BuildRoadCommand("StaffRoad", new Vector3(position.x, 0, z), new Vector3(to.x, 0, z)));
-        Commands.CheckAndExecute(new DrateLix.Commands.BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, z), to));
+        Commands.CheckAndExecute(new DrateLix.Commands.BuildRoadCommand("StaffRoad", position + new Vector3(0, 0, 12), stand.GetComponent<ILinkedObject>().roadNetworkAgent.position));
         StandInLoop.Run(2);
         var facility = UnityEngine.Object.FindObjectsOfType<AirfieldFacilitiesBuilding>().Select(b => b.facilities[0]).Single(f => f.IsSupportingJobType(JobType.CreateJobType(RegularJobs.TransferLuggage)));
         Commands.CheckAndExecute(new DrateLix.Commands.LinkObjectCommand(facility.id, stand.GetComponent<ILinkedObject>().id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Luggage }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.Multiple, ObjectLinker.Mode.One));
         StandInLoop.Run(2);
+        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
         return facility;
     }
 
