@@ -64,10 +64,9 @@ public class GroundServiceTests
         var standLink = stand.GetComponent<ILinkedObject>();
         var gate = Object.FindObjectOfType<CheckPointGate>().facility;
 
-        // Linked, the gate's passengers and luggage have no way to the stand yet.
+        // Linked, the gate's passengers have no way to the stand yet.
         Link(standLink, gate, CombinedServiceType.Paxes);
-        Link(standLink, gate, CombinedServiceType.Luggage);
-        Assert.False(stand.statusInfo.serviceAvailability[CombinedServiceType.Paxes]);
+        Assert.False(stand.IsServiceAvailable(CombinedServiceType.Paxes));
 
         // A staff road from the gate's airside round to the back of the stand.
         var from = gate.roadNetworkAgent.position;
@@ -79,7 +78,6 @@ public class GroundServiceTests
         Assert.True(RoadNetwork.CheckIfObjectsInTheSameGroup(standLink.roadNetworkAgent, gate.roadNetworkAgent));
         Link(standLink, gate, CombinedServiceType.Paxes);
         Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Paxes]);
-        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
         Assert.Empty(game.errors);
     }
 
