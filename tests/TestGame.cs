@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -61,6 +62,22 @@ public sealed class TestGame : IDisposable
         Commands.CheckAndExecute(new DrateLix.Commands.BuildCommand(building, position, position, null, position + Vector3.up * 100, Vector3.down, rotation));
         construction.PlaceNewObjectEvent -= placed;
         return id;
+    }
+
+    /// <summary>
+    /// Places a baggage ramp, joins it to the stand by a staff road straight from the ramp's back to the stand's, and
+    /// links it to the stand for luggage, as the ramp's linking panel does; its facility.
+    /// </summary>
+    public static FacilityWithSlots BaggageRamp(Vector3 position, DrateLix.Game.Buildings.AirlinerParking stand)
+    {
+        Assert.NotEqual(0ul, Place("BaggageRamp", position));
+        Commands.CheckAndExecute(new DrateLix.Commands.BuildRoadCommand("StaffRoad", position + new Vector3(0, 0, 12), stand.GetComponent<ILinkedObject>().roadNetworkAgent.position));
+        StandInLoop.Run(2);
+        var facility = UnityEngine.Object.FindObjectsOfType<AirfieldFacilitiesBuilding>().Select(b => b.facilities[0]).Single(f => f.IsSupportingJobType(JobType.CreateJobType(RegularJobs.TransferLuggage)));
+        Commands.CheckAndExecute(new DrateLix.Commands.LinkObjectCommand(facility.id, stand.GetComponent<ILinkedObject>().id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Luggage }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.Multiple, ObjectLinker.Mode.One));
+        StandInLoop.Run(2);
+        Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
+        return facility;
     }
 
     public void Dispose()
