@@ -45,6 +45,7 @@ public class InboundPassengerTests
             Assert.NotEqual(0ul, Place(building, position, rotation));
         }
         StandInLoop.Run(2);
+        BaggageRamp(new Vector3(-1400, 0, 1300), Object.FindObjectOfType<AirlinerParking>());
         var gate = Object.FindObjectOfType<CheckPointGate>();
         var from = gate.facility.roadNetworkAgent.position;
         var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;

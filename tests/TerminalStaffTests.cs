@@ -14,59 +14,6 @@ using static TestGame;
 /// <summary>Terminal staff (L9): officers take the posts their check points ask for and rest in the staff room.</summary>
 public class TerminalStaffTests
 {
-    private static void Terminal(float x0, float z0, float x1, float z1)
-    {
-        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
-        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
-    }
-
-    /// <summary>
-    /// AP101 scheduled on a stand whose passengers go through a gate in the airside room of a terminal, a staff road
-    /// joining the gate to the stand; the landside room beside it has the given check points (as PassengerTests).
-    /// </summary>
-    private static void ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
-    {
-        StandInPlayer.Type("set_money 10000000");
-        Run(new BuildModeChanged(true));
-        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
-        Place("Runway", new Vector3(-1500, 0, 0));
-        Place("RunwayExit", new Vector3(-1480, 0, 1140));
-        Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220)));
-        Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220)));
-        Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290)));
-        Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290)));
-        Terminal(-1290, 1330, -1250, 1370);
-        Terminal(-1250, 1330, -1210, 1370);
-        Place("Gate", new Vector3(-1230, 0, 1350), 180);
-        foreach (var (building, position, rotation) in checkPoints)
-        {
-            Assert.NotEqual(0ul, Place(building, position, rotation));
-        }
-        StandInLoop.Run(2);
-        var gate = Object.FindObjectOfType<CheckPointGate>();
-        var from = gate.facility.roadNetworkAgent.position;
-        var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
-        Run(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
-        Run(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
-        Run(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
-        StandInLoop.Run(2);
-        Run(new BuildModeChanged(false));
-        Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled));
-        Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true));
-        Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true));
-        Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple));
-        StandInLoop.Run(2);
-        Run(new SignContractCommand("AP_Daily", null));
-        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
-        // The gate's one facility hands luggage to the passengers' job, which a tug cannot serve: the flight's luggage is
-        // cancelled, as a player can.
-        StandInPlayer.Type("wait 0.04:00 30");
-        foreach (var service in new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
-        {
-            Assert.True(StandInPlayer.RunUntil(() => Run(new FlightDispatcher.CancelServiceCommand("AP101", service)), 20000));
-        }
-    }
-
     [Fact]
     public void AnOfficerRestsThenStaffsTheDeskWhileCheckInIsOpenThenTheGate()
     {

@@ -2,7 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DrateLix.Commands;
+using DrateLix.Game;
+using DrateLix.Game.Buildings;
+using DrateLix.Structures;
+using DrateLix.Time;
+using DrateLix.Utilities;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -78,6 +85,61 @@ public sealed class TestGame : IDisposable
         StandInLoop.Run(2);
         Assert.True(stand.statusInfo.serviceAvailability[CombinedServiceType.Luggage]);
         return facility;
+    }
+
+    /// <summary>A terminal room with the given corners.</summary>
+    public static void Terminal(float x0, float z0, float x1, float z1)
+    {
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+    }
+
+    /// <summary>
+    /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, and whose passengers go
+    /// through a gate in the airside room of a terminal, its luggage through a baggage ramp, staff roads joining the gate
+    /// and the ramp to the stand; the landside room beside it has the given check points. Returns the outbound flight's id.
+    /// </summary>
+    public static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
+    {
+        StandInPlayer.Type("set_money 10000000");
+        Run(new BuildModeChanged(true));
+        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
+        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
+        Assert.NotEqual(0ul, Place("RunwayExit", new Vector3(-1480, 0, 1140)));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
+        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
+        Terminal(-1290, 1330, -1250, 1370);
+        Terminal(-1250, 1330, -1210, 1370);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+        foreach (var (building, position, rotation) in checkPoints)
+        {
+            Assert.NotEqual(0ul, Place(building, position, rotation));
+        }
+        StandInLoop.Run(2);
+        BaggageRamp(new Vector3(-1400, 0, 1300), Object.FindObjectOfType<AirlinerParking>());
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        var from = gate.facility.roadNetworkAgent.position;
+        var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
+        StandInLoop.Run(2);
+        Assert.True(RoadNetwork.CheckIfObjectsInTheSameGroup(Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent, gate.facility.roadNetworkAgent));
+        Run(new BuildModeChanged(false));
+        Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
+        // The stand's passengers go through the gate: the flight gets terminal services.
+        Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        StandInPlayer.Type("wait 0.04:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+        return dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
     }
 
     public void Dispose()
