@@ -96,12 +96,24 @@ public class InboundPassengerTests
         Assert.All(passengers.GetPassengersForFlight(inbound), p => Assert.True(p.transform.position.x > -1000 && p.transform.position.x < -960 && p.transform.position.z > 350 && p.transform.position.z < 390));
         Assert.Empty(game.errors);
 
+        // They wait in the gate until its work is finished, then go to the baggage claim.
+        Assert.True(StandInPlayer.RunUntil(() => service.m_data.startedCounters.GetValueOrDefault(InboundTerminalService.PS.Luggage) == all, 20000));
+
         // When it is time for them to leave, a city bus comes by the external and entry roads to the entrance and waits
         // there for them.
         Assert.True(StandInPlayer.RunUntil(() => service.GetState() >= InboundTerminalService.State.Leave, 40000));
         var cityBus = service.m_data.departuringBus;
         Assert.True(Vector3.Distance(cityBus.transform.position, Object.FindObjectOfType<Entrance>().transform.position) < 20);
         Assert.Equal(DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility, ((DrateLix.Game.Staff.TransferStrategy)cityBus.strategy).state);
+        Assert.Empty(game.errors);
+
+        // Checked luggage never reaches the belt (its services are cancelled): the bus takes those who finished at the
+        // claim (only those with cabin luggage), who leave by the entrance; the service is done and the flight released.
+        Assert.True(StandInPlayer.RunUntil(() => service.GetState() == InboundTerminalService.State.Done, 20000));
+        Assert.Equal(service.m_data.luggageTaken, service.m_data.exited);
+        Assert.Equal(service.m_data.luggageTaken, cityBus.entity.counter.amount);
+        Assert.Empty(passengers.GetPassengersForFlight(inbound));
+        Assert.True(flight.entity.allLeftBlocker.completed);
         Assert.Empty(game.errors);
     }
 
