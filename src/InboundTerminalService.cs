@@ -573,27 +573,6 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 		// counts.
 		PS finishedState = m_flow.GetPS(previousPaxState);
 		m_data.finishedCounters.IncrementCount(finishedState);
-		// The luggage counter finishes early once everyone still alive has finished the Luggage
-		// step. For example, with all = 120 and dead = 3, it finishes when the 117th passenger
-		// leaves Luggage.
-		if (m_data.luggageCounter.result != null && m_data.luggageCounter.IsValid())
-		{
-			if (m_data.luggageTaken== m_data.all - m_data.dead)
-			{
-				m_data.luggageCounter.ForceFinishCounting();
-			}
-		}
-		// The gate counter is tied to passengers finishing the AirfieldBus step, not the Gate
-		// step. It finishes when that count equals all minus dead.
-		if (m_data.gateCounter.result != null && m_data.gateCounter.IsValid())
-		{
-			if (
-				m_data.leftBus== m_data.all - m_data.dead
-				)
-			{
-				m_data.gateCounter.ForceFinishCounting();
-			}
-		}
 		var id = passenger.id;
 		if (strategy != null)
 		{
@@ -619,6 +598,29 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 		else
 		{
 			Debug.LogError("can't create null strategy");
+		}
+		// Checked once the passenger stands in its new state, so the state changes the counters
+		// set off move it with the others.
+		// The luggage counter finishes early once everyone still alive has finished the Luggage
+		// step. For example, with all = 120 and dead = 3, it finishes when the 117th passenger
+		// leaves Luggage.
+		if (m_data.luggageCounter.result != null && m_data.luggageCounter.IsValid())
+		{
+			if (m_data.luggageTaken== m_data.all - m_data.dead)
+			{
+				m_data.luggageCounter.ForceFinishCounting();
+			}
+		}
+		// The gate counter is tied to passengers finishing the AirfieldBus step, not the Gate
+		// step. It finishes when that count equals all minus dead.
+		if (m_data.gateCounter.result != null && m_data.gateCounter.IsValid())
+		{
+			if (
+				m_data.leftBus== m_data.all - m_data.dead
+				)
+			{
+				m_data.gateCounter.ForceFinishCounting();
+			}
 		}
 		// Dereferences departuringBus without a check, so the city bus from CreateBus must exist
 		// before any passenger starts the CityBus step.

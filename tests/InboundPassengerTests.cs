@@ -96,8 +96,9 @@ public class InboundPassengerTests
         Assert.All(passengers.GetPassengersForFlight(inbound), p => Assert.True(p.transform.position.x > -1000 && p.transform.position.x < -960 && p.transform.position.z > 350 && p.transform.position.z < 390));
         Assert.Empty(game.errors);
 
-        // They wait in the gate until its work is finished, then go to the baggage claim.
+        // They wait in the gate until its work is finished, then all go to the baggage claim while it works.
         Assert.True(StandInPlayer.RunUntil(() => service.m_data.startedCounters.GetValueOrDefault(InboundTerminalService.PS.Luggage) == all, 20000));
+        Assert.True(service.GetState() < InboundTerminalService.State.LuggageFinish);
 
         // When it is time for them to leave, a city bus comes by the external and entry roads to the entrance and waits
         // there for them.
