@@ -180,7 +180,7 @@ public class LuggageAnimation : DrateLix.Object, ITime
         // the warning fires at 9 s and the reached call at 12 s.
         if (interval < duration)
         {
-            interval += m_circleTween.Duration();
+            interval += m_circleTween.Duration(false);
         }
 
         callbackSequence.AppendInterval(interval - duration);
@@ -229,7 +229,7 @@ public class LuggageAnimation : DrateLix.Object, ITime
     private float GetIntervalFromCirclePercentage(float percentage)
     {
         float interval  = 0.0f;
-        float circleDuration = m_circleTween.Duration();
+        float circleDuration = m_circleTween.Duration(false);
         float prepareDuration = m_settings.fallDuration + m_settings.EnteringDistance / m_beltSpeed;
        
         if(m_state != State.Circle)
@@ -241,7 +241,7 @@ public class LuggageAnimation : DrateLix.Object, ITime
         }
         else if(m_state == State.Circle)
         {
-            float curPercentage = m_circleTween.ElapsedPercentage();           
+            float curPercentage = m_circleTween.ElapsedPercentage(false);           
             // Targets already passed wrap to the next loop. For example, at 0.8 with a 0.2 target
             // and a 10 s loop, the result is (1 - 0.6) * 10 = 4 s. An equal percentage gives 0.
             if (curPercentage > percentage)

@@ -393,7 +393,7 @@ namespace DrateLix.Game.Buildings
             RemoveLuggageFromFlight(luggageId);
             m_luggageListeners[luggageId].FinishPickupBaggage();
             var pickupSlot = entity.pickupSlotsListeners.FindIndex(x => x == luggageId);
-            if (TrySetupNewPickupListener(pickupSlot) && pickupSlot >= 0)
+            if (pickupSlot >= 0 && TrySetupNewPickupListener(pickupSlot))
                 FreePickupSlot(pickupSlot);
 
             // The belt stops once the last bag has been taken.
