@@ -23,8 +23,8 @@ public class InboundPassengerTests
     /// <summary>
     /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, linked to a gate in a
     /// terminal of one room by the entry road, a staff road joining the gate to the stand and one the entry road to the
-    /// room's side, with the given check points in the room; a bus hired at the gate, the flight's luggage cancelled once
-    /// it can be (the gate's one facility serves no tug).
+    /// room's side, with the given check points in the room, and a baggage ramp; a bus hired at the gate, a tug at the
+    /// stand.
     /// </summary>
     private static FlightDispatcher ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
     {
@@ -65,10 +65,6 @@ public class InboundPassengerTests
         var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
         StandInPlayer.Type("wait 0.04:00 30");
         Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
-        foreach (var service in new[] { ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
-        {
-            Assert.True(StandInPlayer.RunUntil(() => Run(new FlightDispatcher.CancelServiceCommand("AP101", service)), 20000));
-        }
         return dispatchers.Get("AP101");
     }
 
@@ -81,6 +77,7 @@ public class InboundPassengerTests
         ulong inbound = flight.timeSlot.inboundFlightData.id;
         var passengers = DependencyResolver.Get<PassengersManager>(false);
         var service = (InboundTerminalService)flight.m_terminalInboundService;
+        Assert.True(StandInPlayer.RunUntil(() => flight.services.ContainsKey(ServiceType.PaxDischarging), 20000));
         var discharging = flight.services[ServiceType.PaxDischarging];
 
         // Once the gate is found, the flight's passengers wait in the airliner; the gate's bus drives to the stand.
@@ -109,11 +106,12 @@ public class InboundPassengerTests
         Assert.Equal(DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility, ((DrateLix.Game.Staff.TransferStrategy)cityBus.strategy).state);
         Assert.Empty(game.errors);
 
-        // Checked luggage never reaches the belt (its services are cancelled): the bus takes those who finished at the
-        // claim (only those with cabin luggage), who leave by the entrance; the service is done and the flight released.
+        // The tug brings their luggage from the airliner to the baggage ramp; each takes his from the belt, leaves by the
+        // entrance and gets on the city bus; the service is done and the flight released.
         Assert.True(StandInPlayer.RunUntil(() => service.GetState() == InboundTerminalService.State.Done, 20000));
-        Assert.Equal(service.m_data.luggageTaken, service.m_data.exited);
-        Assert.Equal(service.m_data.luggageTaken, cityBus.entity.counter.amount);
+        Assert.Equal(all, service.m_data.luggageTaken);
+        Assert.Equal(all, service.m_data.exited);
+        Assert.Equal(all, cityBus.entity.counter.amount);
         Assert.Empty(passengers.GetPassengersForFlight(inbound));
         Assert.True(flight.entity.allLeftBlocker.completed);
         Assert.Empty(game.errors);
