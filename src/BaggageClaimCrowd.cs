@@ -88,15 +88,15 @@ public class BaggageClaimCrowd : MonoBehaviour, ICrowd, ISavable
 		return tempEntity;
 	}
 	
-	public void Loaded(GlobalEntity savedEntity)
+	public void Load(GlobalEntity savedEntity)
 	{
 		
 	}
 	
-	public void Load(GlobalEntity savedEntity)
+	public void Loaded(GlobalEntity savedEntity)
 	{
-		// Load indexes m_subCrowds and m_savables directly. RecreateNodes must already have built
-		// the same positions, in the same order, before this runs.
+		// Loaded indexes m_subCrowds and m_savables directly, so it runs after the owner's EarlyInit
+		// has built the same positions, in the same order, through RecreateNodes.
 		BaggageClaimCrowdEntity tempEntity = savedEntity as BaggageClaimCrowdEntity;
 		if (tempEntity != null)
 		{

@@ -251,12 +251,12 @@ namespace DrateLix.Game.Buildings
             m_type = Type.BaggageClaim;
         }
 
-        protected override void Start()
+        protected override void EarlyInit()
         {
             // The crowd gets every route node except those already in the reserved set, so waiting
             // spots do not overlap pickup slots.
             InitCrowd(m_pathNodesReservedForPickupSlots);
-            base.Start();
+            base.EarlyInit();
         }
 
         public override void OnPause()
