@@ -115,6 +115,12 @@ namespace DrateLix.Game.Staff
 			// Unregister first so no new request arrives while the current action is being
 			// stopped.
 			m_requestReceiver.Unregister();
+			// A fired officer gives up his post and his request, so that another officer takes them.
+			if (request != null)
+			{
+				ReleaseOfficer(request);
+				m_requestReceiver.request = null;
+			}
 			StopCurrentAction();
 		}
 

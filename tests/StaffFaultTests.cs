@@ -1,0 +1,68 @@
+using System.Linq;
+using DrateLix.Commands;
+using DrateLix.Structures;
+using DrateLix.Game.Buildings;
+using DrateLix.Game.Staff;
+using DrateLix.Utilities;
+using UnityEngine;
+using Xunit;
+using static TestGame;
+
+/// <summary>Faults found in the terminal staff's and the passenger console's commands (issue 17).</summary>
+public class StaffFaultTests
+{
+    private static void Terminal(float x0, float z0, float x1, float z1)
+    {
+        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new System.Collections.Generic.List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
+        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+    }
+
+    [Fact]
+    public void AnOfficerRestingInTheStaffRoomLoadsBack()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-640, -160, -580, -60);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new HireTerminalStaffCommand("CheckInOfficer")));
+        StandInPlayer.Type("wait 0.00:30 20");
+        var room = Object.FindObjectOfType<StaffRoom>().transform.position;
+        Assert.True(StandInPlayer.RunUntil(() => Vector3.Distance(Object.FindObjectOfType<CheckInControlOfficer>().transform.position, room) < 3, 6000));
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        StandInPlayer.Type("save rest");
+        StandInPlayer.Type("load rest");
+        StandInLoop.Run(30);
+        var officer = Object.FindObjectOfType<CheckInControlOfficer>();
+        Assert.Equal(Object.FindObjectOfType<StaffRoom>().entity.id, officer.entity.staffRoomId);
+        Assert.True(Vector3.Distance(officer.transform.position, room) < 3);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void AFiredOfficersPostIsTakenByTheNextHired()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-640, -160, -580, -60);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        Place("BorderControl", new Vector3(-610, 0, -120));
+        Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new HireTerminalStaffCommand("BorderOfficer")));
+        StandInPlayer.Type("wait 0.00:30 20");
+        var check = Object.FindObjectOfType<CheckPointBorderControl>();
+        Assert.True(StandInPlayer.RunUntil(() => check.entity.staffEntities.Count == 1, 3000));
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        StandInPlayer.Type("tfire BorderOfficer");
+        StandInLoop.Run(2);
+        Assert.True(Run(new HireTerminalStaffCommand("BorderOfficer")));
+        StandInPlayer.Type("wait 0.00:30 20");
+        var hired = Object.FindObjectOfType<BorderControlOfficer>();
+        Assert.True(StandInPlayer.RunUntil(() => check.entity.staffEntities.SequenceEqual(new[] { hired.entity }), 3000));
+        Assert.Empty(game.errors);
+    }
+}
