@@ -3,7 +3,6 @@ using DrateLix.Commands;
 using DrateLix.Structures;
 using DrateLix.Game.Buildings;
 using DrateLix.Game.Staff;
-using DrateLix.Utilities;
 using UnityEngine;
 using Xunit;
 using static TestGame;
@@ -32,6 +31,7 @@ public class StaffFaultTests
         var room = Object.FindObjectOfType<StaffRoom>().transform.position;
         Assert.True(StandInPlayer.RunUntil(() => Vector3.Distance(Object.FindObjectOfType<CheckInControlOfficer>().transform.position, room) < 3, 6000));
         Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        // The staff room's crowd holds his place in the save; loading reads it back once the room has its places again.
         StandInPlayer.Type("save rest");
         StandInPlayer.Type("load rest");
         StandInLoop.Run(30);
@@ -57,6 +57,7 @@ public class StaffFaultTests
         var check = Object.FindObjectOfType<CheckPointBorderControl>();
         Assert.True(StandInPlayer.RunUntil(() => check.entity.staffEntities.Count == 1, 3000));
         Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        // Fired at his post, he leaves it and his request, which the next hired officer takes.
         StandInPlayer.Type("tfire BorderOfficer");
         StandInLoop.Run(2);
         Assert.True(Run(new HireTerminalStaffCommand("BorderOfficer")));
