@@ -37,8 +37,7 @@ public class InboundPassengerTests
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
-        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-1000, 350), new Vector2(-960, 350), new Vector2(-960, 390), new Vector2(-1000, 390) } };
-        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
+        Terminal(-1000, 350, -960, 390);
         Assert.NotEqual(0ul, Place("Gate", new Vector3(-980, 0, 375), 180));
         foreach (var (building, position, rotation) in checkPoints)
         {

@@ -10,12 +10,6 @@ using static TestGame;
 /// <summary>Faults found in the terminal staff's and the passenger console's commands (issue 17).</summary>
 public class StaffFaultTests
 {
-    private static void Terminal(float x0, float z0, float x1, float z1)
-    {
-        var room = new DrateLix.Builders.Terminals.Room.RoomEntity { corners = new System.Collections.Generic.List<SerializableVector2> { new Vector2(x0, z0), new Vector2(x1, z0), new Vector2(x1, z1), new Vector2(x0, z1) } };
-        Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
-    }
-
     [Fact]
     public void AnOfficerRestingInTheStaffRoomLoadsBack()
     {
