@@ -1409,6 +1409,7 @@ namespace DrateLix.Game
 			// Passengers leaving is tracked through the inbound terminal's Done blocker, and Done
 			// waits for it.
 			entity.allLeftBlocker = m_terminalInboundService.GetStateBlocker(InboundTerminalService.State.Done);
+			entity.allLeftBlocker.StatusChangedEvent += OnReleaseFlightDispatcher;
 
 			m_terminalInboundService.Start();
 
