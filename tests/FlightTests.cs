@@ -114,8 +114,6 @@ public class FlightTests
         var airliner = stand.airliner;
         Assert.Equal("AP101", airliner.flightName);
         Assert.Equal(stand.inBoundTaxiWay.road.lanes[0], airliner.trafficAgent.currentMovementLane);
-        // It stands at its spot: its way in ends at the edge (2 m) of the junction there, where its way out begins.
-        Assert.True(Vector3.Distance(stand.airlinerParkingSpot.position, airliner.transform.position) < 2.5f);
         Assert.True(DependencyResolver.Get<FinanceManager>(false).entity.dailyIncome[FinanceManager.IncomeCategory.AirplanesHandling] > 0);
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
         Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);

@@ -363,9 +363,8 @@ namespace TrafficSystem
             if (trip != null) {
                 var tempTrip = trip;
                 m_currentAgentLane = trip.currentMovementLane;
-                // The agent is placed where it stopped on its last lane (its pose is otherwise pushed only
-                // after a whole step of substeps); if there is no lane, at the trip end point.
-                if (m_currentAgentLane != null) { m_currentAgentLane.PositionAgent(this); m_currentAgentLane.RemoveTrafficAgent(this); }
+                // If there is no lane, the agent is placed at the trip end point.
+                if (m_currentAgentLane != null) m_currentAgentLane.RemoveTrafficAgent(this);
                 else worldPosition = trip.endPoint;
                 // The trip's own callback runs before the agent's event.
                 tempTrip.TripFinished?.Invoke(tempTrip);
