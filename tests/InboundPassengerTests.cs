@@ -112,7 +112,7 @@ public class InboundPassengerTests
         Assert.Equal(all, service.m_data.exited);
         Assert.Equal(all, cityBus.entity.counter.amount);
         Assert.Empty(passengers.GetPassengersForFlight(inbound));
-        Assert.True(flight.entity.allLeftBlocker.completed);
+        Assert.Null(flight.entity.allLeftBlocker);
         Assert.Empty(game.errors);
     }
 

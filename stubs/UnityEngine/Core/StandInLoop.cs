@@ -138,6 +138,8 @@ namespace UnityEngine
             Time.Reset();
             SceneManager.Reset();
             Resources.s_cache.Clear();
+            // Each run starts from the same random state, as the first one does.
+            Random.InitState(1);
         }
 
         internal static void DestroyNow(Object o)
