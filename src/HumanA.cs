@@ -115,7 +115,7 @@ public abstract partial class Human : MovableActor
             // zone.
             Vector3? target = humansRoute.GetRandomPointNear(passangerZone, position, 40f, PathNode.Mask.Passenger);
             PathInfo pathInfo = PathInfo.Create(transform.position, target.Value, true, mask);
-            return ActionMoveAsync.Create(this, humansRoute, pathInfo);
+            return ActionMoveThroughGateways.Create(this, pathInfo, true);
         }
 
         return null;

@@ -57,10 +57,9 @@ public class PassengerTests
         Assert.All(onTime(), p => Assert.True(Vector3.Distance(p.transform.position, desk.transform.position) < 3));
         Assert.Empty(game.errors);
 
-        // Once the gate is ready they walk through the security check into the airside room and queue at the gate.
-        var gate = Object.FindObjectOfType<CheckPointGate>();
-        Assert.True(StandInPlayer.RunUntil(() => onTime().All(p => p.currentStrategy is Passenger.SingleCheckPointStrategy s && s.m_checkPointId == gate.GetEntityId() && s.m_state == Passenger.SingleCheckPointStrategy.State.CheckPoint
-            && p.transform.position.x > -1250 && Vector3.Distance(p.transform.position, gate.transform.position) < 8), 20000));
+        // Once the gate is ready they walk to it through the security check, which serves each of them, into the airside room.
+        var security = Object.FindObjectOfType<DrateLix.Game.Staff.CheckPointSecurityCheck>();
+        Assert.True(StandInPlayer.RunUntil(() => security.entity.counter > 0 && security.entity.counter == onTime().Count && onTime().All(p => p.transform.position.x > -1250), 20000));
         // The gate's bus, parked on the gate's lane, drives to its slot and loads: the gate lets a group of them through.
         Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<DrateLix.Game.Staff.AirfieldBus>().strategy is DrateLix.Game.Staff.TransferStrategy t && t.state == DrateLix.Game.Staff.TransferStrategy.State.LoadingAtFacility
             && onTime().Any(p => p.currentStrategy is Passenger.PaxTransferStrategy), 20000));
