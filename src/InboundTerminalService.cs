@@ -432,7 +432,7 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 		FlightData flight;
 		if (DependencyResolver.Get<FlightsDataManager>().TryGet(m_data.flightId, out flight))
 		{
-			sm.PassengersServed(flight.type, m_data.left);
+			sm.PassengersServed(flight.type, m_data.exited);
 			foreach (var item in m_passengerManager.GetPassengersForFlight(m_data.flightId))
 			{
 				var entity = item.entity;
@@ -526,7 +526,7 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 		StatisticsManager sm = DependencyResolver.Get<StatisticsManager>();
 		var today = TimeManager.DaysSinceBeginning();
 		var flight = DependencyResolver.Get<FlightsDataManager>().Get(m_data.flightId);
-		sm.PassengersServed(flight.type, m_data.left);
+		sm.PassengersServed(flight.type, m_data.exited);
 		foreach (var item in m_passengerManager.GetPassengersForFlight(m_data.flightId))
 		{
 			var entity = item.entity;

@@ -111,6 +111,7 @@ public class InboundPassengerTests
         Assert.Equal(all, service.m_data.luggageTaken);
         Assert.Equal(all, service.m_data.exited);
         Assert.Equal(all, cityBus.entity.counter.amount);
+        Assert.Equal(all, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.InboundPaxServed, string.Empty));
         Assert.Empty(passengers.GetPassengersForFlight(inbound));
         Assert.Null(flight.entity.allLeftBlocker);
         Assert.Empty(game.errors);
