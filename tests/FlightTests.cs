@@ -156,4 +156,20 @@ public class FlightTests
         Assert.False(stand.IsOccupied());
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void AFlightWhoseInboundPassengersAreCancelledIsDoneOnceItHasTakenOff()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        // A flight whose arriving passengers are not let off still ends its turn: with no baggage claim the flight's
+        // inbound terminal service is cancelled before the airliner lands.
+        ScheduleAtALinkedGate();
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        var flight = dispatchers.Get("AP101");
+        Assert.True(StandInPlayer.RunUntil(() => flight.m_terminalInboundService.cancelled, 20000));
+        Assert.True(StandInPlayer.RunUntil(() => flight.entity.state == FlightDispatcher.State.WaitingPassengersToLeave || dispatchers.Get("AP101") == null, 60000));
+        Assert.Null(dispatchers.Get("AP101"));
+        Assert.Empty(game.errors);
+    }
 }
