@@ -1,4 +1,5 @@
 // The player's scene data for inbound passengers: what their way from the airliner through the gate and out needs.
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
@@ -20,7 +21,14 @@ public static partial class SceneBuilders
         var entranceFacility = entrance.GetComponent<DrateLix.Game.Buildings.Entrance>().outboundFacility;
         SetField(entranceFacility, "m_roadNetworkAgent", StaffConnection(entrance));
         SetField(entranceFacility, "m_useSlotsContainer", true);
-        SetField(entranceFacility, "m_slotsContainer", SupplySlots(entrance));
+        var container = SupplySlots(entrance);
+        SetField(entranceFacility, "m_slotsContainer", container);
+        // Its stop's lane into the building is the buses' entry lane: they come to its start (the stop's entry point),
+        // then drive on along it to the slot (without it, they come to the lane's far end, past the slot).
+        var stop = new FacilityWithSlots.TrafficSystemLane();
+        SetField(stop, "m_laneSource", FacilityWithSlots.TrafficSystemLane.Source.road);
+        SetField(stop, "m_source", ((TrafficSlotsContainer.TrafficSlot)container.GetSlot(0)).inOutRoad);
+        SetField(container, "m_lanes", new List<FacilityWithSlots.LaneWithType> { new FacilityWithSlots.LaneWithType { type = FacilityWithSlots.LaneWithType.LaneType.entryLane, lane = stop } });
         SetField(entranceFacility, "m_loadActor", entrance.GetComponent<DrateLix.Game.Buildings.Entrance>());
     }
 }

@@ -114,6 +114,8 @@ public class FlightTests
         var airliner = stand.airliner;
         Assert.Equal("AP101", airliner.flightName);
         Assert.Equal(stand.inBoundTaxiWay.road.lanes[0], airliner.trafficAgent.currentMovementLane);
+        // It stopped on its parking spot, not where it entered the stand's last lane.
+        Assert.True(Vector3.Distance(stand.airlinerParkingSpot.position, airliner.transform.position) < 2.5f);
         Assert.True(DependencyResolver.Get<FinanceManager>(false).entity.dailyIncome[FinanceManager.IncomeCategory.AirplanesHandling] > 0);
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.FlightLanded, "AP101"));
         Assert.Equal(FlightStatistics.State.InProgress, Stats("AP101").state);

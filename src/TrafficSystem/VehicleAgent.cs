@@ -363,8 +363,9 @@ namespace TrafficSystem
             if (trip != null) {
                 var tempTrip = trip;
                 m_currentAgentLane = trip.currentMovementLane;
-                // If there is no lane, the agent is placed at the trip end point.
-                if (m_currentAgentLane != null) m_currentAgentLane.RemoveTrafficAgent(this);
+                // The agent is placed where it stopped on its last lane (lanes place their agents only after a
+                // batch of substeps, and it leaves the lane here); if there is no lane, at the trip end point.
+                if (m_currentAgentLane != null) { m_currentAgentLane.PositionAgent(this); m_currentAgentLane.RemoveTrafficAgent(this); }
                 else worldPosition = trip.endPoint;
                 // The trip's own callback runs before the agent's event.
                 tempTrip.TripFinished?.Invoke(tempTrip);
