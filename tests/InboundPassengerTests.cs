@@ -21,51 +21,15 @@ public class InboundPassengerTests
     private static readonly (string, Vector3, float) s_entrance = ("Entrance", s_roadEnd + new Vector3(0, 0, 15), 0);
 
     /// <summary>
-    /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, linked to a gate in a
-    /// terminal of one room by the entry road, a staff road joining the gate to the stand and one the entry road to the
-    /// room's side, with the given check points in the room, and a baggage ramp; a bus hired at the gate, a tug at the
-    /// stand.
+    /// TestGame's AP101 at a linked gate, the terminal being one room by the entry road with the gate and the given check
+    /// points, and a staff road from the entry road to the room's side.
     /// </summary>
-    private static FlightDispatcher ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
+    private static FlightDispatcher ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints) => TestGame.ScheduleAtALinkedGate(() =>
     {
-        StandInPlayer.Type("set_money 10000000");
-        Run(new BuildModeChanged(true));
-        ulong stand = Place("SmallStand", new Vector3(-1300, 0, 1300));
-        Assert.NotEqual(0ul, Place("Runway", new Vector3(-1500, 0, 0)));
-        Assert.NotEqual(0ul, Place("RunwayExit", new Vector3(-1480, 0, 1140)));
-        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1140), new Vector3(-1440, 0, 1220))));
-        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
-        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
-        Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
         Terminal(-1000, 350, -960, 390);
         Assert.NotEqual(0ul, Place("Gate", new Vector3(-980, 0, 375), 180));
-        foreach (var (building, position, rotation) in checkPoints)
-        {
-            Assert.NotEqual(0ul, Place(building, position, rotation));
-        }
-        StandInLoop.Run(2);
-        BaggageRamp(new Vector3(-1400, 0, 1300), Object.FindObjectOfType<AirlinerParking>());
-        var gate = Object.FindObjectOfType<CheckPointGate>();
-        var from = gate.facility.roadNetworkAgent.position;
-        var to = Object.FindObjectOfType<AirlinerParking>().GetComponent<ILinkedObject>().roadNetworkAgent.position;
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", from, new Vector3(from.x, 0, 1400)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(from.x, 0, 1400), new Vector3(to.x, 0, 1400)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(to.x, 0, 1400), to));
         Assert.True(Run(new BuildRoadCommand("StaffRoad", s_roadEnd, s_entry)));
-        StandInLoop.Run(2);
-        Run(new BuildModeChanged(false));
-        Assert.True(Run(new ChangeRampModeCommand(stand, AirlinerParking.ScheduleMode.Scheduled)));
-        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", gate.facility.parking.id, true)));
-        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", Object.FindObjectOfType<AirlinerParking>().virtualParking.id, true)));
-        Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
-        StandInLoop.Run(2);
-        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
-        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
-        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
-        StandInPlayer.Type("wait 0.04:00 30");
-        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
-        return dispatchers.Get("AP101");
-    }
+    }, checkPoints);
 
     [Fact]
     public void ArrivingPassengersLeaveTheAirlinerByTheGatesBusIntoTheTerminal()

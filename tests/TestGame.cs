@@ -99,7 +99,17 @@ public sealed class TestGame : IDisposable
     /// through a gate in the airside room of a terminal, its luggage through a baggage ramp, staff roads joining the gate
     /// and the ramp to the stand; the landside room beside it has the given check points. Returns the outbound flight's id.
     /// </summary>
-    public static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints)
+    public static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints) => ScheduleAtALinkedGate(() =>
+    {
+        Terminal(-1290, 1330, -1250, 1370);
+        Terminal(-1250, 1330, -1210, 1370);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+    }, checkPoints).timeSlot.outboundFlightData.id;
+
+    /// <summary>
+    /// As above, with the terminal and its gate built by the given step; returns the flight's dispatcher.
+    /// </summary>
+    public static FlightDispatcher ScheduleAtALinkedGate(Action terminal, params (string, Vector3, float)[] checkPoints)
     {
         StandInPlayer.Type("set_money 10000000");
         Run(new BuildModeChanged(true));
@@ -110,9 +120,7 @@ public sealed class TestGame : IDisposable
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
-        Terminal(-1290, 1330, -1250, 1370);
-        Terminal(-1250, 1330, -1210, 1370);
-        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+        terminal();
         foreach (var (building, position, rotation) in checkPoints)
         {
             Assert.NotEqual(0ul, Place(building, position, rotation));
@@ -139,7 +147,7 @@ public sealed class TestGame : IDisposable
         var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
         StandInPlayer.Type("wait 0.04:00 30");
         Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
-        return dispatchers.Get("AP101").timeSlot.outboundFlightData.id;
+        return dispatchers.Get("AP101");
     }
 
     public void Dispose()
