@@ -504,7 +504,8 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 
 		var passenger = m_passengerManager.CreateAndRegister(pe) as Passenger;
 		m_passengerManager.AddToFlightList(flightId, passenger);
-		passenger.flightData = DependencyResolver.Get<FlightsDataManager>().Get(flightId);
+		DependencyResolver.Get<FlightsDataManager>().TryGet(flightId, out FlightData flightData);
+		passenger.flightData = flightData;
 
 
 		// The first state comes from advancing the graph's initial node against the current
@@ -525,7 +526,11 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 	{
 		StatisticsManager sm = DependencyResolver.Get<StatisticsManager>();
 		var today = TimeManager.DaysSinceBeginning();
-		var flight = DependencyResolver.Get<FlightsDataManager>().Get(m_data.flightId);
+		// As the outbound service's, a debug flight (ps_in) without flight data gathers none.
+		if (!DependencyResolver.Get<FlightsDataManager>().TryGet(m_data.flightId, out FlightData flight))
+		{
+			return StateHandler<State>.Result.Done();
+		}
 		sm.PassengersServed(flight.type, m_data.exited);
 		foreach (var item in m_passengerManager.GetPassengersForFlight(m_data.flightId))
 		{
@@ -790,13 +795,15 @@ public class InboundTerminalService : StatesWithBlockers<InboundTerminalService.
 
 	public override void Start()
 	{
-		base.Start();
+		// The check points' services start first, so they hear this service's state blockers: with nothing to wait
+		// for (ps_in), base.Start runs through FindCheckPoints at once, and a transfer then found the gate unassigned.
 		if (baggageClaimService != null)
 		{
 			baggageClaimService.Start();
 		}
 		gateService.Start();
 		entranceService.Start();
+		base.Start();
 	}
 	#region Save/load
 	public override string savableName

@@ -1102,7 +1102,9 @@ public class OutboundTerminalService : StatesWithBlockers<TerminalServiceData.St
         Passenger createAndRegister = m_passengerManager.CreateAndRegister(passenger);
         m_passengerManager.AddToFlightList(flightId, createAndRegister);
 
-        createAndRegister.flightData = DependencyResolver.Get<FlightsDataManager>(true).Get(flightId);
+        // A debug flight (ps_out) has no flight data; its passengers keep none, as StatsAndCleanUp allows.
+        DependencyResolver.Get<FlightsDataManager>(true).TryGet(flightId, out FlightData flightData);
+        createAndRegister.flightData = flightData;
 
 
         // The passenger starts from the initial node advanced against the current service state,

@@ -118,4 +118,37 @@ public class PassengerTests
         Assert.Equal(3, officers.Count(o => o.entity.actionType == DrateLix.Game.Staff.CheckPointControlOfficer.ActionType.BusyOnWorkPoint));
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void TheDebugCommandsSendPassengersThroughTheGateFromAndToTheAirlinerOnTheStand()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        ulong stand = LinkedGate(TerminalWithAGate, ("Entrance", new Vector3(-1285, 0, 1335), 0), ("CheckInDesk", new Vector3(-1270, 0, 1345), 0), ("SecurityCheck", new Vector3(-1250, 0, 1355), 90), ("BaggageClaim", new Vector3(-1285, 0, 1362), 90));
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(Run(new HireTerminalStaffCommand("SecurityOfficer")));
+        }
+        // The debug flights' buses go to the stand's airliner: AP101's, once it stands there.
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        StandInPlayer.Type("wait 0.01:05 30");
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 20000));
+        Assert.Equal(FlightDispatcher.State.AirlinerOnTheRamp, DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101").entity.state);
+        var debugServices = DependencyResolver.Get<PassengersManager>(false).m_debugServices;
+        StandInPlayer.Type("ps_in 2 10 Tourist");
+        StandInPlayer.Type("ps_out 2 20 Tourist");
+        StandInPlayer.Type("wait 0.01:30 30");
+        var inbound = (InboundTerminalService)debugServices.Values.First()[0];
+        var outbound = (OutboundTerminalService)debugServices.Values.Last()[0];
+
+        // The arriving ones leave the airliner by the gate's bus and go out by the entrance; the departing ones come in
+        // there and go to the gate, which AP101's passengers share. Neither flight has flight data.
+        Assert.True(StandInPlayer.RunUntil(() => inbound.GetState() == InboundTerminalService.State.Done && outbound.GetState() == TerminalServiceData.State.Done, 60000));
+        Assert.Equal(2, inbound.m_data.exited);
+        Assert.Equal(2, outbound.m_data.spawned);
+        Assert.Empty(game.errors);
+    }
 }

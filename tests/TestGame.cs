@@ -94,22 +94,40 @@ public sealed class TestGame : IDisposable
         Commands.CheckAndExecute(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room));
     }
 
+    /// <summary>A landside room and an airside room beside it with a gate.</summary>
+    public static void TerminalWithAGate()
+    {
+        Terminal(-1290, 1330, -1250, 1370);
+        Terminal(-1250, 1330, -1210, 1370);
+        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
+    }
+
     /// <summary>
     /// AP101 scheduled on a stand that its airliner reaches from the runway's exit by taxiways, and whose passengers go
     /// through a gate in the airside room of a terminal, its luggage through a baggage ramp, staff roads joining the gate
     /// and the ramp to the stand; the landside room beside it has the given check points. Returns the outbound flight's id.
     /// </summary>
-    public static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints) => ScheduleAtALinkedGate(() =>
-    {
-        Terminal(-1290, 1330, -1250, 1370);
-        Terminal(-1250, 1330, -1210, 1370);
-        Assert.NotEqual(0ul, Place("Gate", new Vector3(-1230, 0, 1350), 180));
-    }, checkPoints).timeSlot.outboundFlightData.id;
+    public static ulong ScheduleAtALinkedGate(params (string, Vector3, float)[] checkPoints) => ScheduleAtALinkedGate(TerminalWithAGate, checkPoints).timeSlot.outboundFlightData.id;
 
     /// <summary>
     /// As above, with the terminal and its gate built by the given step; returns the flight's dispatcher.
     /// </summary>
     public static FlightDispatcher ScheduleAtALinkedGate(Action terminal, params (string, Vector3, float)[] checkPoints)
+    {
+        ulong stand = LinkedGate(terminal, checkPoints);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        StandInPlayer.Type("wait 0.04:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
+        return dispatchers.Get("AP101");
+    }
+
+    /// <summary>
+    /// A scheduled stand reached by taxiways from a runway's exit, linked for passengers to the gate that the given step
+    /// builds (with the given check points), the gate's bus, a tug and a baggage ramp; returns the stand's id.
+    /// </summary>
+    public static ulong LinkedGate(Action terminal, params (string, Vector3, float)[] checkPoints)
     {
         StandInPlayer.Type("set_money 10000000");
         Run(new BuildModeChanged(true));
@@ -142,12 +160,7 @@ public sealed class TestGame : IDisposable
         // The stand's passengers go through the gate: the flight gets terminal services.
         Assert.True(Run(new LinkObjectCommand(stand, gate.facility.id, LinkTool.GetHashCode(new List<int> { (int)CombinedServiceType.Paxes }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple)));
         StandInLoop.Run(2);
-        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
-        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
-        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
-        StandInPlayer.Type("wait 0.04:00 30");
-        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP101") != null, 6000));
-        return dispatchers.Get("AP101");
+        return stand;
     }
 
     public void Dispose()
