@@ -50,6 +50,10 @@ public static partial class SceneBuilders
         // A bus's passengers get in and out by one door in its middle, stepping in from either side to its centre.
         ["AirfieldBus.route"] = owner => BusRoute(owner),
         ["AirfieldBus.m_doors"] = owner => BusRoute(owner).GetComponentsInChildren<BusDoor>(true).ToList(),
+        // A kiosk serves what its preset's row in SatisfactionCheckPoints gives.
+        ["CheckPointAutoKiosk.m_presetName"] = owner => "AutoKiosk",
+        // An emitter's passengers look like the flights' ones.
+        ["PassengerEmitter.m_passengersPrefabs"] = owner => ScriptableObject.CreateInstance<PrefabsList>().With(l => l.items = new[] { Resources.Load<GameObject>("Prefabs/Humans/Passengers/Passenger") }),
     };
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
@@ -65,6 +69,7 @@ public static partial class SceneBuilders
         CheckPointPrefab("StaffRoom", typeof(DrateLix.Game.Buildings.StaffRoom), typeof(BaggageClaimCrowd)),
         CheckPointPrefab("CoffeeShop", typeof(DrateLix.CheckPointRest)),
         CheckPointPrefab("Newsstand", typeof(DrateLix.CheckPointRest)),
+        CheckPointPrefab("PassengerEmitter", typeof(PassengerEmitter)),
         ("Prefabs/Humans/Passengers/Passenger", new[] { typeof(Passenger) }),
         ("Prefabs/Airfield/Buildings/Office", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualHabitat), typeof(AirfieldBuilding) }),
     };

@@ -496,6 +496,8 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
             TransferableObject = luggageManager.GetOrCreateLuggage(entity.luggageEntity);
         }
         LoadLogsTypes();
+        // A strategy the passenger was created with (an emitter's) gets its passenger first, as RunStrategy does.
+        m_strategy?.SetPassenger(entity);
         m_strategy?.Start();
     }
 
@@ -2341,8 +2343,8 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         }
 
         /// <summary>
-        /// m_random is set only here and not in Create, so this strategy must be started through
-        /// RunStrategy, which calls SetPassenger before Start.
+        /// m_random is set only here and not in Create, so this strategy must get its passenger
+        /// before Start: RunStrategy, or SetupAsNew for a passenger created with it, calls this first.
         /// </summary>
         public void SetPassenger(Passenger.PassengersEntity passenger)
         {

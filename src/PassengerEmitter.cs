@@ -187,7 +187,7 @@ public class PassengerEmitter : CheckPoint
         PassengerTypeSettings settings;
         if (m_passengerSettings.TryGetValue(type, out settings))
         {
-            for (int i = amount + 1; i > 0; --i)
+            for (int i = amount; i > 0; --i)
             {
                 Create(settings, m_currentStrategyId);
             }
@@ -217,7 +217,7 @@ public class PassengerEmitter : CheckPoint
         m_passengerManager = DependencyResolver.Get<PassengersManager>(true);
         transferableObjectsManager = DependencyResolver.Get<TransferableObjectsManager>(true);
         // Overrides any value set in the inspector.
-        m_paxConfigsName = "Configs/PaxTypes";
+        m_paxConfigsName = SettingsProvider.PaxTypesConfig;
         m_random = DependencyResolver.Get<Random>(true);
     }
 

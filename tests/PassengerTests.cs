@@ -151,4 +151,38 @@ public class PassengerTests
         Assert.Equal(2, outbound.m_data.spawned);
         Assert.Empty(game.errors);
     }
+    [Fact]
+    public void AnEmittersSpawnedPassengersLookForTheirNeedsAndWanderTheTerminal()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-1290, 1330, -1250, 1370);
+        Assert.NotEqual(0ul, Place("AutoKiosk", new Vector3(-1270, 0, 1345)));
+        Assert.NotEqual(0ul, Place("PassengerEmitter", new Vector3(-1280, 0, 1360)));
+        StandInLoop.Run(2);
+        var emitter = Object.FindObjectOfType<PassengerEmitter>();
+        int id = emitter.GetUniqueId();
+        StandInPlayer.Type("spawnlist");
+        StandInPlayer.Type("spawntypes " + id);
+        Assert.Contains(" " + id, game.log);
+        Assert.Contains(" Tourist", game.log);
+
+        // The shop-and-exit strategy looks for a point serving each one's highest need (coffee or newspaper: the
+        // kiosk serves check-in only) and, finding none, sends them walking about the room.
+        StandInPlayer.Type("spawn " + id + " Tourist 5");
+        StandInPlayer.Type("wait 0.00:10 30");
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 20000));
+        var passengers = Object.FindObjectsOfType<Passenger>();
+        Assert.Equal(5, passengers.Length);
+        Assert.All(passengers, p => Assert.IsType<Passenger.ShopAndExitStrategy>(p.currentStrategy));
+        Assert.Contains(passengers, p => Vector3.Distance(p.transform.position, emitter.transform.position) > 3);
+        Assert.Contains(DependencyResolver.Get<CheckPointsManager>(false).GetCheckPointsForType(PassengerNeed.Type.checkin), c => c is CheckPointAutoKiosk);
+        Assert.Empty(game.errors);
+
+        // An unknown type is refused.
+        StandInPlayer.Type("spawn " + id + " Nobody 1");
+        Assert.Equal("no such type", game.errors.Single().Split('\n')[0]);
+        Assert.Equal(5, Object.FindObjectsOfType<Passenger>().Length);
+    }
 }
