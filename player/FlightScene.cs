@@ -48,9 +48,6 @@ public static partial class SceneBuilders
 
     private static readonly (string, Type[])[] s_flightPrefabs =
     {
-        // An airliner's icons: delayed, and no runway to leave from.
-        ("Prefabs/UI/TrackingIcons/AirplaneDelayedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
-        ("Prefabs/UI/TrackingIcons/AirplaneNoDepartureRunwayIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
         ("Prefabs/Airfield/Buildings/RunwayExit", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(BoxCollider), typeof(DrateLix.Roads.RunwayExit) }),
     };
 

@@ -54,8 +54,6 @@ public static partial class SceneBuilders
 
     private static readonly (string, Type[])[] s_passengersPrefabs =
     {
-        // A stopped check point shows the disabled building icon (CheckPointStaff.SetState).
-        ("Prefabs/UI/TrackingIcons/DisabledBuilding", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
         CheckPointPrefab("CheckInDesk", typeof(DrateLix.Game.Buildings.CheckPointCheckIn)),
         CheckPointPrefab("AutoKiosk", typeof(DrateLix.Game.Buildings.CheckPointAutoKiosk)),
         CheckPointPrefab("SecurityCheck", typeof(DrateLix.Game.Staff.CheckPointSecurityCheck), typeof(HoleShape)),

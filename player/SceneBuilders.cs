@@ -34,6 +34,8 @@ public static partial class SceneBuilders
         ["TerrainManager.m_terrain"] = owner => null,
         ["UIController.m_windowPrefabs"] = owner => Windows(),
         ["ExternalRoadsLoader.m_externalRoadsData"] = owner => ExternalRoads(),
+        // A facility not joined to the supply network shows the icon prefab (not a scene object of the loader's).
+        ["ExternalRoadsLoader.m_notConnectedToSupplyNetwork"] = owner => Resources.Load<TrackingIcon>(TrackingIconPath + "NotConnectedToSupplyNetwork"),
         // The boot scene preloads with every loading group, then opens the main menu.
         ["LoadingScreen.m_groups"] = owner => typeof(LoadingScreenGroup).Assembly.GetTypes().Where(t => typeof(LoadingScreenGroup).IsAssignableFrom(t) && !t.IsAbstract)
             .Select(t => (LoadingScreenGroup)AddWiredPlaceholder(Child(owner, t.Name), t, 1)).Select(PreloadTable).ToList(),
@@ -128,12 +130,17 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Staff/AirfieldBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Staff/BaggageTug", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBaggageTug), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Buildings/Runway", new[] { typeof(CheckPointCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(DrateLix.Game.Buildings.NewRunWay), typeof(DrateLix.Builders.EmbeddedLinesController) }),
-        ("Prefabs/UI/TrackingIcons/RampExitsAreNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) }),
-        ("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
-        ("Prefabs/UI/TrackingIcons/FreeRamp", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
-        ("Prefabs/UI/TrackingIcons/NoVehicles", new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }),
         ("Prefabs/Airfield/Buildings/SmallStand", new[] { typeof(AircraftStandCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(LinkObjectComponent), typeof(DrateLix.Game.Buildings.VirtualParking), typeof(DrateLix.Game.Buildings.AirlinerParking), typeof(BuildingConnectionPoints) }),
     };
+
+    private const string TrackingIconPath = "Prefabs/UI/TrackingIcons/";
+
+    /// <summary>The tracking icons that the code loads: each the icon with its image and tooltip, which TrackingIconManager hit-tests and opens.</summary>
+    private static readonly (string, Type[])[] s_trackingIconPrefabs = new[]
+    {
+        "LinkedIcon", "AvailableButLinkedIcon", "UnlinkedIcon", "NeedsMaintenanceIcon", "WaitLoadingIcon", "DisabledBuilding", "NoFuelIcon", "NoCargoIcon", "NoMailIcon",
+        "RampIsNotConnectedIcon", "RampExitsAreNotConnectedIcon", "FreeRamp", "NoVehicles", "AirplaneDelayedIcon", "AirplaneNoDepartureRunwayIcon", "NotConnectedToSupplyNetwork",
+    }.Select(icon => (TrackingIconPath + icon, new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler), typeof(UI.ToolTipDescription) })).ToArray();
 
     /// <summary>
     /// The scene data of each part of the game (player/*Scene.cs): each part's entries join the ones above, and its
@@ -148,7 +155,7 @@ public static partial class SceneBuilders
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).ToArray();
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_decorationsPrefabs).Concat(s_trackingIconPrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>

@@ -30,9 +30,7 @@ public static partial class SceneBuilders
             ("Prefabs/Airfield/Staff/FuelTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldFuelTruck), typeof(VehicleAgentProxy) }),
             ("Prefabs/Airfield/Staff/CargoTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck), typeof(VehicleAgentProxy) }),
             ("Prefabs/Airfield/Staff/MailVan", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalTruck), typeof(VehicleAgentProxy) }),
-        })
-        // The icons of a supply network not joined, and of an empty storage.
-        .Concat(new[] { "NotConnectedToSupplyNetwork", "NoFuelIcon", "NoCargoIcon", "NoMailIcon" }.Select(icon => ("Prefabs/UI/TrackingIcons/" + icon, new[] { typeof(TrackingIcon), typeof(TooltipPointerHandler) }))).ToArray();
+        }).ToArray();
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupSuppliesPrefabs()

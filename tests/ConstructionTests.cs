@@ -104,4 +104,35 @@ public class ConstructionTests
         Assert.Equal(balance - builder.GetCost(1600), finance.playerBalance, 1);
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void DecorationIsPlacedAndChargedOnce()
+    {
+        using var game = new TestGame();
+        var finance = Start(game, 1000);
+        ulong id = TestGame.Place("Bench", s_ownedLand);
+        Assert.NotNull(DependencyResolver.Get<ConstructionManager>(false).GetObjectEditor(id));
+        Assert.NotNull(DependencyResolver.Get<TerrainManager>(false).GetDecoration(id));
+        Assert.Equal(800, finance.playerBalance);
+        Assert.Equal("", string.Join("\n", game.errors));
+    }
+
+    [Fact]
+    public void LoneStandAndStorageRaiseTheirIconsWhileTimeRuns()
+    {
+        using var game = new TestGame();
+        Start(game, 1000000);
+        TestGame.Run(new BuildModeChanged(true));
+        Assert.NotEqual(0ul, TestGame.Place("SmallStand", new Vector3(-1300, 0, 1300)));
+        Assert.NotEqual(0ul, TestGame.Place("FuelStorage", new Vector3(-1000, 0, 1300)));
+        TestGame.Run(new BuildModeChanged(false));
+        var end = DrateLix.Time.TimeManager.Now.AddHours(1);
+        StandInPlayer.Type("wait 0.01:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => DrateLix.Time.TimeManager.Now >= end, 6000));
+        // The stand's taxiway and staff-road points are not joined; the storage is not joined to the supply network.
+        var groups = Object.FindObjectsOfType<TrackingIconGroup>();
+        Assert.Contains(groups, g => g.Contains("Prefabs/UI/TrackingIcons/RampIsNotConnectedIcon"));
+        Assert.Contains(groups, g => g.Contains("NotConnectedToSupplyNetwork"));
+        Assert.Empty(game.errors);
+    }
 }
