@@ -174,4 +174,49 @@ public class FlightTests
         Assert.Null(dispatchers.Get("AP101"));
         Assert.Empty(game.errors);
     }
+
+    [Fact]
+    public void AnAirlinerWhoseModelIsChangedWithUaGoesOnToTakeOff()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ActorsManager.TryGet(BuildAirfield(true), out AirlinerParking stand);
+        Assert.True(StandInPlayer.RunUntil(() => stand.airliner?.entity.state == Airliner.State.ReadyToAttach, 20000));
+        // The console's `ua` (the console is busy with the build's wait): the airliner is rebuilt from the new model's prefab.
+        ulong id = stand.airliner.id;
+        Assert.True(Run(new UpgradeAirlinerCommand(id, "Propliner")));
+        StandInLoop.Run(2);
+        var airliner = DependencyResolver.Get<AirplanesManager>(false).Get(id);
+        Assert.StartsWith("Propliner", airliner.name);
+        Assert.Empty(game.errors);
+        // Its luggage is served through the new model's hatches; no bus serves it here (as above).
+        foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding })
+        {
+            Assert.True(Run(new FlightDispatcher.CancelServiceCommand("AP101", service)));
+        }
+        Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.TakingOff, 30000));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void AFlightAssignedToASpawnedAirlinerBoardsItsPassengersAndTakesOff()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        ActorsManager.TryGet(LinkedGate(TerminalWithAGate, ("Entrance", new Vector3(-1285, 0, 1335), 0), ("CheckInDesk", new Vector3(-1270, 0, 1345), 0), ("SecurityCheck", new Vector3(-1250, 0, 1355), 90), ("BaggageClaim", new Vector3(-1285, 0, 1362), 90)), out AirlinerParking stand);
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(Run(new HireTerminalStaffCommand("SecurityOfficer")));
+        }
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        var airliner = stand.airliner;
+        StandInPlayer.Type($"assign_flight {stand.number} {airliner.name} AP101");
+        StandInPlayer.Type("wait 0.04:00 30");
+        var boarding = (TransferService)DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101").services[ServiceType.PaxBoarding];
+        Assert.True(StandInPlayer.RunUntil(() => airliner.entity.state == Airliner.State.TakingOff, 60000));
+        Assert.True(boarding.m_jobDescription.loaded > 0);
+        Assert.Empty(game.errors);
+    }
 }

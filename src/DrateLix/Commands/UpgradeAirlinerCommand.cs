@@ -34,7 +34,9 @@ namespace DrateLix.Commands
             vehicleId = commandBoard.GetUpdatedEntityId(vehicleId);
             var aiplaneToDestroy = m_manager.Get<Airliner>(vehicleId);
             var savedData = aiplaneToDestroy.entity;
-            savedData.PrepareToSave(aiplaneToDestroy.transform);
+            // The airliner's own save step: its transform and agent data, and its savables (the sections), which the
+            // rebuilt airliner loads.
+            aiplaneToDestroy.PrepareToSave();
             var newPrefab = m_manager.airplanesSettings[aiplaneModel].prefab;
             var oldPrefab = aiplaneToDestroy.airplaneSettings.prefab;
             aiplaneToDestroy.airplaneSettings.prefab = newPrefab; // will used on parselasd to retrieve correct setting

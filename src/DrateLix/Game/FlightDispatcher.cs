@@ -579,7 +579,8 @@ namespace DrateLix.Game
  
 		public void StartWithAirliner(Airliners.Airliner airliner)
 		{
-			// As StartAsNew, with the airliner already there instead of spawning it.
+			// As StartAsNew, with the airliner already there instead of spawning it. Its new entity keeps
+			// the airliner's id, under which the actors registry and its traffic agent know it.
 			AssignFacilities();
 			ObjectLinker.Subscribe(ramp.id, RampLinksChanged);
 			CreateEarlyPassengerServices();
@@ -588,7 +589,7 @@ namespace DrateLix.Game
 				m_flightSettings.airplaneModel,
 				m_flightSettings.airlineName,
 				m_flightSettings.registrationNumber,
-				m_flightSettings.flightName);
+				m_flightSettings.flightName) { id = airliner.entity.id };
 			
 			airliner.flightDispatcher = this;
 			timeSlot.airliner = airliner;
