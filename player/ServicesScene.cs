@@ -22,6 +22,9 @@ public static partial class SceneBuilders
         ["PAXLoadActorCheckPoint.m_actor"] = owner => owner.GetComponent<CheckPointStaff>(),
         ["PAXLoadActorCheckPoint.m_entryPoint"] = owner => Node(owner, new Vector3(0, 0, 2.5f), Pathfinding.PathNode.Type.Regular),
         ["PAXLoadActorCheckPoint.m_spawnPoint"] = owner => Node(owner, new Vector3(0, 0, 4), Pathfinding.PathNode.Type.Regular),
+        // A vehicle parking's slots, in rows of two, beside its parking road.
+        ["AirfieldVehiclesParking.m_parkingSlots"] = owner => ParkingSlots(owner),
+        ["AirfieldVehiclesParking.m_bindedSlots"] = owner => ParkingRows(),
     };
 
     /// <summary>
@@ -43,12 +46,59 @@ public static partial class SceneBuilders
         return spots;
     }
 
+    /// <summary>
+    /// A vehicle parking's four slots on its parking road (from the staff road's joint at its back to its front), 3 m
+    /// apart, each with the label shown while it is free.
+    /// </summary>
+    private static List<AirfieldVehiclesParking.ParkingSlot> ParkingSlots(GameObject owner)
+    {
+        ParkingPoint(owner);
+        var road = owner.transform.Find("ParkingRoad").GetComponent<TrafficSystem.TrafficSystemRoad>();
+        var slots = new List<AirfieldVehiclesParking.ParkingSlot>();
+        for (int i = 0; i < 4; i++)
+        {
+            var label = SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(4, 0, 7 - 3 * i)).gameObject;
+            slots.Add(new AirfieldVehiclesParking.ParkingSlot { freeLabel = label, road = road });
+        }
+        return slots;
+    }
+
+    /// <summary>The parking's rows: slots 0 and 1, 2 and 3.</summary>
+    private static object ParkingRows()
+    {
+        var rows = (System.Collections.IList)Activator.CreateInstance(typeof(AirfieldVehiclesParking).GetField("m_bindedSlots", Fields).FieldType);
+        var row = rows.GetType().GetGenericArguments()[0];
+        rows.Add(Activator.CreateInstance(row, 0, 1));
+        rows.Add(Activator.CreateInstance(row, 2, 3));
+        return rows;
+    }
+
+    /// <summary>
+    /// A depot's maintenance facility: a vehicle drives along the staff roads into its one slot, 10 m along its parking
+    /// road, is maintained there and drives out.
+    /// </summary>
+    private static void SetupDepotPrefab()
+    {
+        var depot = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/VehicleDepot");
+        var slot = new TrafficSlotsContainer.TrafficSlot().With(s => SetField(s, "m_slotPosition", ParkingPoint(depot)));
+        var facility = Facility(depot, typeof(AirfieldDepotBuildingFacility.MaintenanceFacilityJob), RegularJobs.Maintenance);
+        // Its slot is on a road of its own, not at an aircraft.
+        UnityEngine.Object.DestroyImmediate(depot.transform.Find(nameof(AirlinerParkingSlotsContainer)).gameObject);
+        var container = SceneObject<TrafficSlotsContainer>(depot).With(c => SetField(c, "m_slotsData", new TrafficSlotsContainer.TrafficSlot.Data().With(d => SetField(d, "m_slots", new List<TrafficSlotsContainer.TrafficSlot> { slot }))));
+        Wire(container, 1);
+        SetField(facility, "m_slotsContainer", container);
+        SetField(facility, "m_useSlotsContainer", true);
+        SetField(depot.GetComponent<AirfieldDepotBuildingFacility>(), "m_facility", facility);
+    }
+
     /// <summary>An airfield building with one facility whose vehicles stand on its parking.</summary>
     private static readonly Type[] s_facilityBuilding = { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(VirtualParking), typeof(AirfieldFacilitiesBuilding) };
 
     private static readonly (string, Type[])[] s_servicesPrefabs =
     {
-        ("Prefabs/Airfield/Buildings/VehicleDepot", s_facilityBuilding),
+        // A depot maintains vehicles at its one facility; its doors open by its animator. A vehicle parking holds vehicles in its slots.
+        ("Prefabs/Airfield/Buildings/VehicleDepot", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(Animator), typeof(AirfieldDepotBuildingFacility) }),
+        ("Prefabs/Airfield/Buildings/VehicleParking", new[] { typeof(AirfieldBuildingsCreationManager), typeof(GameObjectInfo), typeof(ObjectBoundsShape), typeof(AirfieldVehiclesParking) }),
         ("Prefabs/Airfield/Buildings/CateringFacility", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/RampService", s_facilityBuilding),
         ("Prefabs/Airfield/Buildings/BaggageRamp", s_facilityBuilding),
@@ -69,12 +119,11 @@ public static partial class SceneBuilders
     };
 
     /// <summary>
-    /// The job each facility building does there: a depot maintains its vehicles, catering loads its trucks, the ramp
+    /// The job each facility building does there: catering loads its trucks, the ramp
     /// service sends its trucks, the baggage ramp loads and unloads its tugs' luggage.
     /// </summary>
     private static readonly (string, Type, RegularJobs)[] s_servicesFacilities =
     {
-        ("VehicleDepot", typeof(AirfieldDepotBuildingFacility.MaintenanceFacilityJob), RegularJobs.Maintenance),
         ("CateringFacility", typeof(AirfieldCateringFactory.CateringFacilityJob), RegularJobs.TransferCatering),
         ("RampService", typeof(AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
         ("BaggageRamp", typeof(LuggageFacilityJob), RegularJobs.TransferLuggage),
@@ -107,6 +156,7 @@ public static partial class SceneBuilders
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupServicesPrefabs()
     {
+        SetupDepotPrefab();
         foreach (var agent in s_staffRoadAgents)
         {
             agent.InitFromScript(agent.transform.parent.GetComponent<GameObjectInfo>(), agent.roadNetworkMask);

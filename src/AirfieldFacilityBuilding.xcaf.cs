@@ -22,6 +22,8 @@ public class AirfieldFacilityBuilding<T> : AirfieldBuilding where T : FacilityWi
     {
         base.Init();
         facility.hasBeenStoppedEvent += this.HasBeenStopped; 
+        // Registered for its vehicles' loading actions to find it by id; PrepareToDestroy unregisters it.
+        DependencyResolver.Get<FacilitiesManager>().RegisterFacility(m_facility);
     }
 
     /// <summary>

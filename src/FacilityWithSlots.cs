@@ -204,13 +204,13 @@ public class FacilityWithSlots : ILoadFacility_New, ILinkedObject, ISavable, ISt
     {
         get
         {
-            return m_entity.workingState;
+            return entity.workingState;
         }
         // Setting Stopped or Working raises the matching event every time, even if the state is
         // unchanged. Stopping raises nothing.
         private set
         {
-            m_entity.workingState = value;
+            entity.workingState = value;
             if (m_entity.workingState == WorkingState.Stopped)
             {
                 hasBeenStoppedEvent?.Invoke(this);

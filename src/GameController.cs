@@ -1450,7 +1450,7 @@ public class GameController : IConsoleCommandProvider
                 return;
             }
 
-            var strategyInstance = (AirfieldStrategyStaff.Strategy)Activator.CreateInstance(strategyType[0], strategyStaff, RegularJobsExtensions.AsJobType(RegularJobs.TransferCatering));
+            var strategyInstance = (AirfieldStrategyStaff.Strategy)Activator.CreateInstance(strategyType[0], new object[] { strategyStaff, null });
             strategyStaff.strategy = strategyInstance;
             m[0].Invoke(strategyInstance, null);
         }, "start_strategy <agentObjectName> <strategyName> <test>", TrafficAgentCompletionHandler, AirfieldStaffStrategiesCompletionHandler, AirfieldStaffStrategyTestCompletionHandler);

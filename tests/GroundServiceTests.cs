@@ -13,39 +13,39 @@ using static TestGame;
 public class GroundServiceTests
 {
     [Fact]
-    public void VehicleIsBoughtIntoADepotRelocatedUpgradedAndSold()
+    public void VehicleIsBoughtIntoAFacilityRelocatedUpgradedAndSold()
     {
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("VehicleDepot", new Vector3(-500, 0, 0)));
-        Assert.NotEqual(0ul, Place("VehicleDepot", new Vector3(-500, 0, 100)));
+        Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-500, 0, 0)));
+        Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-500, 0, 100)));
         StandInLoop.Run(2);
-        var depots = Object.FindObjectsOfType<AirfieldFacilitiesBuilding>().Select(b => b.facilities[0].parking).ToList();
+        var ramps = Object.FindObjectsOfType<AirfieldFacilitiesBuilding>().Select(b => b.facilities[0].parking).ToList();
         var staff = DependencyResolver.Get<AirfieldStaffManager>(false);
         var finance = DependencyResolver.Get<FinanceManager>(false);
 
         float balance = finance.playerBalance;
-        StandInPlayer.Type("ahire BeltLoader");
-        var loader = depots[0].attachedVehicles.Cast<AirfieldStaff>().Single();
-        Assert.Equal(balance - 4000, finance.playerBalance);
+        StandInPlayer.Type("ahire BaggageTug");
+        var tug = ramps[0].attachedVehicles.Cast<AirfieldStaff>().Single();
+        Assert.Equal(balance - 5000, finance.playerBalance);
         StandInLoop.Run(30);
 
-        Assert.True(Run(new RelocateAirfieldStaffCommand(loader.entityId, depots[1].id)));
+        Assert.True(Run(new RelocateAirfieldStaffCommand(tug.entityId, ramps[1].id)));
         StandInLoop.Run(2);
-        Assert.Empty(depots[0].attachedVehicles);
-        Assert.Same(loader, depots[1].attachedVehicles.Single());
+        Assert.Empty(ramps[0].attachedVehicles);
+        Assert.Same(tug, ramps[1].attachedVehicles.Single());
 
-        StandInPlayer.Type($"uv {loader.entityId} ULDLoader");
+        StandInPlayer.Type($"uv {tug.entityId} ULDLoader");
         StandInLoop.Run(2);
         // A vehicle's upgrade swaps its model, keeping its entity.
-        var uld = Assert.IsType<AirfieldUldLoader>(staff.Get(loader.entityId));
-        Assert.Same(uld, depots[1].attachedVehicles.Single());
+        var uld = Assert.IsType<AirfieldUldLoader>(staff.Get(tug.entityId));
+        Assert.Same(uld, ramps[1].attachedVehicles.Single());
 
         Assert.True(Run(new FireAirfieldStaffCommand(uld.entityId)));
         StandInLoop.Run(2);
         Assert.False(staff.TryGet(uld.entityId, out _));
-        Assert.Empty(depots[1].attachedVehicles);
+        Assert.Empty(ramps[1].attachedVehicles);
         Assert.Empty(game.errors);
     }
 
@@ -176,6 +176,57 @@ public class GroundServiceTests
         Assert.True(nearStand(tug.transform.position));
         Assert.True(outbound.entity.isDelivered);
         Assert.True(StandInPlayer.RunUntil(() => state(ServiceType.LuggageLoad) == TransferService.TState.Done, 3000));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void VehicleBoughtIntoAVehicleParkingIsFiredByAfire()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("VehicleParking", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var parking = Object.FindObjectOfType<AirfieldVehiclesParking>();
+        // Into the parking selected in the vehicles window, as its shop buys.
+        Assert.True(Run(new HireAirfieldStaffCommand("BeltLoader", parking.id)));
+        StandInLoop.Run(2);
+        Assert.Equal(1, parking.usedCapacity);
+
+        StandInPlayer.Type("afire BeltLoader");
+        StandInLoop.Run(2);
+        Assert.Empty(parking.GetAll());
+        Assert.Equal(0, parking.usedCapacity);
+        Assert.Empty(DependencyResolver.Get<AirfieldStaffManager>(false).objects);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void VehicleOfAParkingDrivesToADepotForMaintenance()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("VehicleParking", new Vector3(-500, 0, 0)));
+        Assert.NotEqual(0ul, Place("VehicleDepot", new Vector3(-400, 0, 0)));
+        // Staff roads from the back of the parking round to the back of the depot.
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 12), new Vector3(-500, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 40), new Vector3(-400, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-400, 0, 40), new Vector3(-400, 0, 12)));
+        StandInLoop.Run(2);
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        var parking = Object.FindObjectOfType<AirfieldVehiclesParking>();
+        var depot = Object.FindObjectOfType<AirfieldDepotBuildingFacility>();
+        Assert.True(Run(new HireAirfieldStaffCommand("BeltLoader", parking.id)));
+        StandInLoop.Run(30);
+        var loader = parking.GetAll().Single();
+
+        StandInPlayer.Type($"start_strategy \"{loader.name}\" DefaultStrategy GotoMaintenance");
+        // It drives along the staff roads into the depot's slot, where the maintenance job runs.
+        Assert.True(StandInPlayer.RunUntil(() => Vector3.Distance(loader.transform.position, depot.facility.slotsContainer.GetSlot(0).position) < 2));
+        Assert.True(StandInPlayer.RunUntil(() => (loader.currentAction as DrateLix.Game.Actions.ActionWithAction).nestedAction is ActionJobProgress));
+        StandInPlayer.Type($"open_depot_gate {depot.id} true 0");
+        Assert.True(depot.GetComponent<Animator>().GetBool("DoorOpen0"));
         Assert.Empty(game.errors);
     }
 

@@ -282,6 +282,21 @@ namespace DrateLix.Game.Buildings
         }
 
         /// <summary>
+        /// Known to ParkingsManager by its id, as the hire and relocate commands and the vehicles' loading look parkings up.
+        /// </summary>
+        protected override void Init()
+        {
+            base.Init();
+            DependencyResolver.Get<ParkingsManager>().Register(this);
+        }
+
+        protected override void PrepareToDestroy()
+        {
+            base.PrepareToDestroy();
+            DependencyResolver.Get<ParkingsManager>().Unregister(this);
+        }
+
+        /// <summary>
         /// Slots are restored by index. The saved array must match m_parkingSlots in order and must
         /// be at least as long.
         /// </summary>
