@@ -69,7 +69,7 @@ public class SuppliesTests
     }
 
     [Fact]
-    public void ContractTruckDeliversOnItsScheduleAndThePriceIsPaidOnDelivery()
+    public void PendingDeliveryIsSavedAndItsTruckArrivesAtTheContractTimeAndIsPaid()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -91,6 +91,16 @@ public class SuppliesTests
         Assert.Contains(game.log, l => l.Contains("current deliveries info for") && l.Contains("1 deliveries"));
         Assert.Contains(game.log, l => l.Contains("FuelFlexible") && l.Contains("1000"));
         Assert.DoesNotContain(game.log, l => l.Contains("This delivery required trip resolve") || l.Contains("index not found"));
+        Assert.InRange(delivery.timeToFacility, 1, 30);
+
+        // The pending delivery is saved and loaded with the game.
+        StandInPlayer.Type("save pending");
+        StandInPlayer.Type("load pending");
+        StandInLoop.Run(5);
+        finance = DependencyResolver.Get<FinanceManager>(false);
+        contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
+        storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        delivery = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).activeDeliveries);
         float Paid() => finance.dailyExpences.TryGetValue(FinanceManager.ExpenceCategory.ResourceSupply, out var paid) ? paid : 0;
 
         // The truck sets off when its trip lets it arrive at the contract's time, and is paid for when it unloads.
@@ -98,8 +108,38 @@ public class SuppliesTests
         Assert.True(StandInPlayer.RunUntil(() => contracts.supplyStaffManager.objects.Count == 1, 6000));
         Assert.Equal(delivery.startTime, DrateLix.Time.TimeManager.Now, System.TimeSpan.FromMinutes(1));
         Assert.Equal(0, Paid());
+        Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount > 5000, 3000));
+        Assert.Equal(delivered, DrateLix.Time.TimeManager.Now, System.TimeSpan.FromMinutes(3));
         Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 5000 + 1000, 3000));
         Assert.Equal(delivery.price, Paid(), 1);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void ContractSignedChangedAndCancelledInAPlayedScenarioIsRecordedInTheSession()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        JoinedStorage();
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false).GetData(RegularJobs.TransferFuel);
+        StandInPlayer.Type("srec supply");
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelFlexible", 1000, System.TimeSpan.FromHours(12), RegularJobs.TransferFuel));
+        ulong id = Assert.Single(contracts.contracts).Key;
+        Commands.CheckAndExecute(new SuppliesManagement.ChangeContractCommand(id, System.TimeSpan.FromHours(14), RegularJobs.TransferFuel));
+        Commands.CheckAndExecute(new SuppliesManagement.CancelContractCommand(id, RegularJobs.TransferFuel));
+        StandInPlayer.Type("sfinish supply");
+
+        // Played again, the commands sign, change and cancel a contract of their own, and are copied into the game's
+        // session recording, which ssave writes out.
+        StandInPlayer.Type("splay supply");
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 300));
+        Assert.Empty(contracts.contracts);
+        Assert.Empty(contracts.activeDeliveries);
+        StandInPlayer.Type("ssave copy");
+        var copy = System.IO.File.ReadAllText(SaveDataSystem.GetScenariosFolderPath() + "copy.json");
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(copy, "CancelContractCommand").Count);
+        Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
     }
 

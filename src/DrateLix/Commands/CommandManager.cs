@@ -431,7 +431,7 @@ namespace DrateLix.Commands
                     throw new ArgumentException("The type must be serializable.", nameof(source));
                 }
 
-                IFormatter formatter = new BinaryFormatter();
+                IFormatter formatter = TypeSerializationSurrogate.CreateFormatter();
                 Stream stream = new MemoryStream();
                 using (stream)
                 {

@@ -40,7 +40,7 @@ namespace DrateLix.Game.Buildings {
 	        [NonSerialized] private FacilityWithSlots m_facility;
 
 	        private bool m_deliveryStarted;
-	        private Action<DeliveryPart> m_callback;
+	        [NonSerialized] private Action<DeliveryPart> m_callback;
 
 	        /// <summary>
 	        /// Starts true, so FreeRoutes releases nothing before routes are held. Only SetupTimer
