@@ -10,7 +10,8 @@ public class SuppliesTests
 {
     /// <summary>The entry road's end, and a staff road's end 40 m off it square to the entry road.</summary>
     private static readonly Vector3 s_entry = new Vector3(-951.28253f, 0, 313.9387f);
-    private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
+    private static readonly Vector3 s_along = (s_entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized;
+    private static readonly Vector3 s_roadEnd = s_entry + Quaternion.Euler(0, -90, 0) * s_along * 40;
 
     /// <summary>A staff road on from the entry road, and a storage whose front (5 m before its centre's 15) meets its end.</summary>
     private static void JoinedStorage()
@@ -140,6 +141,25 @@ public class SuppliesTests
         var copy = System.IO.File.ReadAllText(SaveDataSystem.GetScenariosFolderPath() + "copy.json");
         Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(copy, "CancelContractCommand").Count);
         Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void MailContractTruckFillsAMailStorageOnABranchOfTheStaffRoad()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        JoinedStorage();
+        // A staff road square off the first one's middle, with a mail storage at its end.
+        var fork = (s_entry + s_roadEnd) / 2;
+        Assert.True(Run(new BuildRoadCommand("StaffRoad", fork + s_along * 30, fork)));
+        Assert.NotEqual(0ul, Place("MailStorage", fork + s_along * 30 + new Vector3(0, 0, 15)));
+        StandInLoop.Run(2);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferMail);
+        Assert.True(Run(new SuppliesManagement.SignContractCommand("MailFlexible", 500, System.TimeSpan.FromHours(12), RegularJobs.TransferMail)));
+        StandInPlayer.Type("wait 0.04:30 40");
+        Assert.True(StandInPlayer.RunUntil(() => storage.sharedAmount == 500, 6000));
         Assert.Empty(game.errors);
     }
 
