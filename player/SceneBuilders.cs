@@ -141,14 +141,14 @@ public static partial class SceneBuilders
     /// </summary>
     static SceneBuilders()
     {
-        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData })
+        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData, s_windowsSceneData })
         {
             foreach (var entry in part)
             {
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).ToArray();
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_windowsPrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -167,6 +167,7 @@ public static partial class SceneBuilders
         SetupSuppliesPrefabs();
         SetupConsolePrefabs();
         SetupInboundPrefabs();
+        SetupWindowsPrefabs();
     }
 
     public static void BuildBootScene()
@@ -190,6 +191,9 @@ public static partial class SceneBuilders
         mainCamera.AddComponent<Camera>();
         mainCamera.AddComponent<CameraItem>();
         mainCamera.AddComponent<SHCamera>();
+        // The camera composites the highlighter's outline of the object under the cursor.
+        mainCamera.AddComponent<SelectionBlitter>();
+        mainCamera.AddComponent<Highlighter>();
         new GameObject("Cinematics");
         new GameObject("Trajectories");
 
@@ -233,6 +237,7 @@ public static partial class SceneBuilders
         var loader = Bare("Loader", typeof(Loader));
         SetField(loader.GetComponent<Loader>(), "m_defaultConfig", Resources.Load<TextAsset>("DefaultConfig"));
         objects.Add(loader);
+        SetupWindowsScene(objects);
 
         // Scene references between the scene's own objects first, then placeholders for the rest.
         s_scene = objects;

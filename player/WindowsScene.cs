@@ -1,0 +1,47 @@
+// The player's scene data for the key-bound jobs and the windows the menus open: the building panel's category
+// buttons, the HUD's canvas, the camera's selection blitter, the settings window's tabs and the main menu's windows.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static partial class SceneBuilders
+{
+    private static readonly Dictionary<string, Func<GameObject, object>> s_windowsSceneData = new Dictionary<string, Func<GameObject, object>>
+    {
+        // The building panel's category buttons: one push button (with its notification bubble) per category, which the Build Mode key reopens.
+        ["UIController.m_categories"] = owner =>
+        {
+            var panel = Child(owner, "BuildingPanelCategories");
+            foreach (UIController.TopPanelCategory category in Enum.GetValues(typeof(UIController.TopPanelCategory)))
+            {
+                if (category != UIController.TopPanelCategory.Nothing)
+                {
+                    var button = Child(panel, category.ToString());
+                    button.AddComponent<UnityEngine.UI.Button>();
+                    AddWiredPlaceholder(button, typeof(PushButton), 2);
+                    AddWiredPlaceholder(button, typeof(NotificationBubble), 2);
+                    ((BuildingPanelButton)AddWiredPlaceholder(button, typeof(BuildingPanelButton), 2)).category = category;
+                }
+            }
+            return AddWiredPlaceholder(panel, typeof(BuildingPanelCategories), 1);
+        },
+        // The bulldozer's button is a push button, released when a category opens.
+        ["UIController.m_buldoserButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(PushButton)),
+    };
+
+    private static readonly (string, Type[])[] s_windowsPrefabs =
+    {
+    };
+
+    /// <summary>The game scene's objects that carry more than their own component: the HUD's canvas is the UIController's.</summary>
+    private static void SetupWindowsScene(List<GameObject> objects)
+    {
+        objects.First(o => o.GetComponent<UIController>() != null).AddComponent<Canvas>();
+    }
+
+    /// <summary>Sets up this part's prefabs once their components are wired.</summary>
+    private static void SetupWindowsPrefabs()
+    {
+    }
+}
