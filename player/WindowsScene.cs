@@ -28,6 +28,21 @@ public static partial class SceneBuilders
         },
         // The bulldozer's button is a push button, released when a category opens.
         ["UIController.m_buldoserButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(PushButton)),
+        // The settings window's tabs: a tab button for each settings panel, each panel a child of the window.
+        ["SettingsWindow.m_tabButtons"] = owner => new[] { typeof(GraphicsSettings), typeof(AudioSettings), typeof(GameplaySettings), typeof(KeyMappingSettings) }.Select(type =>
+        {
+            var tab = Child(owner, type.Name + "Tab").AddComponent<SettingsTabButton>();
+            tab.button = tab.gameObject.AddComponent<UnityEngine.UI.Button>();
+            tab.settings = (Classes.Game.UI.PauseMenu.Settings.AGameSettings)AddWiredPlaceholder(Child(owner, type.Name), type, 1);
+            return tab;
+        }).ToArray(),
+        // A panel's language and screen-edge controls each stand in a row of their own, which the panel shows or hides.
+        ["GraphicsSettings.m_showScreenEdgesSettings"] = owner => SceneObject<UnityEngine.UI.Toggle>(Child(owner, "ScreenEdgesRow")),
+        ["GameplaySettings.m_languageDropdown"] = owner => SceneObject<TMPro.TMP_Dropdown>(Child(owner, "LanguageRow")),
+        // The key mapping panel's rows: a category with its actions, an action with its keys.
+        ["KeyMappingSettings.m_keyMappingCategoryPrefab"] = owner => WiredPrefab(typeof(KeyMappingCategoryUI)).GetComponent<KeyMappingCategoryUI>(),
+        // A key binding's listener is hidden until its key is clicked.
+        ["KeyMappingItemHotKey.m_listenerView"] = owner => AddWiredPlaceholder(Child(owner, "Listener").With(go => go.SetActive(false)), typeof(KeyMappingListener), 1),
     };
 
     private static readonly (string, Type[])[] s_windowsPrefabs =
