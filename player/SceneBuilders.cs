@@ -148,7 +148,7 @@ public static partial class SceneBuilders
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_windowsPrefabs).ToArray();
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -167,7 +167,6 @@ public static partial class SceneBuilders
         SetupSuppliesPrefabs();
         SetupConsolePrefabs();
         SetupInboundPrefabs();
-        SetupWindowsPrefabs();
     }
 
     public static void BuildBootScene()
@@ -200,7 +199,8 @@ public static partial class SceneBuilders
         var objects = new List<GameObject>
         {
             mainCamera,
-            Bare("UIController", typeof(UIController)),
+            // The HUD is the UIController's canvas, which the HUD key hides and shows.
+            Bare("UIController", typeof(UIController)).With(go => go.AddComponent<Canvas>()),
             Bare("InputManager", typeof(InputManager)),
             Bare("CursorManager", typeof(CursorManager)),
             Bare("ObjectsContainer", typeof(ObjectsContainer)),
@@ -237,7 +237,6 @@ public static partial class SceneBuilders
         var loader = Bare("Loader", typeof(Loader));
         SetField(loader.GetComponent<Loader>(), "m_defaultConfig", Resources.Load<TextAsset>("DefaultConfig"));
         objects.Add(loader);
-        SetupWindowsScene(objects);
 
         // Scene references between the scene's own objects first, then placeholders for the rest.
         s_scene = objects;
@@ -756,9 +755,12 @@ public static partial class SceneBuilders
 
     private static GameObject WindowPrefab(string name, Type content)
     {
-        var go = new GameObject(name);
-        go.AddComponent<RectTransform>();
-        go.transform.SetParent(Prefabs().transform, false);
+        return WindowObject(Child(Prefabs(), name), content);
+    }
+
+    /// <summary>A window's object: its content, in a SimpleWindow frame unless the content is a window of its own.</summary>
+    private static GameObject WindowObject(GameObject go, Type content)
+    {
         var component = go.AddComponent(content);
         if (!(component is WindowManager.IWindow))
         {

@@ -1,5 +1,6 @@
 // The player's scene data for the key-bound jobs and the windows the menus open: the building panel's category
-// buttons, the HUD's canvas, the camera's selection blitter, the settings window's tabs and the main menu's windows.
+// buttons, the settings window's tabs and the main menu's windows (the HUD's canvas and the camera's selection
+// blitter are in the game scene's builder).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,20 +44,12 @@ public static partial class SceneBuilders
         ["KeyMappingSettings.m_keyMappingCategoryPrefab"] = owner => WiredPrefab(typeof(KeyMappingCategoryUI)).GetComponent<KeyMappingCategoryUI>(),
         // A key binding's listener is hidden until its key is clicked.
         ["KeyMappingItemHotKey.m_listenerView"] = owner => AddWiredPlaceholder(Child(owner, "Listener").With(go => go.SetActive(false)), typeof(KeyMappingListener), 1),
+        // The main menu's new game and load windows, hidden until their buttons show them.
+        ["MainMenu.m_gameSetupWindow"] = owner => WindowObject(Child(owner, "GameSetupWindow").With(go => go.SetActive(false)), typeof(GameSetupWindow)).GetComponent<GameSetupWindow>(),
+        ["MainMenu.m_saveFileDialog"] = owner => WindowObject(Child(owner, "SaveFileDialog").With(go => go.SetActive(false)), typeof(OpenFileDialog)).GetComponent<OpenFileDialog>(),
+        // The save files' list shows ten rows of a file row's height (100).
+        ["OpenFileDialog.m_scrollRect"] = owner => ((UnityEngine.UI.ScrollRect)AddWiredPlaceholder(Child(owner, "Files"), typeof(UnityEngine.UI.ScrollRect), 1)).With(s => s.viewport.sizeDelta = new Vector2(100, 1000)),
+        // An era of the new game window shows the era window's visual item (no art) of its number.
+        ["EraView.m_settings"] = owner => s_sceneData["EraWindow.m_settings"](owner),
     };
-
-    private static readonly (string, Type[])[] s_windowsPrefabs =
-    {
-    };
-
-    /// <summary>The game scene's objects that carry more than their own component: the HUD's canvas is the UIController's.</summary>
-    private static void SetupWindowsScene(List<GameObject> objects)
-    {
-        objects.First(o => o.GetComponent<UIController>() != null).AddComponent<Canvas>();
-    }
-
-    /// <summary>Sets up this part's prefabs once their components are wired.</summary>
-    private static void SetupWindowsPrefabs()
-    {
-    }
 }

@@ -88,7 +88,7 @@ public class OpenFileDialog : Window
         m_deleteButton.interactable = !deselected;
 
         bool isSaveCompatibleWithCurrentBuild =
-            m_selectedShortSaveInfo.version != null ? m_currentVersion.CanLoadSaveFrom(m_selectedShortSaveInfo.version) : true;
+            (object)m_selectedShortSaveInfo.version != null ? m_currentVersion.CanLoadSaveFrom(m_selectedShortSaveInfo.version) : true;
         m_selectButton.interactable = (!deselected || !string.IsNullOrEmpty(m_selectedTitle.text)) && isSaveCompatibleWithCurrentBuild;
     }
 

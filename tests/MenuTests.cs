@@ -71,14 +71,61 @@ public class MenuTests
         }
     }
 
-    /// <summary>Opens the pause menu with Escape and the settings window with its button; the window's tabs.</summary>
-    private static SettingsTabButton[] OpenSettings()
+    [Fact]
+    public void MainMenuStartsASandboxGameContinuesTheLastSaveAndLoadsAChosenOne()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1234");
+        StandInPlayer.Type("save first");
+
+        var menu = ExitToMenu();
+        Field<Button>(menu, "m_newGame").onClick.Invoke();
+        var setup = Field<GameSetupWindow>(menu, "m_gameSetupWindow");
+        Field<Toggle>(setup, "m_sandboxToggle").isOn = true;
+        Field<Button>(setup, "m_startButton").onClick.Invoke();
+        Assert.True(StandInPlayer.RunUntil(() => StandInPlayer.ConsoleReady() && DependencyResolver.Get<FinanceManager>(false)?.isSandbox == true, 600));
+        StandInPlayer.Type("save second");
+
+        // Continue loads the last save, the sandbox one.
+        Field<Button>(ExitToMenu(), "m_continuePlaying").onClick.Invoke();
+        Assert.True(StandInPlayer.RunUntil(() => StandInPlayer.ConsoleReady() && DependencyResolver.Get<FinanceManager>(false)?.isSandbox == true, 600));
+        Assert.EndsWith("second.dratelix", GameSceneLoadingData.fileName);
+
+        menu = ExitToMenu();
+        Field<Button>(menu, "m_loadGame").onClick.Invoke();
+        StandInLoop.Run(1);
+        var dialog = Field<OpenFileDialog>(menu, "m_saveFileDialog");
+        dialog.GetComponentsInChildren<FileItemView>().Single(f => f.fileName == "first").OnSelected();
+        Field<Button>(dialog, "m_selectButton").onClick.Invoke();
+        Assert.True(StandInPlayer.RunUntil(() => StandInPlayer.ConsoleReady() && DependencyResolver.Get<FinanceManager>(false)?.playerBalance == 1234, 600));
+        Assert.False(DependencyResolver.Get<FinanceManager>(false).isSandbox);
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>Opens the pause menu with Escape (the first press closes the on-demand panel).</summary>
+    private static PauseMenu Pause()
     {
         for (int i = 0; i < 3 && Object.FindObjectOfType<PauseMenu>() == null; i++)
         {
             StandInPlayer.Press(KeyCode.Escape);
         }
-        Field<Button>(Object.FindObjectOfType<PauseMenu>(), "m_showOptionButton").onClick.Invoke();
+        return Object.FindObjectOfType<PauseMenu>();
+    }
+
+    /// <summary>Leaves the game for the main menu by the pause menu's button.</summary>
+    private static MainMenu ExitToMenu()
+    {
+        Field<Button>(Pause(), "m_exitMainMenuButton").onClick.Invoke();
+        Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<MainMenu>() != null, 600));
+        StandInLoop.Run(3);
+        return Object.FindObjectOfType<MainMenu>();
+    }
+
+    /// <summary>Opens the settings window by the pause menu's button; the window's tabs.</summary>
+    private static SettingsTabButton[] OpenSettings()
+    {
+        Field<Button>(Pause(), "m_showOptionButton").onClick.Invoke();
         StandInLoop.Run(2);
         return Field<SettingsTabButton[]>(Object.FindObjectOfType<SettingsWindow>(), "m_tabButtons");
     }

@@ -1,6 +1,7 @@
 // Stand-in for uGUI's selectable controls: Selectable, Button, Toggle/ToggleGroup, Slider, ScrollRect,
 // InputField. Nothing is drawn and no input is read; each control holds its value and fires its
-// UnityEvent when the value is set or the control is clicked from code, as the real ones do.
+// UnityEvent when the value is set or the control is clicked from code, as the real ones do (a
+// ScrollRect tells its position after its content or viewport has changed size).
 using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -163,6 +164,18 @@ namespace UnityEngine.UI
         {
             get { return m_NormalizedPosition.y; }
             set { normalizedPosition = new Vector2(m_NormalizedPosition.x, value); }
+        }
+
+        Vector2 m_PrevContentSize, m_PrevViewSize;
+
+        /// <summary>As Unity's: once the content's or the viewport's size has changed, the position is told to the listeners.</summary>
+        void LateUpdate()
+        {
+            if (content == null || viewport == null || (content.rect.size == m_PrevContentSize && viewport.rect.size == m_PrevViewSize))
+                return;
+            m_PrevContentSize = content.rect.size;
+            m_PrevViewSize = viewport.rect.size;
+            onValueChanged.Invoke(m_NormalizedPosition);
         }
     }
 
