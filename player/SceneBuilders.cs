@@ -177,6 +177,8 @@ public static partial class SceneBuilders
     public static void BuildMenuScene()
     {
         Activate(Root("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)));
+        // The menu's sound: its windows play their open and close sounds through it.
+        Activate(Root("SoundManager", typeof(SoundManager)));
         Activate(Root("MainMenu", typeof(MainMenu)));
     }
 

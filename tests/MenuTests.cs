@@ -72,7 +72,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void MainMenuStartsASandboxGameContinuesTheLastSaveAndLoadsAChosenOne()
+    public void MainMenuShowsItsWindowsStartsASandboxGameContinuesTheLastSaveAndLoadsAChosenOne()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -80,6 +80,10 @@ public class MenuTests
         StandInPlayer.Type("save first");
 
         var menu = ExitToMenu();
+        Field<Button>(menu, "m_credits").onClick.Invoke();
+        Field<Button>(menu, "m_helpButton").onClick.Invoke();
+        Assert.NotNull(Object.FindObjectOfType<CreditsWindow>());
+        Assert.NotNull(Object.FindObjectOfType<TutorialWindow>());
         Field<Button>(menu, "m_newGame").onClick.Invoke();
         var setup = Field<GameSetupWindow>(menu, "m_gameSetupWindow");
         Field<Toggle>(setup, "m_sandboxToggle").isOn = true;
