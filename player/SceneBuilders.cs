@@ -148,7 +148,7 @@ public static partial class SceneBuilders
     /// </summary>
     static SceneBuilders()
     {
-        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData })
+        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData, s_windowsSceneData })
         {
             foreach (var entry in part)
             {
@@ -184,6 +184,8 @@ public static partial class SceneBuilders
     public static void BuildMenuScene()
     {
         Activate(Root("GameLoadingScreenCreator", typeof(Classes.Core.LoadingScreen.GameLoadingScreenCreator)));
+        // The menu's sound: its windows play their open and close sounds through it.
+        Activate(Root("SoundManager", typeof(SoundManager)));
         Activate(Root("MainMenu", typeof(MainMenu)));
     }
 
@@ -197,13 +199,17 @@ public static partial class SceneBuilders
         mainCamera.AddComponent<Camera>();
         mainCamera.AddComponent<CameraItem>();
         mainCamera.AddComponent<SHCamera>();
+        // The camera composites the highlighter's outline of the object under the cursor.
+        mainCamera.AddComponent<SelectionBlitter>();
+        mainCamera.AddComponent<Highlighter>();
         new GameObject("Cinematics");
         new GameObject("Trajectories");
 
         var objects = new List<GameObject>
         {
             mainCamera,
-            Bare("UIController", typeof(UIController)),
+            // The HUD is the UIController's canvas, which the HUD key hides and shows.
+            Bare("UIController", typeof(UIController)).With(go => go.AddComponent<Canvas>()),
             Bare("InputManager", typeof(InputManager)),
             Bare("CursorManager", typeof(CursorManager)),
             Bare("ObjectsContainer", typeof(ObjectsContainer)),
@@ -758,9 +764,12 @@ public static partial class SceneBuilders
 
     private static GameObject WindowPrefab(string name, Type content)
     {
-        var go = new GameObject(name);
-        go.AddComponent<RectTransform>();
-        go.transform.SetParent(Prefabs().transform, false);
+        return WindowObject(Child(Prefabs(), name), content);
+    }
+
+    /// <summary>A window's object: its content, in a SimpleWindow frame unless the content is a window of its own.</summary>
+    private static GameObject WindowObject(GameObject go, Type content)
+    {
         var component = go.AddComponent(content);
         if (!(component is WindowManager.IWindow))
         {
