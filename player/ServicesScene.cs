@@ -1,6 +1,7 @@
 // The player's scene data for ground services: airfield buildings, vehicles, luggage and containers.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DrateLix;
 using DrateLix.Game.Buildings;
 using UnityEngine;
@@ -59,7 +60,8 @@ public static partial class SceneBuilders
         ("Prefabs/Airfield/Staff/BeltLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBeltLoader), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Staff/ULDLoader", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUldLoader), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Staff/CateringTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldCateringTruck), typeof(VehicleAgentProxy) }),
-        ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldRampServiceTruck), typeof(VehicleAgentProxy) }),
+        // The ramp truck is a universal carrier: its ramp job's worker (RampWorker) rides in the job's container.
+        ("Prefabs/Airfield/Staff/RampTruck", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldUniversalCarrier), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Staff/RampAgent", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldAgentCar), typeof(VehicleAgentProxy) }),
         ("Prefabs/Airfield/Staff/CityBus", new[] { typeof(LightsController), typeof(DrateLix.Game.Staff.AirfieldBus), typeof(VehicleAgentProxy) }),
         // Luggage, and the container that carries it on a dolly.
@@ -102,6 +104,21 @@ public static partial class SceneBuilders
         return agent;
     }
 
+    /// <summary>
+    /// A building's slot road's inward lane as its slots' entry or waiting lane: vehicles come to the road's start and
+    /// drive on to the slot (without one they come to the lane's far end, past the slot, and find no way back).
+    /// </summary>
+    private static FacilityWithSlots.LaneWithType SlotLane(TrafficSystem.TrafficSystemRoad road, FacilityWithSlots.LaneWithType.LaneType type) => new FacilityWithSlots.LaneWithType
+    {
+        type = type,
+        lane = new FacilityWithSlots.TrafficSystemLane().With(l =>
+        {
+            SetField(l, "m_laneSource", FacilityWithSlots.TrafficSystemLane.Source.road);
+            SetField(l, "m_source", road);
+            SetField(l, "m_lane", 0);
+        }),
+    };
+
     private static readonly List<RoadNetworkAgent> s_staffRoadAgents = new List<RoadNetworkAgent>();
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
@@ -119,6 +136,31 @@ public static partial class SceneBuilders
             {
                 Facility(prefab, job, regularJob).With(f => SetField(f, "m_parking", prefab.GetComponent<VirtualParking>())),
             });
+        }
+        // A catering facility loads its trucks at a slot of its own, 6 m along its parking road: its job takes an airliner's
+        // slot for the stand's end of the trip, where the truck attaches to the airliner's catering door.
+        var catering = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/CateringFacility");
+        var road = catering.transform.Find("ParkingRoad").GetComponent<TrafficSystem.TrafficSystemRoad>();
+        var slots = SceneObject<TrafficSlotsContainer>(catering).With(c => Wire(c, 1));
+        var slot = new TrafficSlotsContainer.TrafficSlot();
+        SetField(slot, "m_slotPosition", new FacilityWithSlots.PointOnLane { source = road }.With(p => SetField(p, "m_destination", 6f)));
+        SetField(slots, "m_slotsData", new TrafficSlotsContainer.TrafficSlot.Data().With(d => SetField(d, "m_slots", new List<TrafficSlotsContainer.TrafficSlot> { slot })));
+        SetField(slots, "m_entryPoint", road.roadPoints[0]);
+        SetField(slots, "m_lanes", new List<FacilityWithSlots.LaneWithType> { SlotLane(road, FacilityWithSlots.LaneWithType.LaneType.entryLane) });
+        SetField(catering.GetComponent<AirfieldFacilitiesBuilding>().facilities[0], "m_slotsContainer", slots);
+        SetField(catering.GetComponent<AirfieldFacilitiesBuilding>().facilities[0], "m_useSlotsContainer", true);
+        // The ramp truck's ramp service job carries its team of ramp agents (ActionRampService takes the job's RampWorker).
+        var rampTruck = Resources.Load<GameObject>("Prefabs/Airfield/Staff/RampTruck");
+        var rampJob = ((List<JobTypeTransformLink>)typeof(DrateLix.Game.Staff.AirfieldStrategyStaff).GetField("m_jobsPropertiesList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(rampTruck.GetComponent<DrateLix.Game.Staff.AirfieldUniversalCarrier>())).Single(l => l.GetJobType() == JobType.CreateJobType(RegularJobs.RampService));
+        SetField(rampJob, "m_container", SceneObject<DrateLix.Game.Staff.RampWorker>(rampTruck).With(w => w.agentPrefabs = new List<RampAgent>()).transform);
+        // A stand's catering is the catering job's airliner end: its slot takes the airliner's catering door when the
+        // airliner comes (SetupWithAirliner), and the truck attaches there while the door opens.
+        foreach (var stand in new[] { "SmallStand", "LargeStand" })
+        {
+            var parking = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + stand).GetComponent<AirlinerParking>();
+            var standCatering = typeof(AirlinerParking).GetField("m_cateringFacility", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(parking);
+            SetField(standCatering, "m_useSlotsContainer", true);
+            SetField(standCatering, "m_facilityJobType", (TypeReferences.ClassTypeReference)typeof(AirfieldCateringFactory.CateringFacilityJob));
         }
     }
 }

@@ -68,6 +68,9 @@ public static partial class SceneBuilders
         SetField(slots, "m_slots", new List<TrafficSlotsContainer.TrafficSlot> { slot });
         SetField(container, "m_slotsData", slots);
         SetField(container, "m_entryPoint", road.roadPoints[0]);
+        // Its inward lane is the slot's waiting lane: a fuel truck comes to the road's start and drives on to the slot (a
+        // supplier's way in is planned from the external road).
+        SetField(container, "m_lanes", new List<FacilityWithSlots.LaneWithType> { SlotLane(road, FacilityWithSlots.LaneWithType.LaneType.waitingLane) });
         return container;
     }
 

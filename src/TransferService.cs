@@ -239,7 +239,9 @@ public class TransferService : StatesWithBlockers<TransferService.TState>, IAirl
 
                 break;
             case TState.StartUnloading:
-                foreach (var strategy in m_executors)
+                // Iterates a copy: a vehicle whose unloading is done at once (a ramp team with no agents) is freed from
+                // m_executors while this runs.
+                foreach (var strategy in new List<TransferStrategy>(m_executors))
                 {
                     if (strategy.state == TransferStrategy.State.ReadyAtUnloadingFacility)
                     {

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using DrateLix.Commands;
 using DrateLix.Game;
+using DrateLix.Game.Buildings;
+using DrateLix.Utilities;
 using DrateLix.Requests;
 using DrateLix.Time;
 using Xunit;
 using State = BaseAirlinerService.State;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>Airliner services wired as FlightDispatcher.SetupServices wires them, on the game's time.</summary>
 public class ServiceTests
@@ -126,6 +131,69 @@ public class ServiceTests
         Assert.Equal(State.Starting, hosting.GetState());
         time.UpdateSeconds(30 * 60);
         Assert.Equal(State.Done, hosting.GetState());
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>
+    /// An on-demand flight (AP_Mail's AP201) asks for its optional services too: accepted on a stand that staff roads join
+    /// to a catering facility, a ramp service and a fuel storage, each linked to it, with their trucks, it is catered,
+    /// fuelled and checked after landing and before leaving, and leaves.
+    /// </summary>
+    [Fact]
+    public void OnDemandFlightIsCateredFuelledCheckedAndLeaves()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        // A storage not joined to the external road shows the loader's not-connected icon: the icon prefab, as the
+        // tracking-icon scene data gives it (a scene placeholder's icon has no tooltip handler).
+        typeof(ExternalRoadsLoader).GetField("m_notConnectedToSupplyNetwork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .SetValue(DependencyResolver.Get<ExternalRoadsLoader>(false), UnityEngine.Resources.Load<TrackingIcon>("Prefabs/UI/TrackingIcons/NotConnectedToSupplyNetwork"));
+        ulong standId = TestGame.StandOnTaxiways();
+        UnityEngine.StandInLoop.Run(2);
+        ActorsManager.TryGet(standId, out AirlinerParking stand);
+        // Staff roads to the back of the stand from the catering facility's back (west) and the fuel storage's front
+        // (north), and from the ramp service's back to the first of them.
+        var back = stand.GetComponent<ILinkedObject>().roadNetworkAgent.position;
+        foreach (var (building, position, rotation, from, to) in new[]
+        {
+            ("CateringFacility", new Vector3(-1400, 0, 1300), 0f, new Vector3(-1400, 0, 1312), back),
+            ("FuelStorage", new Vector3(-1300, 0, 1415), 0f, new Vector3(-1300, 0, 1400), back),
+            ("RampService", new Vector3(-1350, 0, 1412), 180f, new Vector3(-1350, 0, 1400), new Vector3(-1350, 0, 1312)),
+        })
+        {
+            Assert.NotEqual(0ul, TestGame.Place(building, position, rotation));
+            Assert.True(TestGame.Run(new BuildRoadCommand("StaffRoad", from, to)));
+        }
+        UnityEngine.StandInLoop.Run(2);
+        TestGame.Run(new BuildModeChanged(false));
+        var facilities = UnityEngine.Object.FindObjectsOfType<AirfieldFacilitiesBuilding>().Select(b => b.facilities[0]).ToList();
+        foreach (var (job, service, vehicle) in new[] { (RegularJobs.TransferCatering, CombinedServiceType.Catering, "CateringTruck"), (RegularJobs.TransferFuel, CombinedServiceType.Fuel, "FuelTruck"), (RegularJobs.RampService, CombinedServiceType.FlightCheck, "RampTruck") })
+        {
+            var facility = facilities.Single(f => f.IsSupportingJobType(JobType.CreateJobType(job)));
+            Assert.True(TestGame.Run(new LinkObjectCommand(facility.id, standId, LinkTool.GetHashCode(new List<int> { (int)service }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.Multiple, ObjectLinker.Mode.One)));
+            // The fuel truck waits at the stand, as a tug does (the storage's own parking is off its staff road).
+            Assert.True(TestGame.Run(new HireAirfieldStaffCommand(vehicle, job == RegularJobs.TransferFuel ? stand.virtualParking.id : facility.parking.id, true)));
+            UnityEngine.StandInLoop.Run(2);
+            Assert.True(stand.statusInfo.serviceAvailability[service]);
+        }
+
+        var contracts = DependencyResolver.Get<ContractsManager>(false);
+        StandInPlayer.Type("wait 0.08:00 100");
+        Assert.True(StandInPlayer.RunUntil(() => contracts.IsPending("AP201"), 20000));
+        Assert.True(TestGame.Run(new AcceptFlightOnRampCommand(standId, "AP201")));
+        var dispatchers = DependencyResolver.Get<FlightDispatcherManager>(false);
+        var flight = dispatchers.Get("AP201");
+        // No gate or baggage ramp serves the stand: the player cancels the passenger and luggage services.
+        foreach (var service in new[] { ServiceType.PaxDischarging, ServiceType.PaxBoarding, ServiceType.LuggageUNLoad, ServiceType.LuggageLoad })
+        {
+            Assert.True(TestGame.Run(new FlightDispatcher.CancelServiceCommand("AP201", service)));
+        }
+        StandInPlayer.Type("wait 0.04:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => stand.airliner != null, 20000));
+        var services = new[] { ServiceType.Catering, ServiceType.Fueling, ServiceType.AfterflightCheck, ServiceType.PreflightCheck }.Select(service => (TransferService)flight.services[service]).ToList();
+        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP201") == null, 60000));
+        Assert.All(services, service => Assert.Equal(TransferService.TState.Done, service.GetState()));
+        Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.AirplanesServed, "AP201"));
         Assert.Empty(game.errors);
     }
 }

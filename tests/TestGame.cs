@@ -124,10 +124,10 @@ public sealed class TestGame : IDisposable
     }
 
     /// <summary>
-    /// A scheduled stand reached by taxiways from a runway's exit, linked for passengers to the gate that the given step
-    /// builds (with the given check points), the gate's bus, a tug and a baggage ramp; returns the stand's id.
+    /// In build mode, with money: a stand whose entry and exit points taxiways join to a runway's exit near the runway's
+    /// far end; the stand's id.
     /// </summary>
-    public static ulong LinkedGate(Action terminal, params (string, Vector3, float)[] checkPoints)
+    public static ulong StandOnTaxiways()
     {
         StandInPlayer.Type("set_money 10000000");
         Run(new BuildModeChanged(true));
@@ -138,6 +138,16 @@ public sealed class TestGame : IDisposable
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1440, 0, 1220), new Vector3(-1280, 0, 1220))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1320, 0, 1220), new Vector3(-1320, 0, 1290))));
         Assert.True(Run(new BuildRoadCommand("TaxiWaySmall", new Vector3(-1280, 0, 1220), new Vector3(-1280, 0, 1290))));
+        return stand;
+    }
+
+    /// <summary>
+    /// A scheduled stand reached by taxiways from a runway's exit, linked for passengers to the gate that the given step
+    /// builds (with the given check points), the gate's bus, a tug and a baggage ramp; returns the stand's id.
+    /// </summary>
+    public static ulong LinkedGate(Action terminal, params (string, Vector3, float)[] checkPoints)
+    {
+        ulong stand = StandOnTaxiways();
         terminal();
         foreach (var (building, position, rotation) in checkPoints)
         {
