@@ -144,10 +144,6 @@ public class ServiceTests
     {
         using var game = new TestGame();
         game.StartGame();
-        // A storage not joined to the external road shows the loader's not-connected icon: the icon prefab, as the
-        // tracking-icon scene data gives it (a scene placeholder's icon has no tooltip handler).
-        typeof(ExternalRoadsLoader).GetField("m_notConnectedToSupplyNetwork", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .SetValue(DependencyResolver.Get<ExternalRoadsLoader>(false), UnityEngine.Resources.Load<TrackingIcon>("Prefabs/UI/TrackingIcons/NotConnectedToSupplyNetwork"));
         ulong standId = TestGame.StandOnTaxiways();
         UnityEngine.StandInLoop.Run(2);
         ActorsManager.TryGet(standId, out AirlinerParking stand);
