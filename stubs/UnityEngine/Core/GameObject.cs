@@ -62,11 +62,32 @@ namespace UnityEngine
             UpdateActive();
         }
 
-        internal void UpdateActive()
+        bool ActiveNow()
         {
             var p = m_transform.m_parent;
-            bool now = m_activeSelf && m_sceneHandle != 0 && !m_dying && (p == null || p.m_gameObject.m_activeInHierarchy);
+            return m_activeSelf && m_sceneHandle != 0 && !m_dying && (p == null || p.m_gameObject.m_activeInHierarchy);
+        }
+
+        internal void UpdateActive()
+        {
+            bool now = ActiveNow();
             if (now == m_activeInHierarchy) return;
+            if (now)
+            {
+                // As in Unity, the whole hierarchy is active before the first Awake/OnEnable runs, so a parent's Awake
+                // finds its children's components (GetComponentInChildren).
+                var woken = new List<GameObject>();
+                MarkActive(woken);
+                foreach (var go in woken)
+                {
+                    foreach (var c in go.m_components.ToArray())
+                    {
+                        if (!go.m_activeInHierarchy) break;
+                        if (c is MonoBehaviour mb && !c.m_destroyed) mb.Activate();
+                    }
+                }
+                return;
+            }
             m_activeInHierarchy = now;
             foreach (var c in m_components.ToArray())
             {
@@ -78,6 +99,17 @@ namespace UnityEngine
                 }
             }
             foreach (var child in m_transform.m_children.ToArray()) child.m_gameObject.UpdateActive();
+        }
+
+        void MarkActive(List<GameObject> woken)
+        {
+            m_activeInHierarchy = true;
+            woken.Add(this);
+            foreach (var child in m_transform.m_children)
+            {
+                var go = child.m_gameObject;
+                if (!go.m_activeInHierarchy && go.ActiveNow()) go.MarkActive(woken);
+            }
         }
 
         internal void SetScene(int handle)
