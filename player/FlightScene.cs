@@ -18,6 +18,7 @@ public static partial class SceneBuilders
         ["Airliner.m_bodyRenderer"] = owner => owner.transform.Find("Body"),
         ["Airliner.m_registrationNumbers"] = owner => new TMPro.TMP_Text[] { SceneObject<TMPro.TextMeshProUGUI>(owner) },
         ["Airliner.m_trackingIconGroup"] = owner => null,
+        ["Airliner.rampAgentSpots"] = owner => RampAgentRoutes(owner),
         ["AirlinerSectionsController.m_sections"] = owner => owner.GetComponentsInChildren<AirlinerSection>(true).ToList(),
         ["AirlinerSection.m_guidComponent"] = owner => owner.GetComponent<GuidComponent>(),
         // A section without art adds its own transfer animation (AirlinerSection.Awake).
@@ -86,6 +87,25 @@ public static partial class SceneBuilders
             controller.AddObject(spot.gameObject.AddComponent<TrafficSystem.TrafficSystemJunction>());
         }
         return road;
+    }
+
+    /// <summary>
+    /// An airliner's ramp agents' routes (the flight checks): one along each side, from the nose 2 m off its body to the
+    /// tail, each agent waiting at both (a check spot ends by its animator state's exit, which the Animator stand-in
+    /// never plays; a wait spot takes the agent's share of the check's time).
+    /// </summary>
+    private static RampAgentSpots RampAgentRoutes(GameObject owner)
+    {
+        float w = owner.transform.Find("Body").GetComponent<MeshFilter>().sharedMesh.vertices.Max(v => v.x) + 2;
+        var spots = SceneObject<RampAgentSpots>(owner);
+        SetField(spots, "m_routes", new[] { -w, w }.Select(x =>
+        {
+            var route = SceneObject<RampAgentRoute>(spots.gameObject);
+            route.spots = new[] { w, -w }.SelectMany(z => new[] { RampAgentSpot.Type.Navigation, RampAgentSpot.Type.Wait }.Select(type =>
+                SceneObject<RampAgentSpot>(route.gameObject).With(s => { s.type = type; s.transform.localPosition = new Vector3(x, 0, z); }))).ToArray();
+            return new DrateLix.Game.Buildings.AgentWorkSpots { route = route };
+        }).ToList());
+        return spots;
     }
 
     /// <summary>
@@ -161,6 +181,8 @@ public static partial class SceneBuilders
         Sections<AirlinerHatch>(template.airplaneHatchesRequiredCount, length / 10, RegularJobs.TransferLuggage, RegularJobs.TransferULD, RegularJobs.HostingLuggage, RegularJobs.HostingULD, RegularJobs.TransferCargo, RegularJobs.TransferMail);
         Sections<AirlinerDoor>(template.airplaneCateringDoorsRequiredCount, length / 10, RegularJobs.TransferCatering);
         Sections<AirlinerFuelHatch>(1, length / 10, RegularJobs.TransferFuel);
+        // The fuel hatch is aft, apart from the hatch and the catering door, so that the fuel truck stands clear of theirs.
+        go.transform.Find("AirlinerFuelHatch1").localPosition = new Vector3(length / 10, 0, -0.3f * length);
 
         foreach (var type in new[] { typeof(AirlinerSectionsController), typeof(RotorsController), typeof(AirlinerLiveries), typeof(Airliner), typeof(AirplaneAgentProxy) })
         {

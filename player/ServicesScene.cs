@@ -202,7 +202,19 @@ public static partial class SceneBuilders
         // The ramp truck's ramp service job carries its team of ramp agents (ActionRampService takes the job's RampWorker).
         var rampTruck = Resources.Load<GameObject>("Prefabs/Airfield/Staff/RampTruck");
         var rampJob = ((List<JobTypeTransformLink>)typeof(DrateLix.Game.Staff.AirfieldStrategyStaff).GetField("m_jobsPropertiesList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(rampTruck.GetComponent<DrateLix.Game.Staff.AirfieldUniversalCarrier>())).Single(l => l.GetJobType() == JobType.CreateJobType(RegularJobs.RampService));
-        SetField(rampJob, "m_container", SceneObject<DrateLix.Game.Staff.RampWorker>(rampTruck).With(w => w.agentPrefabs = new List<RampAgent>()).transform);
+        // The team is one kind of agent, who gets out at either side door, walks the airliner's routes and comes back to
+        // the truck on the walk nodes around it (RampWorker.StartWorking scans them where the truck stands).
+        var rampAgent = WiredPrefab(typeof(Animator), typeof(RampAgent)).GetComponent<RampAgent>();
+        SetField(rampJob, "m_container", SceneObject<DrateLix.Game.Staff.RampWorker>(rampTruck).With(w => w.agentPrefabs = new List<RampAgent> { rampAgent }).transform);
+        var carrier = rampTruck.GetComponent<DrateLix.Game.Staff.AirfieldUniversalCarrier>();
+        carrier.doors = new List<Transform> { SceneObject<Transform>(rampTruck).With(t => t.localPosition = new Vector3(-1.5f, 0, 0)), SceneObject<Transform>(rampTruck).With(t => t.localPosition = new Vector3(1.5f, 0, 0)) };
+        carrier.route = SceneObject<Pathfinding.RouteSurround>(rampTruck).With(r =>
+        {
+            r.hiddenMask = Pathfinding.PathNode.Mask.AirfieldStaff;
+            SetField(r, "m_externalBorder", new Bounds(Vector3.zero, new Vector3(40, 2, 40)));
+            SetField(r, "m_internalBorder", new Bounds(Vector3.zero, new Vector3(2.5f, 2, 6)));
+            SetField(r, "m_cellSize", 2f);
+        });
         // A stand's catering is the catering job's airliner end: its slot takes the airliner's catering door when the
         // airliner comes (SetupWithAirliner), and the truck attaches there while the door opens.
         foreach (var stand in new[] { "SmallStand", "LargeStand" })
@@ -211,6 +223,8 @@ public static partial class SceneBuilders
             var standCatering = typeof(AirlinerParking).GetField("m_cateringFacility", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(parking);
             SetField(standCatering, "m_useSlotsContainer", true);
             SetField(standCatering, "m_facilityJobType", (TypeReferences.ClassTypeReference)typeof(AirfieldCateringFactory.CateringFacilityJob));
+            // So is its fueling: its slot takes the airliner's fuel hatch, where the fuel truck stands while it fuels.
+            SetField(typeof(AirlinerParking).GetField("m_fuelingFacility", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(parking), "m_useSlotsContainer", true);
         }
     }
 }

@@ -187,7 +187,19 @@ public class ServiceTests
         StandInPlayer.Type("wait 0.04:00 30");
         Assert.True(StandInPlayer.RunUntil(() => stand.airliner != null, 20000));
         var services = new[] { ServiceType.Catering, ServiceType.Fueling, ServiceType.AfterflightCheck, ServiceType.PreflightCheck }.Select(service => (TransferService)flight.services[service]).ToList();
-        Assert.True(StandInPlayer.RunUntil(() => dispatchers.Get("AP201") == null, 60000));
+        // The checks send the ramp truck's agents out to the airliner's spots, and the fuel truck fuels at the airliner's
+        // fuel hatch (its slot at the stand takes the hatch).
+        var spots = stand.airliner.rampAgentSpots.routes.SelectMany(r => r.route.spots).ToList();
+        var hatch = stand.airliner.GetComponentInChildren<AirlinerFuelHatch>().transform;
+        var fuelTruck = UnityEngine.Object.FindObjectOfType<DrateLix.Game.Staff.AirfieldFuelTruck>();
+        bool agentsOut = false, atHatch = false;
+        Assert.True(StandInPlayer.RunUntil(() =>
+        {
+            agentsOut |= UnityEngine.Object.FindObjectsOfType<RampAgent>().Any(a => spots.Any(s => s != null && Vector3.Distance(a.transform.position, s.transform.position) < 0.5f));
+            atHatch |= hatch != null && services[1].GetState() != TransferService.TState.Done && Vector3.Distance(fuelTruck.transform.position, hatch.position) < 4;
+            return dispatchers.Get("AP201") == null;
+        }, 60000));
+        Assert.True(agentsOut && atHatch, $"agents out {agentsOut}, at the hatch {atHatch}");
         Assert.All(services, service => Assert.Equal(TransferService.TState.Done, service.GetState()));
         Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).GetMetric(MetricType.AirplanesServed, "AP201"));
         Assert.Empty(game.errors);
