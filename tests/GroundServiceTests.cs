@@ -114,14 +114,7 @@ public class GroundServiceTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        Assert.NotEqual(0ul, Place("RampService", new Vector3(-400, 0, 0)));
-        // Staff roads from the back of the ramp service round to the back of the stand; the route is built on leaving build mode.
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 12), new Vector3(-500, 0, 40)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 40), new Vector3(-400, 0, 40)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-400, 0, 40), new Vector3(-400, 0, 12)));
-        StandInLoop.Run(2);
-        Commands.CheckAndExecute(new BuildModeChanged(false));
+        JoinedBackToBack("SmallStand", "RampService");
         var rampService = Object.FindObjectOfType<AirfieldFacilitiesBuilding>().facilities[0].parking;
         // The agent first takes its place in its building's parking.
         Assert.True(Run(new HireAirfieldStaffCommand("RampAgent", rampService.id, true)));
@@ -207,14 +200,7 @@ public class GroundServiceTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("VehicleParking", new Vector3(-500, 0, 0)));
-        Assert.NotEqual(0ul, Place("VehicleDepot", new Vector3(-400, 0, 0)));
-        // Staff roads from the back of the parking round to the back of the depot.
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 12), new Vector3(-500, 0, 40)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 40), new Vector3(-400, 0, 40)));
-        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-400, 0, 40), new Vector3(-400, 0, 12)));
-        StandInLoop.Run(2);
-        Commands.CheckAndExecute(new BuildModeChanged(false));
+        JoinedBackToBack("VehicleParking", "VehicleDepot");
         var parking = Object.FindObjectOfType<AirfieldVehiclesParking>();
         var depot = Object.FindObjectOfType<AirfieldDepotBuildingFacility>();
         Assert.True(Run(new HireAirfieldStaffCommand("BeltLoader", parking.id)));
@@ -235,5 +221,20 @@ public class GroundServiceTests
     {
         Commands.CheckAndExecute(new LinkObjectCommand(stand.id, facility.id, LinkTool.GetHashCode(new List<int> { (int)service }), (ushort)RelationStatus.Connected, ObjectLinker.Mode.One, ObjectLinker.Mode.Multiple));
         StandInLoop.Run(2);
+    }
+
+    /// <summary>
+    /// Places two buildings 100 m apart and joins their backs by staff roads round the north; the route is built on
+    /// leaving build mode.
+    /// </summary>
+    private static void JoinedBackToBack(string west, string east)
+    {
+        Assert.NotEqual(0ul, Place(west, new Vector3(-500, 0, 0)));
+        Assert.NotEqual(0ul, Place(east, new Vector3(-400, 0, 0)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 12), new Vector3(-500, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-500, 0, 40), new Vector3(-400, 0, 40)));
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", new Vector3(-400, 0, 40), new Vector3(-400, 0, 12)));
+        StandInLoop.Run(2);
+        Commands.CheckAndExecute(new BuildModeChanged(false));
     }
 }
