@@ -151,10 +151,10 @@ public class SuppliesTests
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
         JoinedStorage();
-        // A staff road square off the first one's middle, with a mail storage at its end.
-        var fork = (s_entry + s_roadEnd) / 2;
-        Assert.True(Run(new BuildRoadCommand("StaffRoad", fork + s_along * 30, fork)));
-        Assert.NotEqual(0ul, Place("MailStorage", fork + s_along * 30 + new Vector3(0, 0, 15)));
+        // A staff road square off the first one 30 m from the entry road, and a mail storage placed after it, turned
+        // to face the road's end: its connection point lands a rounding's width beyond that end.
+        Assert.True(Run(new BuildRoadCommand("StaffRoad", new Vector3(-949.4247f, 0, 356.3244f), new Vector3(-971.5465f, 0, 336.0605f))));
+        Assert.NotEqual(0ul, Place("MailStorage", new Vector3(-938.3638f, 0, 366.4564f), 47.51f));
         StandInLoop.Run(2);
         var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferMail);
         Assert.True(Run(new SuppliesManagement.SignContractCommand("MailFlexible", 500, System.TimeSpan.FromHours(12), RegularJobs.TransferMail)));

@@ -279,7 +279,9 @@ namespace TrafficSystem
         
         public bool ContainsPoint(Vector3 point, float epsilon = 0.05f)
         {
-            return Utils.IsPointOnLineSegment(m_roadBaseLine.p0, m_roadBaseLine.p1, point, epsilon);
+            // Within epsilon of an end counts too: a building placed onto a road's end lands off it by rounding.
+            return Utils.IsPointOnLineSegment(m_roadBaseLine.p0, m_roadBaseLine.p1, point, epsilon)
+                || Vector3.Distance(point, m_roadBaseLine.p0) <= epsilon || Vector3.Distance(point, m_roadBaseLine.p1) <= epsilon;
         }
         
         /// <summary>
