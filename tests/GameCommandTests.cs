@@ -106,6 +106,46 @@ public class GameCommandTests
     }
 
     [Fact]
+    public void FinishedResearchUnlocksTheGatesBoostWhichIsChargedWhileItIsOn()
+    {
+        using var game = new TestGame();
+        var commands = Start(game);
+        StandInPlayer.Type("set_money 1000000");
+        TestGame.TerminalWithAGate();
+        StandInLoop.Run(2);
+        var gate = UnityEngine.Object.FindObjectsOfType<DrateLix.Game.Buildings.CheckPointGate>().Single().facility;
+        Assert.True(TestGame.Run(new HireAirfieldStaffCommand("AirfieldBus", gate.parking.id, true)));
+        Assert.False(commands.CheckCommand(new BoostFacilityCommand(gate, true), out var blocker));
+        Assert.Equal("no boost is available at the moment", blocker.description);
+
+        StandInPlayer.Type("rfinish FastBoarding");
+        Assert.Equal("GateBoost", gate.currentBoost?.id);
+        float Boosts() => finance.dailyExpences.TryGetValue(FinanceManager.ExpenceCategory.Boosts, out var paid) ? paid : 0;
+        void Wait()
+        {
+            var end = TimeManager.Now.AddMinutes(70);
+            StandInPlayer.Type("wait 0.01:10 40");
+            Assert.True(StandInPlayer.RunUntil(() => TimeManager.Now >= end, 6000));
+        }
+        float balance = finance.playerBalance;
+        Assert.True(TestGame.Run(new BoostFacilityCommand(gate, true)));
+        Assert.Equal(500, balance - finance.playerBalance);
+        var vehicle = ((DrateLix.Game.Buildings.VirtualParking)gate.parking).attachedVehicles.OfType<ILoadingVehicle>().First();
+        Assert.Equal(0.3f, vehicle.currentSettings.giveDelayBoost);
+
+        // Its hourly price (50) is withdrawn while it is on, and no more once it is off.
+        Wait();
+        Assert.Equal(550, Boosts());
+        Assert.True(TestGame.Run(new BoostFacilityCommand(gate, false)));
+        Assert.Equal(0f, vehicle.currentSettings.giveDelayBoost);
+        Wait();
+        float paidOff = Boosts();
+        Wait();
+        Assert.Equal(paidOff, Boosts());
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void GameSpeedCommandsSetHowFastTimeRuns()
     {
         using var game = new TestGame();
