@@ -33,6 +33,8 @@ public static partial class SceneBuilders
         ["TerrainManager.m_cutoutShapeCreator"] = owner => null,
         ["TerrainManager.m_terrain"] = owner => null,
         ["UIController.m_windowPrefabs"] = owner => Windows(),
+        // A window's frame reports to its content when the content is a Window; other contents leave it empty.
+        ["SimpleWindow.m_windowDelegate"] = owner => owner.GetComponent<Window>(),
         ["ExternalRoadsLoader.m_externalRoadsData"] = owner => ExternalRoads(),
         // A facility not joined to the supply network shows the icon prefab (not a scene object of the loader's).
         ["ExternalRoadsLoader.m_notConnectedToSupplyNetwork"] = owner => Resources.Load<TrackingIcon>(TrackingIconPath + "NotConnectedToSupplyNetwork"),
@@ -148,14 +150,15 @@ public static partial class SceneBuilders
     /// </summary>
     static SceneBuilders()
     {
-        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData, s_windowsSceneData })
+        foreach (var part in new[] { s_flightSceneData, s_servicesSceneData, s_passengersSceneData, s_suppliesSceneData, s_consoleSceneData, s_windowsSceneData, s_hudWindowsSceneData, s_managementWindowsSceneData, s_objectWindowsSceneData, s_facilityWindowsSceneData })
         {
             foreach (var entry in part)
             {
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_decorationsPrefabs).Concat(s_trackingIconPrefabs).ToArray();
+        s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_decorationsPrefabs).Concat(s_trackingIconPrefabs)
+            .Concat(s_hudWindowsPrefabs).Concat(s_managementWindowsPrefabs).Concat(s_objectWindowsPrefabs).Concat(s_facilityWindowsPrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -174,6 +177,20 @@ public static partial class SceneBuilders
         SetupSuppliesPrefabs();
         SetupConsolePrefabs();
         SetupInboundPrefabs();
+        SetupHudWindowsPrefabs();
+        SetupManagementWindowsPrefabs();
+        SetupObjectWindowsPrefabs();
+        SetupFacilityWindowsPrefabs();
+        // A building's window: the facility window for a building that lists facility content layouts, else the
+        // object window (BuildingsWindow, GameObjectInfo's default name).
+        foreach (var (path, _) in s_prefabComponents)
+        {
+            var info = Resources.Load<GameObject>(path).GetComponent<GameObjectInfo>();
+            if (info != null && info.GetComponent<FacilityWindow.IContentLayoutProvider>() != null)
+            {
+                info.windowName = nameof(FacilityWindow);
+            }
+        }
     }
 
     public static void BuildBootScene()
@@ -746,6 +763,7 @@ public static partial class SceneBuilders
         ["ContractsWindow"] = typeof(UI.AirlinesList),
         ["WinWindow"] = typeof(WinWindow),
         ["AirlinerWindow"] = typeof(AirplaneWindow),
+        ["BuildingsWindow"] = typeof(ObjectWindow),
         ["ErrorWindow"] = typeof(ConfirmationWindow),
     };
 
@@ -773,7 +791,7 @@ public static partial class SceneBuilders
         var component = go.AddComponent(content);
         if (!(component is WindowManager.IWindow))
         {
-            SetField(go.AddComponent<SimpleWindow>(), "m_windowDelegate", component as Window);
+            go.AddComponent<SimpleWindow>();
         }
         foreach (var c in go.GetComponents<MonoBehaviour>())
         {
