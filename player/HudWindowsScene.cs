@@ -8,6 +8,36 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_hudWindowsSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // The HUD's window buttons, each with the notification bubble UIController shows and hides; the vehicles and staff buttons call UIController from their onClick (it wires the others itself).
+        ["UIController.m_vehiclesWindowButton"] = owner => HudWindowButton(owner, ui => ui.ToggleVehiclesWindow()),
+        ["UIController.m_staffWindowButton"] = owner => HudWindowButton(owner, ui => ui.ToggleHRWindow()),
+        ["UIController.m_contractsWindowButton"] = owner => HudWindowButton(owner),
+        ["UIController.m_researchWindowButton"] = owner => HudWindowButton(owner),
+        ["UIController.m_scheduleWindowButton"] = owner => HudWindowButton(owner),
+        ["UIController.m_fuelManagementWindowButton"] = owner => HudWindowButton(owner),
+        ["UIController.m_cargoManagementWindowButton"] = owner => HudWindowButton(owner),
+        ["UIController.m_loansManagementWindowButton"] = owner => HudWindowButton(owner),
+        // The daily report's button also carries the tooltip whose title tells when the report is available.
+        ["UIController.m_dailyReportWindowButton"] = owner => HudWindowButton(owner, null, typeof(UI.ToolTipDescription)),
+        // The negotiation window's airplane type and size icons: one sprite per value.
+        ["ContractNegotiationWindow.m_typesSprites"] = owner => SpriteList(typeof(Settings.AirplaneSettings.AirplaneT)),
+        ["ContractNegotiationWindow.m_sizeSprites"] = owner => SpriteList(typeof(Settings.AirplaneSettings.AirplaneSize)),
+        // A flight's button in the negotiation window: a toggle labelled with the flight's number.
+        ["ContractNegotiationWindow.m_flightButtonPrefab"] = owner => PrefabWith(typeof(UnityEngine.UI.Toggle)).With(p => SceneObject<TMPro.TextMeshProUGUI>(p)).GetComponent<UnityEngine.UI.Toggle>(),
+        // The confirmation dialog's own object is a button too (a click on its background cancels), beside its cancel button.
+        ["ConfirmationWindow.m_cancelButton"] = owner =>
+        {
+            owner.AddComponent<UnityEngine.UI.Button>();
+            return SceneObject<UnityEngine.UI.Button>(owner);
+        },
+        // A stand's row in the schedule window: its background alternates between two sprites, odd and even rows.
+        ["RampInfoView.m_bgSprites"] = owner => new[] { new Sprite(), new Sprite() },
+        // The schedule window's table of stands and rack of unscheduled flights, between which flights' bars are dragged.
+        ["ScheduleWindow.m_timeSlotsTable"] = owner => ScheduleReceiver<UI.DraggableTable>(owner),
+        ["ScheduleWindow.m_timeSlotsRack"] = owner => ScheduleReceiver<UI.DraggableRack>(owner),
+        // A flight's bar in the table and the rack: a template of its view.
+        ["DraggableTable.m_prefab"] = owner => ScheduleSlot(owner),
+        ["DraggableRack.m_prefab"] = owner => ScheduleSlot(owner),
     };
 
     private static readonly (string, Type[])[] s_hudWindowsPrefabs =
@@ -17,5 +47,47 @@ public static partial class SceneBuilders
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupHudWindowsPrefabs()
     {
+    }
+
+    /// <summary>
+    /// The schedule window's table of stands and its rack of unscheduled flights, each showing flights' bars made
+    /// from its template; a bar is dragged between them (the window's receiver list, the rack for a drag over neither).
+    /// </summary>
+    private static T ScheduleReceiver<T>(GameObject window) where T : MonoBehaviour
+    {
+        if (window.GetComponent<UI.DraggableReceiverList>() == null)
+        {
+            var table = AddWiredPlaceholder(Child(window, "TimeSlotsTable"), typeof(UI.DraggableTable), 1);
+            var rack = AddWiredPlaceholder(Child(window, "TimeSlotsRack"), typeof(UI.DraggableRack), 1);
+            var receivers = window.AddComponent<UI.DraggableReceiverList>();
+            SetField(receivers, "m_list", new List<MonoBehaviour> { (MonoBehaviour)table, (MonoBehaviour)rack });
+            SetField(receivers, "m_default", rack);
+            foreach (var receiver in new[] { table, rack })
+            {
+                SetField(receiver.GetType().GetField("m_prefab", Fields).GetValue(receiver), "m_receivers", receivers);
+            }
+        }
+        return window.GetComponentInChildren<T>(true);
+    }
+
+    /// <summary>A flight's bar, a template inside the table or rack that shows it: the bar's view is the item that they hand to the window.</summary>
+    private static DraggableItem ScheduleSlot(GameObject owner)
+    {
+        var template = Child(owner, "TimeSlot").With(go => go.SetActive(false));
+        var item = template.AddComponent<DraggableItem>();
+        item.rectTransform = (RectTransform)template.transform;
+        item.dataObject = (MonoBehaviour)AddWiredPlaceholder(template, typeof(UI.TimeSlot), 2);
+        return item;
+    }
+
+    /// <summary>A HUD button with its notification bubble (and the other components given); its onClick calls UIController when given.</summary>
+    private static UnityEngine.UI.Button HudWindowButton(GameObject owner, Action<UIController> onClick = null, params Type[] others)
+    {
+        var button = SceneObject<UnityEngine.UI.Button>(owner, others.Prepend(typeof(NotificationBubble)).ToArray());
+        if (onClick != null)
+        {
+            button.onClick.AddListener(() => onClick(owner.GetComponent<UIController>()));
+        }
+        return button;
     }
 }

@@ -52,11 +52,8 @@ public static partial class SceneBuilders
         ["LineContentProvider`1.m_lineObjectContents"] = owner => RoadContents(owner),
         // One visual item (no art) per era of the era table.
         ["EraWindow.m_settings"] = owner => ScriptableObject.CreateInstance<EraVisualSettings>().With(v => v.m_items = SettingsProvider.Get<List<Era.Settings>>(SettingsProvider.EraSettings).Select(e => new EraVisualSettings.Item()).ToList()),
-        ["UIController.m_dailyReportWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(UI.ToolTipDescription)),
         // Rows that windows instantiate: prefabs with their item component.
         ["UnitsWindow.m_unitWindowItem"] = owner => WiredPrefab(typeof(RectTransform), typeof(UnitWindowItem)),
-        ["UIController.m_loansManagementWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(NotificationBubble)),
-        ["UIController.m_staffWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(NotificationBubble)),
         ["TerrainManager.m_treePrefabs"] = owner => new List<string> { "Tree" },
         ["TerrainManager.m_terrainSettings"] = owner => TerrainScene.Create(),
         // The fence's profile: one upright quad, whose outline is extruded along the world's edge.
@@ -765,6 +762,8 @@ public static partial class SceneBuilders
         ["AirlinerWindow"] = typeof(AirplaneWindow),
         ["BuildingsWindow"] = typeof(ObjectWindow),
         ["ErrorWindow"] = typeof(ConfirmationWindow),
+        ["FuelManagementWindow"] = typeof(SuppliesManagement.ResourceManagementWindow),
+        ["CargoManagementWindow"] = typeof(SuppliesManagement.ResourceManagementWindow),
     };
 
     private static NamedPrefabsList Windows()

@@ -1,0 +1,150 @@
+using System.Linq;
+using System.Reflection;
+using DrateLix.Commands;
+using DrateLix.Time;
+using DrateLix.Utilities;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class HudWindowTests
+{
+    [Fact]
+    public void HudButtonsOpenTheirWindows()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var ui = DependencyResolver.Get<UIController>(false);
+        // The daily report's button opens once the first day has passed.
+        StandInPlayer.Type("wait 1.00:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => TimeManager.DaysSinceBeginning() > 0, 20000));
+        foreach (var (button, window) in new[] { ("m_contractsWindowButton", "ContractsWindow"), ("m_scheduleWindowButton", "ScheduleWindow"), ("m_dailyReportWindowButton", "DailyReportWindow"),
+            ("m_loansManagementWindowButton", "LoansWindow"), ("m_staffWindowButton", "HRWindow") })
+        {
+            Assert.True(Field<Button>(ui, button).interactable);
+            Press(ui, button);
+            Assert.NotNull(ui.windowManager.GetSpecialWindowWithName(window));
+        }
+        // No window holds an airline window of its own, which would hear of airline changes.
+        Assert.Empty(Object.FindObjectsOfType<AirlineWindow>());
+        Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void ContractSignedInTheNegotiationWindowIsShownInTheSchedule()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ulong stand = TestGame.LinkedGate(TestGame.TerminalWithAGate);
+        Assert.True(TestGame.Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(TestGame.Run(new ScheduleContractCommand("AP101", stand, 600)));
+        var ui = DependencyResolver.Get<UIController>(false);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+
+        Press(ui, "m_contractsWindowButton");
+        var window = OpenContract("AP301");
+        Assert.Equal(new[] { "AP301", "AP302" }, Field<RectTransform>(window, "m_flightButtonContainer").GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
+        Assert.Equal("Harbor Town (HBT)", Field<TMPro.TMP_Text>(window, "m_destination").text);
+        // The stand has no fuel or catering: the optional services are switched off.
+        foreach (var service in window.GetComponentsInChildren<UI.ServiceToggle>().Where(s => !s.isLocked))
+        {
+            Field<Toggle>(service, "m_serviceToggle").isOn = false;
+        }
+        var sign = Field<Button>(window, "m_signButton");
+        Assert.True(sign.interactable);
+        float money = finance.playerBalance;
+        sign.onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal(money + 800, finance.playerBalance);
+        Assert.Equal(Contract.State.signed, DependencyResolver.Get<ContractsManager>(false).FindContractById("AP_Tier1").state);
+
+        Press(ui, "m_scheduleWindowButton");
+        var schedule = Object.FindObjectOfType<UI.ScheduleWindow>();
+        Assert.Equal(new[] { "AP101" }, Field<UI.DraggableTable>(schedule, "m_timeSlotsTable").GetComponentsInChildren<UI.TimeSlot>().Select(s => s.flightId));
+        Assert.Equal(new[] { "AP301", "AP302" }, Field<UI.DraggableRack>(schedule, "m_timeSlotsRack").GetComponentsInChildren<UI.TimeSlot>().Select(s => s.flightId).OrderBy(f => f));
+        Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void NegotiationWindowRefusesAContractWithNoStandForItsAirliner()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        Press(DependencyResolver.Get<UIController>(false), "m_contractsWindowButton");
+        var window = OpenContract("AP301");
+        Assert.False(Field<Button>(window, "m_signButton").interactable);
+        Assert.Equal(LocalizationManager.GetLocalized("THERE_WERE_NO_COMPATIBLE_RAMPS_AND_OR_RUNWAY_FOUND_STRING"), Field<ButtonTooltipDescription>(window, "m_signDescription").disabledDescription);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void ConfirmationAndTutorialWindowsOpen()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var ui = DependencyResolver.Get<UIController>(false);
+        ConfirmationWindow.Result? result = null;
+        // A click on the dialog's background cancels; its yes button accepts and closes it.
+        ui.ShowConfirmationWindow((r, w) => result = r);
+        StandInLoop.Run(2);
+        Object.FindObjectOfType<ConfirmationWindow>().GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(ConfirmationWindow.Result.Cancel, result);
+        ui.ShowConfirmationWindow((r, w) => result = r);
+        StandInLoop.Run(2);
+        Field<Button>(Object.FindObjectOfType<ConfirmationWindow>(), "m_yesButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal(ConfirmationWindow.Result.Accept, result);
+        Assert.Null(ui.windowManager.GetSpecialWindowWithName("ConfirmationWindow"));
+
+        for (int i = 0; i < 3 && Object.FindObjectOfType<PauseMenu>() == null; i++)
+        {
+            StandInPlayer.Press(KeyCode.Escape);
+        }
+        Field<Button>(Object.FindObjectOfType<PauseMenu>(), "m_tutorialButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.NotNull(ui.windowManager.GetSpecialWindowWithName("TutorialWindow"));
+        Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>
+    /// With the contracts window open, unlocks AeroPost's next tier from its row and its tier window, and opens the
+    /// contract of the given flight in the negotiation window by the row's sign button. (The tier's button stays
+    /// hidden: AirlinesManager counts the next tier's flights among archived contracts, and they are tierBlocked.)
+    /// </summary>
+    private static UI.ContractNegotiationWindow OpenContract(string flight)
+    {
+        var airline = Object.FindObjectsOfType<UI.AirlineInfoView>().Single(v => Field<TMPro.TMP_Text>(v, "m_name").text == "AeroPost");
+        Field<Button>(airline, "m_nextTierButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Field<Button>(Object.FindObjectOfType<TierConfirmationWindow>(), "m_signButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal(1, DependencyResolver.Get<AirlinesManager>(false).airlines["AeroPost"].currentTierNumber);
+        var row = Object.FindObjectsOfType<UI.ContractFlightView>().Single(v => Field<TMPro.TMP_Text>(v, "m_flightId").text == flight);
+        Field<Button>(row, "m_stateButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        return Object.FindObjectOfType<UI.ContractNegotiationWindow>();
+    }
+
+    /// <summary>Presses a HUD button and runs the frames that open its window.</summary>
+    private static void Press(UIController ui, string button)
+    {
+        Field<Button>(ui, button).onClick.Invoke();
+        StandInLoop.Run(2);
+    }
+
+    private static T Field<T>(object target, string name)
+    {
+        for (var type = target.GetType(); type != null; type = type.BaseType)
+        {
+            var field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if (field != null)
+            {
+                return (T)field.GetValue(target);
+            }
+        }
+        return default;
+    }
+}
