@@ -3,19 +3,112 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_managementWindowsSceneData = new Dictionary<string, Func<GameObject, object>>
     {
+        // The vehicles window's shop button carries its tooltip (the window keeps its title as the disabled hint) and its label's text.
+        ["VehiclesWindow.m_vehicleShopButton"] = owner => SceneObject<Button>(owner, typeof(UI.ToolTipDescription)).gameObject,
+        ["VehiclesWindow.m_vehicleButtonLabel"] = owner => SceneObject<TMPro.TextMeshProUGUI>(owner).gameObject,
+        // The parking rows: a parking's name and fill, selected by a click.
+        ["VehiclesWindow.m_garageListItemPrefab"] = owner => WiredPrefab(typeof(RectTransform), typeof(GarageListItem)),
+        // The vehicles list shows eight rows (of the row prefab's 100) before the window grows.
+        ["VehiclesWindow.m_vehiclesScrollRect"] = owner => ((ScrollRect)AddWiredPlaceholder(Child(owner, "Vehicles"), typeof(ScrollRect), 1)).With(s => s.viewport.sizeDelta = new Vector2(100, 800)),
+        // A vehicle row: its background image, a condition bar sprite per tenth of maintenance, a frame per size, three size pips.
+        ["VehiclesWindow.m_vehicleTableItemPrefab"] = owner => WiredPrefab(typeof(RectTransform), typeof(Image), typeof(VehiclesTableItem)).GetComponent<VehiclesTableItem>(),
+        ["VehiclesTableItem.m_conditionFillerSprites"] = owner => ManagementSprites("Condition", 10),
+        ["VehiclesTableItem.m_vehicleContainerSprites"] = owner => ManagementSprites("VehicleFrame", 3),
+        ["VehiclesTableItem.m_vehicleSize"] = owner => VehicleSizePips(owner).transform,
+        // A shop row: a frame per size, three size pips and its background image.
+        ["VehiclesShopItem.m_vehicleContainerSprites"] = owner => ManagementSprites("VehicleFrame", 3),
+        ["VehiclesShopItem.m_vehicleSize"] = owner => VehicleSizePips(owner).transform,
+        ["VehiclesShopItem.m_backgroundImage"] = owner => SceneObject<Image>(owner).rectTransform,
+        // A filter item is a button on its icon image (the image shows the filter's state), with its count.
+        ["VehiclesWindow.m_vehicleFilterItemPrefab"] = owner => WiredPrefab(typeof(RectTransform), typeof(Image), typeof(Button), typeof(VehiclesFilterItem)).GetComponent<VehiclesFilterItem>(),
+        ["VehiclesFilterItem.button"] = owner => owner.GetComponent<Button>().With(b => b.targetGraphic = owner.GetComponent<Image>()),
+        // The shop panel's selected vehicle: its texts, image, purchase button and three size pips.
+        ["VehiclesWindow.m_vehicleShopWindow"] = owner => ManagementControlGroup(typeof(VehiclesWindow).GetField("m_vehicleShopWindow", Fields).FieldType, owner)
+            .With(w => w.GetType().GetField("selectedVehicleOccupancy").SetValue(w, VehicleSizePips(owner))),
+        // The research window's pages, one per research category in the order of the window's category index: each
+        // its tab toggle, its badge, the container its researches stand in and the lines between them.
+        ["ResearchWindow.m_pages"] = owner => new[] { "Services", "Passenger_Services", "PersonnelOptimization", "Construction", "Office" }.Select(category =>
+        {
+            var page = Child(owner, category);
+            return new ResearchWindow.ResearchPage
+            {
+                toggle = SceneObject<Toggle>(page),
+                badge = SceneObject<Image>(page),
+                container = Child(page, "Container").GetComponent<RectTransform>(),
+                lines = SceneObject<UnityEngine.UI.Extensions.UILineRenderer>(page),
+            };
+        }).ToList(),
+        // A facility's status icon: one sprite per ObjectStatus, in the enum's order (the shop and the supplies window's rows).
+        ["VehiclePurchaseWindow.m_statusTextures"] = owner => ManagementStatusSprites(),
+        ["OperationViewItem.m_statusTextures"] = owner => ManagementStatusSprites(),
+        // The supplies window's new contract panel is hidden until its button shows it, after the window has told
+        // its panels the resource (the negotiation view is a child of it).
+        ["ResourceManagementWindow.m_newContractWindow"] = owner => AddWiredPlaceholder(Child(owner, "NewContractWindow").With(go => go.SetActive(false)), typeof(SuppliesManagement.NewContractWindow), 1),
+        // The negotiation view's contract type tabs: a button on its background image for each contract type.
+        ["ContractNegotiationView.m_contractTypeButtons"] = owner => Enum.GetValues(typeof(SuppliesManagement.ContractType)).Cast<SuppliesManagement.ContractType>()
+            .Where(type => type != SuppliesManagement.ContractType.Unknown).Select(type =>
+            {
+                var tab = Child(owner, type.ToString());
+                tab.AddComponent<Button>().targetGraphic = tab.AddComponent<Image>();
+                return ((SuppliesManagement.ContractTypeButton)AddWiredPlaceholder(tab, typeof(SuppliesManagement.ContractTypeButton), 2)).With(b => b.m_contractType = type);
+            }).ToList(),
     };
 
     private static readonly (string, Type[])[] s_managementWindowsPrefabs =
     {
+        // A clerk, hired from the research window into an office: a terminal staff member (the code has no class of
+        // a clerk's own; the border officer's takes only border-control requests, so a clerk keeps out of the check
+        // points' other work).
+        ("Prefabs/Humans/Staff/Clerk", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
     };
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>
     private static void SetupManagementWindowsPrefabs()
     {
+    }
+
+    /// <summary>Blank sprites, one per step of a bar or frame.</summary>
+    private static List<Sprite> ManagementSprites(string name, int count)
+    {
+        return Enumerable.Range(0, count).Select(i => Resources.Load<Sprite>(name + "/" + i)).ToList();
+    }
+
+    /// <summary>A status icon list: one (blank) sprite per ObjectStatus, named after it, in the enum's order.</summary>
+    private static SpriteListObject ManagementStatusSprites()
+    {
+        var list = ScriptableObject.CreateInstance<SpriteListObject>();
+        list.m_items = Enum.GetNames(typeof(ObjectStatus)).Select(n => new SpriteListObject.Item { name = n, sprite = Resources.Load<Sprite>(nameof(ObjectStatus) + "/" + n) }).ToArray();
+        return list;
+    }
+
+    /// <summary>A vehicle's size pips: three children, one shown per parking space the vehicle takes.</summary>
+    private static GameObject VehicleSizePips(GameObject owner)
+    {
+        var pips = Child(owner, "Size");
+        for (int i = 0; i < 3; i++)
+        {
+            Child(pips, "Pip" + i);
+        }
+        return pips;
+    }
+
+    /// <summary>
+    /// A plain serializable group of a window's controls, each control a scene object under the window (Wire leaves
+    /// the controls of a plain object empty, having no object to put them under).
+    /// </summary>
+    private static object ManagementControlGroup(Type type, GameObject owner)
+    {
+        var value = Activator.CreateInstance(type, true);
+        foreach (var f in SerializedFields(type))
+        {
+            f.SetValue(value, Placeholder(f.FieldType, f.Name, owner, 1));
+        }
+        return value;
     }
 }

@@ -765,6 +765,11 @@ public static partial class SceneBuilders
         ["AirlinerWindow"] = typeof(AirplaneWindow),
         ["BuildingsWindow"] = typeof(ObjectWindow),
         ["ErrorWindow"] = typeof(ConfirmationWindow),
+        // A facility's vehicle shop (FacilityVehicleList.ShowShopPanel) and the supplies window of each resource (UIController.GetResourceManagementWindow).
+        ["VehiclePurchase"] = typeof(VehiclePurchaseWindow),
+        ["FuelManagementWindow"] = typeof(SuppliesManagement.ResourceManagementWindow),
+        ["CargoManagementWindow"] = typeof(SuppliesManagement.ResourceManagementWindow),
+        ["MailManagementWindow"] = typeof(SuppliesManagement.ResourceManagementWindow),
     };
 
     private static NamedPrefabsList Windows()

@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DrateLix.Commands;
+using DrateLix.Game.Buildings;
+using DrateLix.Time;
+using DrateLix.Utilities;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static TestGame;
+
+/// <summary>The vehicles window, a facility's vehicle shop, the research window and the supplies windows, opened by their callers.</summary>
+public class ManagementWindowTests
+{
+    [Fact]
+    public void ResearchWindowListsTheResearchesStartsOneAndAClerkHiredFromItRaisesTheFreeWorkflow()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Run(new BuildModeChanged(true));
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        Run(new BuildModeChanged(false));
+        var ui = DependencyResolver.Get<UIController>(false);
+        var researches = DependencyResolver.Get<Research.Manager>(false);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+
+        PressHud(() => Field<Button>(ui, "m_researchWindowButton").onClick.Invoke());
+        StandInLoop.Run(2);
+        var window = ui.windowManager.GetSpecialWindowWithName("ResearchWindow").GetComponent<ResearchWindow>();
+        var pages = Field<List<ResearchWindow.ResearchPage>>(window, "m_pages");
+        // Every research stands on its category's page (Services, Passenger_Services, PersonnelOptimization, Construction, Office).
+        Assert.Equal(new[] { "", "FastBoarding", "", "ContractNegotiation,LargeStands,ULDLoading", "" }, pages.Select(p => string.Join(",", p.researchList.Select(v => v.id))));
+        Assert.All(pages, p => Assert.All(p.researchList, v => Assert.Same(p.container, v.transform.parent)));
+
+        // A research whose prerequisite is not done is refused; its prerequisite (whose own one was done before the game's start) starts.
+        var info = Field<ResearchDescriptionWindow>(window, "m_researchInfo");
+        // Its item's click shows its description, whose start button starts it.
+        void Start(string id)
+        {
+            Field<Button>(pages[3].researchList.Single(v => v.id == id), "m_button").onClick.Invoke();
+            Assert.True(info.gameObject.activeSelf);
+            Field<Button>(info, "m_startButton").onClick.Invoke();
+        }
+        Start("ULDLoading");
+        Assert.Equal(Research.State.Available, researches.GetResearch("ULDLoading").state);
+        Start("LargeStands");
+        var research = researches.GetResearch("LargeStands");
+        Assert.Equal(Research.State.InProgress, research.state);
+
+        // A clerk hired from the window brings the workflow of its reward.
+        float free = finance.freeWorkflow;
+        Field<Button>(window, "m_hireButton").onClick.Invoke();
+        Assert.Equal(1, DependencyResolver.Get<StatisticsManager>(false).StaffCount("Clerk"));
+        Assert.Equal(free + 10, finance.freeWorkflow);
+        Assert.Equal("1", Field<TMPro.TMP_Text>(window, "m_numberOfOfficers").text);
+        Assert.Equal((free + 10).ToString(), Field<TMPro.TMP_Text>(window, "m_researchAvailable").text);
+        // The research progresses by the free workflow a day.
+        float progress = research.progress;
+        var end = TimeManager.Now.AddHours(2);
+        StandInPlayer.Type("wait 0.02:00 30");
+        Assert.True(StandInPlayer.RunUntil(() => TimeManager.Now >= end, 6000));
+        Assert.Equal(progress + (free + 10) * 120 / 1440, research.progress, 2);
+        Assert.Empty(game.errors);
+        Assert.False(StandInLoop.quitRequested);
+    }
+
+    [Fact]
+    public void VehicleShopBuysIntoAFacilitysParkingUntilItIsFullAndUpgradesIt()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        TerminalWithAGate();
+        StandInLoop.Run(2);
+        var finance = DependencyResolver.Get<FinanceManager>(false);
+        var gate = UnityEngine.Object.FindObjectOfType<CheckPointGate>();
+        var parking = gate.facility.parking;
+
+        // The gate's vehicle shop offers the gate's buses.
+        var shop = OpenVehicleShop(gate, parking);
+        StandInLoop.Run(2);
+        Assert.Equal("Gate #1", Field<TMPro.TMP_Text>(shop, "m_facilityName").text);
+        var bus = Assert.Single(shop.GetComponentsInChildren<VehiclePurchaseItem>().Where(i => i.gameObject.activeSelf && ((RectTransform)i.transform).anchoredPosition.x < 1000));
+        Assert.Equal("AirfieldBus", Field<TMPro.TMP_Text>(bus, "m_name").text);
+        float money = finance.playerBalance;
+        Field<Button>(bus, "m_button").onClick.Invoke();
+        Assert.Equal(1, parking.attachedVehiclesCount);
+        Assert.Equal(money - 8000, finance.playerBalance);
+        Assert.Equal("1/1", Field<TMPro.TMP_Text>(shop, "m_parkingSize").text);
+        // The parking is full: the next bus is refused.
+        Field<Button>(bus, "m_button").onClick.Invoke();
+        Assert.Equal(1, parking.attachedVehiclesCount);
+        // The upgraded parking takes one more.
+        Field<Button>(shop, "m_parkingUpgrade").onClick.Invoke();
+        Assert.Equal(money - 8000 - 3000, finance.playerBalance);
+        Field<Button>(bus, "m_button").onClick.Invoke();
+        Assert.Equal(2, parking.attachedVehiclesCount);
+        Assert.Equal("2/2", Field<TMPro.TMP_Text>(shop, "m_parkingSize").text);
+        StandInLoop.Run(2);
+        Assert.Empty(game.errors);
+        Assert.False(StandInLoop.quitRequested);
+    }
+
+    [Fact]
+    public void VehiclesWindowListsTheVehiclesByParkingAndItsShopButtonOpensTheShop()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Run(new BuildModeChanged(true));
+        Assert.NotEqual(0ul, Place("VehicleParking", new Vector3(-500, 0, 0)));
+        TerminalWithAGate();
+        Run(new BuildModeChanged(false));
+        StandInLoop.Run(2);
+        var parking = UnityEngine.Object.FindObjectOfType<AirfieldVehiclesParking>();
+        Assert.True(Run(new HireAirfieldStaffCommand("BeltLoader", parking.id)));
+        Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", UnityEngine.Object.FindObjectOfType<CheckPointGate>().facility.parking.id, true)));
+        var ui = DependencyResolver.Get<UIController>(false);
+
+        PressHud(() => ui.ToggleVehiclesWindow());
+        StandInLoop.Run(2);
+        var window = ui.windowManager.GetSpecialWindowWithName("VehiclesWindow").GetComponent<VehiclesWindow>();
+        string Rows() => string.Join(",", Field<ScrollRect>(window, "m_vehiclesScrollRect").content.GetComponentsInChildren<VehiclesTableItem>()
+            .Where(r => ((RectTransform)r.transform).anchoredPosition.x < 1000).Select(r => Field<TMPro.TextMeshProUGUI>(r, "m_vehicleName").text));
+        // All parkings: every vehicle of the airfield.
+        Assert.Equal("BeltLoader #1,AirfieldBus #1", Rows());
+        var item = Assert.Single(Field<GameObject>(window, "m_garagesList").GetComponentsInChildren<GarageListItem>());
+        Assert.Equal("Parking 1\n1/4", Field<TMPro.TextMeshProUGUI>(item, "m_caption").text);
+        var shopButton = Field<GameObject>(window, "m_vehicleShopButton").GetComponent<Button>();
+        Assert.False(shopButton.interactable);
+
+        // A parking selected: its vehicles, and the shop can be opened for it.
+        item.PointerClicked();
+        StandInLoop.Run(2);
+        Assert.Equal("BeltLoader #1", Rows());
+        Assert.True(shopButton.interactable);
+        // The shop button's click (its listener in the prefab).
+        window.ShowVehiclePurchaseWindow();
+        StandInLoop.Run(2);
+        Assert.True(Field<GameObject>(window, "m_vehicleShop").activeSelf);
+        Assert.Equal("AirfieldBus", Field<ScrollRect>(window, "m_vehicleShopScrollRect").content.GetComponentsInChildren<VehiclesShopItem>().First().airfieldStaffSettings.name);
+        Assert.Empty(game.errors);
+        Assert.False(StandInLoop.quitRequested);
+    }
+
+    [Fact]
+    public void SuppliesWindowsListTheStoragesAndTheOffersAndTheFuelWindowSignsASupplyContract()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        // A fuel storage whose front meets a staff road from the entry road's end; a cargo and a mail storage.
+        var entry = new Vector3(-951.28253f, 0, 313.9387f);
+        var roadEnd = entry + Quaternion.Euler(0, -90, 0) * (entry - new Vector3(-982.90735f, 0, 284.96982f)).normalized * 40;
+        Commands.CheckAndExecute(new BuildRoadCommand("StaffRoad", roadEnd, entry));
+        Assert.NotEqual(0ul, Place("FuelStorage", roadEnd + new Vector3(0, 0, 15)));
+        Assert.NotEqual(0ul, Place("CargoStorage", new Vector3(-800, 0, 0)));
+        Assert.NotEqual(0ul, Place("MailStorage", new Vector3(-800, 0, 100)));
+        StandInLoop.Run(2);
+        var ui = DependencyResolver.Get<UIController>(false);
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
+
+        // The cargo window from its button, the mail window as a mail storage's panel opens it: each its storage and its supplier.
+        PressHud(() => Field<Button>(ui, "m_cargoManagementWindowButton").onClick.Invoke());
+        Assert.Equal(("Cargo storage", "FreightCo"), StorageAndOffer(ui, "CargoManagementWindow"));
+        ui.OpenResourceManagement(JobType.CreateJobType(RegularJobs.TransferMail));
+        Assert.Equal(("Mail storage", "PostOffice"), StorageAndOffer(ui, "MailManagementWindow"));
+
+        // The fuel window from its button: a flexible contract for one step more than the least, delivered a step after midnight, signed.
+        PressHud(() => Field<Button>(ui, "m_fuelManagementWindowButton").onClick.Invoke());
+        Assert.Equal(("Fuel storage", "FuelCo"), StorageAndOffer(ui, "FuelManagementWindow"));
+        var negotiation = ui.windowManager.GetSpecialWindowWithName("FuelManagementWindow").GetComponentInChildren<SuppliesManagement.ContractNegotiationView>();
+        var tabs = Field<List<SuppliesManagement.ContractTypeButton>>(negotiation, "m_contractTypeButtons");
+        // The supplier's contract types: the others' tabs are hidden.
+        Assert.Equal(new[] { "TakeOrPay", "Flexible", "Instant" }, tabs.Where(t => t.gameObject.activeSelf).Select(t => t.m_contractType.ToString()));
+        // The tab's, the arrows' and the sign button's clicks (the prefab's listeners call these methods).
+        negotiation.ShowContract(tabs.Single(t => t.m_contractType == SuppliesManagement.ContractType.Flexible));
+        negotiation.OnRightArrow();
+        negotiation.OnRightArrowDeliveryTime();
+        Assert.Equal("750", Field<TMPro.TMP_Text>(negotiation, "m_amount").text);
+        Assert.True(Field<Button>(negotiation, "m_signButton").interactable);
+        negotiation.Sign();
+        var contract = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).signedContracts);
+        Assert.Equal(("FuelFlexible", 750f, 15), (contract.settingsId, contract.amount, (int)Math.Round(contract.deliveryTime.TotalMinutes)));
+        game.log.Clear();
+        StandInPlayer.Type("sdstat TransferFuel");
+        Assert.Contains(game.log, line => line.Contains("FuelFlexible") && line.Contains("750"));
+        Assert.Empty(game.errors);
+        Assert.False(StandInLoop.quitRequested);
+    }
+
+    /// <summary>
+    /// The first facility row of an open supplies window, and the first supplier its new contract panel offers once
+    /// the panel's button has shown it.
+    /// </summary>
+    private static (string, string) StorageAndOffer(UIController ui, string name)
+    {
+        StandInLoop.Run(2);
+        var window = ui.windowManager.GetSpecialWindowWithName(name);
+        string Shown<T>(Component parent, string text) where T : Component => Field<TMPro.TMP_Text>(parent.GetComponentsInChildren<T>().First(r => ((RectTransform)r.transform).anchoredPosition.x < 1000), text).text;
+        var newContract = window.GetComponentInChildren<SuppliesManagement.NewContractWindow>(true);
+        newContract.gameObject.SetActive(true);
+        StandInLoop.Run(2);
+        return (Shown<SuppliesManagement.OperationViewItem>(window.transform, "m_facilityName"), Shown<SuppliesManagement.SupplierItem>(newContract, "m_name"));
+    }
+
+    /// <summary>
+    /// Opens a facility's vehicle shop as its facility panel's vehicle list does (FacilityVehicleList.ShowShopPanel),
+    /// for the job types the parking supports.
+    /// </summary>
+    private static VehiclePurchaseWindow OpenVehicleShop(Component building, IVehicleParking parking)
+    {
+        var windows = DependencyResolver.Get<UIController>(false).windowManager;
+        var shop = windows.IsWindowsActive<VehiclePurchaseWindow>("VehiclePurchase") ?? windows.OpenInternalWindow<VehiclePurchaseWindow>("VehiclePurchase");
+        var jobs = Enum.GetValues(typeof(RegularJobs)).Cast<RegularJobs>().Select(j => JobType.CreateJobType(j)).Where(parking.IsSupportingJobType).ToList();
+        shop.UpdateView(jobs, parking, building.GetComponent<ObjectEditorLink>().objectEditor);
+        return shop;
+    }
+
+    private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(target);
+
+    /// <summary>
+    /// Presses a HUD button (or calls the UIController method its listener calls). Until the HUD buttons carry their
+    /// notification bubbles (issue 35), UIController's HideBubble after the window has opened throws; that one error
+    /// is let through.
+    /// </summary>
+    private static void PressHud(Action press)
+    {
+        try
+        {
+            press();
+        }
+        catch (NullReferenceException e) when (e.TargetSite.DeclaringType.FullName.StartsWith(nameof(UIController)))
+        {
+        }
+    }
+}
