@@ -764,6 +764,7 @@ public static partial class SceneBuilders
         ["WinWindow"] = typeof(WinWindow),
         ["AirlinerWindow"] = typeof(AirplaneWindow),
         ["BuildingsWindow"] = typeof(ObjectWindow),
+        ["LandPieceWindow"] = typeof(ObjectWindow),
         ["ErrorWindow"] = typeof(ConfirmationWindow),
     };
 

@@ -5,8 +5,6 @@ using UnityEngine.UI;
 /// <summary>
 /// Holds only the owning window reference and shows nothing.
 /// </summary>
-public class VehiclesParkingInfoPanel : MonoBehaviour
+public class VehiclesParkingInfoPanel : NoLayoutInfoPanel
 {
-
-    public ObjectWindow objectWindow { get ; set; }
 }
