@@ -761,6 +761,7 @@ public static partial class SceneBuilders
         ["WinWindow"] = typeof(WinWindow),
         ["AirlinerWindow"] = typeof(AirplaneWindow),
         ["BuildingsWindow"] = typeof(ObjectWindow),
+        ["LandPieceWindow"] = typeof(ObjectWindow),
         ["ErrorWindow"] = typeof(ConfirmationWindow),
         // A facility's vehicle shop (FacilityVehicleList.ShowShopPanel) and the supplies window of each resource (UIController.GetResourceManagementWindow).
         ["VehiclePurchase"] = typeof(VehiclePurchaseWindow),
