@@ -45,8 +45,8 @@ public static partial class SceneBuilders
             };
         }).ToList(),
         // A facility's status icon: one sprite per ObjectStatus, in the enum's order (the shop and the supplies window's rows).
-        ["VehiclePurchaseWindow.m_statusTextures"] = owner => ManagementStatusSprites(),
-        ["OperationViewItem.m_statusTextures"] = owner => ManagementStatusSprites(),
+        ["VehiclePurchaseWindow.m_statusTextures"] = owner => ObjectStatusSprites(),
+        ["OperationViewItem.m_statusTextures"] = owner => ObjectStatusSprites(),
         // The supplies window's new contract panel is hidden until its button shows it, after the window has told
         // its panels the resource (the negotiation view is a child of it).
         ["ResourceManagementWindow.m_newContractWindow"] = owner => AddWiredPlaceholder(Child(owner, "NewContractWindow").With(go => go.SetActive(false)), typeof(SuppliesManagement.NewContractWindow), 1),
@@ -77,14 +77,6 @@ public static partial class SceneBuilders
     private static List<Sprite> ManagementSprites(string name, int count)
     {
         return Enumerable.Range(0, count).Select(i => Resources.Load<Sprite>(name + "/" + i)).ToList();
-    }
-
-    /// <summary>A status icon list: one (blank) sprite per ObjectStatus, named after it, in the enum's order.</summary>
-    private static SpriteListObject ManagementStatusSprites()
-    {
-        var list = ScriptableObject.CreateInstance<SpriteListObject>();
-        list.m_items = Enum.GetNames(typeof(ObjectStatus)).Select(n => new SpriteListObject.Item { name = n, sprite = Resources.Load<Sprite>(nameof(ObjectStatus) + "/" + n) }).ToArray();
-        return list;
     }
 
     /// <summary>A vehicle's size pips: three children, one shown per parking space the vehicle takes.</summary>
