@@ -27,10 +27,6 @@ public static partial class SceneBuilders
         // The services' descriptions: one item (its icon) per CombinedServiceType, which the info panel shows for a facility's service.
         ["UIController.m_combinedServiceDescription"] = owner => ScriptableObject.CreateInstance<CombinedServiceDescription>().With(d => d.items = Enum.GetValues(typeof(CombinedServiceType)).Cast<CombinedServiceType>()
             .Select(t => new CombinedServiceDescription.Item { type = t, icon = Resources.Load<Sprite>(nameof(CombinedServiceType) + "/" + t) }).ToList()),
-        // shared with ObjectWindowsScene: kept once at merge
-        // An object's status icon: one sprite per ObjectStatus, in the enum's order.
-        ["ObjectIconPanel.m_statusTextures"] = owner => ScriptableObject.CreateInstance<SpriteListObject>().With(l => l.m_items = Enum.GetNames(typeof(ObjectStatus))
-            .Select(s => new SpriteListObject.Item { name = s, sprite = Resources.Load<Sprite>(nameof(ObjectStatus) + "/" + s) }).ToArray()),
     };
 
     /// <summary>The facility content layouts: each a prefab of its name carrying its panel.</summary>
