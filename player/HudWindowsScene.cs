@@ -32,9 +32,16 @@ public static partial class SceneBuilders
         },
         // A stand's row in the schedule window: its background alternates between two sprites, odd and even rows.
         ["RampInfoView.m_bgSprites"] = owner => new[] { new Sprite(), new Sprite() },
+        // The schedule window's time scale spans the day, 1632 px; the window widens its table's scroll content to it.
+        ["ScheduleWindow.m_timeScale"] = owner => ((RectTransform)Child(owner, "TimeScale").transform).With(t => t.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, UI.ScheduleWindow.EndOfTheDayPosition)),
+        // The time scale's two marks of a dragged flight's start and end, and the two parts of its allowed time (the second past midnight).
+        ["ZonesWithMarkers.m_temporaryMarks"] = owner => new[] { SceneObject<UnityEngine.UI.Image>(owner), SceneObject<UnityEngine.UI.Image>(owner) },
+        ["ZonesWithMarkers.m_greenZones"] = owner => new[] { (RectTransform)Child(owner, "GreenZone").transform, (RectTransform)Child(owner, "GreenZone2").transform },
         // The schedule window's table of stands and rack of unscheduled flights, between which flights' bars are dragged.
         ["ScheduleWindow.m_timeSlotsTable"] = owner => ScheduleReceiver<UI.DraggableTable>(owner),
         ["ScheduleWindow.m_timeSlotsRack"] = owner => ScheduleReceiver<UI.DraggableRack>(owner),
+        // The table's bars lie in a container filling it, a row a stand and a column a quarter of an hour.
+        ["DraggableTable.m_container"] = owner => StretchedOverParent(Child(owner, "Container")),
         // A flight's bar in the table and the rack: a template of its view.
         ["DraggableTable.m_prefab"] = owner => ScheduleSlot(owner),
         ["DraggableRack.m_prefab"] = owner => ScheduleSlot(owner),
@@ -52,12 +59,14 @@ public static partial class SceneBuilders
     /// <summary>
     /// The schedule window's table of stands and its rack of unscheduled flights, each showing flights' bars made
     /// from its template; a bar is dragged between them (the window's receiver list, the rack for a drag over neither).
+    /// The table fills its scroll's content, which the window sizes to the day's width and the stands' rows.
     /// </summary>
     private static T ScheduleReceiver<T>(GameObject window) where T : MonoBehaviour
     {
         if (window.GetComponent<UI.DraggableReceiverList>() == null)
         {
-            var table = AddWiredPlaceholder(Child(window, "TimeSlotsTable"), typeof(UI.DraggableTable), 1);
+            var content = ((UnityEngine.UI.ScrollRect)typeof(UI.ScheduleWindow).GetField("m_timeSlotsScroll", Fields).GetValue(window.GetComponent<UI.ScheduleWindow>())).content;
+            var table = AddWiredPlaceholder(StretchedOverParent(Child(content.gameObject, "TimeSlotsTable")).gameObject, typeof(UI.DraggableTable), 1);
             var rack = AddWiredPlaceholder(Child(window, "TimeSlotsRack"), typeof(UI.DraggableRack), 1);
             var receivers = window.AddComponent<UI.DraggableReceiverList>();
             SetField(receivers, "m_list", new List<MonoBehaviour> { (MonoBehaviour)table, (MonoBehaviour)rack });
@@ -78,6 +87,16 @@ public static partial class SceneBuilders
         item.rectTransform = (RectTransform)template.transform;
         item.dataObject = (MonoBehaviour)AddWiredPlaceholder(template, typeof(UI.TimeSlot), 2);
         return item;
+    }
+
+    /// <summary>A rect stretched over its parent's.</summary>
+    private static RectTransform StretchedOverParent(GameObject go)
+    {
+        var rect = (RectTransform)go.transform;
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+        return rect;
     }
 
     /// <summary>A HUD button with its notification bubble (and the other components given); its onClick calls UIController when given.</summary>

@@ -744,7 +744,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 	}
 
 	/// <summary>
-	/// Counts flight sequences of archived, non-OnDemand contracts of the given tier that are
+	/// Counts flight sequences of tierBlocked, non-OnDemand contracts of the given tier that are
 	/// unlocked this year. The result becomes newFlights.
 	/// </summary>
 	private int GetCountFor(Airline airline, int concernedTier)
@@ -759,7 +759,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 
 				if (ratingSett.second == concernedTier &&
 					c.settings.scheduleType != Settings.ScheduleType.OnDemand &&
-					c.state == Contract.State.archived &&
+					c.state == Contract.State.tierBlocked &&
 					m_contractsManager.IsUnlockedIn(c.settings, TimeManager.CurrentYear)
 				   )
 				{

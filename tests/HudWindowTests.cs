@@ -19,7 +19,8 @@ public class HudWindowTests
         StandInPlayer.Type("wait 1.00:00 30");
         Assert.True(StandInPlayer.RunUntil(() => TimeManager.DaysSinceBeginning() > 0, 20000));
         foreach (var (button, window) in new[] { ("m_contractsWindowButton", "ContractsWindow"), ("m_scheduleWindowButton", "ScheduleWindow"), ("m_dailyReportWindowButton", "DailyReportWindow"),
-            ("m_loansManagementWindowButton", "LoansWindow"), ("m_staffWindowButton", "HRWindow") })
+            ("m_loansManagementWindowButton", "LoansWindow"), ("m_staffWindowButton", "HRWindow"), ("m_vehiclesWindowButton", "VehiclesWindow"), ("m_researchWindowButton", "ResearchWindow"),
+            ("m_fuelManagementWindowButton", "FuelManagementWindow"), ("m_cargoManagementWindowButton", "CargoManagementWindow") })
         {
             Assert.True(Field<Button>(ui, button).interactable);
             Press(ui, button);
@@ -63,6 +64,23 @@ public class HudWindowTests
         var schedule = Object.FindObjectOfType<UI.ScheduleWindow>();
         Assert.Equal(new[] { "AP101" }, Field<UI.DraggableTable>(schedule, "m_timeSlotsTable").GetComponentsInChildren<UI.TimeSlot>().Select(s => s.flightId));
         Assert.Equal(new[] { "AP301", "AP302" }, Field<UI.DraggableRack>(schedule, "m_timeSlotsRack").GetComponentsInChildren<UI.TimeSlot>().Select(s => s.flightId).OrderBy(f => f));
+
+        // AP101's bar is dragged from 10:00 to 9:00 on its stand as the EventSystem drags it (the pointer 5 px into
+        // the bar's quarter-hour cell), and the window's apply button reschedules it.
+        var corners = new Vector3[4];
+        var container = Field<RectTransform>(Field<UI.DraggableTable>(schedule, "m_timeSlotsTable"), "m_container");
+        container.GetWorldCorners(corners);
+        Vector2 Cell(int quarter) => new Vector2(corners[1].x + quarter * 17 + 5, corners[1].y - 50);
+        var drag = new UnityEngine.EventSystems.PointerEventData(null) { pointerId = -1, pressPosition = Cell(40), position = Cell(36) };
+        var bar = container.GetComponentInChildren<DraggableItem>();
+        bar.OnBeginDrag(drag);
+        bar.OnDrag(drag);
+        bar.OnEndDrag(drag);
+        var apply = Field<Button>(Field<ChangesListView>(schedule, "m_changeListView"), "m_applyButton");
+        Assert.True(apply.interactable);
+        apply.onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal(540, DependencyResolver.Get<ContractsManager>(false).rampSchedule[stand].Single(f => f.flightId == "AP101").time);
         Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
     }
@@ -111,13 +129,14 @@ public class HudWindowTests
 
     /// <summary>
     /// With the contracts window open, unlocks AeroPost's next tier from its row and its tier window, and opens the
-    /// contract of the given flight in the negotiation window by the row's sign button. (The tier's button stays
-    /// hidden: AirlinesManager counts the next tier's flights among archived contracts, and they are tierBlocked.)
+    /// contract of the given flight in the negotiation window by the row's sign button.
     /// </summary>
     private static UI.ContractNegotiationWindow OpenContract(string flight)
     {
         var airline = Object.FindObjectsOfType<UI.AirlineInfoView>().Single(v => Field<TMPro.TMP_Text>(v, "m_name").text == "AeroPost");
-        Field<Button>(airline, "m_nextTierButton").onClick.Invoke();
+        var nextTier = Field<Button>(airline, "m_nextTierButton");
+        Assert.True(nextTier.gameObject.activeSelf);
+        nextTier.onClick.Invoke();
         StandInLoop.Run(2);
         Field<Button>(Object.FindObjectOfType<TierConfirmationWindow>(), "m_signButton").onClick.Invoke();
         StandInLoop.Run(2);

@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.RectTransform and RectTransformUtility (engine core). Real here: the
 // anchor layout math (anchors, pivot, anchoredPosition, sizeDelta, offsets, rect, world corners)
-// relative to the parent's rect. No screen exists, so the screen point tests answer false.
+// relative to the parent's rect. RectTransformUtility maps a screen point as for a Screen Space
+// Overlay canvas (the callers' null camera), whose world space is screen pixels: a ray along +z
+// through the point meets the rect's plane, taken into the rect's local space.
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -147,12 +149,18 @@ namespace UnityEngine
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = Vector2.zero;
-            return false;
+            var ray = new Ray(new Vector3(screenPoint.x, screenPoint.y, -100f), Vector3.forward);
+            if (!new Plane(rect.rotation * Vector3.back, rect.position).Raycast(ray, out float distance))
+            {
+                return false;
+            }
+            localPoint = rect.InverseTransformPoint(ray.GetPoint(distance));
+            return true;
         }
 
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
         {
-            return false;
+            return ScreenPointToLocalPointInRectangle(rect, screenPoint, null, out var local) && rect.rect.Contains(local);
         }
     }
 }
