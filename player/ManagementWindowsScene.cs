@@ -62,10 +62,9 @@ public static partial class SceneBuilders
 
     private static readonly (string, Type[])[] s_managementWindowsPrefabs =
     {
-        // A clerk, hired from the research window into an office: a terminal staff member (the code has no class of
-        // a clerk's own; the border officer's takes only border-control requests, so a clerk keeps out of the check
-        // points' other work).
-        ("Prefabs/Humans/Staff/Clerk", new[] { typeof(DrateLix.Game.Staff.BorderControlOfficer) }),
+        // A clerk, hired from the research window into an office: a terminal staff member that takes no check
+        // point's requests.
+        ("Prefabs/Humans/Staff/Clerk", new[] { typeof(DrateLix.Game.Staff.Clerk) }),
     };
 
     /// <summary>Sets up this part's prefabs once their components are wired.</summary>

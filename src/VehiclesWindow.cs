@@ -466,7 +466,7 @@ public class VehiclesWindow : Window, GarageListItem.IGarageListItemDelegate
 
     ICommand GetHireCommand(Settings.StaffSettings settings)
     {
-        if (settings != null)
+        if (settings == null)
         {
             return new HireTerminalStaffCommand(settings.keyValue);
         }

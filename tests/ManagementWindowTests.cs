@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using DrateLix.Commands;
 using DrateLix.Game.Buildings;
+using DrateLix.Game.Staff;
 using DrateLix.Time;
 using DrateLix.Utilities;
 using UnityEngine;
@@ -15,7 +16,7 @@ using static TestGame;
 public class ManagementWindowTests
 {
     [Fact]
-    public void ResearchWindowListsTheResearchesStartsOneAndAClerkHiredFromItRaisesTheFreeWorkflow()
+    public void ResearchWindowListsTheResearchesStartsOneAndAClerkHiredFromItRaisesTheFreeWorkflowUntilFired()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -27,7 +28,7 @@ public class ManagementWindowTests
         var researches = DependencyResolver.Get<Research.Manager>(false);
         var finance = DependencyResolver.Get<FinanceManager>(false);
 
-        PressHud(() => Field<Button>(ui, "m_researchWindowButton").onClick.Invoke());
+        Field<Button>(ui, "m_researchWindowButton").onClick.Invoke();
         StandInLoop.Run(2);
         var window = ui.windowManager.GetSpecialWindowWithName("ResearchWindow").GetComponent<ResearchWindow>();
         var pages = Field<List<ResearchWindow.ResearchPage>>(window, "m_pages");
@@ -63,6 +64,11 @@ public class ManagementWindowTests
         StandInPlayer.Type("wait 0.02:00 30");
         Assert.True(StandInPlayer.RunUntil(() => TimeManager.Now >= end, 6000));
         Assert.Equal(progress + (free + 10) * 120 / 1440, research.progress, 2);
+        // Fired from the window, the clerk takes his workflow with him.
+        Field<Button>(window, "m_fireButton").onClick.Invoke();
+        Assert.Equal(0, DependencyResolver.Get<StatisticsManager>(false).StaffCount("Clerk"));
+        Assert.Equal(free, finance.freeWorkflow);
+        Assert.Empty(DependencyResolver.Get<TerminalStaffManager>(false).objects);
         Assert.Empty(game.errors);
         Assert.False(StandInLoop.quitRequested);
     }
@@ -105,7 +111,7 @@ public class ManagementWindowTests
     }
 
     [Fact]
-    public void VehiclesWindowListsTheVehiclesByParkingAndItsShopButtonOpensTheShop()
+    public void VehiclesWindowListsTheVehiclesByParkingAndItsShopBuysIntoTheSelectedParkingUntilItIsFull()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -120,7 +126,7 @@ public class ManagementWindowTests
         Assert.True(Run(new HireAirfieldStaffCommand("AirfieldBus", UnityEngine.Object.FindObjectOfType<CheckPointGate>().facility.parking.id, true)));
         var ui = DependencyResolver.Get<UIController>(false);
 
-        PressHud(() => ui.ToggleVehiclesWindow());
+        Field<Button>(ui, "m_vehiclesWindowButton").onClick.Invoke();
         StandInLoop.Run(2);
         var window = ui.windowManager.GetSpecialWindowWithName("VehiclesWindow").GetComponent<VehiclesWindow>();
         string Rows() => string.Join(",", Field<ScrollRect>(window, "m_vehiclesScrollRect").content.GetComponentsInChildren<VehiclesTableItem>()
@@ -141,7 +147,20 @@ public class ManagementWindowTests
         window.ShowVehiclePurchaseWindow();
         StandInLoop.Run(2);
         Assert.True(Field<GameObject>(window, "m_vehicleShop").activeSelf);
-        Assert.Equal("AirfieldBus", Field<ScrollRect>(window, "m_vehicleShopScrollRect").content.GetComponentsInChildren<VehiclesShopItem>().First().airfieldStaffSettings.name);
+        var rows = Field<ScrollRect>(window, "m_vehicleShopScrollRect").content.GetComponentsInChildren<VehiclesShopItem>();
+        Assert.Equal("AirfieldBus", rows.First().airfieldStaffSettings.name);
+
+        // A baggage tug chosen in the shop is bought into the selected parking until it is full; then the window refuses.
+        rows.Single(r => r.airfieldStaffSettings.name == "BaggageTug").ItemClicked();
+        // The purchase button's clicks (its listener in the prefab).
+        for (int i = 0; i < 4; i++)
+        {
+            window.PurchaseSelectedItem();
+        }
+        StandInLoop.Run(2);
+        Assert.Equal("BeltLoader #1,BaggageTug #1,BaggageTug #2,BaggageTug #3", Rows());
+        Assert.Equal("Parking 1\n4/4", Field<TMPro.TextMeshProUGUI>(Field<GameObject>(window, "m_garagesList").GetComponentInChildren<GarageListItem>(), "m_caption").text);
+        Assert.Contains(game.log, line => line.Contains("There is no space for BaggageTug"));
         Assert.Empty(game.errors);
         Assert.False(StandInLoop.quitRequested);
     }
@@ -164,13 +183,13 @@ public class ManagementWindowTests
         var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false);
 
         // The cargo window from its button, the mail window as a mail storage's panel opens it: each its storage and its supplier.
-        PressHud(() => Field<Button>(ui, "m_cargoManagementWindowButton").onClick.Invoke());
+        Field<Button>(ui, "m_cargoManagementWindowButton").onClick.Invoke();
         Assert.Equal(("Cargo storage", "FreightCo"), StorageAndOffer(ui, "CargoManagementWindow"));
         ui.OpenResourceManagement(JobType.CreateJobType(RegularJobs.TransferMail));
         Assert.Equal(("Mail storage", "PostOffice"), StorageAndOffer(ui, "MailManagementWindow"));
 
         // The fuel window from its button: a flexible contract for one step more than the least, delivered a step after midnight, signed.
-        PressHud(() => Field<Button>(ui, "m_fuelManagementWindowButton").onClick.Invoke());
+        Field<Button>(ui, "m_fuelManagementWindowButton").onClick.Invoke();
         Assert.Equal(("Fuel storage", "FuelCo"), StorageAndOffer(ui, "FuelManagementWindow"));
         var negotiation = ui.windowManager.GetSpecialWindowWithName("FuelManagementWindow").GetComponentInChildren<SuppliesManagement.ContractNegotiationView>();
         var tabs = Field<List<SuppliesManagement.ContractTypeButton>>(negotiation, "m_contractTypeButtons");
@@ -188,6 +207,31 @@ public class ManagementWindowTests
         game.log.Clear();
         StandInPlayer.Type("sdstat TransferFuel");
         Assert.Contains(game.log, line => line.Contains("FuelFlexible") && line.Contains("750"));
+        Assert.Empty(game.errors);
+        Assert.False(StandInLoop.quitRequested);
+    }
+
+    [Fact]
+    public void AClerkKeepsToHisOfficeAndOutOfABorderChecksPostAndLoadsBack()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Terminal(-640, -160, -580, -60);
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        Assert.NotEqual(0ul, Place("BorderControl", new Vector3(-610, 0, -120)));
+        Assert.NotEqual(0ul, Place("StaffRoom", new Vector3(-620, 0, -80)));
+        StandInLoop.Run(2);
+        Assert.True(Run(new HireTerminalStaffCommand("Clerk", 2)));
+        StandInPlayer.Type("wait 0.00:30 20");
+        var check = UnityEngine.Object.FindObjectOfType<CheckPointBorderControl>();
+        // The booth asks for a border officer: no clerk answers it.
+        Assert.False(StandInPlayer.RunUntil(() => check.entity.staffEntities.Count > 0, 3000));
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        StandInPlayer.Type("save clerks");
+        StandInPlayer.Type("load clerks");
+        StandInLoop.Run(30);
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<Clerk>().Length);
         Assert.Empty(game.errors);
         Assert.False(StandInLoop.quitRequested);
     }
@@ -221,20 +265,4 @@ public class ManagementWindowTests
     }
 
     private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(target);
-
-    /// <summary>
-    /// Presses a HUD button (or calls the UIController method its listener calls). Until the HUD buttons carry their
-    /// notification bubbles (issue 35), UIController's HideBubble after the window has opened throws; that one error
-    /// is let through.
-    /// </summary>
-    private static void PressHud(Action press)
-    {
-        try
-        {
-            press();
-        }
-        catch (NullReferenceException e) when (e.TargetSite.DeclaringType.FullName.StartsWith(nameof(UIController)))
-        {
-        }
-    }
 }
