@@ -40,8 +40,8 @@ public static partial class SceneBuilders
 
     /// <summary>
     /// Sets up this part's prefabs once their components are wired: a facility building lists one content layout
-    /// info per facility, which shows the facility's stock when the building is a storage, its slots when it has a
-    /// slots container, and the vehicles of its parking.
+    /// info per facility, which shows the flight boarding through it when the building is a gate, the facility's
+    /// stock when the building is a storage, its slots when it has a slots container, and the vehicles of its parking.
     /// </summary>
     private static void SetupFacilityWindowsPrefabs()
     {
@@ -58,7 +58,7 @@ public static partial class SceneBuilders
             var storage = prefab.GetComponent<DrateLix.Game.Buildings.IResourceStorage>() != null;
             var layouts = facilities.Select(f => new FacilityWindow.ContentLayoutInfo
             {
-                layoutPrefabs = new[] { (storage, nameof(ResourceInfoPanel)), (f.slotsContainer != null, nameof(DefaultFacilityContentLayout)), (f.parking != null, nameof(FacilityVehicleList)) }
+                layoutPrefabs = new[] { (gate != null, nameof(FlightCheckPointInfoPanel)), (storage, nameof(ResourceInfoPanel)), (f.slotsContainer != null, nameof(DefaultFacilityContentLayout)), (f.parking != null, nameof(FacilityVehicleList)) }
                     .Where(l => l.Item1).Select(l => l.Item2).ToList(),
             }).ToList();
             SetField((Component)facilitiesBuilding ?? gate, "m_facilityContentLayouts", layouts);

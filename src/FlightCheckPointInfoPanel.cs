@@ -105,6 +105,7 @@ public class FlightCheckPointInfoPanel : MonoBehaviour, ObjectWindow.IActorInfoP
     /// </summary>
     public void ShowInfoForActor(Actor actor, int facilityIndex)
     {
+        m_flightDataInfo = actor as IFlightDataCheckPoint;
         m_checkPoint = actor as CheckPointStaff;
 
         if (m_checkPoint == null)

@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using Classes.Game.UI.InfoPanel;
+using DrateLix.Commands;
 using DrateLix.Game.Buildings;
 using DrateLix.Utilities;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -11,31 +14,40 @@ using Object = UnityEngine.Object;
 
 /// <summary>
 /// Clicking an object opens its window (ObjectPicker.Finish: WindowManager.OpenObjectWindow, inside a frame): a
-/// building's object window with its content layout, the airliner's window and the land piece's window; from a
-/// building's window the player renames, locates, stops and sells it.
+/// building's object window with its content layout, a facility building's facility window with its facility layouts,
+/// the airliner's window and the land piece's window; from a building's window the player renames, locates, stops and
+/// sells it. Hovering a building or a building panel's button shows the info panel.
 /// </summary>
 public class ObjectWindowTests
 {
     [Fact]
-    public void AStandClickedOpensItsWindowWithItsPanelAndARenameSetsItsNumberButNotAnEmptyOne()
+    public void AStandAndAGateClickedOpenTheirWindowsWithTheirPanelsAndARenameFromTheStandsSetsItsNumberButNotAnEmptyOne()
     {
         using var game = new TestGame();
         game.StartGame();
-        StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        StandInLoop.Run(2);
+        StandInPlayer.Type("set_money 10000000");
+        Assert.NotEqual(0ul, Place("Office", new Vector3(-300, 0, 300)));
+        // AP101 on a stand linked to a gate (with its bus) and a baggage ramp; its departing passengers come in at the
+        // entrance, check in and go through the security check to the gate.
+        ScheduleAtALinkedGate(("Entrance", new Vector3(-1285, 0, 1335), 0), ("CheckInDesk", new Vector3(-1270, 0, 1345), 0), ("SecurityCheck", new Vector3(-1250, 0, 1355), 90));
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(Run(new HireTerminalStaffCommand("SecurityOfficer")));
+        }
+        // Escape first closes the console typed at.
+        StandInPlayer.Press(KeyCode.Escape);
+        Assert.False(StandInPlayer.console.isShown);
         var stand = Object.FindObjectOfType<AirlinerParking>();
-        BaggageRamp(new Vector3(-400, 0, 0), stand);
 
         var window = Click<ObjectWindow>(stand.GetComponent<ObjectEditorLink>());
         Assert.Equal($"Small aircraft stand #{stand.number}", window.windowHeaderCaption.text);
         Assert.True(window.rightPanel.GetComponentInChildren<AirlinerParkingContentLayout>().gameObject.activeSelf);
-        // The panel draws the stand's links: the baggage ramp is highlighted.
+        // The panel draws the stand's links: the baggage ramp and the gate are highlighted.
         Assert.NotEmpty(Object.FindObjectsOfType<LinkObjectHightlighting>());
 
         Field<Button>(window, "m_renameButton").onClick.Invoke();
         var dialog = window.GetComponentInChildren<RenameObjectDialogWindow>();
-        var input = Field<TMPro.TMP_InputField>(dialog, "m_inputField");
+        var input = Field<TMP_InputField>(dialog, "m_inputField");
         var confirm = Field<Button>(dialog, "m_confirmButton");
         input.text = "";
         Assert.False(confirm.interactable);
@@ -46,6 +58,29 @@ public class ObjectWindowTests
         Assert.Equal(7, stand.number);
         Assert.Equal("Small aircraft stand #7", window.windowHeaderCaption.text);
         Assert.Equal("Small aircraft stand #7", stand.entity.name);
+
+        // Once the departing passengers queue at the gate, its window shows the gate's one facility: its name, the flight
+        // boarding through it with its counts, its slot and the vehicles at its parking (its bus).
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        Assert.True(StandInPlayer.RunUntil(() => gate.queueLength > 0, 40000));
+        var facilityWindow = Click<FacilityWindow>(gate.GetComponent<ObjectEditorLink>());
+        var header = Field<ObjectWindowHeader>(facilityWindow, "m_windowHeader");
+        Assert.Equal(gate.entity.name, header.windowHeaderCaption.text);
+        var layout = facilityWindow.GetComponentsInChildren<NewObjectWindowLayout>().Single();
+        Assert.Equal(LocalizationManager.GetLocalized(gate.facility.name), Field<TMP_Text>(layout, "m_headerTitle").text);
+        var flight = facilityWindow.GetComponentInChildren<FlightCheckPointInfoPanel>();
+        Assert.Equal("AP101", Field<TMP_Text>(flight, "m_flightId").text);
+        Assert.Equal(gate.serviced.ToString(), Field<TMP_Text>(flight, "m_serviced").text);
+        Assert.Equal(gate.total.ToString(), Field<TMP_Text>(flight, "m_total").text);
+        Assert.Equal("1", Field<TMP_Text>(facilityWindow.GetComponentInChildren<SlotInfoPanel>(), "m_index").text);
+        Assert.Equal($"1/{gate.facility.parking.capacity}", Field<TMP_Text>(facilityWindow.GetComponentInChildren<FacilityVehicleList>(), "m_parkingSize").text);
+
+        // Its header's pin button pins it; Escape closes it all the same.
+        Field<PushButton>(header, "m_pinWindowButton").GetComponent<Button>().onClick.Invoke();
+        Assert.True(facilityWindow.GetComponent<WindowManager.IWindow>().isPinned);
+        StandInPlayer.Press(KeyCode.Escape);
+        Assert.False(facilityWindow.gameObject.activeInHierarchy);
+        Assert.False(facilityWindow.GetComponent<WindowManager.IWindow>().isPinned);
         Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
     }
@@ -101,7 +136,7 @@ public class ObjectWindowTests
         StandInLoop.Run(2);
 
         var window = Click<AirplaneWindow>(stand.airliner);
-        Assert.Equal("AP101", Field<TMPro.TMP_Text>(window, "m_flightName").text);
+        Assert.Equal("AP101", Field<TMP_Text>(window, "m_flightName").text);
         // Each of the flight's services has its row.
         var rows = window.GetComponentsInChildren<ServiceViewItem>().Select(row => Field<IAirlinerService>(row, "m_serviceData")).ToHashSet();
         Assert.Subset(rows, stand.airliner.flightDispatcher.visibleServices.ToHashSet());
@@ -118,7 +153,7 @@ public class ObjectWindowTests
         var land = Object.FindObjectOfType<LandPiece>();
         var window = Click<ObjectWindow>(land);
         var layout = window.rightPanel.GetComponentInChildren<LandPieceContentLayout>();
-        Assert.Contains("$40000", Field<TMPro.TextMeshProUGUI>(layout, "m_purchaseButtonText").text);
+        Assert.Contains("$40000", Field<TextMeshProUGUI>(layout, "m_purchaseButtonText").text);
         Assert.True(Field<Button>(layout, "m_purchaseButton").interactable);
 
         // The purchase button's call.
@@ -130,18 +165,116 @@ public class ObjectWindowTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void ARampRenamedFromItsWindowHeaderTakesTheNameTypedButNotAnEmptyOne()
+    {
+        using var game = StartInBuildMode();
+        Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-1300, 0, 1300)));
+        LeaveBuildMode();
+        var ramp = Object.FindObjectOfType<AirfieldFacilitiesBuilding>();
+
+        var header = Field<ObjectWindowHeader>(Click<FacilityWindow>(ramp.GetComponent<ObjectEditorLink>()), "m_windowHeader");
+        Field<Button>(header, "m_renameButton").onClick.Invoke();
+        StandInLoop.Run(1);
+        var dialog = header.GetComponentInChildren<RenameObjectDialogWindow>();
+        var input = Field<TMP_InputField>(dialog, "m_inputField");
+        var confirm = Field<Button>(dialog, "m_confirmButton");
+        // The header refuses a name that a building already has (the ramp's own).
+        input.text = ramp.entity.name;
+        Assert.False(confirm.interactable);
+        input.text = "Ramp A";
+        Assert.True(confirm.interactable);
+        confirm.onClick.Invoke();
+        StandInLoop.Run(1);
+        Assert.Equal("Ramp A", ramp.entity.name);
+        Assert.Equal("Ramp A", header.windowHeaderCaption.text);
+        Assert.Null(header.GetComponentInChildren<RenameObjectDialogWindow>());
+        Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void HoveringTheDepotOrABuildingPanelButtonShowsTheInfoPanelWithItsTitleAndStats()
+    {
+        using var game = StartInBuildMode();
+        Assert.NotEqual(0ul, Place("VehicleDepot", new Vector3(-1300, 0, 1300)));
+        LeaveBuildMode();
+        var ui = DependencyResolver.Get<UIController>(false);
+        var panel = Field<ObjectInfoPanel>(ui, "m_objectInfoPanel");
+        Assert.True(panel.isHidden);
+
+        // What the picker does for the object under the cursor.
+        var depot = Object.FindObjectOfType<AirfieldDepotBuildingFacility>().GetComponent<ObjectEditorLink>();
+        InFrame(() => ui.ShowObjectInfoPanel(depot.GetObjectInfoData()));
+        AssertShows(panel, "Vehicle depot", 80);
+        InFrame(() => ui.HideObjectInfoPanel());
+
+        // The building panel's catering button (in the category that the Build Mode key opens first), pointed at.
+        StandInPlayer.Press(KeyCode.B);
+        var button = Object.FindObjectsOfType<TopPanelButton>().Single(b => b.itemInfo?.itemName == "CateringFacility");
+        Assert.True(panel.isHidden);
+        Field<UI.ToolTipDescription>(button, "m_toolTip").OnPointerEnter(null);
+        AssertShows(panel, "Catering", 150);
+        Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    /// <summary>Starts the game with money (typed at the console, which Escape then closes) and switches to build mode.</summary>
+    private static TestGame StartInBuildMode()
+    {
+        var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        StandInPlayer.Press(KeyCode.Escape);
+        Assert.False(StandInPlayer.console.isShown);
+        Run(new BuildModeChanged(true));
+        return game;
+    }
+
+    /// <summary>Leaves build mode; the buildings placed start working.</summary>
+    private static void LeaveBuildMode()
+    {
+        Run(new BuildModeChanged(false));
+        StandInLoop.Run(2);
+    }
+
+    /// <summary>The info panel shows a building's title, its cost and its upkeep.</summary>
+    private static void AssertShows(ObjectInfoPanel panel, string title, int upkeep)
+    {
+        Assert.False(panel.isHidden);
+        Assert.Equal(title, Field<TMP_Text>(panel, "title").text);
+        var stats = panel.GetComponentsInChildren<ObjectInfoPanelStatTextItem>().Where(s => s.gameObject.activeInHierarchy).ToDictionary(s => s.title.text, s => s.statText.text);
+        Assert.Equal(StringFormatHelper.ConvertToMoneyFormat(-upkeep, out _), stats[LocalizationManager.GetLocalized("OBJECT_INFO_PANEL_UPKEEP_TITLE_STRING")]);
+        Assert.Contains(LocalizationManager.GetLocalized("OBJECT_INFO_PANEL_COST_TITLE_STRING"), stats.Keys);
+    }
+
     /// <summary>Clicks an object as ObjectPicker.Finish does, inside a frame; the window it opened (the one open of its type).</summary>
     private static T Click<T>(IClickableObject clickable) where T : Component
     {
         bool opened = false;
-        Action click = () => opened = DependencyResolver.Get<UIController>(false).windowManager.OpenObjectWindow(clickable);
-        StandInLoop.afterUpdate += click;
-        StandInLoop.RunFrame();
-        StandInLoop.afterUpdate -= click;
+        InFrame(() => opened = DependencyResolver.Get<UIController>(false).windowManager.OpenObjectWindow(clickable));
         StandInLoop.Run(2);
         Assert.True(opened);
         return Object.FindObjectsOfType<T>().Single(w => w.gameObject.activeInHierarchy);
     }
 
-    private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+    private static void InFrame(Action action)
+    {
+        StandInLoop.afterUpdate += action;
+        StandInLoop.RunFrame();
+        StandInLoop.afterUpdate -= action;
+    }
+
+    private static T Field<T>(object target, string name)
+    {
+        for (var t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            if (f != null)
+            {
+                return (T)f.GetValue(target);
+            }
+        }
+        throw new MissingFieldException(target.GetType().Name, name);
+    }
 }
