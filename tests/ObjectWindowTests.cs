@@ -166,7 +166,7 @@ public class ObjectWindowTests
     }
 
     [Fact]
-    public void ARampRenamedFromItsWindowHeaderTakesTheNameTypedButNotAnEmptyOne()
+    public void ARampRenamedFromItsWindowHeaderTakesTheNameTypedButNotOneABuildingHas()
     {
         using var game = StartInBuildMode();
         Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-1300, 0, 1300)));
