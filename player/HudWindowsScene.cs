@@ -47,15 +47,6 @@ public static partial class SceneBuilders
         ["DraggableRack.m_prefab"] = owner => ScheduleSlot(owner),
     };
 
-    private static readonly (string, Type[])[] s_hudWindowsPrefabs =
-    {
-    };
-
-    /// <summary>Sets up this part's prefabs once their components are wired.</summary>
-    private static void SetupHudWindowsPrefabs()
-    {
-    }
-
     /// <summary>
     /// The schedule window's table of stands and its rack of unscheduled flights, each showing flights' bars made
     /// from its template; a bar is dragged between them (the window's receiver list, the rack for a drag over neither).

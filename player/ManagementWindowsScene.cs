@@ -67,11 +67,6 @@ public static partial class SceneBuilders
         ("Prefabs/Humans/Staff/Clerk", new[] { typeof(DrateLix.Game.Staff.Clerk) }),
     };
 
-    /// <summary>Sets up this part's prefabs once their components are wired.</summary>
-    private static void SetupManagementWindowsPrefabs()
-    {
-    }
-
     /// <summary>Blank sprites, one per step of a bar or frame.</summary>
     private static List<Sprite> ManagementSprites(string name, int count)
     {

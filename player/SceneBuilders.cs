@@ -155,7 +155,7 @@ public static partial class SceneBuilders
             }
         }
         s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_decorationsPrefabs).Concat(s_trackingIconPrefabs)
-            .Concat(s_hudWindowsPrefabs).Concat(s_managementWindowsPrefabs).Concat(s_objectWindowsPrefabs).Concat(s_facilityWindowsPrefabs).ToArray();
+            .Concat(s_managementWindowsPrefabs).Concat(s_objectWindowsPrefabs).Concat(s_facilityWindowsPrefabs).ToArray();
     }
 
     /// <summary>Gives the Resources placeholders of those prefabs their components, as the prefab assets hold them.</summary>
@@ -174,8 +174,6 @@ public static partial class SceneBuilders
         SetupSuppliesPrefabs();
         SetupConsolePrefabs();
         SetupInboundPrefabs();
-        SetupHudWindowsPrefabs();
-        SetupManagementWindowsPrefabs();
         SetupObjectWindowsPrefabs();
         SetupFacilityWindowsPrefabs();
         // A building's window: the facility window for a building that lists facility content layouts, else the
