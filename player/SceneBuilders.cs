@@ -114,6 +114,12 @@ public static partial class SceneBuilders
             .Select(j => new JobTypeTransformLink().With(l => SetField(l, "m_value", j.value))).ToList(),
     };
 
+    /// <summary>
+    /// Controls that a prefab holds beside the fields of its class: a child button or toggle whose listener the
+    /// editor set to call the class's handler (keyed by the class's name, added once its fields are wired).
+    /// </summary>
+    private static readonly Dictionary<string, Action<Component>> s_controls = new Dictionary<string, Action<Component>>();
+
     /// <summary>Prefabs that the code loads from Resources and needs a particular component on (path, components).</summary>
     private static (string, Type[])[] s_prefabComponents =
     {
@@ -152,6 +158,13 @@ public static partial class SceneBuilders
             foreach (var entry in part)
             {
                 s_sceneData.Add(entry.Key, entry.Value);
+            }
+        }
+        foreach (var part in new Dictionary<string, Action<Component>>[] { })
+        {
+            foreach (var entry in part)
+            {
+                s_controls.Add(entry.Key, entry.Value);
             }
         }
         s_prefabComponents = s_prefabComponents.Concat(s_flightPrefabs).Concat(s_servicesPrefabs).Concat(s_passengersPrefabs).Concat(s_suppliesPrefabs).Concat(s_consolePrefabs).Concat(s_decorationsPrefabs).Concat(s_trackingIconPrefabs)
@@ -607,6 +620,17 @@ public static partial class SceneBuilders
                 f.SetValue(target, value);
             }
         }
+        if (target is Component component && s_controls.TryGetValue(target.GetType().Name, out var controls))
+        {
+            controls(component);
+        }
+    }
+
+    /// <summary>The button's click calls the handler, as a listener set in the editor: the prefab keeps it, and a clone's button calls the clone's own object.</summary>
+    private static UnityEngine.UI.Button Calling(this UnityEngine.UI.Button button, UnityEngine.Events.UnityAction handler)
+    {
+        UnityEditor.Events.UnityEventTools.AddPersistentListener(button.onClick, handler);
+        return button;
     }
 
     /// <summary>
