@@ -9,8 +9,9 @@ public static partial class SceneBuilders
 {
     private static readonly Dictionary<string, Func<GameObject, object>> s_managementWindowsSceneData = new Dictionary<string, Func<GameObject, object>>
     {
-        // The vehicles window's shop button carries its tooltip (the window keeps its title as the disabled hint) and its label's text.
-        ["VehiclesWindow.m_vehicleShopButton"] = owner => SceneObject<Button>(owner, typeof(UI.ToolTipDescription)).gameObject,
+        // The vehicles window's shop button carries its tooltip (the window keeps its title as the disabled hint) and its label's text;
+        // it shows and hides the shop.
+        ["VehiclesWindow.m_vehicleShopButton"] = owner => SceneObject<Button>(owner, typeof(UI.ToolTipDescription)).Calling(owner.GetComponent<VehiclesWindow>().ShowVehiclePurchaseWindow).gameObject,
         ["VehiclesWindow.m_vehicleButtonLabel"] = owner => SceneObject<TMPro.TextMeshProUGUI>(owner).gameObject,
         // The parking rows: a parking's name and fill, selected by a click.
         ["VehiclesWindow.m_garageListItemPrefab"] = owner => WiredPrefab(typeof(RectTransform), typeof(GarageListItem)),
@@ -28,9 +29,15 @@ public static partial class SceneBuilders
         // A filter item is a button on its icon image (the image shows the filter's state), with its count.
         ["VehiclesWindow.m_vehicleFilterItemPrefab"] = owner => WiredPrefab(typeof(RectTransform), typeof(Image), typeof(Button), typeof(VehiclesFilterItem)).GetComponent<VehiclesFilterItem>(),
         ["VehiclesFilterItem.button"] = owner => owner.GetComponent<Button>().With(b => b.targetGraphic = owner.GetComponent<Image>()),
-        // The shop panel's selected vehicle: its texts, image, purchase button and three size pips.
+        // The shop panel's selected vehicle: its texts, image, purchase button and three size pips; the purchase button buys the
+        // selected vehicle into the selected parking.
         ["VehiclesWindow.m_vehicleShopWindow"] = owner => ManagementControlGroup(typeof(VehiclesWindow).GetField("m_vehicleShopWindow", Fields).FieldType, owner)
-            .With(w => w.GetType().GetField("selectedVehicleOccupancy").SetValue(w, VehicleSizePips(owner))),
+            .With(w => w.GetType().GetField("selectedVehicleOccupancy").SetValue(w, VehicleSizePips(owner)))
+            .With(w => ((Button)w.GetType().GetField("purchaseButton").GetValue(w)).Calling(owner.GetComponent<VehiclesWindow>().PurchaseSelectedItem)),
+        // A relocation row's go-to button takes the camera to its parking.
+        ["ParkingItem.m_goto"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<ParkingItem>().GoTo),
+        // An HR row's fire button fires one unit of its kind.
+        ["UnitWindowItem.m_fireButton"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<UnitWindowItem>().RemoveUnit),
         // The research window's pages, one per research category in the order of the window's category index: each
         // its tab toggle, its badge, the container its researches stand in and the lines between them.
         ["ResearchWindow.m_pages"] = owner => new[] { "Services", "Passenger_Services", "PersonnelOptimization", "Construction", "Office" }.Select(category =>
@@ -58,6 +65,42 @@ public static partial class SceneBuilders
                 tab.AddComponent<Button>().targetGraphic = tab.AddComponent<Image>();
                 return ((SuppliesManagement.ContractTypeButton)AddWiredPlaceholder(tab, typeof(SuppliesManagement.ContractTypeButton), 2)).With(b => b.m_contractType = type);
             }).ToList(),
+    };
+
+    /// <summary>The vehicles, shop, HR and staff windows' and rows' buttons that their classes hold no field for, each named for tests to find.</summary>
+    private static readonly Dictionary<string, Action<Component>> s_vehiclesWindowsControls = new Dictionary<string, Action<Component>>
+    {
+        // A facility's vehicle list: its buy button opens the vehicle shop for the facility's parking.
+        ["FacilityVehicleList"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Buy").Calling(((FacilityVehicleList)c).ShowShopPanel),
+        // The vehicles window's filter button, a push button: its click passes it to the window, which flips it and shows or hides the vehicle type filters.
+        ["VehiclesWindow"] = c => SceneObject<Button>(c.gameObject, typeof(PushButton)).With(b => b.name = "Filter")
+            .With(b => UnityEditor.Events.UnityEventTools.AddObjectPersistentListener(b.onClick, ((VehiclesWindow)c).ToggleVehiclesFilter, b.GetComponent<PushButton>())),
+        // A vehicle row: its open button opens the vehicle's window, its fire button fires the vehicle.
+        ["VehiclesTableItem"] = c =>
+        {
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Open").Calling(((VehiclesTableItem)c).OnClick);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Fire").Calling(((VehiclesTableItem)c).FireVehicle);
+        },
+        // A parking row's click selects or deselects its parking.
+        ["GarageListItem"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Select").Calling(((GarageListItem)c).PointerClicked),
+        // A parking's vehicle view: its click opens the vehicle's window.
+        ["VehicleParkingVehicleView"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Open").Calling(((VehicleParkingVehicleView)c).OnClick),
+        // A facility's vehicle row: its open button opens the vehicle's window, its fire button fires the vehicle.
+        ["VehicleInfoListItem"] = c =>
+        {
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Open").Calling(((VehicleInfoListItem)c).OpenVehicleWindow);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Fire").Calling(((VehicleInfoListItem)c).FireVehicle);
+        },
+        // A relocation row's relocate button sends the vehicle to its parking.
+        ["ParkingItem"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Relocate").Calling(((ParkingItem)c).Relocate),
+        // The vehicle shop's facility button opens the facility's window.
+        ["VehiclePurchaseWindow"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Facility").Calling(((VehiclePurchaseWindow)c).OpenFacilityWindow),
+        // The HR window's close button hides it.
+        ["UnitsWindow"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Close").Calling(((UnitsWindow)c).HideWindow),
+        // An HR row's hire button hires one unit of its kind.
+        ["UnitWindowItem"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Hire").Calling(((UnitWindowItem)c).AddUnit),
+        // A staff member's window: its locate button.
+        ["StaffWindow"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Locate").Calling(((StaffWindow)c).LocateTarget),
     };
 
     private static readonly (string, Type[])[] s_managementWindowsPrefabs =

@@ -49,8 +49,11 @@ public class GameCommandTests
         StandInLoop.Run(2);
         var row = UnityEngine.Object.FindObjectsOfType<UnitWindowItem>().First(i => i.itemInfo.settings.name == "CheckInOfficer");
         StandInPlayer.Type("set_money " + (int)cost);
-        row.AddUnit();
+        // The row's hire button hires one officer, its fire button fires one.
+        row.transform.Find("Hire").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.Equal(2, stats.StaffCount("CheckInOfficer"));
+        ((UnityEngine.UI.Button)typeof(UnitWindowItem).GetField("m_fireButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(row)).onClick.Invoke();
+        Assert.Equal(1, stats.StaffCount("CheckInOfficer"));
         Assert.Empty(game.errors);
     }
 

@@ -86,7 +86,7 @@ public class ManagementWindowTests
         var parking = gate.facility.parking;
 
         // The gate's vehicle shop offers the gate's buses.
-        var shop = OpenVehicleShop(gate, parking);
+        var shop = OpenVehicleShop(gate);
         StandInLoop.Run(2);
         Assert.Equal("Gate #1", Field<TMPro.TMP_Text>(shop, "m_facilityName").text);
         var bus = Assert.Single(shop.GetComponentsInChildren<VehiclePurchaseItem>().Where(i => i.gameObject.activeSelf && ((RectTransform)i.transform).anchoredPosition.x < 1000));
@@ -138,13 +138,13 @@ public class ManagementWindowTests
         var shopButton = Field<GameObject>(window, "m_vehicleShopButton").GetComponent<Button>();
         Assert.False(shopButton.interactable);
 
-        // A parking selected: its vehicles, and the shop can be opened for it.
-        item.PointerClicked();
+        // A parking selected (its row clicked): its vehicles, and the shop can be opened for it.
+        item.transform.Find("Select").GetComponent<Button>().onClick.Invoke();
         StandInLoop.Run(2);
         Assert.Equal("BeltLoader #1", Rows());
         Assert.True(shopButton.interactable);
-        // The shop button's click (its listener in the prefab).
-        window.ShowVehiclePurchaseWindow();
+        // The shop button shows the shop.
+        shopButton.onClick.Invoke();
         StandInLoop.Run(2);
         Assert.True(Field<GameObject>(window, "m_vehicleShop").activeSelf);
         var rows = Field<ScrollRect>(window, "m_vehicleShopScrollRect").content.GetComponentsInChildren<VehiclesShopItem>();
@@ -152,10 +152,10 @@ public class ManagementWindowTests
 
         // A baggage tug chosen in the shop is bought into the selected parking until it is full; then the window refuses.
         rows.Single(r => r.airfieldStaffSettings.name == "BaggageTug").ItemClicked();
-        // The purchase button's clicks (its listener in the prefab).
+        var buy = Field<Button>(Field<object>(window, "m_vehicleShopWindow"), "purchaseButton");
         for (int i = 0; i < 4; i++)
         {
-            window.PurchaseSelectedItem();
+            buy.onClick.Invoke();
         }
         StandInLoop.Run(2);
         Assert.Equal("BeltLoader #1,BaggageTug #1,BaggageTug #2,BaggageTug #3", Rows());
@@ -251,17 +251,15 @@ public class ManagementWindowTests
         return (Shown<SuppliesManagement.OperationViewItem>(window.transform, "m_facilityName"), Shown<SuppliesManagement.SupplierItem>(newContract, "m_name"));
     }
 
-    /// <summary>
-    /// Opens a facility's vehicle shop as its facility panel's vehicle list does (FacilityVehicleList.ShowShopPanel),
-    /// for the job types the parking supports.
-    /// </summary>
-    private static VehiclePurchaseWindow OpenVehicleShop(Component building, IVehicleParking parking)
+    /// <summary>Opens a facility's vehicle shop from the building's window: its vehicle list's buy button.</summary>
+    private static VehiclePurchaseWindow OpenVehicleShop(Component building)
     {
         var windows = DependencyResolver.Get<UIController>(false).windowManager;
-        var shop = windows.IsWindowsActive<VehiclePurchaseWindow>("VehiclePurchase") ?? windows.OpenInternalWindow<VehiclePurchaseWindow>("VehiclePurchase");
-        var jobs = Enum.GetValues(typeof(RegularJobs)).Cast<RegularJobs>().Select(j => JobType.CreateJobType(j)).Where(parking.IsSupportingJobType).ToList();
-        shop.UpdateView(jobs, parking, building.GetComponent<ObjectEditorLink>().objectEditor);
-        return shop;
+        Assert.True(windows.OpenObjectWindow(building.GetComponent<ObjectEditorLink>()));
+        StandInLoop.Run(2);
+        var list = UnityEngine.Object.FindObjectsOfType<FacilityVehicleList>().Single(l => l.gameObject.activeInHierarchy);
+        list.transform.Find("Buy").GetComponent<Button>().onClick.Invoke();
+        return windows.IsWindowsActive<VehiclePurchaseWindow>("VehiclePurchase");
     }
 
     private static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(target);
