@@ -56,8 +56,30 @@ public static partial class SceneBuilders
             {
                 var tab = Child(owner, type.ToString());
                 tab.AddComponent<Button>().targetGraphic = tab.AddComponent<Image>();
-                return ((SuppliesManagement.ContractTypeButton)AddWiredPlaceholder(tab, typeof(SuppliesManagement.ContractTypeButton), 2)).With(b => b.m_contractType = type);
+                return ((SuppliesManagement.ContractTypeButton)AddWiredPlaceholder(tab, typeof(SuppliesManagement.ContractTypeButton), 2)).With(b => b.m_contractType = type)
+                    .With(b => UnityEditor.Events.UnityEventTools.AddObjectPersistentListener(tab.GetComponent<Button>().onClick, owner.GetComponent<SuppliesManagement.ContractNegotiationView>().ShowContract, b));
             }).ToList(),
+        // The negotiation view's sign button signs the contract shown.
+        ["ContractNegotiationView.m_signButton"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<SuppliesManagement.ContractNegotiationView>().Sign),
+        // The new contract panel's button stands in the supplies window beside the panel: it shows the panel and
+        // turns itself off (the panel's Close turns it on again).
+        ["NewContractWindow.m_newContractButton"] = owner => SceneObject<Button>(owner.transform.parent.gameObject).With(b =>
+        {
+            UnityEditor.Events.UnityEventTools.AddBoolPersistentListener(b.onClick, owner.SetActive, true);
+            UnityEditor.Events.UnityEventTools.AddBoolPersistentListener(b.onClick, (UnityEngine.Events.UnityAction<bool>)Delegate.CreateDelegate(typeof(UnityEngine.Events.UnityAction<bool>), b, typeof(Selectable).GetProperty(nameof(Selectable.interactable)).SetMethod), false);
+        }),
+        // A facility row's boost button turns the facility's boost on or off.
+        ["OperationViewItem.m_boostButton"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<SuppliesManagement.OperationViewItem>().OnBoostButtonClicked),
+        // The loans window's new loan and repay panels are hidden until its new loan button or a row's repay button
+        // shows them.
+        ["LoansWindow.m_newLoanWindow"] = owner => AddWiredPlaceholder(Child(owner, "NewLoanWindow").With(go => go.SetActive(false)), typeof(NewLoanWindow), 1),
+        ["LoansWindow.m_returnLoanWindow"] = owner => AddWiredPlaceholder(Child(owner, "ReturnLoanWindow").With(go => go.SetActive(false)), typeof(ReturnLoanWindow), 1),
+        // The new loan button shows the new loan panel.
+        ["LoansWindow.m_newLoanButton"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<LoansWindow>().OpenNewLoanWindow),
+        // A loan row stands in the window (the list hides it and shows its clones): its repay button shows the repay
+        // panel for the row's loan.
+        ["LoansWindow.m_loanItemPrefab"] = owner => ((LoanItemView)AddWiredPlaceholder(Child(owner, "LoanItem"), typeof(LoanItemView), 1))
+            .With(row => UnityEditor.Events.UnityEventTools.AddObjectPersistentListener(SceneObject<Button>(row.gameObject).With(b => b.name = "Repay").onClick, owner.GetComponent<LoansWindow>().OpenReturnLoanWindow, row)),
     };
 
     private static readonly (string, Type[])[] s_managementWindowsPrefabs =
@@ -97,4 +119,38 @@ public static partial class SceneBuilders
         }
         return value;
     }
+
+    /// <summary>The supplies and loans windows' controls that their classes hold no field for.</summary>
+    private static readonly Dictionary<string, Action<Component>> s_suppliesWindowsControls = new Dictionary<string, Action<Component>>
+    {
+        // The new contract panel's close button hides it.
+        ["NewContractWindow"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "Close").Calling(((SuppliesManagement.NewContractWindow)c).Close),
+        // The negotiation view's arrows step the amount and the delivery time down and up.
+        ["ContractNegotiationView"] = c =>
+        {
+            var view = (SuppliesManagement.ContractNegotiationView)c;
+            SceneObject<Button>(c.gameObject).With(b => b.name = "LeftArrow").Calling(view.OnLeftArrow);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "RightArrow").Calling(view.OnRightArrow);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "LeftArrowDeliveryTime").Calling(view.OnLeftArrowDeliveryTime);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "RightArrowDeliveryTime").Calling(view.OnRightArrowDeliveryTime);
+        },
+        // A facility row's name button opens the facility's window.
+        ["OperationViewItem"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "OpenFacilityWindow").Calling(((SuppliesManagement.OperationViewItem)c).OpenFacilityWindow),
+        // A storage panel's refill button opens the supplies window of its resource.
+        ["ResourceInfoPanel"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "RefillNow").Calling(((ResourceInfoPanel)c).RefillNow),
+        // The loans window's button behind the repay panel closes it.
+        ["LoansWindow"] = c => SceneObject<Button>(c.gameObject).With(b => b.name = "CloseReturnLoanWindow").Calling(((LoansWindow)c).CloseReturnLoanWindow),
+        // The new loan panel's accept button takes the loan shown; its close button hides it.
+        ["NewLoanWindow"] = c =>
+        {
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Accept").Calling(((NewLoanWindow)c).Accept);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Close").Calling(((NewLoanWindow)c).Close);
+        },
+        // The repay panel's accept button repays its loan; its close button hides it.
+        ["ReturnLoanWindow"] = c =>
+        {
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Accept").Calling(((ReturnLoanWindow)c).Accept);
+            SceneObject<Button>(c.gameObject).With(b => b.name = "Close").Calling(((ReturnLoanWindow)c).Close);
+        },
+    };
 }

@@ -58,24 +58,36 @@ public class GameCommandTests
     public void LoanFromTheLoansWindowIsSignedAndRepaidWithItsInterest()
     {
         using var game = new TestGame();
-        var commands = Start(game);
+        Start(game);
         var ui = DependencyResolver.Get<UIController>(false);
         var button = (UnityEngine.UI.Button)typeof(UIController).GetField("m_loansManagementWindowButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ui);
         button.onClick.Invoke();
         StandInLoop.Run(2);
-        Assert.NotNull(ui.windowManager.GetSpecialWindowWithName("LoansWindow"));
+        var window = ui.windowManager.GetSpecialWindowWithName("LoansWindow").GetComponent<LoansWindow>();
+        void Press(Component control, string name) => control.transform.Find(name).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 
+        // The new loan button shows the panel; its accept takes the loan it prices (the sliders at their middle).
         var loans = DependencyResolver.Get<LoansManager>(false);
-        // The loan as NewLoanWindow prices it: the smallest sum over the longest period.
-        var loan = new Loan { initialLoanSize = loans.GetLoanMinValue(), interest = loans.GetInterestForNewLoan(), initialDaysAmount = loans.GetMaxLoanPeriodInDays() };
-        loan.daysLeft = loan.initialDaysAmount;
-        Assert.InRange(loan.interest, 0f, 1f);
         float start = finance.playerBalance;
-        commands.CheckAndExecute(new SignLoanCommand(loan));
+        var newLoan = window.GetComponentInChildren<NewLoanWindow>(true);
+        Assert.False(newLoan.gameObject.activeSelf);
+        ((UnityEngine.UI.Button)typeof(LoansWindow).GetField("m_newLoanButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window)).onClick.Invoke();
+        Assert.True(newLoan.gameObject.activeSelf);
+        Press(newLoan, "Accept");
         Assert.Equal(1, loans.GetLoansCount());
+        var loan = loans.Get(0);
+        Assert.Equal(Mathf.Lerp(loans.GetLoanMinValue(), loans.GetLoanMaxValue(), 0.5f), loan.initialLoanSize, 1);
+        Assert.InRange(loan.interest, 0f, 1f);
         Assert.Equal(start + loan.initialLoanSize, finance.playerBalance, 1);
+        Press(newLoan, "Close");
+        StandInLoop.Run(2);
 
-        commands.CheckAndExecute(new RepayLoanCommand(loan));
+        // The loan's row's repay button shows the repay panel for it; its accept repays the loan.
+        var row = window.GetComponentsInChildren<LoanItemView>().First(r => r.loan == loan);
+        Press(row, "Repay");
+        var repay = window.GetComponentInChildren<ReturnLoanWindow>();
+        Assert.Same(loan, repay.loan);
+        Press(repay, "Accept");
         Assert.Equal(0, loans.GetLoansCount());
         // Repaid at once, the loan still costs its interest over the whole period.
         Assert.Equal(start - loan.initialLoanSize * loan.interest, finance.playerBalance, 1);

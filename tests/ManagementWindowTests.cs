@@ -188,20 +188,26 @@ public class ManagementWindowTests
         ui.OpenResourceManagement(JobType.CreateJobType(RegularJobs.TransferMail));
         Assert.Equal(("Mail storage", "PostOffice"), StorageAndOffer(ui, "MailManagementWindow"));
 
-        // The fuel window from its button: a flexible contract for one step more than the least, delivered a step after midnight, signed.
+        // The fuel window from its button: its new contract button shows the new contract panel and turns itself off.
         Field<Button>(ui, "m_fuelManagementWindowButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        var newContract = ui.windowManager.GetSpecialWindowWithName("FuelManagementWindow").GetComponentInChildren<SuppliesManagement.NewContractWindow>(true);
+        Assert.False(newContract.gameObject.activeSelf);
+        Field<Button>(newContract, "m_newContractButton").onClick.Invoke();
+        Assert.True(newContract.gameObject.activeSelf);
+        Assert.False(Field<Button>(newContract, "m_newContractButton").interactable);
         Assert.Equal(("Fuel storage", "FuelCo"), StorageAndOffer(ui, "FuelManagementWindow"));
         var negotiation = ui.windowManager.GetSpecialWindowWithName("FuelManagementWindow").GetComponentInChildren<SuppliesManagement.ContractNegotiationView>();
         var tabs = Field<List<SuppliesManagement.ContractTypeButton>>(negotiation, "m_contractTypeButtons");
         // The supplier's contract types: the others' tabs are hidden.
         Assert.Equal(new[] { "TakeOrPay", "Flexible", "Instant" }, tabs.Where(t => t.gameObject.activeSelf).Select(t => t.m_contractType.ToString()));
-        // The tab's, the arrows' and the sign button's clicks (the prefab's listeners call these methods).
-        negotiation.ShowContract(tabs.Single(t => t.m_contractType == SuppliesManagement.ContractType.Flexible));
-        negotiation.OnRightArrow();
-        negotiation.OnRightArrowDeliveryTime();
+        // A flexible contract for one step more than the least, delivered a step after midnight, signed: the tab, the arrows and the sign button pressed.
+        tabs.Single(t => t.m_contractType == SuppliesManagement.ContractType.Flexible).GetComponent<Button>().onClick.Invoke();
+        negotiation.transform.Find("RightArrow").GetComponent<Button>().onClick.Invoke();
+        negotiation.transform.Find("RightArrowDeliveryTime").GetComponent<Button>().onClick.Invoke();
         Assert.Equal("750", Field<TMPro.TMP_Text>(negotiation, "m_amount").text);
         Assert.True(Field<Button>(negotiation, "m_signButton").interactable);
-        negotiation.Sign();
+        Field<Button>(negotiation, "m_signButton").onClick.Invoke();
         var contract = Assert.Single(contracts.GetData(RegularJobs.TransferFuel).signedContracts);
         Assert.Equal(("FuelFlexible", 750f, 15), (contract.settingsId, contract.amount, (int)Math.Round(contract.deliveryTime.TotalMinutes)));
         game.log.Clear();
