@@ -64,8 +64,9 @@ public static partial class SceneBuilders
         }),
         // The traffic tool's cursor and path marker: a prefab with a renderer.
         ["TrafficSystemManagerSystem.m_spawnToolCursor"] = owner => PrefabWith(typeof(MeshRenderer)),
-        // One cursor texture per CursorType, in the enum's order.
-        ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
+        // One cursor texture per index the code sets: CursorType's in the enum's order (the pointer, 0), then Global's link,
+        // bulldozer and terminal tool cursors (1 to 10).
+        ["CursorManager.m_cursors"] = owner => Enumerable.Range(0, Global.TerminalEditingToolRemoveCornerIndex + 1).Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
         // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint (desk-sized check points set their own).
         // A security check stands in an inner wall, the one passage from the landside room to the airside one.
