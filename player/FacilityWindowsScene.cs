@@ -14,11 +14,12 @@ public static partial class SceneBuilders
         ["ObjectWindowHeader.iWindow"] = owner => owner.transform.parent.gameObject,
         // The pin button is a push button.
         ["ObjectWindowHeader.m_pinWindowButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(PushButton)).GetComponent<PushButton>(),
-        // A facility layout's linking buttons show their links while hovered.
-        ["FacilityLinkingPanel.m_linkToRamp"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)),
-        ["FacilityLinkingPanel.m_relinkRamps"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)),
-        ["FacilityLinkingPanel.m_linkToAllAvailableRamps"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)),
-        ["FacilityLinkingPanel.m_unlinkAll"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)),
+        // A facility layout's linking buttons show their links while hovered: link to ramp and relink start picking
+        // stands, the others link every available stand and unlink all.
+        ["FacilityLinkingPanel.m_linkToRamp"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)).Calling(owner.GetComponent<FacilityLinkingPanel>().OnLinkToRamp),
+        ["FacilityLinkingPanel.m_relinkRamps"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)).Calling(owner.GetComponent<FacilityLinkingPanel>().OnLinkToRamp),
+        ["FacilityLinkingPanel.m_linkToAllAvailableRamps"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)).Calling(owner.GetComponent<FacilityLinkingPanel>().OnLinkToAllAvailableRamps),
+        ["FacilityLinkingPanel.m_unlinkAll"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(LinkingHoveringButton)).Calling(owner.GetComponent<FacilityLinkingPanel>().OnUnlinkAll),
         // A slot's vehicle frame: one sprite per vehicle size (the space a vehicle of the staff table occupies), from 1.
         ["SlotInfoPanel.m_vehicleContainerSprites"] = owner => Enumerable.Range(1, SettingsProvider.Get<Dictionary<string, Settings.StaffSettings>>(SettingsProvider.StaffSettings).Values.Max(s => s.spaceOccupied))
             .Select(size => Resources.Load<Sprite>("VehicleSize/" + size)).ToList(),

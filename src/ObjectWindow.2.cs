@@ -368,7 +368,7 @@ public sealed class ObjectWindowHeader : MonoBehaviour
         m_renameObjectDialogWindow =
             Instantiate(m_renameObjectDialogWindowPrefab, transform);
         
-        var building = m_objectEditor.gameObject.GetComponent<AirfieldBuilding>();
+        var building = m_objectEditor.gameObject.GetComponent<Actor>();
         m_renameObjectDialogWindow.Setup(building.entity.name);
         m_renameObjectDialogWindow.hasBeenRenamed += HasBeenRenamed;
         m_renameObjectDialogWindow.hasBeenClosed += HasBeenClosed;
@@ -385,7 +385,7 @@ public sealed class ObjectWindowHeader : MonoBehaviour
     private void HasBeenRenamed(string newName)
     {
         m_windowHeaderCaption.text = newName;
-        var building = m_objectEditor.gameObject.GetComponent<AirfieldBuilding>();
+        var building = m_objectEditor.gameObject.GetComponent<Actor>();
         building.entity.name = newName;
     }
 

@@ -59,6 +59,15 @@ public class ObjectWindowTests
         Assert.Equal("Small aircraft stand #7", window.windowHeaderCaption.text);
         Assert.Equal("Small aircraft stand #7", stand.entity.name);
 
+        // The panel's unlink-all button unlinks the stand's gate and baggage ramp; its link-all links them again.
+        var panel = window.rightPanel.GetComponentInChildren<AirlinerParkingContentLayout>();
+        var links = ObjectLinker.GetRelations(stand.GetComponent<ILinkedObject>().id).ToHashSet();
+        Assert.Equal(2, links.Count);
+        Field<Button>(panel, "m_unlinkAll").onClick.Invoke();
+        Assert.Empty(ObjectLinker.GetRelations(stand.GetComponent<ILinkedObject>().id));
+        Field<Button>(panel, "m_linkAll").onClick.Invoke();
+        Assert.Equal(links, ObjectLinker.GetRelations(stand.GetComponent<ILinkedObject>().id).ToHashSet());
+
         // Once the departing passengers queue at the gate, its window shows the gate's one facility: its name, the flight
         // boarding through it with its counts, its slot and the vehicles at its parking (its bus).
         var gate = Object.FindObjectOfType<CheckPointGate>();
@@ -140,6 +149,13 @@ public class ObjectWindowTests
         // Each of the flight's services has its row.
         var rows = window.GetComponentsInChildren<ServiceViewItem>().Select(row => Field<IAirlinerService>(row, "m_serviceData")).ToHashSet();
         Assert.Subset(rows, stand.airliner.flightDispatcher.visibleServices.ToHashSet());
+
+        // The release button cancels the flight: no service is left to do, and the button hides.
+        var release = Field<Button>(window, "m_releaseAirlinerButton");
+        Assert.True(release.gameObject.activeSelf);
+        release.onClick.Invoke();
+        Assert.All(stand.airliner.flightDispatcher.visibleServices, s => Assert.True(s.done || s.cancelled));
+        Assert.False(release.gameObject.activeSelf);
         Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
     }
@@ -151,15 +167,17 @@ public class ObjectWindowTests
         game.StartGame();
         StandInPlayer.Type("set_money 100000");
         var land = Object.FindObjectOfType<LandPiece>();
+        string id = land.settingsId;
         var window = Click<ObjectWindow>(land);
         var layout = window.rightPanel.GetComponentInChildren<LandPieceContentLayout>();
         Assert.Contains("$40000", Field<TextMeshProUGUI>(layout, "m_purchaseButtonText").text);
         Assert.True(Field<Button>(layout, "m_purchaseButton").interactable);
 
-        // The purchase button's call.
-        layout.PurchaseLand();
+        Field<Button>(layout, "m_purchaseButton").onClick.Invoke();
         StandInLoop.Run(2);
         Assert.Equal(60000, DependencyResolver.Get<FinanceManager>(false).playerBalance);
+        // It is the airport's: no longer for sale.
+        Assert.DoesNotContain(Object.FindObjectsOfType<LandPiece>(), l => l.settingsId == id);
         Assert.False(window.gameObject.activeInHierarchy);
         Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
@@ -170,6 +188,7 @@ public class ObjectWindowTests
     {
         using var game = StartInBuildMode();
         Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-1300, 0, 1300)));
+        TerminalWithAGate();
         LeaveBuildMode();
         var ramp = Object.FindObjectOfType<AirfieldFacilitiesBuilding>();
 
@@ -189,6 +208,23 @@ public class ObjectWindowTests
         Assert.Equal("Ramp A", ramp.entity.name);
         Assert.Equal("Ramp A", header.windowHeaderCaption.text);
         Assert.Null(header.GetComponentInChildren<RenameObjectDialogWindow>());
+
+        // A gate (no airfield building) is renamed from its header too, but not to an empty name.
+        StandInPlayer.Press(KeyCode.Escape);
+        var gate = Object.FindObjectOfType<CheckPointGate>();
+        header = Field<ObjectWindowHeader>(Click<FacilityWindow>(gate.GetComponent<ObjectEditorLink>()), "m_windowHeader");
+        Field<Button>(header, "m_renameButton").onClick.Invoke();
+        StandInLoop.Run(1);
+        dialog = header.GetComponentInChildren<RenameObjectDialogWindow>();
+        input = Field<TMP_InputField>(dialog, "m_inputField");
+        confirm = Field<Button>(dialog, "m_confirmButton");
+        input.text = "";
+        Assert.False(confirm.interactable);
+        input.text = "Gate A";
+        confirm.onClick.Invoke();
+        StandInLoop.Run(1);
+        Assert.Equal("Gate A", gate.entity.name);
+        Assert.Equal("Gate A", header.windowHeaderCaption.text);
         Assert.False(StandInLoop.quitRequested);
         Assert.Empty(game.errors);
     }
