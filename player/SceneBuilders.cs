@@ -64,8 +64,8 @@ public static partial class SceneBuilders
         }),
         // The traffic tool's cursor and path marker: a prefab with a renderer.
         ["TrafficSystemManagerSystem.m_spawnToolCursor"] = owner => PrefabWith(typeof(MeshRenderer)),
-        // One cursor texture per CursorType, in the enum's order.
-        ["CursorManager.m_cursors"] = owner => Enum.GetValues(typeof(CursorType)).Cast<object>().Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
+        // One cursor texture per cursor index: CursorType's (the pointer), then the tools' of Global, up to the last.
+        ["CursorManager.m_cursors"] = owner => Enumerable.Range(0, Global.TerminalEditingToolRemoveCornerIndex + 1).Select(c => new Texture2D(32, 32, TextureFormat.RGBA32, false)).ToList(),
         ["TrafficSystemManagerSystem.m_trafficSystemType"] = owner => (TypeReferences.ClassTypeReference)typeof(TrafficSystem.TrafficSystemManager),
         // An airfield building stands on the ground or the apron, a check point in a terminal; on a 20 m square footprint (desk-sized check points set their own).
         // A security check stands in an inner wall, the one passage from the landside room to the airside one.
