@@ -26,6 +26,27 @@ public static partial class SceneBuilders
         ["ToolTipWindow.m_text"] = owner => SceneObject<TMPro.TextMeshProUGUI>(owner, typeof(UnityEngine.UI.LayoutElement)),
     };
 
+    private static readonly Dictionary<string, Action<Component>> s_consoleControls = new Dictionary<string, Action<Component>>
+    {
+        // The win window's billboard button ends the game once the billboard has slid away.
+        ["WinWindow"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Quit").Calling(((WinWindow)c).OnClicked),
+        // The console's buttons: one opens it full window (ShowConsole, given true), the other opens or closes its small window.
+        ["QuadalioConsole"] = c =>
+        {
+            var console = (Assets.QuadalioConsole.Scripts.QuadalioConsole)c;
+            SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "FullWindow").With(b => UnityEditor.Events.UnityEventTools.AddBoolPersistentListener(b.onClick, console.ShowConsole, true));
+            SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "SmallWindow").Calling(console.TriggerSmallWindow);
+        },
+        // A notification's own button calls whoever listens for its click.
+        ["NotificationUI"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Open").Calling(((NotificationUI)c).NotificationClicked),
+        // The no-path notification's button highlights the route that was not found and moves the camera to its agent.
+        ["NoPathNotificationWindow"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "ShowPath").Calling(((UI.NoPathNotificationWindow)c).NotificationClicked),
+        // The notification bar's button groups its notifications again by its grouping policy.
+        ["NotificationBar"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Regroup").Calling(((NotificationBar)c).GroupingPolicyChanged),
+        // A tracking icon's button moves the camera to the object that it tracks.
+        ["TrackingIcon"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "GoTo").Calling(((TrackingIcon)c).GoToTarget),
+    };
+
     private static readonly (string, Type[])[] s_consolePrefabs =
     {
     };

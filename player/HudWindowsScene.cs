@@ -30,6 +30,9 @@ public static partial class SceneBuilders
             owner.AddComponent<UnityEngine.UI.Button>();
             return SceneObject<UnityEngine.UI.Button>(owner);
         },
+        // The schedule window's table scroll brings the stands' list to the table's height (given the scroll's position).
+        ["ScheduleWindow.m_timeSlotsScroll"] = owner => ((UnityEngine.UI.ScrollRect)AddWiredPlaceholder(Child(owner, "TimeSlotsScroll"), typeof(UnityEngine.UI.ScrollRect), 1))
+            .With(s => UnityEditor.Events.UnityEventTools.AddPersistentListener<Vector2>(s.onValueChanged, owner.GetComponent<UI.ScheduleWindow>().OnTimeSlotsScrollChanged)),
         // A stand's row in the schedule window: its background alternates between two sprites, odd and even rows.
         ["RampInfoView.m_bgSprites"] = owner => new[] { new Sprite(), new Sprite() },
         // The schedule window's time scale spans the day, 1632 px; the window widens its table's scroll content to it.
@@ -45,6 +48,25 @@ public static partial class SceneBuilders
         // A flight's bar in the table and the rack: a template of its view.
         ["DraggableTable.m_prefab"] = owner => ScheduleSlot(owner),
         ["DraggableRack.m_prefab"] = owner => ScheduleSlot(owner),
+    };
+
+    private static readonly Dictionary<string, Action<Component>> s_hudWindowsControls = new Dictionary<string, Action<Component>>
+    {
+        // The confirmation dialog's close button cancels, as Escape does.
+        ["ConfirmationWindow"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Close").Calling(((ConfirmationWindow)c).CloseForEsc),
+        // The schedule window's scrolls of the time scale and of the stands' list (their contents): each brings the table to its position (given the scroll's position).
+        ["ScheduleWindow"] = c =>
+        {
+            var window = (UI.ScheduleWindow)c;
+            SceneObject<UnityEngine.UI.ScrollRect>(c.gameObject).With(s => s.name = "TimeScaleScroll").With(s => s.content = (RectTransform)typeof(UI.ScheduleWindow).GetField("m_timeScale", Fields).GetValue(window))
+                .With(s => UnityEditor.Events.UnityEventTools.AddPersistentListener<Vector2>(s.onValueChanged, window.OnTimeScaleScrollChanged));
+            SceneObject<UnityEngine.UI.ScrollRect>(c.gameObject).With(s => s.name = "RampsScroll").With(s => s.content = (RectTransform)typeof(UI.ScheduleWindow).GetField("m_rampsContainer", Fields).GetValue(window))
+                .With(s => UnityEditor.Events.UnityEventTools.AddPersistentListener<Vector2>(s.onValueChanged, window.OnRampsSrollChanged));
+        },
+        // A stand's row's locate button moves the camera to the stand.
+        ["RampInfoView"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Locate").Calling(((RampInfoView)c).Locate),
+        // A switch is a button of its own, which flips it.
+        ["Switch"] = c => c.gameObject.AddComponent<UnityEngine.UI.Button>().Calling(((UI.Switch)c).OnClick),
     };
 
     /// <summary>

@@ -160,7 +160,7 @@ public static partial class SceneBuilders
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        foreach (var part in new Dictionary<string, Action<Component>>[] { })
+        foreach (var part in new Dictionary<string, Action<Component>>[] { s_windowsControls, s_consoleControls, s_hudWindowsControls })
         {
             foreach (var entry in part)
             {

@@ -27,8 +27,18 @@ public static partial class SceneBuilders
             }
             return AddWiredPlaceholder(panel, typeof(BuildingPanelCategories), 1);
         },
-        // The bulldozer's button is a push button, released when a category opens.
-        ["UIController.m_buldoserButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(PushButton)),
+        // The HUD's category buttons are the building panel's own: each opens its category, pushing itself (UIController's Select of the category, given the button).
+        ["UIController.m_buildingToolsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.BuildingTools, owner.GetComponent<UIController>().SelectBuildingTools),
+        ["UIController.m_facilitiesButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.Facilities, owner.GetComponent<UIController>().SelectFacilities),
+        ["UIController.m_otherBuildingsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.AirfieldBuildings, owner.GetComponent<UIController>().SelectOtherBuildings),
+        ["UIController.m_checkPointsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.CheckPoints, owner.GetComponent<UIController>().SelectCheckPoints),
+        ["UIController.m_terminalServicesButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.TerminalServices, owner.GetComponent<UIController>().SelectTerminalServices),
+        ["UIController.m_runwaysAndRampsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.RunwaysAndRamps, owner.GetComponent<UIController>().SelectRampsAndRunways),
+        ["UIController.m_roadToolsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.RoadTools, owner.GetComponent<UIController>().SelectRoadTools),
+        ["UIController.m_terminalDoorsButton"] = owner => CategoryButton(owner, UIController.TopPanelCategory.TerminalDoors, owner.GetComponent<UIController>().SelectTerminalDoors),
+        // The bulldozer's button is a push button, released when a category opens; it toggles the bulldozer (SelectBuldoser, given the button).
+        ["UIController.m_buldoserButton"] = owner => SceneObject<UnityEngine.UI.Button>(owner, typeof(PushButton))
+            .With(b => UnityEditor.Events.UnityEventTools.AddObjectPersistentListener<UnityEngine.UI.Button>(b.onClick, owner.GetComponent<UIController>().SelectBuldoser, b)),
         // The settings window's tabs: a tab button for each settings panel, each panel a child of the window.
         ["SettingsWindow.m_tabButtons"] = owner => new[] { typeof(GraphicsSettings), typeof(AudioSettings), typeof(GameplaySettings), typeof(KeyMappingSettings) }.Select(type =>
         {
@@ -51,5 +61,27 @@ public static partial class SceneBuilders
         ["OpenFileDialog.m_scrollRect"] = owner => ((UnityEngine.UI.ScrollRect)AddWiredPlaceholder(Child(owner, "Files"), typeof(UnityEngine.UI.ScrollRect), 1)).With(s => s.viewport.sizeDelta = new Vector2(100, 1000)),
         // An era of the new game window shows the era window's visual item (no art) of its number.
         ["EraView.m_settings"] = owner => s_sceneData["EraWindow.m_settings"](owner),
+        // The agreement's toggle sets its next button's label (the toggle's value).
+        ["AgreementWindow.m_toggle"] = owner => SceneObject<UnityEngine.UI.Toggle>(owner)
+            .With(t => UnityEditor.Events.UnityEventTools.AddPersistentListener<bool>(t.onValueChanged, owner.GetComponent<AgreementWindow>().ToggleValueChanged)),
     };
+
+    private static readonly Dictionary<string, Action<Component>> s_windowsControls = new Dictionary<string, Action<Component>>
+    {
+        // The main menu's settings button opens the settings window.
+        ["MainMenu"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "Settings").Calling(((MainMenu)c).ShowSettings),
+        // The gameplay settings' button shows again the control helpers that the player turned off.
+        ["GameplaySettings"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "ResetHelpers").Calling(((GameplaySettings)c).ResetControlHelpersPanels),
+    };
+
+    /// <summary>
+    /// A category's button of the building panel (m_categories, wired before the HUD's button fields); its click
+    /// calls the category's handler with the button.
+    /// </summary>
+    private static UnityEngine.UI.Button CategoryButton(GameObject owner, UIController.TopPanelCategory category, UnityEngine.Events.UnityAction<UnityEngine.UI.Button> select)
+    {
+        var button = owner.transform.Find("BuildingPanelCategories/" + category).GetComponent<UnityEngine.UI.Button>();
+        UnityEditor.Events.UnityEventTools.AddObjectPersistentListener(button.onClick, select, button);
+        return button;
+    }
 }

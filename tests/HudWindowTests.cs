@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DrateLix.Commands;
@@ -29,6 +30,34 @@ public class HudWindowTests
         // No window holds an airline window of its own, which would hear of airline changes.
         Assert.Empty(Object.FindObjectsOfType<AirlineWindow>());
         Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void CategoryButtonsShowTheirCategoryInTheBuildingPanelAndTheBulldozerButtonSelectsTheBulldozer()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var ui = DependencyResolver.Get<UIController>(false);
+        var items = DrateLix.SettingsProvider.Get<List<UIController.TopPanelItemSettings>>(DrateLix.SettingsProvider.TopPanel);
+        foreach (var (button, category) in new[] { ("m_buildingToolsButton", "BuildingTools"), ("m_facilitiesButton", "Facilities"), ("m_otherBuildingsButton", "AirfieldBuildings"), ("m_checkPointsButton", "CheckPoints"),
+            ("m_terminalServicesButton", "TerminalServices"), ("m_runwaysAndRampsButton", "RunwaysAndRamps"), ("m_roadToolsButton", "RoadTools"), ("m_terminalDoorsButton", "TerminalDoors") })
+        {
+            Field<Button>(ui, button).onClick.Invoke();
+            // The panel lists the category's items (rows left over are parked far away), and the button stays pushed while it is open.
+            var shown = Object.FindObjectsOfType<TopPanelButton>().Where(b => ((RectTransform)b.transform).anchoredPosition != new Vector2(2000, 2000)).Select(b => b.itemInfo.itemName).ToList();
+            Assert.NotEmpty(shown);
+            Assert.All(shown, name => Assert.Equal(category, items.Single(i => i.name == name).category));
+            Assert.True(ui.isBuildMode);
+            Assert.True(Field<Button>(ui, button).GetComponent<PushButton>().pushed);
+        }
+        var bulldozer = Field<Button>(ui, "m_buldoserButton");
+        bulldozer.onClick.Invoke();
+        Assert.True(bulldozer.GetComponent<PushButton>().pushed);
+        Assert.Same(Tool.GetTool<BulldozerTool>(), DependencyResolver.Get<InputsManager>(false).gameInput.activeBuildingTool);
+        // The open category's button closes the panel.
+        Field<Button>(ui, "m_terminalDoorsButton").onClick.Invoke();
+        Assert.False(ui.isBuildMode);
         Assert.Empty(game.errors);
     }
 
