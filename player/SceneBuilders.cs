@@ -161,7 +161,7 @@ public static partial class SceneBuilders
                 s_sceneData.Add(entry.Key, entry.Value);
             }
         }
-        foreach (var part in new Dictionary<string, Action<Component>>[] { s_vehiclesWindowsControls, s_suppliesWindowsControls, s_objectWindowsControls })
+        foreach (var part in new Dictionary<string, Action<Component>>[] { s_vehiclesWindowsControls, s_suppliesWindowsControls, s_objectWindowsControls, s_windowsControls, s_consoleControls, s_hudWindowsControls })
         {
             foreach (var entry in part)
             {
