@@ -34,6 +34,8 @@ public static partial class SceneBuilders
         ["VehiclesWindow.m_vehicleShopWindow"] = owner => ManagementControlGroup(typeof(VehiclesWindow).GetField("m_vehicleShopWindow", Fields).FieldType, owner)
             .With(w => w.GetType().GetField("selectedVehicleOccupancy").SetValue(w, VehicleSizePips(owner)))
             .With(w => ((Button)w.GetType().GetField("purchaseButton").GetValue(w)).Calling(owner.GetComponent<VehiclesWindow>().PurchaseSelectedItem)),
+        // A facility's vehicle row's show button (shown while the vehicle is away from its parking) takes the camera to the vehicle.
+        ["VehicleInfoListItem.m_showButton"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<VehicleInfoListItem>().ShowVehicle),
         // A relocation row's go-to button takes the camera to its parking.
         ["ParkingItem.m_goto"] = owner => SceneObject<Button>(owner).Calling(owner.GetComponent<ParkingItem>().GoTo),
         // An HR row's fire button fires one unit of its kind.
