@@ -94,16 +94,6 @@ public static partial class SceneBuilders
         // The office shows its clerks and research, the tower its operations: each its own panel.
         SetField(Resources.Load<GameObject>("Prefabs/Airfield/Buildings/Office").GetComponent<AirfieldBuilding>(), "m_contentLayout", "OfficeContentLayout");
         SetField(Resources.Load<GameObject>("Prefabs/Airfield/Buildings/ATCTower").GetComponent<AirfieldBuilding>(), "m_contentLayout", "ATCTowerContentLayout");
-        // A stand's facilities are its airliner's ends of the services: the stand panel's link-all does not link the
-        // stand to them (nor does any other facility list offer them).
-        foreach (var stand in new[] { "SmallStand", "LargeStand" })
-        {
-            var parking = Resources.Load<GameObject>("Prefabs/Airfield/Buildings/" + stand).GetComponent<DrateLix.Game.Buildings.AirlinerParking>();
-            foreach (var facility in new[] { "m_cargoFacility", "m_paxFacility", "m_fuelingFacility", "m_cateringFacility", "m_flightCheckFacility" })
-            {
-                SetField(typeof(DrateLix.Game.Buildings.AirlinerParking).GetField(facility, Fields).GetValue(parking), "m_ignoreLinking", true);
-            }
-        }
     }
 
     /// <summary>A sprite list with one (blank) sprite per object status, in the enum's order.</summary>

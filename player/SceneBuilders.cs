@@ -78,12 +78,13 @@ public static partial class SceneBuilders
         ["DailyReportWindow.m_tableCellObject"] = owner => AddWiredPlaceholder(PrefabWith(), typeof(DailyReportTableCell), 1).gameObject,
         // An on-demand offer's airplane size icon: one sprite per size.
         ["PendingFlightView.m_airplaneSizeIcons"] = owner => SpriteList(typeof(Settings.AirplaneSettings.AirplaneSize)),
-        // A stand: its service facilities (the job done there and by whom), and taxiway connection points in and out at its front.
-        ["AirlinerParking.m_cargoFacility"] = owner => Facility(owner, typeof(LuggageFacilityJob), RegularJobs.TransferLuggage, RegularJobs.TransferCargo),
-        ["AirlinerParking.m_paxFacility"] = owner => Facility(owner, typeof(PAXFacilityJob), RegularJobs.TransferPassengers),
-        ["AirlinerParking.m_fuelingFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferFuel),
-        ["AirlinerParking.m_cateringFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferCatering),
-        ["AirlinerParking.m_flightCheckFacility"] = owner => Facility(owner, typeof(DrateLix.Game.Buildings.AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
+        // A stand: its service facilities (the job done there and by whom; no facility list offers them for linking), and
+        // taxiway connection points in and out at its front.
+        ["AirlinerParking.m_cargoFacility"] = owner => StandFacility(owner, typeof(LuggageFacilityJob), RegularJobs.TransferLuggage, RegularJobs.TransferCargo),
+        ["AirlinerParking.m_paxFacility"] = owner => StandFacility(owner, typeof(PAXFacilityJob), RegularJobs.TransferPassengers),
+        ["AirlinerParking.m_fuelingFacility"] = owner => StandFacility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferFuel),
+        ["AirlinerParking.m_cateringFacility"] = owner => StandFacility(owner, typeof(DrateLix.Game.Buildings.ResourceFacilityJob), RegularJobs.TransferCatering),
+        ["AirlinerParking.m_flightCheckFacility"] = owner => StandFacility(owner, typeof(DrateLix.Game.Buildings.AirfieldRampService.RampServiceFacilityJob), RegularJobs.RampService),
         // A runway: its runway road along its length, the touchdown point 50 m from its start, and its arrows.
         ["NewRunWay.m_runwayRoad"] = owner => RunwayRoad(owner),
         ["NewRunWay.m_touchDownPositon"] = owner => SceneObject<Transform>(owner).With(t => t.localPosition = new Vector3(0, 0, 50 - RunwayLength() / 2)),
@@ -401,6 +402,12 @@ public static partial class SceneBuilders
         content.externalSideMaterials.Add(new Material(Shader.Find("Standard")));
         content.internalSideMaterials.Add(new Material(Shader.Find("Standard")));
         return content;
+    }
+
+    /// <summary>A stand's facility: its airliner's end of a service, which the stand panel's link-all and every facility list leave out.</summary>
+    private static FacilityWithSlots StandFacility(GameObject owner, Type job, params RegularJobs[] jobs)
+    {
+        return Facility(owner, job, jobs).With(f => SetField(f, "m_ignoreLinking", true));
     }
 
     /// <summary>

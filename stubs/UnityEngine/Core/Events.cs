@@ -119,7 +119,6 @@ namespace UnityEditor.Events
     {
         public static void AddPersistentListener(UnityEvent unityEvent, UnityAction call) { unityEvent.AddPersistentCall(call, PersistentListenerMode.Void); }
         public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call) { unityEvent.AddPersistentCall(call, PersistentListenerMode.EventDefined); }
-        public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) { unityEvent.AddPersistentCall(call, PersistentListenerMode.Void); }
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) { unityEvent.AddPersistentCall(call, PersistentListenerMode.Int, intArgument: argument); }
         public static void AddBoolPersistentListener(UnityEventBase unityEvent, UnityAction<bool> call, bool argument) { unityEvent.AddPersistentCall(call, PersistentListenerMode.Bool, boolArgument: argument); }
         public static void AddObjectPersistentListener<T>(UnityEventBase unityEvent, UnityAction<T> call, T argument) where T : UnityEngine.Object { unityEvent.AddPersistentCall(call, PersistentListenerMode.Object, argument); }
