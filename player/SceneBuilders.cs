@@ -214,6 +214,8 @@ public static partial class SceneBuilders
         // The menu's sound: its windows play their open and close sounds through it.
         Activate(Root("SoundManager", typeof(SoundManager)));
         Activate(Root("MainMenu", typeof(MainMenu)));
+        // Beside the main menu, the agreement that a first launch shows.
+        Activate(Root("AgreementWindow", typeof(AgreementWindow)));
     }
 
     public static void BuildGameScene()

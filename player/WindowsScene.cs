@@ -61,9 +61,17 @@ public static partial class SceneBuilders
         ["OpenFileDialog.m_scrollRect"] = owner => ((UnityEngine.UI.ScrollRect)AddWiredPlaceholder(Child(owner, "Files"), typeof(UnityEngine.UI.ScrollRect), 1)).With(s => s.viewport.sizeDelta = new Vector2(100, 1000)),
         // An era of the new game window shows the era window's visual item (no art) of its number.
         ["EraView.m_settings"] = owner => s_sceneData["EraWindow.m_settings"](owner),
+        // The agreement's window holds its texts, its toggle and its next button; the window and its background are
+        // hidden in the scene, and Awake shows them on a first launch.
+        ["AgreementWindow.m_title"] = owner => SceneObject<TMPro.TextMeshProUGUI>(AgreementPanel(owner)),
+        ["AgreementWindow.m_description"] = owner => SceneObject<TMPro.TextMeshProUGUI>(AgreementPanel(owner)),
+        ["AgreementWindow.m_buttonText"] = owner => SceneObject<TMPro.TextMeshProUGUI>(AgreementPanel(owner)),
         // The agreement's toggle sets its next button's label (the toggle's value).
-        ["AgreementWindow.m_toggle"] = owner => SceneObject<UnityEngine.UI.Toggle>(owner)
+        ["AgreementWindow.m_toggle"] = owner => SceneObject<UnityEngine.UI.Toggle>(AgreementPanel(owner))
             .With(t => UnityEditor.Events.UnityEventTools.AddPersistentListener<bool>(t.onValueChanged, owner.GetComponent<AgreementWindow>().ToggleValueChanged)),
+        ["AgreementWindow.m_nextButton"] = owner => SceneObject<UnityEngine.UI.Button>(AgreementPanel(owner)),
+        ["AgreementWindow.m_window"] = owner => AgreementPanel(owner),
+        ["AgreementWindow.m_bg"] = owner => Child(owner, "Background").With(go => go.SetActive(false)),
     };
 
     private static readonly Dictionary<string, Action<Component>> s_windowsControls = new Dictionary<string, Action<Component>>
@@ -73,6 +81,12 @@ public static partial class SceneBuilders
         // The gameplay settings' button shows again the control helpers that the player turned off.
         ["GameplaySettings"] = c => SceneObject<UnityEngine.UI.Button>(c.gameObject).With(b => b.name = "ResetHelpers").Calling(((GameplaySettings)c).ResetControlHelpersPanels),
     };
+
+    /// <summary>The agreement's window object, made hidden by the first field that needs it.</summary>
+    private static GameObject AgreementPanel(GameObject owner)
+    {
+        return owner.transform.Find("Window")?.gameObject ?? Child(owner, "Window").With(go => go.SetActive(false));
+    }
 
     /// <summary>
     /// A category's button of the building panel (m_categories, wired before the HUD's button fields); its click

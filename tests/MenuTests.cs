@@ -107,6 +107,52 @@ public class MenuTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void FirstLaunchShowsTheAgreementWhoseNextKeepsItWhenTickedAndQuitsWhenNot()
+    {
+        string prefs;
+        using (var game = new TestGame())
+        {
+            var agreement = LaunchToMenu();
+            Assert.True(Field<GameObject>(agreement, "m_window").activeSelf);
+            Assert.True(Field<GameObject>(agreement, "m_bg").activeSelf);
+            Assert.Equal("Welcome", Field<TMPro.TMP_Text>(agreement, "m_title").text);
+            Assert.Equal("Build and run your airport.", Field<TMPro.TMP_Text>(agreement, "m_description").text);
+            Field<Toggle>(agreement, "m_toggle").isOn = true;
+            Assert.Equal(LocalizationManager.GetLocalized("NEXT_BUTTON_STRING"), Field<TMPro.TMP_Text>(agreement, "m_buttonText").text);
+            Field<Button>(agreement, "m_nextButton").onClick.Invoke();
+            Assert.False(Field<GameObject>(agreement, "m_window").activeSelf);
+            Assert.False(Field<GameObject>(agreement, "m_bg").activeSelf);
+            Assert.False(StandInLoop.quitRequested);
+            Assert.Empty(game.errors);
+            prefs = Path.Combine(game.folder, "PlayerPrefs.json");
+        }
+        // The next launch keeps the acceptance: no agreement.
+        using (var next = new TestGame())
+        {
+            File.Copy(prefs, Path.Combine(next.folder, "PlayerPrefs.json"));
+            Assert.False(Field<GameObject>(LaunchToMenu(), "m_window").activeSelf);
+        }
+        // Declined on a first launch, the game quits.
+        using (var declined = new TestGame())
+        {
+            var agreement = LaunchToMenu();
+            Field<Toggle>(agreement, "m_toggle").isOn = false;
+            Field<Button>(agreement, "m_nextButton").onClick.Invoke();
+            Assert.True(StandInLoop.quitRequested);
+            Assert.True(Field<GameObject>(agreement, "m_window").activeSelf);
+        }
+    }
+
+    /// <summary>Launches the game as the player does: the boot scene, then the menu; the menu's agreement.</summary>
+    private static AgreementWindow LaunchToMenu()
+    {
+        StandInPlayer.StartScene(StandInPlayer.BootScene);
+        Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<MainMenu>() != null, 600));
+        StandInLoop.Run(3);
+        return Object.FindObjectOfType<AgreementWindow>();
+    }
+
     /// <summary>Opens the pause menu with Escape (the first press closes the on-demand panel).</summary>
     private static PauseMenu Pause()
     {
