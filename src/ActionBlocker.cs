@@ -9,8 +9,9 @@ using Action = DrateLix.Game.Actions.Action;
 /// </summary>
 public class ActionBlocker : Action
 {
-    public ulong blockerId { get { return m_blocker.id; } }
+    public ulong blockerId { get { return m_blocker != null ? m_blocker.id : m_blockerId; } }
     Blocker m_blocker;
+    ulong m_blockerId;
 
     public static ActionBlocker Create(ActionBlockerEntity entity)
     {
@@ -33,6 +34,7 @@ public class ActionBlocker : Action
     {
         // A missing or already completed blocker leaves m_blocker null without subscribing, so Run
         // finishes at once.
+        m_blockerId = entity.blockerId;
         DependencyResolver.Get<BlockersManager>(true).TryGet(entity.blockerId, out Blocker blocker);
         if (blocker == null || blocker.completed) {
             return;
