@@ -208,7 +208,7 @@ public sealed class ActionJobProgress : ActionWithAction, ActionProgress.IContro
         // of 0.7. A sum of 1 or more gives a delay of zero or less.
         float delayBoost = 1 - (jobSpeed.delayBoost + takerSettings.giveDelayBoost + giverSettings.takeDelayBoost);
         float intervalBoost =
-            1 + jobSpeed.intervalBoost + takerSettings.takeIntervalBoost + giverSettings.takeIntervalBoost;
+            1 + jobSpeed.intervalBoost + takerSettings.giveIntervalBoost + giverSettings.takeIntervalBoost;
 
         // The larger factor of the two sides sets the pace.
         float delay = jobSpeed.delay * delayBoost * Mathf.Max(takerSettings.giveDelay, giverSettings.takeDelay);
