@@ -65,9 +65,11 @@ public class ActionList<T> : Action, Action.IActionDelegate
 
     public void AppendList(List<Action> newActions)
     {
-        // Inserts at the front of the children only. actionsEntities and currentActionIndex stay
-        // unchanged.
+        // Inserts at the front of the children and their entities, keeping currentActionIndex on
+        // the same child.
         m_actions.InsertRange(0, newActions);
+        m_entity.actionsEntities.InsertRange(0, newActions.ConvertAll(item => item.entity));
+        m_entity.currentActionIndex += newActions.Count;
     }
     #region Queue Behaviour
     public override void Run()
