@@ -123,8 +123,8 @@ public class ActionLoading : ActionWithAction
                     {
                         facility.facilityJob.FinishPart(entity.jobPart);
                         entity.jobPart.Finished();
-                        TryFinishUnload();
                         m_executor.FinishUnload();
+                        MoveOut();
                     } 
                     else
                     {
@@ -141,6 +141,7 @@ public class ActionLoading : ActionWithAction
                     if(facility.facilityJob.IsCargoEndLoading(entity.jobPart))
                     {
                         facility.facilityJob.FinishPart(entity.jobPart);
+                        entity.jobPart.endItemIndex = entity.jobPart.startItemIndex + m_executor.holdingUnits;
                         entity.jobPart.Loaded();
                         m_executor.FinishLoad();
                         MoveOut();
@@ -191,6 +192,7 @@ public class ActionLoading : ActionWithAction
     {
         if(facility.facilityJob.IsCargoEndLoading(entity.jobPart))
         {
+            facility.facilityJob.FinishPart(entity.jobPart);
             entity.jobPart.Finished();
             m_executor.FinishUnload();
             MoveOut();
