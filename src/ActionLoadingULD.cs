@@ -268,7 +268,10 @@ public class ActionLoadingULD : ActionWithAction, IActionInterval
                 break;
 
             case ActorState.AttachToAirliner:
-            // After attaching, the cycle starts with the platform going up.
+                WaitForVehicle();
+                break;
+
+            // After attaching to a loader, the cycle starts with the platform going up.
             case ActorState.AttachToBelLoader:
                 PlatformUp();
                 break;
