@@ -88,6 +88,9 @@ public class ActionMoveNavMesh : Action, ITime
 
     public override void Stop(bool quiet = false)
     {
+        if (m_agent.isOnNavMesh) {
+            m_agent.ResetPath();
+        }
         m_animator.SetBool("Walk", false);
         ObserversManager<ITime>.Remove(this);
         base.Stop(quiet);

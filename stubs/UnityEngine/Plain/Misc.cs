@@ -52,6 +52,11 @@ namespace UnityEngine.AI
         public Vector3 nextPosition { get => m_nextPosition ?? transform.position; set => m_nextPosition = value; }
         public Vector3 destination { get => m_destination ?? nextPosition; set => m_destination = value; }
         public float remainingDistance => Vector3.Distance(nextPosition, destination);
+        // No nav mesh is baked here: an active, enabled agent counts as standing on one.
+        public bool isOnNavMesh => isActiveAndEnabled;
+
+        // Drops the destination, so the agent stops where it stands.
+        public void ResetPath() => m_destination = null;
 
         public bool SetDestination(Vector3 target)
         {
