@@ -163,6 +163,11 @@ public class ActionRest : ActionWithAction
         // checkpoint transform.
         Zone zone = m_route.GetZoneOfPosition(Utils.v2Fromv3(m_targetCheckPoint.entryNode.position));
         UnityEngine.Vector3? target = m_route.GetRandomPointNear(zone, m_targetCheckPoint.transform.position, 40f, PathNode.Mask.Passenger);
+        if (!target.HasValue)
+        {
+            WaitForAWhile();
+            return;
+        }
         PathInfo pathInfo = PathInfo.Create(m_mover.GetTransform().position, target.Value, true, m_mover.mask);
         Action subAction = ActionMoveAsync.Create(m_mover, m_route, pathInfo);
         entity.actionState = ActionState.Random;
