@@ -68,6 +68,8 @@ public class ActionTransferUnits : Action, ITime
 
     private List<LoadActorList<Actor>.Anim> m_animationsGiving = new List<LoadActorList<Actor>.Anim>();
     private List<LoadActorList<Actor>.Anim> m_animationsTaking = new List<LoadActorList<Actor>.Anim>();
+    private List<int> m_givingSlots = new List<int>();
+    private bool m_stopped;
     public override void Run()
     {
         // Each unfinished give starts one delay step after the previous one, staggering the units:
@@ -77,6 +79,7 @@ public class ActionTransferUnits : Action, ITime
         m_donor.SetReceiver(m_receiver);
         // Registered for speed changes. CleanUp removes it again on both Stop and Done.
         ObserversManager<ITime>.Add(this);
+        m_stopped = false;
 
         var timeScale = TimeManager.timeScale;
 
@@ -95,6 +98,7 @@ public class ActionTransferUnits : Action, ITime
 
                 var anim = m_donor.CreateGiveAnim(actor, delay, UnitCompletedGive, progress);
                 m_animationsGiving.Add(anim);
+                m_givingSlots.Add(i);
                 delay++;
 
                 anim.SetScale(timeScale);
@@ -116,6 +120,8 @@ public class ActionTransferUnits : Action, ITime
 
     public void UnitCompletedGive(Actor t)
     {
+        if (m_stopped)
+            return;
         // The unit changes owner before its take animation starts, so the receiver already holds
         // it while it is animating in.
         m_donor.Remove(t);
@@ -136,6 +142,8 @@ public class ActionTransferUnits : Action, ITime
 
     public void UnitCompletedTake(Actor t)
     {
+        if (m_stopped)
+            return;
         // Completion is counted on takes, so Done fires once the last unit has fully arrived.
         entity.done++;
         if (entity.done == entity.amount)
@@ -155,13 +163,13 @@ public class ActionTransferUnits : Action, ITime
     }
     public override void PrepareToSave()
     {
-        // Progress is written in the order the animations were created. Finished ones are saved as
-        // 1.
+        // Give progress is written to each animation's own unit slot, take progress in the order
+        // the animations were created. Finished ones are saved as 1.
         var index = 0;
 
         foreach (var anim in m_animationsGiving)
         {
-            entity.animationProgressGiving[index++] = anim.isFinished() ? 1 : anim.progress;
+            entity.animationProgressGiving[m_givingSlots[index++]] = anim.isFinished() ? 1 : anim.progress;
         }
 
         index = 0;
@@ -174,7 +182,9 @@ public class ActionTransferUnits : Action, ITime
     private void CleanUp()
     {
         ObserversManager<ITime>.Remove(this);
+        m_stopped = true;
         m_animationsGiving.Clear();
+        m_givingSlots.Clear();
         m_animationsTaking.Clear();
 
         // Detaches the receiver so the donor no longer hands units to it.
