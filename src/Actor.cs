@@ -58,7 +58,7 @@ public abstract class Actor : GameComponent, IActor, ITime, IAnimation, IEntityP
         {
             var previousActivity = stateString;
             entity.stateString = value;
-            activityHasBeenChanged?.Invoke(this, previousActivity, value);
+            activityHasBeenChanged?.Invoke(this, previousActivity, stateString);
         }
     }
 
