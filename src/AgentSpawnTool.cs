@@ -411,7 +411,8 @@ public class AgentSpawnTool : Tool
     void HideCursor()
     {
         m_toolCursor.SetActive(false);
-        m_textLabel.gameObject.SetActive(false);
+        if (m_textLabel != null)
+            m_textLabel.gameObject.SetActive(false);
     }
     TrafficSystem.TripInfo m_currentTripInfo;
     TrafficSystem.Trip m_currentTrip;
@@ -696,6 +697,12 @@ public class AgentSpawnTool : Tool
 
         // The label sits half a marker size above the cursor, which is 3.5 units with the default
         // size.
+        if (m_textLabel == null)
+        {
+            m_toolCursor.SetActive(true);
+            return;
+        }
+
         Vector3 textScreenPos = SHCamera.active.WorldToScreenPoint(position + Vector3.up * m_markerSize / 2f);
         m_textLabel.transform.position = textScreenPos;
 
@@ -861,7 +868,7 @@ public class AgentSpawnTool : Tool
         m_nearestLane = m_selectedAgent.trafficAgent.currentMovementLane;
         if(m_nearestLane == null)
         {
-            GetNearestLane(m_toolCursor.transform.position, out m_startPoint);
+            m_nearestLane = GetNearestLane(m_toolCursor.transform.position, out m_startPoint);
         }
         else
         {
@@ -888,6 +895,7 @@ public class AgentSpawnTool : Tool
         m_startTargetInfo = GetTargetUnderPoint(startInput, out startPos);
         var startLane = m_startTargetInfo.targetLane;
 
+        m_startPoint = startPos;
         m_tripStartMarker.transform.position = startPos;
         m_tripStartMarker.SetActive(true);
 
@@ -895,6 +903,7 @@ public class AgentSpawnTool : Tool
 
         m_nearestLane = target.targetLane;
 
+        m_endPoint = endPos;
         m_tripEndMarker.transform.position = endPos;
         m_tripEndMarker.SetActive(true);
 
