@@ -71,7 +71,7 @@ public class AirfieldFacilitiesBuilding<T> : AirfieldBuilding, FacilityWindow.IC
             // Starts unboosted; the boost is applied to vehicles in SetBoostForFacility.
             f.currentSettings = f.plainSettings;
 
-            (f.parking as VirtualParking).SetSettings(f, f.trackingIconGroup, facilityManager.GetParkingSettings(entity.settingsId, f.localId), (x) => f.IsSupportingJobType(x));
+            (f.parking as VirtualParking)?.SetSettings(f, f.trackingIconGroup, facilityManager.GetParkingSettings(entity.settingsId, f.localId), (x) => f.IsSupportingJobType(x));
         }
     }
 
