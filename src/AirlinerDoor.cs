@@ -57,8 +57,8 @@ public class AirlinerDoor : AirlinerSection, IGameUpdate
     {
         get
         {
-            // Resolved lazily because SetupFromSave clears it for attached doors. If the attached
-            // unit is staff but not a trap, it stays null and every access runs SetupQueues again.
+            // Resolved lazily because SetupFromSave clears it for attached doors. It stays null
+            // only when the resolved source has no queue.
             if (m_currentQueue == null)
             {
                 SetupQueues();
@@ -156,8 +156,8 @@ public class AirlinerDoor : AirlinerSection, IGameUpdate
     }
     /// <summary>
     /// Falls back to the door's own queue and route when the entity is missing, the id doesn't
-    /// resolve, or the actor isn't staff. Staff that isn't a trap leaves the current values
-    /// untouched.
+    /// resolve, or the actor isn't staff. Staff that isn't a trap also keeps the door's own queue
+    /// and route.
     /// </summary>
     public void SetupQueues()
     {
@@ -178,6 +178,11 @@ public class AirlinerDoor : AirlinerSection, IGameUpdate
                 {
                     m_currentQueue = h.queue;
                     m_currentRoute = h.route;
+                }
+                else
+                {
+                    m_currentQueue = m_queue;
+                    m_currentRoute = m_route;
                 }
                 return;
             }
