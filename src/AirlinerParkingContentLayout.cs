@@ -574,10 +574,10 @@ public class AirlinerParkingContentLayout : MonoBehaviour, IActorInfoPanel
             TimeSlotParking currentTimeSlot = m_ramp.airliner.flightDispatcher.timeSlot;
             m_flightInformationView.flight.text = currentTimeSlot.sharedFlightName;
             
-            m_flightInformationView.eta.text = currentTimeSlot.inboundFlightData.arrivalTime.ToString( "hh:mm" );
-            m_flightInformationView.etd.text = currentTimeSlot.inboundFlightData.std.ToString( "hh:mm" );
-            m_flightInformationView.sta.text = currentTimeSlot.inboundFlightData.arrivalTime.ToString( "hh:mm" );
-            m_flightInformationView.std.text = currentTimeSlot.inboundFlightData.std.ToString( "hh:mm" );
+            m_flightInformationView.eta.text = currentTimeSlot.inboundFlightData.arrivalTime.ToString( "HH:mm" );
+            m_flightInformationView.etd.text = currentTimeSlot.inboundFlightData.std.ToString( "HH:mm" );
+            m_flightInformationView.sta.text = currentTimeSlot.inboundFlightData.arrivalTime.ToString( "HH:mm" );
+            m_flightInformationView.std.text = currentTimeSlot.inboundFlightData.std.ToString( "HH:mm" );
             m_flightNumber.text = m_ramp.airliner.entity.registrationNumber;
         }
         else

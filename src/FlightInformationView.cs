@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 
 /// <summary>
-/// Text slots that AirlinerParkingContentLayout.UpdatePanel fills, with times formatted as "hh:mm".
+/// Text slots that AirlinerParkingContentLayout.UpdatePanel fills, with times formatted as "HH:mm".
 /// </summary>
 public class FlightInformationView : MonoBehaviour
 {
