@@ -30,6 +30,8 @@ public class AirlinerParkingServices : MonoBehaviour
     public void Setup(Transform parent, Airliner airliner)
     {
         m_parent = parent;
+        if (m_airliner != null && m_airliner.flightDispatcher != null)
+            m_airliner.flightDispatcher.servicesHaveBeenInitialized -= SetupInitializedServices;
         m_airliner = airliner;
         if (m_airliner != null)
         {
@@ -43,6 +45,8 @@ public class AirlinerParkingServices : MonoBehaviour
 
     private void OnDestroy()
     {
+        if (m_airliner != null && m_airliner.flightDispatcher != null)
+            m_airliner.flightDispatcher.servicesHaveBeenInitialized -= SetupInitializedServices;
         RemoveAllServices();
     }
 
