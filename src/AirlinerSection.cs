@@ -857,14 +857,14 @@ public class AirlinerSection : GameComponent
             {
                 var lane = path[path.Count - 1];
                 pos = lane.endPoint;
-                dir = lane.GetLaneDirection(lane.destination).normalized;
+                dir = Quaternion.LookRotation(lane.GetLaneDirection(lane.destination)).eulerAngles;
             }
         }
 
         if (path == null)
         {
             pos = vap.trafficAgent.worldPosition;
-            dir = vap.trafficAgent.direction;
+            dir = Quaternion.LookRotation(vap.trafficAgent.direction).eulerAngles;
         }
 
         var path2 = GetPathToOrientedPoint(vap, pos, dir, finalPos, finalRotation, m_shape.points);
