@@ -546,12 +546,13 @@ public class AirlinerSectionsController : GameComponent, ISavable
 			}
 
 			// A section with no saved entity is set up new and copies intervals from the first
-			// saved entity. This needs at least one saved entity. Saved entities without a section
+			// saved entity when there is one. Saved entities without a section
 			// stay in the list.
 			if (!existEntity)
 			{
 				section.SetupAsNew();
-				section.SetAllIntervals(entity.sectionEntities[0]);
+				if (entity.sectionEntities.Count > 0)
+					section.SetAllIntervals(entity.sectionEntities[0]);
 				
 				entity.sectionEntities.Add(section.entity);
 				m_sectionByEntity.Add(section.entity, section);
