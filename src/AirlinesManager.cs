@@ -729,7 +729,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 			airline.nextStats.accFlightsCount = airline.flightsCanBeScheduled + airline.newFlights;
 			airline.nextStats.tierFlights = airline.newFlights;
 			airline.nextStats.workflow = accumWorkflow + (nextSettings != null ? nextSettings.workflow : 0);
-			airline.nextStats.possibleIncomePerDay = possibleIncomePerDay + m_incomeCounter.GetIncome(airline.name, year, nextSettings.number);
+			airline.nextStats.possibleIncomePerDay = Math.Max(possibleIncomePerDay, m_incomeCounter.GetIncome(airline.name, year, nextSettings.number));
 		}
 		else
 		{
@@ -1027,7 +1027,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 		List<string> airlinesWithNewContracts = new List<string>();
 
 		// On an era change, the workflow cost moves from the old era's tier settings to the new
-		// era's for the tiers below the current one. Example: a tier costing 5 in the old era and
+		// era's for tiers 1 up to the current one. Example: a tier costing 5 in the old era and
 		// 8 in the new one raises the cost by 3. The next tier is then rebuilt from the new era.
 		if (m_activeEra != m_eraManager.currentEra)
 		{
@@ -1037,7 +1037,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 
 			foreach (var airline in airlines.Values)
 			{
-				for (int tier = 0; tier < airline.currentTierNumber; ++tier)
+				for (int tier = 1; tier <= airline.currentTierNumber; ++tier)
 				{
 					var currSetting = GetSettingsFor(airline, currEra, tier);
 					if (currSetting != null)
@@ -1174,7 +1174,9 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 						if (contractsManager.IsUnlockedIn(contractSettings.settings, year) &&
 							ContractsManager.GetEraAndTierLevel(contractSettings.settings.tierNumber).second == m_tierLevel)
 						{
-							contractSettings.state = Contract.State.proposed;
+							// OnDemand contracts wait archived, as tier 0 ones start, so the refresh
+							// below signs them.
+							contractSettings.state = contractSettings.settings.scheduleType == Settings.ScheduleType.OnDemand ? Contract.State.archived : Contract.State.proposed;
 						}
 					}
 				}
