@@ -131,6 +131,7 @@ public class AirplaneWindow : Window, IObjectInfoWindow
             return false;
         }
 
+        ForgetAirliner();
         m_currentAirliner = airliner;
         m_currentAirliner.OnDestroyEvent += AirlinerHasGone;
         // A pinned route gets neither trip handlers nor a highlight call here, matching what
