@@ -23,6 +23,11 @@ public class AnimatorController : MonoBehaviour, ITime
         SetAnimationSpeed(TimeManager.timeScale);
     }
 
+    private void OnDestroy()
+    {
+        ObserversManager<ITime>.Remove(this);
+    }
+
     /// <summary>
     /// A missing Animator is tolerated, and subclasses may override how speed is applied.
     /// </summary>
