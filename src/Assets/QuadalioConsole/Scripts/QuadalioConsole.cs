@@ -434,7 +434,7 @@ namespace Assets.QuadalioConsole.Scripts
                             {
                                 string test = text.Remove(i, from - i);
                                 commandInput.text = test;
-                                commandInput.caretPosition = (i - 1);
+                                commandInput.caretPosition = i;
                                 break;
                             }
                         }
@@ -652,7 +652,7 @@ namespace Assets.QuadalioConsole.Scripts
                 // ignore if no option modifier key
                 if (!m_input.GetKey(Classes.Core.Input.Binding.KeyActions.Ctrl)) { return; }
                 int n = GetNumberKey();
-                if (n < 0) { return; }
+                if (n < 0 || n >= m_currentOptions.Count()) { return; }
 
                 InsertCompletionResult(m_currentOptions.ElementAt(n));
             }
