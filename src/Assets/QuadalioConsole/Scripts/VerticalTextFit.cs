@@ -32,5 +32,10 @@ namespace Assets.QuadalioConsole.Scripts
         {
             UpdateSize();
         }
+
+        protected override void OnRectTransformDimensionsChange()
+        {
+            UpdateSize();
+        }
     }
 }
