@@ -72,6 +72,11 @@ public class BaggageClaimAnimator : MonoBehaviour, LuggageAnimation.IListener, I
     {
         ObserversManager<ITime>.Remove(this);
         m_destroying = true;
+        m_baggageSlotTimers?.Kill();
+        foreach (var animation in m_luggageAnimations.Values)
+        {
+            animation.Kill();
+        }
     }
 
     Tween CreateSlotsTimers(float duration, int count, float maxRandomOffset)
@@ -348,7 +353,11 @@ public class BaggageClaimAnimator : MonoBehaviour, LuggageAnimation.IListener, I
         foreach (var pair in entity.animations)
         {
             var luggageId = pair.Key;
-            var luggage = m_delegate.GetLuggage(luggageId).gameObject;
+            var luggage = m_delegate.GetLuggage(luggageId);
+            if (luggage == null)
+            {
+                continue;
+            }
             luggage.transform.SetParent(transform);
             // Animated luggage is parented to the belt, activated and given its saved animation
             // state.
