@@ -224,7 +224,7 @@ public class BaggageClaimCrowd : MonoBehaviour, ICrowd, ISavable
 		{
 			if (!HasChildren())
 			{
-				if (m_occupantId == id)
+				if (!m_isFree && m_occupantId == id)
 				{
 					position = m_position;
 					return true;
