@@ -128,9 +128,9 @@ public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate
 
 		m_save = m_animator.Save();
 		m_savedListeners = new List<BaggageListener>();
-		// Only the list is copied. The listeners are shared objects, so later changes to them also
-		// show up in the snapshot.
-		m_savedListeners.AddRange(m_baggageListeners);
+		// Each listener is copied, so later changes to the live listeners do not show up in the
+		// snapshot.
+		m_savedListeners.AddRange(m_baggageListeners.ConvertAll(CopyListener));
 	}
 
 	public void LoadAnimatorState()
@@ -159,7 +159,15 @@ public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate
 			}
 		}
 
-		m_baggageListeners.AddRange(m_savedListeners);
+		m_baggageListeners.AddRange(m_savedListeners.ConvertAll(CopyListener));
+	}
+
+	private static BaggageListener CopyListener(BaggageListener source)
+	{
+		BaggageListener copy = new BaggageListener(source.luggageId);
+		copy.pickupPointId = source.pickupPointId;
+		copy.canAssign = source.canAssign;
+		return copy;
 	}
 
 	private TransferableObject GenerateRandomLuggage()
@@ -230,7 +238,10 @@ public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate
 				BaggageListener freeListener = m_baggageListeners.Find(x => x.canAssign == true && x.pickupPointId == -1);
 				
 				
-				OccupyPoint(listenerId, freeListener);	
+				if (listenerId != -1)
+				{
+					OccupyPoint(listenerId, freeListener);
+				}
 			}
 		}
 	}
