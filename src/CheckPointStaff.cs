@@ -371,7 +371,10 @@ public abstract class CheckPointStaff : CheckPoint, IQueuePoint, IStoppableObjec
         if (entity.staffEntities.Count == 0 && !Closed())
         {
             SetServiceState(ServiceState.CanNotProvideService);
-            m_queue.Clear();
+            if (m_queue != null)
+            {
+                m_queue.Clear();
+            }
         }
     }
 
