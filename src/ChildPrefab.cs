@@ -7,7 +7,7 @@ public class ChildPrefab : ChildGameObjectRef {
     protected override void ExecuteReplacement() {
 	    if (m_prefab == null) return;
 	    // Spawned under the same parent and given this object's name.
-	    GameObject go = Instantiate(m_prefab, transform.localPosition, transform.localRotation, transform.parent);
+	    GameObject go = Instantiate(m_prefab, transform.position, transform.rotation, transform.parent);
 	    go.name = gameObject.name;
 	    m_gameObjectRef = go;
     }
