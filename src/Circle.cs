@@ -282,10 +282,11 @@ public class Circle
 
         float startAngle_rad = axis.AngleRad();
         float startPosPos = start_pos.AngleRad();
-        float endAngle = startPosPos + (angle*(m_direction == Direction.CCW ? -1.0f : 1.0f));
+        float endAngle = Mathf.Abs(angle);
+        startAngle_rad = Mathf.Repeat((startAngle_rad - startPosPos) * (m_direction == Direction.CCW ? -1.0f : 1.0f), Mathf.PI * 2.0f);
         
 
-        return (startAngle_rad >= startPosPos && startAngle_rad <= endAngle);
+        return startAngle_rad <= endAngle;
     }
 
     public Vector2 PositionOnCircle(Vector2 p1, Vector2 p2, float positionOnLane)
@@ -376,16 +377,17 @@ public class Circle
 
         float startAngle_rad = axis.AngleRad();
         float startPosPos = start_pos.AngleRad();
-        float endAngle = startPosPos + (angle * (m_direction == Direction.CCW ? -1.0f : 1.0f));
+        float endAngle = Mathf.Abs(angle);
+        startAngle_rad = Mathf.Repeat((startAngle_rad - startPosPos) * (m_direction == Direction.CCW ? -1.0f : 1.0f), Mathf.PI * 2.0f);
 
-        positionIsOnLane = positionIsOnLane && startAngle_rad >= startPosPos && startAngle_rad <= endAngle;
+        positionIsOnLane = positionIsOnLane && startAngle_rad <= endAngle;
 
         // clamp between the angles...
-        startAngle_rad = Mathf.Clamp(startAngle_rad, startPosPos, endAngle);
+        startAngle_rad = Mathf.Clamp(startAngle_rad, 0.0f, endAngle);
 
         // The angle was clamped into the arc, so points off the arc still map to a fraction. If p1
         // equals p2 the sweep is zero and the result is NaN.
-        return (startAngle_rad - startPosPos) / angle;
+        return startAngle_rad / endAngle;
     }
 
     public Vector2 GetPointOnCircle(float startPointAngle)
