@@ -148,7 +148,7 @@ public class CollisionChecker
               // decides, and a miss moves on to the next obstacle.
               if (modifyObstacles[modWithIndex.Item2] is IComplexShapedObject complexObstacle)
               {
-                if (complexObstacle.IntersectsWith(modWithIndex.Item1, shapesLayer))
+                if (complexObstacle.IntersectsWith(collider, shapesLayer))
                 {
                   // Draws the colliding pair for debugging, green for the placed shape and red for
                   // the obstacle.
