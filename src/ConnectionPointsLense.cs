@@ -115,6 +115,16 @@ public class ConnectionPointsLense : BaseLense<IGameObjectInfo>
         if (m_currentConnectionPointType == connectionPointType)
             return;
 
+        // Markers of the previously shown type are removed before the new set is spawned.
+        foreach (var pair in m_displayedConnectionPoints)
+        {
+            for (int i = 0; i < pair.Value.Count; i++)
+            {
+                UnityEngine.Object.Destroy(pair.Value[i].jointObject);
+            }
+        }
+        m_displayedConnectionPoints.Clear();
+
         for (int i = 0; i < gameObjectInfos.Count; i++)
         {
             var currentInfoValue = gameObjectInfos[i];
