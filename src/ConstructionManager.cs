@@ -325,6 +325,7 @@ public class ConstructionManager : ISaveData, IDataProvider<IGameObjectInfo>
         // example, a distance of 0.005 passes and 0.02 fails. The first winning candidate ends the
         // search.
         allowPlacement = false;
+        m_bestTargetResultItems.Clear();
         
         for (int i = 0; i < targetItems.Count; i++)
         {
