@@ -164,6 +164,11 @@ public class CreationManager : MonoBehaviour, IConstructionObject
 
         // Repaints every child renderer of the chosen object.
         var renderers = GetAllRenderers();
+        if (renderers == null)
+        {
+            m_prevState = !isPlacementAllowed;
+            return;
+        }
 
         if (m_propBlock == null)
             m_propBlock = new MaterialPropertyBlock();
