@@ -24,6 +24,7 @@ public class CustomAnimationBehaviour : StateMachineBehaviour
     public override void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
         base.OnStateExit(animator, stateInfo, layerIndex);
+        m_sent = false;
         if(completionType == CompletionType.OnStateExit)
         {
             animator.gameObject.SendMessage(eventName, animationName, SendMessageOptions.DontRequireReceiver);
@@ -37,8 +38,8 @@ public class CustomAnimationBehaviour : StateMachineBehaviour
         if (completionType != CompletionType.OnStateUpdate)
             return;
 
-        // normalizedTime reaches 1 after one full pass. m_sent is set here and not cleared, so
-        // this instance sends once.
+        // normalizedTime reaches 1 after one full pass. m_sent is set here and cleared on state
+        // exit, so each time the state is entered this instance sends once.
         if(!m_sent && stateInfo.normalizedTime >=1)
         {
             animator.gameObject.SendMessage(eventName, animationName, SendMessageOptions.DontRequireReceiver);
