@@ -32,6 +32,8 @@ public class DeadLineHandler<T> : ISavable where T : struct, IComparable, IConve
 
     public void SetupDeadlines(List<(T state, int minutes)> timeouts, DateTime startTime)
     {
+        m_timeouts = timeouts;
+        m_startTime = startTime;
         foreach (var (state, minutes) in timeouts)
         {
             // Pairs are armed only when the current state compares greater than their state. Each
@@ -85,13 +87,16 @@ public class DeadLineHandler<T> : ISavable where T : struct, IComparable, IConve
     public class OutboundTerminalServiceOldEntity : GlobalEntity
     {
         public List<(T state, int minutes)> m_timeouts;
+        public DateTime m_startTime;
         public OutboundTerminalServiceOldEntity(DeadLineHandler<T> parent)
         {
             m_timeouts = parent.m_timeouts;
+            m_startTime = parent.m_startTime;
         }
         public void Apply(DeadLineHandler<T> parent)
         {
             parent.m_timeouts = m_timeouts;
+            parent.m_startTime = m_startTime;
         }
     }
     #endregion
