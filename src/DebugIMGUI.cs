@@ -708,7 +708,10 @@ public class DebugIMGUI : MonoBehaviour
 		if (!DependencyResolver.Get<FlightsDataManager>(true).TryGet(service.m_data.flightId, out var flightData))
 		{
 			GUILayout.Label("flight has gone");
-			windowData.target = null;
+			if (m_objectToWindow.TryGetValue(service, out var windowId) && !m_toRemove.Contains(windowId))
+			{
+				m_toRemove.Add(windowId);
+			}
 			return;
 		}
 		GUILayout.BeginHorizontal();
@@ -792,7 +795,7 @@ public class DebugIMGUI : MonoBehaviour
 		GUILayout.BeginVertical(GUILayout.ExpandWidth(expand: true));
 		PassengersManager passengersManager = DependencyResolver.Get<PassengersManager>(true);
 		DependencyResolver.Get<FlightsDataManager>(true).TryGet(service.m_data.flightId, out var flightData);
-		data.caption = $"Inbound terminal service ({service.m_data.flightId}) {flightData.flightName}";
+		data.caption = $"Inbound terminal service ({service.m_data.flightId}) {flightData?.flightName}";
 		if (GUILayout.Button("Gate", m_customStyles.kButtonStyle))
 		{
 			UIController.ShowDebugWindowFor(service.gateService);
