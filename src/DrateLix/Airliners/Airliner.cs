@@ -981,6 +981,7 @@ namespace DrateLix.Airliners
             if (state == State.Landing)
             {
                 m_arrivalRunway.Free(id);
+                m_arrivalRunway.currentInbound--;
             }
             HideNoDepartureRunwayIcon();
             entity.depaturedFromRampTime = TimeManager.Now;
