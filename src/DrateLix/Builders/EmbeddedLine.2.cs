@@ -438,6 +438,7 @@ namespace DrateLix.Builders
             if (removed)
             {
                 newLineObject.entity.embedded = true;
+                newLineObject.relatedEmbeddedLine.Add(this);
                 newLineObject.internalObject = internalObject;
                 m_lineObjects.Add(newLineObject);
             }
