@@ -756,8 +756,8 @@ namespace DrateLix.Builders {
 
                 roadObject.LateInit();
             }
-            RemoveLineObjectFromLineIntersection(lineObject, intersection1, true);
-            RemoveLineObjectFromLineIntersection(lineObject, intersection2, true);
+            var removed1 = RemoveLineObjectFromLineIntersection(lineObject, intersection1, true);
+            var removed2 = RemoveLineObjectFromLineIntersection(lineObject, intersection2, true);
 
             RemoveHighlighting();
 
@@ -774,7 +774,7 @@ namespace DrateLix.Builders {
                     UpdateIntersection(intersection1);
                 }
             }
-            else {
+            else if (!removed1) {
                 UpdateIntersection(intersection1);
             }
 
@@ -789,7 +789,7 @@ namespace DrateLix.Builders {
                     UpdateIntersection(intersection2);
                 }
             }
-            else {
+            else if (!removed2) {
                 UpdateIntersection(intersection2);
             }
         }
