@@ -271,6 +271,7 @@ namespace DrateLix.Builders
             }
 
             base.Deactivate();
+            HideToolTip();
             m_uiController.augmentationHelper.gameObject.SetActive(false);
             // Snapping stays off while the tool is inactive. CheckInput turns it back on from the
             // key state.
