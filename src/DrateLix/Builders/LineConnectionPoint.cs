@@ -90,7 +90,7 @@ namespace DrateLix.Builders
         {
             // This point is no obstacle for a line that snapped to it, or whose snapped end lies
             // within 0.1 of it.
-            if (startSnapping.snappedObject == this || endSnapping.snappedObject == this)
+            if (startSnapping.snappedObject == this || endSnapping?.snappedObject == this)
             {
                 return ErrorResult.NoError;
             }
