@@ -188,6 +188,8 @@ namespace DrateLix.Builders
         private void UpdateSize(LineData data, bool removed)
         {
             if (removed) {
+                m_size = float.MaxValue;
+                m_maxSize = 0f;
                 for (int i = 0; i < m_lineObjects.Count; i++) {
                     m_size = Mathf.Min(m_size, m_lineObjects[i].data.maxSize);
                     m_maxSize = Mathf.Max(m_maxSize, m_lineObjects[i].data.maxSize);
@@ -374,6 +376,10 @@ namespace DrateLix.Builders
             Clear();
             this.m_lineObjects.Clear();
             this.m_lineDatas.Clear();
+            this.m_datasByType.Clear();
+            this.m_dataByLineObject.Clear();
+            m_size = float.MaxValue;
+            m_maxSize = 0f;
         }
 
         private void Clear()
@@ -643,7 +649,7 @@ namespace DrateLix.Builders
         /// </summary>
         public ErrorResult CheckIntersection(Data data, SnappingInfo startSnapping, SnappingInfo endSnapping)
         {
-            if (startSnapping.snappedObject == this || endSnapping.snappedObject == this || m_lineDatas.Count < 2) {
+            if (startSnapping.snappedObject == this || endSnapping?.snappedObject == this || m_lineDatas.Count < 2) {
                 return ErrorResult.NoError;
             }
 
