@@ -104,10 +104,16 @@ namespace DrateLix.Builders
                         continue;
                     }
                     
-                    bool hasAvailableData = !intersection.datasByType.TryGetValue(m_typeId, out var data) || data.Count <= 0;
+                    bool hasAvailableData = false;
+                    foreach (LineObject lineObject in intersection.lineObjects) {
+                        if (intersection.manager.contentProvider.CanBeCombined(lineObject.typeId, m_typeId)) {
+                            hasAvailableData = true;
+                            break;
+                        }
+                    }
                 
                     lensItem = m_content.Create(intersection);
-                    var availableForConnectingColor = hasAvailableData ? m_blockUnavailableColor : m_blockColor;
+                    var availableForConnectingColor = !hasAvailableData ? m_blockUnavailableColor : m_blockColor;
                     lensItem.SetColor(availableForConnectingColor, true);
                 }
 
