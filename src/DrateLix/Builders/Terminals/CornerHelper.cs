@@ -315,9 +315,11 @@ namespace DrateLix.Builders.Terminals
 									{
 										LineDataHelper.GetTForLines(longLine1, longLine2);
 										simplePolygon.Add(intersection);
+										vertexesOnSide[i]++;
 									}
 									
 									simplePolygon.Add(p2);
+									vertexesOnSide[i] += 2;
 
 									break;
 								case Style.Round:
@@ -370,7 +372,7 @@ namespace DrateLix.Builders.Terminals
 					break;
 			}
 
-			if (style == Style.Simple)
+			if (style == Style.Simple && wallCount > 1)
 			{
 				polygon = simplePolygon.ToArray();
 			}
