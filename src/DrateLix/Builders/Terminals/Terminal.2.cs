@@ -414,7 +414,7 @@ namespace DrateLix.Builders.Terminals {
                     } else {
                         Wall wall = snappingInfo.snappedObject as Wall;
                         if (wall != null) {
-                            Corner newCorner = AddCorner(v3);
+                            Corner newCorner = AddCorner(snappingInfo.position);
                             SplitWall(wall, newCorner, out IWall _, out IWall _);
                             room.Add(newCorner);
                         }
