@@ -388,7 +388,7 @@ namespace DrateLix.Builders.Terminals
 
             foreach (var room in corner.rooms)
             {
-                if (!room.walls.Contains(lastWall))
+                if (!room.walls.Contains(lastPreWall))
                 {
                     if (!CanWallBeRemovedFromRoom(room, lastPreWall))
                         return false;
@@ -767,6 +767,8 @@ namespace DrateLix.Builders.Terminals
                     if (snapInfo.isSnapped)
                     {
                         var roomPart = snapInfo.snappedObject as IRoomPart;
+                        if (roomPart == null)
+                            continue;
                         var errorResult = CheckAngles(snapInfo, roomPart.data, false);
                         if (errorResult.error)
                         {
