@@ -560,6 +560,8 @@ namespace DrateLix.Builders.Terminals
             }
 
             m_activeCorner = TrySnapToCorner(position);
+            if (m_activeCorner == null)
+                return;
             m_activeCorner.UpdateMesh(true);
             m_activeCorner.SetColor(m_activeCornerColor);
             m_startCornerPosition = position;
