@@ -57,6 +57,13 @@ namespace DrateLix.Builders.Terminals
             m_meshRenderer = gameObject.GetComponent<MeshRenderer>();
         }
 
+        public override void OnDestroy()
+        {
+            base.OnDestroy();
+
+            UnityEngine.Object.Destroy(m_meshFilter.mesh);
+        }
+
 
         public void UpdateMesh(Shape shape)
         {
@@ -86,7 +93,8 @@ namespace DrateLix.Builders.Terminals
             Extruder extruder = new Extruder();
 
             var floorExtrudeData = extruder.ExtrudeShapeAlongPath(extrudeShape, path, true, Extruder.JointStyle.Corner);
-            // Each update replaces the mesh with a newly generated one.
+            // Each update replaces the mesh with a newly generated one and frees the previous one.
+            UnityEngine.Object.Destroy(m_meshFilter.mesh);
             m_meshFilter.mesh = floorExtrudeData.generatedMesh;
 
         }
