@@ -248,7 +248,7 @@ namespace DrateLix.Builders {
         }
 
         public override string ToString() {
-            return base.ToString()+(material != null ? " rq:"+material.renderQueue : "");
+            return base.ToString()+(meshRenderer != null && material != null ? " rq:"+material.renderQueue : "");
         }
 
     }
