@@ -87,7 +87,7 @@ namespace DrateLix.Commands
 			{
 				m_trip = new Trip(m_tripData, null);
 			}
-			else
+			else if (m_tripData == null)
 			{
 				// Target actor queries are remapped before their positions are used for the route.
 				m_startTargetInfo.m_actorQuery?.Update(u => commandBoard.GetUpdatedEntityId(u));
