@@ -188,6 +188,10 @@ namespace DrateLix.Commands
             }
 
             var scenario = LoadScenario(filePath, binary);
+            if (scenario == null)
+            {
+                return false;
+            }
             PlayScenario(scenario, speed);
 
             return true;
