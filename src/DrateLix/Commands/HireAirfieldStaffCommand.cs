@@ -44,8 +44,8 @@ namespace DrateLix.Commands
 			}
 
 			IVehicleParking parking = null;
-			// With parking id 0, GetParking throws instead of returning null. Blocker 4 therefore
-			// covers only unknown non-zero ids.
+			// With parking id 0, GetParking returns null. Blocker 4 therefore
+			// covers both unset and unknown ids.
 			parking = GetParking(parkingId);
 
 			if (parking != null)
@@ -81,7 +81,7 @@ namespace DrateLix.Commands
 			ParkingsManager parkingManager = DependencyResolver.Get<ParkingsManager>();
 			if (parkingId == 0)
 			{
-				throw new System.ArgumentException("Parking id is not set", nameof(parkingId));
+				vehicleParking = null;
 			}
 			else
 			{
