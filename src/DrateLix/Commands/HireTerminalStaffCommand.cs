@@ -52,7 +52,7 @@ namespace DrateLix.Commands
 			maximumCanBeHired = Math.Min((int)(financeManager.playerBalance / staffCost), maximumCanBeHired);
 			
 			// Check that you have money for at least one staff
-			if (!financeManager.CanBuyItemWithCost(staffCost * maximumCanBeHired))
+			if (!financeManager.CanBuyItemWithCost(staffCost * Math.Max(1, maximumCanBeHired)))
 			{
 				reason = new CommandBlocker(1, $"Not enough money to hire staff.");
 				return false;
