@@ -31,10 +31,10 @@ namespace DrateLix.Commands
 				reason = new CommandBlocker(2, "Vehicle is not at parking ");
 				return false;
 			}
-			// Parking id 0 throws here, so the checks below only ever see a non-zero id.
+			// Parking id 0 yields no parking here, so it is blocked like an unknown id.
 			IVehicleParking parking = GetParking(parkingId);
 
-			if (parkingId != 0)
+			if (parking != null)
 			{
 				// The same space rule as hiring applies, using the vehicle's own spaceOccupied.
 				if (settings.spaceOccupied > (parking.capacity - parking.spaceOccupied))
@@ -48,6 +48,11 @@ namespace DrateLix.Commands
 					return false;
 				}
 			}
+			else
+			{
+				reason = new CommandBlocker(4, $"Can't find parking with id {parkingId}");
+				return false;
+			}
 
 			reason = CommandBlocker.NoBlockers;
 			return true;
@@ -59,7 +64,7 @@ namespace DrateLix.Commands
 			ParkingsManager parkingManager = DependencyResolver.Get<ParkingsManager>();
 			if (parkingId == 0)
 			{
-				throw new System.ArgumentException("Parking id is not set", nameof(parkingId));
+				vehicleParking = null;
 			}
 			else
 			{
