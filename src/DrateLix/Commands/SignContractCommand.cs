@@ -20,10 +20,9 @@ namespace DrateLix.Commands
 			var manager = DependencyResolver.Get<ContractsManager>();
 			if (!manager.CanSignContract(m_contractId, m_settings))
 			{
-				// The message reads the contract's name, so the id must resolve to a contract
-				// whenever signing is refused.
+				// The message reads the contract's name when the id still resolves to a contract.
 				var contract = manager.FindContractById(m_contractId);
-				reason = new CommandBlocker(6, "requirements are not met for contract" + contract.settings.name);
+				reason = new CommandBlocker(6, "requirements are not met for contract" + contract?.settings.name);
 				return false;
 			}
 
@@ -40,14 +39,17 @@ namespace DrateLix.Commands
 				contractsManager.SignContract(contract, m_settings);
 			}
 			// The proposed contracts are refreshed even when the contract was not found. Observers
-			// then read this contract's ids.
+			// read this contract's ids, so they are told only when it was found.
 			contractsManager.UpdateWithFilter(ContractsManager.SignableState.ScheduleLimitReached,
 				(Contract x) => x.state == Contract.State.proposed);
 
-			ObserversManager<ContractsManager.IContractsObserver>.ForEach(observer =>
+			if (contract != null)
 			{
-				observer.ContractSigned(contract.contractId, contract.settings.companyName);
-			});
+				ObserversManager<ContractsManager.IContractsObserver>.ForEach(observer =>
+				{
+					observer.ContractSigned(contract.contractId, contract.settings.companyName);
+				});
+			}
 		}
 
 		public void UpdateData(IBlackBoard commandBoard) { }
