@@ -71,7 +71,8 @@ namespace DrateLix.Commands
 				var parkingsManager = DependencyResolver.Get<ParkingsManager>();
 				// Subscribed before MoveObject so ids of parkings created during the move are
 				// collected.
-				parkingsManager.newParkingUpdateEvent += x => { newFacilities.Add(x); };
+				void OnNewParking(ulong x) { newFacilities.Add(x); }
+				parkingsManager.newParkingUpdateEvent += OnNewParking;
 
 				var facilityToUpgrade = ActorsManager.Get(editor.entity.entityId) as AirfieldFacilitiesBuilding;
 
@@ -103,12 +104,18 @@ namespace DrateLix.Commands
 					}
 				}
 
+				if (ActorsManager.Get(updatedId) is CheckPoint)
+				{
+					RemoveCommand.UpdateStatsForRemovedBuilding(constructionManager.buildingSettings[editor.entity.settingsId]);
+				}
+
 				// WillBeMoved and WasMoved bracket the whole change, including staff reassignment.
 				editor.WillBeMoved();
 
 				var ray = new Ray(m_origin, m_direction);
 				var input = new InputManager.WorldInput(m_snappedPosition, ray, true);
 				constructionManager.MoveObject(updatedId, input, m_snappedPosition, m_rotation, m_upgradeSettingsId);
+				parkingsManager.newParkingUpdateEvent -= OnNewParking;
 				var actor = ActorsManager.Get(updatedId);
 
 				if (actor is CheckPoint checkPoint)
