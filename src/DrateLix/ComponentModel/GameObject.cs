@@ -24,7 +24,7 @@ namespace DrateLix.ComponentModel
 
         #region Properties
 
-        public bool wasDestroyed => GameObjects.Has(this);
+        public bool wasDestroyed => isDestroyed;
 
 
         public bool activeSelf
@@ -37,7 +37,7 @@ namespace DrateLix.ComponentModel
         public void SetActive(bool active)
         {
             m_activeSelf = active;
-            SetActiveInHierarchy(active);
+            SetActiveInHierarchy(transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         }
 
 
@@ -45,7 +45,7 @@ namespace DrateLix.ComponentModel
 
 
         /// <summary>
-        /// Children receive the same argument, combined with their own activeSelf. A child whose
+        /// Children receive this object's activeInHierarchy, combined with their own activeSelf. A child whose
         /// activeSelf is false stays inactive when its parent is re-activated.
         /// </summary>
         private void SetActiveInHierarchy(bool active)
@@ -55,7 +55,7 @@ namespace DrateLix.ComponentModel
 
             foreach (Transform child in transform.children)
             {
-                child.gameObject.SetActiveInHierarchy(active);
+                child.gameObject.SetActiveInHierarchy(m_activeInHierarchy);
             }
         }
 
@@ -176,9 +176,14 @@ namespace DrateLix.ComponentModel
 
             GameObjects.Remove(this);
             
-            // Each component's OnDestroy runs now. Clear then drops any queued Start or destroy,
-            // so those never run.
+            // Each component's OnDestroy runs now, including those queued for destroy. Clear then
+            // drops any queued Start, so those never run.
             foreach (IComponent item in m_components)
+            {
+                Destroy(item);
+            }
+
+            foreach (IComponent item in m_componentsToDestroy)
             {
                 Destroy(item);
             }
@@ -203,9 +208,15 @@ namespace DrateLix.ComponentModel
         private void AwakeComponent(IComponent component)
         {
             component.Awake();
-            // The Transform's Awake already flipped m_enabled to true in the constructor.
-            // Components awoken later get no OnEnable from this call.
-            UpdateEnabled(); 
+            // Once m_enabled is true, components awoken later get OnEnable directly.
+            if (m_enabled)
+            {
+                component.OnEnable();
+            }
+            else
+            {
+                UpdateEnabled();
+            }
         }
 
         private void Clear()
