@@ -29,6 +29,7 @@ namespace DrateLix.ComponentModel
         public static void Remove(GameObject gameObject)
         {
             m_gameObjectsToRegister.Remove(gameObject);
+            m_gameObjects.Remove(gameObject);
         }
 
         #endregion Public Static
@@ -60,7 +61,7 @@ namespace DrateLix.ComponentModel
         {
             // Only objects active in the hierarchy get Update here. LateUpdate and gizmos go to
             // every registered object.
-            foreach (GameObject gameObject in m_gameObjects)
+            foreach (GameObject gameObject in new List<GameObject>(m_gameObjects))
             {
                 if (gameObject.activeInHierarchy)
                 {
@@ -93,7 +94,7 @@ namespace DrateLix.ComponentModel
 
         public void UnityLateUpdate()
         {
-            foreach (GameObject gameObject in m_gameObjects)
+            foreach (GameObject gameObject in new List<GameObject>(m_gameObjects))
             {
                 gameObject.LateUpdate();
             }
