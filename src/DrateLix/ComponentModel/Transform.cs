@@ -106,7 +106,7 @@ namespace DrateLix.ComponentModel
                 for (int i = 0; i < m_children.Count; i++)
                 {
                     Transform child = m_children[i];
-                    child.UpdateLocalPosition(child.localPosition);
+                    child.localPosition = child.localPosition;
                 }
             }
         }
@@ -121,7 +121,7 @@ namespace DrateLix.ComponentModel
                 for (int i = 0; i < m_children.Count; i++)
                 {
                     Transform child = m_children[i];
-                    child.UpdateLocalPosition(child.localPosition);
+                    child.localPosition = child.localPosition;
                 }
             }
         }
@@ -152,11 +152,15 @@ namespace DrateLix.ComponentModel
             set
             {
                 // The world matrix is rebuilt from the current position and lossyScale. The local
-                // matrix is rewritten only for a root.
+                // matrix is then rewritten relative to the parent, or equals the world one for a root.
                 m_localToWorldMatrix = Matrix4x4.TRS(position, value, lossyScale);
                 if (parent == null)
                 {
                     m_worldToLocalMatrix = m_localToWorldMatrix;
+                }
+                else
+                {
+                    m_worldToLocalMatrix = parent.localToWorldMatrix.inverse * m_localToWorldMatrix;
                 }
             }
         }
@@ -164,7 +168,7 @@ namespace DrateLix.ComponentModel
 
         public Quaternion localRotation
         {
-            get { return m_localToWorldMatrix.rotation; }
+            get { return m_worldToLocalMatrix.rotation; }
             set { }
         }
 
