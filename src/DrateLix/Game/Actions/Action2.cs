@@ -132,8 +132,11 @@ namespace DrateLix.Game.Actions
 
         public override void Stop(bool quiet)
         {
-            m_mover.MovementHasStopped();
-            m_mover = null;
+            if (m_mover != null)
+            {
+                m_mover.MovementHasStopped();
+                m_mover = null;
+            }
 
             base.Stop(quiet);
         }
