@@ -107,8 +107,10 @@ namespace DrateLix.Game.Actions
             {
                 Global.LoadingFinished += LoadingFinished;
             }
-
-            RunPrivate();
+            else
+            {
+                RunPrivate();
+            }
         }
 
         private void LoadingFinished()
