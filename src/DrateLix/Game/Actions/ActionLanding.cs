@@ -313,12 +313,14 @@ public class ActionLanding : Action, ITime
 
     public void OnPause()
     {
-        m_sequence.Pause();
+        if (m_sequence != null)
+            m_sequence.Pause();
     }
 
     public void OnResume()
     {
-        m_sequence.Play();
+        if (m_sequence != null)
+            m_sequence.Play();
     }
 
     public void TimeSpeedHasBeenChanged(SpeedType speedType, float timeSpeed)
