@@ -167,6 +167,11 @@ namespace DrateLix.Game.Actions
                 
             seeker.Release();
 
+            if (path == null)
+            {
+                return;
+            }
+
             // Only a different first gateway replaces the plan; otherwise the current step keeps
             // running.
             if (CheckIfCurrentGatewayDiffers(path))
@@ -252,7 +257,7 @@ namespace DrateLix.Game.Actions
                     var path = route.GetZonesPath(seeker, newInfo, out _);
                     seeker.Release();
 
-                    if (CheckIfNextGatewayDiffers(path))
+                    if (path != null && CheckIfNextGatewayDiffers(path))
                     {
                         entity.gatewayChanges++;
                 
