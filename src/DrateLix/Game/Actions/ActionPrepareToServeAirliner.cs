@@ -93,7 +93,7 @@ public class ActionPrepareToServeAirliner : ActionWithAction
     {
         AirplanesManager airplanesManager = DependencyResolver.Get<AirplanesManager>();
 
-        Airliner airliner = airplanesManager.Get(entity.airliner.id);
+        Airliner airliner = entity.airliner != null ? airplanesManager.Get(entity.airliner.id) : null;
         var action = new ActionPrepareToServeAirliner(staff, airliner, entity, null);
 
         return action;
