@@ -34,7 +34,8 @@ namespace DrateLix.Game.Actions
         {
             // Saved SecurityInternalAction entities are rebuilt here when the base does not
             // restore them.
-            if (base.LoadAction(actionEntity) == null)
+            Action loadedAction = base.LoadAction(actionEntity);
+            if (loadedAction == null)
             {
                 if (actionEntity is SecurityInternalAction.SecurityInternalActionEntity securityInternalActionEntity)
                 {
@@ -42,7 +43,7 @@ namespace DrateLix.Game.Actions
                 }
             }
 
-            return null;
+            return loadedAction;
         }
 
         protected override Action CreateVerificationAction()
