@@ -427,7 +427,7 @@ namespace DrateLix.Game.Buildings
                         freeRow2 = this.m_parkingRows[i];
                     }
                 }
-                if(this.m_parkingRows[i].isFree && halfFreeRow == null)
+                if(this.m_parkingRows[i].isFree && this.m_parkingRows[i].slot1 != this.m_parkingRows[i].slot2 && halfFreeRow == null)
                 {
                     halfFreeRow = this.m_parkingRows[i];
                 }
