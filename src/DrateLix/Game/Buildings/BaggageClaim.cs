@@ -355,9 +355,10 @@ namespace DrateLix.Game.Buildings
         protected override void SetupAsNew()
         {
             base.SetupAsNew();
-            // One EmptySlot per requested slot. Init makes fewer slots when the route has fewer
-            // internal points.
-            for (int i = 0; i < m_pickupSlotsNumber; i++)
+            // One EmptySlot per slot that Init builds, which is fewer than requested when the route
+            // has fewer internal points.
+            int slotCount = Math.Min(m_pickupSlotsNumber, m_route.internalConnections.Count);
+            for (int i = 0; i < slotCount; i++)
             {
                 entity.pickupSlotsListeners.Add(EmptySlot);
             }
