@@ -558,9 +558,10 @@ namespace DrateLix.Game.Buildings
             base.Awake();
             m_embeddedRoadsController = gameObject.GetComponent<EmbeddedLinesController>();
             m_type = Type.Runway;
-            // Arrivals and departures alternate in batches of up to three.
+            // Arrivals, departures and passing aircraft alternate in batches of up to three.
             m_workSequence.Add(new WorkGroup(RunwayListenerType.Arrival, 3));
             m_workSequence.Add(new WorkGroup(RunwayListenerType.Departure, 3));
+            m_workSequence.Add(new WorkGroup(RunwayListenerType.Passing, 3));
         }
 
         protected override void Init() {
