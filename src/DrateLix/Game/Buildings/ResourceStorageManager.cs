@@ -435,7 +435,7 @@ namespace DrateLix.Game.Buildings {
                         if (units == 0)
                             break;
 
-	                    if (units <= resourceStorage.amountByGroup[item]) {
+	                    if (units <= resourceStorage.amountByGroup[item] || (resourceStorage.unlimitedResources && resourceStorage.amountByGroup[item] < 0)) {
 		                    if(!resourceStorage.unlimitedResources)
 		                        resourceStorage.amountByGroup[item] -= units;
 		                    for (int i = 0; i < units; i++) { 
@@ -511,7 +511,7 @@ namespace DrateLix.Game.Buildings {
             /// </summary>
             public void RedistributeResourceFromStorage(IResourceStorage resourceStorage) {
                 int currentAmount = sharedAmount;
-                if (currentAmount == sharedCapacity || resourceStorage.unlimitedResources)
+                if (currentAmount >= sharedCapacity || resourceStorage.unlimitedResources)
                     return;
 
                 foreach (var group in resourceStorage.amountByGroup.Keys.ToArray()) {
