@@ -231,9 +231,8 @@ namespace DrateLix.Game.Buildings {
 		public bool CheckIfCanAdd(int space) => m_parkingSlots.Aggregate(false, (a, x) => a || x.isFree);
 
 		/// <summary>
-		/// Grows by appending slots that are already set up and shrinks by dropping from the end,
-		/// e.g. 5 to 3 removes the last two. Dropped slots go even when taken, and their vehicles
-		/// then find no place.
+		/// Grows by appending slots that are already set up and shrinks by dropping free slots
+		/// first, then from the end. A dropped taken slot takes its vehicle off the list.
 		/// </summary>
 		public void SetCapacity(int newCapacity)
 		{
@@ -252,8 +251,18 @@ namespace DrateLix.Game.Buildings {
 			{
 				for (int i = 0; i < -delta; i++)
 				{
-					m_parkingSlots.RemoveAt(m_parkingSlots.Count - 1);
+					int index = m_parkingSlots.FindLastIndex(x => x.isFree);
+					if (index < 0)
+						index = m_parkingSlots.Count - 1;
+					var dropped = m_parkingSlots[index];
+					m_parkingSlots.RemoveAt(index);
+					foreach (var staff in m_vehicles.FindAll(v => dropped.Contains(v) != null))
+					{
+						m_vehicles.Remove(staff);
+						m_entity.vehiclesIds.Remove(staff.entity.id);
+					}
 				}
+				UpdateNoVehicles();
 			}
 		}
 
@@ -327,8 +336,8 @@ namespace DrateLix.Game.Buildings {
 
 		public void RemoveVehicle(AirfieldStaff staff)
 		{
-			// The vehicle must hold a slot here, otherwise the lookup is null.
-			GetParkingPlaceForVehicle(staff).Free();
+			// A vehicle whose slot was dropped holds none here, so the lookup may be null.
+			GetParkingPlaceForVehicle(staff)?.Free();
 			m_vehicles.Remove(staff);
 			m_entity.vehiclesIds.Remove(staff.entity.id);
 
