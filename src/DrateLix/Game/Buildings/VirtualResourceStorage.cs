@@ -237,6 +237,7 @@ namespace DrateLix.Game.Buildings
         private void FacilityHasBeenStopped(IStoppableObject facility)
         {
             facility.hasBeenStoppedEvent -= FacilityHasBeenStopped;
+            this.resourceStorageData.Unregister(this);
             this.workingState = WorkingState.Stopped;
         }
 
