@@ -922,6 +922,9 @@ namespace DrateLix.Game
 				}
 				else
 				{
+					ObjectLinker.Unsubscribe(ramp.id, RampLinksChanged);
+					m_facilitiesManager.UnassignAllFor(timeSlot.outboundFlightData.id);
+					m_facilitiesManager.UnassignAllFor(timeSlot.inboundFlightData.id);
 					m_contractsManager.archivarius.FlightCanceled(m_flightSettings.flightId, 0f);
 					m_flightsDispatcherManager.Stop(this);
 					if (ramp.IsOccupiedBy(timeSlot.inboundFlightData.id))
