@@ -331,6 +331,11 @@ namespace DrateLix.Game.Staff
         }
         private void AttachDollies(List<BaggageDolly.BaggageDollyEntity> dolliesEntities)
         {
+            if (m_trailersAgentPart == null)
+            {
+                m_trailersAgentPart = gameObject.AddComponent<TrailersAgentPart>();
+                m_trailersAgentPart.truck = gameObject;
+            }
             for (int i = 0; i < dolliesEntities.Count; i++)
             {
                 var baggageDollyEntity = dolliesEntities[i];
@@ -364,9 +369,9 @@ namespace DrateLix.Game.Staff
 
         private void AttachDollyAsTrailer(BaggageDolly newDolly)
         {
-            // The offset grows by 3 for each saved dolly entity, and each trailer spans 2. With a
-            // connection z of -1.5 and 2 entities, the range is 4.5 to 6.5.
-            float startDistance = -dollyConnectionPoint.localPosition.z + (entity.dolliesEntities.Count - 1) * 3;
+            // The offset grows by 3 for each attached dolly, and each trailer spans 2. With a
+            // connection z of -1.5 and 2 dollies, the range is 4.5 to 6.5.
+            float startDistance = -dollyConnectionPoint.localPosition.z + (dollies.Count - 1) * 3;
             m_trailersAgentPart.AddTrailer(newDolly.gameObject, startDistance, startDistance + 2);
         }
 
