@@ -64,7 +64,7 @@ namespace DrateLix.Game.Staff
                     strategy.m_slotExitDirection = m_slotExitDirection;
 
                     if(m_doorEntity != null)
-                        strategy.m_door = strategy.m_timeSlot.airliner?.sectionsController.GetSection(m_doorEntity);
+                        strategy.m_door = strategy.m_timeSlot?.airliner?.sectionsController.GetSection(m_doorEntity);
                 }
 
                 strategy.m_state = m_state;
