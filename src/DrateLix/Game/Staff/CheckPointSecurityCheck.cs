@@ -328,13 +328,15 @@ namespace DrateLix.Game.Staff
 
         public void AddLuggage(TransferableObject transferableObject, float progress = 0f)
         {
-            // Every bag rides the same container transform, which is reset to the belt start
-            // before the tween is built from it.
+            // Every bag is placed under the container and then moved on its own transform, which
+            // is set to the belt start, keeping its offset from the container, before the tween is
+            // built from it.
             transferableObject.PlaceSelfOnBelt(m_luggageContainer);
 
-            m_luggageContainer.position = m_startLuggage.position;
+            var offset = transferableObject.transform.position - m_luggageContainer.position;
+            transferableObject.transform.position = m_startLuggage.position + offset;
 
-            var animation = m_luggageContainer.DOMove(m_endLuggage.position, m_luggageMoveDuration);
+            var animation = transferableObject.transform.DOMove(m_endLuggage.position + offset, m_luggageMoveDuration);
 
             // progress is elapsed seconds, as saved by PrepareToSave. 0 starts a new bag at the
             // belt start.
