@@ -234,7 +234,7 @@ namespace DrateLix.Game.Staff
             TimeManager.RemoveTimeEvent(m_timeoutTimeEvent);
 
 
-            var timeForApproach = (m_timeoutTimeEvent.time - TimeManager.Now).Minutes;
+            var timeForApproach = (float)(m_timeoutTimeEvent.time - TimeManager.Now).TotalMinutes;
             m_timeoutTimeEvent = null;
             m_backToCityTripData = HackThePathTo(m_facility, timeForApproach);
         }
@@ -278,14 +278,14 @@ namespace DrateLix.Game.Staff
                 var progressOnLane = laneSpan.end - laneSpan.start;
                 tripParts -= progressOnLane;
 
-                // In the example the sum drops to -50 on lane 1, so 50 is written to laneProgress
+                // In the example the sum drops to -50 on lane 1, so 350 is written to laneProgress
                 // and position.
                 if (tripParts <= 0)
                 {
                     tripData.routeProgress = i;
-                    tripData.laneProgress = -tripParts;
+                    tripData.laneProgress = laneSpan.end + tripParts;
                     trafficAgent.ChangeAgentCurrentLane(laneSpan.lane);
-                    trafficAgent.position = -tripParts;
+                    trafficAgent.position = laneSpan.end + tripParts;
                     laneSpan.lane.PositionAgent(trafficAgent);
                     break;
                 }
