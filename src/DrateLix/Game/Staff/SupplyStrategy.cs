@@ -197,6 +197,8 @@ namespace DrateLix.Game.Staff
                 if (!resourceData.contractSettings.TryGetValue(m_deliverPart.settingsId, out var contractSettings))
                 {
                     Debug.LogError($"no contract with id {m_deliverPart.settingsId}");
+                    SetState(State.UnloadingAtFacility);
+                    ActionHasBeenDone(null);
                     return;
 				}
                 
