@@ -410,9 +410,8 @@ namespace DrateLix.Game.Staff
                 strategy.m_startWorkingBlocker = m_startWorkingBlocker;
                 strategy.m_blockers = m_blockers;
                 strategy.m_state = m_state;
-                // Assigned to the field, bypassing the jobPart setter and its ProgressChanged
-                // subscription.
-                strategy.m_jobPart = m_jobPart;
+                // Assigned through the jobPart setter so its ProgressChanged subscription is made.
+                strategy.jobPart = m_jobPart;
 
             }
         }
