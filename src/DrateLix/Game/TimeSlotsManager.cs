@@ -82,8 +82,15 @@ namespace DrateLix.Game
                     {
                         // GetByTimeSlotId throws KeyNotFoundException when no dispatcher owns the
                         // slot.
-                        var dispatcher  = fdm.GetByTimeSlotId(timeslot.id);
-                        timeslot.entity.airlinerEntity = dispatcher?.entity.airlinerEntity;
+                        try
+                        {
+                            var dispatcher  = fdm.GetByTimeSlotId(timeslot.id);
+                            timeslot.entity.airlinerEntity = dispatcher?.entity.airlinerEntity;
+                        }
+                        catch (KeyNotFoundException)
+                        {
+                            // No dispatcher owns the slot; it stays without an airliner.
+                        }
                     }
                 }
             }
