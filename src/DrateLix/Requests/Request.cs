@@ -126,7 +126,7 @@ namespace DrateLix.Requests
         public virtual void Stop()
         {
             // This guard makes Stop idempotent: a second call does not notify the executors again.
-            if (status != Status.Cancelled)
+            if (status != Status.Cancelled && status != Status.Done)
             {
                 // Executors are told before the status changes, so while they handle the
                 // cancellation they still see the previous status.
@@ -145,7 +145,7 @@ namespace DrateLix.Requests
         {
             // This guard makes Done idempotent: executors hear about the finish once, and before
             // the status becomes Done.
-            if (status != Status.Done)
+            if (status != Status.Done && status != Status.Cancelled)
             {
                 ForEachExecutor(delegate (IExecutor executor)
                 {
@@ -198,9 +198,10 @@ namespace DrateLix.Requests
         {
             bool isExecuted = false;
 
-            // It needs at least one executor and all of its blockers completed. Otherwise the
-            // status is left as it is and false is returned.
-            if (executors.Count > 0 && CanExecuteRequest())
+            // It needs an unfinished status, at least one executor and all of its blockers
+            // completed. Otherwise the status is left as it is and false is returned.
+            if (status != Status.Done && status != Status.Cancelled &&
+                executors.Count > 0 && CanExecuteRequest())
             {
                 SetStatus(Status.Executing);
 
