@@ -108,8 +108,8 @@ namespace DrateLix.Requests
                 List<Request> objectives = DependencyResolver.Get<RequestsManager>(true).Get(subscribedRequestsType);
 
                 Request bestRequest = null;
-                // A candidate wins only with priority at or below the best so far and a strictly
-                // earlier start. For example, A(0, 10:00) then B(0, 9:00) picks B, while a later
+                // A candidate wins with a priority below the best so far, or an equal priority and a
+                // strictly earlier start. For example, A(0, 10:00) then B(0, 9:00) picks B, while a later
                 // C(1, 8:00) is skipped for its higher priority.
                 int minPriority = int.MaxValue;
                 DateTime minExecutionTime = DateTime.MaxValue;
@@ -119,7 +119,7 @@ namespace DrateLix.Requests
                     if (request.IsAvailable() && request.CanExecuteRequest())
                     {
                         int priority = request.GetPriority();
-                        if (priority <= minPriority && request.startTime < minExecutionTime)
+                        if (priority < minPriority || (priority == minPriority && request.startTime < minExecutionTime))
                         {
                             minPriority = priority;
                             bestRequest = request;
