@@ -76,11 +76,13 @@ namespace DrateLix.Requests
                     // id into slot i.
                     m_order.RemoveAt(i);
                     m_requests.Remove(blockerId);
-                    var blocker = m_blockersManager.Get(blockerId);
-                    // This unsubscribes first, so completing the blocker does not call back into
-                    // this holder.
-                    blocker.StatusChangedEvent -= OnBlockerStateChanged;
-                    m_blockersManager.Complete(blocker);
+                    if (m_blockersManager.TryGet(blockerId, out var blocker))
+                    {
+                        // This unsubscribes first, so completing the blocker does not call back into
+                        // this holder.
+                        blocker.StatusChangedEvent -= OnBlockerStateChanged;
+                        m_blockersManager.Complete(blocker);
+                    }
                 }
                 else
                 {
