@@ -38,13 +38,14 @@ namespace DrateLix.Requests
         }
 
         /// <summary>
-        /// The time event is not saved, so it is registered again after loading. Without this, a
-        /// loaded blocker would never complete.
+        /// The time event is not saved, so it is registered again after loading while the blocker
+        /// still waits. Without this, a loaded blocker would never complete.
         /// </summary>
         [OnDeserialized]
         internal void OnDeserealized(StreamingContext context)
         {
-            CreateTimeEvent();
+            if (result.state == Blocker.State.Waiting)
+                CreateTimeEvent();
         }
 
         void CreateTimeEvent()
