@@ -140,6 +140,8 @@ namespace DrateLix.Roads
             base.OnDestroy();
 
             DependencyResolver.Remove<NewRoadBuilderManager>(this);
+
+            RoadSkins.ActiveStaffRoadHasBeenChanged -= ActiveStaffRoadHasBeenChanged;
         }
 
         public void Add(IConstructionTarget constructionTarget)
