@@ -231,6 +231,7 @@ namespace DrateLix.Schedules
             }
 
             data.Clear();
+            RemoveTimerForNextItem();
         }
 
         /// <summary>
