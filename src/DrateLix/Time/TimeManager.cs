@@ -410,7 +410,7 @@ namespace DrateLix.Time
             TimeEventCallback callback = null)
         {
             return AddEvent(new TimeEvent( m_now.AddMinutes(delayInMinutes),
-                null, callback));
+                null, callback ?? (e => { })));
         }
 
         public TimeEvent AddEvent(TimeEvent timeEvent)
