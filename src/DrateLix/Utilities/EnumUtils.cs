@@ -152,25 +152,36 @@ namespace DrateLix.Utilities
         }
 
         /// <summary>
-        /// Writes val over the enum's storage as a 32-bit value.
+        /// Writes val over the enum's storage, truncated to the enum's size (at most 32 bits).
         /// </summary>
         public static unsafe void SetEnum<T>(ref T t, uint val) where T : struct, Enum
         {
             var type = Enum.GetUnderlyingType(typeof(T));
 
-            uint* valPointer = (uint*) UnsafeUtility.AddressOf(ref t);
-            (*valPointer) = val;
+            var size = UnsafeUtility.SizeOf<T>();
+            void* ptr = UnsafeUtility.AddressOf(ref t);
+            if (size == 1)
+                *(byte*) ptr = (byte) val;
+            else if (size == 2)
+                *(ushort*) ptr = (ushort) val;
+            else
+                *(uint*) ptr = val;
         }
 
         /// <summary>
-        /// Reads the enum's storage as a 32-bit value, which is the form all flag helpers here
-        /// operate on.
+        /// Reads the enum's storage (up to 32 bits) as a 32-bit value, which is the form all flag
+        /// helpers here operate on.
         /// </summary>
         public static unsafe uint ToUInt<T>(T t) where T : struct, Enum
         {
-            uint* valPointer = (uint*) UnsafeUtility.AddressOf(ref t);
+            var size = UnsafeUtility.SizeOf<T>();
+            void* ptr = UnsafeUtility.AddressOf(ref t);
+            if (size == 1)
+                return *(byte*) ptr;
+            if (size == 2)
+                return *(ushort*) ptr;
 
-            return (*valPointer);
+            return *(uint*) ptr;
         }
 
         public static int ToInt<T>(this T t) where T : struct, Enum
