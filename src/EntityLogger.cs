@@ -31,7 +31,7 @@ public sealed class EntityLogger
         return rtn;
     }
 
-    //returns all recorded messages for an entity  
+    //returns the messages recorded for this entity alone
     public List<string> GetExclusiveMessages(ulong entityId)
     {
         List<string> rtn = new List<string>();
@@ -39,7 +39,10 @@ public sealed class EntityLogger
         {
             foreach (LogRecord record in m_entityMessages[entityId])
             {
-                rtn.Add(record.message);
+                if (record.CheckExclusivity(true))
+                {
+                    rtn.Add(record.message);
+                }
             }
         }
         return rtn;
