@@ -355,6 +355,11 @@ public class ExternalRoads : MonoBehaviour
             // either.
             TrafficAgentsParent parent = lane ?? (TrafficAgentsParent)road;
 
+            if (parent == null)
+            {
+                return null;
+            }
+
             // The target is reused while the cursor stays on the same lane or road, so its id
             // stays the same between frames.
             if (m_currentPickingTarget == null || m_currentPickingTarget.agentsParent != parent)
