@@ -127,6 +127,7 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 	{
 		RoadNetwork.RoadNetworkAgentConnectedEvent -= RoadNetworkAgentConnectedEvent;
 		ObserversManager<IGameUpdate>.Remove(this);
+		ObserversManager<global::ITime>.Remove(this);
 		DependencyResolver.Remove(this);
 		if (m_connectionPoints == null)
 		{
