@@ -611,7 +611,7 @@ public partial class ExtrudeOnClick : MonoBehaviour
             bool invert = false;
             float startAngle = 0;
             float endAngle = 90;
-            float segmentAngle = angleOfSegment(p0, p1);
+            float segmentAngle = angleOfSegment(transform.InverseTransformPoint(p0), transform.InverseTransformPoint(p1));
             if (i != points.Count - 1)// fitAngle
             {
                 nextWallAngle = Vector3.Angle(p1 - p0, points[i + 1].transform.position - p1);
@@ -624,8 +624,9 @@ public partial class ExtrudeOnClick : MonoBehaviour
 
             if (i > 1)
             {
-                float startAngleOverlap = Vector3.Angle(p1 - p0, wallGenerationInfo.wallStart - wallGenerationInfo.wallEnd);
-                startAngle = Vector3.Angle(p1 - p0, wallGenerationInfo.wallEnd - wallGenerationInfo.wallStart);
+                Vector3 localSegment = transform.InverseTransformPoint(p1) - transform.InverseTransformPoint(p0);
+                float startAngleOverlap = Vector3.Angle(localSegment, wallGenerationInfo.wallStart - wallGenerationInfo.wallEnd);
+                startAngle = Vector3.Angle(localSegment, wallGenerationInfo.wallEnd - wallGenerationInfo.wallStart);
                 capAngle = segmentAngle + startAngleOverlap / 2;
 
                 bool corridorWall = segmentAngle > wallGenerationInfo.wallAngle && startAngle < 135;
