@@ -493,8 +493,8 @@ public partial class ExtrudeOnClick
                         }
                         float progressPerSegment = 1 / (1f * wallInfo.segments.Length);
                         // Example: with 4 slices and a point 30% of the way from wallStart,
-                        // progress is 0.7 and the index is RoundToInt(0.3 / 0.25) = 1.
-                        int segmentIndex = Mathf.RoundToInt((1 - progress) / progressPerSegment);
+                        // progress is 0.7 and the index is FloorToInt(0.3 / 0.25) = 1.
+                        int segmentIndex = Mathf.Clamp(Mathf.FloorToInt((1 - progress) / progressPerSegment), 0, wallInfo.segments.Length - 1);
                         if (ignoreDiscardedSegments || !wallInfo.discardedSegments.Contains(segmentIndex))
                         {
                             return new SegmentIndex(segmentIndex, i, edgeIndex - 1);
@@ -520,7 +520,7 @@ public partial class ExtrudeOnClick
 
         public WallVertexInfo EdgeForRange(SegmentsRange segmentsRange)
         {
-            if (segmentsRange.partIndex >= m_generatedParts.Count)
+            if (segmentsRange.partIndex < 0 || segmentsRange.partIndex >= m_generatedParts.Count)
             {
                 return null;
             }
