@@ -127,6 +127,7 @@ public partial class ExtrudeOnClick
         bool wallIsNew = false;
         // GenerateTriangles appends, so the old list must be emptied first.
         meshData.ClearTriangles();
+        meshData.currentSegmentIndex = 0;
         for (int i = 0; i < meshData.generatedParts.Count; i++)
         {
             var iPart = meshData.generatedParts[i];
@@ -218,7 +219,7 @@ public partial class ExtrudeOnClick
             float sweepAngle = 0;
             if (i == path.Count - 1)
             {
-                angleSize = angleOfSegment(p1, path[0].point);
+                angleSize = closed ? angleOfSegment(p1, path[0].point) : currentSweepAngle;
             }
             else
             {
@@ -259,7 +260,7 @@ public partial class ExtrudeOnClick
                 currentAngleSize = currentSweepAngle;
 
                 // On a closed path, the first wall's start corner is the turn from the closing
-                // wall. This difference is not wrapped into 0..360.
+                // wall. This difference is wrapped into 0..360.
                 if (closed)
                 {
                     float angleSizePrevWall = angleOfSegment(path[path.Count - 1].point, p0);
@@ -268,6 +269,10 @@ public partial class ExtrudeOnClick
                         angleSizePrevWall += 360;
                     }
                     firstAngleSize = currentAngleSize - angleSizePrevWall;
+                    if (firstAngleSize < 0)
+                    {
+                        firstAngleSize += 360;
+                    }
                 }
             }
             // Mirror of the end cut: the start is cut at 90 - turn / 2, which is -45 for a 270
