@@ -512,8 +512,8 @@ public class Extruder
 						float		edgeMinDistance = 1.0f/wallVertexInfo.segments.Length;
 						// Fraction from the start divided by the segment width. For a wall from
 						// x=0 to x=4 with 4 segments, a point at x=1.2 gives 0.3/0.25 = 1.2, which
-						// rounds to segment 1.
-						int			segmentIndex = Mathf.RoundToInt( (1.0f - percentageOfSegment)/ edgeMinDistance );
+						// falls in segment 1.
+						int			segmentIndex = Mathf.Clamp( Mathf.FloorToInt( (1.0f - percentageOfSegment)/ edgeMinDistance ), 0, wallVertexInfo.segments.Length - 1 );
 
 						// A discarded hit is skipped and the search continues through later parts.
 						if( ignoreDiscardedSegments || !wallVertexInfo.discardedSegments.Contains( segmentIndex ) )
@@ -542,7 +542,7 @@ public class Extruder
 
 		public WallVertexInfo		EdgeForRange(SegmentsRange segmentsRange)
 		{
-			if( segmentsRange.partIndex >= m_generatedParts.Count)
+			if( segmentsRange.partIndex < 0 || segmentsRange.partIndex >= m_generatedParts.Count)
 			{
 				return null;
 			}
@@ -1179,6 +1179,7 @@ public class Extruder
 		// Triangles are rebuilt from the parts using the current discarded lists. Vertices are
 		// kept as they are.
 		meshData.ClearTriangles();
+		meshData.currentSegmentIndex = 0;
 
 		for( int p = 0; p < meshData.generatedParts.Count; p++)
 		{
@@ -1279,7 +1280,7 @@ public class Extruder
 			float			curAngle = 0;
 			if( i == ( path.Count - 1 ) )
 			{
-				angle2 = angleOfSegment( currentPoint, path[0].point );
+				angle2 = closed ? angleOfSegment( currentPoint, path[0].point ) : angle1;
 			}
 			else
 			{
@@ -1328,6 +1329,10 @@ public class Extruder
 					// For a closed path, the turn from the closing wall into the first wall, used
 					// for the first wall's start cut.
 					startJointAngle =  jointAngle - angle3;
+					if( startJointAngle < 0 )
+					{
+						startJointAngle += 360;
+					}
 				}
 			}
 			if( startJointAngle < 0 || startJointAngle >= 225 )
