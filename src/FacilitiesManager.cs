@@ -269,7 +269,7 @@ public class FacilitiesManager : ISaveData, IConsoleCommandProvider
 
     public bool HasTasks(ulong facilityId)
     {
-        return !m_facilitiesTasks.TryGetValue(facilityId, out var tasks) || tasks.Count == 0;
+        return m_facilitiesTasks.TryGetValue(facilityId, out var tasks) && tasks.Count > 0;
     }
 
     public bool HasTask(ulong facilityId, ulong taskId)
@@ -317,6 +317,7 @@ public class FacilitiesManager : ISaveData, IConsoleCommandProvider
     private void PurgeAvailableFacility()
     {
         availableFacilities.Clear();
+        m_providingFacilties.Clear();
         m_facilitiesLoad.Clear();
     }
     public void RegisterFacility(ILoadFacility_New newFacility, bool hidden = false)
