@@ -508,7 +508,7 @@ public class FacilityWithSlots : ILoadFacility_New, ILinkedObject, ISavable, ISt
     }
     /// <summary>
     /// The stop is immediate only when every slot is free, nothing is incoming or in use, all
-    /// parked vehicles are home and the manager reports tasks for this entity. Otherwise the state
+    /// parked vehicles are home and the manager reports no tasks for this entity. Otherwise the state
     /// becomes Stopping and the check runs again from VehicleParked, ReleasedBy and
     /// RemoveApproachingAgent.
     /// </summary>
@@ -520,7 +520,7 @@ public class FacilityWithSlots : ILoadFacility_New, ILinkedObject, ISavable, ISt
         {
             if (parking == null || parking.IsAllVehiclesAtParking())
             {
-                if(fm.HasTasks(entityId))
+                if(!fm.HasTasks(entityId))
                 {
                     workingState = WorkingState.Stopped;
                     return;   
