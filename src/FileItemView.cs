@@ -63,7 +63,7 @@ public class FileItemView : MonoBehaviour, SmartSelectableScrollList<FileItemVie
 
         m_saveDate.text = info.date.ToString("dd/MM/yyyy H:mm");
 
-        if (info.gameDate.Month == 1 && info.gameDate.Day == 1)
+        if (info.gameDate != default && info.gameDate.Month == 1 && info.gameDate.Day == 1)
         {
             m_gameDate.text = info.gameDate.ToString("yyyy");
         }
