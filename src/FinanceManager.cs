@@ -173,7 +173,8 @@ public class FinanceManager : ISaveData, IGameUpdate, IConsoleCommandProvider
         /// </summary>
         public void AssessmentPeriodChanged()
         {
-            ratingAssessmentCount = Math.Min(defaultAssessment, currentAssessmentCount);
+            ratingAssessmentCount = Math.Max(1, Math.Min(defaultAssessment, currentAssessmentCount));
+            currentAssessmentCount = 0;
         }
 
         /// <summary>
@@ -607,6 +608,7 @@ public class FinanceManager : ISaveData, IGameUpdate, IConsoleCommandProvider
         {
             entity.dailyIncome = new Dictionary<IncomeCategory, float>();
         }
+        entity.bonusesMult = entity.bonusesMult ?? new List<int>();
         UpdateCurrentWorkflow(true);
         RegisterProviders();
     }
