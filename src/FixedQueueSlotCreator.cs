@@ -79,7 +79,7 @@ public class FixedQueueSlotCreator : MonoBehaviour, IQueueSlotCreator
         {
             Vector3 position = Vector3.Lerp(m_endTrans.position, m_startTrans.position, index * m_slotsDistance / m_distance);
 
-            return new Queue.QueueSlot(position, transform.rotation * m_direction,Vector3.zero);
+            return new Queue.QueueSlot(position, m_direction,Vector3.zero);
         }
     }
 
