@@ -199,6 +199,7 @@ public static class FlightDispatcherUtils
                 if (!landingPointOnLaneFound)
                 {
                     var junction = tsmd.trafficSystem.GetJunctionAtPoint(baseLinePoint);
+                    if (junction != null)
                     foreach (var cp in junction.laneConnections)
                     {
                         if ( (cp.lane1.road == rwr && cp.lane2.road is RunWay) ||
