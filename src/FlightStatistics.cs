@@ -35,7 +35,8 @@ public class FlightStatistics
             actualDuration = flightSettings.turnAroundTime,
 
             day = DrateLix.Time.TimeManager.DaysSinceBeginning(),
-            state = State.Cancelled
+            state = State.Cancelled,
+            penalties = penalty
         };
     }
 
