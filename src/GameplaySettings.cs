@@ -31,6 +31,7 @@ public class GameplaySettings : AGameSettings
         
         if (needToShowLanguageDropdown)
         {
+            m_languageDropdown.onValueChanged.RemoveListener(SetLanguage);
             m_languageDropdown.ClearOptions();
             m_languageDropdown.AddOptions(locals);
             // If the current localization name is not among the names, IndexOf returns -1.
@@ -41,6 +42,7 @@ public class GameplaySettings : AGameSettings
         // The parent is toggled so the whole language row shows or hides with the dropdown.
         m_languageDropdown.transform.parent.gameObject.SetActive(needToShowLanguageDropdown);
 
+        m_autoSaveIntervalDropdown.onValueChanged.RemoveListener(SetAutoSaveInterval);
         m_autoSaveIntervalDropdown.ClearOptions();
         m_autoSaveIntervalDropdown.AddOptions(AutoSaveIntervalsSettings.autoSaveIntervals);
         // The stored int is turned into text to find its entry. For example, 15 becomes "15",
@@ -48,6 +50,7 @@ public class GameplaySettings : AGameSettings
         m_autoSaveIntervalDropdown.SetValueWithoutNotify(AutoSaveIntervalsSettings.autoSaveIntervals.IndexOf(AutoSaveIntervalsSettings.currentInterval.ToString()));
         m_autoSaveIntervalDropdown.onValueChanged.AddListener(SetAutoSaveInterval);
 
+        m_maxAutoSavesDropdown.onValueChanged.RemoveListener(SetMaxAutoSaves);
         m_maxAutoSavesDropdown.ClearOptions();
         m_maxAutoSavesDropdown.AddOptions(MaxAutoSavesSettings.maxAutoSavesOptions);
         // For example, the default of 5 becomes "5", which is index 4.
@@ -55,16 +58,21 @@ public class GameplaySettings : AGameSettings
         m_maxAutoSavesDropdown.onValueChanged.AddListener(SetMaxAutoSaves);
 
         // Each value is assigned before this enable adds its listener.
+        m_showFPSToggle.onValueChanged.RemoveListener(SetFPSVisibility);
         m_showFPSToggle.isOn = FPSSettings.active;
         m_showFPSToggle.onValueChanged.AddListener(SetFPSVisibility);
 
+        m_allowScreenMovementToggle.onValueChanged.RemoveListener(SetScreenEdgeMovement);
         m_allowScreenMovementToggle.isOn = ScreenEdgeMovementSettings.active;
         m_allowScreenMovementToggle.onValueChanged.AddListener(SetScreenEdgeMovement);
 
+        m_invertMouseXToggle.onValueChanged.RemoveListener(SetMouseXInverse);
         m_invertMouseXToggle.isOn = MouseXInverseSettings.active;
         m_invertMouseXToggle.onValueChanged.AddListener(SetMouseXInverse);
+        m_invertMouseYToggle.onValueChanged.RemoveListener(SetMouseYInverse);
         m_invertMouseYToggle.isOn = MouseYInverseSettings.active;
         m_invertMouseYToggle.onValueChanged.AddListener(SetMouseYInverse);
+        m_invertZoomToggle.onValueChanged.RemoveListener(SetZoomInverse);
         m_invertZoomToggle.isOn = CameraZoomInverseSettings.active;
         m_invertZoomToggle.onValueChanged.AddListener(SetZoomInverse);
     }
