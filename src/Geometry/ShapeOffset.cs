@@ -31,16 +31,9 @@ namespace Geometry
         public void Execute(List<IntPoint> sourcePath, ref List<IntPoint> resultPath, double delta)
         {
             m_sourcePath = sourcePath;
-            // m_resultPath is reused between calls. After ExecuteLineOffset it refers to the
-            // caller's list, so this Clear empties that list.
-            if (m_resultPath == null)
-            {
-                m_resultPath = new List<IntPoint>();
-            }
-            else
-            {
-                m_resultPath.Clear();
-            }
+            // After ExecuteLineOffset m_resultPath refers to the caller's list, so a new list is
+            // taken here instead of clearing that one.
+            m_resultPath = new List<IntPoint>();
 
             DoOffset(delta);
 
@@ -72,7 +65,7 @@ namespace Geometry
                 // returned second.
                 clipSolutions.RemoveAt(0);
             }
-            resultPath = clipSolutions[0];
+            resultPath = clipSolutions.Count > 0 ? clipSolutions[0] : new List<IntPoint>();
         }
 
         /// <summary>
@@ -121,11 +114,11 @@ namespace Geometry
                 {
                     normal.X *= 1.414213f;
                     normal.Y *= 1.414213f;
-                    if (Math.Abs(normal.X) - 1 < 0.00001f)
+                    if (Math.Abs(Math.Abs(normal.X) - 1) < 0.00001f)
                     {
                         normal.X = Math.Sign(normal.X) * 1;
                     }
-                    if (Math.Abs(normal.Y) - 1 < 0.00001f)
+                    if (Math.Abs(Math.Abs(normal.Y) - 1) < 0.00001f)
                     {
                         normal.Y = Math.Sign(normal.Y) * 1;
                     }
