@@ -1202,20 +1202,16 @@ namespace Geometry
             intersectionPoint = new Vector2(0, 0);
 
             float denominator = dx01 * dy23 - dx23 * dy01;
-            if (Mathf.Abs(denominator) < epsilon)
-            {
-                return (LineRelation.Collinear,0,0);
-            }
             a = p0.x - p2.x;
             b = p0.y - p2.y;
             float numerator_for_sa = dx01 * b - dy01 * a;
-            if (Mathf.Abs(numerator_for_sa) < epsilon)
+            if (Mathf.Abs(denominator) <= epsilon && Mathf.Abs(numerator_for_sa) <= epsilon)
             {
                 return (LineRelation.Collinear, 0, 0);
             }
 
             float numerator_for_sb = dx23 * b - dy23 * a;
-            if (Mathf.Abs(denominator) < epsilon && Mathf.Abs(numerator_for_sa) > epsilon)
+            if (Mathf.Abs(denominator) <= epsilon)
             {
                 return (LineRelation.DoNotIntersects, 0, 0);
             }
@@ -2063,7 +2059,7 @@ namespace Geometry
             for (var i = 1; i < polyline.Count; i++)
             {
                 var currPoint = (Vector3)polyline[i].position;
-                delta = (Vector2)(currPoint - prevPoint);
+                delta = v2Fromv3(currPoint - prevPoint);
                 result += delta.magnitude;
                 prevPoint = currPoint;
             }
