@@ -135,6 +135,7 @@ public class GraphicsSettings : AGameSettings
 				values.Add(string.Format($"{m_maxFrameRateOptions[i]}"));
 			}
 			values.Add("Unlimited");
+			m_maxFrameRateDropdown.ClearOptions();
 			m_maxFrameRateDropdown.AddOptions(values);
 			dependency.LocalizeDropdown(m_maxFrameRateDropdown);
 			m_maxFrameRateDropdown.onValueChanged.AddListener(SetMaxFpsLimit);
@@ -144,9 +145,27 @@ public class GraphicsSettings : AGameSettings
 		UpdateView();
 	}
 
+	protected void OnDisable()
+	{
+		m_monitorModeDropdown.onValueChanged.RemoveListener(SetActiveDisplay);
+		m_resolutionDropdown.onValueChanged.RemoveListener(SetResolution);
+		m_screenModeDropdown.onValueChanged.RemoveListener(SetScreenMode);
+		m_showCloudsToggle.onValueChanged.RemoveListener(SetCloudVisibility);
+		m_showScreenEdgesSettings.onValueChanged.RemoveListener(SetShowScreenEdges);
+		m_qualityDropdown.onValueChanged.RemoveListener(SetQuality);
+		m_vsyncDropdown.onValueChanged.RemoveListener(SetVSync);
+		m_textureQualityDropdown.onValueChanged.RemoveListener(SetTextureQuality);
+		m_antiAliasingDropdown.onValueChanged.RemoveListener(SetAntiAliasing);
+		m_anisotropicTexturesDropdown.onValueChanged.RemoveListener(SetAnisotropicTexture);
+		m_shadowResolutionDropdown.onValueChanged.RemoveListener(SetShadowResolution);
+		m_treesDensityDropdown.onValueChanged.RemoveListener(SetTreesDensity);
+		m_maxFrameRateDropdown.onValueChanged.RemoveListener(SetMaxFpsLimit);
+	}
+
 	/// <summary>
 	/// Syncs every control with the engine's current state without firing listeners. Each dropdown
-	/// index is taken to equal the int or enum value it shows.
+	/// index is taken to equal the int or enum value it shows, except anti-aliasing, whose samples
+	/// 0, 2, 4 and 8 stand at indices 0 to 3.
 	/// </summary>
 	private void UpdateView()
 	{
@@ -155,7 +174,7 @@ public class GraphicsSettings : AGameSettings
 		m_qualityDropdown.SetValueWithoutNotify(ScreenSettingsData.GetQuality());
 		m_vsyncDropdown.SetValueWithoutNotify(QualitySettings.vSyncCount);
 		m_textureQualityDropdown.SetValueWithoutNotify(QualitySettings.masterTextureLimit);
-		m_antiAliasingDropdown.SetValueWithoutNotify(QualitySettings.antiAliasing);
+		m_antiAliasingDropdown.SetValueWithoutNotify(QualitySettings.antiAliasing < 2 ? 0 : Mathf.RoundToInt(Mathf.Log(QualitySettings.antiAliasing, 2)));
 		m_anisotropicTexturesDropdown.SetValueWithoutNotify((int) QualitySettings.anisotropicFiltering);
 		m_shadowResolutionDropdown.SetValueWithoutNotify((int) QualitySettings.shadowResolution);
 		// FindIndex gives -1 when targetFrameRate is not one of m_maxFrameRateOptions.
@@ -238,7 +257,7 @@ public class GraphicsSettings : AGameSettings
 
 	public void SetAntiAliasing(int index)
 	{
-		QualitySettings.antiAliasing = index;
+		QualitySettings.antiAliasing = index == 0 ? 0 : 1 << index;
 		SetCustomSettings();
 	}
 
