@@ -66,7 +66,7 @@ public class GridInput : MonoBehaviour, IPointerEnterHandler, IPointerExitHandle
 		localPoint += (m_rect.rect.size * m_rect.pivot);
 		var cellX = Mathf.FloorToInt(localPoint.x / m_cellSize.x);
 		// Rows count from the top. With height 200 and 20 rows, local y 195 falls in row 0.
-		var cellY = Mathf.FloorToInt((m_rect.sizeDelta.y - localPoint.y) / m_cellSize.y);
+		var cellY = Mathf.FloorToInt((m_rect.rect.height - localPoint.y) / m_cellSize.y);
 		return cellX + cellY * m_grid.gridWidth;
 	}
 
