@@ -2,6 +2,7 @@ using Geometry;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using UnityEngine;
 
 using ClipperLib;
@@ -17,6 +18,22 @@ public class HighlightDrawer
     /// Lane path highlighting logic
     /// </summary>
     protected static Material lineMaterial;
+
+    /// <summary>
+    /// Meshes of finalized highlight objects, destroyed later on the main thread
+    /// </summary>
+    private static readonly ConcurrentQueue<Mesh> s_releasedMeshes = new ConcurrentQueue<Mesh>();
+
+    private static void DestroyReleasedMeshes()
+    {
+        while (s_releasedMeshes.TryDequeue(out Mesh mesh))
+        {
+            if (mesh != null)
+            {
+                GameObject.Destroy(mesh);
+            }
+        }
+    }
 
     /// <summary>
     /// Material used for the highlighted lanes
@@ -455,6 +472,7 @@ public class HighlightDrawer
     /// </summary>
     public void Draw()
     {
+        DestroyReleasedMeshes();
         DrawHighlightedLaneMesh();
         DrawHighlightedJunctionData();
         DrawCursorMesh();
@@ -533,7 +551,7 @@ public class HighlightDrawer
 
         ~HighlightedObject()
         {
-            GameObject.Destroy(m_objectMesh);
+            s_releasedMeshes.Enqueue(m_objectMesh);
         }
 
         public void Draw()
