@@ -42,6 +42,8 @@ public class Highlighter : MonoBehaviour
     private void OnDestroy()
     {
         SHCamera.instance.ActiveCameraHasChanged -= ActiveCameraHasChanged;
+        if (renderTexture1 != null) renderTexture1.Release();
+        if (renderTexture2 != null) renderTexture2.Release();
     }
     
     private void ActiveCameraHasChanged(Camera camera)
@@ -65,6 +67,8 @@ public class Highlighter : MonoBehaviour
     {
         // This is half-float ARGB with a 24-bit depth buffer. The second texture copies the
         // first's descriptor, so both have the same size and format.
+        if (renderTexture1 != null) renderTexture1.Release();
+        if (renderTexture2 != null) renderTexture2.Release();
         renderTexture1 = new RenderTexture(ScreenWidth, ScreenHeight, 24, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Default);
         renderTexture2 = new RenderTexture(renderTexture1);
     }
