@@ -97,7 +97,7 @@ public abstract partial class Human : MovableActor
 
     /// <summary>
     /// Aims at the staff checkpoint's entry node when it has one, otherwise at the checkpoint
-    /// itself. Returns null when that position lies in no zone.
+    /// itself. Returns null when that position lies in no zone or no walkable point is found near it.
     /// </summary>
     public Action GetComeCloserToAction(CheckPoint targetCheckPoint)
     {
@@ -114,6 +114,8 @@ public abstract partial class Human : MovableActor
             // A random passenger-walkable point within 40 units of the target, inside the target's
             // zone.
             Vector3? target = humansRoute.GetRandomPointNear(passangerZone, position, 40f, PathNode.Mask.Passenger);
+            if (!target.HasValue)
+                return null;
             PathInfo pathInfo = PathInfo.Create(transform.position, target.Value, true, mask);
             return ActionMoveThroughGateways.Create(this, pathInfo, true);
         }
