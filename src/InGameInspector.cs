@@ -87,6 +87,10 @@ public class InGameInspector : MonoBehaviour
         {
             return;
         }
+        if (m_foldoutStyle == null)
+        {
+            m_foldoutStyle = new GUIStyle(GUI.skin.toggle);
+        }
         if (m_inspectorExpanded)
         {
             m_inspectorWindowRect.width = m_windowWidth;
@@ -187,7 +191,7 @@ public class InGameInspector : MonoBehaviour
             expanded = GUILayout.Toggle(expanded, foldoutName, m_foldoutStyle);
             m_expandedFields[foldoutName] = expanded;
         }
-        if (expanded)
+        if (expanded && sourceObject != null)
         {
             System.Reflection.FieldInfo[] fieldsInfo = sourceObject.GetType().GetFields(
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);

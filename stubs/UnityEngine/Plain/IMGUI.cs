@@ -30,6 +30,8 @@ namespace UnityEngine
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { name = other.name; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; }
         public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
     }
 
@@ -39,6 +41,7 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
+        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
     }
 
