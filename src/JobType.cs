@@ -182,6 +182,10 @@ public class JobType
 
     public override string ToString()
     {
+        if (m_type == null)
+        {
+            return m_value.ToString();
+        }
         return Enum.GetName(m_type, m_value);
     }
 }
