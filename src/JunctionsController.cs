@@ -43,12 +43,13 @@ public class TrafficJunctionsController : MonoBehaviour, ISavable
         var savedData = savedEntity as TrafficController.TrafficControllerEntity; 
         foreach (var junction in m_tsController.junctions)
         {
-            // i advances only when a saved entry is consumed. Junctions flagged false are skipped
-            // without using one, so saved entries map in order to initialised junctions.
+            // Saved entries line up with the junctions, as TrafficController saves them: entry i is
+            // junction i's. Junctions flagged false are skipped and keep their state.
             if (i >= m_shouldInitJunction.Length || m_shouldInitJunction[i])
             {
-                junction.entity = savedData == null ? null : savedData.tsJunctions != null && i < savedData.tsJunctions.Length ? savedData.tsJunctions[i++] : null;
+                junction.entity = savedData == null ? null : savedData.tsJunctions != null && i < savedData.tsJunctions.Length ? savedData.tsJunctions[i] : null;
             }
+            i++;
         }
     }
 }
