@@ -78,7 +78,15 @@ public class LocalSpaceShape2D : IGenericShape
     /// </summary>
     public void SetPointPosition(int pointIndex, Vector3 newPointPosition)
     {
-        shape.SetPointPosition(pointIndex, m_transform.InverseTransformPoint(newPointPosition));
+        if (m_useRotationFlags)
+        {
+            var transformWorldRotation = m_transform.eulerAngles;
+            transformWorldRotation = new Vector3(m_rotationModifiers.GetX(transformWorldRotation), m_rotationModifiers.GetY(transformWorldRotation), m_rotationModifiers.GetZ(transformWorldRotation));
+            var rotationQuaternion = Quaternion.Euler(transformWorldRotation);
+            shape.SetPointPosition(pointIndex, Matrix4x4.TRS(m_transform.position, rotationQuaternion, Vector3.one).inverse.MultiplyPoint(newPointPosition) - m_transformOffset);
+            return;
+        }
+        shape.SetPointPosition(pointIndex, m_transform.InverseTransformPoint(newPointPosition) - m_transformOffset);
     }
 
     public Vector3 GetPointPosition(int pointIndex)
