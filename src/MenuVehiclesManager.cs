@@ -22,7 +22,7 @@ public class MenuVehiclesManager : MonoBehaviour
     int m_prevEndPointIndex = -1;
     /// <summary>
     /// Spawns happen at 0.5 s, 5.5 s and 10.5 s, followed by 20 s of idle time. The sequence does
-    /// not loop by itself; AgentTripFinished restarts it.
+    /// not loop by itself; AgentTripFinished restarts it, or its completion does when no agent is left.
     /// </summary>
     void Start()
     {
@@ -35,6 +35,13 @@ public class MenuVehiclesManager : MonoBehaviour
         m_mainSequence.AppendInterval(5f);
         m_mainSequence.AppendCallback(SpawnAgent);
         m_mainSequence.AppendInterval(20f);
+        m_mainSequence.OnComplete(() =>
+        {
+            if (m_spawnedAgents.Count == 0)
+            {
+                Start();
+            }
+        });
 
         m_mainSequence.Play();
     }
@@ -105,6 +112,7 @@ public class MenuVehiclesManager : MonoBehaviour
         if (tripInfo.trip == null)
         {
             Debug.Log($"No trip found for start and end points({m_prevStartPointIndex}, {m_prevEndPointIndex})");
+            Destroy(agentGameObject);
             return;
         }
         trafficSystemManager.trafficSystem.StartTripForAgent(agent.trafficAgent, tripInfo.trip);
