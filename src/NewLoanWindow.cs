@@ -49,10 +49,12 @@ public class NewLoanWindow : MonoBehaviour
     {
 	    // A step of min / max / 10 in slider units. For example, 10000 / 100000 / 10 = 0.01.
 	    m_loanSizeSlider.step = (m_loansManager.GetLoanMinValue()/m_loansManager.GetLoanMaxValue()) / 10;
+	    m_loanSizeSlider.onValueChanged -= LoanSizeSliderOnValueChanged;
 	    m_loanSizeSlider.onValueChanged += LoanSizeSliderOnValueChanged;
 	    // One step equals one day across 1..max. A max of 30 gives 1/29, and the max must be above
 	    // 1.
 	    m_loanPeriodSlider.step = 1.0f / (m_loansManager.GetMaxLoanPeriodInDays()-1);
+	    m_loanPeriodSlider.onValueChanged -= LoanPeriodSliderOnValueChanged;
 	    m_loanPeriodSlider.onValueChanged += LoanPeriodSliderOnValueChanged;
 	    UpdateLoanInfoPanel();
     }
