@@ -99,6 +99,7 @@ public class NormalCameraMode : MonoBehaviour, SHCamera.ICameraMode
     Vector3 m_cameraTarget;
     Camera m_camera;
     int m_currentZoomStep;
+    float m_keyboardZoomRemainder;
 
     [HideInInspector]
     Terrain terrain;
@@ -370,9 +371,12 @@ public class NormalCameraMode : MonoBehaviour, SHCamera.ICameraMode
         if (m_useKeyboardInput)
         {
             if (state.InputWasPerformed(SHCamera.InputData.State.ZoomIn))
-                addedZoomStep += 1f * Time.deltaTime * 60;
+                m_keyboardZoomRemainder += 1f * Time.deltaTime * 60;
             if (state.InputWasPerformed(SHCamera.InputData.State.ZoomOut))
-                addedZoomStep -= 1f * Time.deltaTime * 60;
+                m_keyboardZoomRemainder -= 1f * Time.deltaTime * 60;
+            float wholeKeyboardSteps = (int)m_keyboardZoomRemainder;
+            m_keyboardZoomRemainder -= wholeKeyboardSteps;
+            addedZoomStep += wholeKeyboardSteps;
         }
 
         if (m_useMouseInput)
