@@ -112,7 +112,7 @@ public class NotificationManager : GameComponent, ISaveData
 
 	public static ulong Show(NotificationData.Level level, NotificationData.Type type, string caption, string message, ulong actorEntityId = 0ul, bool forceOpen = false)
 	{
-		var notification = NotificationData.Create(level, type, caption, message);
+		var notification = NotificationData.Create(level, type, caption, message, actorEntityId);
 		return Show(notification, forceOpen);
 	}
 	
