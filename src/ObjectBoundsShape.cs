@@ -94,6 +94,8 @@ public class ObjectBoundsShape : MonoBehaviour, IShapedObject, IBoundsObject
             // Rotation is zeroed while the world AABB is read, so a rotated object does not report
             // an inflated box.
             cachedBounds = settings.boundsTargetRenderer.bounds;
+            var lossyScale = transform.lossyScale;
+            cachedBounds.size = new Vector3(cachedBounds.size.x / lossyScale.x, cachedBounds.size.y / lossyScale.y, cachedBounds.size.z / lossyScale.z);
             
             transform.localRotation = originalRotation;
             
@@ -332,7 +334,7 @@ public class ObjectBoundsShape : MonoBehaviour, IShapedObject, IBoundsObject
     {
         if(settings.boundsSource == BoundsSource.UsePolygon)
         {
-            return GetShapeFromPolygon(settings.polygon);
+            return GetShapeFromPolygon(settings.polygon, async);
         }
         
         // These are the four rectangle corners, in local order (-x,+z), (+x,+z), (+x,-z), (-x,-z).
@@ -381,16 +383,16 @@ public class ObjectBoundsShape : MonoBehaviour, IShapedObject, IBoundsObject
     }
 
     /// <summary>
-    /// Polygon points are local and always go through the live transform, even when async is
-    /// requested.
+    /// Polygon points are local and go through the live transform, or through its snapshot when
+    /// async is requested.
     /// </summary>
-    Shape GetShapeFromPolygon(List<Vector3> polygon)
+    Shape GetShapeFromPolygon(List<Vector3> polygon, bool async)
     {
         List<Vector2> transformedPoints = new List<Vector2>();
         
         foreach (var point in polygon)
         {
-            transformedPoints.Add(Utils.v2Fromv3(transform.TransformPoint(point)));
+            transformedPoints.Add(Utils.v2Fromv3(async ? m_transformInfo.TransformPoint(point) : transform.TransformPoint(point)));
         }
 
         return new Shape(transformedPoints){name = gameObject.name};
