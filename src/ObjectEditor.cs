@@ -164,6 +164,7 @@ public class ObjectEditor : IStoppableObject, IClickableObject
             // Switched on in case it was disabled, since DestroyEditorCollider disables colliders
             // rather than removing them.
             foundCollider.enabled = true;
+            editorCollider = foundCollider;
             return foundCollider;
         }
 
