@@ -481,8 +481,8 @@ public static class ObjectInfoPanelDataCreator
             data = new ObjectInfoPanelData();
             SetupForVehicle(data, settingsId);
             m_cachedData.Add(settingsId, data);
-            // On this path both caches hold the very same instance, not a copy.
-            m_cachedDataForInstances.Add(settingsId, data);
+            // On this path the instance cache holds a copy, not the same instance.
+            m_cachedDataForInstances.Add(settingsId, data.Clone());
         }
 
         return data;
@@ -540,8 +540,8 @@ public static class ObjectInfoPanelDataCreator
     }
 
     /// <summary>
-    /// On a miss, a clone goes into m_cachedDataForInstances and the original, which is also
-    /// returned, goes into m_cachedData. On a hit, the instance-cache object is returned. Either
+    /// On a miss, a clone goes into m_cachedData and the original, which is also returned, goes
+    /// into m_cachedDataForInstances. On a hit, the instance-cache object is returned. Either
     /// way the returned object is a cached one.
     /// </summary>
     public static ObjectInfoPanelData CreateForVehicle(AirfieldStaff vehicle)
@@ -552,8 +552,8 @@ public static class ObjectInfoPanelDataCreator
             {
                 data = new ObjectInfoPanelData();
                 SetupForVehicle(data, vehicle.settingsId);
-                m_cachedDataForInstances.Add(vehicle.settingsId, data.Clone());
-                m_cachedData.Add(vehicle.settingsId, data);
+                m_cachedDataForInstances.Add(vehicle.settingsId, data);
+                m_cachedData.Add(vehicle.settingsId, data.Clone());
             }
             
             if (data == null)
