@@ -81,6 +81,7 @@ public static class ObjectLinker
         Dictionary<int, List<ulong>> fromGroupDict = m_groups.GetOrCreate(from);
         // Only subscribers of from are notified. Subscribers of to hear nothing from this method.
         m_callbacks.TryGetValue(from, out var fromCallbacks);
+        fromCallbacks = fromCallbacks?.ToList(); //caller might call unsubscribe
 
         ushort oldToStatus = 0;
         List<ulong> fromGroup = fromGroupDict.GetOrCreate(group);
@@ -324,7 +325,6 @@ public static class ObjectLinker
     /// <returns></returns>
     public static bool RemoveRelationNotInList(HashSet<ulong> validIds)
     {
-        const bool removed = true;
         bool modified = false;
 
         var toRemove = new List<ulong>();
@@ -344,15 +344,17 @@ public static class ObjectLinker
 
             foreach (var idToRelation in m_relations) //removing from branches
                 subRemoved |= idToRelation.Value.Remove(toRemoveId);
-            if (subRemoved) //removing from main dict
-                modified |= m_relations.Remove(toRemoveId) == removed;
+            //removing from main dict
+            modified |= subRemoved | m_relations[toRemoveId].Count > 0;
+            m_relations.Remove(toRemoveId);
 
             subRemoved = false;
             foreach (var idToGroup in m_groups) //removing from branches
                 foreach (var groupToIDs in idToGroup.Value)
                     subRemoved |= groupToIDs.Value.Remove(toRemoveId);
-            if (subRemoved == true) //removing from main dict
-                modified |= m_groups.Remove(toRemoveId) == removed;
+            //removing from main dict
+            modified |= subRemoved;
+            m_groups.Remove(toRemoveId);
         }
         
         return modified;
