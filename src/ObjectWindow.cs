@@ -219,7 +219,10 @@ public class ObjectWindow : Window, IObjectInfoWindow
         else
         {
             m_windowHeaderCaption.text = newName;
-            actor.entity.name = newName;
+            if (actor != null)
+            {
+                actor.entity.name = newName;
+            }
         }
     }
 
@@ -551,6 +554,18 @@ public class ObjectWindow : Window, IObjectInfoWindow
     {
         var provider = obj as IObjectEditorProvider;
         ObjectEditor objectEditor = provider == null ? (obj as ObjectEditor) : provider.objectEditor;
+
+        UnsubscribeFromUpdate();
+        if (m_objectEditor != null)
+        {
+            m_objectEditor.hasBeenStoppedEvent -= TerminalObjectHasBeenStopped;
+        }
+        var previousCheckPoint = m_contentLayoutProvider as CheckPointStaff;
+        if (previousCheckPoint != null)
+        {
+            previousCheckPoint.DestroyedInfo -= CloseWindow;
+        }
+
         m_contentLayoutProvider = objectEditor.gameObject.GetComponent<IContentLayoutProvider>();
         InitWithObjectEditor(objectEditor);
         bool result = ShowActorPanel(m_contentLayoutProvider);
@@ -663,6 +678,7 @@ public class ObjectWindow : Window, IObjectInfoWindow
         {
             m_panelsCache.HideGameObject(m_rightPanelContent);
             m_rightPanelContent = null;
+            m_infoPanel = null;
         }
 
         SetPinned(false);
