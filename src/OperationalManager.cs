@@ -437,7 +437,7 @@ public class OperationalManager : ISaveData, IConsoleCommandProvider
             {
                 var value = kvp.Value;
                 var valueChange = m_effects[effectName][kvp.Key];
-                result[value.name] = new OpInfo(valueChange[0], valueChange[1], valueChange[0], valueChange[1] - value.baseLanded);
+                result[value.name] = new OpInfo(valueChange[0], valueChange[1], valueChange[0], valueChange[1]);
             }
         }
 
@@ -447,6 +447,7 @@ public class OperationalManager : ISaveData, IConsoleCommandProvider
     public void NewGame(GameSetup gameSetup)
     {
         m_activeEffects.Clear();
+        m_shadowed = new Dictionary<string, List<EffectName>>();
         m_currentSetup = RecalculateOps();
 
         m_currentTimeZone = FindCurrentTimeZone();
