@@ -1138,12 +1138,15 @@ public class OutboundTerminalService : StatesWithBlockers<TerminalServiceData.St
     }
 
     /// <summary>
-    /// Remaining walk-in spawns are scheduled again relative to m_spawnTime.
+    /// Remaining walk-in spawns are scheduled again relative to m_spawnTime, which is not saved: the
+    /// spawn stage began before the current stage by the minutes spent in each stage since.
     /// </summary>
     public override void Loaded(GlobalEntity savedEntity)
     {
-        if (!Global.featureToggles.HasFlag(Global.FeatureToggle.UsePassengersDelivery))
+        if (!Global.featureToggles.HasFlag(Global.FeatureToggle.UsePassengersDelivery)
+            && GetState() >= TerminalServiceData.State.Spawn)
         {
+            m_spawnTime = m_data.previousStateStartDate.AddMinutes(-m_data.realTimeouts.Where(x => x.Key > TerminalServiceData.State.Spawn).Sum(x => x.Value));
             RunIntervalActions(m_spawnTime, m_spawnIntervals, totalPassengers - m_data.spawned, CreatePassenger);
         }
 
