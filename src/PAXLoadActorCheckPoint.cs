@@ -51,6 +51,11 @@ public class PAXLoadActorCheckPoint : MonoBehaviour, ILoadActor, ISavable
     public Action GetLoadActorAction(GameObject actorGameObject)
     {
         var nodes = Pathfinding.Seeker.GetPath(m_entryPoint.pathNode, m_spawnPoint.pathNode, Pathfinding.PathNode.Mask.Passenger);
+        if (nodes == null)
+        {
+            // No route was found, so the actor moves in a straight line to the spawn point.
+            nodes = new System.Collections.Generic.List<Pathfinding.NodeInfo> { Pathfinding.NodeInfo.Create(m_spawnPoint.position, Pathfinding.PathNode.Type.Regular) };
+        }
         // The path found starts at the entry node, so the actor's current position goes in first
         // as a regular node. The move then begins where the actor stands.
         nodes.Insert(0, Pathfinding.NodeInfo.Create(actorGameObject.transform.position, Pathfinding.PathNode.Type.Regular));
