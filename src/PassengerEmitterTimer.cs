@@ -39,6 +39,12 @@ public class PassengerEmitterTimer : MonoBehaviour
 
     void GenerateHuman(TimeEvent timeEvent)
     {
+        // Once destroyed, the timer stops rescheduling itself.
+        if (this == null)
+        {
+            return;
+        }
+
         // An empty type spawns a random type each time; otherwise always the configured one.
         if (string.IsNullOrEmpty(m_type))
         {
@@ -48,5 +54,7 @@ public class PassengerEmitterTimer : MonoBehaviour
         {
             m_emitter.GenerateType(m_type);
         }
+
+        TimeManager.AddTimeEvent(m_periodInSeconds / 60f, GenerateHuman);
     }
 }
