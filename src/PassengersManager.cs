@@ -390,7 +390,15 @@ public class PassengersManager :
 
         if (passengersEntities.TryGetValue(id, out var entities))
         {
-            entities.Remove(passenger.entity);
+            int removedIndex = entities.IndexOf(passenger.entity);
+            if (removedIndex >= 0)
+            {
+                entities.RemoveAt(removedIndex);
+                if (spawnedPassengersIndex.TryGetValue(id, out var spawnIndex) && removedIndex < spawnIndex)
+                {
+                    spawnedPassengersIndex[id] = spawnIndex - 1;
+                }
+            }
         }
 
         passengers?.Remove(passenger);
