@@ -105,7 +105,7 @@ public class PathQueueSlotCreator : MonoBehaviour, IQueueSlotCreator
         // Indexes past the path end are clamped to the last slot.
         if (index >= m_slotsCount)
         {
-            index = m_slotsCount - 1;
+            index = Mathf.Max(m_slotsCount - 1, 0);
         }
         
         float remainingDistance = index * m_slotsDistance;
