@@ -293,8 +293,8 @@ namespace Pathfinding
                         leftV = dl;
                         leftIndex = i;
                     } else {
-                        // The right corner is shifted by 0.5 units before it becomes the apex.
-                        right = CorrectPosition(apex, right, ApexTypes.Right, 0.5f);
+                        // The right corner is shifted by radius before it becomes the apex.
+                        right = CorrectPosition(apex, right, ApexTypes.Right, radius);
                         apex = right;
                         left = apex;
                         var closestRight = NodeInfo.Create(Utils.v3Fromv2(apex, y));
