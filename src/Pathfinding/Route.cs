@@ -111,8 +111,8 @@ namespace Pathfinding
 
         public virtual void ClearAll()
         {
-            ClearData();
             ClearConnections();
+            ClearData();
         }
 
         public virtual bool IsSuitableNearestNode(PathNode compareNode, PathInfo pathInfo)
@@ -176,6 +176,7 @@ namespace Pathfinding
             List<PathNode> nodes = this.nodes;
             PathNode nearestNode = null;
             float distanceNearestPoint = float.MaxValue;
+            List<PathNode> tiedNodes = new List<PathNode>();
 
             for (int i = 0; i < nodes.Count; i++) {
                 PathNode compareNode = nodes[i];
@@ -189,7 +190,9 @@ namespace Pathfinding
                     // float.Epsilon is the smallest positive float, so this is effectively an
                     // exact-equality test on squared distances.
                     if (Mathf.Abs(distance - distanceNearestPoint) <= float.Epsilon) {
-                        yield return nearestNode;
+                        tiedNodes.Add(nearestNode);
+                    } else {
+                        tiedNodes.Clear();
                     }
 
                     distanceNearestPoint = distance;
@@ -209,12 +212,17 @@ namespace Pathfinding
 
                 if (distance <= distanceNearestPoint) {
                     if (Mathf.Abs(distance - distanceNearestPoint) <= float.Epsilon) {
-                        yield return nearestNode;
+                        tiedNodes.Add(nearestNode);
+                    } else {
+                        tiedNodes.Clear();
                     }
 
                     distanceNearestPoint = distance;
                     nearestNode = compareNodeOnSubRoute;
                 }
+            }
+            foreach (PathNode tiedNode in tiedNodes) {
+                yield return tiedNode;
             }
             yield return nearestNode;
         }
