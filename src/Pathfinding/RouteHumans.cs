@@ -71,9 +71,12 @@ namespace Pathfinding
         {
             base.OnDestroy();
 
-            // Removing a handler that was never added does nothing, so all three are removed
-            // unconditionally.
-            terminalBuilder.TerminalHasBeenUpdated -= TerminalHasBeenUpdated;
+            // Removing a handler that was never added does nothing, so the global ones are removed
+            // unconditionally. The builder handler is removed only if the builder was resolved.
+            if (terminalBuilder != null)
+            {
+                terminalBuilder.TerminalHasBeenUpdated -= TerminalHasBeenUpdated;
+            }
             Global.GameControllerInitialized -= Setup;
             Global.PermanentLoadingFinished -= LoadingFinished;
         }
@@ -355,8 +358,8 @@ namespace Pathfinding
 
             if (connectorFrom != null && connectorTo != null && connectorFrom.mainRoute == connectorTo.mainRoute)
             {
-                var node1 = GetNearestNode(info.fromPosition, info.mask, info);
-                var node2 = GetNearestNode(info.toPosition,  info.mask, info);
+                var node1 = connectorFrom.mainRoute.GetNearestNode(info.fromPosition, info.mask, info);
+                var node2 = connectorFrom.mainRoute.GetNearestNode(info.toPosition,  info.mask, info);
                 score = 0;
                 result = Seeker.GetPath(seeker, node1, node2, info.mask);
             }
