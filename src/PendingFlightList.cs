@@ -249,10 +249,10 @@ public class PendingFlightList : MonoBehaviour, GameReadyEvent, ContractsManager
 
     private void UpdatePositions()
     {
-        // An empty list re-enables the expand button.
-        if (m_flightViews.Count == 0 && m_expandButton != null)
+        // The expand button is interactable only while the list has flights.
+        if (m_expandButton != null)
         {
-            m_expandButton.interactable = true;
+            m_expandButton.interactable = m_flightViews.Count > 0;
         }
 
         RectTransform rectTransform = transform as RectTransform;
