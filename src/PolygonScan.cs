@@ -219,7 +219,7 @@ public static class PolygonScan
 						connectedPoint = segment.endPoint;
 					List<int> foundConnectedSegments = new List<int>();
 					IList<ISegment<Vector2>> connectedLineSegments = FindPolyline(segments, i, connectedPoint, ref foundConnectedSegments);
-					if (connectedLineSegments != null)
+					if (connectedLineSegments != null || foundConnectedSegments.Count > 0)
 					{
 						for (int k = 0; k < foundConnectedSegments.Count; k++)
 						{
@@ -1143,7 +1143,7 @@ public static class PolygonScan
 					IList<IntPoint[]> connectedLineSegments = FindPolyline(segments, i, connectedPoint, ref foundConnectedSegments);
 					if (drawDebugInfo)
 						Geometry.Utils.DrawPoly(connectedLineSegments, 5f, Color.white, 5f);
-					if (connectedLineSegments != null)
+					if (connectedLineSegments != null || foundConnectedSegments.Count > 0)
 					{
 						for (int k = 0; k < foundConnectedSegments.Count; k++)
 						{
