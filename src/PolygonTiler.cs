@@ -612,8 +612,7 @@ public class PolygonTiler
             {
                 if (dy != 0)
                 {
-                    float hypLen = Mathf.Sqrt(stepX * stepX + stepY * stepY);
-                    distLeft = (int)(distLeft / hypLen);
+                    distLeft /= stepY;
                 }
 
                 else
