@@ -118,6 +118,16 @@ public class PriorityResolver<T> where T : IComparable, IEquatable<T>
     private static bool CheckIfContains(Item item, List<T> chainToCheck, T terminator,
         Func<T, Item> itemProvider)
     {
+        return CheckIfContains(item, chainToCheck, terminator, itemProvider, new HashSet<T>());
+    }
+
+    private static bool CheckIfContains(Item item, List<T> chainToCheck, T terminator,
+        Func<T, Item> itemProvider, HashSet<T> visited)
+    {
+        if (!visited.Add(item.m_item))
+        {
+            return false;
+        }
         // This is a depth-first walk until terminator is reached. On success, the chain gets the
         // dependees nearest the terminator first.
         foreach (var t in item.m_dependeeList)
@@ -133,8 +143,9 @@ public class PriorityResolver<T> where T : IComparable, IEquatable<T>
             if (dependee == null)
             {
                 Debug.LogError("dependee = null");
+                continue;
             }
-            if (CheckIfContains(dependee, chainToCheck, terminator, itemProvider))
+            if (CheckIfContains(dependee, chainToCheck, terminator, itemProvider, visited))
             {
                 chainToCheck.Add(dependee.m_item);
                 return true;
