@@ -31,6 +31,7 @@ public class ProgressButton : MonoBehaviour
 
     public void SetupState(float? progress, float? total, string helper = null)
     {
+        _ = defaultMessage;
         if (progress.HasValue && total.HasValue)
         {
             m_progress.color = m_progressColor;
