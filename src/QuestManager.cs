@@ -345,7 +345,7 @@ public class QuestManager : ISaveData, Quest.IQuestListener,  IConsoleCommandPro
         foreach( Quest quest in m_quests.Values ) {
             if( quest.settings == null ) {
                 Debug.LogError( "No settings for quest " + quest.name );
-                return;
+                continue;
             }
 
             foreach( string taskName in quest.settings.tasksNames ) {
