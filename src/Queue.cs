@@ -230,7 +230,7 @@ public class Queue : MonoBehaviour, IQueue, ISavable
     }
 
     private QueueSlot currentSlot => entity.slots[entity.currentEntrySlot];
-    private QueueSlot queueEnd => entity.slots[entity.lastPaxSlot];
+    private QueueSlot queueEnd => entity.slots[entity.lastPaxSlot - 1];
 
     /// <summary>
     /// In an unlimited line, when the back of the line comes within minDistanceFromEntryPoint of
@@ -545,8 +545,9 @@ public class Queue : MonoBehaviour, IQueue, ISavable
     }
 
     /// <summary>
-    /// Keeps the current slot count, with a minimum of entryPointDiff + 1. A fixed-length line has
-    /// its entry at the last allowed slot, m_fixedLength - 1.
+    /// Keeps the current slot count, with a minimum of entryPointDiff + 1, or m_fixedLength for a
+    /// fixed-length line. A fixed-length line has its entry at the last allowed slot,
+    /// m_fixedLength - 1.
     /// </summary>
     public void ResetPositions()
     {
@@ -560,6 +561,11 @@ public class Queue : MonoBehaviour, IQueue, ISavable
         {
             total = entryPointDiff + 1;
             entity.currentEntrySlot = entryPointDiff;
+        }
+
+        if (m_fixedLength > total)
+        {
+            total = m_fixedLength;
         }
 
         entity.slots.Clear();
