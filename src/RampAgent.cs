@@ -193,10 +193,6 @@ public class RampAgent : MovableActor
     // animator must define both for every check type.
     string trigger = "Start" + spot.type;
 
-    if (spot.reverseRouteAfterSpot) {
-      entity.routeDirection *= -1;
-    }
-
     m_animator.SetTrigger(trigger);
 
     // Kept in the entity so a save loaded mid-check can restore the timer.
