@@ -8,9 +8,9 @@ public static class RectTransformExt
         rt.GetWorldCorners(corners);
      
         // GetWorldCorners fills bottom-left first, so the rect starts at the bottom-left corner.
-        // Its size uses only local scale.
+        // Its size uses the world (lossy) scale.
         Vector3 topLeft = corners[0];
-        Vector2 size = new Vector2(rt.localScale.x * rt.rect.size.x, rt.localScale.y * rt.rect.size.y );
+        Vector2 size = new Vector2(rt.lossyScale.x * rt.rect.size.x, rt.lossyScale.y * rt.rect.size.y );
         return new Rect(topLeft, size);
     }
 }
