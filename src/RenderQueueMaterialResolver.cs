@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using UnityEngine;
 
 	/// <summary>
-	/// Both overloads share one cache. The key is the sum of the two hash codes, so any pairs with
-	/// equal sums map to the same copy.
+	/// Both overloads share one cache. The key is the source material paired with the resulting
+	/// render queue.
 	/// </summary>
 	public static class RenderQueueMaterialResolver
 	{
-		static Dictionary<int, Material> m_materials = new Dictionary<int, Material>();
+		static Dictionary<(Material, int), Material> m_materials = new Dictionary<(Material, int), Material>();
 
-		private static int GetHash(Material material, int renderQueue)
+		private static (Material, int) GetHash(Material material, int renderQueue)
 		{
-			return material.GetHashCode() + renderQueue.GetHashCode();
+			return (material, renderQueue);
 		}
 
 		public static Material Get(Material material, int renderQueue)
