@@ -593,6 +593,8 @@ public class Research
             research.state      = State.Done;
             research.fixedCost  = research.settings.cost;
             research.progress   = research.fixedCost;
+            if (research == m_currentResearch)
+                currentResearch = null;
             ResearchFinished (research);
 
             if(!silent)
