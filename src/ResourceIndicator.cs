@@ -150,8 +150,8 @@ public class ResourceIndicator : MonoBehaviour, IGameUpdate, ResourceStorageMana
 		{
 			m_stringBuilder.Append("-");
 		}
-		// TimeSpan.Hours excludes whole days, so 25h05m displays as "1:05".
-		m_stringBuilder.Append(time.Hours);
+		// TotalHours includes whole days, so 25h05m displays as "25:05".
+		m_stringBuilder.Append((int)time.TotalHours);
 		m_stringBuilder.Append(time.Minutes < 10 ? ":0" : ":");
 		m_stringBuilder.Append(time.Minutes);
 		
