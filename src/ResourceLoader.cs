@@ -6,13 +6,13 @@ public static class ResourceLoader
     [CanBeNull]
     public static Object Load(string path)
     {
-        return Resources.Load(FixSlashes(path), typeof(Object));
+        return Resources.Load(FixSlashes(path, '/', '\\'), typeof(Object));
     }
     
     [CanBeNull]
     public static T Load<T>(string path) where T : Object
     {
-        return Resources.Load(FixSlashes(path), typeof(T)) as T;
+        return Resources.Load(FixSlashes(path, '/', '\\'), typeof(T)) as T;
     }
     
     /// <summary>
