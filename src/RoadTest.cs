@@ -43,7 +43,8 @@ public class RoadTest : MonoBehaviour
     LineElement CreateRoadLine(LineElement prefab, 
         Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3)
     {
-        LineElement roadLine = null;
+        LineElement roadLine = new LineElement(prefab.content, null);
+        roadLine.Init();
         UpdateRoadLine(roadLine, p0, p1, p2, p3);
         return roadLine;
     }
