@@ -161,6 +161,28 @@ public class ObjectWindowTests
     }
 
     [Fact]
+    public void TheStandOfAnAfternoonFlightShowsItsTimesOnTheTwentyFourHourClock()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        StandInPlayer.Type("set_time 15:00");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInPlayer.Type($"assign_flight {stand.number} {stand.airliner.name} AP101");
+        StandInLoop.Run(2);
+
+        // AP101 assigned at 15:00 arrives then and leaves at 16:30.
+        var window = Click<ObjectWindow>(stand.GetComponent<ObjectEditorLink>());
+        var times = Field<FlightInformationView>(window.rightPanel.GetComponentInChildren<AirlinerParkingContentLayout>(), "m_flightInformationView");
+        Assert.Equal("15:00", times.eta.text);
+        Assert.Equal("16:30", times.etd.text);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void ALandPieceClickedShowsItsPriceAndBuyingItThereClosesTheWindow()
     {
         using var game = new TestGame();
