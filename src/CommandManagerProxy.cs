@@ -124,6 +124,8 @@ public class CommandManagerProxy : IConsoleCommandProvider
         interpreter.AddCommand<string>("splaynew", scenarioName =>
          {
              var scenario = m_commandManager.LoadScenario(scenarioName);
+             if (scenario == null)
+                 return;
              var gameSetup = scenario.GetGameSetup();
              // If the scenario carries a game setup, a new game starts from it before playback.
              if (gameSetup != null)
