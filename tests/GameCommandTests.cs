@@ -48,6 +48,9 @@ public class GameCommandTests
         DependencyResolver.Get<UIController>(false).ToggleHRWindow();
         StandInLoop.Run(2);
         var row = UnityEngine.Object.FindObjectsOfType<UnitWindowItem>().First(i => i.itemInfo.settings.name == "CheckInOfficer");
+        // With less money than one officer costs, the hire is refused.
+        StandInPlayer.Type("set_money " + (int)(cost / 2));
+        Assert.False(commands.CheckCommand(new HireTerminalStaffCommand("CheckInOfficer"), out _));
         StandInPlayer.Type("set_money " + (int)cost);
         // The row's hire button hires one officer, its fire button fires one.
         row.transform.Find("Hire").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();

@@ -18,6 +18,9 @@ public class GroundServiceTests
         using var game = new TestGame();
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
+        // With no parking that takes it, the hire is refused.
+        StandInPlayer.Type("ahire BaggageTug");
+        Assert.Empty(game.errors);
         Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-500, 0, 0)));
         Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-500, 0, 100)));
         StandInLoop.Run(2);

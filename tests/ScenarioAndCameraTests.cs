@@ -35,6 +35,11 @@ public class ScenarioAndCameraTests
         Assert.True(TimeManager.Now - start >= delay);
         Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 30));
         Assert.Equal(SpeedType.Pause, TimeManager.speedType);
+
+        // An empty scenario file is not played.
+        File.WriteAllText(SaveDataSystem.GetScenariosFolderPath() + "empty.json", "");
+        StandInPlayer.Type("splay empty");
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 30));
         Assert.Empty(game.errors);
     }
 
