@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DrateLix.Builders.Terminals;
 using DrateLix.Game.Zones;
 using DrateLix.Requests;
@@ -29,6 +30,23 @@ public class GeometryTests
             float doubled = (b.z - a.z) * (c.x - a.x) - (b.x - a.x) * (c.z - a.z);
             Assert.True(doubled > 0f, "a triangle faces down or is degenerate");
             area += doubled / 2f;
+        }
+        return area;
+    }
+
+    // Area of the triangles lying flat at the given height, counted as UpwardArea counts them.
+    private static float FlatArea(Mesh mesh, float height)
+    {
+        var v = mesh.vertices;
+        var t = mesh.triangles;
+        float area = 0f;
+        for (int i = 0; i < t.Length; i += 3)
+        {
+            Vector3 a = v[t[i]], b = v[t[i + 1]], c = v[t[i + 2]];
+            if (Mathf.Abs(a.y - height) < 1e-3f && Mathf.Abs(b.y - height) < 1e-3f && Mathf.Abs(c.y - height) < 1e-3f)
+            {
+                area += ((b.z - a.z) * (c.x - a.x) - (b.x - a.x) * (c.z - a.z)) / 2f;
+            }
         }
         return area;
     }
@@ -132,6 +150,22 @@ public class GeometryTests
         ground.UpdateMesh(new Shape(new[] { new Vector2(0, 0), new Vector2(0, 10), new Vector2(5, 10), new Vector2(5, 5), new Vector2(10, 5), new Vector2(10, 0) }));
         Assert.Equal(11.5f * 11.5f - 25f, UpwardArea(visual.GetComponent<DrateLix.ComponentModel.MeshFilter>().mesh), 2);
         DrateLix.ComponentModel.GameObjects.Remove(visual);
+    }
+
+    [Fact]
+    public void TerminalRoofContourIsTheSameBandWhicheverCornerItsOutlineStartsAt()
+    {
+        using var game = new TestGame();
+        // the roof contour's profile, 1 m wide and high, along a 10 m square outline listed from each corner in turn
+        var shape = new Extruder.ExtrusionShape(new[] { new Vector2(-1f, 0), new Vector2(-1f, 1), new Vector2(0, 1), Vector2.zero }, true, true);
+        var corners = new List<Vector3> { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(10, 0, -10), new Vector3(0, 0, -10) };
+        for (int i = 0; i < corners.Count; i++)
+        {
+            var path = Extruder.PathForPolygon(corners.GetRange(i, 4 - i).Concat(corners.GetRange(0, i)).ToList(), -1);
+            var mesh = new Extruder().ExtrudeShapeAlongPath(shape, path, true, Extruder.JointStyle.Corner).generatedMesh;
+            // its top is a 1 m band outside the square, each corner bevelled
+            Assert.Equal(12f * 12f - 100f - 4 * (1 - Mathf.Sqrt(0.5f)), FlatArea(mesh, 1f), 3);
+        }
     }
 
     [Fact]
