@@ -28,8 +28,11 @@ public class AudioSettings : AGameSettings
         m_musicSlider.SetValueWithoutNotify(SoundManager.mainAudio.GetVolume(SoundManager.SoundGroup.Music));
         m_soundsSlider.SetValueWithoutNotify(SoundManager.mainAudio.GetVolume(SoundManager.SoundGroup.Sounds));
         m_uiSoundsSlider.SetValueWithoutNotify(SoundManager.mainAudio.GetVolume(SoundManager.SoundGroup.UI));
+        m_musicSlider.onValueChanged.RemoveListener(OnMusicSliderChanged);
         m_musicSlider.onValueChanged.AddListener(OnMusicSliderChanged);
+        m_soundsSlider.onValueChanged.RemoveListener(OnSoundsSliderChanged);
         m_soundsSlider.onValueChanged.AddListener(OnSoundsSliderChanged);
+        m_uiSoundsSlider.onValueChanged.RemoveListener(OnUISoundsSliderChanged);
         m_uiSoundsSlider.onValueChanged.AddListener(OnUISoundsSliderChanged);
     }
 
