@@ -96,6 +96,12 @@ public class ManagementWindowTests
         Assert.Equal(1, parking.attachedVehiclesCount);
         Assert.Equal(money - 8000, finance.playerBalance);
         Assert.Equal("1/1", Field<TMPro.TMP_Text>(shop, "m_parkingSize").text);
+        // Pointed at, the bought bus shows its own name in the info panel, and the shop's bus then its model's title.
+        var panel = Field<ObjectInfoPanel>(DependencyResolver.Get<UIController>(false), "m_objectInfoPanel");
+        DependencyResolver.Get<UIController>(false).ShowObjectInfoPanel(UnityEngine.Object.FindObjectOfType<AirfieldStaff>().GetObjectInfoData());
+        Assert.Equal("AirfieldBus #1", Field<TMPro.TMP_Text>(panel, "title").text);
+        bus.OnPointerEnter(null);
+        Assert.Equal("AirfieldBus", Field<TMPro.TMP_Text>(panel, "title").text);
         // The parking is full: the next bus is refused.
         Field<Button>(bus, "m_button").onClick.Invoke();
         Assert.Equal(1, parking.attachedVehiclesCount);

@@ -55,6 +55,9 @@ public class MenuTests
                 Assert.Equal(tabs.Select(t => t == tab), tabs.Select(t => t.settings.gameObject.activeSelf));
             }
             Assert.NotEmpty(Object.FindObjectsOfType<KeyMappingItemHotKey>());
+            // Shown again, the graphics tab lists its frame-rate caps once.
+            tabs[0].button.onClick.Invoke();
+            Assert.Equal(5, Field<TMPro.TMP_Dropdown>(tabs[0].settings, "m_maxFrameRateDropdown").options.Count);
             tabs[2].button.onClick.Invoke();
             Field<Toggle>(tabs[2].settings, "m_showFPSToggle").isOn = false;
             Assert.Empty(game.errors);
