@@ -15,8 +15,8 @@ using Object = UnityEngine.Object;
 /// <summary>
 /// Clicking an object opens its window (ObjectPicker.Finish: WindowManager.OpenObjectWindow, inside a frame): a
 /// building's object window with its content layout, a facility building's facility window with its facility layouts,
-/// the airliner's window and the land piece's window; from a building's window the player renames, locates, stops and
-/// sells it. Hovering a building or a building panel's button shows the info panel.
+/// the airliner's window and the land piece's window; from a building's window the player renames, moves, locates,
+/// stops and sells it. Hovering a building or a building panel's button shows the info panel.
 /// </summary>
 public class ObjectWindowTests
 {
@@ -128,6 +128,32 @@ public class ObjectWindowTests
         Assert.Equal(balance + 7500, DependencyResolver.Get<FinanceManager>(false).playerBalance);
         Assert.False(window.gameObject.activeInHierarchy);
         Assert.False(StandInLoop.quitRequested);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
+    public void ASecurityCheckMovedFromItsWindowAndCancelledWithEscapeKeepsItsOpeningInItsWall()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        Run(new BuildModeChanged(true));
+        TerminalWithAGate();
+        Assert.NotEqual(0ul, Place("SecurityCheck", new Vector3(-1250, 0, 1355), 90));
+        StandInLoop.Run(2);
+        Run(new BuildModeChanged(false));
+        // Escape first closes the console typed at.
+        StandInPlayer.Press(KeyCode.Escape);
+        var wall = DependencyResolver.Get<DrateLix.Builders.Terminals.TerminalBuilder>(false).terminals.SelectMany(t => t.walls).Cast<DrateLix.Builders.Terminals.Wall>().Single(w => w.holes.Count > 0);
+        var opening = wall.holes.Values.Single().Select(p => (Vector3)p).ToList();
+
+        // The opening is lifted while the security check is moved, and put back where it was when the move is cancelled.
+        var window = Click<ObjectWindow>(Object.FindObjectOfType<DrateLix.Game.Staff.CheckPointSecurityCheck>().GetComponent<ObjectEditorLink>());
+        Field<Button>(window, "m_moveButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Empty(wall.holes);
+        StandInPlayer.Press(KeyCode.Escape);
+        Assert.Equal(opening, wall.holes.Values.Single().Select(p => (Vector3)p));
         Assert.Empty(game.errors);
     }
 
