@@ -232,6 +232,21 @@ public class ObjectWindowTests
     }
 
     [Fact]
+    public void ALandPieceRenamedFromItsWindowTakesTheNameTyped()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var window = Click<ObjectWindow>(Object.FindObjectOfType<LandPiece>());
+        Field<Button>(window, "m_renameButton").onClick.Invoke();
+        var dialog = window.GetComponentInChildren<RenameObjectDialogWindow>();
+        Field<TMP_InputField>(dialog, "m_inputField").text = "North field";
+        Field<Button>(dialog, "m_confirmButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal("North field", window.windowHeaderCaption.text);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void ARampRenamedFromItsWindowHeaderTakesTheNameTypedButNotOneABuildingHas()
     {
         using var game = StartInBuildMode();

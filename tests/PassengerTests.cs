@@ -81,6 +81,36 @@ public class PassengerTests
     }
 
     [Fact]
+    public void OutboundPassengersStillToComeInAfterASaveComeAtTheirTimes()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 10000000");
+        ulong stand = LinkedGate(TerminalWithAGate, ("Entrance", new Vector3(-1285, 0, 1335), 0), ("CheckInDesk", new Vector3(-1270, 0, 1345), 0));
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, (int)TimeManager.Now.AddMinutes(70).TimeOfDay.TotalMinutes)));
+        // Saved and loaded once the first of the flight's passengers has come in, the rest come in at their times, not
+        // all at once on loading.
+        System.Func<OutboundTerminalService> terminal = () => DependencyResolver.Get<FlightDispatcherManager>(false).Get("AP101")?.m_terminalOutboundService as OutboundTerminalService;
+        for (int k = 0; k < 120 && terminal()?.m_data.spawned is null or 0; k++)
+        {
+            StandInPlayer.Type("wait 0.00:01 30");
+            Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        }
+        Assert.True(terminal().m_data.spawned < terminal().totalPassengers);
+        StandInPlayer.Type("save spawning");
+        StandInPlayer.Type("load spawning");
+        StandInLoop.Run(5);
+        var end = TimeManager.Now.AddMinutes(1);
+        StandInPlayer.Type("wait 0.00:01 30");
+        Assert.True(StandInPlayer.RunUntil(() => TimeManager.Now >= end, 6000));
+        Assert.True(terminal().m_data.spawned < terminal().totalPassengers);
+        StandInPlayer.Type("wait 0.00:40 30");
+        Assert.True(StandInPlayer.RunUntil(() => terminal().m_data.spawned == terminal().totalPassengers, 20000));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void WithoutAnEntranceTheFlightsOutboundPassengersAreNotCalled()
     {
         using var game = new TestGame();
