@@ -2131,6 +2131,10 @@ public class GameController : IConsoleCommandProvider
         if (scenarioFileName != null)
         {
             scenario = commandManager.LoadScenario(Path.GetFileNameWithoutExtension(scenarioFileName));
+        }
+
+        if (scenario != null)
+        {
             object rndData = scenario.GetRandomizerData();
             if (rndData != null)
             {
