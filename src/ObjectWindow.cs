@@ -555,16 +555,7 @@ public class ObjectWindow : Window, IObjectInfoWindow
         var provider = obj as IObjectEditorProvider;
         ObjectEditor objectEditor = provider == null ? (obj as ObjectEditor) : provider.objectEditor;
 
-        UnsubscribeFromUpdate();
-        if (m_objectEditor != null)
-        {
-            m_objectEditor.hasBeenStoppedEvent -= TerminalObjectHasBeenStopped;
-        }
-        var previousCheckPoint = m_contentLayoutProvider as CheckPointStaff;
-        if (previousCheckPoint != null)
-        {
-            previousCheckPoint.DestroyedInfo -= CloseWindow;
-        }
+        UnsubscribeFromShownObject();
 
         m_contentLayoutProvider = objectEditor.gameObject.GetComponent<IContentLayoutProvider>();
         InitWithObjectEditor(objectEditor);
@@ -735,6 +726,15 @@ public class ObjectWindow : Window, IObjectInfoWindow
     {
         SoundManager.mainAudio.PlaySound("Play_WindowClose");
 
+        UnsubscribeFromShownObject();
+
+        m_airlinerParking = null;
+
+        HidePanel();
+    }
+
+    private void UnsubscribeFromShownObject()
+    {
         UnsubscribeFromUpdate();
 
         if (m_objectEditor != null)
@@ -747,10 +747,6 @@ public class ObjectWindow : Window, IObjectInfoWindow
         {
             checkPoint.DestroyedInfo -= CloseWindow;
         }
-
-        m_airlinerParking = null;
-
-        HidePanel();
     }
 
     /// <summary>

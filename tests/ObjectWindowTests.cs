@@ -157,18 +157,24 @@ public class ObjectWindowTests
         Assert.Empty(game.errors);
     }
 
-    [Fact]
-    public void TheAirlinerOnAStandClickedShowsItsFlightAndServices()
+    static AirlinerParking StandWithAnAirlinerOfFlightAP101()
     {
-        using var game = new TestGame();
-        game.StartGame();
-        StandInPlayer.Type("set_money 1000000");
         Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
         StandInLoop.Run(2);
         var stand = Object.FindObjectOfType<AirlinerParking>();
         StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
         StandInPlayer.Type($"assign_flight {stand.number} {stand.airliner.name} AP101");
         StandInLoop.Run(2);
+        return stand;
+    }
+
+    [Fact]
+    public void TheAirlinerOnAStandClickedShowsItsFlightAndServices()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        var stand = StandWithAnAirlinerOfFlightAP101();
 
         var window = Click<AirplaneWindow>(stand.airliner);
         Assert.Equal("AP101", Field<TMP_Text>(window, "m_flightName").text);
@@ -193,12 +199,7 @@ public class ObjectWindowTests
         game.StartGame();
         StandInPlayer.Type("set_money 1000000");
         StandInPlayer.Type("set_time 15:00");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        StandInLoop.Run(2);
-        var stand = Object.FindObjectOfType<AirlinerParking>();
-        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
-        StandInPlayer.Type($"assign_flight {stand.number} {stand.airliner.name} AP101");
-        StandInLoop.Run(2);
+        var stand = StandWithAnAirlinerOfFlightAP101();
 
         // AP101 assigned at 15:00 arrives then and leaves at 16:30.
         var window = Click<ObjectWindow>(stand.GetComponent<ObjectEditorLink>());
