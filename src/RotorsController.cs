@@ -179,9 +179,10 @@ public class RotorsController : MonoBehaviour, ISavable, ITime {
 		m_tween.timeScale = TimeManager.timeScale;
 
 		// A restored tween is jumped to its saved point, e.g. 0.5 of a 3 s transition resumes at
-		// 1.5 s; m_state and m_oldState change only on a fresh switch.
+		// 1.5 s; m_oldState changes only on a fresh switch.
 		if (progress != float.MaxValue) {
 			m_tween.Goto(progress*m_tween.Duration());
+			m_state = state;
 		} else {
 			m_oldState = m_state;
 			m_state = state;
