@@ -238,7 +238,7 @@ public class RouteSimpleSurround : Route {
         }
         else {
             var internalPoint = new InternalPoint();
-            SerializableVector3 localPosition = transform.position + m_internalBorder.ClosestPoint(( Vector3 ) internalNode.position - transform.position);
+            SerializableVector3 localPosition = transform.TransformPoint(m_internalBorder.ClosestPoint(transform.InverseTransformPoint(( Vector3 ) internalNode.position)));
             internalPoint.pathNode = new PathNode(mask, localPosition);
             m_internalConnections.Add(internalPoint);
         }
@@ -251,6 +251,9 @@ public class RouteSimpleSurround : Route {
     }
 
     void TryAddExternalConnection(PathNode node) {
+        if (node == null) {
+            return;
+        }
         if (!m_restrictExternalsWithBounds) {
             m_externalConnections.Add(node);
             return;
