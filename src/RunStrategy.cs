@@ -164,6 +164,12 @@ public class RunStrategy : Node
             return guid;
         }
 
-        return (port.Connection.node as RunStrategy).guid;
+        var node = port.Connection.node;
+        while (node is ValueSwitchNode n)
+        {
+            node = n.GetNextNode();
+        }
+
+        return node is RunStrategy runStrategy ? runStrategy.guid : guid;
     }
 }
