@@ -181,9 +181,13 @@ public class SHCamera : MonoBehaviour, ISaveData, ICamera
         private void Setup(IInput inputManager, InputData previous)
         {
             m_state = (int)State.NoInput;
+            m_hasInput = false;
+            m_scrollWheel = 0;
+            m_deltaMousePosition = Vector2.zero;
+            Array.Clear(m_mouseButtons, 0, m_mouseButtons.Length);
 
-            // With input disabled, only the key flags are reset. Mouse buttons, scroll, position,
-            // delta and hasInput keep what this instance last held.
+            // With input disabled, keys, mouse buttons, scroll, delta and hasInput stay cleared.
+            // Only the position keeps what this instance last held.
             if (!inputManager.isEnabled)
             {
                 return;
