@@ -27,7 +27,11 @@ public class SHConnectionLaneBuilder : IConnectionLaneBuilder {
 
         if (laneConnections.connectionLane.bezierCurves != null && laneConnections.lanesRelation == LineRelation.Intersects) {
 
-            var t = LineDataHelper.GetTForLines(laneConnections.lane1.GetLine().Inverse(), laneConnections.lane2.GetLine());
+            var lane1 = laneConnections.lane1;
+            var lane2 = laneConnections.lane2;
+            var line1 = lane1.destination != 0 ? lane1.GetLine() : new Line(lane1.startPoint, lane1.startPoint + lane1.GetLaneDirection(0f));
+            var line2 = lane2.destination != 0 ? lane2.GetLine() : new Line(lane2.startPoint, lane2.startPoint + lane2.GetLaneDirection(0f));
+            var t = LineDataHelper.GetTForLines(line1.Inverse(), line2);
 
             var c0 = Vector3.Lerp(laneConnections.maneuverStart, intersectionPoint3d, t);
             var c1 = Vector3.Lerp(laneConnections.maneuverEnd, intersectionPoint3d, t);
