@@ -233,7 +233,20 @@ public static class SaveDataSystem
             using (var file = File.Open(saveFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 Debug.Log("LoadFromPath(1)_2_deserialize_1");
-                SaveHeader header = ReadHeader(file);
+                SaveHeader header;
+                try
+                {
+                    header = ReadHeader(file);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogWarning("Couldn't read header of file \"" + saveFilePath +
+                                     "\" seems to be corrupted");
+                    Debug.LogError(e);
+                    isLoading = false;
+                    loadingFileName = null;
+                    return null;
+                }
                 Debug.Log("LoadFromPath(1)_2_deserialize_1_" + header?.name);
                 if (file != null && file.Length > 0)
                 {
