@@ -25,6 +25,7 @@ public class ScreenRecorder: MonoBehaviour, IVideoRecorder
 	int savingFrameNumber;
 
 	Queue<byte[]> frameQueue;
+	readonly object frameQueueLock = new object();
 	string persistentDataPath;
 	int screenWidth;
 	int screenHeight;
@@ -135,7 +136,11 @@ public class ScreenRecorder: MonoBehaviour, IVideoRecorder
 
 			for(int i = 0; i < framesToCapture;i++)
 			{
-				frameQueue.Enqueue(tempTexture2D.GetRawTextureData());
+				byte[] frameData = tempTexture2D.GetRawTextureData();
+				lock (frameQueueLock)
+				{
+					frameQueue.Enqueue(frameData);
+				}
 				frameNumber++;
 				if (frameNumber%frameRate==0) 
 					print("Frame " + frameNumber.ToString());
@@ -159,18 +164,27 @@ public class ScreenRecorder: MonoBehaviour, IVideoRecorder
 		while (threadIsProcessing)
 		{
 
-			if (frameQueue.Count > 0) 
+			byte[] frame = null;
+			int remaining = 0;
+			lock (frameQueueLock)
+			{
+				if (frameQueue.Count > 0)
+					frame = frameQueue.Dequeue();
+				remaining = frameQueue.Count;
+			}
+
+			if (frame != null) 
 			{
 				// Files are named frame0.bmp, frame1.bmp and so on, in dequeue order.
 				using(FileStream fs = new FileStream(persistentDataPath+"/frame" +savingFrameNumber.ToString() + ".bmp", FileMode.Create))
 				{
-					BitmapEncoder.WriteBitmap(fs, screenWidth, screenHeight, frameQueue.Dequeue());
+					BitmapEncoder.WriteBitmap(fs, screenWidth, screenHeight, frame);
 					fs.Close();
 				}
 
 				savingFrameNumber ++;
 				print("Saved " + savingFrameNumber.ToString() + " frames. "
-					+ frameQueue.Count.ToString() +" frames remaining.");
+					+ remaining.ToString() +" frames remaining.");
 
 			} 
 			else 
