@@ -130,9 +130,9 @@ public class SemiTrailerAgentPart : MonoBehaviour, IVehicleAgentPart
         m_anchorPointsOffsets = new float[m_partData.anchorPoints.Length];
         for (int i = 0; i < m_partData.anchorPoints.Length; i++)
         {
-            // Offsets are distances from the agent's position, so m_vehicleAgent must be set
-            // before this runs.
-            m_anchorPointsOffsets[i] = (m_partData.anchorPoints[i] - m_vehicleAgent.worldPosition).magnitude;
+            // Offsets are signed distances from the agent's position along its direction, so
+            // m_vehicleAgent must be set before this runs.
+            m_anchorPointsOffsets[i] = Vector3.Dot(m_partData.anchorPoints[i] - m_vehicleAgent.worldPosition, m_vehicleAgent.direction.normalized);
         }
 
         m_anchorPointDistances = new float[m_partData.anchorPoints.Length];
