@@ -319,6 +319,13 @@ public class ServiceViewItem : MonoBehaviour, IScrollItem
 		}
 	}
 
+	private void OnDestroy()
+	{
+		if(m_serviceData != null) {
+			m_serviceData.updateEvent -= Updated;
+		}
+	}
+
 	public void WillBeHidden()
 	{
 	}
