@@ -27,6 +27,7 @@ public class ServiceVisuals : ScriptableObject
     public static Item? GetVisualsFor(ServiceVisuals visuals, string serviceName)
     {
         // Matches on exact, case-sensitive name; the first match wins.
-        return Array.Find(visuals.m_items, x => x.name == serviceName);
+        int index = Array.FindIndex(visuals.m_items, x => x.name == serviceName);
+        return index >= 0 ? visuals.m_items[index] : (Item?)null;
     }
 }
