@@ -333,7 +333,10 @@ namespace Settings
 				result.averageHandlingReward = 0;
 
                 // assesmentWeight comes from the airline named by companyName.
-                result.assesmentWeight = airlineSettings.assesmentWeight;
+                if (airlineSettings != null)
+                {
+                    result.assesmentWeight = airlineSettings.assesmentWeight;
+                }
                 // Gives text such as "37 - 512". The first part is 1..99 from the model and the
                 // second is 1..999 from the flight id, and the same inputs give the same text
                 // within a run.
