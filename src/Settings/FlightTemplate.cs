@@ -42,9 +42,11 @@ namespace Settings
         [Parse]
         public int baseReward;
         /// <summary>
-        /// These two bounds carry no Parse attribute. approximateIncome below averages them.
+        /// These two bounds are read by the generic parse. approximateIncome below averages them.
         /// </summary>
+        [Parse]
         public int approximateIncomeMin;
+        [Parse]
         public int approximateIncomeMax;
         #endregion
 
