@@ -776,7 +776,8 @@ namespace Settings
 
                         if (isSequenceOfEnum)
                         {
-                            var addMethod = fieldType.GetMethod("Add");
+                            var createdType = fieldType.IsInterface ? typeof(List<>).MakeGenericType(enumType) : fieldType;
+                            var addMethod = createdType.GetMethod("Add");
                             result.Add(key, new LambdaParser<T>
                             {
                                 setter = (T o, Dictionary<string, object> d, string k) =>
@@ -798,11 +799,11 @@ namespace Settings
                                                 arr.SetValue(enumVal, i);
                                             }
 
-                                            (member as FieldInfo).SetValue(o, arr);
+                                            TypesUtils.SetValue(member, o, arr);
                                             return;
                                         }
 
-                                        var target = Activator.CreateInstance(fieldType);
+                                        var target = Activator.CreateInstance(createdType);
                                         foreach (var item in list)
                                         {
                                             var enumString = item as string;
@@ -810,10 +811,10 @@ namespace Settings
                                             addMethod.Invoke(target, new object[] { enumVal });
                                         }
 
-                                        (member as FieldInfo).SetValue(o, target);
+                                        TypesUtils.SetValue(member, o, target);
                                     }
                                 },
-                                getter = (T o) => TypesUtils.GetValue(member, o).ToString()
+                                getter = (T o) => (TypesUtils.GetValue(member, o) as System.Collections.IEnumerable)?.Cast<object>().Select(e => (object)e.ToString()).ToList()
                             });
                         }
                         else
