@@ -204,11 +204,15 @@ public class ShapeCreator : MonoBehaviour, IGenericShape
         if (!m_localSpace) return points;
         if(m_worldPoints != null)
         {
-            // The world-space copy is built on the first call and returned unchanged after that.
-            return m_worldPoints;
+            // The world-space copy is built on the first call and refilled from the current points after that.
+            m_worldPoints.Clear();
+            m_worldPoints.AddRange(points);
+        }
+        else
+        {
+            m_worldPoints = new List<Vector3>(points);
         }
         //Convert to world space if in local space.
-        m_worldPoints = new List<Vector3>(points);
         for (int i = 0; i < m_worldPoints.Count; ++i)
         {
             m_worldPoints[i] = this.transform.TransformPoint(m_worldPoints[i]);
