@@ -376,8 +376,9 @@ public class ShapeEasyMarkupTool : Tool
         public SerializableVector3 point;
         public PositionOnPolygon position;
         /// <summary>
-        /// For point, index is a markup point. For line, it is the crossed edge. For inside and
-        /// newPoint, it is set when Finish adds the point.
+        /// For point, index is a markup point. For line, it is the crossed edge. For inside, it is
+        /// set when Finish adds the point. For newPoint, it is an earlier polyline entry until
+        /// Finish replaces it with that entry's point index.
         /// </summary>
         public int index;
 
@@ -612,9 +613,12 @@ public class ShapeEasyMarkupTool : Tool
                     }
                     break;
                 case PositionOnPolygon.inside:
-                case PositionOnPolygon.newPoint:
                     int index = m_markupData.AddPoint(point.point);
                     point.index = index;
+                    m_newPolyline[i] = point;
+                    break;
+                case PositionOnPolygon.newPoint:
+                    point.index = m_newPolyline[point.index].index;
                     m_newPolyline[i] = point;
                     break;
             }
