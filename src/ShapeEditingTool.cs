@@ -85,12 +85,20 @@ public class ShapeEditingTool : Tool
 
     public override InputPhase CheckInput()
     {
-        // A right press ends a started action. A left press starts one and a left release ends it.
+        // A right press ends a started action. A left press starts one, or with Shift over a point
+        // deletes that point, and a left release ends it.
         if (m_inputManager.GetMouseButtonDown(1) && started)
             return InputPhase.ShouldFinish;
 
         if (m_inputManager.GetMouseButtonDown(0) && !started)
-            return m_inputManager.GetKey(KeyActions.Shift) ? InputPhase.CanStart : InputPhase.CanStart;
+        {
+            if (m_inputManager.GetKey(KeyActions.Shift) && m_selectionInfo.mouseIsOverPoint)
+            {
+                HandleShiftLeftMouseDown(GetMouseWorldPosition(worldInput));
+                return InputPhase.NoInput;
+            }
+            return InputPhase.CanStart;
+        }
 
         if (m_inputManager.GetMouseButtonUp(0) && started)
             return InputPhase.ShouldFinish;
@@ -122,6 +130,8 @@ public class ShapeEditingTool : Tool
         {
             if (!shiftPressed)
             {
+                if (!m_selectionInfo.mouseIsOverLine)
+                    return;
                 m_selectionInfo.lineIsSelected      = true;
                 // Both endpoints are saved so Finish can replay the edge move for undo. The end
                 // index wraps: with 4 points, edge 3 runs from point 3 to point 0.
@@ -140,6 +150,7 @@ public class ShapeEditingTool : Tool
                 m_selectionInfo.mouseIsOverLine = false;
                 m_selectionInfo.lineIndex       = -1;
                 m_selectionInfo.pointIndex      = index;
+                m_selectionInfo.mouseIsOverPoint = true;
             }
         }
         else
@@ -187,8 +198,8 @@ public class ShapeEditingTool : Tool
     }
 
     /// <summary>
-    /// Puts a dragged point back where it started. Nothing is recorded because the net change is
-    /// none.
+    /// Puts a dragged point or edge back where it started. Nothing is recorded because the net
+    /// change is none.
     /// </summary>
     public override void Cancel()
     {
@@ -198,6 +209,13 @@ public class ShapeEditingTool : Tool
             shapeCreator.SetPointPosition(m_selectionInfo.pointIndex, m_selectionInfo.pointAtStartOfDrag);
             m_selectionInfo.pointIsSelected = false;
             m_selectionInfo.pointIndex = -1;
+            needsRepaint = true;
+        }
+        else if (m_selectionInfo.lineIsSelected)
+        {
+            shapeCreator.SetPointPosition(m_selectionInfo.lineIndex, m_selectionInfo.edgeStartAtStartOfDrag);
+            shapeCreator.SetPointPosition((m_selectionInfo.lineIndex + 1) % shapeCreator.GetPointsCount(), m_selectionInfo.edgeEndAtStartOfDrag);
+            m_selectionInfo.lineIsSelected = false;
             needsRepaint = true;
         }
     }
@@ -259,8 +277,9 @@ public class ShapeEditingTool : Tool
     {
         base.UpdateCursor(isOverUI);
         Vector3 mousePosition = GetMouseWorldPosition(worldInput);
-        // Hover is frozen while a point is dragged, so pointIndex cannot change mid-drag.
-        if (!m_selectionInfo.pointIsSelected)
+        // Hover is frozen while a point or edge is dragged, so pointIndex and lineIndex cannot
+        // change mid-drag.
+        if (!m_selectionInfo.pointIsSelected && !m_selectionInfo.lineIsSelected)
         {
             UpdateMouseOverInfo(mousePosition);                
         }
