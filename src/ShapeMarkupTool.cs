@@ -336,7 +336,7 @@ public class ShapeMarkupTool : Tool {
             
             var markupDataPoints = m_markupData.points;
             // Flag test: an edge hit counts only when the cursor is not outside the outline.
-            if ((Utils.PolygonContainsPoint(markupDataPoints, mousePosition.ToV2(), v3 => v3.ToV2()) & PositionInPolygon.outOfPolygon) == PositionInPolygon.outOfPolygon) {
+            if ((Utils.PolygonContainsPoint(m_shapeMarkup.shapeCreator.points, mousePosition.ToV2(), v3 => v3.ToV2()) & PositionInPolygon.outOfPolygon) == PositionInPolygon.outOfPolygon) {
                 return res;
             }
 
@@ -405,17 +405,21 @@ public class ShapeMarkupTool : Tool {
 
         var edgeOfStartPoint = GetPolyEdgeForPolylinePoint(m_newPolyline[0], m_markupData);
         var edgeOfEndPoint   = GetPolyEdgeForPolylinePoint(m_newPolyline[^1], m_markupData);
+        if (edgeOfStartPoint == null || edgeOfEndPoint == null) {
+            m_newPolyline.Clear();
+            return;
+        }
         // Start and end must be read on the same piece. A cut edge's twin carries the polygonId of
         // the piece on its other side, so the twin of the start, of the end, or of both is swapped
         // in until the ids agree. If none match, the edges are kept as they are.
         if (edgeOfStartPoint.polygonId != edgeOfEndPoint.polygonId) {
-            if (edgeOfStartPoint.oppositeEdge.polygonId == edgeOfEndPoint.polygonId) {
+            if (edgeOfStartPoint.oppositeEdge?.polygonId == edgeOfEndPoint.polygonId) {
                 edgeOfStartPoint = edgeOfStartPoint.oppositeEdge;
             }
-            else if (edgeOfStartPoint.polygonId == edgeOfEndPoint.oppositeEdge.polygonId) {
+            else if (edgeOfStartPoint.polygonId == edgeOfEndPoint.oppositeEdge?.polygonId) {
                 edgeOfEndPoint = edgeOfEndPoint.oppositeEdge;
             }
-            else if(edgeOfStartPoint.oppositeEdge.polygonId == edgeOfEndPoint.oppositeEdge.polygonId) {
+            else if(edgeOfStartPoint.oppositeEdge != null && edgeOfEndPoint.oppositeEdge != null && edgeOfStartPoint.oppositeEdge.polygonId == edgeOfEndPoint.oppositeEdge.polygonId) {
                 edgeOfStartPoint = edgeOfStartPoint.oppositeEdge;
                 edgeOfEndPoint = edgeOfEndPoint.oppositeEdge;
             }
