@@ -77,9 +77,10 @@ public class SkyBoxCycle : MonoBehaviour
             foreach (var textureName in currentSkyboxTextures)
             {
                 m_skyboxMaterial.SetTexture(textureName.Key, textureName.Value);
-                // The "2" slots take the following period's textures. Every key present in this
-                // slot must also exist in the next slot, or the lookup throws.
-                m_skyboxMaterial.SetTexture(textureName.Key + "2", nextSkyboxTextures[textureName.Key]);
+                // The "2" slots take the following period's textures. A key missing from the next
+                // slot falls back to this slot's texture.
+                Texture nextTexture;
+                m_skyboxMaterial.SetTexture(textureName.Key + "2", nextSkyboxTextures.TryGetValue(textureName.Key, out nextTexture) ? nextTexture : textureName.Value);
             }
             m_currentSkyboxIndex = skyboxIndexForCurrentTime;
         }
