@@ -309,10 +309,15 @@ public class SmartScrollList<T> where T : MonoBehaviour, IScrollItem
     {
         var rect = m_targetScrollRect.viewport.rect;
         var size = isVertical ? rect.height : rect.width;
+        var oldCount = m_items.Count;
         SetViewPortDimenstion(size);
         var normalized = m_targetScrollRect.normalizedPosition;
         var scroll = isVertical ? normalized.y : normalized.x;
         SetScrollPosition(scroll);
+        if (m_items.Count > oldCount)
+        {
+            UpdateVisibleItems();
+        }
     }
 
     protected virtual T InstantiateItemPrefab()
