@@ -187,6 +187,7 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
     {
         if(m_placement == GameObjectInfo.PlacementDestination.unknown) return;
 
+        DestroyMeshes(m_spacingContainer);
         m_spacingContainer.transform.Clear();
 
         m_placement = GameObjectInfo.PlacementDestination.unknown;
@@ -194,6 +195,12 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
         LenseManager.Deactivate<DirectionArrowsLense>();
     }
  
+    private static void DestroyMeshes(GameObject root)
+    {
+        foreach (var filter in root.GetComponentsInChildren<MeshFilter>(true))
+            if (filter.sharedMesh != null) UnityEngine.Object.Destroy(filter.sharedMesh);
+    }
+
     private void ShowSpacingArea(List<List<IntPoint>> polygons, float height, float tileWidth, int layer)
     {
         Vector2 tileSize = new Vector2(5, 5);
@@ -552,6 +559,7 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
 
         if( stencilDesc.spacingZone != null )
         {
+            DestroyMeshes( stencilDesc.spacingZone );
             UnityEngine.Object.Destroy( stencilDesc.spacingZone );
         }
 
