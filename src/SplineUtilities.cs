@@ -37,7 +37,7 @@ public static class SplineUtilities
         int vertexCount = 0;
         for (int i = 0; i < shape.vertices.Length - 1; i++)
         {
-            int verticesOffset = independentIndexes ? vertexesOnSideSegment * i : 0;
+            int verticesOffset = independentIndexes ? vertexesPerSegment * i : 0;
             
             ExtrudeShape.Vertex currentShapeVertex = shape.vertices[i    ];
             ExtrudeShape.Vertex nextShapeVertex    = shape.vertices[i + 1];
