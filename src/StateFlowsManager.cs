@@ -27,14 +27,15 @@ public class StateFlowsManager
 
     public static void PutStateFlowGraph(StateFlowGraph flowGraph)
     {
-        // The pool is chosen by the graph's type name, so a graph returns to its own pool only
-        // when its id equals that name.
-        var name = flowGraph.GetType().Name;
+        // The pool is chosen by the graph id the instance was created for, falling back to the
+        // graph's type name for instances not created by a pool.
+        var name = instance.m_instanceIds.TryGetValue(flowGraph, out var graphId) ? graphId : flowGraph.GetType().Name;
         instance.GetPool(name).Release(flowGraph);
     }
 
     readonly Dictionary<string, StateFlowGraph> m_masterObjects = new Dictionary<string, StateFlowGraph>();
     readonly Dictionary<string, ObjectPool<StateFlowGraph>> m_graphsCache = new Dictionary<string, ObjectPool<StateFlowGraph>>();
+    readonly Dictionary<StateFlowGraph, string> m_instanceIds = new Dictionary<StateFlowGraph, string>();
 
     ObjectPool<StateFlowGraph> GetPool(string graphId)
     {
@@ -57,6 +58,7 @@ public class StateFlowsManager
 
     void ActionOnDestroy(StateFlowGraph obj)
     {
+        m_instanceIds.Remove(obj);
         UnityEngine.Object.Destroy(obj);
     }
 
@@ -69,6 +71,8 @@ public class StateFlowsManager
 
         // Every pooled entry is a copy, never the loaded asset itself.
         var instance = masterObj.Copy() as StateFlowGraph;
+        if (instance != null)
+            m_instanceIds[instance] = graphId;
         return instance;
     }
 }
