@@ -53,6 +53,7 @@ public class SubmeshOrganizer : MonoBehaviour{
 		Mesh mesh = meshFilter.mesh;
 		Material material = null;
 		List<int> indexes = new List<int>();
+		var newTriangles = new List<int[]>();
 
 		int newSubMeshCount = 0;
 		for (int i = 0; i < m_subMeshes.Count; i++)
@@ -72,9 +73,10 @@ public class SubmeshOrganizer : MonoBehaviour{
 					if(material != null && indexes.Count != 0)
 					{
 						newMaterials.Add(material);
-						// Runs overwrite slots 0, 1, 2 in order. An entry whose originalIndex
-						// points to a slot already written would read merged triangles.
-						mesh.SetTriangles(indexes, newSubMeshCount++);
+						// Runs are kept aside and written to slots 0, 1, 2 after the loop, so every
+						// entry still reads its own original triangles.
+						newTriangles.Add(indexes.ToArray());
+						newSubMeshCount++;
 						indexes.Clear();
 					}
 					material = subMesh.material;
@@ -86,8 +88,14 @@ public class SubmeshOrganizer : MonoBehaviour{
 		if(indexes.Count != 0)
 		{
 			newMaterials.Add(material);
-			mesh.SetTriangles(indexes, newSubMeshCount++);
+			newTriangles.Add(indexes.ToArray());
+			newSubMeshCount++;
 			indexes.Clear();
+		}
+
+		for (int i = 0; i < newTriangles.Count; i++)
+		{
+			mesh.SetTriangles(newTriangles[i], i);
 		}
 
 		// Material i belongs to new submesh i.
