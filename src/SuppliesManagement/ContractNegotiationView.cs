@@ -246,7 +246,7 @@ namespace SuppliesManagement
 			string resourceId = ResourceContractManager.GetResourceId(m_jobType);
 			// Both calls to IsAvailable read lock state by the key resourceId + "Contracts" with
 			// the contract type name.
-			if ((IsAvailable(supplierItem, m_activeContractType, resourceId) & ContractAvailabilityStatus.Available) != 0)
+			if ((IsAvailable(supplierItem, m_activeContractType, resourceId) & ContractAvailabilityStatus.Available) != ContractAvailabilityStatus.Available)
 			{
 				m_activeContractType = ContractType.Unknown;
 			}
