@@ -289,7 +289,6 @@ namespace SuppliesManagement
                     m_activeDeliveries.Add(deliveryPart);
                     m_activeDeliveries.Sort((ResourceStorageManager.DeliveryPart d1, ResourceStorageManager.DeliveryPart d2) => d1.deliveryBaseTime.CompareTo(d2.deliveryBaseTime));
                     contractHasBeenChanged?.Invoke(resourceContract, ContractChangeType.Signed);
-                    newDeliveryStarted?.Invoke(deliveryPart);
                     return;
                 }
 
@@ -360,6 +359,7 @@ namespace SuppliesManagement
                     DateTime dateTime = TimeManager.Now.Date.Add(newDeliveryTime);
                     dateTime = dateTime.AddDays(daysOffsetForTime);
                     deliveryPart.ChangeDeliveryTime(dateTime);
+                    m_activeDeliveries.Sort((ResourceStorageManager.DeliveryPart d1, ResourceStorageManager.DeliveryPart d2) => d1.deliveryBaseTime.CompareTo(d2.deliveryBaseTime));
                 }
 
                 Redistribute();
