@@ -58,7 +58,7 @@ public class TaskInfoView : MonoBehaviour, ITaskListener
         m_doneIcon.sprite = m_task.IsCompleted ? m_done : m_inProgress;
         // Progress is capped at the total, so progress 12 of 10 shows a full bar and "10/10".
         var cur = Math.Min(m_task.progress, m_task.totalProgress);
-        m_progress.fillAmount = cur / m_task.totalProgress;
+        m_progress.fillAmount = (float)cur / m_task.totalProgress;
         m_progressLabel.text = $"{Mathf.RoundToInt(cur)}/{m_task.totalProgress}";
     }
 
