@@ -62,7 +62,7 @@ public static class TerminalNetwork {
     {
         get
         {
-            var returnVariable = new ITerminalNetworkActorAgent[m_groupByAgent.Count];
+            var returnVariable = new ITerminalNetworkAgent[m_groupByAgent.Count];
             m_groupByAgent.Keys.CopyTo(returnVariable, 0);
             return returnVariable;
         }
