@@ -733,6 +733,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
 
     void CreateLandPieces() {
         m_landPiecesContrainer.transform.Clear();
+        m_landPiecesObjects.Clear();
 
         foreach(var sp in m_availableForPurchaseLands) {
             GameObject lp = new GameObject(sp.settingsId);
@@ -1202,8 +1203,8 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
     }
 
     /// <summary>
-    /// Trees are returned to the cache and decorations are destroyed. LoadGame later recreates
-    /// both.
+    /// Trees and buildings are returned to the cache and decorations are destroyed. LoadGame later
+    /// recreates them all.
     /// </summary>
     public void PrepareToLoadGame() {
         if(m_trees != null) {
@@ -1214,6 +1215,14 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
                 }
             }
             m_trees.Clear();
+        }
+        if(m_buildings != null) {
+            foreach(var b in m_buildings) {
+                if(b.gameObject != null) {
+                    m_treesCache.HideGameObject(b.entity.elementPrefab, b.gameObject);
+                }
+            }
+            m_buildings.Clear();
         }
         if(m_decorations != null) {
             foreach(var d in m_decorations) {
@@ -1376,7 +1385,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
     } 
 
     public bool IsShapeInZone(Shape shape) {
-        if(m_currentWorldShape.IntersectsWith(shape, Geometry.PolygonsRelation.Intersects | Geometry.PolygonsRelation.Contains)) {
+        if(m_currentWorldShape.RelationWithPolygon(shape.mutablePoints) != Geometry.PolygonsRelation.Contains) {
             return false;
         }
 
@@ -1449,8 +1458,12 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
 
     bool CanPurchaseLand(string landId, out float price) {
         // m_landPiecesObjects holds only pieces currently for sale, so only those ids can be
-        // priced here.
+        // priced here. An owned or unknown id cannot be bought.
         LandPiece landPiece = m_landPiecesObjects.FirstOrDefault(p => p.settingsId == landId);
+        if(landPiece == null) {
+            price = 0;
+            return false;
+        }
 
         FinanceManager financeManager = DependencyResolver.Get<FinanceManager>();
         price = landPiece.landSettings.price;
