@@ -302,7 +302,7 @@ public class TestScriptsPlayer : MonoBehaviour, IConsoleCommandProvider
 	/// </summary>
 	Waiter LoadTest(string folderName, float duration, float saveInterval, float speed)
 	{
-		m_waitingInProgress = false;
+		m_waitingInProgress = true;
 		int countFiles = Mathf.CeilToInt(duration / saveInterval);
 		List<IntervalFileInfo> intervalSaves = new List<IntervalFileInfo>();
 		for (int i = 0; i < countFiles; i++) {
