@@ -92,6 +92,7 @@ public class TimePanel : GameComponent, ITime, ITimeSpeedLocker
 
     public void TimeSpeedLocked(SpeedType type, bool locked)
     {
+        SetupIfNeeded();
         m_buttons[type].button.interactable = !locked;
         UpdateSpeedButtons(TimeManager.speedType);
     }
