@@ -137,7 +137,7 @@ public class TrackingIconGroup : MonoBehaviour
             m_timeToNextIcon -= (1f / interval) * Time.deltaTime;
             if (m_timeToNextIcon < 0)
             {
-                m_timeToNextIcon = interval;
+                m_timeToNextIcon = 1f;
                 // The timer starts at 0, so with several icons the first switch happens on the
                 // first update.
                 m_trackingIcons[m_currentIndex].gameObject.SetActive(false);
