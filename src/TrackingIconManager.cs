@@ -113,7 +113,7 @@ public class TrackingIconManager : MonoBehaviour
                 }
 
                 TooltipPointerHandler pointerHandler = activeGroup.current.tooltipPointerHandler;
-                if (Contains(pointerHandler))
+                if (pointerHandler != null && Contains(pointerHandler))
                 {
                     candidateTooltipPointerHandler = pointerHandler;
                     // The first hit wins. HashSet order is unspecified, so overlapping icons
@@ -134,7 +134,7 @@ public class TrackingIconManager : MonoBehaviour
 
                 Debug.Log("show tooltip");
             }
-            else if (candidateTooltipPointerHandler == null && m_currentTooltipPointerHandler) 
+            else if (candidateTooltipPointerHandler == null && !ReferenceEquals(m_currentTooltipPointerHandler, null)) 
             {
                 m_currentTooltipPointerHandler.toolTipDescription.OnPointerExit(null);
                 m_currentTooltipPointerHandler = null;
@@ -144,7 +144,7 @@ public class TrackingIconManager : MonoBehaviour
                 Debug.Log("hide tooltip");
             }
         }
-        else if (m_currentTooltipPointerHandler)
+        else if (!ReferenceEquals(m_currentTooltipPointerHandler, null))
         {
             m_currentTooltipPointerHandler.toolTipDescription.OnPointerExit(null);
             m_currentTooltipPointerHandler = null;
