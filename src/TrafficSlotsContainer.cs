@@ -234,7 +234,7 @@ public class TrafficSlotsContainer : SlotsContainer
 
 		public override Action GetExitAction(ILoadingVehicle vehicle)
 		{
-			FacilityWithSlots.LaneWithType laneWithType = null;
+			FacilityWithSlots.LaneWithType laneWithType = container.exitLane;
 			TrafficSystem.VehicleAgent trafficAgent = (vehicle as AirfieldStrategyStaff).trafficAgent;
 			trafficAgent.movingDirection = laneWithType?.movingDirection ?? default(TrafficSystem.VehicleAgent.MovingDirection);
 			Lane currentLane;
