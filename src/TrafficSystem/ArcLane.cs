@@ -110,7 +110,8 @@ namespace TrafficSystem
 		{
 			// The same 0.002 tolerance as IsPointOnLane, so both agree on what counts as on the
 			// lane.
-			return m_circle.ScalarPositionForPoint(startPoint.ToV2(), endPoint.ToV2(), pointOnLane.ToV2(), out positionIsOnLane, 0.002f);
+			float result = m_circle.ScalarPositionForPoint(startPoint.ToV2(), endPoint.ToV2(), pointOnLane.ToV2(), out positionIsOnLane, 0.002f) * destination;
+			return clamp ? Mathf.Clamp(result, 0f, destination) : result;
 		}
 
 		public override bool NearestPointOnLane(Vector3 worldPoint, out Vector3 pointOnLane)
