@@ -235,7 +235,7 @@ namespace TrafficSystem
             if(hasRoadsWithDifferentMasks)
             {
                 // One incoming agent is gathered per link, so the capacity matches the link count.
-                m_incommingAgents.Capacity = m_laneConnections.Count;
+                m_incommingAgents.Capacity = Math.Max(m_laneConnections.Count, m_incommingAgents.Count);
             }
         }
 
@@ -1194,6 +1194,11 @@ namespace TrafficSystem
 
                         AddLaneConnection(first, second,
                                           (lane1, lane2) => new LaneConnections(lane1, lane2, p0, p1, p0 + normal - offset, p1 + normal + offset, this));
+                    }
+                    if (firstDirection)
+                    {
+                        first = first.Swap(ref second);
+                        p0 = p0.Swap(ref p1);
                     }
                 }
             }
