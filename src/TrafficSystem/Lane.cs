@@ -838,7 +838,7 @@ namespace TrafficSystem {
                 agent.CaptureNextTripPart();
               } else if (this.road != null) {
                 laneAfterManeuverLane = agent.trip.GetNextMovementLane(2);
-                if (laneAfterManeuverLane.road != agent.trip.currentMovementLane.road) {
+                if (laneAfterManeuverLane != null && laneAfterManeuverLane.road != agent.trip.currentMovementLane.road) {
                   this.green = false;
                   nextLaneOpen = true;
                 }
@@ -1008,7 +1008,7 @@ namespace TrafficSystem {
     {
       if (useClippedStartPoint)
       {
-        return startPoint;
+        return startPoint + direction * positionOnLane;
       }
       else
       {
