@@ -116,7 +116,7 @@ namespace TrafficSystem
             }
         }
 
-        public Junction junction { get; private set; }
+        public Junction junction { get => m_junction; private set => m_junction = value; }
         public int directionChangeAngle => m_directionChangeAngle;
 
         public override LaneData laneData
