@@ -15,7 +15,7 @@ namespace TrafficSystem
 
             Bounds bounds = new Bounds(Vector3.zero, Vector3.zero);
             Array.ForEach(gameObject.GetComponentsInChildren<MeshFilter>(),new Action<MeshFilter>((mf) => {
-                Bounds b = mf.mesh.bounds;
+                Bounds b = mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
                 if (b.size.sqrMagnitude > bounds.size.sqrMagnitude)
                 {
                     bounds = b;
