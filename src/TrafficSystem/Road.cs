@@ -42,6 +42,8 @@ namespace TrafficSystem
                     RoadLinePointChanged(tSys, m_roadBaseLine.p1, value.p1);
                 }
                 m_roadBaseLine = value;
+                m_roadDirection = null;
+                m_directionAngle = null;
             }
         }
 
@@ -49,8 +51,8 @@ namespace TrafficSystem
         public Line endLine;
 
         /// <summary>
-        /// Cached from the base line on first read; nothing in this class clears it, and the same
-        /// holds for m_directionAngle.
+        /// Cached from the base line on first read and cleared when the base line is set or one of
+        /// its ends moves; the same holds for m_directionAngle.
         /// </summary>
         private Vector3? m_roadDirection;
 
@@ -340,14 +342,17 @@ namespace TrafficSystem
         /// </summary>
         public void SetRoadStart(Vector3 newRoadStart)
         {
+            var roadDirection = direction;
             m_roadBaseLine.p0 = newRoadStart;
+            m_roadDirection = null;
+            m_directionAngle = null;
 
             var horizontalShift = roadSize / 4;
             var angle = directionAngle;
             for (var i = 0; i < lanes.Count; i++)
             {
                 var lane = lanes[i];
-                if ((lane.direction - direction).sqrMagnitude < 0.0001f)
+                if ((lane.direction - roadDirection).sqrMagnitude < 0.0001f)
                 {
                     Vector3 startPoint;
                     if (horizontalShift != 0)
@@ -382,14 +387,17 @@ namespace TrafficSystem
         /// </summary>
         public void SetRoadEnd(Vector3 newRoadEnd)
         {
+            var roadDirection = direction;
             m_roadBaseLine.p1 = newRoadEnd;
+            m_roadDirection = null;
+            m_directionAngle = null;
 
             var horizontalShift = roadSize / 4;
             var angle = MathHelper.GetAngle(m_roadBaseLine.p0, m_roadBaseLine.p1);
             for (var i = 0; i < lanes.Count; i++)
             {
                 var lane = lanes[i];
-                if ((lane.direction - direction).sqrMagnitude < 0.0001f)
+                if ((lane.direction - roadDirection).sqrMagnitude < 0.0001f)
                 {
                     Vector3 endPoint;
                     if (horizontalShift != 0)
