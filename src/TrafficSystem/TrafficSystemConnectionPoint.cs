@@ -336,7 +336,7 @@ namespace TrafficSystem
             {
                 Geometry.Utils.DrawPoly(connectionPointPolygon, 5, Color.cyan, 0.016f, true);
             }
-            for (int i = 0; i < m_laneConnections.Count; i++)
+            for (int i = 0; m_laneConnections != null && i < m_laneConnections.Count; i++)
             {
                 m_laneConnections[i].connectionLane.DrawDebugInfo();
             }
