@@ -315,7 +315,7 @@ public class TrafficSystemManager
                                     bool ignoreLaneLimitation = true)
     {
         Trip trip = new Trip(tripRoute);
-        if (!ignoreLaneLimitation && trip.isAvailable)
+        if (!ignoreLaneLimitation && !trip.isAvailable)
         {
             Debug.Log("Can't start trip for agent because it's unavailable");
             return;
