@@ -691,7 +691,7 @@ namespace TrafficSystem
             }
 
             // An end-lane connection is appended when the path stops short of toPosition.
-            if (connections[connections.Count - 1].connectedPoint.position != (Vector3)pathInfo.toPosition && pathInfo.endLane != null)
+            if (connections.Count > 0 && connections[connections.Count - 1].connectedPoint.position != (Vector3)pathInfo.toPosition && pathInfo.endLane != null)
                 connections.Add(new PathPoint.Connection(new PathPoint(pathInfo.toPosition, pathInfo.endLane), pathInfo.endLane, ConnectionType.Lane));
 
             m_lastTrip[0] = pathInfo.fromPosition;
@@ -769,15 +769,15 @@ namespace TrafficSystem
                 return null;
             }
 
-            // pathInfo is expected to be a TrafficRoute.TrafficPathInfo, because its start and end
-            // lanes are read below.
+            // Only a TrafficRoute.TrafficPathInfo has start and end lanes; a plain PathInfo, as the
+            // overload above builds, gets none added.
             TrafficRoute.TrafficPathInfo trafficInfo = pathInfo as TrafficRoute.TrafficPathInfo;
 
             var pathConnections = new List<PathPoint.Connection>();
 
             if (pathPoints.Count == 1)
             {
-                pathConnections.Add(new PathPoint.Connection(new PathPoint(pathInfo.fromPosition, trafficInfo.startLane), trafficInfo.startLane, ConnectionType.Lane));
+                pathConnections.Add(new PathPoint.Connection(new PathPoint(pathInfo.fromPosition, trafficInfo?.startLane), trafficInfo?.startLane, ConnectionType.Lane));
             }
             else 
             {
@@ -819,14 +819,14 @@ namespace TrafficSystem
                 return pathConnections;
 
             // The start lane is put in front when the path does not already begin on it.
-            if (trafficInfo.startLane != null && pathConnections[0].connectionLane != trafficInfo.startLane)
+            if (trafficInfo != null && trafficInfo.startLane != null && pathConnections[0].connectionLane != trafficInfo.startLane)
             {
                 pathConnections.Insert(0, new PathPoint.Connection(new PathPoint(pathPoints[0].position, trafficInfo.startLane), trafficInfo.startLane, ConnectionType.Lane));
             }
 
             // The end lane is appended when the path does not already finish on it, so the trip
             // reaches toPosition.
-            if (trafficInfo.endLane != null && pathConnections[pathConnections.Count - 1].connectionLane != trafficInfo.endLane)
+            if (trafficInfo != null && trafficInfo.endLane != null && pathConnections[pathConnections.Count - 1].connectionLane != trafficInfo.endLane)
                 pathConnections.Add(new PathPoint.Connection(new PathPoint(pathInfo.toPosition, trafficInfo.endLane), trafficInfo.endLane, ConnectionType.Lane));
 
             return pathConnections;
@@ -1911,6 +1911,9 @@ namespace TrafficSystem
         /// </summary>
         public TripInfo BuildTrip(Seeker seeker, TrafficRoute.TrafficPathInfo trafficPathInfo)
         {
+            if (trafficPathInfo.startLane == null && trafficPathInfo.endLane == null)
+                return new TripInfo(trafficPathInfo, null);
+
             if (trafficPathInfo.startLane == trafficPathInfo.endLane)
             {
                 var startPoint = trafficPathInfo.startLane.GetDestinationForPoint(trafficPathInfo.fromPosition);
