@@ -209,8 +209,8 @@ namespace TrafficSystem
 		public Lane GetNextMovementLane(int aheadCount)
 		{
 			var index = routeProgress + aheadCount;
-			// An index of -1 or one past the end gives null.
-			if (index == route.Length || index < 0)
+			// An index of -1 or at or past the end gives null.
+			if (index >= route.Length || index < 0)
 				return null;
 			
 			return route[routeProgress + aheadCount];
@@ -553,10 +553,10 @@ namespace TrafficSystem
 			{
 				lane = route[i];
 				if (lambda(lane))
-					break;
+					return lane;
 			}
 
-			return lane;
+			return null;
 		}
 		
 		private (int, int) GetLanesRange(bool startFromFirstLane)
@@ -603,7 +603,7 @@ namespace TrafficSystem
 			VehicleAgent agent = null;
 			laneStartOffset = 0f;
 
-			for (int i = startIndex; i < lastIndex; i++)
+			for (int i = startIndex; i <= lastIndex; i++)
 			{
 				var lane = m_route[i];
 				agent = lane?.lastAgent;
@@ -624,7 +624,7 @@ namespace TrafficSystem
 			var newLaneStart = 0f;
 			
 			// end of the lane
-			var lastLaneDest = lastLaneIndex == m_route.Length ? lastLaneDestination : -1f;
+			var lastLaneDest = lastLaneIndex == m_route.Length - 1 ? lastLaneDestination : -1f;
 			
 			return new Trip(newRoute, newRouteProgress, newLaneStart, lastLaneDest);
 		}
@@ -664,7 +664,7 @@ namespace TrafficSystem
 				return false;
 
 			var cnt = m_route.Length;
-			for (int i = fromStart ? 0 : routeProgress; i < cnt; i++)
+			for (int i = Mathf.Max(fromStart ? 0 : routeProgress, 0); i < cnt; i++)
 			{
 				if (isLaneAvailable(m_route[i]) == false)
 					return false;
@@ -683,7 +683,7 @@ namespace TrafficSystem
 			if (route == null || tripData.captured)
 				return;
 
-			for (int i = fromStart ? 0 : routeProgress; i < route.Length; i++)
+			for (int i = Mathf.Max(fromStart ? 0 : routeProgress, 0); i < route.Length; i++)
 			{
 				var lane = route[i];
 
@@ -709,6 +709,8 @@ namespace TrafficSystem
 			for (int i = Mathf.Max(fromStart ? 0 : routeProgress, 0); i < route.Length; i++)
 			{
 				var lane = route[i];
+				if (lane == null)
+					continue;
 				if(started == false || i != routeProgress)
 					lane.ReleaseAfterTrip(ta);
 			}
@@ -727,7 +729,7 @@ namespace TrafficSystem
 			// This reserves the lane two ahead without an agent, but only when it lies on a road.
 			var lane = GetNextMovementLane(2);
 
-			if(lane.road == null)
+			if(lane == null || lane.road == null)
 				return;
 			
 			lane.UseForTrip(null);
