@@ -501,9 +501,10 @@ namespace TrafficSystem
                 // corrected by half the length.
                 velocityChangeDistance = -velocityChangeDistance - length / 2;
                 var dest = trip.GetDestinationOnLane(lane, velocityChangeDistance);
-                MeshClipper.DrawCross(
-                    m_trip.route[dest.Item2].GetWorldPosition(dest.Item1.destination) + Vector3.up, 4, Color.magenta, 2f
-                );
+                if (dest.Item2 >= 0)
+                    MeshClipper.DrawCross(
+                        m_trip.route[dest.Item2].GetWorldPosition(dest.Item1.destination) + Vector3.up, 4, Color.magenta, 2f
+                    );
                 if (dest.Item2 >= 0 && trip.routeProgress >= dest.Item2) {
                     // The limit is enabled at once only if the vehicle is already past the
                     // slowdown point. That means either an earlier route index, or the same index
@@ -609,7 +610,7 @@ namespace TrafficSystem
                 // If the next route part is unavailable, the vehicle may proceed only when staying
                 // on the same road.
                 if (!trip.isNextRoutePartAvailable
-                    && nextLaneNextLane.road != m_trip.currentMovementLane.road) {
+                    && nextLaneNextLane?.road != m_trip.currentMovementLane.road) {
                     currentMovementLane.green = false;
                     return;
                 }
