@@ -96,7 +96,10 @@ public class TrailersAgentPart : MonoBehaviour, IVehicleAgentPart
         
         // Set up truck cab anchor point
         if (m_partData != null)
+        {
             m_partData.anchorPoints = new SerializableVector3[] { m_partData.anchorPoints[0] };
+            SetupOffsetsAndDistances();
+        }
     }
 
     public void SetVehicleAgent(VehicleAgent vehicleAgent)
