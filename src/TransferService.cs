@@ -303,6 +303,7 @@ public class TransferService : StatesWithBlockers<TransferService.TState>, IAirl
 
     private void TryToStart(TimeEvent timeEvent = null)
     {
+        if (cancelled) return;
         m_facilitiesManager.GetAssignedFacilitiesFor(m_flightId, m_jobDescription.jobType, out var locFacility, out var unlFacility, out var blocker);
         Debug.Log($"TransferService: try to start {m_serviceType} for {m_flightId} : {m_jobDescription.requested}\n"
             + "-load: " + m_facility1?.facilityName + "-unload: " + m_facility2?.facilityName);
@@ -637,6 +638,7 @@ public class TransferService : StatesWithBlockers<TransferService.TState>, IAirl
         m_jobDescription = loadEntity.jobDescription;
         m_filteringOption = loadEntity.filteringOption;
         m_unloadMap = loadEntity.unloadMap;
+        InitStateMap(m_unloadMap);
         m_pendingUnload = loadEntity.pendingUnload;
         m_showUnits = loadEntity.showUntis;
 
