@@ -42,6 +42,10 @@ public class TutorialWindow : Window, WindowManager.IWindow
 	private void ShowDescription(TutorialWindowDescription windowPrefab, string scrollTo = "")
 	{
 		// Creates a new instance each time, with DestroyCurrentDescription as its close callback.
+		if (m_currentDescription != null)
+		{
+			Destroy(m_currentDescription.gameObject);
+		}
 		m_currentDescription = Instantiate(windowPrefab, transform);
 		m_currentDescription.Setup(DestroyCurrentDescription, scrollTo);
 	}
