@@ -481,10 +481,6 @@ namespace UI
                     // m_alwaysShowContracts.
                     EnumUtils.Unset(ref m_state, State.ContractsShown);
 
-                    // Expanded height is the collapsed height plus the list padding plus one
-                    // prefab row per contract, e.g. 200 + 20 + 50 * 3 = 370.
-                    height = m_defaultHeight + m_defaultFlightHeight + (m_contractPrefab.transform as RectTransform).rect.height * m_contractsNumber;
-
                     m_viewSignDelegate.Clear();
                     var i = 0;
                     var contractsWithChoosedFilters = m_contracts
@@ -493,6 +489,10 @@ namespace UI
                         .ToList();
 
                     m_contractsNumber = contractsWithChoosedFilters.Count;
+
+                    // Expanded height is the collapsed height plus the list padding plus one
+                    // prefab row per contract, e.g. 200 + 20 + 50 * 3 = 370.
+                    height = m_defaultHeight + m_defaultFlightHeight + (m_contractPrefab.transform as RectTransform).rect.height * m_contractsNumber;
                     // A card that always shows contracts but has none shows the caption and
                     // empties the list.
                     if (m_alwaysShowContracts && m_contractsNumber == 0)
@@ -567,6 +567,10 @@ namespace UI
         public void UpdateContracts()
         {
             EnumUtils.Set(ref m_state, State.NeedUpdateContracts);
+            if (m_alwaysShowContracts || (canShowAvailableFlights && m_showAvailableFlights.isOn))
+            {
+                EnumUtils.Set(ref m_state, State.ContractsShown);
+            }
         }
         private void ShowContract(ContractFlightView contractView, Contract contract)
         {
