@@ -67,9 +67,13 @@ public class BaseNotificationWindow : Window, WindowManager.INotificationWindow
             // Locate is offered only while the associated actor can still be found.
             m_locateButton.gameObject.SetActive(actor != null);
         }
-        m_openOnAppearenceToggle.isOn = m_notificationSettings.openOnAppearance;
+        if (m_openOnAppearenceToggle != null) {
+            m_openOnAppearenceToggle.isOn = m_notificationSettings.openOnAppearance;
+        }
         // Next is enabled only when the manager yields a notification other than this one.
-        m_nextButton.interactable = NotificationManager.GetNextNotification(notificationData) != notificationData;
+        if (m_nextButton != null) {
+            m_nextButton.interactable = NotificationManager.GetNextNotification(notificationData) != notificationData;
+        }
         ShowSpecificData(m_notificationData);
     }
 
