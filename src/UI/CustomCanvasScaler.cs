@@ -133,7 +133,7 @@ namespace UI
             Vector2 currentRes = new Vector2(Screen.width, Screen.height);
             // 1 matches height and 0 matches width. With m_maxRatio 1, 960x1080 (0.889) scales by
             // width, 960/1920 = 0.5, and 1920x1080 (1.778) scales by height, 1.0.
-            int currentMode = simpleMode ? 1 : (currentRes.x / currentRes.y) < m_maxRatio ? 0 : 1/*默认以高度作为基准*/;
+            int currentMode = simpleMode ? 0 : (currentRes.x / currentRes.y) < m_maxRatio ? 0 : 1/*默认以高度作为基准*/;
 
             float logWidth = Mathf.Log(currentRes.x / m_referenceResolution.x, kLogBase);
             float logHeight = Mathf.Log(currentRes.y / m_referenceResolution.y, kLogBase);
