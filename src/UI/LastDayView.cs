@@ -222,6 +222,7 @@ public sealed class LastDayView : MonoBehaviour, ContractsManager.IContractsStat
 
 	public void TogglePerformed(bool show)
 	{
+		m_performedAreShown = show;
 		foreach (var slot in m_slots)
 		{
 			// Cancelled slots are left to ShowCancelled.
