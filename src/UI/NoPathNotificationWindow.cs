@@ -47,8 +47,9 @@ public class NoPathNotificationWindow : BaseNotificationWindow
 		from = noPathData.pathInfo.fromPosition;
 		to = noPathData.pathInfo.toPosition;
 
-		// Lane ids are overwritten only when the path info holds a lane; otherwise the previous
-		// values stay.
+		// Lane ids are cleared first and overwritten only when the path info holds a lane.
+		startLane = default;
+		endLane = default;
 		if (noPathData.pathInfo.startLane != null)
 		{
 			startLane = noPathData.pathInfo.startLane.GetLaneId();
@@ -73,6 +74,7 @@ public class NoPathNotificationWindow : BaseNotificationWindow
 			descriptionComponent.text = description;
 		}
 		
+		panel.transform.Find("Button")?.GetComponent<UnityEngine.UI.Button>().onClick.RemoveAllListeners();
 		panel.transform.Find("Button")?.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(delegate
 			{
 				var camera = DrateLix.Utilities.DependencyResolver
