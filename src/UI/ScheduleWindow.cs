@@ -652,6 +652,7 @@ namespace UI
 			Vector2 horizontalPos = m_timeSlotsScroll.content.anchoredPosition;
 			horizontalPos.x = 0;
 
+			m_timeScale.anchoredPosition = verticalPos;
 			m_rampsContainer.anchoredPosition = horizontalPos;
 		}
 
@@ -1119,7 +1120,7 @@ namespace UI
 
 			var flightInfo = m_flightsInfos[slot.data.flightId];
 
-			if (flightInfo.rampListId > 0)
+			if (flightInfo.rampListId >= 0)
 			{
 				m_zonesView.AddMarks(flightInfo.endings);
 				m_zonesView.HideTemporaryMarks();
@@ -1643,6 +1644,7 @@ namespace UI
 					info.draggable = m_timeSlotsRack.CreateDraggable();
 					info.slot = info.draggable.dataObject as TimeSlot;
 					FillTimeSlot(info.slot, TimeSlot.Type.Normal, info.flightSettings);
+					m_timeSlotsRack.AddElement(info.draggable);
 				}
 			}
 		}
