@@ -49,6 +49,7 @@ public class ServiceToggle : MonoBehaviour
         m_isLocked = locked;
         m_serviceToggle.interactable = !m_isLocked;
 
+        m_serviceToggle.onValueChanged.RemoveAllListeners();
         m_serviceToggle.isOn = m_isLocked;
         m_blocked.gameObject.SetActive(m_isLocked);
         m_serviceToggle.isOn = m_isLocked;
