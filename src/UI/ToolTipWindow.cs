@@ -131,7 +131,7 @@ namespace UI
                 if( m_duration > 0 )
                 {
                     m_duration -= Time.deltaTime;
-                    if( m_duration <= 0 && string.IsNullOrEmpty( m_message ) )
+                    if( m_duration <= 0 && !string.IsNullOrEmpty( m_message ) )
                     {
                         Show( m_message );
                         m_message = string.Empty;
