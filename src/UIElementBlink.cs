@@ -28,8 +28,10 @@ public class UIElementBlink : MonoBehaviour, IGameUpdate,
     /// Stays -1 until Start. Start and OnGameReady both reset it to the full interval.
     /// </summary>
     float m_countdownTime = -1;
+    bool m_started;
     void Start()
     {
+        m_started = true;
         if (m_targetButton != null && m_targetButton.targetGraphic != null)
         {
             m_originalColor = m_targetButton.targetGraphic.color;    
@@ -37,6 +39,17 @@ public class UIElementBlink : MonoBehaviour, IGameUpdate,
         
         m_countdownTime = m_blinkInterval;
         
+        ObserversManager<IGameUpdate>.Add(this);
+        ObserversManager<Classes.Core.GameReadyEvent>.Add(this);
+    }
+
+    void OnEnable()
+    {
+        if (!m_started)
+        {
+            return;
+        }
+
         ObserversManager<IGameUpdate>.Add(this);
         ObserversManager<Classes.Core.GameReadyEvent>.Add(this);
     }
