@@ -72,9 +72,9 @@ public class UnitTransferAnimation : MonoBehaviour, ISavable
 
         public override void Stop()
         {
-            // Complete without withCallbacks jumps to the end, and DOTween then skips a Sequence's
-            // internal callbacks. The reparent and completion callback above therefore do not run.
-            m_tween.Complete();
+            // Complete with withCallbacks jumps to the end and still fires the Sequence's internal
+            // callbacks, so the reparent and completion callback above run.
+            m_tween.Complete(true);
         }
 
         public override float progress
