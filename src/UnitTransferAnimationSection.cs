@@ -57,7 +57,7 @@ public class UnitTransferAnimationSection : UnitTransferAnimation
                 // Blendable move-by adds a relative offset instead of targeting a fixed point, so
                 // it combines with other tweens on the same transform.
                 sequence.Append(unit.transform.DOBlendableLocalMoveBy(first, left - (duration / 2)).SetEase(Ease.Linear));
-                left -= duration / 2;
+                left = duration / 2;
             }
             // With nothing left, no move is appended, only the callback.
             if (left > 0)
@@ -82,7 +82,7 @@ public class UnitTransferAnimationSection : UnitTransferAnimation
 
         public override void Stop()
         {
-            m_tween.Complete();
+            m_tween.Complete(true);
         }
 
         public override void SetScale(float scale)

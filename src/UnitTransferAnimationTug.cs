@@ -82,7 +82,7 @@ public class UnitTransferAnimationTug : UnitTransferAnimation
 
         public override void Stop()
         {
-            m_tween.Complete();
+            m_tween.Complete(true);
         }
 
         public override void SetScale(float scale)
@@ -171,7 +171,7 @@ public class UnitTransferAnimationTug : UnitTransferAnimation
 
         public override void Stop()
         {
-            m_tween.Complete();
+            m_tween.Complete(true);
         }
 
         public override void SetScale(float scale)
