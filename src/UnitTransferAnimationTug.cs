@@ -34,7 +34,7 @@ public class UnitTransferAnimationTug : UnitTransferAnimation
 
             if (goTo > delay)
             {
-                float interval = Mathf.Min(goTo - delay - left / 2, left3);
+                float interval = Mathf.Min(goTo - delay, left3);
                 sequence.AppendInterval(interval);
                 left4 = left3 - interval;
             }
@@ -54,7 +54,7 @@ public class UnitTransferAnimationTug : UnitTransferAnimation
 
             if (goTo > delay + left3)
             {
-                float interval = Mathf.Min(goTo - delay , left / 2);
+                float interval = Mathf.Min(goTo - delay - left3, left / 2);
                 sequence.AppendInterval(interval);
                 distance *= 1 - ((interval) / (left / 2));
                 left2 = left1 - interval;
