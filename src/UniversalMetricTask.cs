@@ -23,7 +23,10 @@ public class UniversalMetricTask : Task, BaseStatiscticManager<MetricType>.IMetr
 
     public void MetricHasBeenReset(string metricType)
     {
-        // Resets whichever metric was reset.
-        Reset();
+        // Resets only when this task's metric was reset.
+        if (metricType.Equals(settings.info))
+        {
+            Reset();
+        }
     }
 }
