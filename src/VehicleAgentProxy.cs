@@ -679,7 +679,7 @@ public class VehicleAgentProxy : MonoBehaviour, ISavable {
             this.lineStart = lineStart;
             this.lineEnd = lineEnd;
 
-            length = (endPoint - startPoint).magnitude
+            length = (lineEnd - lineStart).magnitude
                    + startCircle.ArcLength(startPoint.ToV2(), lineStart.ToV2())
                    + endCircle.ArcLength(lineEnd.ToV2(), endPoint.ToV2());
         }
@@ -769,11 +769,11 @@ public class VehicleAgentProxy : MonoBehaviour, ISavable {
     }
     
     public List<Lane> CreateTripToPoint() {
-        return CreateTripToPoint(trafficAgent?.worldPosition ?? transform.position, trafficAgent?.direction ?? transform.forward);
+        return CreateTripToPoint(trafficAgent?.worldPosition ?? transform.position, Quaternion.LookRotation(trafficAgent?.direction ?? transform.forward), m_pathDestination, Quaternion.Euler(m_pathDestinationDirection), minTurnRadius);
     }
 
     public List<AgentWay> GetAllAgentWays() {
-        return GetAllWaysToPoint(trafficAgent?.worldPosition ?? transform.position, trafficAgent?.direction ?? transform.forward, m_pathDestination, m_pathDestinationDirection, minTurnRadius);
+        return GetAllWaysToPoint(trafficAgent?.worldPosition ?? transform.position, Quaternion.LookRotation(trafficAgent?.direction ?? transform.forward), m_pathDestination, Quaternion.Euler(m_pathDestinationDirection), minTurnRadius);
     }
 
     ////////////////////////////////////////////////////
