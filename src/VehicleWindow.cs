@@ -153,6 +153,7 @@ public class VehicleWindow :  Window, IObjectInfoWindow {
 
         if (staff is AirfieldStrategyStaff vehicle)
         {
+            vehicle.StrategyChanged -= AgentStrategyChanged;
             vehicle.StrategyChanged += AgentStrategyChanged;
             // Passing null as the old strategy means nothing is unhooked, and the current strategy
             // is wired up and its content built.
@@ -228,6 +229,7 @@ public class VehicleWindow :  Window, IObjectInfoWindow {
         switch (newStrategy)
         {
             case TransferStrategy ts:
+                ts.StateChanged -= TransferStrategyStateChanged;
                 ts.StateChanged += TransferStrategyStateChanged;
                 RefreshStrategyState(ts);
                 break;
