@@ -138,4 +138,10 @@ public class VehiclesTableItem : MonoBehaviour, IScrollItem
     public void WillBeHidden()
     {
     }
+
+    private void OnDestroy()
+    {
+        if (m_airfieldStaff != null)
+            m_airfieldStaff.activityHasBeenChanged -= StaffActivityHasBeenChanged;
+    }
 }
