@@ -101,8 +101,8 @@ public class VirtualHabitat : MonoBehaviour, IHabitat, ISavable, IEditableObject
 
     private void Awake()
     {
-        // m_terminal is read only here, so it must be set before Awake for the right manager to be
-        // told.
+        // m_terminal is read here to pick the manager to be told; InitFromScript runs this again
+        // after setting it.
         if (m_terminal)
         {
             m_onDestroyCallback = (ids) => 
@@ -258,6 +258,7 @@ public class VirtualHabitat : MonoBehaviour, IHabitat, ISavable, IEditableObject
         m_number = number;
         m_terminal = terminal;
         m_jobList = regularJobs;
+        Awake();
     }
 
 }
