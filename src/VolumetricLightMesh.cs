@@ -69,8 +69,17 @@ public class VolumetricLightMesh : MonoBehaviour {
 
     private void UpdateMesh()
     {
+        Mesh previous = mesh;
         mesh = BuildMesh();
         filter.mesh = mesh;
+        if (previous != null && previous != mesh) {
+            if (Application.isPlaying) {
+                Destroy(previous);
+            }
+            else {
+                DestroyImmediate(previous);
+            }
+        }
     }
 
     #region Mesh Builders
