@@ -65,6 +65,7 @@ public class CheckPointPathLense : BaseLense
 	public override void Deactivate()
 	{
 		m_parent.Clear();
+		m_meshes.ForEach(UnityEngine.Object.Destroy);
 		m_meshes.Clear();
 		base.Deactivate();
 	}
