@@ -66,6 +66,19 @@ public class ConstructionTests
     }
 
     [Fact]
+    public void RoadFootprintOnTheOwnedLandIsInsideTheWorld()
+    {
+        using var game = new TestGame();
+        Start(game, 1000);
+        // A 100 m road's footprint, as the road tool checks it before building (LineBuilderTool.CanBuildStencyl).
+        Shape Road(Vector3 at) => new Shape(new[] { new Vector2(at.x - 50, at.z - 5), new Vector2(at.x + 50, at.z - 5), new Vector2(at.x + 50, at.z + 5), new Vector2(at.x - 50, at.z + 5) });
+        var input = DependencyResolver.Get<InputManager>(false);
+        Assert.False(input.IsOutsideTheWorld(Road(s_ownedLand)));
+        Assert.True(input.IsOutsideTheWorld(Road(s_landForSale)));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void StoppedBuildingStartsAgainAndSellsForItsSellingPrice()
     {
         using var game = new TestGame();
