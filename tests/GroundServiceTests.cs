@@ -219,6 +219,17 @@ public class GroundServiceTests
         Assert.Empty(game.errors);
     }
 
+    [Fact]
+    public void AgentSpawnToolBuildsNoTripBetweenPointsWithNoLaneUnderThem()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        // Neither point lies on a lane: the tool is left without a trip, and the command does not fail.
+        StandInPlayer.Type("astf BaggageTug -500,0,0 -400,0,0");
+        StandInLoop.Run(2);
+        Assert.Empty(game.errors);
+    }
+
     /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
     private static void Link(ILinkedObject stand, ILinkedObject facility, CombinedServiceType service)
     {
