@@ -34,8 +34,11 @@ public abstract class MetricTask : Task, BaseStatiscticManager<MetricType>.IMetr
 
     public void MetricHasBeenReset(string metricType)
     {
-        // A reset of any metric resets this task, not only its own metric.
-        Reset();
+        // Resets only when this task's metric was reset.
+        if (metricType.Equals(metricName))
+        {
+            Reset();
+        }
     }
 
     protected override float GetUpdatedProgress() 
