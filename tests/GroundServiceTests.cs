@@ -176,6 +176,35 @@ public class GroundServiceTests
     }
 
     [Fact]
+    public void ALuggageUnloadingSavedAndLoadedMidWayStillShowsItIsWorking()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand);
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
+        StandInLoop.Run(30);
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInLoop.Run(2);
+        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        System.Func<IAirlinerService> unload = () => DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101").services[ServiceType.LuggageUNLoad];
+        Assert.True(StandInPlayer.RunUntil(() => ((TransferService)unload()).GetState() == TransferService.TState.Loading, 3000));
+        Assert.Equal(BaseAirlinerService.State.Working, unload().GetState());
+
+        // Its loading steps are the general ones (what its row in the airliner's window shows) after loading too.
+        StandInPlayer.Type("save luggage");
+        StandInPlayer.Type("load luggage");
+        StandInLoop.Run(5);
+        Assert.Equal(TransferService.TState.Loading, ((TransferService)unload()).GetState());
+        Assert.Equal(BaseAirlinerService.State.Working, unload().GetState());
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void VehicleBoughtIntoAVehicleParkingIsFiredByAfire()
     {
         using var game = new TestGame();
