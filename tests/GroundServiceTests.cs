@@ -205,6 +205,32 @@ public class GroundServiceTests
     }
 
     [Fact]
+    public void ALuggageServiceOfACancelledFlightStopsLookingForItsFacilities()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInLoop.Run(2);
+        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        var flight = DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101");
+        var unload = (TransferService)flight.services[ServiceType.LuggageUNLoad];
+        // With no baggage ramp it looks for one every 3 minutes, until its flight is cancelled.
+        System.Func<int> tries = () => game.log.Count(line => line.StartsWith("TransferService: try to start LuggageUNLoad"));
+        Assert.True(StandInPlayer.RunUntil(() => tries() == 1, 3000));
+        flight.CancelFlight();
+        Assert.True(unload.cancelled);
+        StandInPlayer.Type("wait 0.00:10 30");
+        Assert.True(StandInPlayer.RunUntil(StandInPlayer.ConsoleReady, 6000));
+        Assert.Equal(1, tries());
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void VehicleBoughtIntoAVehicleParkingIsFiredByAfire()
     {
         using var game = new TestGame();
