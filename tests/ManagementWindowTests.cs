@@ -224,6 +224,30 @@ public class ManagementWindowTests
     }
 
     [Fact]
+    public void TheNewContractPanelShownAgainKeepsTheContractTypeChosenInIt()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        var ui = DependencyResolver.Get<UIController>(false);
+        Field<Button>(ui, "m_fuelManagementWindowButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        var window = ui.windowManager.GetSpecialWindowWithName("FuelManagementWindow");
+        var newContract = window.GetComponentInChildren<SuppliesManagement.NewContractWindow>(true);
+        Field<Button>(newContract, "m_newContractButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        var negotiation = newContract.GetComponentInChildren<SuppliesManagement.ContractNegotiationView>();
+        var tabs = Field<List<SuppliesManagement.ContractTypeButton>>(negotiation, "m_contractTypeButtons");
+        tabs.Single(t => t.m_contractType == SuppliesManagement.ContractType.Flexible).GetComponent<Button>().onClick.Invoke();
+
+        // Closed and shown again, the panel still shows the flexible contract, which its sign button would sign.
+        newContract.transform.Find("Close").GetComponent<Button>().onClick.Invoke();
+        Field<Button>(newContract, "m_newContractButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal("FuelFlexible", Field<SuppliesManagement.ResourceContract>(negotiation, "resourceContract").settingsId);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void AClerkKeepsToHisOfficeAndOutOfABorderChecksPostAndLoadsBack()
     {
         using var game = new TestGame();
