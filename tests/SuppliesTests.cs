@@ -117,6 +117,27 @@ public class SuppliesTests
     }
 
     [Fact]
+    public void ADeliveryMovedPastAnotherIsNoLongerTheNextDelivery()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        JoinedStorage();
+        var contracts = DependencyResolver.Get<SuppliesManagement.ResourceContractManager>(false).GetData(RegularJobs.TransferFuel);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelFlexible", 1000, System.TimeSpan.FromHours(12), RegularJobs.TransferFuel));
+        ulong first = Assert.Single(contracts.contracts).Key;
+        Commands.CheckAndExecute(new SuppliesManagement.SignContractCommand("FuelFlexible", 1000, System.TimeSpan.FromHours(14), RegularJobs.TransferFuel));
+        Assert.Equal(2, contracts.activeDeliveries.Count);
+
+        // The 12:00 delivery moved to 16:00: the 14:00 one comes first.
+        Commands.CheckAndExecute(new SuppliesManagement.ChangeContractCommand(first, System.TimeSpan.FromHours(16), RegularJobs.TransferFuel));
+        Assert.True(storage.GetNextDeliveryTime(out var next));
+        Assert.Equal(System.TimeSpan.FromHours(14), next.TimeOfDay);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void ContractSignedChangedAndCancelledInAPlayedScenarioIsRecordedInTheSession()
     {
         using var game = new TestGame();
