@@ -115,6 +115,21 @@ public class HudWindowTests
     }
 
     [Fact]
+    public void ScheduleTimeScaleFollowsTheTableScrolledSideways()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        Press(DependencyResolver.Get<UIController>(false), "m_scheduleWindowButton");
+        var schedule = Object.FindObjectOfType<UI.ScheduleWindow>();
+        var scroll = Field<ScrollRect>(schedule, "m_timeSlotsScroll");
+        // The table is scrolled to the afternoon: the scroll moves its content and tells its listeners.
+        scroll.content.anchoredPosition = new Vector2(-800, 0);
+        scroll.normalizedPosition = new Vector2(0.5f, 1);
+        Assert.Equal(-800, Field<RectTransform>(schedule, "m_timeScale").anchoredPosition.x);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void NegotiationWindowRefusesAContractWithNoStandForItsAirliner()
     {
         using var game = new TestGame();
