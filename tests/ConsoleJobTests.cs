@@ -55,36 +55,33 @@ public class ConsoleJobTests
     public void TestScriptWaitsUntilTheTimeInTheNewDebugGame()
     {
         using var game = new TestGame();
-        var script = Path.Combine(game.folder, "script.txt");
-        File.WriteAllText(script, "now\nstart_test wait 5\nwaituntil 10:00 Normal\nnow\nend_test\n");
-        var log = Path.Combine(game.folder, "log.txt");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { typeof(StandInPlayer).Assembly.Location, "-testScript", script, "-testLogFile", log, "-failsFile", Path.Combine(game.folder, "fails.txt"), "-customAppPath", game.folder, "-persistentDataPath", game.folder })
-        {
-            start.ArgumentList.Add(arg);
-        }
-        using var player = Process.Start(start);
-        player.StandardOutput.ReadToEnd();
-        Assert.True(player.WaitForExit(120000));
-        Assert.Equal(new[] { "01/01/1916 08:00:00", "01/01/1916 10:00:00" }, File.ReadAllLines(log).Where(line => line.StartsWith("01/01/")));
+        var log = PlayTestScript(game, "now\nstart_test wait 5\nwaituntil 10:00 Normal\nnow\nend_test\n");
+        Assert.Equal(new[] { "01/01/1916 08:00:00", "01/01/1916 10:00:00" }, log.Where(line => line.StartsWith("01/01/")));
     }
 
     [Fact]
     public void TestScriptLoadTestPlaysEverySaveBeforeTheNextLine()
     {
         using var game = new TestGame();
-        var script = Path.Combine(game.folder, "script.txt");
-        File.WriteAllText(script, "start_test lt 5\nsave_test lt 20 10 60\nload_test lt 20 10 60\nnow\nend_test\n");
+        var log = PlayTestScript(game, "start_test lt 5\nsave_test lt 20 10 60\nload_test lt 20 10 60\nnow\nend_test\n");
+        // The save of 08:10 is the last one played, for its 10 minutes, before "now" runs.
+        Assert.Equal(new[] { "01/01/1916 08:20:10" }, log.SkipWhile(line => !line.Contains("TESTING:period1")).Where(line => line.StartsWith("01/01/")));
+    }
+
+    /// <summary>Runs the player in the game's test-script mode on the script given and returns its test log.</summary>
+    private static string[] PlayTestScript(TestGame game, string script)
+    {
+        var path = Path.Combine(game.folder, "script.txt");
+        File.WriteAllText(path, script);
         var log = Path.Combine(game.folder, "log.txt");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { typeof(StandInPlayer).Assembly.Location, "-testScript", script, "-testLogFile", log, "-failsFile", Path.Combine(game.folder, "fails.txt"), "-customAppPath", game.folder, "-persistentDataPath", game.folder })
+        foreach (var arg in new[] { typeof(StandInPlayer).Assembly.Location, "-testScript", path, "-testLogFile", log, "-failsFile", Path.Combine(game.folder, "fails.txt"), "-customAppPath", game.folder, "-persistentDataPath", game.folder })
         {
             start.ArgumentList.Add(arg);
         }
         using var player = Process.Start(start);
         player.StandardOutput.ReadToEnd();
         Assert.True(player.WaitForExit(120000));
-        // The save of 08:10 is the last one played, for its 10 minutes, before "now" runs.
-        Assert.Equal(new[] { "01/01/1916 08:20:10" }, File.ReadAllLines(log).SkipWhile(line => !line.Contains("TESTING:period1")).Where(line => line.StartsWith("01/01/")));
+        return File.ReadAllLines(log);
     }
 }

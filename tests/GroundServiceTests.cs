@@ -137,18 +137,8 @@ public class GroundServiceTests
     {
         using var game = new TestGame();
         game.StartGame();
-        StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        StandInLoop.Run(2);
-        var stand = Object.FindObjectOfType<AirlinerParking>();
-        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand);
-        Commands.CheckAndExecute(new BuildModeChanged(false));
-        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
-        StandInLoop.Run(30);
+        var stand = StandOfFlightAP101(true, out var ramp);
         var tug = ramp.parking.attachedVehicles.Cast<AirfieldBaggageTug>().Single();
-        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
-        StandInLoop.Run(2);
-        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
         var flight = DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101");
         var luggage = DependencyResolver.Get<TransferableObjectsManager>(false);
         System.Func<DrateLix.TransferableObject, bool> onDolly = bag => tug.dollies.Any(d => d.luggages.Contains(bag));
@@ -180,17 +170,7 @@ public class GroundServiceTests
     {
         using var game = new TestGame();
         game.StartGame();
-        StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        StandInLoop.Run(2);
-        var stand = Object.FindObjectOfType<AirlinerParking>();
-        var ramp = BaggageRamp(new Vector3(-400, 0, 0), stand);
-        Commands.CheckAndExecute(new BuildModeChanged(false));
-        Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
-        StandInLoop.Run(30);
-        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
-        StandInLoop.Run(2);
-        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        StandOfFlightAP101(true, out _);
         System.Func<IAirlinerService> unload = () => DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101").services[ServiceType.LuggageUNLoad];
         Assert.True(StandInPlayer.RunUntil(() => ((TransferService)unload()).GetState() == TransferService.TState.Loading, 3000));
         Assert.Equal(BaseAirlinerService.State.Working, unload().GetState());
@@ -209,14 +189,7 @@ public class GroundServiceTests
     {
         using var game = new TestGame();
         game.StartGame();
-        StandInPlayer.Type("set_money 1000000");
-        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
-        StandInLoop.Run(2);
-        var stand = Object.FindObjectOfType<AirlinerParking>();
-        Commands.CheckAndExecute(new BuildModeChanged(false));
-        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
-        StandInLoop.Run(2);
-        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        StandOfFlightAP101(false, out _);
         var flight = DependencyResolver.Get<DrateLix.Game.FlightDispatcherManager>(false).Get("AP101");
         var unload = (TransferService)flight.services[ServiceType.LuggageUNLoad];
         // With no baggage ramp it looks for one every 3 minutes, until its flight is cancelled.
@@ -283,6 +256,26 @@ public class GroundServiceTests
         StandInPlayer.Type("astf BaggageTug -500,0,0 -400,0,0");
         StandInLoop.Run(2);
         Assert.Empty(game.errors);
+    }
+
+    /// <summary>A stand with a biplane on flight AP101; with a tug, a baggage ramp beside it holds a hired baggage tug.</summary>
+    private static AirlinerParking StandOfFlightAP101(bool withTug, out FacilityWithSlots ramp)
+    {
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("SmallStand", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        var stand = Object.FindObjectOfType<AirlinerParking>();
+        ramp = withTug ? BaggageRamp(new Vector3(-400, 0, 0), stand) : null;
+        Commands.CheckAndExecute(new BuildModeChanged(false));
+        if (withTug)
+        {
+            Assert.True(Run(new HireAirfieldStaffCommand("BaggageTug", ramp.parking.id, true)));
+            StandInLoop.Run(30);
+        }
+        StandInPlayer.Type($"spawn_airliner_on_ramp {stand.number} Biplane");
+        StandInLoop.Run(2);
+        StandInPlayer.Type($"assign_flight {stand.number} {Object.FindObjectOfType<DrateLix.Airliners.Airliner>().name} AP101");
+        return stand;
     }
 
     /// <summary>Links a stand to a facility for one service, as the stand's window does.</summary>
