@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Profiling;
 
-namespace EVRILIA.FrameCapturer
+namespace UTJ.FrameCapturer
 {
     public abstract class EncoderBase
     {
