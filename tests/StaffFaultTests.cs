@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 using static TestGame;
 
-/// <summary>Faults found in the terminal staff's and the passenger console's commands (issue 17).</summary>
+/// <summary>Faults found in the terminal staff's and the passenger console's commands.</summary>
 public class StaffFaultTests
 {
     [Fact]
