@@ -133,7 +133,7 @@ public class SimpleHostingService : BaseAirlinerService
 
     public override string ToString()
     {
-        return ((string)("Base hosting: " + m_serviceName + " " + base.ToString() + " section number:" + m_sectionNumber.ToString()));
+        return "Base hosting: " + m_serviceName + " " + base.ToString() + " section number:" + m_sectionNumber.ToString();
     }
 
     public override string GetBlockerInfoForState(State state)

@@ -16,7 +16,7 @@ public class SimpleService : BaseAirlinerService
     {
     }
 
-    public override string savableName { get => ((string)("SimpleService")); }
+    public override string savableName { get => "SimpleService"; }
     /// <summary>
     /// Get-only with no initializer, so it holds the enum default.
     /// </summary>
@@ -72,7 +72,7 @@ public class SimpleService : BaseAirlinerService
 
     public override string ToString()
     {
-        return ((string)("Simple " + m_serviceName + " " + base.ToString()));
+        return "Simple " + m_serviceName + " " + base.ToString();
     }
 
     public override string GetBlockerInfoForState(State state)
