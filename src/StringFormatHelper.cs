@@ -195,7 +195,7 @@ public static class StringFormatHelper
         {
             // The magnitude is formatted and "-" is prefixed by hand, so the culture's own
             // negative currency pattern is never used.
-            money = (float)System.Math.Abs(money);
+            money = System.Math.Abs(money);
             isNegative = true;
         }
 
