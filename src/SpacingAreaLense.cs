@@ -110,7 +110,7 @@ public class SpacingAreaLense : BaseLense<IGameObjectInfo>
 
             // Skips only a GameObject that exists and is inactive. A missing or destroyed one
             // converts to false through Unity's bool operator, so it still gets a zone.
-            if ((bool)(obj.gameObject && !obj.gameObject.activeSelf))
+            if (obj.gameObject && !obj.gameObject.activeSelf)
             {
                 continue;
             }
