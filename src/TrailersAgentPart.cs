@@ -44,7 +44,7 @@ public class TrailersAgentPart : MonoBehaviour, IVehicleAgentPart
     void OnEnable()
     {
         // Needs a VehicleAgentProxy on the same GameObject.
-        this.GetComponent<VehicleAgentProxy>().RegisterPart((IVehicleAgentPart)this);
+        this.GetComponent<VehicleAgentProxy>().RegisterPart(this);
     }
 
     void Awake()
