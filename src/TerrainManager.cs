@@ -378,7 +378,7 @@ public class TerrainManager : MonoBehaviour, ISaveData, IConstructor, IConstruct
         m_worldGridPolygon.RecalculateNormals();
 
         // The grid mesh goes on the projector's parent.
-        MeshFilter meshFilter = (m_gridProjector.transform.parent as Transform).gameObject.GetComponent<MeshFilter>();
+        MeshFilter meshFilter = m_gridProjector.transform.parent.gameObject.GetComponent<MeshFilter>();
         meshFilter.mesh = m_worldGridPolygon;
         int gridStep = (int)Global.gridStep;
         PolygonTiler.SetupMeshFilterUVsForTileAngle(meshFilter, m_currentWorldShape.mutablePoints, new Vector2(gridStep, gridStep), 0);
