@@ -342,10 +342,10 @@ public class ShapeMarkupTool : Tool {
 
             var edgeP1Point = markupDataPoints[selectionInfo.polygonEdge.p1Index];
             var edgeP2Point = markupDataPoints[selectionInfo.polygonEdge.p2Index];
-            if (!Utils.GetClosestPointOnLineSegment(edgeP1Point.ToV2(), edgeP2Point.ToV2(), mousePosition.ToV2(), out var klo)) {
+            if (!Utils.GetClosestPointOnLineSegment(edgeP1Point.ToV2(), edgeP2Point.ToV2(), mousePosition.ToV2(), out var closestPoint)) {
                 res = InputPhase.NoInput;
             } else {
-                var dist = mousePosition.ToV2() - klo;
+                var dist = mousePosition.ToV2() - closestPoint;
                 // Squared lengths avoid a square root, so 50 units becomes 2500.
                 if (dist.sqrMagnitude <= maxSnappingDistance * maxSnappingDistance) {
                     res = InputPhase.CanStart;
@@ -501,15 +501,15 @@ public class ShapeMarkupTool : Tool {
                 // here. The contour edge arriving here turns into the reverse chord, which leads
                 // on to previousOtherEdge, so each side of the cut closes into its own loop.
                 if (currentEdge.belongsToContour) {
-                    var extraDecl = new PolyEdge(previousEdge.p2Index, currentEdge.p2Index, edgeIndex = edgeIndex + 1, false);
-                    markupDataEdges.Add(extraDecl);
+                    var extraEdge = new PolyEdge(previousEdge.p2Index, currentEdge.p2Index, edgeIndex = edgeIndex + 1, false);
+                    markupDataEdges.Add(extraEdge);
                     var extraEdgeOpposite = new PolyEdge(currentEdge.p2Index, previousEdge.p2Index, edgeIndex = edgeIndex + 1, false);
                     markupDataEdges.Add(extraEdgeOpposite);
-                    extraDecl.oppositeEdge  = extraEdgeOpposite;
-                    extraEdgeOpposite.oppositeEdge = extraDecl;
-                    previousEdge.neighbors.Add(new PolyEdgeConnection(extraDecl));
+                    extraEdge.oppositeEdge  = extraEdgeOpposite;
+                    extraEdgeOpposite.oppositeEdge = extraEdge;
+                    previousEdge.neighbors.Add(new PolyEdgeConnection(extraEdge));
                     currentEdge.neighbors.Add(new PolyEdgeConnection(extraEdgeOpposite));
-                    extraDecl.neighbors.Add(new PolyEdgeConnection(otherEdge));
+                    extraEdge.neighbors.Add(new PolyEdgeConnection(otherEdge));
                     extraEdgeOpposite.neighbors.Add(new PolyEdgeConnection(previousOtherEdge));
                 }
                 else {
