@@ -72,7 +72,6 @@ public class TerminalNetworkGroup : DrateLix.Object {
 	        Pathfinding.PathInfo.Create(m_agents[0].position, agent.position, true, PathNode.Mask.Passenger),
 	        Seeker.Create());
         // Counts as connected only when a path with at least one node comes back.
-        var r = (path != null && path.Count > 0);
-        return r;
+        return path != null && path.Count > 0;
     }
 }
