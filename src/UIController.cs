@@ -1726,8 +1726,7 @@ if(fm.isSandbox)return "Sandbox";
         {
             // HideBuildingPanel returns false when no category is open, which passes Esc on to the
             // pause menu handler.
-            var ret = HideBuildingPanel();
-            return ret;
+            return HideBuildingPanel();
         });
         m_escHandlers.Add( ()=>
         {
