@@ -92,8 +92,7 @@ public class TrafficSlotsContainer : SlotsContainer
 		Vector3 entryPoint = GetEntryPoint();
 		TrafficPathInfo trafficPathInfo = TrafficPathInfo.Create(staff.GetPosition(), entryPoint, needFullPathToPoint: false, Pathfinding.PathNode.Mask.RoadStaff, staff.trafficAgent.currentMovementLane, lane);
 		staff.trafficAgent.movingDirection = item;
-		ActionMoveTS obj = ActionMoveTS.Create(staff.trafficAgent, trafficPathInfo);
-		return obj;
+		return ActionMoveTS.Create(staff.trafficAgent, trafficPathInfo);
 	}
 
 	public override BaseSlot GetSlot(int slotId)
