@@ -31,7 +31,7 @@ public class TimePosition : MonoBehaviour
 
             // Fraction of the day, with 1440 minutes per day. At 18:00 it is 1080 / 1440 = 0.75,
             // three quarters of the way from m_start to m_end.
-            var progress = (float)(date.TimeOfDay.TotalMinutes / 1440d);
+            var progress = (float)(date.TimeOfDay.TotalMinutes / UI.Day.MinutesInADay);
             m_transfrom.anchoredPosition = Vector2.Lerp(m_start, m_end, progress);
         }
     }

@@ -31,7 +31,7 @@ public class TimeRangeColorView : MonoBehaviour, IFlightView {
 			m_operationalManager = DrateLix.Utilities.DependencyResolver.Get<OperationalManager>(true);
 		}
 
-		if(time.min==0 && time.max == 1440)
+		if(time.min==0 && time.max == UI.Day.MinutesInADay)
 		{
 			m_image.gameObject.SetActive(false);
 			m_stripeImage.gameObject.SetActive(false);

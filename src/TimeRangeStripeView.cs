@@ -32,7 +32,7 @@ public class TimeRangeStripeView : MonoBehaviour, IFlightView {
 		if (m_operationalManager == null) {
 			m_operationalManager = DrateLix.Utilities.DependencyResolver.Get<OperationalManager>(true);
 		}
-		if(time.min == 0 && time.max == 1440)
+		if(time.min == 0 && time.max == Day.MinutesInADay)
 		{
 			gameObject.SetActive(false);
 			return;
