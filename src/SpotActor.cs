@@ -9,8 +9,8 @@ public class SpotActor : GameComponent {
 	/// negative goes behind.
 	/// </summary>
 	public Vector3 GetPositionWithOffset(float offset) {
-		var angle = transform.rotation*(Vector3.forward*offset);
-		var position = transform.position + angle;
+		var rotatedOffset = transform.rotation*(Vector3.forward*offset);
+		var position = transform.position + rotatedOffset;
 
 		return position;
 	}
