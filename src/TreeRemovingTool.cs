@@ -36,11 +36,11 @@ public class TreeRemovingTool : RectTool {
 	/// Corners go in order around the rectangle so they form an outline, not a crossed shape: start
 	/// (0,0) and finish (4,2) give (0,0), (4,0), (4,2), (0,2).
 	/// </summary>
-	public static List<Vector2> UpdatePolygon(Vector2 m_start, Vector2 m_finish) {
-		var first = m_start;
-		var second = new Vector2(m_finish.x, m_start.y);
-		var third = m_finish;
-		var fourth = new Vector2(m_start.x, m_finish.y);
+	public static List<Vector2> UpdatePolygon(Vector2 start, Vector2 finish) {
+		var first = start;
+		var second = new Vector2(finish.x, start.y);
+		var third = finish;
+		var fourth = new Vector2(start.x, finish.y);
 
 		return new List<Vector2>
 		{
