@@ -51,10 +51,10 @@ public class WinWindow : MonoBehaviour
     public void OnClicked()
     {
         // Slides back to the start Y over the appear duration, then quits the application.
-        m_billboard.DOAnchorPosY(m_billboardStartPosition.y, m_appearDuration).SetEase(m_disappearCurve).OnComplete(() => RestartGame());
+        m_billboard.DOAnchorPosY(m_billboardStartPosition.y, m_appearDuration).SetEase(m_disappearCurve).OnComplete(() => QuitGame());
     }
 
-    private void RestartGame()
+    private void QuitGame()
     {
         Application.Quit();
     }
