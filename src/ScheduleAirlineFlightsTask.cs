@@ -42,11 +42,11 @@ public class ScheduleAirlineFlightsTask : Task, ContractsManager.IContractsObser
 
         foreach (Contract contract in contracts)
         {
-            foreach (Contract.FlightSequence flightId in contract.settings.flightSequences)
+            foreach (Contract.FlightSequence flightSequence in contract.settings.flightSequences)
             {
                 // The loop variable is a sequence entry. Its flightId finds the manager's
                 // sequence, whose state decides the count.
-                ContractsManager.FlightSequence sequence = manager.GetSequence(flightId.flightId);
+                ContractsManager.FlightSequence sequence = manager.GetSequence(flightSequence.flightId);
                 if (sequence.state == ContractsManager.FlightSequence.State.scheduled)
                 {
                     result++;
