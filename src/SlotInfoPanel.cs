@@ -73,8 +73,7 @@ public class SlotInfoPanel : MonoBehaviour, IScrollItem
             }
 
             // The cast comes before the division, so 12 of 40 gives 0.3 rather than integer 0.
-            float p = (float) vehicle.holdingUnits / vehicle.capacity;
-            m_progressImage.fillAmount = p;
+            m_progressImage.fillAmount = (float) vehicle.holdingUnits / vehicle.capacity;
 
             m_progressCaption.text = string.Format(m_formatProgress, vehicle.holdingUnits, vehicle.capacity, m_units);
         }
