@@ -39,7 +39,7 @@ public class ShapeSOT<T> : ShapeSO, IGenericShapeWrapper where T : IGenericShape
 
 	public IGenericShape GetGenericShape()
 	{
-		return m_shape as IGenericShape;
+		return m_shape;
 	}
 
 	public ShapeCreator.SelectionInfo selectionInfo {
@@ -97,7 +97,7 @@ public class ShapeSOT<T> : ShapeSO, IGenericShapeWrapper where T : IGenericShape
 
 	public override UnityEngine.Object GetContainingUnityObject()
 	{
-		return this as UnityEngine.Object;
+		return this;
 	}
 
 	public override void MoveEdge(int edgeIndex, float distance)
