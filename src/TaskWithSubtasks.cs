@@ -69,8 +69,8 @@ public class TaskWithSubtasks : Task, ITaskListener
             var group = taskGroups[groupIndex];
             for (var i = 0; i < group.Count; i++)
             {
-                var taskEntity = group[i];
-                taskEntity.Activate();
+                var subtask = group[i];
+                subtask.Activate();
             }
         }
     }
@@ -82,8 +82,8 @@ public class TaskWithSubtasks : Task, ITaskListener
             var group = taskGroups[groupIndex];
             for (var i = 0; i < group.Count; i++)
             {
-                var taskEntity = group[i];
-                taskEntity.AddListener(this);
+                var subtask = group[i];
+                subtask.AddListener(this);
             }
         }
     }
@@ -97,8 +97,8 @@ public class TaskWithSubtasks : Task, ITaskListener
             var group = taskGroups[groupIndex];
             for (var i = 0; i < group.Count; i++)
             {
-                var taskEntity = group[i];
-                taskEntity.Deactivate();
+                var subtask = group[i];
+                subtask.Deactivate();
             }
         }
     }
@@ -112,8 +112,8 @@ public class TaskWithSubtasks : Task, ITaskListener
             var group = taskGroups[groupIndex];
             for (var i = 0; i < group.Count; i++)
             {
-                var taskEntity = group[i];
-                taskEntity.Loaded();
+                var subtask = group[i];
+                subtask.Loaded();
             }
         }
     }
@@ -129,8 +129,8 @@ public class TaskWithSubtasks : Task, ITaskListener
                 var group = taskGroups[groupIndex];
                 for (var i = 0; i < group.Count; i++)
                 {
-                    var taskEntity = group[i];
-                    taskEntity.PrepareToDestroy();
+                    var subtask = group[i];
+                    subtask.PrepareToDestroy();
                 }
             }
         }
@@ -143,8 +143,8 @@ public class TaskWithSubtasks : Task, ITaskListener
             var group = taskGroups[groupIndex];
             for (var i = 0; i < group.Count; i++)
             {
-                var taskEntity = group[i];
-                taskEntity.RemoveListener(this);
+                var subtask = group[i];
+                subtask.RemoveListener(this);
             }
         }
     }
@@ -171,9 +171,9 @@ public class TaskWithSubtasks : Task, ITaskListener
             completedTasks = 0;
             for (var i = 0; i < group.Count; i++)
             {
-                var te = group[i];
+                var subtask = group[i];
 
-                if (te.IsCompleted)
+                if (subtask.IsCompleted)
                 {
                     completedTasks++;
                 }
