@@ -498,11 +498,11 @@ public class WindowManager
     public void CloseNotificationWindow(string windowName, ulong entityId)
     {
         // Copied first because RemoveWindow hides windows of this name while the loop runs.
-        foreach(var n in new List<GameObject>(m_windowCache.GetAllActive(windowName)))
+        foreach(var window in new List<GameObject>(m_windowCache.GetAllActive(windowName)))
         {
-            if (n.GetComponent<INotificationWindow>().IsShowingFor(entityId))
+            if (window.GetComponent<INotificationWindow>().IsShowingFor(entityId))
             {
-                RemoveWindow(windowName, n);
+                RemoveWindow(windowName, window);
             }
         }
     }
