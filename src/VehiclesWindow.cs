@@ -201,8 +201,7 @@ public class VehiclesWindow : Window, GarageListItem.IGarageListItemDelegate
                     icon.sprite = ResourceLoader.Load<Sprite>(m_airfieldStaffSettings[i].iconFileName);
                 icon.SetNativeSize();
                 // The filter icon is shown at half its sprite's native size.
-                var n = icon.rectTransform.sizeDelta * 0.5f;
-                    icon.rectTransform.sizeDelta = n;
+                    icon.rectTransform.sizeDelta = icon.rectTransform.sizeDelta * 0.5f;
             }
         } 
         
