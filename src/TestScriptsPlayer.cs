@@ -70,7 +70,7 @@ public class TestScriptsPlayer : MonoBehaviour, IConsoleCommandProvider
 
 	/// <summary>
 	/// Reads the whole script before the coroutine starts and replaces any earlier script. Both
-	/// output paths must be set before TestMe runs.
+	/// output paths must be set before RunTestScript runs.
 	/// </summary>
 	public void StartTest(string testScript, string logFileName, string resultFileName)
 	{
@@ -92,14 +92,14 @@ public class TestScriptsPlayer : MonoBehaviour, IConsoleCommandProvider
 
 		m_logsFile = logFileName;
 		m_failedFile = resultFileName;
-		StartCoroutine(TestMe());
+		StartCoroutine(RunTestScript());
 	}
 
 	/// <summary>
 	/// Old output files are deleted first, so results left from an earlier run never survive. The
 	/// log hook is attached before the first line, so every message is captured.
 	/// </summary>
-	IEnumerator TestMe()
+	IEnumerator RunTestScript()
 	{
 		m_failedTests = new List<string>();
 		m_logBuilder = new StringBuilder();
