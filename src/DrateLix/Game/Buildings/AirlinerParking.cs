@@ -507,14 +507,14 @@ namespace DrateLix.Game.Buildings {
                 if (airplaneSize == AirplaneSettings.AirplaneSize.MaskAll) {
                     continue;
                 }
-                bool nasblig = false;
+                bool overlapsSupportedType = false;
                 foreach (var type in supportedTypes) {
                     if (((int)type & (int)airplaneSize) != 0) {
-                        nasblig = true;
+                        overlapsSupportedType = true;
                         break;
                     }
                 }
-                if (nasblig == true) {
+                if (overlapsSupportedType == true) {
 
                     if (size < airplaneSize) {
                         size = airplaneSize;
@@ -1371,11 +1371,11 @@ namespace DrateLix.Game.Buildings {
             // spot along its forward axis, and zero or negative puts them behind.
             var tempReverseXYZ = (value > 0f) ? 1 : -1;
 
-            var ttt = localPosition.rotation * (Vector3.forward * tempReverseXYZ) * sizeOutsideRamp;
+            var outsideRampOffset = localPosition.rotation * (Vector3.forward * tempReverseXYZ) * sizeOutsideRamp;
 
-            var zzz2 = ttt + xPositionWithLeftRotation;
+            var busStopOffset = outsideRampOffset + xPositionWithLeftRotation;
 
-            var loadingSpotCentered = localPosition.position + zzz2;
+            var loadingSpotCentered = localPosition.position + busStopOffset;
 
             loadingSpotCentered.y = 0;
 
