@@ -340,7 +340,7 @@ namespace DrateLix.Game.Actions
             Stop();
         }
 
-        public void ShittyDebugMethod()
+        public void StartResolvedTrip()
         {
             status = Status.Moving;
             RunTrip(tripInfo);

@@ -180,7 +180,7 @@ namespace DrateLix.Game.Staff
 
                 if (moveTrafficSystemAction.status == ActionMoveTS.Status.Unknown)
                 {
-                    moveTrafficSystemAction.ShittyDebugMethod();
+                    moveTrafficSystemAction.StartResolvedTrip();
                 }
             }
 
