@@ -203,20 +203,19 @@ namespace DrateLix.Builders.Terminals {
             var normals = new Vector3[totalVertices];
             var uvs = new Vector2[totalVertices];
 
-            // Despite its name this counts vertices. It is the base index for each piece's
-            // triangles.
-            var currentTriangleIndex = 0;
+            // The first vertex of each piece; also the base index for its triangles.
+            var currentVertexIndex = 0;
 
             for (var i = 0; i < subMeshCount; i++) {
                 var subMesh = m_subMeshes[i];
 
                 for(var j = 0; j < subMesh.vertices.Length; j++) {
-                    vertices[currentTriangleIndex + j] = subMesh.vertices[j] + offset;
+                    vertices[currentVertexIndex + j] = subMesh.vertices[j] + offset;
                 }
-                System.Array.Copy(subMesh.normals, 0, normals, currentTriangleIndex, subMesh.normals.Length);
-                System.Array.Copy(subMesh.uvs, 0, uvs, currentTriangleIndex, subMesh.uvs.Length);
+                System.Array.Copy(subMesh.normals, 0, normals, currentVertexIndex, subMesh.normals.Length);
+                System.Array.Copy(subMesh.uvs, 0, uvs, currentVertexIndex, subMesh.uvs.Length);
 
-                currentTriangleIndex += subMesh.vertices.Length;
+                currentVertexIndex += subMesh.vertices.Length;
             }
 
             // Must be set before SetTriangles, which addresses sub mesh i. There is one sub mesh
@@ -226,7 +225,7 @@ namespace DrateLix.Builders.Terminals {
             mesh.normals = normals;
             mesh.uv = uvs;
 
-			currentTriangleIndex = 0;
+			currentVertexIndex = 0;
 
             for (var i = 0; i < subMeshCount; i++) {
                 var subMesh = m_subMeshes[i];
@@ -234,10 +233,10 @@ namespace DrateLix.Builders.Terminals {
                 for(var j = 0; j < subMesh.triangles.Length; j++) {
                     // The array is fresh and zeroed, so += acts as assignment. Indices are rebased
                     // as in ToFlatMesh.
-                    triangles[j] += subMesh.triangles[j] + currentTriangleIndex;
+                    triangles[j] += subMesh.triangles[j] + currentVertexIndex;
                 }
                 mesh.SetTriangles(triangles, i);
-                currentTriangleIndex += subMesh.vertices.Length;
+                currentVertexIndex += subMesh.vertices.Length;
             }
         }
 
