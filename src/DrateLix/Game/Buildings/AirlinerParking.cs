@@ -746,9 +746,9 @@ namespace DrateLix.Game.Buildings {
             entity.spotsEntity = new AirlinerParkingSpots.AirlinerParkingSpotsEntity();
             spots.SetupAsNew(entity.spotsEntity);
 
-            // -1 is WrongRampNumber, the value a new entity starts with. Only such ramps are
+            // WrongRampNumber is the value a new entity starts with. Only such ramps are
             // numbered and named here.
-            if (entity.number == -1) {
+            if (entity.number == WrongRampNumber) {
                 AssignNumber();
 
                 var formatedNumber = DependencyResolver.Get<ActorsCountManager>().GetFormatedNumberString(entity.number);
