@@ -132,7 +132,7 @@ namespace DrateLix.Game.Staff
             this.data = data;
         }
 
-        public bool isInvalid => data == 0;
+        public bool isInvalid => data == invalidData;
         public bool isDefault => data == defaultData;
     }
     
