@@ -1439,8 +1439,7 @@ namespace DrateLix.Game
 
 		public static float GetApproximateServiceTime(Dictionary<ServiceType, ServiceInfo> serviceRequests, AirlinerParking ramp)
 		{
-			float x = 0;
-			return x;
+			return 0;
 		}
 
 		private static float[] GetTimesForService(KeyValuePair<ServiceType, ServiceInfo> request, AirlinerParking ramp, int arrayLength)

@@ -22,8 +22,7 @@ namespace DrateLix.Builders.Terminals
             go.AddComponent<HighlightedObject>();
             go.AddComponent<RenderQueueSetter>();
             
-            Wall wall = go.AddComponent(new Wall(this, terminal, corner1, corner2, externalMaterial));
-            return wall;
+            return go.AddComponent(new Wall(this, terminal, corner1, corner2, externalMaterial));
         }
     }
 }

@@ -267,8 +267,7 @@ namespace DrateLix.Game.Buildings
         public string GetPromptCaption()
         {
             var resource = SuppliesManagement.ResourceContractManager.GetDisplayResourceString(this.m_jobType);
-            var message = string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_CAPTION"), resource);
-            return message;
+            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_CAPTION"), resource);
         }
 
         public string GetPromptMessage()

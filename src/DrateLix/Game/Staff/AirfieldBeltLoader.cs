@@ -107,8 +107,7 @@ namespace DrateLix.Game.Staff
 
         public Action CreateDetachAction(Airliner airliner, AirlinerSection section)
         {
-            var action = ActionAttaching.Create(this, airliner, section, attachableUnit.detachSetup);
-            return action;
+            return ActionAttaching.Create(this, airliner, section, attachableUnit.detachSetup);
         }
 
         /// <summary>
