@@ -470,7 +470,7 @@ namespace DrateLix.Builders.Terminals
 			var triangulatorU = new TriangulatorU(originalPolygon.GetRange(0, originalPolygon.Length - (closed ? 1 : 0)));
 			// The cap is its own sub-mesh when indexes are independent, so it is numbered from 0
 			// instead of from the cap block.
-			var subMesh7Indexes = triangulatorU.Triangulate(independentIndexes ? 0 : startIndex);
+			var capIndexes = triangulatorU.Triangulate(independentIndexes ? 0 : startIndex);
 
 			// meshInfo is cleared only after every array is built.
 			meshInfo.Clear();
@@ -504,16 +504,16 @@ namespace DrateLix.Builders.Terminals
 			}
 
 			// The cap sub-mesh always comes last, after one sub-mesh per side.
-			var startIndex7 = vertexesCount - polygon.Length;
-			var subMesh7 = new SubMesh
+			var capStartIndex = vertexesCount - polygon.Length;
+			var capSubMesh = new SubMesh
 			{
-				vertices = vertexes.GetRange(startIndex7, polygon.Length),
-				normals = normals.GetRange(startIndex7, polygon.Length),
-				uvs = uvs.GetRange(startIndex7, polygon.Length),
-				triangles = subMesh7Indexes
+				vertices = vertexes.GetRange(capStartIndex, polygon.Length),
+				normals = normals.GetRange(capStartIndex, polygon.Length),
+				uvs = uvs.GetRange(capStartIndex, polygon.Length),
+				triangles = capIndexes
 			};
 
-			meshInfo.Add(subMesh7);
+			meshInfo.Add(capSubMesh);
 		}
 
 		private static int TrianglesCount(int vertexes, int sides)
