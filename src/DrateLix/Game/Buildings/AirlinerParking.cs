@@ -1369,9 +1369,9 @@ namespace DrateLix.Game.Buildings {
 
             // The sign of the section's x picks the side. A positive x puts the stops ahead of the
             // spot along its forward axis, and zero or negative puts them behind.
-            var tempReverseXYZ = (value > 0f) ? 1 : -1;
+            var sideSign = (value > 0f) ? 1 : -1;
 
-            var outsideRampOffset = localPosition.rotation * (Vector3.forward * tempReverseXYZ) * sizeOutsideRamp;
+            var outsideRampOffset = localPosition.rotation * (Vector3.forward * sideSign) * sizeOutsideRamp;
 
             var busStopOffset = outsideRampOffset + xPositionWithLeftRotation;
 
