@@ -559,11 +559,11 @@ namespace DrateLix.Game.Buildings {
 	            foreach (IResourceStorage resourceStorage in m_resourceStorages) {
 		            // A snapshot is needed because the dictionary is cleared and rebuilt with new
 		            // keys.
-		            Dictionary<String, int> cashBool = new Dictionary<string, int>(resourceStorage.amountByGroup);
+		            Dictionary<String, int> amountsSnapshot = new Dictionary<string, int>(resourceStorage.amountByGroup);
                     
 		            resourceStorage.amountByGroup.Clear();
 
-		            foreach (var resourceAmount in cashBool) {
+		            foreach (var resourceAmount in amountsSnapshot) {
 			            String nextStatus = resourceStatusSettings[resourceAmount.Key].nextDeliveryStatus;
 
 			            if (!resourceStorage.amountByGroup.TryGetValue(nextStatus, out int amount))
@@ -581,20 +581,20 @@ namespace DrateLix.Game.Buildings {
             /// is stored.
             /// </summary>
             public Dictionary<string, int> GetSharedStatusAndAmount() {
-	            Dictionary<string, int> cashBool = new Dictionary<string, int>();
+	            Dictionary<string, int> sharedAmountByGroup = new Dictionary<string, int>();
 	            foreach (IResourceStorage resourceStorage in m_resourceStorages) {
 		            foreach (var amountByGroup in resourceStorage.amountByGroup) {
 			            if (amountByGroup.Value == 0)
 				            continue;
 			            
-			            if (!cashBool.TryGetValue(amountByGroup.Key, out int amount))
-				            cashBool.Add(amountByGroup.Key, 0);
+			            if (!sharedAmountByGroup.TryGetValue(amountByGroup.Key, out int amount))
+				            sharedAmountByGroup.Add(amountByGroup.Key, 0);
 
-			            cashBool[amountByGroup.Key] += amountByGroup.Value;
+			            sharedAmountByGroup[amountByGroup.Key] += amountByGroup.Value;
 		            }
 	            }
 
-	            return cashBool;
+	            return sharedAmountByGroup;
             }
         }
 
