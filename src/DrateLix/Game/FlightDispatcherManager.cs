@@ -401,19 +401,19 @@ namespace DrateLix.Game
             // ignored here.
             if (newInfo.maxLanded == 0)
             {
-                var marketDirty = new List<FlightDispatcher>();
+                var removedDispatchers = new List<FlightDispatcher>();
                 foreach (var flightDispatcher in m_dispatchersByFlightName.Values)
                 {
                     flightDispatcher.CancelPreLanding(out var wasRemoved);
                     if (wasRemoved)
                     {
-                        marketDirty.Add(flightDispatcher);
+                        removedDispatchers.Add(flightDispatcher);
                     }
                 }
 
                 // Done runs only after the loop has finished enumerating the dictionary values, so
                 // nothing it does changes them mid-enumeration.
-                marketDirty.ForEach(x => x.Done());
+                removedDispatchers.ForEach(x => x.Done());
             }
         }
 
