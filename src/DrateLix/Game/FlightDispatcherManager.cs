@@ -50,13 +50,12 @@ namespace DrateLix.Game
         /// </summary>
         public bool TryAddNewFlightDebug(string flightId, AirlinerParking airlinerParking, Interval interval, Airliners.Airliner airliner)
         {
-            var result = true;
             var flightDispatcher = new FlightDispatcher(flightId, interval, airlinerParking);
             // The dispatcher is registered and announced before it starts, so it is already
             // findable in the lookups while StartWithAirliner runs.
             AddAndNotify(flightDispatcher, true);
             flightDispatcher.StartWithAirliner(airliner);
-            return result;
+            return true;
         }
 
         public bool TryAddNewFlight(string flightId, AirlinerParking airlinerParking, Interval interval)
