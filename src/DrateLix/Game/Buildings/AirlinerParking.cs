@@ -564,9 +564,9 @@ namespace DrateLix.Game.Buildings {
 
 
             foreach (RegularJobs regularJob in Enum.GetValues(typeof(RegularJobs))) {
-                var jbT = JobType.CreateJobType(regularJob);
-                if (virtualParking.IsSupportingJobType(jbT)) {
-                    m_jobTypes.Add(jbT);
+                var jobType = JobType.CreateJobType(regularJob);
+                if (virtualParking.IsSupportingJobType(jobType)) {
+                    m_jobTypes.Add(jobType);
                 }
             }
 
@@ -1272,13 +1272,13 @@ namespace DrateLix.Game.Buildings {
                 }
             }
 
-            var lB = ts.trafficSystem.GetLaneWithId(laneId);
+            var targetLane = ts.trafficSystem.GetLaneWithId(laneId);
 
             // The walk ends at the point on the target lane closest to the waiting spot, not at
             // the spot itself.
-            lB.NearestPointOnLane(waitingSpot, out Vector3 calculatedEndPoint);
+            targetLane.NearestPointOnLane(waitingSpot, out Vector3 calculatedEndPoint);
 
-            var trafficInfo = TrafficRoute.TrafficPathInfo.Create(startPoint, calculatedEndPoint, false, Pathfinding.PathNode.Mask.RoadStaff, startLane, lB);
+            var trafficInfo = TrafficRoute.TrafficPathInfo.Create(startPoint, calculatedEndPoint, false, Pathfinding.PathNode.Mask.RoadStaff, startLane, targetLane);
 
             return ActionMoveTS.Create(staff.trafficAgent, trafficInfo, true);
         }
