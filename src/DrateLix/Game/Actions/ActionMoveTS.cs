@@ -545,9 +545,7 @@ namespace DrateLix.Game.Actions
                 startLane = trafficSystemManager.GetNearestLane(worldPosition, out worldPosition, mask);
             }
             
-            TrafficRoute.TrafficPathInfo pathInfo = TrafficRoute.TrafficPathInfo.Create(worldPosition, tripEndPoint, false, mask, startLane, endLane);
-
-            return pathInfo;
+            return TrafficRoute.TrafficPathInfo.Create(worldPosition, tripEndPoint, false, mask, startLane, endLane);
         }
 
         private static TrafficRoute.TrafficPathInfo GetPathInfo(VehicleAgent vehicleAgent, Vector3 target)

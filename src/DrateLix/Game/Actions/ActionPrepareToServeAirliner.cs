@@ -80,9 +80,7 @@ public class ActionPrepareToServeAirliner : ActionWithAction
                                                       ActionPrepareToServeAirlinerEntity entity,
                                                       IStatus callback)
     {
-        ActionPrepareToServeAirliner action = new ActionPrepareToServeAirliner(staff, airliner, entity, callback);
-
-        return action;
+        return new ActionPrepareToServeAirliner(staff, airliner, entity, callback);
     }
 
     /// <summary>
@@ -94,9 +92,7 @@ public class ActionPrepareToServeAirliner : ActionWithAction
         AirplanesManager airplanesManager = DependencyResolver.Get<AirplanesManager>();
 
         Airliner airliner = entity.airliner != null ? airplanesManager.Get(entity.airliner.id) : null;
-        var action = new ActionPrepareToServeAirliner(staff, airliner, entity, null);
-
-        return action;
+        return new ActionPrepareToServeAirliner(staff, airliner, entity, null);
     }
 
     /// <summary>

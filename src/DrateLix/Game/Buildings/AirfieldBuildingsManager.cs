@@ -48,9 +48,7 @@ namespace DrateLix.Game.Buildings
 
             entity.UpdateEntity(stencilTransform);
 
-            var obj = CreateAndRegister(entity);
-
-            return obj;
+            return CreateAndRegister(entity);
         }
 
         protected override AirfieldBuilding CreateObject(AirfieldBuilding.AirfieldBuildingEntity entity)

@@ -928,9 +928,7 @@ namespace DrateLix.Game.Buildings {
 
         public bool IsSupportingAirplane(AirplaneSettings.AirplaneType airplaneType) {
 
-            var retVal = supportedTypes.Any(x => x == airplaneType);
-
-            return retVal;
+            return supportedTypes.Any(x => x == airplaneType);
         }
 
         public void CheckConnectionsWithRunways() {

@@ -277,9 +277,7 @@ namespace DrateLix.Game.Buildings
             this.resourceStorageData.RedistributeResourceFromStorage(this);
             var resource = SuppliesManagement.ResourceContractManager.GetDisplayResourceString(this.m_jobType);
             
-            var message = string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), this.amountByGroup.Values.Sum(), resource);
-            
-            return message;
+            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), this.amountByGroup.Values.Sum(), resource);
         }
     }
 }
