@@ -415,9 +415,8 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 	public bool IsSupplyAvailableForJobType(JobType jobType)
 	{
 		FacilitiesManager facilitiesManager = DependencyResolver.Get<FacilitiesManager>(instantiate: false);
-		List<JobType> list = new List<JobType>();
-		list.Add(jobType);
-		List<JobType> jobTypes = list;
+		List<JobType> jobTypes = new List<JobType>();
+		jobTypes.Add(jobType);
 		foreach (ILoadFacility_New facility in facilitiesManager.GetFacilities(jobTypes))
 		{
 			// True if any working, linked facility of the job type reaches the external road
