@@ -233,13 +233,13 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		GameObject gameObject = new GameObject(connectionName);
 		gameObject.transform.SetParent(base.transform);
 		gameObject.transform.position = position;
-		ExternalRoadConnectionPoint component = gameObject.AddComponent<ExternalRoadConnectionPoint>();
-		RoadNetworkAgent component2 = gameObject.AddComponent<RoadNetworkAgent>();
-		component2.InitFromScript(null, PathNode.Mask.RoadStaff);
+		ExternalRoadConnectionPoint connectionPoint = gameObject.AddComponent<ExternalRoadConnectionPoint>();
+		RoadNetworkAgent roadNetworkAgent = gameObject.AddComponent<RoadNetworkAgent>();
+		roadNetworkAgent.InitFromScript(null, PathNode.Mask.RoadStaff);
 		// Init is sent after the RoadNetworkAgent has been added and initialised, so receivers on
 		// this object can find it. SendMessage reaches every MonoBehaviour on the GameObject.
-		component.SendMessage("Init");
-		m_connectionPoints.Add(component2);
+		connectionPoint.SendMessage("Init");
+		m_connectionPoints.Add(roadNetworkAgent);
 	}
 
 	private void InitConnectionPoints()
@@ -275,8 +275,8 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		{
 			return;
 		}
-		GameObject gameObject = list.Random();
-		if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+		GameObject vehiclePrefab = list.Random();
+		if ((UnityEngine.Object)vehiclePrefab == (UnityEngine.Object)null)
 		{
 			return;
 		}
@@ -291,25 +291,25 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			Debug.Log("Invalid trip for spawn point - '" + spawnPoint.name + "'");
 			return;
 		}
-		GameObject gameObject2 = UnityEngine.Object.Instantiate(gameObject);
-		Actor component = gameObject2.GetComponent<Actor>();
+		GameObject vehicleObject = UnityEngine.Object.Instantiate(vehiclePrefab);
+		Actor actor = vehicleObject.GetComponent<Actor>();
 		// Spawned instances get the Actor disabled and the Collider destroyed, as
 		// ExternalVehicleAgentData.CreateVehicle does; keep the two paths matching.
-		if ((UnityEngine.Object)component != (UnityEngine.Object)null)
+		if ((UnityEngine.Object)actor != (UnityEngine.Object)null)
 		{
-			component.enabled = false;
+			actor.enabled = false;
 		}
-		Collider component2 = gameObject2.GetComponent<Collider>();
-		if ((UnityEngine.Object)component2 != (UnityEngine.Object)null)
+		Collider collider = vehicleObject.GetComponent<Collider>();
+		if ((UnityEngine.Object)collider != (UnityEngine.Object)null)
 		{
-			UnityEngine.Object.Destroy(component2);
+			UnityEngine.Object.Destroy(collider);
 		}
-		gameObject2.transform.SetParent(m_externalTrafficContainer.transform);
-		VehicleAgentProxy vehicleProxy = gameObject2.GetComponent<VehicleAgentProxy>();
+		vehicleObject.transform.SetParent(m_externalTrafficContainer.transform);
+		VehicleAgentProxy vehicleProxy = vehicleObject.GetComponent<VehicleAgentProxy>();
 		// The "truck:" or "car:" prefix plus the prefab name is the format
 		// ExternalVehicleAgentData parses on save. Keep both sides matching or loaded vehicles get
 		// the wrong prefab list.
-		vehicleProxy.trafficAgent.agentName = (isTruck ? "truck:" : "car:") + gameObject.name;
+		vehicleProxy.trafficAgent.agentName = (isTruck ? "truck:" : "car:") + vehiclePrefab.name;
 		// A new Trip is built from the cached one, so the cached trip is not handed to the agent.
 		Trip trip = new Trip(tripFromSpawnPoint);
 		vehicleProxy.trafficAgent.StartNewTrip(trip);
@@ -345,9 +345,9 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			return;
 		}
 		float deltaTime = TimeManager.deltaTime;
-		for (int num = m_spawnPointTimers.Count - 1; num >= 0; num--)
+		for (int i = m_spawnPointTimers.Count - 1; i >= 0; i--)
 		{
-			SpawnPointTimer spawnPointTimer = m_spawnPointTimers[num];
+			SpawnPointTimer spawnPointTimer = m_spawnPointTimers[i];
 			spawnPointTimer.Update(deltaTime);
 			if (spawnPointTimer.isDone)
 			{
@@ -397,9 +397,9 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		gameObject.GetComponent<Actor>().enabled = false;
 		gameObject.transform.SetParent(m_externalTrafficContainer.transform);
 		Trip agentTrip = new Trip(vehicleTrip);
-		VehicleAgentProxy component = gameObject.GetComponent<VehicleAgentProxy>();
-		component.trafficAgent.StartNewTrip(agentTrip);
-		return component;
+		VehicleAgentProxy vehicleProxy = gameObject.GetComponent<VehicleAgentProxy>();
+		vehicleProxy.trafficAgent.StartNewTrip(agentTrip);
+		return vehicleProxy;
 	}
 
 	private bool IsFacilityAvailableForSupply(FacilityWithSlots facilityWithSlots)
@@ -435,15 +435,15 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		// Needs InitConnectionPoints to have run with at least one connection point. Only the
 		// first connection point is used for the road-group test here.
 		RoadNetworkAgent leftAgent = m_connectionPoints[0];
-		int num = 0;
+		int eligibleCount = 0;
 		foreach (ILoadFacility_New facility in facilities)
 		{
 			// Picks one eligible facility uniformly at random in a single pass: the n-th eligible
 			// one replaces the current pick with chance 1/n. With three eligible facilities, the
 			// first is always taken, the second replaces it with chance 1/2 and the third with
-			// 1/3, so each ends at 1/3. num only advances when the earlier checks pass, because &&
+			// 1/3, so each ends at 1/3. eligibleCount only advances when the earlier checks pass, because &&
 			// stops at the first false test.
-			if (facility is FacilityWithSlots facilityWithSlots2 && IsFacilityAvailableForSupply(facilityWithSlots2) && RoadNetwork.CheckIfObjectsInTheSameGroup(leftAgent, facility.roadNetworkAgent) && Random.Range(0, num++ + 1) == 0)
+			if (facility is FacilityWithSlots facilityWithSlots2 && IsFacilityAvailableForSupply(facilityWithSlots2) && RoadNetwork.CheckIfObjectsInTheSameGroup(leftAgent, facility.roadNetworkAgent) && Random.Range(0, eligibleCount++ + 1) == 0)
 			{
 				facilityWithSlots = facilityWithSlots2;
 			}
@@ -464,9 +464,9 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 	/// </summary>
 	public global::DrateLix.Game.Actions.Action PrepareSupplyAction(FacilityWithSlots facility)
 	{
-		Lane item = GetSupplyAgentSpawnData().Item2;
-		m_fakeVehicleAgent.trafficAgent.ChangeAgentCurrentLane(item);
-		item.PositionAgent(m_fakeVehicleAgent.trafficAgent);
+		Lane spawnLane = GetSupplyAgentSpawnData().Item2;
+		m_fakeVehicleAgent.trafficAgent.ChangeAgentCurrentLane(spawnLane);
+		spawnLane.PositionAgent(m_fakeVehicleAgent.trafficAgent);
 		return facility?.GetSupplyApproachAction(m_fakeVehicleAgent);
 	}
 
@@ -531,8 +531,8 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 		if ((UnityEngine.Object)m_externalRoadsData.routeData != (UnityEngine.Object)null)
 		{
 			Route route = DependencyResolver.Get<RoutesManager>(instantiate: false).Get(Route.Type.Roads);
-			List<PathNode> item = NewRoadBuilderManager.LoadNodesFromAsset(m_externalRoadsData.routeData);
-			route.nodes.AddRange(item);
+			List<PathNode> nodes = NewRoadBuilderManager.LoadNodesFromAsset(m_externalRoadsData.routeData);
+			route.nodes.AddRange(nodes);
 		}
 		InitConnectionPoints();
 	}
@@ -989,45 +989,45 @@ public class ExternalRoadsLoader : MonoBehaviour, IGameUpdate, ITime, ISaveData
 			// Splits the agent name at the first ':'. For example, "truck:Hauler" gives isTruck
 			// true and prefab "Hauler". With no ':', IndexOf returns -1 and Substring(0) keeps the
 			// whole name.
-			int num = prefab.IndexOf(':');
+			int colonIndex = prefab.IndexOf(':');
 			isTruck = prefab.StartsWith("truck:");
-			prefab = prefab.Substring(num + 1);
+			prefab = prefab.Substring(colonIndex + 1);
 		}
 
 		public VehicleAgentProxy CreateVehicle(List<GameObject> prefabs, Transform container, TrafficSystemManagerSystem trafficSystemManager)
 		{
 			// When the saved prefab name is not found, the first prefab in the list is used after
 			// logging an error.
-			GameObject gameObject = prefabs.Find((GameObject go) => go.name == prefab);
-			if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+			GameObject vehiclePrefab = prefabs.Find((GameObject go) => go.name == prefab);
+			if ((UnityEngine.Object)vehiclePrefab == (UnityEngine.Object)null)
 			{
 				Debug.LogError("Vehicle Prefab '" + prefab + "' not found");
 			}
-			if (gameObject == null)
+			if (vehiclePrefab == null)
 			{
-				gameObject = prefabs[0];
+				vehiclePrefab = prefabs[0];
 			}
-			GameObject gameObject2 = UnityEngine.Object.Instantiate(gameObject);
-			Actor component = gameObject2.GetComponent<Actor>();
-			if ((UnityEngine.Object)component != (UnityEngine.Object)null)
+			GameObject vehicleObject = UnityEngine.Object.Instantiate(vehiclePrefab);
+			Actor actor = vehicleObject.GetComponent<Actor>();
+			if ((UnityEngine.Object)actor != (UnityEngine.Object)null)
 			{
-				component.enabled = false;
+				actor.enabled = false;
 			}
-			Collider component2 = gameObject2.GetComponent<Collider>();
-			if ((UnityEngine.Object)component2 != (UnityEngine.Object)null)
+			Collider collider = vehicleObject.GetComponent<Collider>();
+			if ((UnityEngine.Object)collider != (UnityEngine.Object)null)
 			{
-				UnityEngine.Object.Destroy(component2);
+				UnityEngine.Object.Destroy(collider);
 			}
-			gameObject2.transform.SetParent(container);
-			VehicleAgentProxy component3 = gameObject2.GetComponent<VehicleAgentProxy>();
+			vehicleObject.transform.SetParent(container);
+			VehicleAgentProxy vehicleProxy = vehicleObject.GetComponent<VehicleAgentProxy>();
 			// The saved agent state is applied before the trip resumes and the agent joins the
 			// traffic system.
-			component3.trafficAgent.SetupWithData(vehicleAgentData);
-			component3.trafficAgent.agentName = (isTruck ? "truck:" : "car:") + prefab;
+			vehicleProxy.trafficAgent.SetupWithData(vehicleAgentData);
+			vehicleProxy.trafficAgent.agentName = (isTruck ? "truck:" : "car:") + prefab;
 			Trip trip = new Trip(tripData);
-			component3.trafficAgent.ResumeTrip(trip);
-			trafficSystemManager.trafficSystem.AddTrafficAgent(component3.trafficAgent);
-			return component3;
+			vehicleProxy.trafficAgent.ResumeTrip(trip);
+			trafficSystemManager.trafficSystem.AddTrafficAgent(vehicleProxy.trafficAgent);
+			return vehicleProxy;
 		}
 	}
 
