@@ -469,11 +469,11 @@ public partial class ExtrudeOnClick
             int edgeIndex = 0;
             for (int i = 0; i < m_generatedParts.Count; i++)
             {
-                var partPart = m_generatedParts[i];
-                if (partPart.partType == GeneratedPartType.Edge)
+                var part = m_generatedParts[i];
+                if (part.partType == GeneratedPartType.Edge)
                 {
                     edgeIndex++;
-                    WallVertexInfo wallInfo = partPart as WallVertexInfo;
+                    WallVertexInfo wallInfo = part as WallVertexInfo;
                     if (Geometry.Utils.IsPointOnLineSegment(wallInfo.wallStart.ToV2(), wallInfo.wallEnd.ToV2(), snappedPoint.ToV2(), 0.001))
                     {
                         var distVector = wallInfo.wallEnd - wallInfo.wallStart;
