@@ -107,11 +107,11 @@ public class FacilityLinkingPanel : MonoBehaviour
     public List<ILinkedObject> LinkedObjectsProvider(List<int> groups, string tag)
     {
         List<ILinkedObject> objects = new List<ILinkedObject>();
-        List<AirfieldBuilding> fueStations = DependencyResolver.Get<AirfieldBuildingsManager>().GetAirfieldBuildings(typeof(AirlinerParking));
+        List<AirfieldBuilding> parkings = DependencyResolver.Get<AirfieldBuildingsManager>().GetAirfieldBuildings(typeof(AirlinerParking));
 
-        if (fueStations != null)
+        if (parkings != null)
         {
-            objects.AddRange(fueStations.ConvertAll(x => x.GetComponent<ILinkedObject>()));
+            objects.AddRange(parkings.ConvertAll(x => x.GetComponent<ILinkedObject>()));
         }
 
         return objects;
