@@ -164,7 +164,7 @@ public static class FlightDispatcherUtils
         Vector3 touchDownPoint = ActionLanding.ReadyForTaxiPoint(landingStartPoint, runway.touchDownPoint, airplaneType);
         // Shifts the ready-to-taxi point by the airliner's touch-down offset, rotated to the
         // landing heading, plus the proxy's rotation offset along the heading.
-        touchDownPoint -= (Vector3)(markerOrientation * airliner.touchDownPoint +
+        touchDownPoint -= (markerOrientation * airliner.touchDownPoint +
                                     flatLandingDirection * airliner.GetComponent<VehicleAgentProxy>().rotationOffset);
         var trafficRoute = DependencyResolver.Get<RoutesManager>().Get(Route.Type.TrafficSystem);
 
@@ -207,7 +207,7 @@ public static class FlightDispatcherUtils
                         {
                             // A squared difference under 0.0001 means the directions differ by
                             // less than 0.01.
-                            if ((cp.connectionLane.direction - (Vector3) flatLandingDirection).sqrMagnitude < .0001f)
+                            if ((cp.connectionLane.direction - flatLandingDirection).sqrMagnitude < .0001f)
                             {
                                 landingLane = cp.connectionLane;
                                 return false;
