@@ -117,7 +117,7 @@ public class GameSetupWindow : Window
     {
         // Linear interpolation between min and max. Example: min 1000, max 5000, 5 steps, variant
         // 2 gives 1000 + round(4000 * 2 / 4) = 3000.
-        return (int)setup.minMoney + Mathf.RoundToInt((float)(setup.maxMoney - setup.minMoney) * variant / (setup.moneySteps - 1));
+        return setup.minMoney + Mathf.RoundToInt((float)(setup.maxMoney - setup.minMoney) * variant / (setup.moneySteps - 1));
     }
 
     private void OnStartButton()
