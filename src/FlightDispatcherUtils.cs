@@ -313,40 +313,40 @@ public static class FlightDispatcherUtils
                 // Goes back onto the runway from the junction at the end of the last kept lane. It
                 // takes the first connection onto a RunWay lane, then searches from there to the
                 // runway exit lane. The loop repeats until a piece is valid or a step fails.
-                Lane bucIn = lanes[lanes.Count-1];
-                Lane bucOut = null; 
-                Junction junction = tsmd.trafficSystem.GetJunctionAtPoint(bucIn.originalEndPoint);
+                Lane bounceInLane = lanes[lanes.Count-1];
+                Lane bounceOutLane = null; 
+                Junction junction = tsmd.trafficSystem.GetJunctionAtPoint(bounceInLane.originalEndPoint);
                 
                 // Each break here and below keeps the lanes gathered so far, and the trip is built
                 // from that partial list.
                 if (junction == null) break; // something is very wrong - we have to break
 
-                Junction.LaneConnections bouncingCS = null;
+                Junction.LaneConnections bounceConnection = null;
                 for (int j = 0; j < junction.laneConnections.Count; j++)
                 {
                     Junction.LaneConnections laneConnection = junction.laneConnections[j];
-                    if (laneConnection.lane1 == bucIn)
+                    if (laneConnection.lane1 == bounceInLane)
                     {
                         if (laneConnection.lane2.road.GetType() == typeof(RunWay))
                         {
 						    // sometimes we have lanes going out of the runway
 						    // I case of such twisted lane picking right one.
-                            bouncingCS = laneConnection;
-                            bucOut = laneConnection.lane2; 
+                            bounceConnection = laneConnection;
+                            bounceOutLane = laneConnection.lane2; 
                             break;
                         }
                     }
                 }
 
-                if (bucOut == null) break; // Same shit
-                var pathBuk = TrafficRoute.TrafficPathInfo.Create(bucOut.startPoint,runwayExitLane.startPoint, false, PathNode.Mask.Airliners,
-                    bucOut , runwayExitLane);
-                tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, pathBuk);
+                if (bounceOutLane == null) break; // Same shit
+                var bouncePathInfo = TrafficRoute.TrafficPathInfo.Create(bounceOutLane.startPoint,runwayExitLane.startPoint, false, PathNode.Mask.Airliners,
+                    bounceOutLane , runwayExitLane);
+                tripRoute = TrafficSystemManagerSystem.FindPath(seeker, trafficRoute, bouncePathInfo);
 
                 if (tripRoute == null) break;
-                tripsDebugger.AddTripWithDescription(tsmd.BuildTrip(pathBuk, tripRoute),$@"Route path {routeNumber++}") ;
-                lanes.Add(bouncingCS.connectionLane);
-                lanes.Add(bucOut);
+                tripsDebugger.AddTripWithDescription(tsmd.BuildTrip(bouncePathInfo, tripRoute),$@"Route path {routeNumber++}") ;
+                lanes.Add(bounceConnection.connectionLane);
+                lanes.Add(bounceOutLane);
             }
 
             var landAsArray = lanes.ToArray();
