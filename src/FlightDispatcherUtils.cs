@@ -430,12 +430,11 @@ public static class FlightDispatcherUtils
                 
             }
         
-            var lanesar = lanes;
             // End progress comes from the last connection's point, not from pathInfo.toPosition.
-            var endRoadProg= lanesar[lanesar.Length-1].GetDestinationForPoint(tripRoute[tripRoute.Count-1].connectedPoint.position);
+            var endRoadProg= lanes[lanes.Length-1].GetDestinationForPoint(tripRoute[tripRoute.Count-1].connectedPoint.position);
             var startRoadProg = 0f;
-            if (lanesar[0].IsPointOnLane(pathInfo.fromPosition))
-                startRoadProg = lanesar[0].GetDestinationForPoint(pathInfo.fromPosition);
+            if (lanes[0].IsPointOnLane(pathInfo.fromPosition))
+                startRoadProg = lanes[0].GetDestinationForPoint(pathInfo.fromPosition);
             Trip trip = new Trip(lanes,-1,startRoadProg,
                 endRoadProg);
             return new TripInfo(pathInfo, trip);
