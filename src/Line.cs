@@ -116,8 +116,8 @@ using UnityEngine;
 				cosineFloat = 1;
 			}
 
-			// 57.29578 is degrees per radian, so the result lies between 0 and 180.
-			var angleFinalAlt = 57.29578f * (float)Math.Acos(cosineFloat);
+			// In degrees, the result lies between 0 and 180.
+			var angleFinalAlt = Mathf.Rad2Deg * (float)Math.Acos(cosineFloat);
 			if (Single.IsNaN(angleFinalAlt)) UnityEngine.Debug.LogError("NaN value");
 			return angleFinalAlt;
 		}
