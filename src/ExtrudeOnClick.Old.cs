@@ -66,8 +66,7 @@ public partial class ExtrudeOnClick : MonoBehaviour
     float angleOfSegment(Vector3 start, Vector3 end)
     {
         Vector3 vect = end - start;
-        float angle = -Mathf.Atan2(vect.z, vect.x) * (180f / Mathf.PI);
-        return angle;
+        return -Mathf.Atan2(vect.z, vect.x) * (180f / Mathf.PI);
     }
 
     #endregion

@@ -112,8 +112,7 @@ public class LocalSpaceShape2D : IGenericShape
         if (m_projectTransformToPlane)
         {
             // Keeps the world x and z, and replaces y with m_planeWorldHeight.
-            var projectedPoint = Vector3.ProjectOnPlane(worldPoint, Vector3.up) + Vector3.up * m_planeWorldHeight;
-            return projectedPoint;
+            return Vector3.ProjectOnPlane(worldPoint, Vector3.up) + Vector3.up * m_planeWorldHeight;
         }
         else
         {
