@@ -477,15 +477,15 @@ public class ExternalRoads : MonoBehaviour
 
         public Material highlightMaterial;
 
-        private bool m_useDrawMeshNode = true; 
+        private bool m_useDrawMeshNow = true; 
 
-        public PointTarget(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNode)
+        public PointTarget(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNow)
         {
             this.pointIndex = pointIndex;
             m_pointObject = pointObject;
             this.position = position;
             m_radius = radius;
-            m_useDrawMeshNode = useDrawMeshNode;
+            m_useDrawMeshNow = useDrawMeshNow;
         }
 
         public int GetTargetId()
@@ -518,7 +518,7 @@ public class ExternalRoads : MonoBehaviour
 
             HighlightDrawer.IHighlightedObject[] highLightedObjects = new HighlightDrawer.HighlightedObject<PointTarget>[]
             {
-                new HighlightDrawer.HighlightedObject<PointTarget>(this, mesh, (j) => Color.blue, highlightMaterial, m_useDrawMeshNode)
+                new HighlightDrawer.HighlightedObject<PointTarget>(this, mesh, (j) => Color.blue, highlightMaterial, m_useDrawMeshNow)
             };
 
             return highLightedObjects;
@@ -556,15 +556,15 @@ public class ExternalRoads : MonoBehaviour
         /// </summary>
         public Func<int, PointAndData, PointTarget> PointTargetCreation;
 
-        private bool m_useDrawMeshNode = true;
+        private bool m_useDrawMeshNow = true;
 
-        public PointsPickingProvider(List<PointAndData> pointAndDatas, float radius, Material highlightMaterial, bool useDrawMeshNode = true)
+        public PointsPickingProvider(List<PointAndData> pointAndDatas, float radius, Material highlightMaterial, bool useDrawMeshNow = true)
         {
             m_points = pointAndDatas;
             m_radius = radius;
             m_sqrRadius = m_radius * m_radius;
             m_highlightMaterial = highlightMaterial;
-            m_useDrawMeshNode = useDrawMeshNode;
+            m_useDrawMeshNow = useDrawMeshNow;
         }
 
         public IPickTarget PickTarget(InputManager.WorldInput worldInput, out Vector3 cursorPositionOnTarget)
@@ -597,7 +597,7 @@ public class ExternalRoads : MonoBehaviour
             {
                 PointAndData point = m_points[pointIndex];
 
-                m_currentTarget = PointTargetCreation?.Invoke(pointIndex, point) ?? new PointTarget(pointIndex, point.point, m_radius, point.data, m_useDrawMeshNode);
+                m_currentTarget = PointTargetCreation?.Invoke(pointIndex, point) ?? new PointTarget(pointIndex, point.point, m_radius, point.data, m_useDrawMeshNow);
                 // The provider's material overrides any material set by PointTargetCreation.
                 m_currentTarget.highlightMaterial = m_highlightMaterial;
 
