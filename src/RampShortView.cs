@@ -29,11 +29,11 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 	{
 		this.m_assignButton?.onClick.AddListener(new UnityAction(this.OnAssignClicked));
 		this.m_gotoButton?.onClick.AddListener(new UnityAction(this.OnGoToButton));
-		int num = 0;
-		this.m_sizeIndex.Add(1, num++);
-		this.m_sizeIndex.Add(2, num++);
-		this.m_sizeIndex.Add(4, num++);
-		this.m_sizeIndex.Add(8, num++);
+		int sizeIndex = 0;
+		this.m_sizeIndex.Add(1, sizeIndex++);
+		this.m_sizeIndex.Add(2, sizeIndex++);
+		this.m_sizeIndex.Add(4, sizeIndex++);
+		this.m_sizeIndex.Add(8, sizeIndex++);
 	}
 
 	public void ShowRamp(AirlinerParking ramp, Settings.FlightSettings flightSettings, float approximateTime, Settings.AirplaneSettings settings, PendingFlightList.FlightLandStatus planeLandStatus, Action<string, ulong> choose, Action<bool, ulong> select)
@@ -75,13 +75,13 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 		this.m_requestedServices = this.m_flightSettings.desiredServices;
 		this.m_planeLandStatus = planeLandStatus;
 		this.m_allServices = ServicesManager.GetVisibleServicesList();
-		Settings.AirplaneSettings.AirplaneT num = settings.airplaneType.GetAirplaneType();
+		Settings.AirplaneSettings.AirplaneT flightType = settings.airplaneType.GetAirplaneType();
 		// Type flags start at bit 16. Slot i tests 16 << i, so slot 0 checks 16 and slot 2 checks
 		// 64.
-		int num2 = 16;
+		int firstTypeBit = 16;
 		for (int i = 0; i < this.m_airplaneTypeImages.Length; i++)
 		{
-			Settings.AirplaneSettings.AirplaneT supportedType = (Settings.AirplaneSettings.AirplaneT)(num2 << i);
+			Settings.AirplaneSettings.AirplaneT supportedType = (Settings.AirplaneSettings.AirplaneT)(firstTypeBit << i);
 			// A slot shows as valid if any supported type has its bit. It shows as invalid only
 			// when it is the flight's own type, and is hidden otherwise.
 			if (ramp.supportedTypes.Any((Settings.AirplaneSettings.AirplaneType x) => ((int)x & (int)supportedType) != 0))
@@ -89,7 +89,7 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 				this.m_airplaneTypeImages[i].gameObject.SetActive(true);
 				this.m_airplaneTypeImages[i].sprite = this.m_airplaneTypeSprites.GetSpriteForEnumValue((int)supportedType);
 			}
-			else if (num == supportedType)
+			else if (flightType == supportedType)
 			{
 				this.m_airplaneTypeImages[i].gameObject.SetActive(true);
 				this.m_airplaneTypeImages[i].sprite = this.m_airplaneInvalidTypeSprites.GetSpriteForEnumValue((int)supportedType);
@@ -124,25 +124,25 @@ public class RampShortView : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 			this.m_planeLandStatus &= (PendingFlightList.FlightLandStatus)(-2);
 		}
 		AcceptanceInfo acceptanceInfo = this.m_ramp.CheckIfRampCanAccept(this.m_allServices, this.m_flightSettings, true);
-		bool flag = acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.fits);
+		bool fits = acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.fits);
 		// A flight that doesn't fit dims the size icon to m_transparentColor, which has alpha 0.4
 		// by default.
-		this.m_rampSize.color = (flag ? this.m_normalColor : this.m_transparentColor);
-		this.m_rampSize.sprite = (flag ? this.m_rampSizeValidSprites.GetSpriteForEnumValue((int)this.m_ramp.sizeClass) : this.m_rampSizeInvalidSprites.GetSpriteForEnumValue((int)this.m_ramp.sizeClass));
+		this.m_rampSize.color = (fits ? this.m_normalColor : this.m_transparentColor);
+		this.m_rampSize.sprite = (fits ? this.m_rampSizeValidSprites.GetSpriteForEnumValue((int)this.m_ramp.sizeClass) : this.m_rampSizeInvalidSprites.GetSpriteForEnumValue((int)this.m_ramp.sizeClass));
 		this.m_serviceList.ShowAcceptanceInfo(acceptanceInfo);
-		bool flag2 = this.m_ramp.mode == AirlinerParking.ScheduleMode.OnDemand;
+		bool isOnDemand = this.m_ramp.mode == AirlinerParking.ScheduleMode.OnDemand;
 		// The assign button works only when all six acceptance flags are set, the land status has
 		// no problem bits and the ramp mode is OnDemand. Otherwise the problem groups are shown.
-		bool flag3 = !acceptanceInfo.canAcceptRightNow || this.m_planeLandStatus != PendingFlightList.FlightLandStatus.allowed || !flag2;
-		this.m_assignButton.interactable = !flag3;
+		bool hasProblem = !acceptanceInfo.canAcceptRightNow || this.m_planeLandStatus != PendingFlightList.FlightLandStatus.allowed || !isOnDemand;
+		this.m_assignButton.interactable = !hasProblem;
 		foreach (GameObject gameObject in this.m_problemGroups)
 		{
-			gameObject.SetActive(flag3);
+			gameObject.SetActive(hasProblem);
 		}
 		// Only one caption is shown, by priority: no runway, plane limit, ramp off, not connected,
 		// occupied, not on demand. Failing the fits, services or surfacing flags disables the
 		// button but leaves the text empty.
-		string text = (this.m_planeLandStatus & PendingFlightList.FlightLandStatus.noRunway) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("NO_SUITABLE_RUNWAY_HAS_BEEN_FOUND_STRING") : ((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("MAX_PLANE_LIMIT_HAS_BEEN_REACHED_STRING") : (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsWorking) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsConnnected) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.canAccept) ? (flag2 ? string.Empty : LocalizationManager.GetLocalized("SCHEDULED_MODE_ONLY_STRING")) : LocalizationManager.GetLocalized("RAMP_OCCUPIED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_NOT_CONNECTED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_TURNED_OFF_STRING")));
+		string text = (this.m_planeLandStatus & PendingFlightList.FlightLandStatus.noRunway) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("NO_SUITABLE_RUNWAY_HAS_BEEN_FOUND_STRING") : ((this.m_planeLandStatus & PendingFlightList.FlightLandStatus.limitReached) != PendingFlightList.FlightLandStatus.allowed ? LocalizationManager.GetLocalized("MAX_PLANE_LIMIT_HAS_BEEN_REACHED_STRING") : (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsWorking) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.rampIsConnnected) ? (acceptanceInfo.flags.HasFlag(AcceptanceInfo.Flags.canAccept) ? (isOnDemand ? string.Empty : LocalizationManager.GetLocalized("SCHEDULED_MODE_ONLY_STRING")) : LocalizationManager.GetLocalized("RAMP_OCCUPIED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_NOT_CONNECTED_STRING")) : LocalizationManager.GetLocalized("RAMP_IS_TURNED_OFF_STRING")));
 		this.m_problemCaption.text = text;
 		this.m_problemCaptionBackgound.enabled = !string.IsNullOrEmpty(text);
 		return true;
