@@ -106,8 +106,8 @@ public class PendingFlightView : MonoBehaviour, IPointerEnterHandler, IEventSyst
 				CombinedServiceType key = this.m_allServices[i];
 				if (list.Contains(key))
 				{
-					int num = flightSettings.services[key].GetDemand(flightLoad);
-					this.m_serviceAmount[i].text = ((num == 0) ? string.Empty : num.ToString());
+					int demand = flightSettings.services[key].GetDemand(flightLoad);
+					this.m_serviceAmount[i].text = ((demand == 0) ? string.Empty : demand.ToString());
 				}
 				else
 				{
@@ -136,8 +136,8 @@ public class PendingFlightView : MonoBehaviour, IPointerEnterHandler, IEventSyst
 		{
 			Settings.ServiceDemand serviceDemand = flightSettings.services[combined];
 			// The average cost is floored to whole money, e.g. 12.9 becomes 12.
-			int num2 = Mathf.FloorToInt(ServicesManager.GetAverageServiceCostForFlight(serviceDemand, serviceDemand.demand.average, airplaneSettings.airplaneType));
-			this.m_rewardToolTip.title += string.Format(LocalizationManager.GetLocalized("SERVICE_REWARD_STRING"), ServiceTypeExtensions.GetUIString(combined), num2);
+			int averageCost = Mathf.FloorToInt(ServicesManager.GetAverageServiceCostForFlight(serviceDemand, serviceDemand.demand.average, airplaneSettings.airplaneType));
+			this.m_rewardToolTip.title += string.Format(LocalizationManager.GetLocalized("SERVICE_REWARD_STRING"), ServiceTypeExtensions.GetUIString(combined), averageCost);
 		};
 		// Parking's reward line is added here on its own because the removal above keeps it out of
 		// the desiredServices pass that follows. So it is listed once, and first.
@@ -175,11 +175,11 @@ public class PendingFlightView : MonoBehaviour, IPointerEnterHandler, IEventSyst
 	{
 		this.m_background.sprite = (canBeServed ? this.m_backgroundServicable : this.m_backgroundNotServicable);
 		// This is the elapsed share of the waiting window, not clamped. With a 30-minute wait
-		// (1800 s) and now 15 minutes after m_appear, num is 0.5 and the bar is half full. After
-		// m_disappear, num exceeds 1.
-		float num = (float)(now - this.m_appear).TotalSeconds / this.m_durationSecond;
-		this.m_progress.fillAmount = 1f - num;
-		this.m_progress.color = this.m_progressGradient.Evaluate(1f - num);
+		// (1800 s) and now 15 minutes after m_appear, elapsedShare is 0.5 and the bar is half full. After
+		// m_disappear, elapsedShare exceeds 1.
+		float elapsedShare = (float)(now - this.m_appear).TotalSeconds / this.m_durationSecond;
+		this.m_progress.fillAmount = 1f - elapsedShare;
+		this.m_progress.color = this.m_progressGradient.Evaluate(1f - elapsedShare);
 	}
 
 	public void OnDisable()
