@@ -85,7 +85,7 @@ public class PendingFlightView : MonoBehaviour, IPointerEnterHandler, IEventSyst
 		this.m_disappear = disappear;
 		// The card appears waitDuration minutes before it disappears; a waitDuration of 30 gives
 		// m_durationSecond 1800.
-		this.m_appear = this.m_disappear.AddMinutes((double)(-(double)flightSettings.waitDuration));
+		this.m_appear = this.m_disappear.AddMinutes(-(double)flightSettings.waitDuration);
 		this.m_durationSecond = (float)(this.m_disappear - this.m_appear).TotalSeconds;
 		this.m_size.sprite = this.m_airplaneSizeIcons.GetSpriteForEnumValue((int)airplaneSettings.airplaneType.GetAirplaneSize());
 		this.m_sizeDescription.title = airplaneSettings.airplaneType.GetAirplaneSize().GetUIString();
