@@ -130,10 +130,10 @@ public class PolygonTiler
                 if (y == 0 || x == 0)
                     continue;
 
-                // num counts existing corners and gpCount counts corners on the outline.
+                // existingCount counts existing corners and gpCount counts corners on the outline.
                 // startIndex is the corner holding the only polygon vertex in the cell, or -1 when
                 // there are none or several.
-                int num = 0;
+                int existingCount = 0;
                 int gpCount = 0;
                 int startIndex = -1;
 
@@ -141,7 +141,7 @@ public class PolygonTiler
                 {
 
                     if (grid[x + squareVert[l].X, y + squareVert[l].Y].exist)
-                        num++;
+                        existingCount++;
                     if (grid[x + squareVert[l].X, y + squareVert[l].Y].connected)
                         gpCount++;
                     if (grid[x + squareVert[l].X, y + squareVert[l].Y].edgeStart)
@@ -161,7 +161,7 @@ public class PolygonTiler
                 int row = 0;
                 // When every existing corner lies on the outline, the cell may sit in a concave
                 // notch. Its diagonal midpoint decides whether it is inside.
-                if ((num == 3 && gpCount == 3) || (num == 4 && gpCount == 4))
+                if ((existingCount == 3 && gpCount == 3) || (existingCount == 4 && gpCount == 4))
                 {
                     if (!IsTilesDiagonalInPolygon(grid, x, y, squareVert, vertices, polygon))
                     {
@@ -169,7 +169,7 @@ public class PolygonTiler
                     }
                 }
 
-                if (num == 4)
+                if (existingCount == 4)
                 {
                     bool lastEmpty = false;
                     // lastEmpty: the corner opposite the single polygon vertex is not on the
@@ -236,7 +236,7 @@ public class PolygonTiler
                         row = 1;
                     }
                 }
-                else if (num == 3)
+                else if (existingCount == 3)
                 {
                     if (gpCount == 3)
                     {
@@ -262,7 +262,7 @@ public class PolygonTiler
                             }
                         }
                     }
-                    // num is 3 here, so exactly one branch fires and emits the three existing
+                    // existingCount is 3 here, so exactly one branch fires and emits the three existing
                     // corners.
                     if (!grid[x - 1, y].exist)
                     {
