@@ -86,7 +86,7 @@ public class RunwaysManager : DrateLix.Object, IConstructor
     }
 
     /// <summary>
-    /// Ticket: change RWY dir
+    /// Command that changes a runway's direction.
     /// </summary>
     [System.Serializable]
     public class ChangeRunwayDirection : ICommand
