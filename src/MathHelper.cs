@@ -6,8 +6,8 @@ public static class MathHelper
     public static Vector3 PointOnCircle(float radius, float angleInDegrees, Vector3 origin)
     {
         // Convert from degrees to radians via multiplication by PI/180        
-        float x = (float)(radius * Mathf.Cos(angleInDegrees * Mathf.PI / 180F)) + origin.x;
-        float z = (float)(radius * Mathf.Sin(angleInDegrees * Mathf.PI / 180F)) + origin.z;
+        float x = radius * Mathf.Cos(angleInDegrees * Mathf.PI / 180F) + origin.x;
+        float z = radius * Mathf.Sin(angleInDegrees * Mathf.PI / 180F) + origin.z;
 
         // y is always 0 and origin.y is ignored, so the point lies in the XZ plane.
         return new Vector3(x, 0, z);
