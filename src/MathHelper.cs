@@ -109,17 +109,17 @@ public static class MathHelper
 
     public static int CeilAbsToInt(float v)
     {
-        float pieVal = 0.1f;
+        float stepThreshold = 0.1f;
         // The cast truncates toward zero; a fraction of at least 0.1 then steps away from zero.
         // Example: 2.1 gives 3, 2.05 gives 2, -2.3 gives -3.
         int toInt = (int)v;
         float diff = v - toInt;
 
-        if(diff >=  pieVal)
+        if(diff >=  stepThreshold)
         {
             toInt++;
         }
-        else if(diff <= -pieVal)
+        else if(diff <= -stepThreshold)
         {
             toInt--;
         }
