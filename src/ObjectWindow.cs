@@ -20,7 +20,7 @@ public class ObjectWindow : Window, IObjectInfoWindow
         ObjectWindow objectWindow { get; set; }
         bool ShouldShowLeftPanel(out float overridenWidth);
         float GetRightPanelWidth();
-        void ShowInfoForActor(Actor checkPoint);
+        void ShowInfoForActor(Actor actor);
         void UpdatePanel();
         void SubscribeForUpdate();
         void UnsubscribeFromUpdate();
@@ -589,12 +589,12 @@ public class ObjectWindow : Window, IObjectInfoWindow
     /// at all maps to an empty string, which shows no content panel, keeps the left panel visible
     /// and still returns true.
     /// </summary>
-    private bool ShowActorPanel(IContentLayoutProvider checkPoint)
+    private bool ShowActorPanel(IContentLayoutProvider provider)
     {
-        string panelPrefab = checkPoint == null ? string.Empty : checkPoint.contentLayoutPrefab;
+        string panelPrefab = provider == null ? string.Empty : provider.contentLayoutPrefab;
         if (panelPrefab == null)
         {
-            Debug.Log("No content layout found for prefab type(" + checkPoint.GetType() + ")");
+            Debug.Log("No content layout found for prefab type(" + provider.GetType() + ")");
             return false;
         }
 
@@ -640,16 +640,16 @@ public class ObjectWindow : Window, IObjectInfoWindow
             // reads leftPanel.activeSelf to size the window.
             SetupRightPanel(m_infoPanel.GetRightPanelWidth());
 
-            var cp = checkPoint as Actor;
-            m_infoPanel.ShowInfoForActor(cp);
+            var actor = provider as Actor;
+            m_infoPanel.ShowInfoForActor(actor);
 
             // A land piece is not an Actor, so ShowInfoForActor received null above and the land
             // layout is given the LandPiece separately.
-            if (cp == null)
+            if (actor == null)
             {
                 if (m_infoPanel is LandPieceContentLayout landContentLayout)
                 {
-                    landContentLayout.ShowInfoForLand(checkPoint as LandPiece);
+                    landContentLayout.ShowInfoForLand(provider as LandPiece);
                 }
             }
 
