@@ -416,8 +416,7 @@ public sealed class ObjectWindowHeader : MonoBehaviour
         m_actor = null;
         var objLink = obj as ObjectEditorLink;
         var editor = (objLink == null) ? obj as ObjectEditor : objLink.objectEditor;
-        var v = editor.gameObject.GetComponent<ObjectWindow.IContentLayoutProvider>();
-        m_actor = v;
+        m_actor = editor.gameObject.GetComponent<ObjectWindow.IContentLayoutProvider>();
         InitWithObjectEditor(editor);
         return true;
     }
