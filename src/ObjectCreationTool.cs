@@ -178,8 +178,8 @@ public class ObjectCreationTool : Tool, ITopPanelTool
                         m_stencylObjectForPlacement.creationManager.transform.position,
                         linePosition, ray.origin, ray.direction, rotationToPlace);
 
-                    CommandBlocker blocker2;
-                    if (m_commandManager.CheckCommand(command, out blocker2))
+                    CommandBlocker blocker;
+                    if (m_commandManager.CheckCommand(command, out blocker))
                     {
                         m_commandManager.ExecuteCommand(command);
                         SoundManager.mainAudio.PlaySound("Play_Place_Building");
@@ -204,7 +204,7 @@ public class ObjectCreationTool : Tool, ITopPanelTool
                     }
                     else
                     {
-                        m_logger.LogWarning("Command fail " + blocker2.description);
+                        m_logger.LogWarning("Command fail " + blocker.description);
                     }
                 }
                 else
