@@ -1232,8 +1232,8 @@ public class PassengersManager :
 
         BlockersManager blockerManager = DependencyResolver.Get<BlockersManager>();
 
-        var data2 = data as Dictionary<ulong, List<(string, GlobalEntity)>>;
-        foreach (var pair in data2)
+        var savedServices = data as Dictionary<ulong, List<(string, GlobalEntity)>>;
+        foreach (var pair in savedServices)
         {
             var list = m_debugServices.GetOrCreate(pair.Key);
             foreach (var value in pair.Value)
@@ -1275,7 +1275,7 @@ public class PassengersManager :
         var services = data as Dictionary<ulong, List<(string, GlobalEntity)>>;
         foreach (var pair in m_debugServices)
         {
-            if (services.TryGetValue(pair.Key, out var data2))
+            if (services.TryGetValue(pair.Key, out var savedStates))
             {
                 // Pairs each rebuilt service with the saved state at the same position. This
                 // relies on LoadDebugService keeping the saved order.
@@ -1286,15 +1286,15 @@ public class PassengersManager :
                     {
                         if (service is StatesWithBlockers<TerminalServiceData.State> terminal)
                         {
-                            terminal.Loaded(data2[index].Item2);
+                            terminal.Loaded(savedStates[index].Item2);
                         }
                         else if (service is StatesWithBlockers<InboundTerminalService.State> inbound)
                         {
-                            inbound.Loaded(data2[index].Item2);
+                            inbound.Loaded(savedStates[index].Item2);
                         }
                         else if (service is StatesWithBlockers<TransferService.TState> transfer)
                         {
-                            transfer.Loaded(data2[index].Item2);
+                            transfer.Loaded(savedStates[index].Item2);
                         }
                     }
 
