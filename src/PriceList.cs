@@ -48,32 +48,32 @@ public class PriceList : ISavable, IConsoleCommandProvider
     /// </summary>
     public void SetSelectorForCategory<S1>(Category cat) where S1 : struct
     {
-        var items1 = new Dictionary<S1, List<float>>();
-        m_priceList2.Add(cat, items1);
-        if (m_priceList.TryGetValue(cat, out var items2))
+        var typedItems = new Dictionary<S1, List<float>>();
+        m_priceList2.Add(cat, typedItems);
+        if (m_priceList.TryGetValue(cat, out var namedItems))
         {
-            foreach (var i2 in items2)
+            foreach (var namedItem in namedItems)
             {
-                var k = i2.Key;
+                var k = namedItem.Key;
                 if (!Enum.TryParse<S1>(k, out var res))
                 {
                     Debug.LogError($"cannot parse name of{k} for price list category{cat.ToString()}");
                     continue;
                 }
-                items1.Add(res, i2.Value);
+                typedItems.Add(res, namedItem.Value);
             }
         }
     }
 
     public void SetSelectorForCategory<S1, S2>(Category cat) where S1 : struct where S2 : struct
     {
-        var items1 = new Dictionary<S1, Dictionary<S2, List<float>>>();
-        m_priceList2.Add(cat, items1);
-        if (m_priceList.TryGetValue(cat, out var items2))
+        var typedItems = new Dictionary<S1, Dictionary<S2, List<float>>>();
+        m_priceList2.Add(cat, typedItems);
+        if (m_priceList.TryGetValue(cat, out var namedItems))
         {
-            foreach (var i2 in items2)
+            foreach (var namedItem in namedItems)
             {
-                var k = i2.Key;
+                var k = namedItem.Key;
                 //somewhat a magic number for splitting: name=Name1_Name2
                 var splitted = k.Split('_');
                 if (splitted.Length != 2)
@@ -92,7 +92,7 @@ public class PriceList : ISavable, IConsoleCommandProvider
                     continue;
                 };
                 // A repeated second component under the same first component throws from Add.
-                items1.GetOrCreate(first).Add(second, i2.Value);
+                typedItems.GetOrCreate(first).Add(second, namedItem.Value);
             }
         }
     }
@@ -120,9 +120,9 @@ public class PriceList : ISavable, IConsoleCommandProvider
     {
         if (m_priceList2.TryGetValue(cat, out var items))
         {
-            if ((items as Dictionary<S1, Dictionary<S2, List<float>>>).TryGetValue(s1, out var i2))
+            if ((items as Dictionary<S1, Dictionary<S2, List<float>>>).TryGetValue(s1, out var secondItems))
             {
-                if (i2.TryGetValue(s2, out var prices))
+                if (secondItems.TryGetValue(s2, out var prices))
                 {
                     var peakType = m_priceSelector();
                     if (peakType >= 0 && peakType < prices.Count)
