@@ -125,10 +125,10 @@ public static class RoadNetwork
         // no need to rebuild when we are loading or clearing, all needed info is here.
         if (Global.isClearing || Global.isLoading) return;
 
-        var prevGroup = m_groupByAgent.TryGetValue(agent, out var group);
+        var hadGroup = m_groupByAgent.TryGetValue(agent, out var group);
         var prefGroup = group;
 
-        if (!prevGroup)
+        if (!hadGroup)
         {
             return;
         }
