@@ -126,7 +126,6 @@ public static class RoadNetwork
         if (Global.isClearing || Global.isLoading) return;
 
         var hadGroup = m_groupByAgent.TryGetValue(agent, out var group);
-        var prefGroup = group;
 
         if (!hadGroup)
         {
@@ -142,7 +141,7 @@ public static class RoadNetwork
         // has nothing to check.
         RemoveAgentFromGroup(agent);
         
-        var groupAgents = prefGroup.GetAgents();
+        var groupAgents = group.GetAgents();
         var index = 0;
         // index advances only for agents that keep a connection. A moved agent leaves groupAgents,
         // so the same index then holds the next agent, which relies on GetAgents returning the
@@ -151,7 +150,7 @@ public static class RoadNetwork
         {
             var otherAgent = groupAgents[index];
             // Every agent that lost its connection goes into the same new group id.
-            if (!prefGroup.HasConnection(otherAgent, otherAgent.roadNetworkMask))
+            if (!group.HasConnection(otherAgent, otherAgent.roadNetworkMask))
             {
                 RemoveAgentFromGroup(otherAgent);
                 AddAgentToGroup(otherAgent, id);
