@@ -136,7 +136,7 @@ public static class RoadNetwork
         // after this, recheck the left over connections in the group.
         // if they might have a separated connection because this one connected them, 
         // check if they have a connection to another object in the group, otherwise move them to a new group.
-        var id = new RoadNetworkGroup(agent.roadNetworkMask);
+        var newGroup = new RoadNetworkGroup(agent.roadNetworkMask);
         // If this agent was the last in its group, the group is destroyed here and the loop below
         // has nothing to check.
         RemoveAgentFromGroup(agent);
@@ -149,11 +149,11 @@ public static class RoadNetwork
         while (index < groupAgents.Count)
         {
             var otherAgent = groupAgents[index];
-            // Every agent that lost its connection goes into the same new group id.
+            // Every agent that lost its connection goes into the same new group.
             if (!group.HasConnection(otherAgent, otherAgent.roadNetworkMask))
             {
                 RemoveAgentFromGroup(otherAgent);
-                AddAgentToGroup(otherAgent, id);
+                AddAgentToGroup(otherAgent, newGroup);
             }
             else
             {
@@ -162,14 +162,14 @@ public static class RoadNetwork
         }
 
         // add the new group to the manager.
-        if (id.GetAgents().Count > 0)
+        if (newGroup.GetAgents().Count > 0)
         {
             // The new group is kept only when at least one agent moved into it.
-            Add(id);
+            Add(newGroup);
         }
         else
         {
-            id.Destroy();
+            newGroup.Destroy();
         }
 
         RoadNetworkAgentConnectedEvent?.Invoke(agent, false);
