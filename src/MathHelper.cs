@@ -141,9 +141,7 @@ public static class MathHelper
         int scaledA = Mathf.RoundToInt(a * precision);
         int scaledB = Mathf.RoundToInt(b * precision);
     
-        float result = (float)(scaledA % scaledB) / precision;
-    
-        return result;
+        return (float)(scaledA % scaledB) / precision;
     }
 
 
