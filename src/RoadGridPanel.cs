@@ -116,8 +116,8 @@ public class RoadGridPanel : MonoBehaviour
             currentIndex = m_pushedButtons.Count;
         }
 
-        var nextStep = m_pushedButtons[currentIndex - 1];
-        Global.gridStep = nextStep.step;
-        Apply(nextStep);
+        var previousStep = m_pushedButtons[currentIndex - 1];
+        Global.gridStep = previousStep.step;
+        Apply(previousStep);
     }
 }
