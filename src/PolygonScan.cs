@@ -473,14 +473,14 @@ public static class PolygonScan
 			IntPoint edgeStart = virtualEdges[i].startPoint;
 			IntPoint edgeEnd = virtualEdges[i].endPoint;
 
-			List<List<PolyPoint>> ff = FindPointsConnection(edgeStart, edgeEnd, allEdges);
+			List<List<PolyPoint>> connectingPaths = FindPointsConnection(edgeStart, edgeEnd, allEdges);
 			
 			float currentSmallestPolyLentgh = float.MaxValue;
 			int currentSmallestPolyIndex = -1;
 
-			for (int j = 0; j < ff.Count; j++)
+			for (int j = 0; j < connectingPaths.Count; j++)
 			{
-				float polyLength = PolygonLength(ff[j], true);
+				float polyLength = PolygonLength(connectingPaths[j], true);
 
 				if (polyLength < currentSmallestPolyLentgh)
 				{
@@ -491,7 +491,7 @@ public static class PolygonScan
 
 			if (currentSmallestPolyIndex != -1)
 			{
-				List<PolyPoint> currentlySmallest = ff[currentSmallestPolyIndex];
+				List<PolyPoint> currentlySmallest = connectingPaths[currentSmallestPolyIndex];
 				
 				PolyPoint firstPoint = currentlySmallest[0];
 				currentlySmallest = currentlySmallest.GetRange(1, currentlySmallest.Count - 1);
@@ -943,14 +943,14 @@ public static class PolygonScan
 			IntPoint edgeStart = virtualEdges[i][0];
 			IntPoint edgeEnd = virtualEdges[i][1];
 
-			List<List<PolyPoint>> ff = FindPointsConnection(edgeStart, edgeEnd, allEdges);
+			List<List<PolyPoint>> connectingPaths = FindPointsConnection(edgeStart, edgeEnd, allEdges);
 			
 			float currentSmallestPolyLentgh = float.MaxValue;
 			int currentSmallestPolyIndex = -1;
 
-			for (int j = 0; j < ff.Count; j++)
+			for (int j = 0; j < connectingPaths.Count; j++)
 			{
-				float polyLength = Geometry.Utils.AreaOfPolygon(ff[j],point => new Vector2(point.x, point.y));
+				float polyLength = Geometry.Utils.AreaOfPolygon(connectingPaths[j],point => new Vector2(point.x, point.y));
 				
 				if (polyLength < currentSmallestPolyLentgh)
 				{
@@ -961,7 +961,7 @@ public static class PolygonScan
 			
 			if (currentSmallestPolyIndex != -1)
 			{
-				List<PolyPoint> currentlySmallest = ff[currentSmallestPolyIndex];
+				List<PolyPoint> currentlySmallest = connectingPaths[currentSmallestPolyIndex];
 
 				PolyPoint firstPoint = currentlySmallest[0];
 				currentlySmallest = currentlySmallest.GetRange(1, currentlySmallest.Count - 1);
