@@ -945,16 +945,16 @@ public static class PolygonScan
 
 			List<List<PolyPoint>> connectingPaths = FindPointsConnection(edgeStart, edgeEnd, allEdges);
 			
-			float currentSmallestPolyLentgh = float.MaxValue;
+			float currentSmallestPolyArea = float.MaxValue;
 			int currentSmallestPolyIndex = -1;
 
 			for (int j = 0; j < connectingPaths.Count; j++)
 			{
-				float polyLength = Geometry.Utils.AreaOfPolygon(connectingPaths[j],point => new Vector2(point.x, point.y));
+				float polyArea = Geometry.Utils.AreaOfPolygon(connectingPaths[j],point => new Vector2(point.x, point.y));
 				
-				if (polyLength < currentSmallestPolyLentgh)
+				if (polyArea < currentSmallestPolyArea)
 				{
-					currentSmallestPolyLentgh = polyLength;
+					currentSmallestPolyArea = polyArea;
 					currentSmallestPolyIndex = j;
 				}
 			}
