@@ -448,8 +448,8 @@ public static class ObjectInfoPanelDataCreator
             // checkpoint's settings and object win.
             if (DependencyResolver.Get<CheckPointsManager>(true).TryGet<CheckPoint>(entityId, out var checkPoint))
             {
-                AirfieldBuildingsManager buildingsManager2 = DependencyResolver.Get<AirfieldBuildingsManager>(true);
-                buildingsManager2.commonSettings.TryGetValue(checkPoint.entity.settingsId,
+                AirfieldBuildingsManager buildingsManager = DependencyResolver.Get<AirfieldBuildingsManager>(true);
+                buildingsManager.commonSettings.TryGetValue(checkPoint.entity.settingsId,
                     out var commonBuildingSetting);
                 buildingSetting = commonBuildingSetting;
                 gameobject = checkPoint.gameObject;
