@@ -414,28 +414,28 @@ public static class PolygonScan
 				
 				if (GrahamScane.IndexOfLineSegment(segments, currentSegment) == -1)
 				{
-					List<IntPoint> resolvedES2 = resolvedEdges[edgeIndex];
-					int ind2 = i - 1;
-					if (resolvedES2 != null)
+					List<IntPoint> resolvedEdge = resolvedEdges[edgeIndex];
+					int segmentStartIndex = i - 1;
+					if (resolvedEdge != null)
 					{
-						if (resolvedES2[0] != currentSegment.startPoint)
+						if (resolvedEdge[0] != currentSegment.startPoint)
 						{
-							resolvedES2.Reverse();
+							resolvedEdge.Reverse();
 						}
 
-						if (nextIndex > ind2)
+						if (nextIndex > segmentStartIndex)
 						{
-							newPoly.RemoveRange(ind2 + addOffset, 2);
+							newPoly.RemoveRange(segmentStartIndex + addOffset, 2);
 						}
 						else
 						{
 							newPoly.RemoveAt(newPoly.Count - 1);
-							resolvedES2.RemoveAt(resolvedES2.Count - 1);
+							resolvedEdge.RemoveAt(resolvedEdge.Count - 1);
 						}
 						
-						newPoly.InsertRange(ind2 + addOffset, resolvedES2);
+						newPoly.InsertRange(segmentStartIndex + addOffset, resolvedEdge);
 
-						addOffset += resolvedES2.Count - 2;
+						addOffset += resolvedEdge.Count - 2;
 					}
 					else
 					{
@@ -694,21 +694,21 @@ public static class PolygonScan
 				
 				if (GrahamScane.IndexOfLineSegment(segments, currentLineSegment) == -1)
 				{
-					List<IntPoint> resolvedES2 = resolvedEdges[edgeIndex];
-					int ind2 = i - 1;
-					if (resolvedES2 != null)
+					List<IntPoint> resolvedEdge = resolvedEdges[edgeIndex];
+					int segmentStartIndex = i - 1;
+					if (resolvedEdge != null)
 					{
-						if (resolvedES2[0] != currentLineSegment[0])
+						if (resolvedEdge[0] != currentLineSegment[0])
 						{
-							resolvedES2.Reverse();
+							resolvedEdge.Reverse();
 						}
 
-						for (int j = 1; j < resolvedES2.Count - 1; j++)
+						for (int j = 1; j < resolvedEdge.Count - 1; j++)
 						{
-							int matchingPointIndex = newPoly.IndexOf(resolvedES2[j]);
+							int matchingPointIndex = newPoly.IndexOf(resolvedEdge[j]);
 							if (matchingPointIndex >= 0)
 							{
-								int matchingPointIndex2 = ind2 + addOffset + j;
+								int matchingPointIndex2 = segmentStartIndex + addOffset + j;
 								if (matchingPointIndex > matchingPointIndex2)
 									matchingPointIndex = matchingPointIndex.Swap(ref matchingPointIndex2);
 								
@@ -716,19 +716,19 @@ public static class PolygonScan
 							}
 						}
 
-						if (nextIndex > ind2)
+						if (nextIndex > segmentStartIndex)
 						{
-							newPoly.RemoveRange(ind2 + addOffset, 2);
+							newPoly.RemoveRange(segmentStartIndex + addOffset, 2);
 						}
 						else
 						{
 							newPoly.RemoveAt(newPoly.Count - 1);
-							resolvedES2.RemoveAt(resolvedES2.Count - 1);
+							resolvedEdge.RemoveAt(resolvedEdge.Count - 1);
 						}
 						
-						newPoly.InsertRange(ind2 + addOffset, resolvedES2);
+						newPoly.InsertRange(segmentStartIndex + addOffset, resolvedEdge);
 
-						addOffset += resolvedES2.Count - 2;
+						addOffset += resolvedEdge.Count - 2;
 					}
 					else
 					{
