@@ -403,7 +403,7 @@ public static class PolygonScan
 			currentSegment.startPoint = innerPolyline[0];
 
 			List<IntPoint> newPoly = new List<IntPoint>(innerPolyline);
-			bool valid2 = true;
+			bool allEdgesResolved = true;
 			for (int i = 1; i <= innerPolyline.Count; i++)
 			{
 				if (i == innerPolyline.Count)
@@ -439,7 +439,7 @@ public static class PolygonScan
 					}
 					else
 					{
-						valid2 = false;
+						allEdgesResolved = false;
 					}
 					
 					edgeIndex++;
@@ -447,7 +447,7 @@ public static class PolygonScan
 
 				currentSegment.startPoint = currentSegment.endPoint;
 			}
-			closed = valid2;
+			closed = allEdgesResolved;
 			return newPoly;
 		}
 
@@ -681,7 +681,7 @@ public static class PolygonScan
 
 			List<IntPoint> newPoly = new List<IntPoint>(intersectedPoints);
 			
-			bool valid2 = true;
+			bool allEdgesResolved = true;
 			List<IntPoint> newSegments = new List<IntPoint>();
 			MeshClipper.DrawCross(new Vector2(newPoly[0].X, newPoly[0].Y), 2f, 5f, Color.blue, 2f);
 			for (int i = 1; i <= intersectedPoints.Count; i++)
@@ -732,7 +732,7 @@ public static class PolygonScan
 					}
 					else
 					{
-						valid2 = false;
+						allEdgesResolved = false;
 					}
 					
 					edgeIndex++;
@@ -740,8 +740,8 @@ public static class PolygonScan
 
 				currentLineSegment[0] = currentLineSegment[1];
 			}
-			closed = valid2;
-			if (valid2 && newSegments.Count > 0)
+			closed = allEdgesResolved;
+			if (allEdgesResolved && newSegments.Count > 0)
 			{
 				output.AddRange(GetClosedPolygons(newPoly, newSegments));
 			}
