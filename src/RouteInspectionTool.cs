@@ -138,18 +138,18 @@ public class RouteInspectionTool : Tool, IOnRender {
 		base.UpdateCursor(isOverUI);
 		// While the selection is locked, the target list and cursor stay frozen.
 		if (m_pickingProvider != null && !m_targetsSelected) {
-			Vector3 hitPos1 = Vector3.positiveInfinity;
+			Vector3 hitPos = Vector3.positiveInfinity;
 			m_newTargets.Clear();
 			// Asks again from the index after the last point found until nothing more comes back,
 			// which collects every point under the cursor.
-			var target = m_pickingProvider.PickTargets(worldInput, 0, out hitPos1) as ExternalRoads.PointTarget;
+			var target = m_pickingProvider.PickTargets(worldInput, 0, out hitPos) as ExternalRoads.PointTarget;
 			while (target != null) {
 				m_newTargets.Add(target);
-				target = m_pickingProvider.PickTargets(worldInput, target.pointIndex + 1, out hitPos1) as ExternalRoads.PointTarget;
+				target = m_pickingProvider.PickTargets(worldInput, target.pointIndex + 1, out hitPos) as ExternalRoads.PointTarget;
 			}
-			pointOnTarget = hitPos1;
+			pointOnTarget = hitPos;
 
-			var finalHitPos = hitPos1;
+			var finalHitPos = hitPos;
 
 			//check if new targets match previously found targets 
 			bool targetsMatch = false;
