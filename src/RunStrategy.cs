@@ -78,9 +78,9 @@ public class RunStrategy : Node
         return strategyInstance;
     }
 
-    private void ApplyInputsToStrategy(Passenger.IStrategy bs)
+    private void ApplyInputsToStrategy(Passenger.IStrategy strategy)
     {
-        Type t = bs.GetType();
+        Type t = strategy.GetType();
         // Only ExposedField fields that are public or [SerializeField] are filled. The input port
         // must have the same name as the field.
         foreach (FieldInfo target in t.GetFields(ExposedFieldBindingFlags)
@@ -98,7 +98,7 @@ public class RunStrategy : Node
                 }
 
                 object val = np.GetInputValue();
-                target.SetValue(bs, val);
+                target.SetValue(strategy, val);
             }
         }
     }
