@@ -93,12 +93,12 @@ public class ResourceIndicator : MonoBehaviour, IGameUpdate, ResourceStorageMana
 		ObserversManager<ResourceStorageManager.IListener>.Remove(this);
 	}
 
-	public void ResourceAmountUpdated(JobType jobType, int arg1, int arg2)
+	public void ResourceAmountUpdated(JobType jobType, int sharedAmount, int sharedCapacity)
 	{
 		if (jobType == m_jobType.jobType)
 		{
-			shared.UpdateWith(arg1);
-			total.UpdateWith(arg2);
+			shared.UpdateWith(sharedAmount);
+			total.UpdateWith(sharedCapacity);
 		}
 	}
 
