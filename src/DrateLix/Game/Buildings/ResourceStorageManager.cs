@@ -19,7 +19,7 @@ namespace DrateLix.Game.Buildings {
 	/// </summary>
 	public class ResourceStorageManager : Object, OperationalManager.IListener, ISaveData {
 	    public interface IListener {
-	        void ResourceAmountUpdated(JobType jobType, int arg1, int arg2);
+	        void ResourceAmountUpdated(JobType jobType, int sharedAmount, int sharedCapacity);
 	    }
 
 	    [Serializable]
