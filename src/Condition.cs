@@ -23,18 +23,18 @@ public class Condition
     /// </summary>
     public bool CheckIfItIsTrue(StatisticsManager manager)
     {
-        var mongoo = manager.GetMetric(m_selector);
+        var metricValue = manager.GetMetric(m_selector);
         bool result = false;
         switch (m_relation)
         {
             case Relation.equal:
-                result = (mongoo == m_comparand);
+                result = (metricValue == m_comparand);
                 break;
             case Relation.more:
-                result = (mongoo > m_comparand);
+                result = (metricValue > m_comparand);
                 break;
             case Relation.less:
-                result = (mongoo < m_comparand);
+                result = (metricValue < m_comparand);
                 break;
         }
         return result;
