@@ -51,13 +51,13 @@ public class ChangesList<T> : IChangeList
 
     public bool RemoveAll(Func<IChange<T>, bool> filter)
     {
-        bool anyYoink = false;
+        bool anyRemoved = false;
         for (int i = 0; i < m_list.Count; )
         {
             var c = m_list[i];
             if (filter(c))
             {
-                anyYoink = true;
+                anyRemoved = true;
                 m_list.RemoveAt(i);
                 // The cursor drops only for removed entries that were applied. ListChangedEvent is
                 // not raised here.
@@ -71,7 +71,7 @@ public class ChangesList<T> : IChangeList
                 i++;
             }
         }
-        return anyYoink;
+        return anyRemoved;
     }
 
     public void Undo()
