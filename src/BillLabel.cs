@@ -20,11 +20,11 @@ public class BillLabel : MonoBehaviour {
 	public void SetPayment(float value, string category) {
         // Zero counts as income: it gets the income color and no sign, so 0 shows as plain "0".
         Color backgroundColor = value < 0 ? m_expenceBackgroundColor : m_incomeBackgroundColor;
-        string sing = value > 0 ? "+" : value == 0 ? "" : "-";
+        string sign = value > 0 ? "+" : value == 0 ? "" : "-";
         m_backgroundImage.color = backgroundColor;
         // The sign is added separately, so -1500 shows as "-" plus the formatted 1500.
         string gValue = StringFormatHelper.ConvertToMoneyFormat(Mathf.Abs(value),0);
-        m_moneyText.text = sing + gValue;
+        m_moneyText.text = sign + gValue;
 		m_descriptionText.text = category;
     }
 
