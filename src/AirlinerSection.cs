@@ -698,9 +698,9 @@ public class AirlinerSection : GameComponent
         Quaternion rot = Quaternion.LookRotation(moveInPath[0].GetLaneDirection(0f));
         Vector3 direction = new Vector3(0, rot.eulerAngles.y + (backward ? 180 : 0), 0);
         // The turn radius is fixed at 5 here, not the vehicle's minTurnRadius.
-        var ww = VehicleAgentProxy.GetAllWaysToPoint(startPosition, startDirection, pos, direction,
+        var ways = VehicleAgentProxy.GetAllWaysToPoint(startPosition, startDirection, pos, direction,
             5);
-        var way = GetAgentWayThatDontIntersectPolygon(ww, m_shape.GetPoints());
+        var way = GetAgentWayThatDontIntersectPolygon(ways, m_shape.GetPoints());
         return way?.lanes;
     }
 
@@ -714,9 +714,9 @@ public class AirlinerSection : GameComponent
         Vector3 pos = lastLane.endPoint;
         Quaternion rot = Quaternion.LookRotation(lastLane.GetLaneDirection(lastLane.destination));
         Vector3 direction = new Vector3(0, rot.eulerAngles.y + (backward ? 180 : 0), 0);
-        var ww = VehicleAgentProxy.GetAllWaysToPoint(pos, direction, finalPosition, finalDirection,
+        var ways = VehicleAgentProxy.GetAllWaysToPoint(pos, direction, finalPosition, finalDirection,
             5);
-        var way = GetAgentWayThatDontIntersectPolygon(ww, m_shape.GetPoints());
+        var way = GetAgentWayThatDontIntersectPolygon(ways, m_shape.GetPoints());
         return way?.lanes;
     }
 
@@ -780,9 +780,9 @@ public class AirlinerSection : GameComponent
         Vector3 startRot = vap.transform.rotation.eulerAngles;
         var path = GetPathToOrientedPoint(vap, startPos, startRot, finalPosition, finalRotation.eulerAngles, m_shape.GetPoints());
         path.Add(finalLane);
-        var pi = new Trip(path.ToArray(), lastLaneDestination: destinationOnFinalLane);
-        DependencyResolver.Get<TrafficSystemManagerSystem>(true).trafficSystem.RegisterIndependentTrip(pi);
-        return ActionMoveTS.Create(vap.trafficAgent, new TripInfo(null, pi), VehicleAgent.MovingDirection.forward);
+        var trip = new Trip(path.ToArray(), lastLaneDestination: destinationOnFinalLane);
+        DependencyResolver.Get<TrafficSystemManagerSystem>(true).trafficSystem.RegisterIndependentTrip(trip);
+        return ActionMoveTS.Create(vap.trafficAgent, new TripInfo(null, trip), VehicleAgent.MovingDirection.forward);
     }
 
     public Action GetMoveFromAction(ILoadingVehicle deliverer, JobType jobType, TrafficSystem.Lane finalLane)
@@ -874,9 +874,9 @@ public class AirlinerSection : GameComponent
             path2 = path;
         }
 
-        var pi = new Trip(path2.ToArray());
-        DependencyResolver.Get<TrafficSystemManagerSystem>(true).trafficSystem.RegisterIndependentTrip(pi);
-        return ActionMoveTS.Create(vap.trafficAgent, new TripInfo(null, pi), VehicleAgent.MovingDirection.forward);
+        var trip = new Trip(path2.ToArray());
+        DependencyResolver.Get<TrafficSystemManagerSystem>(true).trafficSystem.RegisterIndependentTrip(trip);
+        return ActionMoveTS.Create(vap.trafficAgent, new TripInfo(null, trip), VehicleAgent.MovingDirection.forward);
     }
 
     /// <summary>
