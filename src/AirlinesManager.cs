@@ -755,9 +755,9 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 		{
 			foreach (var c in contracts)
 			{
-				var ratingSett = ContractsManager.GetEraAndTierLevel(c.settings.tierNumber);
+				var eraAndTier = ContractsManager.GetEraAndTierLevel(c.settings.tierNumber);
 
-				if (ratingSett.second == concernedTier &&
+				if (eraAndTier.second == concernedTier &&
 					c.settings.scheduleType != Settings.ScheduleType.OnDemand &&
 					c.state == Contract.State.tierBlocked &&
 					m_contractsManager.IsUnlockedIn(c.settings, TimeManager.CurrentYear)
