@@ -93,7 +93,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 			{
 				var end = contractSettings.endYear;
 				var current = contractSettings.startYear;
-				var tierNumber = ContractsManager.GetEraAndTierLevel(contractSettings.tierNumber).second;
+				var tierNumber = ContractsManager.GetEraAndTierLevel(contractSettings.tierNumber).tierLevel;
 
 				while (current < end)
 				{
@@ -248,7 +248,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 		{
 			foreach (var contract in airlineContracts)
 			{
-				var tierLevel = ContractsManager.GetEraAndTierLevel(contract.settings.tierNumber).second;
+				var tierLevel = ContractsManager.GetEraAndTierLevel(contract.settings.tierNumber).tierLevel;
 
 				// Next-tier contracts are listed only as a preview, and only signable ones
 				// unlocked in this year qualify.
@@ -757,7 +757,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 			{
 				var eraAndTier = ContractsManager.GetEraAndTierLevel(c.settings.tierNumber);
 
-				if (eraAndTier.second == concernedTier &&
+				if (eraAndTier.tierLevel == concernedTier &&
 					c.settings.scheduleType != Settings.ScheduleType.OnDemand &&
 					c.state == Contract.State.tierBlocked &&
 					m_contractsManager.IsUnlockedIn(c.settings, TimeManager.CurrentYear)
@@ -1172,7 +1172,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 					foreach (var contractSettings in airlineContracts)
 					{
 						if (contractsManager.IsUnlockedIn(contractSettings.settings, year) &&
-							ContractsManager.GetEraAndTierLevel(contractSettings.settings.tierNumber).second == m_tierLevel)
+							ContractsManager.GetEraAndTierLevel(contractSettings.settings.tierNumber).tierLevel == m_tierLevel)
 						{
 							// OnDemand contracts wait archived, as tier 0 ones start, so the refresh
 							// below signs them.
@@ -1216,7 +1216,7 @@ public class AirlinesManager : ISaveData, ITimeObserver, ContractsManager.IContr
 
 				ObserversManager<AirlinesManager.IObserver>.ForEach(observer => observer.AirlineUpdated(airline));
 				const ContractsManager.SignableState updateState = ContractsManager.SignableState.proposed | ContractsManager.SignableState.assigned;
-				contractsManager.UpdateWithFilter(updateState, (x) => x.settings.companyName == airline.name && ContractsManager.GetEraAndTierLevel(x.settings.tierNumber).second <= m_tierLevel);
+				contractsManager.UpdateWithFilter(updateState, (x) => x.settings.companyName == airline.name && ContractsManager.GetEraAndTierLevel(x.settings.tierNumber).tierLevel <= m_tierLevel);
 			}
 		}
 

@@ -407,7 +407,7 @@ public partial class ContractsManager
         foreach (var settings in m_settings.Values.Where(x => !m_contractsById.ContainsKey(x.id)))
         {
             var contract = Contract.Create(settings);
-            if (GetEraAndTierLevel(settings.tierNumber).second == 0)
+            if (GetEraAndTierLevel(settings.tierNumber).tierLevel == 0)
             {
                 contract.state = Contract.State.archived;
             }

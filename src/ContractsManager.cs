@@ -75,11 +75,11 @@ public partial class ContractsManager : ISaveData, IGameUpdate, IUnityUpdate, IT
     /// <summary>
     /// A tier number holds the era in its tens and the tier level in its units: 12 is era 1, tier 2.
     /// </summary>
-    public static (int first, int second) GetEraAndTierLevel(int tierNumber) => (tierNumber / kTiersPerEra, tierNumber % kTiersPerEra);
+    public static (int era, int tierLevel) GetEraAndTierLevel(int tierNumber) => (tierNumber / kTiersPerEra, tierNumber % kTiersPerEra);
 
     public static string GetContractString(Contract contract, AirlinesManager airlinesManager)
     {
-        return $"{contract.contractId} {contract.state} {contract.settings.companyName} tier {GetEraAndTierLevel(contract.settings.tierNumber).second} rating {airlinesManager.airlines[contract.settings.companyName].rating}";
+        return $"{contract.contractId} {contract.state} {contract.settings.companyName} tier {GetEraAndTierLevel(contract.settings.tierNumber).tierLevel} rating {airlinesManager.airlines[contract.settings.companyName].rating}";
     }
 
     public static Tuple<bool, string> IsServiceAvailable(ServiceType service, AirplaneSettings.AirplaneType airplaneType) => ServicesManager.IsServiceAvailable(service, airplaneType);
