@@ -13,7 +13,7 @@ public class DayIndicator : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        m_dayDuration = 1440;
+        m_dayDuration = TimeSlotsZoneSettings.kMinutesInDay;
         SoundManager.mainAudio.PlaySound("Play_Ambience");
     }
 
