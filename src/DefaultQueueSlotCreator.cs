@@ -57,7 +57,7 @@ public class DefaultQueueSlotCreator : MonoBehaviour, IQueueSlotCreator
         {
             // angleDiff 0 gives straight ahead, and ±0.5 gives ±m_maxAngle.
             Quaternion dir = l.direction * Quaternion.Euler(0, Mathf.Lerp(-maxAngle, maxAngle, 0.5f + angleDiff), 0);
-            Vector3 diff = (Vector3) (dir * Vector3.forward * testMultiplier);
+            Vector3 diff = dir * Vector3.forward * testMultiplier;
             Vector3 position = (Vector3) l.position + diff;
 
             return (position, dir);
