@@ -124,8 +124,7 @@ public class AirlinerParkingSlotsContainer : SlotsContainer
         TrafficSystem.VehicleAgent agent = ((AirfieldStrategyStaff)staff).trafficAgent;
         // The direction is set on the agent before the move action is built from it.
         agent.movingDirection = entryDirection;
-        var action = ActionMoveTS.Create(agent, pathInfo, true);
-        return action;
+        return ActionMoveTS.Create(agent, pathInfo, true);
     }
 
     /// <summary>
@@ -247,8 +246,7 @@ public class AirlinerParkingSlotsContainer : SlotsContainer
 
         public override Action LoadEntryAction(ILoadingVehicle staff, GlobalEntity entity)
         {
-            var action = ActionMove.Create((IMover)staff, (ActionMove.ActionMoveEntity)entity);
-            return action;
+            return ActionMove.Create((IMover)staff, (ActionMove.ActionMoveEntity)entity);
         }
 
         public override Action GetExitAction(ILoadingVehicle vehicle) {
@@ -285,8 +283,7 @@ public class AirlinerParkingSlotsContainer : SlotsContainer
 
         public override Action LoadExitAction(ILoadingVehicle staff, GlobalEntity entity)
         {
-            var action = ActionMove.Create((IMover)staff, (ActionMove.ActionMoveEntity)entity);
-            return action;
+            return ActionMove.Create((IMover)staff, (ActionMove.ActionMoveEntity)entity);
         }
     }
 }

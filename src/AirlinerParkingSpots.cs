@@ -78,8 +78,7 @@ public class AirlinerParkingSpots : GameComponent {
 
     [Obsolete]
     public AirlinerParkingSpot Get(ulong spotEntityId, AirlinerParkingSpot.Type type) {
-        var res = m_spotsByEntityId[spotEntityId];
-        return res;
+        return m_spotsByEntityId[spotEntityId];
     }
 
     [Obsolete]
