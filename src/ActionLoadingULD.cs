@@ -186,8 +186,7 @@ public class ActionLoadingULD : ActionWithAction, IActionInterval
         // Height is dropped so the path stays on the ground regardless of hatch height.
         p.y = 0; // step 0
         var q = rot * Vector3.left * offset;
-        var hatchPosition = p + q;
-        return hatchPosition;
+        return p + q;
     }
 
     private void AttachToAirliner(AirlinerSection section)

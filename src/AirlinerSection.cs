@@ -1089,8 +1089,7 @@ public class AirlinerSection : GameComponent
     {
         vap.pathDestinationDirection = orientation;
         vap.pathDestination = pos;
-        var path = vap.CreateTripToPoint(startDirection);
-        return path;
+        return vap.CreateTripToPoint(startDirection);
     }
     #endregion
 

@@ -84,8 +84,7 @@ public abstract class Bezier3D
         // A zero tangent and a zero normal mean a collapsed curve, and identity stands in for a
         // direction that cannot be found.
         if (tangent == Vector3.zero && normal == Vector3.zero) return Quaternion.identity;
-        var quaternion = Quaternion.LookRotation(tangent, normal);
-        return quaternion;
+        return Quaternion.LookRotation(tangent, normal);
     }
 
     // A bezier with a given `u` value on the spline. We also calculate an orientation quaternion
