@@ -38,7 +38,6 @@ public static class CompressionUtils
         {
             decompressor.CopyTo(decompressedStream);
         }
-        var uncompressedBytes = decompressedStream.ToArray();
-        return uncompressedBytes;
+        return decompressedStream.ToArray();
     }
 }

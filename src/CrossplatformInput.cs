@@ -34,8 +34,7 @@ public class CrossplatformInput : BaseInput
         {
             // Example: one wheel notch on Windows becomes 7. Other platforms pass the value
             // through as 1×.
-            var deltas = Input.mouseScrollDelta * PlatformScrollSensitivity;
-            return deltas;
+            return Input.mouseScrollDelta * PlatformScrollSensitivity;
         }
     }
 }
