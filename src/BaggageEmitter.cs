@@ -226,9 +226,9 @@ public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate
 		{
 			Debug.Log("Luggage " + luggage + " has passed " + listener.pickupPointId);
 			
-			Int32 listenerId = listener.pickupPointId;
+			Int32 pickupPointId = listener.pickupPointId;
 			Debug.Log("listener slot = " + listener.pickupPointId);
-			if (listener.pickupPointId == listenerId)
+			if (listener.pickupPointId == pickupPointId)
 			{
 				transferableObjectsManager.DestroyAndRemove(luggage.GetComponent<TransferableObject>(), false);
 				m_baggageListeners.Remove(listener);
@@ -238,9 +238,9 @@ public class BaggageEmitter : MonoBehaviour, BaggageClaimAnimator.IDelegate
 				BaggageListener freeListener = m_baggageListeners.Find(x => x.canAssign == true && x.pickupPointId == -1);
 				
 				
-				if (listenerId != -1)
+				if (pickupPointId != -1)
 				{
-					OccupyPoint(listenerId, freeListener);
+					OccupyPoint(pickupPointId, freeListener);
 				}
 			}
 		}
