@@ -140,9 +140,9 @@ public class BaggageClaimAnimator : MonoBehaviour, LuggageAnimation.IListener, I
         {
             // The queue has no RemoveAll, so it is rebuilt without the removed ids while keeping
             // order.
-            var newSkyQueue = m_baggageQueue.ToList();
-            newSkyQueue.RemoveAll(x => luggageList.Contains(x));
-            m_baggageQueue = new Queue<ulong>(newSkyQueue);
+            var remainingQueue = m_baggageQueue.ToList();
+            remainingQueue.RemoveAll(x => luggageList.Contains(x));
+            m_baggageQueue = new Queue<ulong>(remainingQueue);
         }
 
         foreach (var luggageId in luggageList)
