@@ -229,11 +229,11 @@ public class BaggageClaimAnimator : MonoBehaviour, LuggageAnimation.IListener, I
         m_baggageSlotTimers.Pause();
     }
 
-    public void AssignSlotForLuggage(int checkPointId, ulong luggageId, float pickupDuration)
+    public void AssignSlotForLuggage(int pickupPointId, ulong luggageId, float pickupDuration)
     {
         // The luggage must already be animating on the belt and the pickup point must have been
         // added, or this throws.
-        m_luggageAnimations[luggageId].SetPercentageForCallback(m_pickupPoints[checkPointId], luggageId, pickupDuration);
+        m_luggageAnimations[luggageId].SetPercentageForCallback(m_pickupPoints[pickupPointId], luggageId, pickupDuration);
     }
 
     void SetAnimationState(bool running = false)
