@@ -29,10 +29,10 @@ public class AirplaneTypeWidget : MonoBehaviour
 	/// </summary>
 	public void ShowRequested(List<AirplaneSettings.AirplaneType> supportedTypes, AirplaneSettings.AirplaneType requestedType, bool ignoreRequest)
 	{
-		int num = 16;
+		int firstTypeBit = 16;
 		for (int i = 0; i < this.m_airplaneTypeItems.Length; i++)
 		{
-			AirplaneSettings.AirplaneT supportedType = (AirplaneSettings.AirplaneT)(num << i);
+			AirplaneSettings.AirplaneT supportedType = (AirplaneSettings.AirplaneT)(firstTypeBit << i);
 			if (supportedTypes.Any((AirplaneSettings.AirplaneType x) => ((int)x & (int)supportedType) != 0))
 			{
 				this.m_airplaneTypeItems[i].gameObject.SetActive(true);
@@ -50,29 +50,29 @@ public class AirplaneTypeWidget : MonoBehaviour
 		}
 		// Counts every non-MaskAll size in declared order, so size items map to those values by
 		// position. Sizes beyond the item array are skipped.
-		int num2 = 0;
+		int sizeIndex = 0;
 		foreach (object obj in Enum.GetValues(typeof(AirplaneSettings.AirplaneSize)))
 		{
 			AirplaneSettings.AirplaneSize airplaneSize = (AirplaneSettings.AirplaneSize)obj;
 			if (airplaneSize != AirplaneSettings.AirplaneSize.MaskAll)
 			{
-				bool flag = false;
+				bool isSupported = false;
 				foreach (AirplaneSettings.AirplaneType airplaneType in supportedTypes)
 				{
 					if (((int)airplaneType & (int)airplaneSize) != 0)
 					{
-						flag = true;
+						isSupported = true;
 						break;
 					}
 				}
-				if (this.m_airplaneSizeItems.Length > num2)
+				if (this.m_airplaneSizeItems.Length > sizeIndex)
 				{
-					this.m_airplaneSizeItems[num2].gameObject.SetActive(flag);
-					if (flag)
+					this.m_airplaneSizeItems[sizeIndex].gameObject.SetActive(isSupported);
+					if (isSupported)
 					{
 						if (ignoreRequest)
 						{
-							this.m_airplaneSizeItems[num2].image.sprite = this.m_airplaneSizeSprites.GetSpriteForEnumValue((int)airplaneSize);
+							this.m_airplaneSizeItems[sizeIndex].image.sprite = this.m_airplaneSizeSprites.GetSpriteForEnumValue((int)airplaneSize);
 						}
 						else
 						{
@@ -80,12 +80,12 @@ public class AirplaneTypeWidget : MonoBehaviour
 							// requestedType exactly, matching both type and size bits. Otherwise
 							// every shown size is marked invalid.
 							EnumFlagsSpriteListObject enumFlagsSpriteListObject = supportedTypes.Any((AirplaneSettings.AirplaneType x) => x == requestedType) ? this.m_airplaneSizeSprites : this.m_airplaneInvalidSizeSprites;
-							this.m_airplaneSizeItems[num2].image.sprite = enumFlagsSpriteListObject.GetSpriteForEnumValue((int)airplaneSize);
+							this.m_airplaneSizeItems[sizeIndex].image.sprite = enumFlagsSpriteListObject.GetSpriteForEnumValue((int)airplaneSize);
 						}
-						this.m_airplaneSizeItems[num2].text.text = airplaneSize.GetUIString();
+						this.m_airplaneSizeItems[sizeIndex].text.text = airplaneSize.GetUIString();
 					}
 				}
-				num2++;
+				sizeIndex++;
 			}
 		}
 	}
