@@ -29,7 +29,7 @@ public class AirplaneTypeWidget : MonoBehaviour
 	/// </summary>
 	public void ShowRequested(List<AirplaneSettings.AirplaneType> supportedTypes, AirplaneSettings.AirplaneType requestedType, bool ignoreRequest)
 	{
-		int firstTypeBit = 16;
+		int firstTypeBit = (int)AirplaneSettings.AirplaneT.Prop;
 		for (int i = 0; i < this.m_airplaneTypeItems.Length; i++)
 		{
 			AirplaneSettings.AirplaneT supportedType = (AirplaneSettings.AirplaneT)(firstTypeBit << i);
