@@ -72,24 +72,24 @@ public class DebugIMGUI : MonoBehaviour
 
 	public void Show(object obj)
 	{
-		if (m_objectToWindow.TryGetValue(obj, out var value))
+		if (m_objectToWindow.TryGetValue(obj, out var openWindowId))
 		{
-			GUI.BringWindowToFront(value);
-			m_windowList.Remove(value);
-			m_windowList.Insert(0, value);
+			GUI.BringWindowToFront(openWindowId);
+			m_windowList.Remove(openWindowId);
+			m_windowList.Insert(0, openWindowId);
 			return;
 		}
-		int num = ((m_freedIdList.Count > 0) ? m_freedIdList.Pop() : m_nextWindow);
-		m_toAdd.Add(num);
-		m_objectToWindow.Add(obj, num);
-		CommonWindowData value2 = new CommonWindowData
+		int windowId = ((m_freedIdList.Count > 0) ? m_freedIdList.Pop() : m_nextWindow);
+		m_toAdd.Add(windowId);
+		m_objectToWindow.Add(obj, windowId);
+		CommonWindowData windowData = new CommonWindowData
 		{
-			caption = "Window #" + num,
+			caption = "Window #" + windowId,
 			tooltip = string.Empty,
 			target = obj,
 			rect = new Rect(0f, 0f, 300f, 300f)
 		};
-		m_windowData.Add(num, value2);
+		m_windowData.Add(windowId, windowData);
 		m_nextWindow++;
 	}
 
