@@ -302,7 +302,7 @@ public class AirlinerSectionsController : GameComponent, ISavable
 	/// </summary>
 	private string GetOpenAnimationName(AirlinerSection section, JobType jobType)
 	{
-		int num = 0;
+		int index = 0;
 
 		foreach (AirlinerSection section2 in GetSectionsForJobType(jobType))
 		{
@@ -310,14 +310,14 @@ public class AirlinerSectionsController : GameComponent, ISavable
 			{
 				break;
 			}
-			num++;
+			index++;
 		}
 
 		if (section.AnimationName == string.Empty)
 		{
 			return String.Empty;
 		}
-		return string.Format("{0}{1}Opened", section.AnimationName, num + 1);
+		return string.Format("{0}{1}Opened", section.AnimationName, index + 1);
 	}
 
 	/// <summary>
