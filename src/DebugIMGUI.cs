@@ -58,7 +58,7 @@ public class DebugIMGUI : MonoBehaviour
 	[SerializeField]
 	private CanvasScaler m_canvasScaler;
 
-	private int m_nextWindow = 100;
+	private int m_nextWindow = kFirstWindowId;
 
 	private const int kFirstWindowId = 100;
 
@@ -133,7 +133,7 @@ public class DebugIMGUI : MonoBehaviour
 		m_windowList.Clear();
 		m_windowData.Clear();
 		m_freedIdList.Clear();
-		m_nextWindow = 100;
+		m_nextWindow = kFirstWindowId;
 	}
 
 	private void Hide(object obj, int windowId)
