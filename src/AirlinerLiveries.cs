@@ -18,10 +18,10 @@ public class AirlinerLiveries : MonoBehaviour
 	/// </summary>
 	public Texture GetLiveryTexture(string liveryName)
 	{
-		foreach (var liver in liveries)
+		foreach (var livery in liveries)
 		{
-			if (liveryName == liver.key)
-				return liver.texture;
+			if (liveryName == livery.key)
+				return livery.texture;
 		}
 
 		return null;
