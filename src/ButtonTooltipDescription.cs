@@ -28,11 +28,11 @@ public class ButtonTooltipDescription : MonoBehaviour, IPointerEnterHandler, IPo
     /// Picks the text from the button's current interactable state, then appends any extra text.
     /// </summary>
     string GetDescription() {
-        var rez = m_button.interactable ? enabledDescription : disabledDescription;
+        var description = m_button.interactable ? enabledDescription : disabledDescription;
         if(additionalTextFunc != null) {
-            rez += additionalTextFunc();
+            description += additionalTextFunc();
         }
-        return rez;
+        return description;
     }
 
     public void OnPointerEnter(PointerEventData eventData) {
