@@ -759,9 +759,9 @@ public class DebugIMGUI : MonoBehaviour
 		GUILayout.EndHorizontal();
 		void ShowCountersForState(string prefix, OutboundTerminalService.PS paxState)
 		{
-			sdata.startedCounters.TryGetValue(paxState, out var value);
-			sdata.finishedCounters.TryGetValue(paxState, out var value2);
-			GUILayout.Label($"{prefix,7} : {value - value2,3} ({value,3}:{value2,-3})", GUILayout.Width(180f));
+			sdata.startedCounters.TryGetValue(paxState, out var started);
+			sdata.finishedCounters.TryGetValue(paxState, out var finished);
+			GUILayout.Label($"{prefix,7} : {started - finished,3} ({started,3}:{finished,-3})", GUILayout.Width(180f));
 		}
 	}
 
