@@ -1152,8 +1152,7 @@ namespace DrateLix.Airliners
             
             Lane lastLane = trip.lastLane;
             
-            float timeForLane = TrafficSystemManagerSystem.GetTimeForTripPart(trafficAgent, trafficAgent.worldPosition, lastLane.GetWorldPosition(trip.lastLaneDestination),trip, 0, entity.enterLaneId,lastLane.GetLaneId());
-            return timeForLane;
+            return TrafficSystemManagerSystem.GetTimeForTripPart(trafficAgent, trafficAgent.worldPosition, lastLane.GetWorldPosition(trip.lastLaneDestination),trip, 0, entity.enterLaneId,lastLane.GetLaneId());
         }
         
        
