@@ -79,8 +79,8 @@ namespace DrateLix.Commands
 		{
 			var updatedId = board.GetUpdatedEntityId(m_facilityId);
 
-			var parkingsManager = DependencyResolver.Get<FacilitiesManager>();
-			return parkingsManager.FacilityWithId(updatedId) as FacilityWithSlots;
+			var facilitiesManager = DependencyResolver.Get<FacilitiesManager>();
+			return facilitiesManager.FacilityWithId(updatedId) as FacilityWithSlots;
 		}
 
 		public void UpdateData(IBlackBoard commandBoard)

@@ -42,8 +42,8 @@ namespace DrateLix.Commands
 			// Returns null when the facility is missing or is not a FacilityWithSlots.
 			var updatedId = board.GetUpdatedEntityId(m_facilityId);
 
-			var parkingsManager = DependencyResolver.Get<FacilitiesManager>();
-			return parkingsManager.FacilityWithId(updatedId) as FacilityWithSlots;
+			var facilitiesManager = DependencyResolver.Get<FacilitiesManager>();
+			return facilitiesManager.FacilityWithId(updatedId) as FacilityWithSlots;
 		}
 
 		public void UpdateData(IBlackBoard commandBoard)
