@@ -23,9 +23,9 @@ namespace DrateLix.Commands
 		public bool CanBeDone(IBlackBoard commandBoard, out CommandBlocker reason)
 		{
 			reason = null;
-			var settings = DependencyResolver.Get<StatisticsManager>();
+			var statisticsManager = DependencyResolver.Get<StatisticsManager>();
 
-			int currentStaffCount = settings.StaffCount(m_settingsId);
+			int currentStaffCount = statisticsManager.StaffCount(m_settingsId);
 			// Capacity is the sum over every habitat that houses this staff type.
 			int maxCapacity = DependencyResolver.Get<ParkingsManager>().GetHabitatsFor(m_settingsId).Aggregate(0, (a, x) => a + x.capacity);
 
@@ -68,8 +68,8 @@ namespace DrateLix.Commands
 
 			Debug.Log("Executing Hire command : " + settings.keyValue);
 
-			var controller = DependencyResolver.Get<StatisticsManager>();
-			int currentStaffCount = controller.StaffCount(m_settingsId);
+			var statisticsManager = DependencyResolver.Get<StatisticsManager>();
+			int currentStaffCount = statisticsManager.StaffCount(m_settingsId);
 			// The caps are recomputed at execution time. A full habitat gives a space of zero or
 			// less, and the loop does not run.
 			int maxCapacity = DependencyResolver.Get<ParkingsManager>().GetHabitatsFor(m_settingsId)
