@@ -24,9 +24,9 @@ namespace DrateLix.Commands
 			ulong vehicleId = commandBoard.GetUpdatedEntityId(m_vehicleId);
 
 			// The vehicle is looked up by its remapped id and must currently be at a parking.
-			var settings = DependencyResolver.Get<AirfieldStaffManager>().Get(vehicleId);
+			var vehicle = DependencyResolver.Get<AirfieldStaffManager>().Get(vehicleId);
 
-			if (!settings.isAtParking)
+			if (!vehicle.isAtParking)
 			{
 				reason = new CommandBlocker(2, "Vehicle is not at parking ");
 				return false;
@@ -37,14 +37,14 @@ namespace DrateLix.Commands
 			if (parking != null)
 			{
 				// The same space rule as hiring applies, using the vehicle's own spaceOccupied.
-				if (settings.spaceOccupied > (parking.capacity - parking.spaceOccupied))
+				if (vehicle.spaceOccupied > (parking.capacity - parking.spaceOccupied))
 				{
-					reason = new CommandBlocker(3, "There is no space for " + settings.settingsId);
+					reason = new CommandBlocker(3, "There is no space for " + vehicle.settingsId);
 					return false;
 				}
-				if (settings.spaceOccupied > 1 && !parking.CheckIfCanAdd(settings.spaceOccupied))
+				if (vehicle.spaceOccupied > 1 && !parking.CheckIfCanAdd(vehicle.spaceOccupied))
 				{
-					reason = new CommandBlocker(3, "There is no space for " + settings.settingsId);
+					reason = new CommandBlocker(3, "There is no space for " + vehicle.settingsId);
 					return false;
 				}
 			}
@@ -83,14 +83,14 @@ namespace DrateLix.Commands
 			ulong vehicleId = commandBoard.GetUpdatedEntityId(m_vehicleId);
 
 			var manager = DependencyResolver.Get<AirfieldStaffManager>();
-			AirfieldStaff settings = manager.Get(vehicleId);
+			AirfieldStaff vehicle = manager.Get(vehicleId);
 
-			Debug.Log("Executing relocation vehicle command : " + settings.settingsId);
+			Debug.Log("Executing relocation vehicle command : " + vehicle.settingsId);
 
 			IVehicleParking parking = GetParking(parkingId);
 
 			// A relocation involves no funds, rewards or statistics.
-			manager.RelocateVehicle(settings, parking);
+			manager.RelocateVehicle(vehicle, parking);
 		}
 
 		public void UpdateData(IBlackBoard commandBoard)
