@@ -48,11 +48,11 @@ namespace DrateLix.Commands
 			var description =
 				string.Format(LocalizationManager.GetLocalized("FIRE_AIRFIELD_STAFF_STRING"), buildingSettings.name);
 
-			var priceFactor = DependencyResolver.Get<PriceList>();
+			var priceList = DependencyResolver.Get<PriceList>();
 			// Refund is sellingPrice scaled by the price-list coefficient for this building, e.g.
 			// 1000 * 0.5 = 500.
 			var refund =
-				buildingSettings.sellingPrice * priceFactor.GetDiscountCoefficient(PriceList.Category.Price, buildingSettings.name);
+				buildingSettings.sellingPrice * priceList.GetDiscountCoefficient(PriceList.Category.Price, buildingSettings.name);
 			var financeManager = DependencyResolver.Get<FinanceManager>();
 			financeManager.AddFunds(refund, FinanceManager.IncomeCategory.Commercial, description);
 
