@@ -163,7 +163,7 @@ namespace DrateLix.Commands
 
 						vehsTo.AddRange(staffs);
 
-						var aManager = DependencyResolver.Get<Staff.AirfieldStaffManager>();
+						var staffManager = DependencyResolver.Get<Staff.AirfieldStaffManager>();
 						var statsManager = DependencyResolver.Get<StatisticsManager>();
 						var rewardManager = DependencyResolver.Get<Reward.Manager>();
 						var contractsManager = DependencyResolver.Get<ContractsManager>();
@@ -173,12 +173,12 @@ namespace DrateLix.Commands
 						// its destroy rewards before removal.
 						foreach (var veh in vehsTo)
 						{
-							var staffSettings = aManager.staffSettings[veh.settingsId];
+							var staffSettings = staffManager.staffSettings[veh.settingsId];
 							financeManager.AddFunds(staffSettings.fireBonus, FinanceManager.IncomeCategory.Commercial,
 								FireAirfieldStaffCommand.GetDescriptionString(staffSettings.name));
 							statsManager.FireStaff(veh.settingsId);
 							rewardManager.ApplyRewardList(staffSettings.rewardsDestroy);
-							aManager.FireVehicle(veh.entityId, out _, false);
+							staffManager.FireVehicle(veh.entityId, out _, false);
 						}
 
 						// Service coverage may have changed, so contract states are rechecked.
