@@ -262,16 +262,16 @@ namespace DrateLix.Console
         /// </summary>
         public void InterpreteText(string text)
         {
-            List<string> commands = m_tokenizer.Tokenize(text);
+            List<string> tokens = m_tokenizer.Tokenize(text);
         
-            if (commands.Count == 0)
+            if (tokens.Count == 0)
             {
                 Debug.Log("No command to execute");
                 return;
             }
 
             m_currentWaiter = null;
-            var command = commands[0];
+            var command = tokens[0];
             if (m_commands.TryGetValue(command, out List<IExecutorWrapper> executorWrappers))
             {
                 IExecutorWrapper selectedExecutor = null;
@@ -279,7 +279,7 @@ namespace DrateLix.Console
                 {
                     // Counts exclude the command name: "give sword 3" has three tokens and matches
                     // a two-argument executor.
-                    if (commands.Count -1 == executor.agrumentsNumber)
+                    if (tokens.Count -1 == executor.agrumentsNumber)
                     {
                         selectedExecutor = executor;
                         break;
@@ -292,13 +292,13 @@ namespace DrateLix.Console
                     // exceptions from the command reach the caller instead of being logged.
                     if(featureToggles.HasFlag(FeatureToggle.DontCatchExceptions))
                     {
-                        m_currentWaiter = selectedExecutor.Execute(commands.ToArray());
+                        m_currentWaiter = selectedExecutor.Execute(tokens.ToArray());
                     }
                     else 
                     {
                         try
                         {
-                            m_currentWaiter = selectedExecutor.Execute(commands.ToArray());
+                            m_currentWaiter = selectedExecutor.Execute(tokens.ToArray());
                         }
                         catch (Exception e)
                         {
