@@ -630,12 +630,12 @@ namespace DrateLix.Roads
             /// </summary>
             public void AppendMesh(Mesh mesh, Matrix4x4 m)
             {
-                var triIdx = this.m_verticies.Count;
+                var vertexOffset = this.m_verticies.Count;
 
                 this.m_verticies.AddRange(mesh.vertices);
                 this.m_uvs.AddRange(mesh.uv);
 
-                for (int i = triIdx; i < this.m_verticies.Count; i++)
+                for (int i = vertexOffset; i < this.m_verticies.Count; i++)
                 {
                     this.m_verticies[i] = m.MultiplyPoint3x4(this.m_verticies[i]);
                 }
@@ -645,7 +645,7 @@ namespace DrateLix.Roads
 
                 for (int i = startTri; i < this.m_triangles.Count; i++)
                 {
-                    this.m_triangles[i] = this.m_triangles[i] + triIdx;
+                    this.m_triangles[i] = this.m_triangles[i] + vertexOffset;
                 }
             }
 
@@ -656,7 +656,7 @@ namespace DrateLix.Roads
             /// </summary>
             public void AppendMesh(MeshData meshData, bool asSubMesh)
             {
-                var triIdx = this.m_verticies.Count;
+                var vertexOffset = this.m_verticies.Count;
 
                 this.m_verticies.AddRange(meshData.m_verticies);
                 this.m_uvs.AddRange(meshData.m_uvs);
@@ -666,7 +666,7 @@ namespace DrateLix.Roads
 
                 for (int i = startTri; i < this.m_triangles.Count; i++)
                 {
-                    this.m_triangles[i] = this.m_triangles[i] + triIdx;
+                    this.m_triangles[i] = this.m_triangles[i] + vertexOffset;
                 }
 
                 if (asSubMesh == true)
