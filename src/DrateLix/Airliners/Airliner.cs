@@ -874,7 +874,7 @@ namespace DrateLix.Airliners
             // runway; entering it triggers DidChangedLanes.
             tripInfoToParking.trip.FindLaneInRoute(lane =>
             {
-                if (lane.name == "RunWay Entry")
+                if (lane.name == Roads.RunwayExit.RunwayExitLaneName)
                 {
                     this.entity.exitLaneId = lane.GetLaneId();
                     runwayExitLane = lane;
@@ -997,7 +997,7 @@ namespace DrateLix.Airliners
             // ShouldEnterNextLane holds the plane.
             tripInfoToRunWay.trip.FindLaneInRoute(lane =>
             {
-                if (lane.name == "RunWay Exit")
+                if (lane.name == Roads.RunwayExit.RunwayEntryLaneName)
                 {
                     this.entity.enterLaneId = lane.GetLaneId();
                     return true;
