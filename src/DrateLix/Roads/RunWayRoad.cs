@@ -15,7 +15,7 @@ namespace DrateLix.Roads
 
         public override void GenerateTrafficSystemObjects()
         {
-            var manager = DependencyResolver.Get<TrafficSystemManagerSystem>().trafficSystem;
+            var trafficSystem = DependencyResolver.Get<TrafficSystemManagerSystem>().trafficSystem;
             Lane a, b;
             // Saved lane data is reused by index: 0 is p0 to p1, 1 is p1 to p0. Without saved
             // data, new lanes are made and their data stored, so later saves have slots to write
@@ -36,7 +36,7 @@ namespace DrateLix.Roads
             
             m_tsRoad = new RunWay(entity.id, data.targetLine, a, b);
             m_tsRoad.name = name;
-            manager.AddRoad(m_tsRoad);
+            trafficSystem.AddRoad(m_tsRoad);
         }
         public RunWayRoad(TrafficRoadObjectEntity entity, TrafficRoadContent content) : base(entity, content)
         {
