@@ -57,14 +57,14 @@ namespace DrateLix.Roads.Snapping
             // Only ever grows. Removing an object does not shrink it.
             m_objectSize = Mathf.Max(m_objectSize, lineObject.content.auxiliaryLine.width);
             
-            List<AuxiliaryLine> lineObjects;
+            List<AuxiliaryLine> auxiliaryLines;
 
             // The list for an object that is already tracked is reused, so adding that object
             // again appends three more lines.
-            if (!m_itemsByLineObject.TryGetValue(lineObject, out lineObjects))
+            if (!m_itemsByLineObject.TryGetValue(lineObject, out auxiliaryLines))
             {
-                lineObjects = new List<AuxiliaryLine>();
-                m_itemsByLineObject.Add(lineObject, lineObjects);
+                auxiliaryLines = new List<AuxiliaryLine>();
+                m_itemsByLineObject.Add(lineObject, auxiliaryLines);
             }
             
             // One line along the road and two at plus and minus 90 degrees. For a road angle of 30
@@ -73,10 +73,10 @@ namespace DrateLix.Roads.Snapping
             var simetricLine = GetLine(lineObject, GetAngle(lineObject, 90), new Vector3(0, 0, 0));
             var invertSimitricLine = GetLine(lineObject, GetAngle(lineObject, -90), new Vector3(0, 0, 0));
             
-            lineObjects.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, line));
-            lineObjects.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, simetricLine));
-            lineObjects.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, invertSimitricLine));
-            foreach (AuxiliaryLine auxiliaryLine in lineObjects)
+            auxiliaryLines.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, line));
+            auxiliaryLines.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, simetricLine));
+            auxiliaryLines.Add(lineObject.content.auxiliaryLine.Create(this, lineObject.manager, lineObject.typeId, invertSimitricLine));
+            foreach (AuxiliaryLine auxiliaryLine in auxiliaryLines)
             {
                 intersection.manager.Register(auxiliaryLine);
             }
@@ -97,9 +97,9 @@ namespace DrateLix.Roads.Snapping
         {
             // Each line is unregistered and destroyed before the entry is dropped. An untracked
             // object is ignored.
-            if (m_itemsByLineObject.TryGetValue(lineObject, out var lineObjects))
+            if (m_itemsByLineObject.TryGetValue(lineObject, out var auxiliaryLines))
             {
-                foreach (AuxiliaryLine auxiliaryLine in lineObjects)
+                foreach (AuxiliaryLine auxiliaryLine in auxiliaryLines)
                 {
                     intersection.manager.Unregister(auxiliaryLine);
                     auxiliaryLine.Destroy();
