@@ -191,9 +191,7 @@ namespace DrateLix.Time
             if( offsetForNow >= 0.0 )
                 return 0;
 
-            int result = -(int)Math.Floor(offsetForNow / 24.0);
-
-            return result;
+            return -(int)Math.Floor(offsetForNow / 24.0);
         }
 
         /// <summary>
@@ -638,8 +636,7 @@ namespace DrateLix.Time
             SetupLockedTimeSpeeds();
 
             Setup(gameSetup.startDate, gameSetup.speedRate, gameSetup.yearsPerDay);
-            DateTime startDateTime = gameSetup.startDate;
-            SetTime(startDateTime);
+            SetTime(gameSetup.startDate);
             SetSpeed(SpeedType.Pause);
         }
 
