@@ -364,12 +364,12 @@ namespace DrateLix.Time
             // call.
             while(m_timeHolders.Count > 0)
             {
-                TimeEvent test = m_timeHolders.Last();
+                TimeEvent nextEvent = m_timeHolders.Last();
 
-                if(test.time <= m_now)
+                if(nextEvent.time <= m_now)
                 {
-                    m_timeHolders.Remove(test);
-                    test.callback(test);
+                    m_timeHolders.Remove(nextEvent);
+                    nextEvent.callback(nextEvent);
                     continue;
                 }
                 break;
