@@ -231,15 +231,15 @@ namespace DrateLix
                 Gizmos.DrawLine(transform.position + m_planeConnectionPosition, transform.position + m_planeConnectionPosition + f);
                 Gizmos.DrawCube(transform.position + m_planeConnectionPosition + f, gizmoSize);
 
-                var ri = up * Vector3.up;
+                var upAxis = up * Vector3.up;
                 Gizmos.color = Color.yellow;
-                Gizmos.DrawLine(transform.position + m_planeConnectionPosition, transform.position + m_planeConnectionPosition + ri);
-                Gizmos.DrawCube(transform.position + m_planeConnectionPosition + ri, gizmoSize);
+                Gizmos.DrawLine(transform.position + m_planeConnectionPosition, transform.position + m_planeConnectionPosition + upAxis);
+                Gizmos.DrawCube(transform.position + m_planeConnectionPosition + upAxis, gizmoSize);
 
-                var u = up * Vector3.right;
+                var rightAxis = up * Vector3.right;
                 Gizmos.color = Color.blue;
-                Gizmos.DrawLine(transform.position + m_planeConnectionPosition, transform.position + m_planeConnectionPosition + u);
-                Gizmos.DrawCube(transform.position + m_planeConnectionPosition + u, gizmoSize);
+                Gizmos.DrawLine(transform.position + m_planeConnectionPosition, transform.position + m_planeConnectionPosition + rightAxis);
+                Gizmos.DrawCube(transform.position + m_planeConnectionPosition + rightAxis, gizmoSize);
 
             }
         }
