@@ -299,13 +299,13 @@ namespace DrateLix.Utilities.DataStructures
                     while ((pos = dependencies.FindIndex(pos, x => x.Item1 == resolvedBlocker.Item1 && x.Item2 == resolvedBlocker.Item2)) != -1)
                     {
                         var resolvedSegment = dependencies[pos];
-                        int depl = dependents.FindIndex(x => x.Item1 == resolvedSegment.Item3 && x.Item2 == resolvedSegment.Item4);
-                        if (depl == -1)
+                        int dependentIndex = dependents.FindIndex(x => x.Item1 == resolvedSegment.Item3 && x.Item2 == resolvedSegment.Item4);
+                        if (dependentIndex == -1)
                             dependents.Add((resolvedSegment.Item3, resolvedSegment.Item4, resolvedBlocker.Item3));
                         else
                         {
-                            var tuple = dependents[depl];
-                            dependents[depl] = (tuple.Item1, tuple.Item2, Math.Max(dependents[depl].Item3, resolvedBlocker.Item3));
+                            var tuple = dependents[dependentIndex];
+                            dependents[dependentIndex] = (tuple.Item1, tuple.Item2, Math.Max(dependents[dependentIndex].Item3, resolvedBlocker.Item3));
                         }
                         dependencies.RemoveAt(pos);
                     }
