@@ -28,7 +28,7 @@ namespace DrateLix.Commands
 		public bool CanBeDone(IBlackBoard commandBoard, out CommandBlocker reason)
 		{
 			var economyManager = DependencyResolver.Get<LoadActor.Manager>();
-			var finnManager = DependencyResolver.Get<FinanceManager>();
+			var financeManager = DependencyResolver.Get<FinanceManager>();
 
 			var facility = GetFacility(commandBoard);
 			if (facility == null)
@@ -45,7 +45,7 @@ namespace DrateLix.Commands
 			}
 
 			// Funds are checked only when enabling; disabling neither charges nor refunds.
-			if (m_enable && !finnManager.CanBuyItemWithCost(facility.currentBoost.priceActivate))
+			if (m_enable && !financeManager.CanBuyItemWithCost(facility.currentBoost.priceActivate))
 			{
 				reason = new CommandBlocker(CommandBlocker.Reason.NotEnoughResources, "can't afford boost right now");
 				return false;
@@ -66,11 +66,11 @@ namespace DrateLix.Commands
 
 			AirfieldFacilitiesBuilding<FacilityWithSlots>.SetBoostForFacility(facility, economyManager);
 
-			var finnManager = DependencyResolver.Get<FinanceManager>();
+			var financeManager = DependencyResolver.Get<FinanceManager>();
 			if (m_enable)
 			{
 				// Charged after the boost is applied, using the current boost's priceActivate.
-				finnManager.WithdrawFunds(facility.currentBoost.priceActivate, FinanceManager.ExpenceCategory.Boosts);
+				financeManager.WithdrawFunds(facility.currentBoost.priceActivate, FinanceManager.ExpenceCategory.Boosts);
 			}
 		}
 

@@ -58,8 +58,8 @@ namespace DrateLix.Commands
 			// Relies on CanBeDone having passed; no null or funds check is repeated here.
 			var parking = GetParking(commandBoard);
 			var cost = parking.settings.GetData(parking.level + 1).price;
-			var finnManager = DependencyResolver.Get<FinanceManager>();
-			finnManager.WithdrawFunds(cost, FinanceManager.ExpenceCategory.Buildings);
+			var financeManager = DependencyResolver.Get<FinanceManager>();
+			financeManager.WithdrawFunds(cost, FinanceManager.ExpenceCategory.Buildings);
 			parking.Upgrade();
 		}
 
