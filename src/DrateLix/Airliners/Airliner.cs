@@ -1450,11 +1450,11 @@ namespace DrateLix.Airliners
             }
             Pathfinding.NodeInfo paxPositionNodeInfo = Pathfinding.NodeInfo.Create(intersection3d, Pathfinding.PathNode.Type.Regular);
             path.Add(paxPositionNodeInfo);
-            var node2 = trap.topNode;
-            var node1 = trap.bottomNode;
-            List<Pathfinding.NodeInfo> additionalNodesBetween = Pathfinding.Seeker.GetPath(node2.pathNode, node1.pathNode, Pathfinding.PathNode.Mask.Passenger);
+            var topNode = trap.topNode;
+            var bottomNode = trap.bottomNode;
+            List<Pathfinding.NodeInfo> additionalNodesBetween = Pathfinding.Seeker.GetPath(topNode.pathNode, bottomNode.pathNode, Pathfinding.PathNode.Mask.Passenger);
             path.AddRange(additionalNodesBetween);
-            Vector3 position = node1.transform.position + 0.3f * node1.transform.forward;
+            Vector3 position = bottomNode.transform.position + 0.3f * bottomNode.transform.forward;
             Pathfinding.NodeInfo finalNodeInfo = Pathfinding.NodeInfo.Create(position, Pathfinding.PathNode.Type.Regular);
             path.Add(finalNodeInfo);            
             return path;
