@@ -209,9 +209,9 @@ namespace DrateLix.Core
             if (dict.Count > 0)
             {
                 int sum = 0;
-                foreach (int item2 in dict.Values)
+                foreach (int ratio in dict.Values)
                 {
-                    sum += item2;
+                    sum += ratio;
                 }
 
                 double randomInt = FromRange(0, sum);
