@@ -216,7 +216,7 @@ namespace DrateLix.Requests
             return isExecuted;
         }
 
-        private void MarkAllUncompletedBlockers(Blocker.State cancelled)
+        private void MarkAllUncompletedBlockers(Blocker.State state)
         {
         }
         
