@@ -91,10 +91,10 @@ namespace DrateLix.Utilities
             // and values both come sorted by value, so the index pairs them.
             var temp = Enum.GetValues(typeof(T)).Cast<uint>();
             int index = -1;
-            foreach (var j in temp)
+            foreach (var flagValue in temp)
             {
                 index++;
-                if ((m_flags & j) == 0)
+                if ((m_flags & flagValue) == 0)
                     continue;
 
                 list.Add(names[index]);
