@@ -23,7 +23,7 @@ public class ActionList<T> : Action, Action.IActionDelegate
         public List<ActionEntity> actionsEntities = new List<ActionEntity>();
     }
 
-    ActionListEntity m_entity { get { return (ActionListEntity)alz; } }
+    ActionListEntity m_entity { get { return (ActionListEntity)m_savableEntity; } }
     /// <summary>
     /// Throws once the index has passed the last child, which happens after Done.
     /// </summary>

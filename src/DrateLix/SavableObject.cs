@@ -11,17 +11,17 @@ namespace DrateLix
 		///<summary>
 		/// Entité associée au SavableObject
 		///</summary>
-		protected SavableObjectEntity alz;
+		protected SavableObjectEntity m_savableEntity;
 
 		/// <summary>
 		/// Getter de l'entité
 		/// </summary>
-		public SavableObjectEntity entity { get { return alz; } protected set { alz = value; } }
+		public SavableObjectEntity entity { get { return m_savableEntity; } protected set { m_savableEntity = value; } }
 
 		/// <summary>
 		/// Getter de l'ID de l'entité
 		/// </summary>
-		public ulong id { get { return alz.id; } }
+		public ulong id { get { return m_savableEntity.id; } }
 
 		/// <summary>
 		/// Fonction appelée après le chargement
@@ -30,17 +30,17 @@ namespace DrateLix
 
 		public SavableObject(SavableObjectEntity entity)
 		{
-			// The id property reads through alz, so it needs a non-null entity.
-			alz = entity;
+			// The id property reads through m_savableEntity, so it needs a non-null entity.
+			m_savableEntity = entity;
 		}
 
 		/// <summary>
-		/// Getter de l'alz
+		/// Getter de l'entité, typée
 		/// </summary>
 		public T GetEntity<T>() where T : SavableObjectEntity
 		{
 			// Returns null when the entity is not a T.
-			return alz as T;
+			return m_savableEntity as T;
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace DrateLix
 		{
 			base.OnDestroy();
 			// Destroying the object also destroys its entity. A null entity is skipped.
-			alz?.Destroy();
+			m_savableEntity?.Destroy();
 		}
 
 		///<summary>

@@ -351,7 +351,7 @@ namespace DrateLix.Game
 		public FlightDispatcher(string flightId, Interval interval, AirlinerParking parking) : base(null)
 		{
 			InitManagersAndCreators();
-			alz = new FlightDispatcherEntity(flightId);
+			m_savableEntity = new FlightDispatcherEntity(flightId);
 			m_flightSettings = m_flightDataManager.flightSettings[flightId];
 			int load = Mathf.FloorToInt(m_random.FromRange(m_flightSettings.flightLoad));
 			FlightData.FlightDataEntity inboundData = CreateFlightDataEntity(FlightData.Type.Inbound, flightId, load, interval);
