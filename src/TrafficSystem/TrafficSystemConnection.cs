@@ -64,12 +64,12 @@ namespace TrafficSystem
                     transform.position = result;
                 }
             }
-            TrafficSystemManagerSystem dicks = DrateLix.Utilities.DependencyResolver.Get<TrafficSystemManagerSystem>();
-            m_connectionPoint = new ConnectionPoint(dicks, m_connectedRoad.road, transform.position, m_radius, m_roadIsOutbound);
+            TrafficSystemManagerSystem trafficSystemManager = DrateLix.Utilities.DependencyResolver.Get<TrafficSystemManagerSystem>();
+            m_connectionPoint = new ConnectionPoint(trafficSystemManager, m_connectedRoad.road, transform.position, m_radius, m_roadIsOutbound);
             m_connectionPoint.name = name;
             // userData is null whenever there is no road to snap to.
             m_connectionPoint.userData = m_roadToSnap != null ? m_roadToSnap.GetComponentInChildren<RoadNetworkAgent>() : null;
-            dicks.trafficSystem.AddConnectionPoint(m_connectionPoint);
+            trafficSystemManager.trafficSystem.AddConnectionPoint(m_connectionPoint);
         }
 
         public void PrepareToSave()
