@@ -1861,9 +1861,9 @@ namespace TrafficSystem
 
                             // The follow-on span starts where the maneuver joins it. An end of −1
                             // leaves its end open.
-                            var foo = new LaneSpan(temp, connection.connectedPoint.destination, -1);
+                            var followOnSpan = new LaneSpan(temp, connection.connectedPoint.destination, -1);
 
-                            route[++currentLaneIndex] = foo;
+                            route[++currentLaneIndex] = followOnSpan;
 
                         } else
                         {
@@ -2079,8 +2079,8 @@ namespace TrafficSystem
 
         public Lane GetNearestLane(Vector3 worldPoint, TSPathNode.Mask typeMask)
         {
-            Vector3 foo;
-            return GetNearestLane(worldPoint, out foo, typeMask);
+            Vector3 pointOnNearestLane;
+            return GetNearestLane(worldPoint, out pointOnNearestLane, typeMask);
         }
 
         /// <summary>
