@@ -73,18 +73,18 @@ namespace Settings
             // If T does not implement ISettings, the instance is still returned with its default
             // values, after an error is logged.
             return dictSettings => {
-                    T stone = new T();
-                    var settings = stone as ISettings;
+                    T result = new T();
+                    var settings = result as ISettings;
                     if (settings != null)
                     {
                         settings.LoadFromJson(dictSettings);
-                        return stone;
+                        return result;
                     }
                     else
                     {
                         Debug.LogError("cannot load because ISettings is not supported for " + typeof(T));
                     }
-                    return stone;
+                    return result;
                 };
         }
 
@@ -105,7 +105,7 @@ namespace Settings
             foreach (var o in objectsInfo)
             {
                 var t = new T();
-                var objetKev = o as Dictionary<string, object>;
+                var entry = o as Dictionary<string, object>;
                 // If the entry has no field named keyName, the key stays empty, and every such
                 // entry lands on that one key.
                 string _key =string.Empty;
@@ -116,11 +116,11 @@ namespace Settings
                 {
                     _key = Guid.NewGuid().ToString("N");
                 }
-                else if (objetKev.ContainsKey(t.keyName))
+                else if (entry.ContainsKey(t.keyName))
                 {
-                    _key = objetKev[t.keyName] as string;
+                    _key = entry[t.keyName] as string;
                 }
-                t.LoadFromJson(objetKev);
+                t.LoadFromJson(entry);
                
                 // With duplicate keys the later entry replaces the earlier one, and only a warning
                 // is logged.
