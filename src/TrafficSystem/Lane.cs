@@ -973,9 +973,9 @@ namespace TrafficSystem {
           }
           
           if (agent.velocityLimit.HasValue && !agent.useVelocityLimit) {
-            VehicleAgent.DestinationOnLane jluLane = agent.velocityLimit.Value.slowdownDestination;
+            VehicleAgent.DestinationOnLane slowdownDestination = agent.velocityLimit.Value.slowdownDestination;
             // The limit turns on once the agent passes the slowdown point on this lane.
-            if (agent.position >= jluLane.destination && jluLane.laneId.IsIdOfLane(this)) {
+            if (agent.position >= slowdownDestination.destination && slowdownDestination.laneId.IsIdOfLane(this)) {
               agent.useVelocityLimit = true;
             }
           }
