@@ -269,7 +269,7 @@ namespace TrafficSystem {
     {
       get
       {
-        return new FullLaneData((Vector3)this.startPoint, (Vector3)this.endPoint, this.laneData);
+        return new FullLaneData(this.startPoint, this.endPoint, this.laneData);
       }
     }
 

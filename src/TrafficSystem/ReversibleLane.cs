@@ -22,7 +22,7 @@ namespace TrafficSystem
         }
 
         //Creates a copy of a reversiblelane and assigns a new road to the copy
-        public ReversibleLane(ReversibleLane reversibleLane, Road parentRoad) : base((Lane)reversibleLane, parentRoad)
+        public ReversibleLane(ReversibleLane reversibleLane, Road parentRoad) : base(reversibleLane, parentRoad)
         {
             isActive = false;
         }
