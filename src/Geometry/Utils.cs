@@ -145,8 +145,7 @@ namespace Geometry
 					ymax = point.y;
 			}
 
-			var bounds = new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-			return bounds;
+			return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         }
 
 		/// <summary>

@@ -24,8 +24,7 @@ namespace Pathfinding
 
         public static PathInfo Create(SerializableVector3 fromPosition, SerializableVector3 toPosition, bool needFullPathToPoint, PathNode.Mask mask)
         {
-            var inst = new PathInfo(fromPosition, toPosition, needFullPathToPoint, mask);
-            return inst;
+            return new PathInfo(fromPosition, toPosition, needFullPathToPoint, mask);
         }
 
         /// <summary>

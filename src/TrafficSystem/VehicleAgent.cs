@@ -161,8 +161,7 @@ namespace TrafficSystem
             get {
                 var nextLane = nextMovementLane;
                 if (nextLane == null) return 0;
-                var enterVelocity = MaxAllowedVelocityForLane(nextLane);
-                return enterVelocity;
+                return MaxAllowedVelocityForLane(nextLane);
             }
         }
 
