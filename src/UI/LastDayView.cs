@@ -125,16 +125,16 @@ public sealed class LastDayView : MonoBehaviour, ContractsManager.IContractsStat
 		int rampNumber = m_dataDelegate.GetRampNumber(stats.rampEntityId);
 		// About 1.1333 pixels per minute, so 1440 minutes span 1632 pixels. For example, a start
 		// at minute 600 sits at x = 680.
-		float x = stats.actualStartTime * 1.1333333f;
+		float x = stats.actualStartTime * ScheduleWindow.PixelsPerMinute;
 		// A clone is shifted left by one full day (1600 + 32 = 1632 pixels).
 		x -= clone ? 1600f + 32f : 0f;
 		
 		// Rows are 107 pixels apart, so ramp 0 sits at y = -107.
-		flightRect.anchoredPosition = new Vector2(x, -107f * (rampNumber + 1));
+		flightRect.anchoredPosition = new Vector2(x, -ScheduleWindow.RampHeight * (rampNumber + 1));
 		Debug.Log("pos = " + flightRect.anchoredPosition.ToString());
 		slot.SetIsLocked(true);
 
-		float timeLinePos = (float)TimeManager.Now.TimeOfDay.TotalMinutes * 1.1333333f;
+		float timeLinePos = (float)TimeManager.Now.TimeOfDay.TotalMinutes * ScheduleWindow.PixelsPerMinute;
 
 		// The cast relies on TimeSlotState order.
 		slot.SetLockDescription((int)GetTimeSlotVisualState(stats.state));
@@ -204,7 +204,7 @@ public sealed class LastDayView : MonoBehaviour, ContractsManager.IContractsStat
 	{
         if (m_updateTimer > m_updateThreshold) {
 			m_updateTimer -= m_updateThreshold;
-			float timeLinePos = (float)TimeManager.Now.TimeOfDay.TotalMinutes * 1.1333333f;
+			float timeLinePos = (float)TimeManager.Now.TimeOfDay.TotalMinutes * ScheduleWindow.PixelsPerMinute;
 
 			m_progressFlights.ForEach(t => UpdateProgress(t, timeLinePos));
         }
@@ -267,13 +267,13 @@ public sealed class LastDayView : MonoBehaviour, ContractsManager.IContractsStat
         float durationPixels = 0;
 
         if (slotRect.anchoredPosition.x >= 0) {
-            durationPixels = timePosition > slotRect.anchoredPosition.x ? timePosition - slotRect.anchoredPosition.x : 1632f - slotRect.anchoredPosition.x;
+            durationPixels = timePosition > slotRect.anchoredPosition.x ? timePosition - slotRect.anchoredPosition.x : ScheduleWindow.EndOfTheDayPosition - slotRect.anchoredPosition.x;
         } else {
-			durationPixels = timePosition < (slotRect.anchoredPosition.x + 1632) ? timePosition - slotRect.anchoredPosition.x :  1632;
+			durationPixels = timePosition < (slotRect.anchoredPosition.x + ScheduleWindow.EndOfTheDayPosition) ? timePosition - slotRect.anchoredPosition.x :  ScheduleWindow.EndOfTheDayPosition;
         }
 
 		FlightStatistics stat = m_dataDelegate.GetStat(t.data.flightId);
-		if (durationPixels > t.data.duration * 1.1333333f)
+		if (durationPixels > t.data.duration * ScheduleWindow.PixelsPerMinute)
 		{
 			t.SetDurationPixels(durationPixels, t.data.shouldShowExtendedDuration);
 
