@@ -77,12 +77,12 @@ namespace SuppliesManagement
 					step = 15;
 					break;
 				case DeliveryIntervalType.System:
-					step = 1440 / (DependencyResolver.Get<OperationalManager>(true).timeSlotSettings.Count * 2);
+					step = Day.MinutesInADay / (DependencyResolver.Get<OperationalManager>(true).timeSlotSettings.Count * 2);
 					break;
 				default:
 			        throw new ArgumentOutOfRangeException("deliveryIntervalType", deliveryIntervalType, null);
 			}
-			m_deliveryTimeSlider.step = step / 1440;
+			m_deliveryTimeSlider.step = step / Day.MinutesInADay;
 		}
 
 		private void Awake()

@@ -43,7 +43,7 @@ namespace SuppliesManagement
                 case DeliveryIntervalType.System:
                     // One step is half a time slot, and 1440 is the minutes in a day. For example,
                     // 24 slots gives 1440 / 48 = 30 minutes. Integer division drops any remainder.
-                    interval = 1440 / (DependencyResolver.Get<OperationalManager>().timeSlotSettings.Count * 2);
+                    interval = UI.Day.MinutesInADay / (DependencyResolver.Get<OperationalManager>().timeSlotSettings.Count * 2);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(deliveryIntervalType), deliveryIntervalType, null);

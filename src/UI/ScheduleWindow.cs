@@ -291,7 +291,7 @@ namespace UI
 					float startTime = info.startTime;
 					if (isNextDay)
 					{
-						startTime -= 1440;
+						startTime -= Day.MinutesInADay;
 					}
 
 					var color = m_zoneColors.GetColorForName(info.name);
@@ -1487,7 +1487,7 @@ namespace UI
 			{
 				if (endTime < startTime)
 				{
-					endTime += 1440;
+					endTime += Day.MinutesInADay;
 				}
 
 				bool overlaps = (startTime >= minutesToStart) && (startTime < (minutesToStart + duration));
