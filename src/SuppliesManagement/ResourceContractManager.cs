@@ -158,19 +158,19 @@ namespace SuppliesManagement
                     if (value.resourceType == resourceType)
                     {
                         string supplierName = value.supplierName;
-                        Dictionary<ContractType, List<ResourceContract>> orCreate = m_groupedContracts.GetOrCreate(supplierName);
+                        Dictionary<ContractType, List<ResourceContract>> contractsByType = m_groupedContracts.GetOrCreate(supplierName);
                         ResourceContract resourceContract = new ResourceContract
                         {
                             settingsId = value.contractId,
                             settings = value
                         };
-                        if (!orCreate.TryGetValue(value.type, out var value2))
+                        if (!contractsByType.TryGetValue(value.type, out var contractsOfType))
                         {
-                            value2 = new List<ResourceContract>();
-                            orCreate.Add(value.type, value2);
+                            contractsOfType = new List<ResourceContract>();
+                            contractsByType.Add(value.type, contractsOfType);
                         }
 
-                        value2.Add(resourceContract);
+                        contractsOfType.Add(resourceContract);
                     }
                 }
 
@@ -383,27 +383,27 @@ namespace SuppliesManagement
             /// </summary>
             public int GetNextDeliveriesCount(int maxCount)
             {
-                int num = 0;
+                int distinctCount = 0;
                 for (int i = 0; i < m_activeDeliveries.Count; i++)
                 {
-                    bool flag = false;
+                    bool seenBefore = false;
                     ResourceStorageManager.DeliveryPart deliveryPart = m_activeDeliveries[i];
                     for (int j = 0; j < i; j++)
                     {
                         if (deliveryPart.signedContractId == m_activeDeliveries[j].signedContractId)
                         {
-                            flag = true;
+                            seenBefore = true;
                             break;
                         }
                     }
 
-                    if (!flag)
+                    if (!seenBefore)
                     {
-                        num++;
+                        distinctCount++;
                     }
                 }
 
-                return Math.Min(num, maxCount);
+                return Math.Min(distinctCount, maxCount);
             }
 
             /// <summary>
@@ -416,18 +416,18 @@ namespace SuppliesManagement
                 int fixedCount = GetNextDeliveriesCount(count);
                 for (int i = 0; i < m_activeDeliveries.Count; i++)
                 {
-                    bool flag = false;
+                    bool seenBefore = false;
                     ResourceStorageManager.DeliveryPart deliveryPart = m_activeDeliveries[i];
                     for (int j = 0; j < i; j++)
                     {
                         if (deliveryPart.signedContractId == m_activeDeliveries[j].signedContractId)
                         {
-                            flag = true;
+                            seenBefore = true;
                             break;
                         }
                     }
 
-                    if (!flag)
+                    if (!seenBefore)
                     {
                         yield return m_activeDeliveries[i];
                         int num = fixedCount - 1;
@@ -615,61 +615,61 @@ namespace SuppliesManagement
                     }
                 }
 
-                List<ResourceStorageManager.DeliveryPart> list = new List<ResourceStorageManager.DeliveryPart>();
-                List<ulong> list2 = new List<ulong>();
+                List<ResourceStorageManager.DeliveryPart> duplicateParts = new List<ResourceStorageManager.DeliveryPart>();
+                List<ulong> staleContractIds = new List<ulong>();
                 foreach (IGrouping<ulong, ResourceStorageManager.DeliveryPart> item in m_activeDeliveries.GroupBy((ResourceStorageManager.DeliveryPart x) => x.signedContractId))
                 {
-                    bool num = contracts.TryGetValue(item.Key, out var value2);
-                    bool flag = false;
-                    foreach (ResourceStorageManager.DeliveryPart item2 in item)
+                    bool hasContract = contracts.TryGetValue(item.Key, out var contract);
+                    bool matchingPartFound = false;
+                    foreach (ResourceStorageManager.DeliveryPart part in item)
                     {
-                        if (item2.deliveryStarted)
+                        if (part.deliveryStarted)
                         {
                             continue;
                         }
 
-                        if (num && !flag && item2.amount == value2.amount)
+                        if (hasContract && !matchingPartFound && part.amount == contract.amount)
                         {
-                            TimeSpan timeOfDay = item2.deliveryBaseTime.TimeOfDay;
-                            if (timeOfDay == value2.deliveryTime)
+                            TimeSpan timeOfDay = part.deliveryBaseTime.TimeOfDay;
+                            if (timeOfDay == contract.deliveryTime)
                             {
-                                flag = true;
+                                matchingPartFound = true;
                                 continue;
                             }
                         }
 
-                        list.Add(item2);
+                        duplicateParts.Add(part);
                     }
 
                     // A signed contract with parts but no matching not-started part loses the
                     // contract and every one of its parts, started ones included. Contracts with
                     // no parts at all form no group and are kept.
-                    if (!flag && contracts.ContainsKey(item.Key))
+                    if (!matchingPartFound && contracts.ContainsKey(item.Key))
                     {
-                        list2.Add(item.Key);
+                        staleContractIds.Add(item.Key);
                     }
                 }
 
-                if (list2.Count > 0)
+                if (staleContractIds.Count > 0)
                 {
-                    Debug.LogWarning($"removing {list2.Count} old contracts");
-                    list2.ForEach(delegate (ulong x)
+                    Debug.LogWarning($"removing {staleContractIds.Count} old contracts");
+                    staleContractIds.ForEach(delegate (ulong x)
                     {
                         contracts.Remove(x);
                     });
-                    list2.ForEach(delegate (ulong x)
+                    staleContractIds.ForEach(delegate (ulong x)
                     {
                         m_activeDeliveries.RemoveAll((ResourceStorageManager.DeliveryPart d) => d.signedContractId == x);
                     });
                 }
 
-                if (list.Count > 0)
+                if (duplicateParts.Count > 0)
                 {
-                    Debug.LogWarning($"removing {list.Count} duplicated deliveries");
-                    foreach (ResourceStorageManager.DeliveryPart item3 in list)
+                    Debug.LogWarning($"removing {duplicateParts.Count} duplicated deliveries");
+                    foreach (ResourceStorageManager.DeliveryPart part in duplicateParts)
                     {
-                        m_activeDeliveries.Remove(item3);
-                        Debug.LogWarning($"removing {item3.deliveryBaseTime} duplicated deliveries");
+                        m_activeDeliveries.Remove(part);
+                        Debug.LogWarning($"removing {part.deliveryBaseTime} duplicated deliveries");
                     }
                 }
             }
