@@ -870,9 +870,9 @@ namespace SuppliesManagement
                 data.Value.RemoveStaleDeliveryParts();
             }
 
-            foreach (KeyValuePair<JobType, Data> data2 in datas)
+            foreach (KeyValuePair<JobType, Data> data in datas)
             {
-                data2.Value.SetupActiveDeliveries();
+                data.Value.SetupActiveDeliveries();
             }
 
             if (saveData.externalSupplyStaff != null)
@@ -1001,15 +1001,15 @@ namespace SuppliesManagement
                         }
                         else
                         {
-                            int num = 0;
+                            int colorIndex = 0;
                             foreach (TripData tripData in deliveryPart.tripsToData.tripDatas)
                             {
                                 // Outbound trips are highlighted first, then the return trip, each
                                 // in the next colour.
-                                trafficSystemManagerSystem.AddHighlightedTrip(tripData, colors[num++]);
+                                trafficSystemManagerSystem.AddHighlightedTrip(tripData, colors[colorIndex++]);
                             }
 
-                            trafficSystemManagerSystem.AddHighlightedTrip(deliveryPart.tripFromData, colors[num++]);
+                            trafficSystemManagerSystem.AddHighlightedTrip(deliveryPart.tripFromData, colors[colorIndex++]);
                         }
                     }
                 }
