@@ -256,8 +256,8 @@ namespace SuppliesManagement
 				ContractAvailabilityStatus availabilityStatus = IsAvailable(supplierItem, key, resourceId);
 				// A type the supplier lacks is hidden entirely. A type it offers but that is not
 				// researched stays visible, locked, with the research hint.
-				bool flag = availabilityStatus == ContractAvailabilityStatus.Available;
-				valuePair.Value.SetInteractable(flag);
+				bool isAvailable = availabilityStatus == ContractAvailabilityStatus.Available;
+				valuePair.Value.SetInteractable(isAvailable);
 				valuePair.Value.Deselect();
 				String hint = String.Empty;
 				if ((availabilityStatus & ContractAvailabilityStatus.HasContract) == 0)
@@ -270,9 +270,9 @@ namespace SuppliesManagement
 					hint = LocalizationManager.GetLocalized("TO_SIGN_SUCH_TYPE_OF_CONTRACT_YOU_HAVE_TO_RESEARCH_IT_AT_FIRST_ERROR");
 				}
 				valuePair.Value.gameObject.SetActive((availabilityStatus & ContractAvailabilityStatus.HasContract) != 0);
-				valuePair.Value.hintDescription = flag ? "" : hint;
+				valuePair.Value.hintDescription = isAvailable ? "" : hint;
 				// The first available type in dictionary order becomes active when none is set.
-				if (m_activeContractType == ContractType.Unknown & flag)
+				if (m_activeContractType == ContractType.Unknown & isAvailable)
 				{
 					m_activeContractType = key;
 				}
