@@ -64,7 +64,7 @@ namespace SuppliesManagement
 			m_contractsManager.MoveObjectEvent -= MoveObjectEvent;
 		}
 
-		private void UpdateBuildings(ObjectEditor newObject, ulong obj)
+		private void UpdateBuildings(ObjectEditor newObject, ulong entityId)
 		{
 			UpdateInfo();
 		}

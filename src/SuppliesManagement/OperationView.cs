@@ -60,7 +60,7 @@ namespace SuppliesManagement
         /// <summary>
         /// Event arguments are unused; any change triggers a full rebuild.
         /// </summary>
-        private void UpdateBuildings(ObjectEditor newObject, ulong obj)
+        private void UpdateBuildings(ObjectEditor newObject, ulong entityId)
         {
             UpdateFacilities();
         }
