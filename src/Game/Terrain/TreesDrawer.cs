@@ -56,19 +56,19 @@ namespace Game.Terrain
 			}
 			// 16 bytes is one Vector4 per instance.
 			this.positionBuffer = new ComputeBuffer(this.instanceCount, 16);
-			Vector4[] array = new Vector4[this.instanceCount];
+			Vector4[] positions = new Vector4[this.instanceCount];
 			for (int i = 0; i < this.instanceCount; i++)
 			{
 				// Trees lie on a ring around the origin: a random angle over a full circle and a
 				// radius in [20, 100]. Angle 0 and radius 50 gives (0, y, 50). w carries a random
 				// value in [0.05, 0.25].
-				float f = UnityEngine.Random.Range(0f, 6.28318548f);
-				float num = UnityEngine.Random.Range(20f, 100f);
+				float angle = UnityEngine.Random.Range(0f, 6.28318548f);
+				float radius = UnityEngine.Random.Range(20f, 100f);
 				float y = UnityEngine.Random.Range(-2f, 2f);
 				float z = UnityEngine.Random.Range(0.05f, 0.25f);
-				array[i] = new Vector4(Mathf.Sin(f) * num, y, Mathf.Cos(f) * num, z);
+				positions[i] = new Vector4(Mathf.Sin(angle) * radius, y, Mathf.Cos(angle) * radius, z);
 			}
-			this.positionBuffer.SetData(array);
+			this.positionBuffer.SetData(positions);
 			this.instanceMaterial.SetBuffer("positionBuffer", this.positionBuffer);
 			if (this.instanceMesh != null)
 			{
