@@ -659,10 +659,10 @@ namespace Pathfinding
             foreach (var pathNode in fromNodes)
             {
 
-                var sqr1 = Vector3.Distance(goal, pathNode.position);
-                if (sqr1 < d1)
+                var distance = Vector3.Distance(goal, pathNode.position);
+                if (distance < d1)
                 {
-                    d1 = sqr1;
+                    d1 = distance;
                     result1 = pathNode;
                 }
             }
