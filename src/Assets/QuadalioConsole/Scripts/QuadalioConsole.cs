@@ -432,8 +432,7 @@ namespace Assets.QuadalioConsole.Scripts
                             // Stop at first space
                             if (i == 0 || text[i - 1] == ' ')
                             {
-                                string test = text.Remove(i, from - i);
-                                commandInput.text = test;
+                                commandInput.text = text.Remove(i, from - i);
                                 commandInput.caretPosition = i;
                                 break;
                             }
