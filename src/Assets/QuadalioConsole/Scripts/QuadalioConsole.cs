@@ -599,11 +599,11 @@ namespace Assets.QuadalioConsole.Scripts
             string str;
 
             // True when the partial argument already follows an opening quote.
-            bool flag = insertPos > 0 ? text[insertPos - 1] == '"' : false;
+            bool afterOpeningQuote = insertPos > 0 ? text[insertPos - 1] == '"' : false;
 
             // Plain results, or results inside an open quote, only get the missing suffix: "hel"
             // completed to "help" inserts "p" and puts the caret at 4.
-            if (completionResult.IndexOf(' ') < 0 || flag)
+            if (completionResult.IndexOf(' ') < 0 || afterOpeningQuote)
             {
                 str = completionResult.Substring(lastArg.Length);
                 text = text.Insert(caretPos, str);
