@@ -12,9 +12,9 @@ namespace SuppliesManagement
 
 		private JobType m_jobType;
 
-		public CancelContractCommand(ulong сontractId, JobType jobType)
+		public CancelContractCommand(ulong contractId, JobType jobType)
 		{
-			this.m_сontractId = сontractId;
+			this.m_сontractId = contractId;
 			this.m_jobType = jobType;
 		}
 
