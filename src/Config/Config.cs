@@ -31,12 +31,12 @@ namespace Config
         {
             protected override IList<JsonProperty> CreateProperties(System.Type type, MemberSerialization memberSerialization)
             {
-                var emailProps = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                var fieldProperties = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                     .Select(f => base.CreateProperty(f, memberSerialization)).ToList();
 
-                emailProps.ForEach(p => { p.Writable = true; p.Readable = true; });
+                fieldProperties.ForEach(p => { p.Writable = true; p.Readable = true; });
 
-                return emailProps;
+                return fieldProperties;
             }
         }
 
