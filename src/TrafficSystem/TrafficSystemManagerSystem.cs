@@ -1730,7 +1730,7 @@ namespace TrafficSystem
         {
             var mask = (PathNode.Mask)vehicleAgent.supportedTypeMask;
 
-            var startPoint = (Vector3)vehicleAgent.worldPosition;
+            var startPoint = vehicleAgent.worldPosition;
 
             var endPointToWrite = endPoint;
             var startLane = vehicleAgent.currentMovementLane;
