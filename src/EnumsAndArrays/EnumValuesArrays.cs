@@ -50,14 +50,14 @@ namespace EnumsAndArrays
 		public T ObjectForIntEnumValue(int enumValue)
 		{
 			Array values = Enum.GetValues(this.m_enumType);
-			int num = 0;
+			int index = 0;
 			foreach (object value in values)
 			{
 				if ((int)value == enumValue)
 				{
-					return this.m_objects[num];
+					return this.m_objects[index];
 				}
-				num++;
+				index++;
 			}
 			return default(T);
 		}
@@ -127,10 +127,10 @@ namespace EnumsAndArrays
 		/// </summary>
 		public T ObjectForIntEnumValue(int enumValue)
 		{
-			int num = this.m_enumValues.IndexOf(enumValue);
-			if (num >= 0)
+			int index = this.m_enumValues.IndexOf(enumValue);
+			if (index >= 0)
 			{
-				return this.m_objects[num];
+				return this.m_objects[index];
 			}
 			return default(T);
 		}
