@@ -191,7 +191,7 @@ namespace UI
             {
                 CombinedServiceType type = services[i];
                 ContractServiceView.State state = ContractServiceView.State.NotNeeded;
-                var server = contract.template.services[type];
+                var serviceDemand = contract.template.services[type];
                 
                 if (contract.template.optionalServices.Contains(type))
                 {
@@ -222,7 +222,7 @@ namespace UI
                 if (loadReq != null && state != ContractServiceView.State.NotNeeded && ServicesManager.NeedShowLoadValue(type))
                 {
                     // -- We know that demand must be the same for every flight in the contract
-                    loadReq[i] = Mathf.CeilToInt(server.GetAverageRequestedUnits(contract.template.flightLoad.average));
+                    loadReq[i] = Mathf.CeilToInt(serviceDemand.GetAverageRequestedUnits(contract.template.flightLoad.average));
                 }
 
                 var (available, availabilityMsg) = servicesAvailability[type];

@@ -130,11 +130,11 @@ namespace UI
                 CombinedServiceType type = services[i];
                 float cost = 0;
                 ContractServiceView.State state = ContractServiceView.State.NotNeeded;
-                var server = contract.template.services[type];
+                var serviceDemand = contract.template.services[type];
                 
                 if (contract.template.optionalServices.Contains(type))
                 {
-                    var serviceCost = ServicesManager.GetAverageServiceCostForFlight(server, server.demand.average, 
+                    var serviceCost = ServicesManager.GetAverageServiceCostForFlight(serviceDemand, serviceDemand.demand.average, 
                                                                                     airplaneSettings.airplaneType);
                     if (ServicesManager.IsTwoDirectional(type))
                     {
@@ -148,7 +148,7 @@ namespace UI
                 }
                 else if (contract.template.requiredServices.Contains(type))
                 {
-                    var serviceCost = ServicesManager.GetAverageServiceCostForFlight(server, server.demand.average, 
+                    var serviceCost = ServicesManager.GetAverageServiceCostForFlight(serviceDemand, serviceDemand.demand.average, 
                                                                                     airplaneSettings.airplaneType);
                     if (ServicesManager.IsTwoDirectional(type))
                     {
