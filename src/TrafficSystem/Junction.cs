@@ -1717,10 +1717,10 @@ namespace TrafficSystem
                     var dropPositionOffset = maneuverDistance.magnitude *
                                              Mathf.Cos(Vector2.Angle(firstPoint.ToV2(), maneuverDistance.ToV2()) *
                                                        Mathf.Deg2Rad) / 2f;
-                    var index5 = maneuverStart + firstPoint * dropPositionOffset;
-                    var index6 = maneuverEnd - lane2.direction * dropPositionOffset;
-                    m_connectionLane = new ManeuverLane(lane1, lane2, maneuverStart, maneuverEnd, junction, index5,
-                                                        index6);
+                    var controlPoint1 = maneuverStart + firstPoint * dropPositionOffset;
+                    var controlPoint2 = maneuverEnd - lane2.direction * dropPositionOffset;
+                    m_connectionLane = new ManeuverLane(lane1, lane2, maneuverStart, maneuverEnd, junction, controlPoint1,
+                                                        controlPoint2);
                 }
 
                 m_connectionLane.laneColor = s1 < 0 || s2 < 0 ? Color.yellow : Color.red;
