@@ -1398,13 +1398,13 @@ namespace TrafficSystem
 
                             // Sized one larger than the generated points, so the last entry stays
                             // at the zero vector.
-                            var test = new Vector3[pathPoints.Length + 1];
+                            var polylinePoints = new Vector3[pathPoints.Length + 1];
                             foreach (var point in pathPoints)
                             {
-                                test[pointsCount++] = point.position;
+                                polylinePoints[pointsCount++] = point.position;
                             }
 
-                            Geometry.Utils.DrawPoly(test, 10, Color.black, 5, false, (v3) => { return new Vector2(v3.x, v3.z); }, true);
+                            Geometry.Utils.DrawPoly(polylinePoints, 10, Color.black, 5, false, (v3) => { return new Vector2(v3.x, v3.z); }, true);
                         }
                     }
                 }
