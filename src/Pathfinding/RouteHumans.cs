@@ -918,10 +918,10 @@ namespace Pathfinding
 
         public bool PointInTriangle(Vector2 pt, Triangle triangle)
         {
-            var vector2 = triangle[0];
-            var vector3 = triangle[1];
-            var vector4 = triangle[2];
-            return pt.PointInTriangle(vector2, vector3, vector4);
+            var vertex0 = triangle[0];
+            var vertex1 = triangle[1];
+            var vertex2 = triangle[2];
+            return pt.PointInTriangle(vertex0, vertex1, vertex2);
         }
 
         protected override void OnDrawGizmos()
