@@ -296,7 +296,7 @@ namespace SuppliesManagement
                 contracts.Add(resourceContract.id, resourceContract);
                 // Added per signed recurring contract and subtracted again in Cancel.
                 m_financeManager.workFlowCost += resourceContract.settings.workflowCost;
-                SetupDeliveryForResourceContract(resourceContract, TimeManager.GetDaysOffsetForTime(resourceContract.deliveryTime, 3));
+                SetupDeliveryForResourceContract(resourceContract, TimeManager.GetDaysOffsetForTime(resourceContract.deliveryTime, ForbiddenSpan));
                 Redistribute();
                 contractHasBeenChanged?.Invoke(resourceContract, ContractChangeType.Signed);
             }
@@ -348,7 +348,7 @@ namespace SuppliesManagement
             {
                 resourceContract.deliveryTime = newDeliveryTime;
                 ResourceStorageManager.DeliveryPart deliveryPart = m_activeDeliveries.Find((ResourceStorageManager.DeliveryPart part) => part.signedContractId == resourceContract.id && !part.deliveryStarted);
-                int daysOffsetForTime = TimeManager.GetDaysOffsetForTime(resourceContract.deliveryTime, 3);
+                int daysOffsetForTime = TimeManager.GetDaysOffsetForTime(resourceContract.deliveryTime, ForbiddenSpan);
                 if (deliveryPart == null)
                 {
                     RemoveAllNotStartedForContractId(resourceContract.id);
@@ -505,7 +505,7 @@ namespace SuppliesManagement
                 supplyStrategy.MoveToFacility(deliveryPart.tripsToData);
                 if (contracts.TryGetValue(deliveryPart.signedContractId, out var value))
                 {
-                    SetupDeliveryForResourceContract(value, TimeManager.GetDaysOffsetForTime(value.deliveryTime, 3));
+                    SetupDeliveryForResourceContract(value, TimeManager.GetDaysOffsetForTime(value.deliveryTime, ForbiddenSpan));
                 }
 
                 newDeliveryStarted?.Invoke(deliveryPart);
