@@ -388,7 +388,7 @@ namespace TrafficSystem
             public float YOffset = 0;
             public Color highlightColor;
 
-            public TrafficRoutePoint(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNode = false) : base(pointIndex, position, radius, pointObject, useDrawMeshNode)
+            public TrafficRoutePoint(int pointIndex, Vector3 position, float radius, object pointObject, bool useDrawMeshNow = false) : base(pointIndex, position, radius, pointObject, useDrawMeshNow)
             {
             }
 
