@@ -130,11 +130,11 @@ public static class FlightDispatcherUtils
         for (int i = 0; i < tripRoute.Count; i++)
         {
             var currentLane = tripRoute[i].connectionLane;
-            if (currentLane.name == "RunWay Entry")
+            if (currentLane.name == DrateLix.Roads.RunwayExit.RunwayExitLaneName)
             {
                 runwayExitLaneIndex = i;
             }
-            else if (currentLane.name == "RunWay Exit" && runwayExitLaneIndex != -1 &&
+            else if (currentLane.name == DrateLix.Roads.RunwayExit.RunwayEntryLaneName && runwayExitLaneIndex != -1 &&
                      tripRoute[runwayExitLaneIndex].connectionLane.road.id == currentLane.road.id)
             {
                 runwayEntryLaneIndex = i;
