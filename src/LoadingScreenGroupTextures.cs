@@ -9,10 +9,10 @@ using Random = UnityEngine.Random;
 public class LoadingScreenGroupTextures : LoadingScreenGroup<Texture>
 {
 	/// <summary>
-	/// No work is done per step here.
+	/// The textures are loaded with the list itself, so a step only moves on to the next one.
 	/// </summary>
 	public override void PreloadNext()
 	{
-		return;
+		currentIndex++;
 	}
 }

@@ -37,6 +37,17 @@ public class StartTests
     }
 
     [Fact]
+    public void BootSceneWithATextureToPreloadStillOpensTheMenu()
+    {
+        using var game = new TestGame();
+        UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> texture = (scene, mode) => Object.FindObjectOfType<LoadingScreenGroupTextures>()?.preloadList.Add(new Texture2D(1, 1, TextureFormat.RGBA32, false));
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += texture;
+        StandInPlayer.StartScene(StandInPlayer.BootScene);
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded -= texture;
+        Assert.True(StandInPlayer.RunUntil(() => Object.FindObjectOfType<MainMenu>() != null, 600));
+    }
+
+    [Fact]
     public void SavedGameLoadsBackThroughTheConsole()
     {
         using var game = new TestGame();
