@@ -24,7 +24,7 @@ public class FuelStationInfoPanel : MonoBehaviour, ObjectWindow.IActorInfoPanel
     private AirfieldFacilitiesBuilding                 m_fuelStation           = default;
     private int                                     m_currentSelectedFacility = default;
     private System.Action<bool, FacilityWindow.IFacilityInfoPanel> m_showHideCallback = default;
-    private JobType jobType;
+    private JobType jobType = JobType.CreateJobType(RegularJobs.TransferFuel);
 
     private void Awake()
     {
