@@ -189,4 +189,13 @@ public class GeometryTests
         Assert.True(data.GetNextFreeInterval(new Interval(day.AddMinutes(30), 120), out free));
         Assert.Equal(day.AddHours(1), free.start);
     }
+
+    [Fact]
+    public void RandomRangeDrawsReachTheWholeRange()
+    {
+        var random = new DrateLix.Core.Random(7);
+        var draws = Enumerable.Range(0, 200).Select(_ => random.RandomInt32(8, ref random)).ToList();
+        Assert.All(draws, d => Assert.InRange(d, 0, 7));
+        Assert.Contains(7, draws);
+    }
 }

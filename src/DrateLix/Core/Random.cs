@@ -115,7 +115,7 @@ namespace DrateLix.Core
 
         public int RandomInt32(uint range, ref Random random)
         {
-            return (int) (((long) random.Next * range) >> 32);
+            return (int) (((long) random.Next * range) >> 30);
         }
 
         public int FromRange(int min, int max)
