@@ -198,4 +198,17 @@ public class GeometryTests
         Assert.All(draws, d => Assert.InRange(d, 0, 7));
         Assert.Contains(7, draws);
     }
+
+    [Fact]
+    public void LoadedRandomSnapshotReplaysItsSequenceEachTime()
+    {
+        var save = new SaveData("random", DateTime.Now);
+        new RandomWrapper(new DrateLix.Core.Random(7), "Random").SaveGame(save);
+        var first = new DrateLix.Core.Random(1);
+        new RandomWrapper(first, "Random").LoadGame(save);
+        int[] drawn = { first.Next, first.Next };
+        var second = new DrateLix.Core.Random(1);
+        new RandomWrapper(second, "Random").LoadGame(save);
+        Assert.Equal(drawn, new[] { second.Next, second.Next });
+    }
 }

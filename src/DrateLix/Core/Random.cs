@@ -245,9 +245,8 @@ namespace DrateLix.Core
 
         public void Load(object data)
         {
-            // No copy is taken here, so later draws advance the state array of the passed object
-            // itself.
-            m_data = (RandomInternal) data;
+            // A copy is taken, so later draws leave the passed snapshot unchanged.
+            m_data = new RandomInternal((RandomInternal) data);
         }
 
         public object Save()
