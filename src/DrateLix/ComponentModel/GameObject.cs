@@ -123,7 +123,10 @@ namespace DrateLix.ComponentModel
         public GameObject(string name, Vector3 localPosition, Quaternion localRotation, Transform parent = null) :
             this(name, parent)
         {
-            transform.worldToLocalMatrix.SetTRS(localPosition, localRotation, Vector3.one);
+            // worldToLocalMatrix returns a copy, so the local matrix is set through the setters. The
+            // local rotation is still identity here, so rotation holds the parent's.
+            transform.localPosition = localPosition;
+            transform.rotation *= localRotation;
         }
 
 
