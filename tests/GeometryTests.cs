@@ -191,12 +191,19 @@ public class GeometryTests
     }
 
     [Fact]
-    public void RandomRangeDrawsReachTheWholeRange()
+    public void RandomRangeDrawsReachTheWholeRangeAndNoFurther()
     {
         var random = new DrateLix.Core.Random(7);
         var draws = Enumerable.Range(0, 200).Select(_ => random.RandomInt32(8, ref random)).ToList();
         Assert.All(draws, d => Assert.InRange(d, 0, 7));
         Assert.Contains(7, draws);
+        // the next draw lies within 32 of 2^30, so a float rounds it up to 2^30
+        random = new DrateLix.Core.Random(7);
+        for (int i = 0; i < 17578140; i++)
+        {
+            _ = random.Next;
+        }
+        Assert.Equal(4, random.ValueFromList(new[] { 0, 1, 2, 3, 4 }));
     }
 
     [Fact]

@@ -122,12 +122,12 @@ namespace DrateLix.Core
         {
             // The width is max - min + 1 so that max can be drawn. For example, FromRange(0, 4)
             // with a draw of 2^29 gives floor(0.5 * 5) = 2.
-            return min + Mathf.FloorToInt((float) m_data.Next() / RandomInternal.MAXF * (max - min + 1));
+            return min + (int) (((long) m_data.Next() * (max - min + 1)) >> 30);
         }
 
         public int FromRange(IntRange range)
         {
-            return range.min + Mathf.FloorToInt((float) m_data.Next() / RandomInternal.MAXF * (range.max - range.min + 1));
+            return range.min + (int) (((long) m_data.Next() * (range.max - range.min + 1)) >> 30);
         }
 
         public float FromRange(float min, float max)
