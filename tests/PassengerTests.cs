@@ -71,7 +71,17 @@ public class PassengerTests
         var terminal = dispatcher.m_terminalOutboundService;
         var airliner = Object.FindObjectOfType<DrateLix.Airliners.Airliner>().transform.position;
         Assert.True(StandInPlayer.RunUntil(() => onTime().Any(p => p.currentAction is DrateLix.Game.Actions.ActionMoveInsideAirplane && Vector3.Distance(p.transform.position, airliner) < 12), 20000));
-        Assert.True(StandInPlayer.RunUntil(() => terminal.GetState() == TerminalServiceData.State.Done, 20000));
+        // Each walks to the door that it then goes in by.
+        var doors = Object.FindObjectsOfType<AirlinerDoor>();
+        bool otherDoor = false;
+        Assert.True(StandInPlayer.RunUntil(() =>
+        {
+            otherDoor |= onTime().Any(p => p.currentAction is DrateLix.Game.Actions.ActionMoveInsideAirplane a && a.nestedAction is DrateLix.Game.Actions.ActionMove m
+                && a.entity.actionState == DrateLix.Game.Actions.ActionMoveInsideAirplane.ActionState.MoveOnTrap
+                && doors.OrderBy(d => Vector3.Distance(d.onGroundPosition, m.GetEntity<DrateLix.Game.Actions.ActionMove.ActionMoveEntity>().pathInfo[0].position)).First().entity != a.entity.doorEntity);
+            return terminal.GetState() == TerminalServiceData.State.Done;
+        }, 20000));
+        Assert.False(otherDoor);
         var boarding = (TransferService)dispatcher.services[ServiceType.PaxBoarding];
         Assert.Equal(TransferService.TState.Done, boarding.GetState());
         Assert.Equal(riding, boarding.m_jobDescription.loaded);

@@ -102,7 +102,7 @@ namespace DrateLix.Game.Actions
             // find the door again.
             FindTrapQueue();
             var airliner = ActorsManager.Get<Airliners.Airliner>(entity.airplaneId);
-            var door = airliner.sectionsController.GetRandomOpenedDoor();
+            var door = airliner.sectionsController.GetDoor(entity.doorEntity);
             RunAction(ActionMove.Create(m_passenger, CreateDirectPath(airliner, door), timeRemainder: 0));
         }
 
