@@ -246,7 +246,7 @@ public sealed class ActionAttaching : ActionWithAction, ActionProgress.IControll
             additionalSteps = moveInPath;
             if(additionalSteps != null)
             {
-                var lookRotation = Quaternion.LookRotation(additionalSteps[0].startPoint);
+                var lookRotation = Quaternion.LookRotation(additionalSteps[0].GetLaneDirection(0f));
                 destinationPosition = additionalSteps[0].startPoint;
                 destinationDirection = new Vector3(0, lookRotation.eulerAngles.y, 0);
             }
