@@ -14,8 +14,8 @@ using DrateLix.Structures;
 using DrateLix.Game.Buildings;
 
 /// <summary>
-/// Moves a tug's units into an aircraft hold two at a time, via a lifting loader. Each finished
-/// nested action moves the state machine to its next step.
+/// Moves a tug's units into an aircraft hold two at a time, via a lifting loader when the section
+/// has one. Each finished nested action moves the state machine to its next step.
 /// </summary>
 public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActionInterval
 {
@@ -79,8 +79,8 @@ public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActio
     protected override bool LoadFromSave ()
     {
         // Resolved before the base load, because rebuilding the nested action in LoadAction reads
-        // m_uldLoader.
-        m_uldLoader = DependencyResolver.Get<AirfieldStaffManager>().Get(entity.uldLoader) as AirfieldUldLoader;
+        // m_uldLoader. A tug with no lifting loader saved no id, and keeps none.
+        m_uldLoader = DependencyResolver.Get<AirfieldStaffManager>().TryGetEntity(entity.uldLoader) as AirfieldUldLoader;
         return base.LoadFromSave();
     }
     private void TryStart ()
@@ -226,12 +226,21 @@ public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActio
 
     private void Load ()
     {
-        m_uldLoader.unitLoaderWorker.reversed = false;
+        LoadReceiver().reversed = false;
         entity.actorState = ActorState.Load;
 
         // Batches hold at most two units. A tug holding 5 goes through three cycles: 2, 2, then 1.
         int count = Mathf.Min(m_deliverer.unitLoaderWorker.holdingUnits, 2);
-        RunAction(ActionTransferUnits.Create(m_deliverer.unitLoaderWorker, m_uldLoader.unitLoaderWorker, count));
+        RunAction(ActionTransferUnits.Create(m_deliverer.unitLoaderWorker, LoadReceiver(), count));
+    }
+
+    /// <summary>
+    /// Without a lifting loader (a belt loader, or the tug at the hatch itself) the tug hands its
+    /// units straight into the hold.
+    /// </summary>
+    private UnitTransferAnimation LoadReceiver ()
+    {
+        return m_uldLoader != null ? m_uldLoader.unitLoaderWorker : m_section.GetLoader(entity.jobType);
     }
     private void PlatformUp ()
     {
@@ -272,7 +281,8 @@ public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActio
    
     /// <summary>
     /// Order: wait, then reserve again; attach, then load; load, then platform up; up, then into
-    /// the hold; unload, then platform down; down, then another batch until the tug is empty.
+    /// the hold; unload, then platform down; down, then another batch until the tug is empty. With
+    /// no lifting loader, load goes into the hold and is followed by the next batch.
     /// </summary>
     protected override void NestedActionHasBeenDone (Action action)
     {
@@ -289,6 +299,9 @@ public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActio
                 Load();
                 break;
             case ActorState.Load:
+                // With no lifting loader the batch is already in the hold.
+                if (m_uldLoader == null)
+                    goto case ActorState.DownLoader;
                 PlatformUp();
                 break;
             case ActorState.UpLoader:
@@ -339,7 +352,7 @@ public class ActionUnloadingULD : DrateLix.Game.Actions.ActionWithAction, IActio
                 }
 
             case ActorState.Load:
-                return ActionTransferUnits.Create(m_deliverer.unitLoaderWorker, m_uldLoader.unitLoaderWorker, (ActionTransferUnits.ActionTransferUnitsEntity)actionEntity);
+                return ActionTransferUnits.Create(m_deliverer.unitLoaderWorker, LoadReceiver(), (ActionTransferUnits.ActionTransferUnitsEntity)actionEntity);
             case ActorState.WaitingForSection:
                 return ActionWait.Create((ActionWait.ActionWaitEntity)actionEntity);
             case ActorState.DetachFromAirliner:
