@@ -32,6 +32,11 @@ public class StaffFaultTests
         var officer = Object.FindObjectOfType<CheckInControlOfficer>();
         Assert.Equal(Object.FindObjectOfType<StaffRoom>().entity.id, officer.entity.staffRoomId);
         Assert.True(Vector3.Distance(officer.transform.position, room) < 3);
+        // Fired there, he gives up his place in the room.
+        StandInPlayer.Type("tfire CheckInOfficer");
+        StandInLoop.Run(2);
+        Assert.Null(Object.FindObjectOfType<CheckInControlOfficer>());
+        Assert.False(Object.FindObjectOfType<BaggageClaimCrowd>().GetPersonPosition(officer.entity.id, out _));
         Assert.Empty(game.errors);
     }
 

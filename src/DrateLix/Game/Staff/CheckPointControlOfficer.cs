@@ -121,6 +121,11 @@ namespace DrateLix.Game.Staff
 				ReleaseOfficer(request);
 				m_requestReceiver.request = null;
 			}
+			// He gives up his staff-room place too, resting or on his way there.
+			if (m_currentStaffRoom != null)
+			{
+				m_currentStaffRoom.FreePosition(entity.id);
+			}
 			StopCurrentAction();
 		}
 
