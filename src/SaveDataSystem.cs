@@ -228,7 +228,7 @@ public static class SaveDataSystem
         {
             Debug.Log("LoadFromPath(1)_2_exist");
             SaveData saveData = null;
-            var binaryFormatter = new BinaryFormatter();
+            var binaryFormatter = new BinaryFormatter { Binder = new GameTypesBinder() };
 
             using (var file = File.Open(saveFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
@@ -295,7 +295,7 @@ public static class SaveDataSystem
 
     private static SaveHeader ReadHeader(FileStream file) {
         SaveHeader saveHeader = null;
-        var binaryFormatter = new BinaryFormatter();
+        var binaryFormatter = new BinaryFormatter { Binder = new GameTypesBinder() };
         byte[] test = new byte [3];
 
         file.Read(test, 0, 3);
