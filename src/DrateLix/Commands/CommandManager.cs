@@ -43,7 +43,8 @@ namespace DrateLix.Commands
             {
                 ContractResolver = new FieldsOnlyContractResolver(),
                 Formatting = Formatting.Indented,
-                TypeNameHandling = TypeNameHandling.Auto
+                TypeNameHandling = TypeNameHandling.Auto,
+                SerializationBinder = new GameTypesBinder()
             };
 
             m_blackBoard = new BlackBoard();
@@ -312,7 +313,7 @@ namespace DrateLix.Commands
             {
                 if (binary)
                 {
-                    var bf = new BinaryFormatter();
+                    var bf = new BinaryFormatter { Binder = new GameTypesBinder() };
                     FileStream fs = null;
                     try
                     {
