@@ -1408,7 +1408,7 @@ public class TrafficSystemManager
 
     public bool SetupFromBinary(byte[] bytes, bool resetObjectIds= false, Action<TrafficAgentsParent> createdObjectSetup = null)
     {
-        BinaryFormatter formatter = new BinaryFormatter();
+        BinaryFormatter formatter = new BinaryFormatter { Binder = new GameTypesBinder() };
         MemoryStream stream = new MemoryStream(bytes);
 
         List<object> objectsData = formatter.Deserialize(stream) as List<object>;
