@@ -1330,7 +1330,8 @@ public class TrafficSystemManager
                                                             Formatting = Formatting.Indented,
                                                             TypeNameHandling = typeNameHandling
                                                                                    ? TypeNameHandling.All
-                                                                                   : TypeNameHandling.None
+                                                                                   : TypeNameHandling.None,
+                                                            SerializationBinder = new GameTypesBinder()
                                                         };
 
         return jsonSerializerSettings;
