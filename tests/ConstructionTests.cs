@@ -119,6 +119,20 @@ public class ConstructionTests
     }
 
     [Fact]
+    public void CheckingARoomAgainstOneWallOfATerminalLeavesItsWallsAsTheyWere()
+    {
+        using var game = new TestGame();
+        Start(game, 1000000);
+        TestGame.Terminal(-600, -100, -560, -60);
+        var terminal = Assert.Single(DependencyResolver.Get<TerminalBuilder>(false).terminals);
+        // Both ends of the outline on the terminal's east wall: the check finds the wall between them.
+        var room = new Room.RoomEntity { corners = new List<SerializableVector2> { new Vector2(-560, -90), new Vector2(-540, -90), new Vector2(-540, -70), new Vector2(-560, -70) } };
+        Commands.CheckCommand(new DrateLix.Terminal.Commands.BuildCommand("Terminal", room), out _);
+        Assert.Equal(4, terminal.corners.Count);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void DecorationIsPlacedAndChargedOnce()
     {
         using var game = new TestGame();

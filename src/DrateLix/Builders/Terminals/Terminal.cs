@@ -704,6 +704,12 @@ namespace DrateLix.Builders.Terminals {
                 IWall wall = builder.GetCommonWall(corner1, corner2);
                 if (wall != null) {
                     wallPath.Add(wall);
+                    if (wasSplitCorner1) {
+                        RemoveCornerAndUnionSideWalls(corner1);
+                    }
+                    if (wasSplitCorner2) {
+                        RemoveCornerAndUnionSideWalls(corner2);
+                    }
                     return wallPath;
                 }
             }
