@@ -185,6 +185,20 @@ public class SuppliesTests
     }
 
     [Fact]
+    public void MailStockEstimateTakesOffAScheduledFlightsMailDemand()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        ulong stand = LinkedGate(TerminalWithAGate);
+        Assert.True(Run(new SignContractCommand("AP_Daily", null)));
+        Assert.True(Run(new ScheduleContractCommand("AP101", stand, 600)));
+        // AP101's template asks 10 to 50 of mail (and 100 to 200 of fuel).
+        var estimate = DependencyResolver.Get<SuppliesManagement.ResourceMonitor>(false).GetData(RegularJobs.TransferMail).GetEstimate();
+        Assert.Equal(-30, System.Linq.Enumerable.Min(estimate, e => e.Item2));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void CityTrafficDrivesTheExternalRoad()
     {
         using var game = new TestGame();

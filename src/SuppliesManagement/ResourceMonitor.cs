@@ -89,8 +89,8 @@ namespace SuppliesManagement
                     float delta = resourceContract.amount;
                     estimate.Add((time, delta));
                 }
-                // Every job type other than TransferCargo reads fuel demand.
-                CombinedServiceType serviceType = jobType == RegularJobs.TransferCargo ? CombinedServiceType.Cargo : CombinedServiceType.Fuel;
+                // Each job type reads the demand of its own service.
+                CombinedServiceType serviceType = ResourceHelper.combineServiceTypesByJobType[jobType];
                 var flightsDataManager = DependencyResolver.Get<FlightsDataManager>();
                 Dictionary<string, Settings.FlightSettings> flightSettings = flightsDataManager.flightSettings;
                 var rampSchedules = m_contractsManager.rampSchedule;
@@ -193,7 +193,7 @@ namespace SuppliesManagement
                     }
 
                     if (time >= TimeManager.Now.AddDays(1) ||
-                        !flight.timeSlot.inboundFlightData.flightSettings.services.TryGetValue(CombinedServiceType.Fuel,
+                        !flight.timeSlot.inboundFlightData.flightSettings.services.TryGetValue(ResourceHelper.combineServiceTypesByJobType[jobType],
                             out Settings.ServiceDemand serviceDemand))
                     {
                         continue;
