@@ -162,9 +162,9 @@ namespace DrateLix.Builders
 
             if (active)
             {
-                // In ToClosestSide mode the guide always starts at line.p0. In any other mode it starts
-                // at whichever end is nearer the snapped position.
-                var p0 = content.mode == AuxiliarySnappingMode.ToClosestSide
+                // In ToClosestSide mode the guide starts at whichever end is nearer the snapped
+                // position. In any other mode it always starts at line.p0.
+                var p0 = content.mode != AuxiliarySnappingMode.ToClosestSide
                             ? line.p0
                                 : Vector3.Distance(line.p0, snappingInfo.position) < Vector3.Distance(line.p1, snappingInfo.position)
                                     ? line.p0
