@@ -41,16 +41,16 @@ public class TrailerAgentPart : MonoBehaviour, IVehicleAgentPart
         }
         set
         {
-            // Any other part data type throws on this cast. With null, setup is skipped but
-            // SyncTransform still uses the previous lane.
+            // Any other part data type throws on this cast. With null, setup and the transform
+            // sync are skipped, and the trailer stays where it is.
             m_partData = (TrailerAgentPartData)value;
             if (m_partData != null)
             {
                 var system = DependencyResolver.Get<TrafficSystemManagerSystem>().trafficSystem;
                 // Setup reads m_vehicleAgent.trip, so the vehicle agent must already be set.
                 Setup(system.GetLaneWithId(m_partData.laneId), m_partData.position);
+                SyncTransform();
             }
-            SyncTransform();
         }
     }
 
