@@ -301,9 +301,9 @@ public class ShapeCreator : MonoBehaviour, IGenericShape
         {
 			//Check if mouse is over any line
 			int mouseOverLineIndex = -1;
-			float closestLineDst = float.MaxValue;
-			// There is no distance threshold: with at least one point, the nearest edge always
-			// counts as hovered. With no points the index stays -1.
+			float closestLineDst = GetHandleSize(shapeSpacePosition);
+			// Only an edge within the handle size counts, as for points; the nearest of those is
+			// hovered. With none, or with no points, the index stays -1.
 			for (int i = 0; i < points.Count; i++)
 			{
 				Vector3 lineStart = points[i];

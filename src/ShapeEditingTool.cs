@@ -343,10 +343,10 @@ public class ShapeEditingTool : Tool
 
         int lineUnderMouse       = -1;
 
-        float closestDistance   = float.MaxValue;
+        float closestDistance   = ShapeCreator.GetHandleSize(mousePosition);
 
-        // The nearest edge is chosen with no distance limit. Any shape with points reports an
-        // edge.
+        // The nearest edge within the handle size is chosen, as for points. Elsewhere no edge is
+        // reported.
         for (int i = 0 ; i < shapeCreator.GetPointsCount() ; i++)
         {
             Vector3 startPointPosition = shapeCreator.GetPointPosition(i);
