@@ -34,6 +34,19 @@ public class HudWindowTests
     }
 
     [Fact]
+    public void ContractsWindowOpenedWithASignedAirlineShowsTheSignedAirlines()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        Assert.True(TestGame.Run(new AirlinesManager.UnlockTierCommand("AeroPost", 1)));
+        Press(DependencyResolver.Get<UIController>(false), "m_contractsWindowButton");
+        var list = Object.FindObjectOfType<UI.AirlinesList>();
+        Assert.True(Field<ScrollRect>(list, "m_airlineScroll").gameObject.activeSelf);
+        Assert.False(Field<ScrollRect>(list, "m_newAirlineScroll").gameObject.activeSelf);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void CategoryButtonsShowTheirCategoryInTheBuildingPanelAndTheBulldozerButtonSelectsTheBulldozer()
     {
         using var game = new TestGame();

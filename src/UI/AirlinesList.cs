@@ -522,6 +522,7 @@ namespace UI
             ObserversManager<ContractsManager.IContractsObserver>.Add(this);
             ObserversManager<AirlinesManager.IObserver>.Add(this);
             m_contractsManager.signDelegate += OnContractSignUpdated;
+            UpdateAirlinesLists();
 
             // With no signed airlines, the screen opens on the new airlines and their upcoming
             // contracts instead of an empty signed list.
@@ -534,9 +535,8 @@ namespace UI
             {
                 m_state.selectedContractsType = SelectedContractType.Available;
             }
-            // The lists are rebuilt once here, and UpdateAirlines is told not to rebuild them
-            // again.
-            UpdateAirlinesLists();
+            // The lists were rebuilt above, before the signed list was checked, and UpdateAirlines
+            // is told not to rebuild them again.
             UpdateAirlines(false);
         }
 
