@@ -34,7 +34,7 @@ public class HudWindowTests
     }
 
     [Fact]
-    public void ContractsWindowOpenedWithASignedAirlineShowsTheSignedAirlines()
+    public void ContractsWindowOpenedWithASignedAirlineShowsTheSignedAirlinesAndANewAirlinesDetailsOpenItsWindow()
     {
         using var game = new TestGame();
         game.StartGame();
@@ -43,6 +43,13 @@ public class HudWindowTests
         var list = Object.FindObjectOfType<UI.AirlinesList>();
         Assert.True(Field<ScrollRect>(list, "m_airlineScroll").gameObject.activeSelf);
         Assert.False(Field<ScrollRect>(list, "m_newAirlineScroll").gameObject.activeSelf);
+        // A new airline's details button opens the airline window on it.
+        Field<Button>(list, "m_showNewAirlines").onClick.Invoke();
+        StandInLoop.Run(2);
+        var row = Object.FindObjectsOfType<UI.AirlineInfoView>().First(v => v.gameObject.activeInHierarchy && Field<TMPro.TMP_Text>(v, "m_name").text == "Skyways");
+        Field<Button>(row, "m_detailsButton").onClick.Invoke();
+        StandInLoop.Run(2);
+        Assert.Equal("Skyways", Field<TMPro.TMP_Text>(Field<UI.AirlineInfoView>(Object.FindObjectOfType<AirlineWindow>(), "m_airlineView"), "m_name").text);
         Assert.Empty(game.errors);
     }
 

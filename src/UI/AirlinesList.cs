@@ -653,10 +653,10 @@ namespace UI
         public void EditAirline(string airlineName)
         {
             var window = m_uiController.windowManager.OpenInternalWindow<AirlineWindow>("AirlineWindow");
-            var airline = m_visibleAirlines.Find(x => x.name == airlineName);
+            var airline = m_visibleAirlines.Find(x => x.name == airlineName) ?? m_newAirlines.Find(x => x.name == airlineName);
             var airlineSettings = m_airlinesSettings[airline.name];
             // Opening the details marks the airline's next tier as shown. The name is looked up
-            // among the visible, sorted signed airlines.
+            // among the visible, sorted signed airlines, then among the new ones.
             airline.nextTierState |= Airline.NextTierState.Shown;
             window.ShowAirline(airline);
         }
