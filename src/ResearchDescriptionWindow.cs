@@ -100,12 +100,12 @@ public class ResearchDescriptionWindow : Window, FinanceManager.IFinancesObserve
 
     public void ShowResearch(Research research, Action<Research> startResearch)
     {
+        // Removing before adding drops the listener of the research shown before, and keeps
+        // repeated calls for the same research, and the finance observer, registered only once.
+        Unsubscribe();
         m_research = research;
         m_startCallback = startResearch;
 
-        // Removing before adding keeps repeated calls for the same research, and the finance
-        // observer, registered only once.
-        Unsubscribe();
         Subscriber();
 
         UpdateResearch(m_research);

@@ -50,6 +50,7 @@ public class ManagementWindowTests
         Start("LargeStands");
         var research = researches.GetResearch("LargeStands");
         Assert.Equal(Research.State.InProgress, research.state);
+        Field<Button>(pages[3].researchList.Single(v => v.id == "ULDLoading"), "m_button").onClick.Invoke();
 
         // A clerk hired from the window brings the workflow of its reward.
         float free = finance.freeWorkflow;
@@ -62,6 +63,9 @@ public class ManagementWindowTests
         float progress = research.progress;
         var end = TimeManager.Now.AddHours(2);
         StandInPlayer.Type("wait 0.02:00 30");
+        // Another research is shown: the started one's progress no longer redraws the description.
+        Assert.True(StandInPlayer.RunUntil(() => research.progress > progress, 6000));
+        Assert.Equal(researches.GetResearch("ULDLoading").settings.name, Field<TMPro.TMP_Text>(info, "m_name").text);
         Assert.True(StandInPlayer.RunUntil(() => TimeManager.Now >= end, 6000));
         Assert.Equal(progress + (free + 10) * 120 / 1440, research.progress, 2);
         // Fired from the window, the clerk takes his workflow with him.
