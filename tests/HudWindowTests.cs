@@ -48,7 +48,6 @@ public class HudWindowTests
         StandInLoop.Run(2);
         var row = Object.FindObjectsOfType<UI.AirlineInfoView>().First(v => v.gameObject.activeInHierarchy && Field<TMPro.TMP_Text>(v, "m_name").text == "Skyways");
         Field<Button>(row, "m_detailsButton").onClick.Invoke();
-        StandInLoop.Run(2);
         Assert.Equal("Skyways", Field<TMPro.TMP_Text>(Field<UI.AirlineInfoView>(Object.FindObjectOfType<AirlineWindow>(), "m_airlineView"), "m_name").text);
         Assert.Empty(game.errors);
     }
