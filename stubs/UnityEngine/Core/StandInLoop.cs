@@ -136,6 +136,7 @@ namespace UnityEngine
             quitRequested = false;
             s_quitSent = false;
             Time.Reset();
+            Input.Reset();
             SceneManager.Reset();
             Resources.s_cache.Clear();
             // Each run starts from the same random state, as the first one does.

@@ -21,6 +21,13 @@ namespace UnityEngine
             s_pressed.Add(key);
         }
 
+        /// <summary>A new run starts with no key down, as its frame count starts again from zero.</summary>
+        internal static void Reset()
+        {
+            s_pressed.Clear();
+            s_pressedFrame = -1;
+        }
+
         public static bool GetKey(KeyCode key) => GetKeyDown(key);
         public static bool GetKeyDown(KeyCode key) => (Time.frameCount == s_pressedFrame || Time.frameCount == s_pressedFrame + 1) && s_pressed.Contains(key);
         public static bool GetKeyUp(KeyCode key) => false;
