@@ -2082,10 +2082,13 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         /// <summary>
         /// Flags are recomputed from the clock on load so that times already passed are not
         /// registered again as timers. The running action itself is restored separately through
-        /// LoadAction.
+        /// LoadAction. The checkpoints manager and the route are not saved, so they are resolved
+        /// again here as in the constructor.
         /// </summary>
         public void Loaded()
         {
+            m_checkPointsManager = DrateLix.Utilities.DependencyResolver.Get<CheckPointsManager>(true);
+            m_route = DependencyResolver.Get<RoutesManager>().Get(Route.Type.Human) as RouteHumans;
             m_shouldExit = TimeManager.Now > m_exitTime;
             m_deadline = TimeManager.Now > m_deadlineTime;
 
