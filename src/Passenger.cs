@@ -2097,6 +2097,8 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
 
         public void OnDestroy()
         {
+            TimeManager.RemoveTimeEvent(m_exitTimer);
+            TimeManager.RemoveTimeEvent(m_deadlineTimer);
         }
 
         public Actions.Action LoadAction(Actions.Action.ActionEntity actionEntity)
