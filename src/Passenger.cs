@@ -1517,7 +1517,9 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
             {
                 m_flightDataId = flightId,
                 m_transferActor = transferActor,
-                m_facility = facility
+                m_transferId = (transferActor?.actor as Actor)?.id ?? GlobalEntity.InvalidId,
+                m_facility = facility,
+                m_facilityId = facility?.entityId ?? GlobalEntity.InvalidId
             };
 
         }
@@ -1601,7 +1603,9 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
         public void PrepareToUnloadFromTransferActor(Staff.ILoadActor transferActor, FacilityWithSlots unloadToFacility)
         {
             this.m_facility = unloadToFacility;
+            this.m_facilityId = unloadToFacility?.entityId ?? GlobalEntity.InvalidId;
             this.m_transferActor = transferActor;
+            this.m_transferId = (transferActor?.actor as Actor)?.id ?? GlobalEntity.InvalidId;
             this.SetCurrentActionType(ActionType.MoveFromTransferActor);
             MoveFromTransferActor();
         }
