@@ -1926,8 +1926,12 @@ public class Passenger : Human, IClickableObject, ActionRest.IRester, IMover
                     WaitingForUnload();
                     break;
                 case ActionType.MoveFromTransferActor:
-                    // m_facility2 must be set by PrepareToUnload before this step.
-                    m_passenger.view.SwitchInsideMode(m_facility2.boundsShape.gameObject);
+                    // m_facility2 is set by PrepareToUnload before this step; with none given,
+                    // UnloadToFacility finishes the strategy.
+                    if (m_facility2 != null)
+                    {
+                        m_passenger.view.SwitchInsideMode(m_facility2.boundsShape.gameObject);
+                    }
                     UnloadToFacility(m_facility2);
                     break;
                 case ActionType.UnloadToFacility:
