@@ -9,8 +9,8 @@ using UnityEngine;
 namespace DrateLix.Game.Actions
 {
     /// <summary>
-    /// The passenger walks to an open door of the airliner and boards. When the door's queue is
-    /// full, the passenger re-checks it after a short wait.
+    /// The passenger walks to an open door of the airliner and boards. When no door is open, or
+    /// the door's queue is full, the passenger re-checks it after a short wait.
     /// </summary>
     public class ActionMoveInsideAirplane : ActionWithAction
     {
@@ -77,7 +77,7 @@ namespace DrateLix.Game.Actions
                         MoveOnTrap();
                     break;
                 case ActionState.WaitForTrap:
-                    if (m_queue.IsFull())
+                    if (m_queue != null && m_queue.IsFull())
                         WaitForTrap();
                     else
                         MoveOnTrap();
@@ -101,6 +101,11 @@ namespace DrateLix.Game.Actions
             // This records the chosen door in the entity, which GetOnPlane and a reload use to
             // find the door again.
             FindTrapQueue();
+            if (entity.doorEntity == null)
+            {
+                WaitForTrap();
+                return;
+            }
             var airliner = ActorsManager.Get<Airliners.Airliner>(entity.airplaneId);
             var door = airliner.sectionsController.GetDoor(entity.doorEntity);
             RunAction(ActionMove.Create(m_passenger, CreateDirectPath(airliner, door), timeRemainder: 0));
