@@ -524,6 +524,7 @@ namespace DrateLix.Game.Actions
                     else
                     {
                         m_checkPoint = m_checkPointsManager.Get(newCheckPointEntity.id) as CheckPointStaff;
+                        entity.checkPointEntity = m_checkPoint.entity;
                         GotoEntry();
                     }
 
@@ -618,6 +619,7 @@ namespace DrateLix.Game.Actions
         private void RestartWithCheckPoint(ulong checkPointId)
         {
             m_checkPoint = m_checkPointsManager.Get<CheckPointStaff>(checkPointId);
+            entity.checkPointEntity = m_checkPoint.entity;
             GotoEntry();
         }
 
