@@ -66,9 +66,9 @@ public class BaggageDolly : Actor
 
         var objects = DependencyResolver.Get<TransferableObjectsManager>();
 
-        // A container is attached only if the saved dolly holds luggage and none is attached yet.
-        // A ULD dolly saved empty gets none here.
-        if (entity.luggageEntities.Count != 0 && entity.type == Type.ULD && uld == null)
+        // A ULD dolly saved with a container gets it back, whether or not the dolly lists luggage,
+        // unless one is attached already.
+        if (entity.containerId != 0 && entity.type == Type.ULD && uld == null)
         {
             uld = ActorsManager.Get<LuggageContainer>(entity.containerId);
             uld.transform.SetParent(transform, false);

@@ -185,6 +185,30 @@ public class GroundServiceTests
     }
 
     [Fact]
+    public void AContainerDollySavedWithAnEmptyContainerLoadsWithIt()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("BaggageRamp", new Vector3(-500, 0, 0)));
+        StandInLoop.Run(2);
+        StandInPlayer.Type("ahire BaggageTug");
+        StandInLoop.Run(30);
+        var tug = Object.FindObjectOfType<AirfieldBaggageTug>();
+        // A container job puts an empty container on the first dolly, as its first bag's spawn does.
+        tug.PrepareToWork(JobType.CreateJobType(RegularJobs.TransferULD));
+        var container = DependencyResolver.Get<DrateLix.Game.ContainersManager>(false).CreateAndRegister(new LuggageContainer.LuggageContainerEntity(0));
+        tug.SpawnULD(container);
+        StandInPlayer.Type("save uld");
+        StandInPlayer.Type("load uld");
+        StandInLoop.Run(5);
+        // The loaded container rides on the loaded dolly again.
+        var loaded = DependencyResolver.Get<DrateLix.Game.ContainersManager>(false).Get(container.entity.id);
+        Assert.Same(Object.FindObjectOfType<AirfieldBaggageTug>().dollies[0].transform, loaded.transform.parent);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void ALuggageServiceOfACancelledFlightStopsLookingForItsFacilities()
     {
         using var game = new TestGame();
