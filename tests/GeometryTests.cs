@@ -207,6 +207,16 @@ public class GeometryTests
     }
 
     [Fact]
+    public void WeightedPickFollowsTheWeights()
+    {
+        var random = new DrateLix.Core.Random(7);
+        var weights = new Dictionary<int, int> { { 30, 1 }, { 60, 1 } };
+        int thirties = Enumerable.Range(0, 3000).Count(_ => random.ItemRatioDictValue(weights, 0) == 30);
+        // equal weights: each key about half the time
+        Assert.InRange(thirties, 1350, 1650);
+    }
+
+    [Fact]
     public void LoadedRandomSnapshotReplaysItsSequenceEachTime()
     {
         var save = new SaveData("random", DateTime.Now);

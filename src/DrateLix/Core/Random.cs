@@ -214,7 +214,7 @@ namespace DrateLix.Core
                     sum += ratio;
                 }
 
-                double randomInt = FromRange(0, sum);
+                double randomInt = FromRange(1, sum);
                 sum = 0;
 
                 foreach (var kvp in dict)
