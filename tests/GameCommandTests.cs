@@ -164,6 +164,23 @@ public class GameCommandTests
     }
 
     [Fact]
+    public void UpgradedVehicleRunsOnTheNewSettings()
+    {
+        using var game = new TestGame();
+        Start(game);
+        StandInPlayer.Type("set_money 1000000");
+        TestGame.TerminalWithAGate();
+        StandInLoop.Run(2);
+        var parking = (DrateLix.Game.Buildings.VirtualParking)UnityEngine.Object.FindObjectsOfType<DrateLix.Game.Buildings.CheckPointGate>().Single().facility.parking;
+        Assert.True(TestGame.Run(new HireAirfieldStaffCommand("AirfieldBus", parking.id, true)));
+        StandInPlayer.Type("uv " + parking.attachedVehiclesList.Single().entity.id + " CityBus");
+        var bus = Assert.Single(parking.attachedVehiclesList);
+        Assert.Equal("CityBus", bus.settingsId);
+        Assert.Equal("CityBus", bus.entity.prefabName);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void GameSpeedCommandsSetHowFastTimeRuns()
     {
         using var game = new TestGame();

@@ -40,6 +40,7 @@ namespace DrateLix.Commands
             int prefabIndex = UnityEngine.Random.Range(0, newSettings.prefabs.Length);
             string prefab = newSettings.prefabs[prefabIndex];
             savedData.prefabName = prefab;
+            savedData.settingsId = newVehicleSettingsId;
             // The new model takes the old one's place in its parking and starts there as a new
             // vehicle with the same entity.
             savedData.isNew = true;
