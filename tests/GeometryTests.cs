@@ -217,6 +217,19 @@ public class GeometryTests
     }
 
     [Fact]
+    public void StateMachineWithOpenTransitionsBothWaysTakesOneStepPerUpdate()
+    {
+        var fsm = new DrateLix.Utilities.DataStructures.FSM<int, object>(null);
+        fsm.AddTransition(1, 2);
+        fsm.AddTransition(2, 1);
+        fsm.SetState(1);
+        Assert.True(System.Threading.Tasks.Task.Run(fsm.Update).Wait(5000), "Update did not return");
+        Assert.Equal(2, fsm.state);
+        fsm.Update();
+        Assert.Equal(1, fsm.state);
+    }
+
+    [Fact]
     public void LoadedRandomSnapshotReplaysItsSequenceEachTime()
     {
         var save = new SaveData("random", DateTime.Now);

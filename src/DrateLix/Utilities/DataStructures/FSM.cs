@@ -112,12 +112,13 @@ namespace DrateLix.Utilities.DataStructures
 
         /// <summary>
         /// Keeps stepping until no transition out of the current state is open, so one call may
-        /// pass through several states. A transition whose target equals the current state ends the
-        /// loop.
+        /// pass through several states, each at most once. A transition whose target equals the
+        /// current state, or a state already entered in this call, ends the loop.
         /// </summary>
         public void TryTransitionForward()
         {
             bool endState = false;
+            var entered = new HashSet<T> { state };
             while (!endState)
             {
                 var to = state;
@@ -146,7 +147,7 @@ namespace DrateLix.Utilities.DataStructures
                     }
                 }
 
-                if (!to.Equals(state))
+                if (!to.Equals(state) && entered.Add(to))
                 {
                     state = to;
 
