@@ -275,6 +275,7 @@ public class StatisticsManager : BaseStatiscticManager<MetricType>, ISaveData
         public ValueHolder(T initial, Func<T> update, List<Listener> listeners) {
             this.m_listeners = listeners;
             this.m_value = initial;
+            this.m_update = update;
         }
 
     }
