@@ -43,7 +43,7 @@ public class UnitWindowItem : MonoBehaviour
             m_itemInfo = value;
             // The salary is read once here and reused by UpdateCountLabels, so a salary change
             // only shows after itemInfo is set again.
-            m_salary = m_staffManager.GetAdjustedSalary(m_itemInfo.settings);
+            m_salary = m_staffManager.GetAdjustedSalary(m_itemInfo.settings ?? m_staffManager.staffSettings[m_itemInfo.objectType]);
             nameLabel.text = m_itemInfo.name;
             iconImage.sprite = m_itemInfo.icon;
             iconImage.SetNativeSize();
@@ -107,7 +107,7 @@ public class UnitWindowItem : MonoBehaviour
                     }
                 }
             }
-            command = new HireAirfieldStaffCommand(settings.keyValue, parkingId);
+            command = new HireAirfieldStaffCommand(m_itemInfo.objectType, parkingId);
         }
         return command;
     }
@@ -161,7 +161,7 @@ public class UnitWindowItem : MonoBehaviour
 
     private int QueryUnitsCountByType(StaffSettings staffSettings)
     {
-        return GetStaffManager(staffSettings).GetStaffCountBySettingsId(staffSettings.name);
+        return GetStaffManager(staffSettings).GetStaffCountBySettingsId(m_itemInfo.objectType);
     }
 
     /// <summary>

@@ -171,6 +171,16 @@ public class ManagementWindowTests
         Assert.Equal("BeltLoader #1,BaggageTug #1,BaggageTug #2,BaggageTug #3", Rows());
         Assert.Equal("Parking 1\n4/4", Field<TMPro.TextMeshProUGUI>(Field<GameObject>(window, "m_garagesList").GetComponentInChildren<GarageListItem>(), "m_caption").text);
         Assert.Contains(game.log, line => line.Contains("There is no space for BaggageTug"));
+
+        // A unit row given without staff settings hires a vehicle of its type; with the vehicles window closed as
+        // the staff window opened, the hire is refused for want of a parking.
+        ui.ToggleHRWindow();
+        StandInLoop.Run(2);
+        var unit = UnityEngine.Object.FindObjectsOfType<UnitWindowItem>().First();
+        unit.itemInfo = new UIController.UnitWindowItemData(new Dictionary<string, object> { { "objectType", "BaggageTug" } });
+        unit.transform.Find("Hire").GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(3, parking.GetAll("BaggageTug").Count);
+        Assert.Contains(game.log, line => line.Contains("Can't find parking with id 0"));
         Assert.Empty(game.errors);
         Assert.False(StandInLoop.quitRequested);
     }
