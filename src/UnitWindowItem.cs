@@ -121,7 +121,7 @@ public class UnitWindowItem : MonoBehaviour
         }
         else
         {
-            command = new FireAirfieldRandomStaffCommand(settings.keyValue);
+            command = new FireAirfieldRandomStaffCommand(m_itemInfo.objectType);
         }
         return command;
     }

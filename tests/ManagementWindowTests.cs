@@ -172,14 +172,16 @@ public class ManagementWindowTests
         Assert.Equal("Parking 1\n4/4", Field<TMPro.TextMeshProUGUI>(Field<GameObject>(window, "m_garagesList").GetComponentInChildren<GarageListItem>(), "m_caption").text);
         Assert.Contains(game.log, line => line.Contains("There is no space for BaggageTug"));
 
-        // A unit row given without staff settings hires a vehicle of its type; with the vehicles window closed as
-        // the staff window opened, the hire is refused for want of a parking.
+        // A unit row given without staff settings fires a vehicle of its type, and its hire, with the vehicles window
+        // closed as the staff window opened, is refused for want of a parking.
         ui.ToggleHRWindow();
         StandInLoop.Run(2);
         var unit = UnityEngine.Object.FindObjectsOfType<UnitWindowItem>().First();
         unit.itemInfo = new UIController.UnitWindowItemData(new Dictionary<string, object> { { "objectType", "BaggageTug" } });
+        Field<Button>(unit, "m_fireButton").onClick.Invoke();
+        Assert.Equal(2, parking.GetAll("BaggageTug").Count);
         unit.transform.Find("Hire").GetComponent<Button>().onClick.Invoke();
-        Assert.Equal(3, parking.GetAll("BaggageTug").Count);
+        Assert.Equal(2, parking.GetAll("BaggageTug").Count);
         Assert.Contains(game.log, line => line.Contains("Can't find parking with id 0"));
         Assert.Empty(game.errors);
         Assert.False(StandInLoop.quitRequested);
