@@ -45,6 +45,24 @@ public class SuppliesTests
     }
 
     [Fact]
+    public void AStoragesDeletionPromptLeavesItsStockWhereItIs()
+    {
+        using var game = new TestGame();
+        game.StartGame();
+        StandInPlayer.Type("set_money 1000000");
+        Assert.NotEqual(0ul, Place("FuelStorage", new Vector3(-900, 0, 300)));
+        Assert.NotEqual(0ul, Place("FuelStorage", new Vector3(-900, 0, 350)));
+        StandInLoop.Run(2);
+        var storage = DependencyResolver.Get<ResourceStorageManager>(false).GetStorageData(RegularJobs.TransferFuel);
+        // The prompt's text is asked before the player confirms or cancels the deletion: it moves no stock.
+        var first = Object.FindObjectsOfType<VirtualResourceStorage>()[0];
+        first.GetPromptMessage();
+        Assert.Equal(5000, first.GetAmount());
+        Assert.Equal(10000, storage.sharedAmount);
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void InstantDeliveryIsPaidAndItsTruckFillsTheStorage()
     {
         using var game = new TestGame();

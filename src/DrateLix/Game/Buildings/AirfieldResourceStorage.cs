@@ -144,11 +144,14 @@ namespace DrateLix.Game.Buildings
 
         public string GetPromptMessage()
         {
-            // Redistribution runs before the sum, so the count shown is what is still left here
-            // afterwards.
-            m_resourceStorageData.RedistributeResourceFromStorage(this);
+            // The count is what deleting would leave here: the stock that the free space of the
+            // other storages in the pool cannot take. Nothing is moved before the deletion.
+            int amount = amountByGroup.Values.Sum();
+            int freeSpace = m_resourceStorageData.sharedCapacity - m_resourceStorageData.sharedAmount;
+            if (m_resourceStorageData.IsRegistered(this))
+                freeSpace -= capacity - amount;
             string resourceName = SuppliesManagement.ResourceContractManager.GetDisplayResourceString(jobType);
-            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), amountByGroup.Values.Sum(), resourceName);
+            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), unlimitedResources ? amount : Mathf.Max(0, amount - Mathf.Max(0, freeSpace)), resourceName);
         }
 
         [System.Serializable]

@@ -406,6 +406,10 @@ namespace DrateLix.Game.Buildings {
                 return res;
             }
 
+            public bool IsRegistered(IResourceStorage resourceStorage) {
+                return m_resourceStorages.Contains(resourceStorage);
+            }
+
             public int GetStoragesNumber() {
                 return m_resourceStorages.Count;
             }

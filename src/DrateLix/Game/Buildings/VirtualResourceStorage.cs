@@ -272,12 +272,15 @@ namespace DrateLix.Game.Buildings
 
         public string GetPromptMessage()
         {
-            // Redistribution runs before the amounts are summed. The figure shown is therefore
-            // what remains after that call, and building the message has that side effect.
-            this.resourceStorageData.RedistributeResourceFromStorage(this);
+            // The figure is what deleting would leave here: the stock that the free space of the
+            // other storages in the pool cannot take. Building the message moves nothing.
+            var amount = this.amountByGroup.Values.Sum();
+            var freeSpace = this.resourceStorageData.sharedCapacity - this.resourceStorageData.sharedAmount;
+            if (this.resourceStorageData.IsRegistered(this))
+                freeSpace -= this.capacity - amount;
             var resource = SuppliesManagement.ResourceContractManager.GetDisplayResourceString(this.m_jobType);
             
-            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), this.amountByGroup.Values.Sum(), resource);
+            return string.Format(LocalizationManager.GetLocalized("RESOURCE_LOSS_PROMPT_MESSAGE"), this.unlimitedResources ? amount : Mathf.Max(0, amount - Mathf.Max(0, freeSpace)), resource);
         }
     }
 }
