@@ -244,9 +244,9 @@ public class PassengerEmitter : CheckPoint
     {
         base.SetupFromSave();
         entity.ApplyTo(this);
-        // Raises the shared counter to at least the restored id so later new emitters keep
+        // Raises the shared counter past the restored id so later new emitters keep
         // counting from the saved ones.
-        m_emitterCounter = Math.Max(m_emitterCounter, m_id);
+        m_emitterCounter = Math.Max(m_emitterCounter, m_id + 1);
         m_ageSettings = AgeRelatedSettings.CreateFromDict(SettingsProvider.Get<List<object>>(SettingsProvider.PaxSpeedConfig));
         m_passengerSettings = CreateSettings(m_paxConfigsName);
     }

@@ -145,6 +145,26 @@ public class ConstructionTests
     }
 
     [Fact]
+    public void AnEmitterPlacedAfterALoadTakesAnIdPastTheLoadedOnes()
+    {
+        using var game = new TestGame();
+        Start(game, 1000000);
+        TestGame.Terminal(-1290, 1330, -1250, 1370);
+        Assert.NotEqual(0ul, TestGame.Place("PassengerEmitter", new Vector3(-1280, 0, 1360)));
+        StandInLoop.Run(2);
+        StandInPlayer.Type("save emitter");
+        // A new run of the game starts counting emitter ids from 0 again.
+        typeof(PassengerEmitter).GetField("m_emitterCounter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0);
+        StandInPlayer.Type("load emitter");
+        StandInLoop.Run(5);
+        Assert.NotEqual(0ul, TestGame.Place("PassengerEmitter", new Vector3(-1260, 0, 1340)));
+        StandInLoop.Run(2);
+        var ids = System.Linq.Enumerable.Select(Object.FindObjectsOfType<PassengerEmitter>(), e => e.GetUniqueId());
+        Assert.Equal(2, System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(ids)));
+        Assert.Empty(game.errors);
+    }
+
+    [Fact]
     public void LoneStandAndStorageRaiseTheirIconsWhileTimeRuns()
     {
         using var game = new TestGame();
