@@ -87,7 +87,11 @@ namespace Game.Terrain
 			this.cachedSubMeshIndex = this.subMeshIndex;
 		}
 
-		private void OnDisable()
+		/// <summary>
+		/// Releases both buffers. The drawer is no component, so the engine never calls this: its
+		/// owner does when it discards the drawer, at its own destroy, and calls no Update after.
+		/// </summary>
+		public void OnDisable()
 		{
 			if (this.positionBuffer != null)
 			{
